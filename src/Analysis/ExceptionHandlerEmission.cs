@@ -1,0 +1,56 @@
+namespace Cpp2IL.Core.Analysis;
+
+public static partial class ExceptionHandlerEmission
+{
+    public static int ClausesEmitted;
+    public static int CleanupClausesEmitted;
+    public static int MethodsWithClauses;
+    public static int RangesRejectedNoIl;
+    public static int RangesRejectedTrySplit;
+    public static int RangesRejectedHandlerSplit;
+    public static int RangesRejectedOverlap;
+    public static int RangesRejectedHandlerFallsOut;
+    public static int RangesRejectedTryNotEntered;
+    public static int RangesRejectedBranchedInto;
+    public static int RangesRejectedUnclosableTry;
+    public static int ExceptionsNamed;
+    public static int ExceptionsNamedIntoExistingLocal;
+    public static int FabricationsRetracted;
+    public static int ClausesWithNoExceptionRead;
+    public static int CleanupReturnsClosed;
+    public static int CleanupBranchesClosed;
+    public static int CleanupRethrowsClosed;
+    public static int CleanupGuardsRemoved;
+    public static int CleanupValuesDropped;
+    public static int CleanupValuesPopped;
+    public static int CleanupExitsLeftOpen;
+    public static int CleanupConditionalExitsClosed;
+    public static int CleanupHandlersClosed;
+    public static int CleanupHandlersStillOpen;
+    public static int TryBranchesClosed;
+    public static int TryFallthroughsClosed;
+    public static int TryFallthroughsLeftOpen;
+    public static int TryExitsLeftOpen;
+    public static int TryTrampolinesInserted;
+    public static int TryConditionalExitsClosed;
+    public static int TryConditionalExitsLeftOpen;
+    public static int TryConditionalExitsClosedBeside;
+    public static int TryRangesFallingIntoTrampoline;
+    public static int TryRangesInsideCleanup;
+    public static int TryEndsExtendedOverSpill;
+    public static int TryEndsPulledBackOffSpill;
+    public static int TryEntryPadsInserted;
+    public static int SinkSkipCovered;
+    public static int SinkSkipEscapes;
+    public static int SinkSkipNoGain;
+    public static int TryEntriesLeftBranchedInto;
+    public static int ProtectedReturnsClosed;
+    public static int ProtectedReturnsLeftOpen;
+    public static int HandlerBranchesClosed;
+    public static int HandlersExtendedOverStrandedCode;
+    public static int HandlersLeftStranded;
+    public static int LayoutSinks;
+    public static int LayoutSunkBlocks;
+    public static int FabricationsInHandlerCode;
+    public static int BuilderExceptionArgumentsBound;
+}

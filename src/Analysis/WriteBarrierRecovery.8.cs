@@ -1,0 +1,5 @@
+namespace Cpp2IL.Core.Analysis;
+
+public static partial class WriteBarrierRecovery
+{
+}
