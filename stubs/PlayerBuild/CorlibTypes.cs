@@ -1,0 +1,83 @@
+// Stand-in for the engine's IL2CPP player build: the corlib (mscorlib.dll) types every described game has,
+// with the instance fields and sizes the engine's corlib gives them.
+
+using System.Reflection;
+
+namespace PlayerBuild;
+
+public sealed class CorlibTypes
+{
+    private const TypeAttributes Class = TypeAttributes.Public | TypeAttributes.BeforeFieldInit;
+    private const TypeAttributes AbstractClass = Class | TypeAttributes.Abstract;
+    private const TypeAttributes Struct = TypeAttributes.Public | TypeAttributes.Sealed | TypeAttributes.SequentialLayout
+                                          | TypeAttributes.BeforeFieldInit;
+
+    internal CorlibTypes(GameAssembly corlib)
+    {
+        Assembly = corlib;
+        GameType Add(string name, TypeAttributes attributes, GameType? baseType) => corlib.AddType("System", name, attributes, baseType);
+
+        Object = Add("Object", Class, null);
+        ValueType = Add("ValueType", AbstractClass, Object);
+        Enum = Add("Enum", AbstractClass, ValueType);
+        Void = Add("Void", Struct, ValueType);
+        Boolean = Add("Boolean", Struct, ValueType);
+        Char = Add("Char", Struct, ValueType);
+        SByte = Add("SByte", Struct, ValueType);
+        Byte = Add("Byte", Struct, ValueType);
+        Int16 = Add("Int16", Struct, ValueType);
+        UInt16 = Add("UInt16", Struct, ValueType);
+        Int32 = Add("Int32", Struct, ValueType);
+        UInt32 = Add("UInt32", Struct, ValueType);
+        Int64 = Add("Int64", Struct, ValueType);
+        UInt64 = Add("UInt64", Struct, ValueType);
+        Single = Add("Single", Struct, ValueType);
+        Double = Add("Double", Struct, ValueType);
+        IntPtr = Add("IntPtr", Struct, ValueType);
+        UIntPtr = Add("UIntPtr", Struct, ValueType);
+        TypedReference = Add("TypedReference", Struct, ValueType);
+        String = Add("String", Class | TypeAttributes.Sealed, Object);
+        Array = Add("Array", AbstractClass, Object);
+        Type = Add("Type", AbstractClass, Object);
+        Exception = Add("Exception", Class, Object);
+        Attribute = Add("Attribute", AbstractClass, Object);
+        Delegate = Add("Delegate", AbstractClass, Object);
+        MulticastDelegate = Add("MulticastDelegate", AbstractClass, Delegate);
+
+        foreach (var primitive in new[] { Boolean, Char, SByte, Byte, Int16, UInt16, Int32, UInt32, Int64, UInt64, Single, Double })
+            primitive.AddField("m_value", primitive, FieldAttributes.Private);
+        IntPtr.InstanceSize = UIntPtr.InstanceSize = 0x18; // a void* m_value the description does not model
+        TypedReference.InstanceSize = 0x28;                // type, value, klass pointers
+        String.AddField("m_stringLength", Int32, FieldAttributes.Private);
+        String.AddField("m_firstChar", Char, FieldAttributes.Private);
+        Array.InstanceSize = 0x20;                         // object header, bounds, max_length
+    }
+
+    public GameAssembly Assembly { get; }
+    public GameType Object { get; }
+    public GameType ValueType { get; }
+    public GameType Enum { get; }
+    public GameType Void { get; }
+    public GameType Boolean { get; }
+    public GameType Char { get; }
+    public GameType SByte { get; }
+    public GameType Byte { get; }
+    public GameType Int16 { get; }
+    public GameType UInt16 { get; }
+    public GameType Int32 { get; }
+    public GameType UInt32 { get; }
+    public GameType Int64 { get; }
+    public GameType UInt64 { get; }
+    public GameType Single { get; }
+    public GameType Double { get; }
+    public GameType IntPtr { get; }
+    public GameType UIntPtr { get; }
+    public GameType TypedReference { get; }
+    public GameType String { get; }
+    public GameType Array { get; }
+    public GameType Type { get; }
+    public GameType Exception { get; }
+    public GameType Attribute { get; }
+    public GameType Delegate { get; }
+    public GameType MulticastDelegate { get; }
+}

@@ -1,0 +1,8 @@
+// Stand-in for the engine's IL2CPP player build: one parameter of a described method.
+
+using System.Reflection;
+
+namespace PlayerBuild;
+
+/// <summary>A method parameter: its name, type and attributes (IL2CPP keeps the attributes in the parameter's Il2CppType).</summary>
+public sealed record GameParameter(string Name, GameType Type, ParameterAttributes Attributes = ParameterAttributes.None);

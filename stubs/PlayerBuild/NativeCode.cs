@@ -1,0 +1,105 @@
+// Stand-in for the engine's IL2CPP player build: lays out and assembles the code section of GameAssembly.dll:
+// first the exported il2cpp_* runtime API functions (small bodies of their own), then every described
+// method's body, each 16-aligned and padded with int3 as MSVC does.
+
+using Iced.Intel;
+
+namespace PlayerBuild;
+
+internal static class NativeCode
+{
+    /// <summary>RVA of the code section (the first section after the headers).</summary>
+    public const uint TextRva = 0x1000;
+
+    private const int FunctionAlignment = 16;
+
+    /// <summary>
+    /// The runtime API functions the program looks up by export name, sorted by name as the export name table
+    /// is. Each is a tiny body returning 0/null: the runtime itself is not part of the stand-in.
+    /// </summary>
+    public static readonly IReadOnlyList<string> ExportNames = new[]
+    {
+        "il2cpp_array_new_specific",
+        "il2cpp_class_from_name",
+        "il2cpp_gc_wbarrier_set_field",
+        "il2cpp_get_corlib",
+        "il2cpp_object_new",
+        "il2cpp_object_unbox",
+        "il2cpp_raise_exception",
+        "il2cpp_resolve_icall",
+        "il2cpp_runtime_class_init",
+        "il2cpp_string_new",
+        "il2cpp_string_new_wrapper",
+        "il2cpp_type_get_object",
+        "il2cpp_value_box",
+    }.Order(StringComparer.Ordinal).ToArray();
+
+    // xor eax, eax; ret — padded to one 16-byte slot.
+    private static readonly byte[] ExportBody = [0x31, 0xC0, 0xC3];
+
+    public static ulong ExportAddress(string name)
+    {
+        var index = ExportNames.ToList().IndexOf(name);
+        if (index < 0)
+            throw new ArgumentException($"GameAssembly.dll exports no {name}", nameof(name));
+        return GameBuilder.ImageBase + TextRva + (ulong)(index * FunctionAlignment);
+    }
+
+    /// <summary>One function in the code section: its offset from the section start and its length.</summary>
+    public readonly record struct Function(int Offset, int Length);
+
+    /// <summary>
+    /// Assembles the code section. Methods may refer to each other's <see cref="GameMethod.Address"/>, so the
+    /// layout is repeated until every address stays the same.
+    /// </summary>
+    public static (byte[] Text, List<Function> Exports, List<(GameMethod Method, Function Function)> Methods) Build(GameLayout layout)
+    {
+        var withCode = layout.Methods.Where(m => m.Code != null).ToList();
+        foreach (var method in layout.Methods)
+            method.Address = method.Code != null ? GameBuilder.ImageBase + TextRva : 0;
+
+        for (var pass = 0; ; pass++)
+        {
+            var text = new MemoryStream();
+            var exports = new List<Function>();
+            foreach (var _ in ExportNames)
+            {
+                exports.Add(new Function((int)text.Length, ExportBody.Length));
+                text.Write(ExportBody);
+                Pad(text);
+            }
+
+            var methods = new List<(GameMethod, Function)>();
+            var stable = true;
+            foreach (var method in withCode)
+            {
+                var offset = (int)text.Length;
+                var address = GameBuilder.ImageBase + TextRva + (ulong)offset;
+                stable &= method.Address == address;
+                method.Address = address;
+
+                var assembler = new Assembler(64);
+                method.Code!(assembler);
+                var writer = new StreamCodeWriter(text);
+                assembler.Assemble(writer, address);
+                var length = (int)text.Length - offset;
+                if (length == 0)
+                    throw new InvalidOperationException($"{method.DeclaringType}.{method.Name}: the code writes no instruction");
+                method.CodeLength = length;
+                methods.Add((method, new Function(offset, length)));
+                Pad(text);
+            }
+
+            if (stable)
+                return (text.ToArray(), exports, methods);
+            if (pass == 16)
+                throw new InvalidOperationException("method addresses do not settle");
+        }
+    }
+
+    private static void Pad(MemoryStream text)
+    {
+        while (text.Length % FunctionAlignment != 0)
+            text.WriteByte(0xCC);
+    }
+}
