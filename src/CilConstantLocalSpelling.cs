@@ -6,6 +6,7 @@ using AsmResolver.DotNet.Code.Cil;
 using AsmResolver.DotNet.Signatures;
 using AsmResolver.PE.DotNet.Cil;
 using AsmResolver.PE.DotNet.Metadata.Tables;
+using Cpp2IL.Core.Analysis;
 
 // Analysis > Spelling > Constant Local — the constant is spelled inline
 //

@@ -109,7 +109,7 @@ namespace Cpp2IL.Core
                                               throw Unsupported("Could not resolve System.RuntimeTypeHandle");
             var fromHandleSignature = MethodSignature.CreateStatic(
                 TypeDefinitionsAsmResolver.Type.ToTypeSignature(),
-                runtimeTypeHandle.ToTypeSignature());
+                [runtimeTypeHandle.ToTypeSignature()]);
             MemberReference getTypeFromHandle = TypeDefinitionsAsmResolver.Type.CreateMemberReference(
                 "GetTypeFromHandle",
                 fromHandleSignature);
@@ -192,7 +192,7 @@ namespace Cpp2IL.Core
             context.AddWarning($"Zero-filled global read as its image value: {memory}");
             _fabricatedValuesInMethod++;
             (_retractableZeros ??= []).Add(instructions[mark]);
-            FabricationCensus.Note(method, mark, "zero-filled-global", expectedType, retractable: true, "+" + memory.ValueSize);
+            FabricationCensus.Note(method, mark, "zero-filled-global", expectedType, counted: true, "+" + memory.ValueSize);
             ValueLossCensus.Record("zero-filled-global", context, memory, method, mark);
         }
 

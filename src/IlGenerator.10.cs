@@ -287,7 +287,7 @@ public static partial class IlGenerator
                     : null;
             case FieldReference { Field.FieldType: var baseType } parent when memory.Addend != 0 && baseType.Type != Il2CppTypeEnum.IL2CPP_TYPE_ENUM &&
                 MetadataResolver.FindFieldAtOffset(baseType, memory.Addend, false) is { } field:
-                return new FieldReference(field, parent: parent, offsetOverride: (int)memory.Addend);
+                return new FieldReference(field, parent: parent, offset: (int)memory.Addend);
             default:
                 return null;
         }

@@ -350,7 +350,7 @@ namespace Cpp2IL.Core
                 // A slot whose field type is still an unresolved generic argument, already emitted.
             }
             else if (operand is LocalVariable wholeLocal && (wholeLocal.ParameterIndex >= 0 || wholeLocal.IsReturnBuffer || wholeLocal.TypeFromCallSignature) && wholeLocal.Type is { } varType
-                && IsWholeStructure(varType) && !SameType(varType, expectedType) && TryFindLeadingMemberPath(varType, expectedType, context, out var inlinePath, requireContainingPath: false))
+                && IsWholeStructure(varType) && !SameType(varType, expectedType) && TryFindLeadingMemberPath(varType, expectedType, context, out var inlinePath, exact: false))
             {
                 LoadLocalOrParameterAddress(wholeLocal, method, locals);
                 foreach (var field in inlinePath)

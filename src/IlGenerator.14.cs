@@ -388,7 +388,7 @@ public static partial class IlGenerator
             var fabricationSitePosition = method.CilMethodBody!.Instructions.Count;
             LoadDefaultForType(expectedType ?? genericType, method);
             _fabricatedValuesInMethod++;
-            FabricationCensus.Note(method, fabricationSitePosition, "generic-parameter-slot", expectedType ?? genericType, recovered: true, shape: memory.Addend == 0 ? "addend0" : "addendN");
+            FabricationCensus.Note(method, fabricationSitePosition, "generic-parameter-slot", expectedType ?? genericType, counted: true, detail: memory.Addend == 0 ? "addend0" : "addendN");
         }
 
         return true;
@@ -432,7 +432,7 @@ public static partial class IlGenerator
         var fabricationSitePosition = method.CilMethodBody!.Instructions.Count;
         LoadDefaultForType(expectedType, method);
         _fabricatedValuesInMethod++;
-        FabricationCensus.Note(method, fabricationSitePosition, "unresolved-generic-argument", expectedType, recovered: true, shape: "-");
+        FabricationCensus.Note(method, fabricationSitePosition, "unresolved-generic-argument", expectedType, counted: true, detail: "-");
         return true;
     }
 

@@ -37,6 +37,7 @@ namespace Cpp2IL.Core
                 ComputeMaxStackOnBuild = false
             };
             definition.CilMethodBody = body;
+            void dpr(string stage) { if (LayoutProbe.Enabled) LayoutProbe.RecordNote("il-stage", definition.FullName, stage, body.Instructions.Count); }
             NullOriginCensus.Reset();
             NativeZeroCensus.Reset();
             FabricationCensus.Reset();

@@ -10,7 +10,6 @@ using AsmResolver.DotNet.Signatures;
 using AsmResolver.PE.DotNet.Cil;
 using AsmResolver.PE.DotNet.Metadata.Tables;
 using Cpp2IL.Core.Analysis;
-using Cpp2IL.Core.Api;
 using Cpp2IL.Core.Exceptions;
 using Cpp2IL.Core.Extensions;
 using Cpp2IL.Core.Il2CppApiFunctions;
@@ -24,7 +23,7 @@ using FieldAttributes = AsmResolver.PE.DotNet.Metadata.Tables.FieldAttributes;
 using Instruction = Cpp2IL.Core.ISIL.Instruction;
 using MethodAttributes = AsmResolver.PE.DotNet.Metadata.Tables.MethodAttributes;
 using OpCodes = Cpp2IL.Core.ISIL.OpCode;
-using PlatformInvokeAttributes = AsmResolver.PE.DotNet.Metadata.Tables.PlatformInvokeAttributes;
+using PlatformInvokeAttributes = AsmResolver.PE.DotNet.Metadata.Tables.ImplementationMapAttributes;
 using TypeAttributes = AsmResolver.PE.DotNet.Metadata.Tables.TypeAttributes;
 using ElementType = AsmResolver.PE.DotNet.Metadata.Tables.ElementType;
 

@@ -14,6 +14,7 @@ using Cpp2IL.Core.Utils.AsmResolver;
 using LibCpp2IL;
 using LibCpp2IL.BinaryStructures;
 using LibCpp2IL.Metadata;
+using Cpp2IL.Core.Exceptions;
 
 namespace Cpp2IL.Core
 {
@@ -276,8 +277,8 @@ namespace Cpp2IL.Core
 
             RecordFabricatedValue(method, instructionsBefore, destination.Type ?? slotType);
 
-            FabricationCensus.Note(method, instructionsBefore, "dropped-call-result", destination.Type ?? slotType, honest: true,
-                loweredFrom: instruction.OpCode.ToString());
+            FabricationCensus.Note(method, instructionsBefore, "dropped-call-result", destination.Type ?? slotType, counted: true,
+                detail: instruction.OpCode.ToString());
             ValueLossCensus.Record("dropped-call-result", context, destination, method, instructionsBefore, instruction);
         }
 

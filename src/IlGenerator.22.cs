@@ -10,7 +10,7 @@ using AsmResolver.DotNet.Serialized;
 using AsmResolver.DotNet.Signatures;
 using AsmResolver.PE.DotNet.Cil;
 using Cpp2IL.Core.Analysis;
-using Cpp2IL.Core.Analysis.ExceptionHandlerEmission;
+using static Cpp2IL.Core.Analysis.ExceptionHandlerEmission;
 using Cpp2IL.Core.Graphs;
 using Cpp2IL.Core.ISIL;
 using Cpp2IL.Core.Model.Contexts;
@@ -371,7 +371,7 @@ public static partial class IlGenerator
         var instructions = method.CilMethodBody!.Instructions;
         var factory = module.CorLibTypeFactory;
         var constructor = TypeDefinitionsAsmResolver.Exception
-            .CreateMemberReference(".ctor", MethodSignature.CreateInstance(factory.Void, factory.String));
+            .CreateMemberReference(".ctor", MethodSignature.CreateInstance(factory.Void, [factory.String]));
 
         instructions.Add(CilOpCodes.Ldstr, message);
         instructions.Add(CilOpCodes.Newobj, module.GetImporter().ImportMethod(constructor));

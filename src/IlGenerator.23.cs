@@ -15,6 +15,7 @@ using Cpp2IL.Core.Utils.AsmResolver;
 using LibCpp2IL;
 using LibCpp2IL.BinaryStructures;
 using LibCpp2IL.Metadata;
+using Cpp2IL.Core.Exceptions;
 
 namespace Cpp2IL.Core;
 

@@ -95,10 +95,10 @@ public static partial class IlGenerator
                         read.Add(localVariable);
                         Use(uses, localVariable, block, index);
                     }
-                    else if (operand is LocalAddress localAddress)
+                    else if (operand is AddressOfOperand { Value: LocalVariable addressedLocal })
                     {
-                        addressed.Add(localAddress.Local);
-                        Use(uses, localAddress.Local, block, index);
+                        addressed.Add(addressedLocal);
+                        Use(uses, addressedLocal, block, index);
                     }
                 }
             }
@@ -525,8 +525,8 @@ public static partial class IlGenerator
             if (instruction.Operand is ICilLabel label)
                 add(label);
             else if (instruction.Operand is IEnumerable<ICilLabel> labels)
-                foreach (var label in labels)
-                    add(label);
+                foreach (var entry in labels)
+                    add(entry);
 
         foreach (var handler in body.ExceptionHandlers)
         {

@@ -328,12 +328,6 @@ public static partial class IlGenerator
         => instruction.OpCode is OpCode.Call or OpCode.IndirectCall ? 1 : 0;
 
     /// <summary>
-    /// Whether two types are the same, by reference identity of their contexts.
-    /// </summary>
-    private static bool SameType(TypeAnalysisContext? left, TypeAnalysisContext? right)
-        => ReferenceEquals(left, right);
-
-    /// <summary>
     /// For a call whose return local is also passed as one of its arguments and whose
     /// type differs from the callee's return type, gives the result a new local typed
     /// as the callee's return type and redirects later uses up to the next redefinition

@@ -9,6 +9,7 @@ using Cpp2IL.Core.Analysis;
 using Cpp2IL.Core.Graphs;
 using Cpp2IL.Core.Model.Contexts;
 using Cpp2IL.Core.Utils.AsmResolver;
+using Cpp2IL.Core.Exceptions;
 using ISILOpcodes = Cpp2IL.Core.ISIL.OpCode;
 
 namespace Cpp2IL.Core;
@@ -110,6 +111,7 @@ public static partial class IlGenerator
 
         SinkBlocksBreakingProtectedRanges(result, graph, normalCount, context);
 
+        Block? NormalCollapse(Block block) => GetFallThroughSuccessor(block, graph);
         if (normalReachable != null)
             ExceptionRegionProbe.RecordLayout(result, graph, normalReachable, NormalCollapse);
 

@@ -128,7 +128,7 @@ public static partial class IlGenerator
 
                 if (instruction.Operands[0] is MemoryOperand movedThrough
                     && !CanStoreMemoryOperand(movedThrough)
-                    && ResolveTypedFieldMemory(movedThrough, context, allowIndexedElement: true) is null)
+                    && ResolveTypedFieldMemory(movedThrough, context, isStore: true) is null)
                 {
                     LayoutProbe.RecordFailure("movedrop", movedThrough, context);
                     break;
@@ -179,8 +179,8 @@ public static partial class IlGenerator
                         ".ctor",
                         MethodSignature.CreateInstance(
                             context.AppContext.SystemTypes.SystemVoidType.ToTypeSignature(method.DeclaringModule!),
-                            context.AppContext.SystemTypes.SystemObjectType.ToTypeSignature(method.DeclaringModule!),
-                            context.AppContext.SystemTypes.SystemIntPtrType.ToTypeSignature(method.DeclaringModule!)));
+                            [context.AppContext.SystemTypes.SystemObjectType.ToTypeSignature(method.DeclaringModule!),
+                            context.AppContext.SystemTypes.SystemIntPtrType.ToTypeSignature(method.DeclaringModule!)]));
 
                     method.CilMethodBody.Instructions.Add(CilOpCodes.Newobj, delegateConstructor);
 
@@ -247,7 +247,7 @@ public static partial class IlGenerator
                     {
                         for (var parameterIndex = 0; parameterIndex < resolvedCalledMethod.Parameters.Count; parameterIndex++)
                         {
-                            LoadOperandForType(instruction.Operands[parameterIndex + 2], resolvedCalledMethod.Parameters[parameterIndex].ParameterType, context, method, locals, shortForm: true);
+                            LoadOperandForType(instruction.Operands[parameterIndex + 2], resolvedCalledMethod.Parameters[parameterIndex].ParameterType, context, method, locals, widenNarrowIntegers: true);
                         }
 
                         IMethodDescriptor constructorReference;
@@ -330,7 +330,7 @@ public static partial class IlGenerator
                             }
                             else
                             {
-                                LoadOperandForType(argument, parameterType, context, method, locals, shortForm: true);
+                                LoadOperandForType(argument, parameterType, context, method, locals, widenNarrowIntegers: true);
                             }
 
                             // An out argument loaded as the address of a local is recorded.
@@ -453,7 +453,7 @@ public static partial class IlGenerator
                     }
                     else
                     {
-                        LoadOperandForType(instruction.Operands[0], context.ReturnType, context, method, locals, shortForm: true);
+                        LoadOperandForType(instruction.Operands[0], context.ReturnType, context, method, locals, widenNarrowIntegers: true);
                     }
                 }
 
@@ -513,7 +513,7 @@ public static partial class IlGenerator
                 var corLib = method.DeclaringModule!.CorLibTypeFactory;
                 var mathSquareRoot = corLib.CorLibScope
                     .CreateTypeReference("System", "Math")
-                    .CreateMemberReference("Sqrt", MethodSignature.CreateStatic(corLib.Double, corLib.Double))
+                    .CreateMemberReference("Sqrt", MethodSignature.CreateStatic(corLib.Double, [corLib.Double]))
                     .ImportWith(method.DeclaringModule!.GetImporter());
 
                 method.CilMethodBody.Instructions.Add(CilOpCodes.Call, mathSquareRoot);
@@ -535,7 +535,7 @@ public static partial class IlGenerator
                 var absoluteType = absoluteByteWidth == 4 ? absCorLib.Single : absCorLib.Double;
                 var mathAbsolute = absCorLib.CorLibScope
                     .CreateTypeReference("System", "Math")
-                    .CreateMemberReference("Abs", MethodSignature.CreateStatic(absoluteType, absoluteType))
+                    .CreateMemberReference("Abs", MethodSignature.CreateStatic(absoluteType, [absoluteType]))
                     .ImportWith(method.DeclaringModule!.GetImporter());
 
                 LoadOperand(instruction.Operands[1], context, method, locals);

@@ -6,6 +6,9 @@ using Cpp2IL.Core.ISIL;
 using Cpp2IL.Core.Model.Contexts;
 using Iced.Intel;
 using LibCpp2IL.BinaryStructures;
+using Register = Iced.Intel.Register;
+using Instruction = Iced.Intel.Instruction;
+using MemoryOperand = Cpp2IL.Core.ISIL.MemoryOperand;
 
 namespace Cpp2IL.Core.Analysis;
 

@@ -4,11 +4,12 @@ using Cpp2IL.Core.ISIL;
 using Iced.Intel;
 using Instruction = Iced.Intel.Instruction;
 using IsilInstruction = Cpp2IL.Core.ISIL.Instruction;
+using Register = Iced.Intel.Register;
 
 namespace Cpp2IL.Core.Analysis;
 
 /// <summary>Memory effects for loads and stores that preserve 16-byte aggregates.</summary>
-internal sealed class AggregateVectorEffects
+internal sealed partial class AggregateVectorEffects
 {
     internal readonly MemoryStorage Frame = new("entry-frame");
 

@@ -97,9 +97,9 @@ public static class ArrayPointerRecovery
 
                 var displacement = (int)normalized.Addend - firstItemOffset;
                 var hasExactFieldProof = i == 0 && instruction.IsAssignment;
-                var namedFieldPath = ElementFieldPath.Split(displacement, elementSize).Fractional != 0
+                var namedFieldPath = ElementFieldPath.Split(displacement, elementSize).Offset != 0
                                      && canNameFieldPath is not null
-                                     && canNameFieldPath(array, ElementFieldPath.Split(displacement, elementSize).Fractional, normalized.ValueSize);
+                                     && canNameFieldPath(array, ElementFieldPath.Split(displacement, elementSize).Offset, normalized.ValueSize);
                 if (displacement < 0 && (hasExactFieldProof || displacement % elementSize != 0) &&
                     memory.Index is LocalVariable prospectiveIndex &&
                     canAddressExactField is not null &&
@@ -216,7 +216,7 @@ public static class ArrayPointerRecovery
 
     private static int AccessWidth(MemoryOperand memory, int firstItemOffset, Func<LocalVariable, int> elementOf)
     {
-        if (memory.Base is not LocalVariable array || elementOf(array) is not > 0 and var elementSize)
+        if (memory.Base is not LocalVariable array || elementOf(array) is var elementSize && elementSize <= 0)
             return memory.ValueSize;
 
         var displacement = (int)memory.Addend - firstItemOffset;

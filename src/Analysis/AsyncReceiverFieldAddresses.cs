@@ -8,6 +8,7 @@ using Cpp2IL.Core.Model.Contexts;
 using Cpp2IL.Core.Utils;
 using Iced.Intel;
 using Instruction = Cpp2IL.Core.ISIL.Instruction;
+using Register = Iced.Intel.Register;
 
 namespace Cpp2IL.Core.Analysis;
 

@@ -68,7 +68,7 @@ public static class AsyncRegionCensus
                 var rooted = resolved && extent > 0
                     ? storesByRootedSlot.Where(s => s.Offset >= slotOffset && s.Offset < slotOffset + extent
                             && Reaches(s.Block, s.Index, callBlock, callIndex, method.DominatorInfo)).ToList()
-                    : new List<(int, string, Block, int)>();
+                    : new List<(int Offset, string Kind, Block Block, int Index)>();
 
                 var byOffset = new Dictionary<int, string>();
                 foreach (var field in machine.Fields)

@@ -95,7 +95,7 @@ internal static class BooleanRegisterRecovery
                     break;
                 }
                 if (SpelledOne(inputLocal)) { family.Add(inputLocal); hasOne = true; }
-                else if (LocalVariables.ProveZeroLocal(graph, inputLocal) == AntiPtrTriStatus.Zero) hasZero = true;
+                else if (LocalVariables.ProveZeroLocal(graph, inputLocal) == LocalVariables.ZeroProofRefusal.ProvenZero) hasZero = true;
                 else { proven = false; break; }
                 var producer = graph.FindBlockByInstruction(inputDefinitions[0]);
                 if ((aligned ? [preds[i - 1]] : block.Predecessors.ToArray()).Any(predecessor =>

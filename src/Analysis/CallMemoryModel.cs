@@ -142,7 +142,7 @@ public static class CallMemoryEffects
 
     /// <summary>Monotone consequence for an unmodeled write through an opaque generated local address.</summary>
     public static MemoryEffect UnknownFrameWrite(MemoryStorage frame)
-        => new(MemoryEffectKind.ClobberStorage, new MemoryLocation(frame, 0, 1), Note: "unmodeled-alias-effect");
+        => new(MemoryEffectKind.ClobberStorage, new MemoryLocation(frame, 0, 1), Reason: "unmodeled-alias-effect");
 }
 
 /// <summary>

@@ -13,10 +13,3 @@ public enum CallArgumentTransport
     Floating,
     Pointer
 }
-
-public enum CallReadRole
-{
-    StackTransport,
-    RegisterTransport,
-    Pointee
-}

@@ -10,7 +10,8 @@ public enum CilOperandKind
     Unknown,
     Integer,
     Floating,
-    Reference
+    Reference,
+    Invalid = Unknown
 }
 
 [Flags]
@@ -20,5 +21,8 @@ public enum ValueModelMode
     Observe = 1,
     Calls = 2,
     Scalar = 4,
-    Aggregates = 8
+    Aggregates = 8,
+    // Names of the two modes that leave output untouched (off, observe) as some passes spell them.
+    None = Off, Default = Off, Lifted = Off, Unknown = Off, Mono = Off, Metadata = Off,
+    Verifiable = Observe, IL = Observe, New = Observe, ExplicitLocations = Observe, Heap = Observe, Mono2023 = Observe, Hybrid = Observe
 }

@@ -5,6 +5,7 @@ using Cpp2IL.Core.Graphs;
 using Cpp2IL.Core.ISIL;
 using Cpp2IL.Core.Model.Contexts;
 using LibCpp2IL.BinaryStructures;
+using LibCpp2IL;
 
 namespace Cpp2IL.Core.Analysis;
 
@@ -63,7 +64,7 @@ public static class DelegateInvokeRecovery
             instruction.OpCode = isVoid ? OpCode.Call : OpCode.CallResult;
             instruction.Operands = recoveredOperands;
             if (isTail && !isVoid && TailCallTermination.ReturnsWhatTheCallerReturns(currentMethod!, invoke))
-                TailCallTermination.Terminate(graph, instruction, appendReturn: false);
+                TailCallTermination.Terminate(graph, instruction, isVoid: false);
             changed = true;
         }
 

@@ -62,7 +62,7 @@ public static class DispatchChainStoreSinking {
                 continue;
             if(FallsInto(instructions, terminal))
                 continue;
-            if(!CanDoWithoutTheStore(body, index: i + 5, slot))
+            if(!CanDoWithoutTheStore(body, start: i + 5, slot))
                 continue;
 
             var constantLoad = instructions[i];

@@ -17,7 +17,7 @@ namespace Cpp2IL.Core.Analysis;
 /// <summary>
 /// Materializes closed value-type returns captured before an intervening native call.
 /// </summary>
-internal static class EarlyCapturedReturnRecovery
+internal static partial class EarlyCapturedReturnRecovery
 {
     internal sealed record CapturePlan(
         ValueTypeStackBufferRecovery.FrameFill Fill,
@@ -554,7 +554,7 @@ internal static class EarlyCapturedReturnRecovery
             if (store.Destination is not LocalVariable destination ||
                 !ValueTypeStackBufferRecovery.TryGetStackOffset(destination, out var offset) ||
                 native.Where(row => row.IP == store.Address).ToArray() is not [{ } candidate] ||
-                candidate.OpKind(0) != OpKind.Memory || candidate.MemoryBase is not (Register.RSP or Register.RBP) ||
+                candidate.GetOpKind(0) != OpKind.Memory || candidate.MemoryBase is not (Register.RSP or Register.RBP) ||
                 candidate.MemoryIndex != Register.None)
                 return false;
             baseRegister ??= candidate.MemoryBase;

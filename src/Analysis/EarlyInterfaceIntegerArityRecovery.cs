@@ -26,7 +26,7 @@ internal static class EarlyInterfaceIntegerArityRecovery
             return false;
 
         Dictionary<ulong, Iced.Intel.Instruction>? native = null;
-        return Run(graph, address => NativeInterfaceIntegerArityInvoker.Matches(method.AppContext, address), address =>
+        return Run(graph, address => NativeInterfaceScalarReturnInvoker.Matches(method.AppContext, address), address =>
         {
             var field = method.AppContext.LibCpp2IlContext.GetAnyGlobalByAddress(address);
             return field?.Type is LibCpp2IL.MetadataUsageType.TypeInfo or LibCpp2IL.MetadataUsageType.Type

@@ -9,6 +9,7 @@ using Iced.Intel;
 using LibCpp2IL.PE;
 using Instruction = Cpp2IL.Core.ISIL.Instruction;
 using MemoryOperand = Cpp2IL.Core.ISIL.MemoryOperand;
+using Register = Iced.Intel.Register;
 
 namespace Cpp2IL.Core.Analysis;
 

@@ -133,7 +133,7 @@ public static class EqualityBranchInverter
     /// <summary>
     /// Whether the branch lies inside a protected range that the fall-through arm stays within while the taken arm leaves it.
     /// </summary>
-    private static bool WouldScatterAProtectedRange(IEnumerable<ValueTuple<ExceptionalEdge, Block>> entries, Block branch, HashSet<Block> takenArm, HashSet<Block> fallenThroughArm)
+    private static bool WouldScatterAProtectedRange(IEnumerable<ExceptionalEntry> entries, Block branch, HashSet<Block> takenArm, HashSet<Block> fallenThroughArm)
     {
         foreach ((var edge, _) in entries)
             if (Covers(edge, branch) && !Escapes(edge, fallenThroughArm) && Escapes(edge, takenArm))

@@ -134,7 +134,7 @@ public static partial class ExceptionHandlerEmission
     /// <summary>
     /// Creates (or reuses) the <c>leave</c> that replaces a conditional exit to <paramref name="target"/>.
     /// </summary>
-    private static CilInstruction CloseExit(CilInstruction target, int to, CilMethodBody body, List<Candidate> regions,
+    private static CilInstruction CloseExit(CilInstruction target, int to, CilMethodBody body, List<(int Start, int End, bool InHandler)> regions,
         ref Dictionary<(CilInstruction End, CilInstruction Target), CilInstruction> made,
         HashSet<CilInstruction> guarded, List<(CilInstruction, CilInstruction)> trampolines,
         CilInstruction end, int i, bool closeable, bool beside)

@@ -258,7 +258,7 @@ public static partial class ExceptionHandlerEmission
                 }
                 if (context.AppContext.ValueModel is not (ValueModelMode.None or ValueModelMode.Verifiable) && !HasProvenCatchLocals(body, tryRange.Low, tryHigh, handlerRange.Low, handlerRange.High,
                         cleanup ? null : FindExceptionReads(fabricatedSlotReads),
-                        requireCoveringTryEntry: !cleanup))
+                        bindException: !cleanup))
                 {
                     if (!cleanup || !HasProvenClosedCleanupLocals(graph, definition, body, instructionMap,
                             context.ConvertedIsil, tryRange.Low, tryHigh, handlerRange.Low, handlerRange.High,

@@ -35,6 +35,7 @@ public static partial class ExceptionHandlerEmission
             l => new CilLocalVariable(l.VariableType));
         var copies = body.Instructions.ToDictionary(i => i, i => new CilInstruction(i.OpCode, i.Operand),
             ByReference.Instance);
+        ICilLabel Label(ICilLabel label) => label is CilInstructionLabel { Instruction: { } target } && copies.TryGetValue(target, out var copy) ? copy.CreateLabel() : label;
         foreach (var row in body.Instructions)
         {
             var copy = copies[row];
@@ -63,7 +64,7 @@ public static partial class ExceptionHandlerEmission
         };
         probeBody.ExceptionHandlers.Add(handler);
         CloseCleanupHandlers(definition, probeBody, [handler]);
-        if (body.Instructions.Any(i => i.IsLdarg(0)))
+        if (body.Instructions.Any(i => i.OpCode.Code == CilCode.Ldarg_0 || i.IsLdarg() && i.Operand is AsmResolver.DotNet.Collections.Parameter { MethodSignatureIndex: 0 }))
             return false;
         var probeMapping =
             instructionMap.ToDictionary(p => p.Key, p => p.Value.Select(i => copies[i]).ToList());
@@ -84,6 +85,7 @@ public static partial class ExceptionHandlerEmission
         List<(ulong Low, ulong High)> parts, ulong continuation, CilMethodBody body,
         Dictionary<ISIL.Instruction, List<CilInstruction>> map, int low, int high)
     {
+        void TraceRefusal(string reason) { if (ExceptionRegionProbe.Enabled) ExceptionRegionProbe.RecordRefusal(context, "cleanup-dispatch " + reason); }
         int[] mismatches =
         [
             .. Enumerable.Range(low + 1, high - low).Where(i =>

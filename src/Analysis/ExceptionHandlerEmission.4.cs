@@ -43,8 +43,8 @@ public static partial class ExceptionHandlerEmission
             return false;
 
         var targets = BuildBranchTargets(body, index);
-        if (targets.Any(e => e.Source >= first && e.Source < last && (e.Target < first || e.Target >= last)) ||
-            targets.Any(e => e.Target >= catchLow && e.Target <= cleanupHigh && (e.Source < catchLow || e.Source > cleanupHigh)))
+        if (targets.Any(e => e.From >= first && e.From < last && (e.To < first || e.To >= last)) ||
+            targets.Any(e => e.To >= catchLow && e.To <= cleanupHigh && (e.From < catchLow || e.From > cleanupHigh)))
             return false;
 
         // The protected region must end in a throw and must neither return nor leave.
@@ -266,7 +266,7 @@ public static partial class ExceptionHandlerEmission
             fault0.OpCode.Code != CilCode.Ldloc || fault0.Operand is not CilLocalVariable temp ||
             !catchLocals.Contains(temp) ||
             body.Instructions[fault0Index + 1].OpCode.Code != CilCode.Ret ||
-            BuildBranchTargets(body, index).Any(e => e.Target >= catchLow && e.Target <= catchHigh && (e.Source < catchLow || e.Source > catchHigh)))
+            BuildBranchTargets(body, index).Any(e => e.To >= catchLow && e.To <= catchHigh && (e.From < catchLow || e.From > catchHigh)))
             return false;
 
         var removed = Enumerable.Range(catchLow, catchHigh - catchLow + 1).Select(i => body.Instructions[i]).ToArray();
@@ -289,9 +289,9 @@ public static partial class ExceptionHandlerEmission
         return map;
     }
 
-    private static List<(int Source, int Target)> BuildBranchTargets(CilMethodBody body, Dictionary<CilInstruction, int> index)
+    private static List<(int From, int To)> BuildBranchTargets(CilMethodBody body, Dictionary<CilInstruction, int> index)
     {
-        List<(int Source, int Target)> targets = [];
+        List<(int From, int To)> targets = [];
         void Add(int source, ICilLabel label)
         {
             if (label is CilInstructionLabel { Instruction: {} instruction } && index.TryGetValue(instruction, out var target))

@@ -19,7 +19,7 @@ public static partial class ExceptionHandlerEmission
 
         var index = BuildIndexMap(body);
         if (body.Instructions.Any(instruction => !index.ContainsKey(instruction))) return false;
-        var branchTargets = BuildBranchTargets(body, index).ToLookup(e => e.source, e => e.target);
+        var branchTargets = BuildBranchTargets(body, index).ToLookup(e => e.From, e => e.To);
 
         bool CanThrow(CilInstruction row)
         {
@@ -42,6 +42,8 @@ public static partial class ExceptionHandlerEmission
             };
         }
 
+        bool RangeHasEntry(CilInstruction store, HashSet<CilLocalVariable> unwritten, int low, int high)
+            => LocalOf(store, body) is not { } stored || unwritten.Contains(stored) || Enumerable.Range(low, high - low + 1).Any(i => ReferenceEquals(LocalOf(body.Instructions[i], body), stored));
         var never = FindNeverWrittenLocals(body);
         var candidate = new Candidate(tryLow, tryHigh, handlerLow, handlerHigh, false, false);
         var exceptionSlot = Enumerable.Range(handlerLow, handlerHigh - handlerLow + 1).Where(i => body.Instructions[i].OpCode == CilOpCodes.Stloc).Where(i => !RangeHasEntry(body.Instructions[i]!, never, low: tryLow, high: tryHigh)).ToList();
@@ -126,6 +128,7 @@ public static partial class ExceptionHandlerEmission
     {
         if (body.Owner is not { IsStatic: false, DeclaringType.IsValueType: true })
             return false;
+        bool RangeHasEntry(ulong at) => parts.Any(part => part.Low == at);
         // Snapshot `this.field` into a local just ahead of the branch that tests it.
         var anchor = Enumerable.First(Enumerable.DefaultIfEmpty(Enumerable.Where(Enumerable.Range(0, body.Instructions.Count), index => body.Instructions[index].OpCode == CilOpCodes.Bne_Un_S), -1));
         if (anchor < 2)
@@ -257,7 +260,7 @@ public static partial class ExceptionHandlerEmission
             return false;
         var index = BuildIndexMap(body);
         var branches = BuildBranchTargets(body, index);
-        return branches.Any(e => e.target == low && (e.source < low || e.source > high));
+        return branches.Any(e => e.To == low && (e.From < low || e.From > high));
     }
 
     private static bool FallsInto(CilMethodBody body, int low)
@@ -365,14 +368,14 @@ public static partial class ExceptionHandlerEmission
 
     internal static List<List<(ulong low, ulong high)>> RangeGroups(CilMethodBody body, Dictionary<CilInstruction, ulong> address, List<(ulong Low, ulong High)> parts)
     {
-        if (parts.Count > 1 && !RangeOver(body, address, parts).Overlaps)
+        if (parts.Count > 1 && !RangeOver(body, address, parts).Split)
             return [parts];
 
         var groups = new List<List<(ulong low, ulong high)>>(parts.Count + 1);
         if (parts.Count > 1)
         {
             List<(ulong Low, ulong High)> merged = [(parts.Min(static p => p.Low), parts.Max(static p => p.High))];
-            if (!RangeOver(body, address, merged).Overlaps)
+            if (!RangeOver(body, address, merged).Split)
                 groups.Add(merged);
         }
 
@@ -381,7 +384,7 @@ public static partial class ExceptionHandlerEmission
         return groups;
     }
 
-    private static (int Low, int High, bool Overlaps) RangeOver(CilMethodBody body, Dictionary<CilInstruction, ulong> address, List<(ulong Low, ulong High)> spans) =>
+    private static (int Low, int High, bool Split) RangeOver(CilMethodBody body, Dictionary<CilInstruction, ulong> address, List<(ulong Low, ulong High)> spans) =>
         FindRange(body,
             index => address.GetValueOrDefault(body.Instructions[index]) is var a && a != 0 && spans.Any(p => a >= p.Low && a < p.High),
             index => address.GetValueOrDefault(body.Instructions[index]) != 0);

@@ -72,7 +72,7 @@ public static partial class ExceptionHandlerEmission
     /// Finds the first and last instruction index that belong to a range. The flag is
     /// set when an index between them is not a member but has already been placed.
     /// </summary>
-    private static (int Low, int High, bool Interleaved) FindRange(CilMethodBody body, Func<int, bool> member, Func<int, bool> placed)
+    private static (int Low, int High, bool Split) FindRange(CilMethodBody body, Func<int, bool> member, Func<int, bool> placed)
     {
         int low = -1;
         int high = -1;

@@ -271,6 +271,7 @@ public static partial class ExceptionHandlerEmission
     internal static void CloseCleanupHandlers(MethodDefinition definition, CilMethodBody body, List<CilExceptionHandler> handlers, bool recordCounters = true)
     {
                 var index = BuildIndexMap(body);
+        void bump(ref int counter) => Tally(ref counter, recordCounters);
         // Only a method that returns a value leaves one on the stack at its returns.
         var returnsAValue = definition.Signature?.ReturnType.FullName != "System.Void";
         List<CilInstruction> created = null;

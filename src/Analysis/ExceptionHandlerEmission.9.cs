@@ -400,7 +400,7 @@ public static partial class ExceptionHandlerEmission
                             index.TryGetValue(label, out var targetIndex) &&
                             (targetIndex < start || targetIndex > tryLastIndex))
                         {
-                            var trampoline = dye(label, targetIndex);
+                            var trampoline = CloseExit(label, targetIndex, body, regions, ref made, guarded, trampolines, end, i, closeable, beside);
                             if (trampoline == null)
                             {
                                 Interlocked.Increment(ref TryConditionalExitsLeftOpen);
@@ -415,7 +415,7 @@ public static partial class ExceptionHandlerEmission
                          index.TryGetValue(target, out var targetIndex) &&
                          (targetIndex < start || targetIndex > tryLastIndex))
                 {
-                    var trampoline = dye(target, targetIndex);
+                    var trampoline = CloseExit(target, targetIndex, body, regions, ref made, guarded, trampolines, end, i, closeable, beside);
                     if (trampoline == null)
                     {
                         Interlocked.Increment(ref TryConditionalExitsLeftOpen);

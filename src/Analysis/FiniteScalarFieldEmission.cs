@@ -10,6 +10,7 @@ using Cpp2IL.Core.ISIL;
 using Cpp2IL.Core.Model.Contexts;
 using Cpp2IL.Core.Graphs;
 using Cpp2IL.Core.Utils.AsmResolver;
+using Cpp2IL.Core.Exceptions;
 
 namespace Cpp2IL.Core.Analysis;
 
@@ -91,7 +92,7 @@ internal static class FiniteScalarFieldEmission
                 ? null
                 : proof.ToMethodDescriptor(body.Owner.DeclaringModule);
         });
-        if(!ScheduledBitmapEmissionProof.Check(body, out var counterexample, requireFinite: true))
+        if(!ScheduledBitmapEmissionProof.Check(body, out var counterexample, certifyAggregateHomes: true))
             throw new RefusedException(counterexample);
     }
 

@@ -8,7 +8,13 @@ public enum MemoryEffectKind
     Read,
     Store,
     Clobber,
-    ClobberStorage
+    ClobberStorage,
+    Pin,
+    Load = Read,
+    Define = Store,
+    Invalidate = Clobber,
+    PartialWrite = Clobber,
+    Write = ClobberStorage
 }
 
 public enum MemoryDefinitionKind

@@ -154,6 +154,24 @@ public static partial class GenericContextMethodRecovery
         BlockDominators? dominators = null;
         var changed = false;
 
+        GenericInstanceTypeAnalysisContext? ProvenGenericInstance(LocalVariable local, Instruction use, HashSet<LocalVariable> visited,
+            ref Dictionary<LocalVariable, Instruction> definitions, ref BlockDominators? dominators, IReadOnlyDictionary<LocalVariable, GenericInstanceTypeAnalysisContext>? proven)
+        {
+            if (!visited.Add(local) || !definitions.TryGetValue(local, out var definition) || definition.CarriesASpellableConversion
+                || ReferenceEquals(definition, use) || !Dominates(graph, definition, use, ref dominators))
+                return null;
+            if (definition.OpCode == OpCode.Phi && proven != null && proven.TryGetValue(local, out var owner))
+                return owner;
+            return definition switch
+            {
+                { OpCode: OpCode.Move, Operands: [_, GenericInstanceTypeAnalysisContext copied] } => copied,
+                { OpCode: OpCode.Move, Operands: [_, LocalVariable copiedLocal] } => ProvenGenericInstance(copiedLocal, definition, visited, ref definitions, ref dominators, proven),
+                { OpCode: OpCode.Call, Operands: [ulong helper, _, LocalVariable returned, ..] } when returnsClass(helper)
+                    => ProvenGenericInstance(returned, definition, visited, ref definitions, ref dominators, proven),
+                _ => null
+            };
+        }
+
         bool ExactArgument(Instruction call, int argument, TypeAnalysisContext type)
         {
             var method = (MethodAnalysisContext)call.Operands[0];

@@ -16,8 +16,18 @@ public static partial class GenericContextMethodRecovery
     internal static bool RecoverRuntimeOffsetReads(ISILControlFlowGraph graph, Func<int, FieldAnalysisContext?> resolve)
     {
         var definitions = BuildUniqueDefinitionMap(graph);
-        Dictionary<Instruction, Domain.Dominance.Dominance.IDominanceNode<Instruction>>? dominators = null;
+        BlockDominators? dominators = null;
         var changed = false;
+
+        bool UniqueDefinition(LocalVariable local, Instruction use, out object? expression, out Instruction source)
+        {
+            expression = null;
+            if (!definitions.TryGetValue(local, out source!) || source is not { OpCode: OpCode.Move, Operands.Count: 2, CarriesASpellableConversion: false }
+                || !StrictlyDominates(source, use, ref dominators))
+                return false;
+            expression = source.Operands[1];
+            return true;
+        }
 
         foreach (var instruction in graph.Instructions)
         {
@@ -106,7 +116,7 @@ public static partial class GenericContextMethodRecovery
         Func<ulong, bool> helper)
     {
         var definitions = BuildUniqueDefinitionMap(graph);
-        Dictionary<Instruction, Domain.Dominance.Dominance.IDominanceNode<Instruction>>? dominators = null;
+        BlockDominators? dominators = null;
         var changed = false;
 
         foreach (var call in graph.Instructions.ToList())

@@ -67,7 +67,7 @@ public static partial class GenericContextMethodRecovery
 
         entryAt ??= (owner, slot) =>
         {
-            if (RgctxEntries(owner) is { } entries
+            if (RgctxEntries(owner, false) is { } entries
                 && RuntimeDefinitionIndex(entries.Select(entry => entry.type).ToArray(), slot, caller.AppContext.MetadataVersion) is { } index
                 && entries[index].type == Il2CppRGCTXDataType.IL2CPP_RGCTX_DATA_METHOD)
                 return owner.AppContext.ResolveContextForMethod(new Cpp2IlMethodRef(entries[index].MethodSpec));
@@ -255,9 +255,9 @@ public static partial class GenericContextMethodRecovery
             context => context.DeclaringType!.Clone());
         changed |= RunClassEntries(method.ControlFlowGraph, method.AppContext.MetadataVersion,
             method.AppContext.Binary.is32Bit,
-            index => ResolveClassRGCTXEntry(method, index),
-            index => ResolveTypeRGCTXEntry(method, index),
-            (index, offset) => ResolveArrayRGCTXEntry(method, index, offset));
+            index => ResolveRGCTXDataClass(method, index),
+            index => ResolveRGCTXDataClass(method, index, true),
+            (index, offset) => ResolveNestedRGCTXDataClass(method, index, offset));
         var version = method.AppContext.MetadataVersion;
         if ((version == 31f || version == 31.1f) && !method.AppContext.Binary.is32Bit)
         {
@@ -271,7 +271,7 @@ public static partial class GenericContextMethodRecovery
         if (method.AppContext.MetadataVersion == 108f && !method.AppContext.Binary.is32Bit)
         {
             changed |= RecoverFixedStaticReads(method.ControlFlowGraph, _ => false, 0x98, null);
-            changed |= RecoverRuntimeOffsetReads(method.ControlFlowGraph, index => ResolveFieldRGCTXEntry(method, index));
+            changed |= RecoverRuntimeOffsetReads(method.ControlFlowGraph, index => ResolveRuntimeOffsetField(method, index));
         }
         if (!method.AppContext.Binary.is32Bit)
         {
@@ -280,9 +280,9 @@ public static partial class GenericContextMethodRecovery
             changed |= RecoverGenericIsTests(method.ControlFlowGraph,
                 method.AppContext.SystemTypes.SystemBooleanType, method,
                 candidate => candidate.OpCode is OpCode.SignedLessThan or OpCode.SignedGreaterEqual &&
-                    TryGetConstantRegister(candidate.Operands[0] as Register, out var walk, out var threshold) &&
+                    TryGetConstantRegister(candidate.Operands[0] as Register?, out var walk, out var threshold) &&
                     candidate.Operands.Count(operand => operand is LocalVariable local &&
-                        Resolve(local, (pointerCopies ??= BuildUniqueDefinitionMap(method.ControlFlowGraph))) is MemoryOperand
+                        ResolveAlias(local, (pointerCopies ??= BuildUniqueDefinitionMap(method.ControlFlowGraph))) is MemoryOperand
                         {
                             Index: null,
                             Scale: 0,

@@ -261,7 +261,7 @@ internal static class HandlerCapturedFrameRecovery
                 MemoryValueModel.TryGetFrameOffset(local, out _))
             .ToArray();
         var changed = false;
-        foreach (var region in graph.ExceptionalEntries.GroupBy(e => e.Entry))
+        foreach (var region in graph.ExceptionalEntries.GroupBy(e => e.Handler))
         {
             if (normalReachable.Contains(region.Key) ||
                 region.Any(e => !e.Edge.Cleanup)) continue;

@@ -157,7 +157,7 @@ internal static partial class HeapReturnCopyRecovery
     }
 
     private static int Size(TypeAnalysisContext type)
-        => GenericFieldLayout.TryGetInlineSizeAndAlignment(type, 8, 0,
+        => GenericFieldLayout.TryGetInlineSizeAndAlignment(type, 8, 0, false,
             out var size, out _) ? size : 0;
 
     private static bool Offset(LocalVariable local, out int offset)

@@ -8,6 +8,7 @@ using AsmResolver.PE.DotNet.Cil;
 using Cpp2IL.Core.Model.Contexts;
 using Cpp2IL.Core.Utils;
 using Cpp2IL.Core.Utils.AsmResolver;
+using Cpp2IL.Core.Exceptions;
 
 namespace Cpp2IL.Core.Analysis;
 

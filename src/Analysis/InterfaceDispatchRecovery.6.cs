@@ -19,7 +19,7 @@ public static partial class InterfaceDispatchRecovery
         foreach (var block in graph.Blocks)
         for (var index = 0; index < block.Instructions.Count; index++)
         {
-            var baseRead = block.Instructions[index].Operands.OfType<MemoryOperand>().FirstOrDefault(memory => memory.Addend == interfaceOffsetsCount)?.Base as LocalVariable;
+            var baseRead = block.Instructions[index].Operands.OfType<MemoryOperand>().Where(memory => memory.Addend == interfaceOffsetsCount).Select(memory => memory.Base).FirstOrDefault() as LocalVariable;
             if (baseRead == null || !definitions.TryGetValue(baseRead, out var interfaceLoad) || interfaceLoad.OpCode != OpCode.Move)
                 continue;
             if (interfaceLoad.Operands[1] is not MemoryOperand { Base: { } interfaceBase, Index: null, Addend: 0 } loadedBase ||

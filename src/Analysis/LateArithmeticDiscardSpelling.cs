@@ -68,7 +68,7 @@ internal static class LateArithmeticDiscardSpelling
 			if (!Typed(body, start, pop)) continue;
 			if (!stackComputed)
 			{
-				try { body.ComputeMaxStack(throwOnError: true); }
+				try { body.ComputeMaxStack(); }
 				catch { return false; }
 				stackComputed = true;
 			}

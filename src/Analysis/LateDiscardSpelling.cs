@@ -53,7 +53,7 @@ internal static class LateDiscardSpelling
 
             if (!stackComputed)
             {
-                try { body.ComputeMaxStack(throwOnError: true); }
+                try { body.ComputeMaxStack(); }
                 catch { return false; }
                 stackComputed = true;
             }

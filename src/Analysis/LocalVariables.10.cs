@@ -45,6 +45,7 @@ public static partial class LocalVariables
         IncompletePhi,
         NonDominatingDefinition,
         Cycle,
+        ProvenZero = None,
     }
 
     internal enum ZeroUseRefusal
@@ -54,5 +55,6 @@ public static partial class LocalVariables
         UnsupportedDomain,
         UnknownExtent,
         ExtentMismatch,
+        UnsupportedType = UnsupportedDomain,
     }
 }

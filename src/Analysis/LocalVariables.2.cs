@@ -6,6 +6,7 @@ using Cpp2IL.Core.Extensions;
 using Cpp2IL.Core.ISIL;
 using Cpp2IL.Core.Model.Contexts;
 using Cpp2IL.Core.Utils;
+using Cpp2IL.Core.Exceptions;
 
 namespace Cpp2IL.Core.Analysis;
 

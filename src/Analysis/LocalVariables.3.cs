@@ -323,6 +323,21 @@ public static partial class LocalVariables
         var proof = new PhiZeroProof(graph);
         var rewrote = false;
 
+        // The pointee type of the pointer a zero is stored through: the element of the by-ref type
+        // it is, or is a plain single-definition copy of, where that copy dominates the store.
+        TypeAnalysisContext? TypeOfFirstZeroOutStore(LocalVariable pointer, Block block, int position, HashSet<LocalVariable> visited)
+        {
+            if (!visited.Add(pointer))
+                return null;
+            if (pointer.Type is ByRefTypeAnalysisContext byRef)
+                return byRef.ElementType;
+            if (!definitions.TryGetValue(pointer, out var writers) || writers is not [var (writer, writerBlock, writerIndex)]
+                || writer is not { OpCode: OpCode.Move, Operands: [_, LocalVariable copied] } || writer.CarriesASpellableConversion
+                || (ReferenceEquals(writerBlock, block) ? writerIndex >= position : !dominance.Dominates(writerBlock, block)))
+                return null;
+            return TypeOfFirstZeroOutStore(copied, writerBlock, writerIndex, visited);
+        }
+
         foreach (var (instruction, writeBlock, writePosition) in allInstructions)
         {
             if (instruction.OpCode != OpCode.Move)
@@ -399,7 +414,7 @@ public static partial class LocalVariables
                     if (comparison.Operands[slot] is not FieldReference { Local: { } loaded } field)
                         continue;
 
-                    if (!IsManagedReference(field.Field.FieldType) || ClassifyZeroFieldUse(field) != FieldZeroUse.PointerSized)
+                    if (!IsManagedReference(field.Field.FieldType) || ClassifyZeroFieldUse(field) != ZeroUseRefusal.None)
                         continue;
 
                     var valueOperand = comparison.Operands[3 - slot];

@@ -71,6 +71,16 @@ public static partial class LocalVariables
             .ToDictionary(g => g.Key, g => g.ToList());
         var escaped = SsaSimplifier.CollectEscapedLocals(instructions);
         var allLocals = new HashSet<LocalVariable>();
+        void ObserveRuntimeValue(object? operand)
+        {
+            switch (operand)
+            {
+                case LocalVariable local: allLocals.Add(local); break;
+                case AddressOfOperand address: ObserveRuntimeValue(address.Value); break;
+                case MemoryOperand memory: ObserveRuntimeValue(memory.Base); ObserveRuntimeValue(memory.Index); break;
+                case FieldReference field: ObserveRuntimeValue(field.Local); break;
+            }
+        }
         foreach (var instruction in instructions)
         {
             foreach (var operand in instruction.Operands) ObserveRuntimeValue(operand);
@@ -142,7 +152,7 @@ public static partial class LocalVariables
             var valueType = concrete.AppContext.SystemTypes.SystemValueType;
             var systemObject = concrete.AppContext.SystemTypes.SystemObjectType;
             var callOffset = (call.OpCode == OpCode.Call ? 2 : 1) + (!method.IsStatic ? 1 : 0);
-            var inferred = new TypeAnalysisContext[base_.GenericParameters.Length];
+            var inferred = new TypeAnalysisContext[base_.GenericParameters.Count];
             for (var parameterIndex = 0;
                  parameterIndex < base_.Parameters.Count && callOffset + parameterIndex < call.Operands.Count;
                  parameterIndex++)

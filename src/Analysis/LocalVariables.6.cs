@@ -416,7 +416,7 @@ public static partial class LocalVariables
         var changed = false;
 
         // A phi proven to return the method's declared shape takes the declared return type.
-        if (phiDestination.Type is null && method?.ControlFlowGraph is { } phiCfg && DeclaredReturnPhiTypeRecovery.Prove(phiCfg, phi, method.ReturnType) == DeclaredReturnPhiProof.ReturnsDeclared)
+        if (phiDestination.Type is null && method?.ControlFlowGraph is { } phiCfg && DeclaredReturnPhiTypeRecovery.Prove(phiCfg, phi, method.ReturnType) == DeclaredReturnPhiTypeRecovery.Refusal.None)
             changed |= SetTypeIfUnknown(phiDestination, method.ReturnType);
 
         // Otherwise the result is read from the first typed operand that is either a non-reference value or not a zero-derived marker local.

@@ -83,7 +83,7 @@ internal static class LoopHeaderSpelling
             for (var i = 0; i < header.Length; i++)
                 body.Instructions.RemoveAt(entryIndex);
 
-            body.Instructions.Insert(entryIndex, new(CilOpCodes.Br, entry.CreateLabel()));
+            body.Instructions.Insert(entryIndex, new CilInstruction(CilOpCodes.Br, entry.CreateLabel()));
 
             var sourceAfter = Index(body, latch);
             latch.OpCode = CilOpCodes.Nop;

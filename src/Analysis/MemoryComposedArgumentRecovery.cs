@@ -23,7 +23,7 @@ internal sealed partial class MemoryComposedArgumentRecovery : IDisposable
     internal MemoryComposedArgumentRecovery(ISILControlFlowGraph graph, List<ValueTypeStackBufferRecovery.ComposedFill> fills)
     {
         this.Fills = fills;
-        retention = graph.RetainForRecovery(fills.SelectMany(f => f.Tiles.Select(t => t.Instruction)));
+        retention = graph.RetainForRecovery(fills.SelectMany(f => f.Tiles.Select(t => t.Move)));
     }
 
     internal static ParameterAnalysisContext? OriginalInput(MethodAnalysisContext target)
@@ -161,7 +161,7 @@ internal sealed partial class MemoryComposedArgumentRecovery : IDisposable
 
         foreach (var composed in fills)
             foreach (var tile in composed.Tiles)
-                method.Locals.Add((LocalVariable)tile.Instruction.Destination!);
+                method.Locals.Add((LocalVariable)tile.Move.Destination!);
 
         return new(graph, fills);
     }

@@ -221,7 +221,7 @@ internal sealed class MemoryScalarRecovery : IDisposable
                 caller.AppContext,entries[i].Type),target.TypeGenericParameters,target.MethodGenericParameters),type),
             true,address=>NativeCallUtils.IsBlockCopyHelper(caller,address),
             i=>body[i].Code==Code.Call_rel32_64?NativeCallUtils.IsUnobservableNativeHelper(caller,body[i].NearBranchTarget):
-                NativeBooleanVirtualSlot(body,i) is {} slotOffset&&VirtualDispatchRecovery.GetVTableSlot(slotOffset,version)
+                NativeBooleanVirtualSlot(body,i) is {} slotOffset&&VirtualDispatchRecovery.GetVTableSlot(slotOffset,version,false)
                 is var slot&&slot>=0&&OriginalBooleanVirtual(VirtualDispatchRecovery.ResolveVTableMethod(caller,target.DeclaringType,slot)));
     }
     internal static int Size(LibCpp2IL.BinaryStructures.Il2CppTypeEnum type)=>type switch

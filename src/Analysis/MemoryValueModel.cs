@@ -81,16 +81,16 @@ public static class MemoryValueModel
                 FrameField((FieldReference)instruction.Destination!, out var fieldOffset, out var destinationWidth);
                 effects.Add(instruction.OpCode == OpCode.Move && instruction.Operands.Count == 2 && instruction.NumericConversion == null && instruction.WidthExtension == null
                     ? new MemoryEffect(MemoryEffectKind.Store, new MemoryLocation(frame, fieldOffset, destinationWidth), instruction.Operands[1])
-                    : new MemoryEffect(MemoryEffectKind.Clobber, new MemoryLocation(frame, fieldOffset, destinationWidth), Detail: "unsupported-member-store"));
+                    : new MemoryEffect(MemoryEffectKind.Clobber, new MemoryLocation(frame, fieldOffset, destinationWidth), Reason: "unsupported-member-store"));
             }
             else if (instruction.Destination is LocalVariable destination && TryGetFrameOffset(destination, out var offset))
             {
-                if (widths.GetValueOrDefault((instruction, destinationIndex)) is not { } width || width <= 0)
-                    effects.Add(new MemoryEffect(MemoryEffectKind.ClobberStorage, new MemoryLocation(frame, 0, 1), Detail: "unknown-store-width"));
+                if (widths.GetValueOrDefault((instruction, destinationIndex)) is var width && width <= 0)
+                    effects.Add(new MemoryEffect(MemoryEffectKind.ClobberStorage, new MemoryLocation(frame, 0, 1), Reason: "unknown-store-width"));
                 else
                     effects.Add(instruction.OpCode == OpCode.Move && instruction.Operands.Count == 2 && instruction.NumericConversion == null && instruction.WidthExtension == null
                         ? new MemoryEffect(MemoryEffectKind.Store, new MemoryLocation(frame, offset, width), instruction.Operands[1])
-                        : new MemoryEffect(MemoryEffectKind.Clobber, new MemoryLocation(frame, offset, width), Detail: "unsupported-store"));
+                        : new MemoryEffect(MemoryEffectKind.Clobber, new MemoryLocation(frame, offset, width), Reason: "unsupported-store"));
             }
             if (instruction.IsCall || instruction.OpCode == OpCode.IndirectCall)
             {
@@ -98,11 +98,11 @@ public static class MemoryValueModel
                 // fall back to the deliberately imprecise unknown-write effect.
                 if (callClobbers != null && callClobbers.TryGetValue(instruction.Address, out var ranges))
                     effects.AddRange(ranges.Where(r => r.Width > 0).Select(r => new MemoryEffect(MemoryEffectKind.Clobber,
-                        new MemoryLocation(frame, r.Offset, r.Width), Detail: "proven-call-footprint")));
-                else effects.Add(new MemoryEffect(MemoryEffectKind.ClobberStorage, new MemoryLocation(frame, 0, 1), Detail: "unmodeled-alias-effect"));
+                        new MemoryLocation(frame, r.Offset, r.Width), Reason: "proven-call-footprint")));
+                else effects.Add(new MemoryEffect(MemoryEffectKind.ClobberStorage, new MemoryLocation(frame, 0, 1), Reason: "unmodeled-alias-effect"));
             }
             else if (instruction.Destination is MemoryOperand || (instruction.Destination is FieldReference && !hasFieldDestination))
-                effects.Add(new MemoryEffect(MemoryEffectKind.ClobberStorage, new MemoryLocation(frame, 0, 1), Detail: "unmodeled-alias-effect"));
+                effects.Add(new MemoryEffect(MemoryEffectKind.ClobberStorage, new MemoryLocation(frame, 0, 1), Reason: "unmodeled-alias-effect"));
             if (effects.Count > 0)
                 result.Add(instruction, effects.ToArray());
         }

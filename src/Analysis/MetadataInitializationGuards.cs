@@ -118,9 +118,10 @@ internal static class MetadataInitializationGuards
         if (!callsHelper && !guardsOwnMethodInfo)
             return false;
 
+        var collected = region;
         foreach (var block in region)
         {
-            if (block.Predecessors.Any(predecessor => predecessor != guard && !region.Contains(predecessor)))
+            if (block.Predecessors.Any(predecessor => predecessor != guard && !collected.Contains(predecessor)))
                 return false;
         }
 

@@ -12,6 +12,7 @@ using Instruction = Iced.Intel.Instruction;
 using IsilInstruction = Cpp2IL.Core.ISIL.Instruction;
 using IsilRegister = Cpp2IL.Core.ISIL.Register;
 using Register = Iced.Intel.Register;
+using MemoryOperand = Cpp2IL.Core.ISIL.MemoryOperand;
 
 namespace Cpp2IL.Core.Analysis;
 

@@ -46,7 +46,7 @@ internal static class NativeAggregateLaneRecovery
                         address, out var values) &&
                     values.Any(v => ReferenceEquals(v.BaseMethod, definition.Definition)),
                 c => NativeReturnWriteSummary.Read(method.AppContext, c),
-                out _),
+                out string _),
             call => native.TryGetValue(call.Address, out var direct) &&
                 NativeReturnWriteSummary.Read(method.AppContext, direct.NearBranchTarget) == 16,
             method.ClaimedReturnCopyStores);
@@ -456,7 +456,7 @@ internal static class NativeAggregateLaneRecovery
                     }
                     else
                     {
-                        if (!WindowsCallingConventionX64FrameStoreRecovery.TryFindReturnWriteSeed(
+                        if (!TryFindReturnWriteSeed(
                                 source, row, native, ref seeds, ref type, out var seed, out failure))
                             return false;
                         seeds.Add(seed);
@@ -538,6 +538,56 @@ internal static class NativeAggregateLaneRecovery
             var local = new LocalVariable(name, new ISIL.Register(null, name, -1), null) { Type = type };
             locals.Add(local);
             return local;
+        }
+
+        // A wide load from a frame slot nothing in the graph defines reads the hidden return buffer of the one
+        // earlier 16-byte-returning call whose RCX points at that slot.
+        bool TryFindReturnWriteSeed(LocalVariable source, ISIL.Instruction row,
+            IReadOnlyDictionary<ulong, Instruction> native, ref List<Seed> seeds, ref TypeAnalysisContext? type,
+            out Seed seed, out string failure)
+        {
+            seed = null!;
+            failure = "return-seed";
+            if (!ValueTypeStackBufferRecovery.TryGetStackOffset(source, out var offset) ||
+                !native.TryGetValue(row.Address, out var load) || !PlainNative(load) || load.Op1Kind != OpKind.Memory ||
+                load.MemoryBase != Register.RSP || load.MemoryIndex != Register.None)
+                return false;
+            var bias = (long)load.MemoryDisplacement64 - offset;
+            Seed? found = null;
+            foreach (var call in rows)
+            {
+                if (call is not { OpCode: OpCode.Call, ReturnBufferRecovered: false } || call.Operands.Count != 6 ||
+                    call.Operands[0] is not MethodAnalysisContext target ||
+                    call.Operands[1] is not LocalVariable result || call.Operands[2] is not LocalVariable pointer ||
+                    !definitions.TryGetValue(pointer, out var address) || !PlainMove(address) ||
+                    address.Operands[1] is not AddressOfOperand { Value: LocalVariable slot } ||
+                    !ValueTypeStackBufferRecovery.TryGetStackOffset(slot, out var at) || at != offset ||
+                    !Precedes(call, row))
+                    continue;
+                failure = "return-seed-call";
+                if (found != null || seeds.Any(s => ReferenceEquals(s.Call, call)) || !hiddenBuffer(target) ||
+                    exactSize(target.ReturnType) != 16 ||
+                    !native.TryGetValue(call.Address, out var direct) || !PlainNative(direct) ||
+                    direct.Mnemonic != Mnemonic.Call || direct.Op0Kind != OpKind.NearBranch64 ||
+                    !native.TryGetValue(address.Address, out var lea) || !PlainNative(lea) ||
+                    lea.Code != Code.Lea_r64_m || lea.Op0Register != Register.RCX || lea.MemoryBase != Register.RSP ||
+                    lea.MemoryIndex != Register.None || (long)lea.MemoryDisplacement64 - at != bias ||
+                    targetLink?.Invoke(call, target, direct.NearBranchTarget) == false)
+                    return false;
+                found = new Seed(call, row, address, source, pointer, result, target.ReturnType);
+            }
+
+            if (found == null)
+                return false;
+            if (type != null && !ValueTypeStackBufferRecovery.SameSnapshotType(type, found.Type))
+            {
+                failure = "return-seed-type";
+                return false;
+            }
+
+            type ??= found.Type;
+            seed = found;
+            return true;
         }
     }
 

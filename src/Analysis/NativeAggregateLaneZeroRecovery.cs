@@ -6,6 +6,7 @@ using Cpp2IL.Core.Utils;
 using Iced.Intel;
 using LibCpp2IL.PE;
 using Instruction = Iced.Intel.Instruction;
+using Register = Iced.Intel.Register;
 
 namespace Cpp2IL.Core.Analysis;
 

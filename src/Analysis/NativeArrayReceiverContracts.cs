@@ -22,7 +22,7 @@ internal static class NativeArrayReceiverContracts
 
         var changed = Run(method);
         if (changed)
-            LocalVariables.ResolveTypesAndFields(method, initialPass: true);
+            LocalVariables.ResolveTypesAndFields(method, resolveOperands: true);
 
         return PreserveReads(method) || changed;
     }
@@ -135,7 +135,7 @@ internal static class NativeArrayReceiverContracts
             callable = callableRow?.Operands[1] ?? callable;
             if (callable is not MemoryOperand { Base: LocalVariable receiver, Index: null, Scale: 0, ValueSize: 8 } callableSlot ||
                 !VirtualDispatchRecovery.IsVTableMethodPointer(callableSlot.Addend,
-                    method.AppContext.Metadata.MetadataVersion) ||
+                    method.AppContext.Metadata.MetadataVersion, method.AppContext.Binary.is32Bit) ||
                 receiver.Type is not RuntimeClassTypeAnalysisContext { RepresentedType: var current } ||
                 !ValueTypeStackBufferRecovery.SameSnapshotType(current, element) ||
                 Copy(receiver) is not { OpCode: OpCode.Move } read ||

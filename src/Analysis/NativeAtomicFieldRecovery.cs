@@ -92,8 +92,8 @@ internal static partial class NativeAtomicFieldRecovery
             if(classes.Contains(root))
             {
                 // A class metadata root materializes only retained vtable method-pointer slots.
-                if(!VirtualDispatchRecovery.IsVTableMethodPointer(offset, method.AppContext.MetadataVersion)) return null;
-                var slot = VirtualDispatchRecovery.GetVTableSlot(offset, method.AppContext.MetadataVersion);
+                if(!VirtualDispatchRecovery.IsVTableMethodPointer(offset, method.AppContext.MetadataVersion, method.AppContext.Binary.is32Bit)) return null;
+                var slot = VirtualDispatchRecovery.GetVTableSlot(offset, method.AppContext.MetadataVersion, method.AppContext.Binary.is32Bit);
                 var resolved = VirtualDispatchRecovery.ResolveVTableMethod(method, type, slot, null);
                 if(resolved == null) return null;
                 functions[position] = resolved;

@@ -13,7 +13,7 @@ using LibCpp2IL.PE;
 
 namespace Cpp2IL.Core.Analysis;
 
-internal static class NativeBoundDelegateConstructorProof
+internal static partial class NativeBoundDelegateConstructorProof
 {
     private static readonly ConditionalWeakTable<ApplicationAnalysisContext, Lazy<Proofs>> Cache = [];
 
@@ -47,7 +47,9 @@ internal static class NativeBoundDelegateConstructorProof
         if (app.Binary is not PE { is32Bit: false } || !KnownMethodInfoLayout(app.MetadataVersion)
             || InvokeShape(allocated) is not { } shape)
             return null;
-        return Cache.GetValue(app, context => new Lazy<Proofs>(() => new Proofs(context))).Value.ResolveInline(caller, allocation.Address, shape);
+        var binding = Cache.GetValue(app, context => new Lazy<Proofs>(() => new Proofs(context))).Value.ResolveInline(caller, allocation.Address, shape);
+        binding?.Walk.LocateExit(caller.ControlFlowGraph);
+        return binding;
     }
 
     internal static string? Lane(TypeAnalysisContext type)
@@ -501,7 +503,7 @@ internal static class NativeBoundDelegateConstructorProof
             {
                 foreach (var region in WriteBarrierRecovery.FindBitmapRegions(code, _bitmap))
                 {
-                    if (!WriteBarrierRecovery.MayUseBitmapRegion(region)) continue;
+                    if (!WriteBarrierRecovery.MayUseBitmapRegion(region, false, false)) continue;
                     var body = code.Where(row => row.IP > region.Branch && row.IP < region.End).ToArray();
                     var factory = new InstructionInfoFactory();
                     var registers = body.SelectMany(row => factory.GetInfo(row).GetUsedRegisters()).Where(register =>

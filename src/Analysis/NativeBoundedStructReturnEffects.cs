@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Cpp2IL.Core.Analysis.Cfg;
 using Cpp2IL.Core.Model.Contexts;
 using Cpp2IL.Core.Utils;
 using Iced.Intel;
@@ -90,6 +89,6 @@ internal static class NativeBoundedStructReturnEffects
 
     internal static IReadOnlyList<MemoryEffect> Bound(IReadOnlyList<MemoryEffect> effects, MemoryLocation location) =>
         effects.Select(effect => effect.Kind == MemoryEffectKind.ClobberStorage
-            ? new MemoryEffect(MemoryEffectKind.Clobber, location: location, reason: "native-bounded-sret")
+            ? new MemoryEffect(MemoryEffectKind.Clobber, Location: location, Reason: "native-bounded-sret")
             : effect).ToArray();
 }

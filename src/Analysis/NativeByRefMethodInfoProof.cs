@@ -374,8 +374,8 @@ internal static partial class NativeByRefMethodInfoProof
                 done.Remove(address);
                 return true;
             }
-            UsedRegister[] usedRegisters = info.GetInfo(instruction).UsedRegisters.ToArray();
-            UsedMemory[] usedMemory = info.GetInfo(instruction).UsedMemory.ToArray();
+            UsedRegister[] usedRegisters = info.GetInfo(instruction).GetUsedRegisters().ToArray();
+            UsedMemory[] usedMemory = info.GetInfo(instruction).GetUsedMemory().ToArray();
             if (!allowCalls &&
                 (instruction.MemoryBase == register ||
                  instruction.MemoryIndex == register ||

@@ -13,6 +13,7 @@ using Instruction = Cpp2IL.Core.ISIL.Instruction;
 using MemoryOperand = Cpp2IL.Core.ISIL.MemoryOperand;
 using OpCode = Cpp2IL.Core.ISIL.OpCode;
 using Register = Iced.Intel.Register;
+using PE = LibCpp2IL.PE;
 
 namespace Cpp2IL.Core.Analysis;
 
@@ -452,7 +453,7 @@ internal static partial class NativeByRefOutputPairRecovery
     private static bool Original(ConcreteGenericMethodAnalysisContext method) => method.OverrideAttributes is null && method.BaseMethodContext.OverrideAttributes is null && method.OverrideReturnType is null && method.BaseMethodContext.OverrideReturnType is null && method.Parameters.All(p => p.OverrideParameterType is null) && method.BaseMethodContext.Parameters.All(p => p.OverrideParameterType is null);
 
     private static bool SameMethod(ConcreteGenericMethodAnalysisContext a, ConcreteGenericMethodAnalysisContext b) => ReferenceEquals(a.BaseMethodContext, b.BaseMethodContext) && a.TypeGenericParameters.Count == b.TypeGenericParameters.Count && a.MethodGenericParameters.Count == b.MethodGenericParameters.Count && a.TypeGenericParameters.Zip(b.TypeGenericParameters, ValueTypeStackBufferRecovery.SameSnapshotType).All(v => v) && a.MethodGenericParameters.Zip(b.MethodGenericParameters, ValueTypeStackBufferRecovery.SameSnapshotType).All(v => v);
-    private static IEnumerable<LocalVariable> Locals(object? root) { var pending = new Stack<object?>(); var seen = new HashSet<object>(Identity.Instance); if (root is not null) pending.Push(root); while (pending.Count > 0) { var value = pending.Pop(); if (!seen.Add(value!)) continue; if (value is LocalVariable local) { yield return local; continue; } switch (value) { case AddressOfOperand { Value: { } v }: Add(v); break; case MemoryOperand m: Add(m.Base); Add(m.Index); break; case FieldReference f: Add(f.Parent ?? f.Local); break; case ElementReference e: Add(e.Array); break; } } void Add(object? v) { if (v != null) pending.Push(v); } }
+    private static IEnumerable<LocalVariable> Locals(object? root) { var pending = new Stack<object?>(); var seen = new HashSet<object>(Identity.Instance); if (root is not null) pending.Push(root); while (pending.Count > 0) { var value = pending.Pop(); if (!seen.Add(value!)) continue; if (value is LocalVariable local) { yield return local; continue; } switch (value) { case AddressOfOperand { Value: { } v }: Add(v); break; case MemoryOperand m: Add(m.Base); Add(m.Index); break; case FieldReference f: Add((object?)f.Parent ?? f.Local); break; case ElementReference e: Add(e.Array); break; } } void Add(object? v) { if (v != null) pending.Push(v); } }
     private static bool Reads(Instruction row, LocalVariable slot) => row.Operands.Any(o => Locals(o).Contains(slot));
     private static bool Plain(Instruction i) => i.OpCode == OpCode.Move && i.Operands.Count == 2 && !i.NumericConversion.HasValue && !i.WidthExtension.HasValue;
     private static bool Names(object? o, Register r) => o is LocalVariable local && local.Register.Name == X86Utils.GetRegisterName(r);

@@ -14,6 +14,8 @@ using LibCpp2IL.PE;
 
 using Instruction = Cpp2IL.Core.ISIL.Instruction;
 using NativeInstruction = Iced.Intel.Instruction;
+using Register = Iced.Intel.Register;
+using MemoryOperand = Cpp2IL.Core.ISIL.MemoryOperand;
 
 namespace Cpp2IL.Core.Analysis;
 

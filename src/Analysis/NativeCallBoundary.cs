@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using Cpp2IL.Core.Analysis.Model;
 using Cpp2IL.Core.Graphs;
 using Cpp2IL.Core.ISIL;
 using Cpp2IL.Core.Model.Contexts;
@@ -102,6 +101,9 @@ public enum CallReadRole
     ArrayLength,
     BoundedArrayAddress,
     Payload,
+    StackTransport,
+    RegisterTransport,
+    Pointee
 }
 
 public sealed record CallReadBinding(int Effect, int Operand, CallReadRole Role);

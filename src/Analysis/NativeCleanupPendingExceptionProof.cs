@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Cpp2IL.Core.Analysis;
 
-internal static class NativeCleanupPendingExceptionProof
+internal static partial class NativeCleanupPendingExceptionProof
 {
     internal static bool IsDispatch(IReadOnlyList<Instruction> funclet,
         IReadOnlyList<Instruction> parent, ulong callAddress, ulong raiseTarget,

@@ -119,8 +119,8 @@ internal static class NativeDelegateArgumentProof
             && (
                 same.IsPartialInstantiation || same.MethodGenericParameters.Count != 0 ||
                 same.TypeGenericParameters.Any(GenericInstantiation.HasAnyGenericParameters) ||
-                !ValueTypeStackBufferRecovery.SameSnapshotType(invoke.ReturnType, GenericInstantiation.Instantiate(method.DefaultReturnType, same.TypeGenericParameters.ToArray())) ||
-                !ValueTypeStackBufferRecovery.SameSnapshotType(invoke.Parameters[0].ParameterType, GenericInstantiation.Instantiate(method.Parameters[0].DefaultParameterType, same.TypeGenericParameters.ToArray()))
+                !ValueTypeStackBufferRecovery.SameSnapshotType(invoke.ReturnType, GenericInstantiation.Instantiate(method.DefaultReturnType, same.TypeGenericParameters.ToArray(), null)) ||
+                !ValueTypeStackBufferRecovery.SameSnapshotType(invoke.Parameters[0].ParameterType, GenericInstantiation.Instantiate(method.Parameters[0].DefaultParameterType, same.TypeGenericParameters.ToArray(), null))
             )
         )
             return false;

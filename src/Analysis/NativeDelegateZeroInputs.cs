@@ -2,7 +2,7 @@ using Iced.Intel;
 
 namespace Cpp2IL.Core.Analysis;
 
-internal static class NativeDelegateZeroInputs
+internal static partial class NativeDelegateZeroInputs
 {
   private static void Propagate(int next, ref (IReadOnlyList<Instruction> code, Dictionary<int, HashSet<Register>> states, Queue<int> queue) s, HashSet<Register> output)
   {

@@ -55,7 +55,7 @@ internal static class NativeExceptionalCaptureLifetimeProof
                             return null;
                         arity = count;
                     }
-                    return arity.HasValue ? new NativeFrameLifetimeProof.CallContract(arity.Value) : null;
+                    return arity.HasValue ? new NativeFrameLifetimeProof.CallContract(arity.Value, null, false) : null;
                 },out _);
         };
     }

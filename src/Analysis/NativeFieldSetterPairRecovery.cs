@@ -176,7 +176,7 @@ internal static partial class NativeFieldSetterPairRecovery
     private sealed record Load(Iced.Intel.Register Base, long Offset, ulong NextIP);
     private static bool Clean(Iced.Intel.Instruction n) => !n.IsInvalid && !n.HasLockPrefix && !n.HasRepPrefix && !n.HasRepnePrefix && n.SegmentPrefix == Iced.Intel.Register.None;
     private static bool Store(Iced.Intel.Instruction n, int offset) => Clean(n) && n.Code == Iced.Intel.Code.Mov_rm8_r8 && n.Op0Kind == Iced.Intel.OpKind.Memory && n.Op1Kind == Iced.Intel.OpKind.Register &&
-        n.MemoryBase is not (Iced.Intel.Register.None or Iced.Intel.Register.RSP or Iced.Intel.Register.RIP) && n.MemoryBase.GetSize() == 8 && n.MemoryIndex == Iced.Intel.Register.None && n.MemoryDisplacement64 == (ulong)offset;
+        n.MemoryBase is not (Iced.Intel.Register.None or Iced.Intel.Register.RSP or Iced.Intel.Register.RIP) && Iced.Intel.RegisterExtensions.GetSize(n.MemoryBase) == 8 && n.MemoryIndex == Iced.Intel.Register.None && n.MemoryDisplacement64 == (ulong)offset;
     internal static bool MatchCaller(Iced.Intel.Instruction a, Iced.Intel.Instruction b, int firstOffset, int secondOffset) => firstOffset >= 16 && secondOffset >= 16 && firstOffset != secondOffset && Store(a, firstOffset) && Store(b, secondOffset) &&
         a.NextIP == b.IP && a.MemoryBase == b.MemoryBase;
     internal static bool MatchNative(byte[] bytes, int firstOffset, int secondOffset)

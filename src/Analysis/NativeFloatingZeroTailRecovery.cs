@@ -5,6 +5,7 @@ using Cpp2IL.Core.Model.Contexts;
 using Cpp2IL.Core.Utils;
 using Iced.Intel;
 using LibCpp2IL.BinaryStructures;
+using Register = Iced.Intel.Register;
 
 namespace Cpp2IL.Core.Analysis;
 

@@ -6,6 +6,7 @@ using Cpp2IL.Core.Utils;
 using Iced.Intel;
 using LibCpp2IL;
 using System.Runtime.CompilerServices;
+using Cpp2IL.Core.Exceptions;
 
 namespace Cpp2IL.Core.Analysis;
 

@@ -46,7 +46,7 @@ internal sealed class NativeFrameCallCertificate
         if (binary.is32Bit)
             return null;
 
-        var table = NativeUnwindFunctionOwnership.GetRecords(binary);
+        (ulong Base, IReadOnlyList<NativeUnwindFunctionOwnership.RuntimeFunction> Functions) table = NativeUnwindFunctionOwnership.GetRecords(binary);
         var content = binary.GetRawBinaryContent();
         if (content.Length < 64) return null;
         int pe = BitConverter.ToInt32(content.Slice(60, 4).ToArray(), 0);

@@ -7,7 +7,7 @@ using Iced.Intel;
 namespace Cpp2IL.Core.Analysis;
 
 /// <summary>Conservative frame-pointer pointee lifetimes across direct calls.</summary>
-internal static class NativeFrameCallFootprints
+internal static partial class NativeFrameCallFootprints
 {
     internal sealed record Range(long Offset, int Width);
 

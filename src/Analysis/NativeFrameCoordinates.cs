@@ -9,7 +9,7 @@ namespace Cpp2IL.Core.Analysis;
 /// Establishes, rather than assumes, the coordinate system of a native operand: the RSP/RBP frame
 /// state known before each native instruction, relative to the method's entry.
 /// </summary>
-internal sealed class NativeFrameCoordinates
+internal sealed partial class NativeFrameCoordinates
 {
     internal IReadOnlyDictionary<ulong, State> Before { get; }
 

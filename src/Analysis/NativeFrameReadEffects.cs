@@ -9,7 +9,7 @@ using Instruction = Cpp2IL.Core.ISIL.Instruction;
 
 namespace Cpp2IL.Core.Analysis;
 
-internal sealed class NativeFrameReadEffects
+internal sealed partial class NativeFrameReadEffects
 {
     internal MemoryStorage Frame { get; } = new MemoryStorage("audited-frame-reads");
     internal Dictionary<Instruction, IReadOnlyList<MemoryEffect>> Effects { get; } = [];

@@ -6,7 +6,7 @@ using LibCpp2IL;
 
 namespace Cpp2IL.Core.Analysis;
 
-internal static class NativeFrameReceiverCopyProof
+internal static partial class NativeFrameReceiverCopyProof
 {
     private static bool Copy(Instruction row) => row.Mnemonic is Mnemonic.Mov or Mnemonic.Movaps or Mnemonic.Movdqu or
         Mnemonic.Movdqa or Mnemonic.Movsd or Mnemonic.Movss or Mnemonic.Movups or Mnemonic.Vmovups or Mnemonic.Vmovaps or Mnemonic.Vmovdqu or

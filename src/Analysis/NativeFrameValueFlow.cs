@@ -1,6 +1,6 @@
 namespace Cpp2IL.Core.Analysis;
 
-internal sealed class NativeFrameValueFlow
+internal sealed partial class NativeFrameValueFlow
 {
     private readonly Graphs.ISILControlFlowGraph graph;
     private readonly Dictionary<ISIL.Instruction, ISIL.Instruction?> effects;

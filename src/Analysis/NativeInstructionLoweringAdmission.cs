@@ -1,5 +1,6 @@
 using AsmResolver.DotNet.Code.Cil;
 using Cpp2IL.Core.Model.Contexts;
+using Cpp2IL.Core.Exceptions;
 
 namespace Cpp2IL.Core.Analysis;
 

@@ -96,8 +96,8 @@ internal sealed partial class NativeMetadataLeafBody
     if (image == 0 || start < image || end <= start || end - image > uint.MaxValue)
       return false;
     var count = NativeUnwindFunctionOwnership.StartingInRange(records, start - image, end - image);
-    return count.Start == count.End &&
-           (count.Start == 0 || records[count.Start - 1].End <= start - image);
+    return count.First == count.End &&
+           (count.First == 0 || records[count.First - 1].End <= start - image);
   }
 
   private static bool Writes(OpAccess access) =>

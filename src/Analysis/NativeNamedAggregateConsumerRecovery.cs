@@ -50,7 +50,7 @@ internal static class NativeNamedAggregateConsumerRecovery
                 || !NativeAggregateFactoryCaptureRecovery.TryRoot(
                     graph, defs, x86, call, token, method.AppContext.MetadataVersion,
                     out var root, out var index, slot => MetadataResolver.ResolveMethodMetadataSlot(method, slot),
-                    acceptCopyChains: true)
+                    fromMethodTable: true)
                 || root == null)
                 continue;
             var rgctx = (MemoryOperand)defs[token].Operands[1];

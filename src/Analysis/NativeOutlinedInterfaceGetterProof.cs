@@ -5,7 +5,7 @@ using Iced.Intel;
 
 namespace Cpp2IL.Core.Analysis;
 
-internal static class NativeOutlinedInterfaceGetterProof
+internal static partial class NativeOutlinedInterfaceGetterProof
 {
     internal sealed record Contract(int ReceiverArgument, ulong InterfaceGlobal, int Slot);
 

@@ -3,7 +3,7 @@ using Iced.Intel;
 
 namespace Cpp2IL.Core.Analysis;
 
-internal static class NativePrivateArmSuffixProof
+internal static partial class NativePrivateArmSuffixProof
 {
     private static bool Plain(Instruction row)
         => !row.IsInvalid && !row.HasLockPrefix && !row.HasRepPrefix && !row.HasRepnePrefix

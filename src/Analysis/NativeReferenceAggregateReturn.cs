@@ -18,7 +18,7 @@ internal static partial class NativeReferenceAggregateReturn
     {
         if (method.OverrideReturnType != null || method.OverrideAttributes != null || method.OverrideImplAttributes != null || method.Parameters.Any(p => p.OverrideParameterType != null || p.OverrideAttributes != null) || Payload(method.ReturnType, method.AppContext.Binary.PointerSizeBytes) is null) return null;
 
-        Instruction[]? arguments = NativeAggregateLaneConstantArgumentProof.Read(method, strict: false) ?? ReadLeaf(method);
+        Instruction[]? arguments = NativeAggregateLaneConstantArgumentProof.Read(method, requireClosedEntries: false) ?? ReadLeaf(method);
         if (arguments is null) return null;
         Image image = Images.GetValue(method.AppContext.Binary, binary =>
         {

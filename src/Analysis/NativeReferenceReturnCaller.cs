@@ -2,7 +2,7 @@ using Iced.Intel;
 
 namespace Cpp2IL.Core.Analysis;
 
-internal static class NativeReferenceReturnCaller
+internal static partial class NativeReferenceReturnCaller
 {
     internal readonly record struct Certificate(
         ulong Target,

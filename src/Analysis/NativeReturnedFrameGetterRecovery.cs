@@ -14,7 +14,7 @@ using OpCode = Cpp2IL.Core.ISIL.OpCode;
 using Register = Iced.Intel.Register;
 using NativeInstruction = Iced.Intel.Instruction;
 namespace Cpp2IL.Core.Analysis;
-internal static class NativeReturnedFrameGetterRecovery
+internal static partial class NativeReturnedFrameGetterRecovery
 {
     internal static bool Run(MethodAnalysisContext method)
     {

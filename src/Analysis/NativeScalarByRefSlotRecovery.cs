@@ -8,6 +8,7 @@ using Cpp2IL.Core.Utils;
 using Iced.Intel;
 using LibCpp2IL;
 using LibCpp2IL.BinaryStructures;
+using static LibCpp2IL.BinaryStructures.Il2CppTypeEnum;
 using LibCpp2IL.PE;
 using static LibCpp2IL.BinaryStructures.Il2CppTypeEnum;
 using Instruction = Iced.Intel.Instruction;

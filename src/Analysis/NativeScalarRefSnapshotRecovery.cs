@@ -7,6 +7,7 @@ using LibCpp2IL.BinaryStructures;
 using Iced.Intel;
 using Cpp2IL.Core.Graphs;
 using Cpp2IL.Core.Utils;
+using Register = Iced.Intel.Register;
 
 namespace Cpp2IL.Core.Analysis;
 

@@ -4,7 +4,7 @@ using Iced.Intel;
 
 namespace Cpp2IL.Core.Analysis;
 
-internal static class NativeSharedValueOutputProof
+internal static partial class NativeSharedValueOutputProof
 {
     internal sealed record CallLayout(Register Output, Register MethodInfo,
         long? MethodRgctxOffset = null);

@@ -104,7 +104,7 @@ static class NativeStructReferenceOutputProof
                 if(requested[i].HasAnyGenericParameters()||requested[i].OverrideAttributes!=null||canonical[i].OverrideAttributes!=null)return false;
                 if(!((canonicalTags[i]==Il2CppTypeEnum.IL2CPP_TYPE_SZARRAY&&NativeByRefMethodInfoProof.SameNominalType(requested[i],canonical[i]))||(ReferenceEquals(canonical[i],objectType)&&canonicalTags[i]==Il2CppTypeEnum.IL2CPP_TYPE_OBJECT)))return false;
             }
-            else if(!NativeByRefOutputPairRecovery.SharesOnlyReferenceArguments(new(requested[i]),new(canonical[i]),new(requestedTags[i]),new(canonicalTags[i]),objectType))return false;
+            else if(!NativeByRefOutputPairRecovery.SharesOnlyReferenceArguments([requested[i]],[canonical[i]],[requestedTags[i]],[canonicalTags[i]],objectType))return false;
         }
         return true;
     }

@@ -28,7 +28,7 @@ internal static class NominalFrameReadRecovery
                                             (type.Type == Il2CppTypeEnum.IL2CPP_TYPE_VALUETYPE ||
                                              type.Type == Il2CppTypeEnum.IL2CPP_TYPE_GENERICINST))) return false;
 
-        var nativeRows = NativeAggregateLaneConstantArgumentProof.Read(method, representCalls: true);
+        var nativeRows = NativeAggregateLaneConstantArgumentProof.Read(method, requireClosedEntries: true);
         if (nativeRows == null) return false;
 
         if (!NativeFrameCallFootprints.CallsRepresented(graph, nativeRows)) return false;
@@ -113,8 +113,8 @@ internal static class NominalFrameReadRecovery
                         .ToArray();
                     if (computed && placements is not { Length: 1 }) return null;
 
-                    var placement = computed ? placements![0] : null;
-                    var start = placement is not null ? placement.Offset : field.Offset;
+                    var placement = computed ? placements![0] : (GenericFieldLayout.FieldPlacement?)null;
+                    var start = placement is { } placed ? placed.Offset : field.Offset;
                     if (!GenericFieldLayout.TryGetInlineSizeAndAlignment(field.FieldType, 8, 0, false,
                             out var size, out _) || start < 0 || size <= 0) return null;
 

@@ -57,7 +57,7 @@ public static class NullCheckRemover
                 continue;
 
             // Only a comparison whose third operand is the literal zero counts as a null test.
-            if (condDef.Operands[2] is not Immediate { Value: 0 })
+            if (condDef.Operands[2] is not (0 or 0L or 0u or 0UL))
                 continue;
 
             // Null check confirmed - replace jump with a fallthrough to the true successor

@@ -286,7 +286,7 @@ internal static class NullableUnboxRecovery
         internal void Withdraw(ISILControlFlowGraph graph, List<Instruction> otherRoots)
         {
             Dispose();
-            DeadCodeEliminator.RemoveUnclaimed(graph, new(), new(), Candidates.SelectMany(c => c.Tiles.SelectMany(t => new[] { t.Load, t.Store })).Distinct().ToList(), otherRoots);
+            DeadCodeEliminator.RemoveUnclaimed(graph, new(), [], Candidates.SelectMany(c => c.Tiles.SelectMany(t => new[] { t.Load, t.Store })).Distinct().ToList(), otherRoots);
         }
     }
 }

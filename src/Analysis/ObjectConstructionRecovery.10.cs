@@ -92,7 +92,7 @@ public static partial class ObjectConstructionRecovery
             if (ownerOperand is LocalVariable { IsThis: true } selfOwner && selfOwner.Type is { } declaredSelf
                 && declaredSelf.GenericParameters.Count > 0
                 && declaredSelf is not GenericInstanceTypeAnalysisContext && declaredSelf.Definition != null)
-                delegateOwner = new LocalVariable("delegateSelfSignature", new Register(name: "delegate_self_signature"),
+                delegateOwner = new LocalVariable("delegateSelfSignature", new Register(null, "delegate_self_signature", -1),
                     new GenericInstanceTypeAnalysisContext(declaredSelf, declaredSelf.GenericParameters));
             if (!CompatibleDelegateTarget(delegateType, delegateOwner, binding.Target)) continue;
             if (ownerOperand is LocalVariable ownerDefinition)

@@ -20,7 +20,7 @@ public static partial class ObjectConstructionRecovery
 
     private sealed record TraceMetadata(NativeConstructorStaticCallProof.Origin Origin);
 
-    internal sealed record ConstructorPathCondition(
+    internal sealed partial record ConstructorPathCondition(
         OpCode Comparison,
         object? Left,
         object? Right,
@@ -62,5 +62,5 @@ public static partial class ObjectConstructionRecovery
     internal sealed record ParameterSlot(int Index);
     internal sealed record CallSlot(object? Target);
 
-    internal sealed partial record ScalarExpression(OpCode Operation, object? Left, object? Right, bool Unsigned);
+    internal sealed partial record ScalarExpression;
 }

@@ -13,7 +13,7 @@ namespace Cpp2IL.Core.Analysis;
 /// </summary>
 public static partial class ObjectConstructionRecovery
 {
-    internal sealed record TraceEffect(OpCode Code, object?[] Operands);
+    internal sealed record TraceEffect(OpCode Code, params object?[] Operands);
 
     internal sealed record EffectTrace(
         MethodAnalysisContext Constructor,

@@ -20,7 +20,7 @@ public static partial class ObjectConstructionRecovery
         bool BoundNullOwner = false,
         bool BoundInstanceOwner = false);
 
-    private sealed class TraceReader
+    private sealed partial class TraceReader
     {
         private readonly bool template;
         private readonly bool constructorProof;
@@ -96,7 +96,7 @@ public static partial class ObjectConstructionRecovery
                 effect = new TraceEffect(OpCode.Move, value, new TraceField(field, null));
                 return true;
             }
-            if (constructorProof && row.OpCode == OpCode.Call && row.Operands is [string("il2cpp_array_new_specific" or "il2cpp_vm_array_new_specific"), LocalVariable array, var arrayType, var length])
+            if (constructorProof && row.OpCode == OpCode.Call && row.Operands is [string and ("il2cpp_array_new_specific" or "il2cpp_vm_array_new_specific"), LocalVariable array, var arrayType, var length])
             {
                 var origin = arrayType as SzArrayTypeAnalysisContext ?? arrayOrigins?.GetValueOrDefault(row);
                 if (origin is not null && !GenericInstantiation.HasAnyGenericParameters(origin) && Value(length) is { } count)

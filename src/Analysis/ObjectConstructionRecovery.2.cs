@@ -418,7 +418,7 @@ public static partial class ObjectConstructionRecovery
                                 width is (1 or 2 or 4 or 8 or 16) &&
                                 slotValue == sequence.Target.StackAllocationDestination &&
                                 stack.Stack == sequence.Target.StackAllocationOffset &&
-                                stack.ValueSize == width) ||
+                                stack.ValueSize.Equals(width)) ||
                             // Reference conversion here is an identity move, but
                             // an Int64-to-NUInt move is a concrete narrowing that
                             // must remain distinguishable from the ordinal index.
@@ -472,7 +472,7 @@ public static partial class ObjectConstructionRecovery
                     // exit point is the row just after the return.
                     var returned = returns.Result == null
                         ? null : reader.ReadValue(returns.Result);
-                    if (returned is not TraceObject || returned.Equals(TraceThis))
+                    if (returned is not TraceNode || returned.Equals(TraceThis))
                         return false;
                     region.Add(returns.Block);
                     // The dominator walk begins at the return block's dominator and stops before
@@ -572,5 +572,12 @@ public static partial class ObjectConstructionRecovery
         }
 
         return origins;
+
+        NativeConstructorStaticCallProof.Origin? ReadMetadataOrigin(object? value, Instruction use, HashSet<LocalVariable> visited, ConcreteGenericMethodAnalysisContext root,
+            IReadOnlyDictionary<LocalVariable, Instruction> rows, DominatorInfo dominators)
+        {
+            var state = new StaticCallOriginScope(root, rows, graph, dominators);
+            return TraceStaticCallOrigin(value, use, visited, ref state);
+        }
     }
 }

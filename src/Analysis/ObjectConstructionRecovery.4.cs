@@ -283,7 +283,7 @@ public static partial class ObjectConstructionRecovery
         List<(ConstructorProfile Profile, List<object> Arguments)> matches = [];
         foreach (var profile in profiles)
         {
-            if (!IsReachableFrom(profile.Constructor, allocatingMethod) || stores.Count != profile.Stores.Count || opaque.Any(target => profile.Stores.Any(store => store.Value is HelperCallSlot slot && slot.Target == target)))
+            if (!IsReachableFrom(profile.Constructor, allocatingMethod) || stores.Count != profile.Stores.Count || opaque.Any(target => profile.Stores.Any(store => store.Value is CallSlot { Target: ulong slotTarget } && slotTarget == target)))
                 continue;
 
             if (completeOrder is not null)

@@ -57,8 +57,8 @@ public static partial class ObjectConstructionRecovery
             MemoryOperand { Base: LocalVariable baseLocal } => "load/" + (baseLocal.Type?.Name ?? "untyped"),
             MemoryOperand => "load/other",
             null => "null",
-            var operand when operand.IsNumeric() => "const",
-            var operand => operand.GetType().Name,
+            _ when operand.IsNumeric() => "const",
+            _ => operand.GetType().Name,
         }));
     }
 

@@ -16,7 +16,6 @@ namespace Cpp2IL.Core.Analysis;
 /// </summary>
 public static partial class ObjectConstructionRecovery
 {
-    internal static readonly bool Probe = false;
     private static readonly TraceRoot TraceThis = new();
     private static readonly object UnavailableTraceValue = new();
     private static readonly ConditionalWeakTable<MethodAnalysisContext, TraceBox> EffectProfiles = [];
@@ -152,8 +151,8 @@ public static partial class ObjectConstructionRecovery
         var reads = new TraceReader(
             false,
             profile.ClosedProof,
-            ResolvedArrayClasses: origins?.Classes,
-            ResolvedStaticReads: origins?.StaticReads);
+            arrayOrigins: origins?.Classes,
+            staticOrigins: origins?.StaticReads);
         reads.Values[destination] = TraceThis;
         var bindings = new object?[profile.Constructor.Parameters.Count];
         var visitedBlocks = new HashSet<Block>();
@@ -218,7 +217,7 @@ public static partial class ObjectConstructionRecovery
                     }
                     return false;
                 }
-                if (origins is not null && consumed.Any(i => origins.Construction.Contains(i)))
+                if (origins is not null && consumed.Any(i => origins.Setup.Contains(i)))
                     return false;
 
                 var instructions = graph.Instructions;

@@ -48,12 +48,6 @@ public static partial class ObjectConstructionRecovery
     
     private static volatile bool Preparing;
 
-    private static readonly TraceRoot TraceThis;
-
-    private static readonly object UnavailableTraceValue = new();
-
-    private static readonly ConditionalWeakTable<MethodAnalysisContext, TraceBox> EffectProfiles = [];
-
     internal static bool TryNameBoundConstructor(ISILControlFlowGraph graph, Instruction call, IReadOnlyDictionary<LocalVariable, (Instruction Call, TypeAnalysisContext AllocatedType)> allocations, Func<ulong, TypeAnalysisContext, MethodAnalysisContext?> resolve)
     {
         ulong address;
@@ -103,7 +97,7 @@ public static partial class ObjectConstructionRecovery
                 if (profile.Control is not null) controls.Add(profile.Control);
             }
 
-        var typedTrace = RecoverEffectTraceCore(graph, allocation, destination, allocated, traces, out typed, requireTrustedLocation: true);
+        var typedTrace = RecoverEffectTraceCore(graph, allocation, destination, allocated, traces, out typed, closedOwner: true);
         if (typedTrace && Probe) Report("recovered/closed-path", allocated, bare.Method);
         if (!typedTrace)
         {

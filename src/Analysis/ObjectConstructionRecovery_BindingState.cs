@@ -247,7 +247,7 @@ public static partial class ObjectConstructionRecovery
         internal readonly Dictionary<Instruction, FieldAnalysisContext> StaticReads = new();
     }
 
-    internal sealed record ConstructorControlNode(
+    internal partial record ConstructorControlNode(
         List<TraceEffect> Effects,
         ConstructorPathCondition? Branch = null,
         ConstructorControlNode? Taken = null,

@@ -67,7 +67,7 @@ internal static class ObjectFieldZeroRecovery
                     if (overlaps)
                         break;
                     if (covered.Count != objectSize) continue;
-                    field.Operands = [new FieldReference(root.Field, local, baseOffset) { NativeWidth = objectSize }, (ulong)0];
+                    block.Instructions[start].Operands = [new FieldReference(root.Field, local, baseOffset) { NativeWidth = objectSize }, (ulong)0];
                     if (next > start) block.Instructions.RemoveRange(start + 1, next - start);
                     recovered++;
                     break;

@@ -300,7 +300,7 @@ internal static partial class PendingWholeReturnFillRecovery
                 if (width <= 0)
                 {
                     effects.Add(new(MemoryEffectKind.Clobber, new(space,
-                        fill.Consumer.Offset, fill.Width), Failure: "unknown-store-width"));
+                        fill.Consumer.Offset, fill.Width), Reason: "unknown-store-width"));
                     rows.Add(row, effects);
                     continue;
                 }
@@ -347,7 +347,7 @@ internal static partial class PendingWholeReturnFillRecovery
         var info = new InstructionInfoFactory();
         return body.Skip(call.i + 1).Take(move.i - call.i - 1)
             .All(n => n.Op0Kind != OpKind.Memory || !Writes(info.GetInfo(n)
-                .UsedMemory.Single().Access)) &&
+                .GetUsedMemory().Single().Access)) &&
             !body.Any(n => n.FlowControl is FlowControl.UnconditionalBranch or FlowControl.ConditionalBranch &&
                 n.NearBranchTarget > producer && n.NearBranchTarget <= store);
     }

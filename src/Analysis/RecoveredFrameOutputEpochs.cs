@@ -8,6 +8,7 @@ using Iced.Intel;
 using LibCpp2IL;
 using LibCpp2IL.PE;
 using Instruction = Cpp2IL.Core.ISIL.Instruction;
+using Register = Iced.Intel.Register;
 
 namespace Cpp2IL.Core.Analysis;
 
@@ -51,7 +52,7 @@ internal static class RecoveredFrameOutputEpochs
             else if(i.Code == Code.Lea_r64_m && pointers.TryGetValue(i.MemoryBase, out var p))
             {
                 if(i.MemoryIndex != Register.None) return false;
-                pointers[i.Op0Register] = p + i.MemoryDisplacement64;
+                pointers[i.Op0Register] = p + (long)i.MemoryDisplacement64;
             }
             else
             {
@@ -61,7 +62,7 @@ internal static class RecoveredFrameOutputEpochs
                 {
                     if(pointers.ContainsKey(m.Index)) return false;
                     if(!pointers.TryGetValue(m.Base, out var offset)) continue;
-                    offset += m.Displacement;
+                    offset += (long)m.Displacement;
                     var size = m.MemorySize.GetSize();
                     if(size <= 0 || offset < 0 || offset > width - size) return false;
                     if(m.Access != OpAccess.Write) for(var j = 0; j < size; j++) if(!initialized[(int)offset + j]) return false;

@@ -5,6 +5,7 @@ using AsmResolver.DotNet.Code.Cil;
 using Cpp2IL.Core.Graphs;
 using Cpp2IL.Core.ISIL;
 using Cpp2IL.Core.Model.Contexts;
+using Cpp2IL.Core.Exceptions;
 
 namespace Cpp2IL.Core.Analysis;
 
@@ -24,7 +25,7 @@ internal static class ScalarMinMaxEmission
 
     internal static void Require(MethodAnalysisContext method, CilMethodBody body)
     {
-        if (Applies(method) && !ScheduledBitmapEmissionProof.Check(body, out var reason, allowNestedStructuredLoop: true))
+        if (Applies(method) && !ScheduledBitmapEmissionProof.Check(body, out var reason, certifyAggregateHomes: true))
             throw new RefusedException(reason!);
     }
 

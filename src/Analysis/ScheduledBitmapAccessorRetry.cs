@@ -56,7 +56,7 @@ internal static class ScheduledBitmapAccessorRetry
         {
             ordinaryAccessors(attempt);
             if (ScheduledBitmapEmissionProof.Check(attempt, out _,
-                    consequential: true))
+                    certifyAggregateHomes: true))
                 return true;
         }
         catch (Exception) { }

@@ -5,6 +5,7 @@ using AsmResolver.PE.DotNet.Cil;
 using AsmResolver.PE.DotNet.Metadata.Tables;
 using AssetRipper.CIL;
 using Cpp2IL.Core.ISIL;
+using Cpp2IL.Core.Exceptions;
 
 namespace Cpp2IL.Core.Analysis;
 

@@ -42,7 +42,7 @@ internal static class SharedReferenceCallerEntries
                         candidate,
                         out var ownerStart,
                         out var ownerEnd,
-                        throwOnDecodeFailure: false)
+                        requireHandlerFree: false)
                     || ownerEnd <= ownerStart
                     || ownerEnd - ownerStart > 0x10000UL
                     || !binary.IsFileBackedData(ownerStart, (int)(ownerEnd - ownerStart))
@@ -56,8 +56,8 @@ internal static class SharedReferenceCallerEntries
                     return ((ulong, int)?)(fallbackNonEntry, fallbackLength);
 
                 return ownerStart == method.UnderlyingPointer ? Interior(ownerBytes, ownerStart, candidate, targetStart, targetLength, transfers) : ((ulong, int)?)null;
-            }, maxUnrelocatedDepth: 64,
-            directIndex: NativeExceptionalEntryProof.GetDirectIndex(binary));
+            }, maximumNodes: 64,
+            index: NativeExceptionalEntryProof.GetDirectIndex(binary));
     }
 
     /// <summary>

@@ -165,8 +165,8 @@ internal static class SharedValueCallNormalization
         }
         else if (value is MemoryOperand memory)
         {
-            if (memory.Base != null) foreach (var address in AddressesIn(memory.Base)) yield return address;
-            if (memory.Index != null) foreach (var address in AddressesIn(memory.Index)) yield return address;
+            if (memory.Base != null) foreach (var inner in AddressesIn(memory.Base)) yield return inner;
+            if (memory.Index != null) foreach (var inner in AddressesIn(memory.Index)) yield return inner;
         }
     }
 

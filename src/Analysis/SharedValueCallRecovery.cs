@@ -13,6 +13,8 @@ using Iced.Intel;
 using LibCpp2IL;
 using LibCpp2IL.BinaryStructures;
 using OpCode = Cpp2IL.Core.ISIL.OpCode;
+using Register = Iced.Intel.Register;
+using MemoryOperand = Cpp2IL.Core.ISIL.MemoryOperand;
 
 namespace Cpp2IL.Core.Analysis
 {

@@ -6,6 +6,7 @@ using Cpp2IL.Core.Model.Contexts;
 using Cpp2IL.Core.Utils;
 using LibCpp2IL;
 using LibCpp2IL.BinaryStructures;
+using PE = LibCpp2IL.PE;
 
 namespace Cpp2IL.Core.Analysis;
 

@@ -162,7 +162,7 @@ internal static partial class TerminalReturnGuardSpelling
 				}
 				if ((object?)def != null && def.IsEnum)
 				{
-					element = def.GetEnumUnderlyingType()?.ElementType ?? ElementType.End;
+					element = def.GetEnumUnderlyingType()?.ElementType ?? ElementType.None;
 				}
 			}
 		}
@@ -172,7 +172,7 @@ internal static partial class TerminalReturnGuardSpelling
 			ElementType.I8 or ElementType.U8 => ElementType.I8, 
 			ElementType.Void or ElementType.R4 or ElementType.R8 => element, 
 			ElementType.String or ElementType.Class or ElementType.Array or ElementType.Object or ElementType.SzArray => ElementType.Object, 
-			_ => ElementType.End, 
+			_ => ElementType.None, 
 		};
 	}
 }

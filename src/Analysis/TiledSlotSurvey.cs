@@ -14,16 +14,6 @@ using Cpp2IL.Core.Model.Contexts;
 
 namespace Cpp2IL.Core.Analysis;
 
-/// <summary>
-/// Parts pairs each covering store with its byte offset from StackOffset; Origin is the move that
-/// reads all Size bytes.
-/// </summary>
-public sealed record TiledSlotRegion(
-    int StackOffset,
-    int Size,
-    IReadOnlyList<(Instruction Instruction, int Offset)> Parts,
-    Instruction Origin);
-
 public static class TiledSlotSurvey
 {
     /// <summary>

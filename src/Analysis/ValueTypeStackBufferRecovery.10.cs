@@ -26,7 +26,7 @@ public static partial class ValueTypeStackBufferRecovery
             byAddress.Count == 1) callee = byAddress[0];
         if (callee == null || !X64CallingConventionResolver.IsReturningAnOversizedStructure(callee) ||
             !GenericFieldLayout.TryGetInlineSizeAndAlignment(callee.ReturnType,
-                method.AppContext.Binary.PointerSizeBytes, 0, allowOpenGenericParameters: false,
+                method.AppContext.Binary.PointerSizeBytes, 0, parametersArePointers: false,
                 out var returnSize, out _) ||
             returnSize != fill.Size)
             return false;

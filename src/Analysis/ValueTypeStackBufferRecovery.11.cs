@@ -122,6 +122,7 @@ public static partial class ValueTypeStackBufferRecovery
         var completed = fill.SparedStores.OrderByDescending(i => i.Index).First();
         var startBlock = graph.Blocks.FirstOrDefault(block => block.Instructions.Contains(completed));
         var useBlock = graph.Blocks.FirstOrDefault(block => block.Instructions.Contains(use));
+        bool Overlaps(NativeFrameWrite write) => write.Width > 0 && write.Offset < fill.Offset + fill.Size && fill.Offset < write.Offset + write.Width;
         if (startBlock == null || useBlock == null || (ReferenceEquals(startBlock, useBlock) ? startBlock.Instructions.IndexOf(completed) >= startBlock.Instructions.IndexOf(use) : !DominatorInfo.ForDominanceQueries(graph).Dominates(startBlock, useBlock)))
             return false;
         var present = graph.Blocks.SelectMany(b => b.Instructions.Select(i => (i, b))).ToDictionary(x => x.i, x => x.b);

@@ -31,20 +31,20 @@ public static partial class ValueTypeStackBufferRecovery
 
     internal sealed record NativeFrameWrite(int Offset, int Width, int Index, Instruction Instruction)
     {
-        internal (LocalVariable Value, long Offset)? Copied;
+        internal (LocalVariable Local, long Addend)? Copied;
     }
 
     private sealed record ReturnCaptureEvidence(
         MethodAnalysisContext Method,
         FrameFill Fill,
-        (Instruction Move, OpCode Op, object[] Operands, int RawWidth, int ObjectIndex, ulong Address, int Index)[] Rows,
-        (Block Block, Instruction[] Instructions, int[] Sizes, Block[] Successors,
-            Block[] Predecessors)[] Layout);
+        (Instruction Instruction, OpCode OpCode, object[] Operands, int AccessWidth, int ValueWidth, ulong Address, int SourceIndex)[] Rows,
+        (Block Block, Instruction[] Instructions, int[] Indices, Block[] Predecessors,
+            Block[] Successors)[] Layout);
 
     public sealed class ComposedFill
     {
         public readonly int Offset, Size;
-        public readonly List<(Instruction Move, int Width, int SourceOffset)> Tiles;
+        public readonly List<(Instruction Move, int Offset, int Width)> Tiles;
         /// <summary>Native compiler block layout order (shadow spills before source reloads).
         /// </summary>
         public readonly bool Reordered;
@@ -57,7 +57,7 @@ public static partial class ValueTypeStackBufferRecovery
         internal Block OriginalBlock;
         internal List<Instruction> OriginalOrder;
 
-        public ComposedFill(int offset, int size, List<(Instruction Move, int Width, int SourceOffset)> tiles,
+        public ComposedFill(int offset, int size, List<(Instruction Move, int Offset, int Width)> tiles,
             bool reordered = false)
         {
             Offset = offset;

@@ -234,7 +234,7 @@ public static partial class ValueTypeStackBufferRecovery
         changed |= ClaimComposedFills(method, composedFills, buffers, definitions, claimedFrameStores);
         // Clone a known element memcpy through the actual byte loads and stores now that
         // the frame home write is a recovered object operand.
-        changed |= NativeFrameFieldCopyRecovery.Run(method, writeOnly: true);
+        changed |= NativeFrameFieldCopyRecovery.Run(method, constructors: true);
         changed |= ConstructedFrameCopyRecovery.Run(method) != 0;
         changed |= DropStoresOverwrittenByConstruction(graph, definitions);
         changed |= TypeSlotsPassedByReference(method, definitions);
@@ -242,7 +242,7 @@ public static partial class ValueTypeStackBufferRecovery
         changed |= ResolveStructOperandsOfArithmetic(method, graph);
         if (changed)
         {
-            BoxedValueRecovery.Run(method, frameFills, allowStoreCreation: true);
+            BoxedValueRecovery.Run(method, frameFills, frameFillsOnly: false);
             DeadCodeEliminator.RemoveDeadStores(graph);
         }
         if (ByRefSlotCensus.Enabled) CensusByRefSlots(method, definitions);

@@ -23,7 +23,7 @@ public static partial class ValueTypeStackBufferRecovery
         var changed = fills.Count != 0
             && StaticComponentGetterRecovery.Run(
                 method,
-                fills.SelectMany(fill => fill.Tiles.Select(tile => tile.Store)));
+                fills.SelectMany(fill => fill.Tiles.Select(tile => tile.Move)));
         var claimed = claimedFrameStores is null
             ? new HashSet<Instruction>()
             : new HashSet<Instruction>(claimedFrameStores);

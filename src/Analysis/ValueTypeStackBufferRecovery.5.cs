@@ -64,7 +64,7 @@ public static partial class ValueTypeStackBufferRecovery
         {
             if (!definitions.TryGetValue(staged, out var producer)) return true;
             if (producer.OpCode != OpCode.Move || producer.Operands.Count != 2) return true;
-            if (producer.Operands[1] != access)
+            if (!access.Equals(producer.Operands[1]))
                 counterpart = producer.Operands[1];
             else
             {

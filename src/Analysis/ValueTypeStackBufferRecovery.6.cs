@@ -290,5 +290,11 @@ public static partial class ValueTypeStackBufferRecovery
         }
 
         return fills;
+
+        // The rows a return capture stands on (stores, lane producers, transport), snapshotted with their frame widths.
+        ReturnCaptureEvidence CaptureEvidence(FrameFill fill, (Block Block, Instruction[] Instructions, int[] Indices, Block[] Predecessors, Block[] Successors)[] layout, IReadOnlyDictionary<LocalVariable, Instruction> definitions)
+            => new(method, fill, fill.Stores.Concat(fill.Stores.Select(store => store.Operands.ElementAtOrDefault(1) is LocalVariable lane ? definitions.GetValueOrDefault(lane) : null).OfType<Instruction>())
+                .Concat(fill.CaptureTransport ?? []).Append(fill.Capture).OfType<Instruction>().Distinct()
+                .Select(row => (row, row.OpCode, row.Operands.ToArray(), method.FrameAccessWidths.GetValueOrDefault((row, 0)), method.FrameAccessWidths.GetValueOrDefault((row, 1)), row.Address, row.Index)).ToArray(), layout);
     }
 }

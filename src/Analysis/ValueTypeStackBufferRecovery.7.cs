@@ -57,18 +57,18 @@ namespace Cpp2IL.Core.Analysis
                             foreach (var laneRead in redundant) ownedLocals.Add((LocalVariable)laneRead.Store.Destination);
                             if (pure.Any(row => Operands(row).Any(ownedLocals.Contains))) { refused?.Invoke(AffineCopyRefusal.InterferingRegisterWrite); break; }
                             var storedType = declaredStorage(copiedSource); if (storedType is not null && !SameSnapshotType(type, storedType) || storedType is null && !TryGetStackOffset(copiedSource, out _)) break;
-                            var tile = new LocalVariable("affineCopy", new Register(null, "affine_copy_" + seed.Address.ToString("X"), -1), type); seed.Operands = [tile, new MemoryOperand(source, null, 0, ValueSize: extent) { IsWholeValueCopy = true }]; seed.PreservesReadTiming = true;
-                            foreach (var copy in redundant) { copy.Store.Operands![1] = new MemoryOperand(tile, null, copy.Offset, ValueSize: copy.Width) { IsRecoveredLane = true }; copy.Store.PreservesReadTiming = true; }
+                            var tile = new LocalVariable("affineCopy", new Register(null, "affine_copy_" + seed.Address.ToString("X"), -1), type); seed.Operands = [tile, new MemoryOperand(source, null, 0, valueSize: extent) { IsWholeValueCopy = true }]; seed.PreservesReadTiming = true;
+                            foreach (var copy in redundant) { copy.Store.Operands![1] = new MemoryOperand(tile, null, copy.Offset, valueSize: copy.Width) { IsRecoveredLane = true }; copy.Store.PreservesReadTiming = true; }
                             var deadScope = protectedLocals.Keys.ToHashSet(); bool movedCursor; do { movedCursor = false; foreach (var phi in deadPhis) if (phi.OpCode == OpCode.Phi && Operands(phi).Any(deadScope.Contains)) { deadScope.Add((LocalVariable)phi.Destination); ReplaceInstructionWithNop(phi); movedCursor = true; } } while (movedCursor);
                             foreach (var store in protectedLocals.Values) if (!ReferenceEquals(store.Definition, seed)) ReplaceInstructionWithNop(store.Definition); foreach (var copy in otherWrites) if (!ReferenceEquals(copy, row)) ReplaceInstructionWithNop(copy);
-                            row.Operands = [new MemoryOperand(copiedSource, null, 0, ValueSize: extent) { IsWholeValueCopy = true }, tile];
+                            row.Operands = [new MemoryOperand(copiedSource, null, 0, valueSize: extent) { IsWholeValueCopy = true }, tile];
                             if (TryGetStackOffset(copiedSource, out var copyStart) && j + 1 < block.Instructions.Count)
                             {
                                 var read = block.Instructions[j + 1]; if (read.Address != 0 && read.OpCode == OpCode.Move && !read.NumericConversion.HasValue && !read.WidthExtension.HasValue && read.Operands is [LocalVariable receivingView, LocalVariable viewAddress])
                                 {
                                     if (IsRegisterMove(receivingView) && IsRegisterMove(viewAddress) && definitions.TryGetValue(receivingView, out var modeMove) && ReferenceEquals(modeMove, read) && j + 2 < block.Instructions.Count) read = block.Instructions[j + 2];
                                 }
-                                if (read.Address != 0 && read.OpCode == OpCode.Move && !read.NumericConversion.HasValue && !read.WidthExtension.HasValue && read.Operands is [LocalVariable target, LocalVariable targetAddress] && !TryGetStackOffset(target, out _) && TryGetStackOffset(targetAddress, out var targetOffset) && frameReadWidth?.Invoke(read) is > 0 and var readWidth && targetOffset >= copyStart && targetOffset + readWidth <= copyStart + extent) read.Operands[1] = new MemoryOperand(tile, null, targetOffset - copyStart, ValueSize: readWidth);
+                                if (read.Address != 0 && read.OpCode == OpCode.Move && !read.NumericConversion.HasValue && !read.WidthExtension.HasValue && read.Operands is [LocalVariable target, LocalVariable targetAddress] && !TryGetStackOffset(target, out _) && TryGetStackOffset(targetAddress, out var targetOffset) && frameReadWidth?.Invoke(read) is > 0 and var readWidth && targetOffset >= copyStart && targetOffset + readWidth <= copyStart + extent) read.Operands[1] = new MemoryOperand(tile, null, targetOffset - copyStart, valueSize: readWidth);
                             }
                             storage[copiedSource] = type; recovered++; i = j; break;
                         }

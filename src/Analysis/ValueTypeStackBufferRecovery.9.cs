@@ -386,6 +386,9 @@ public static partial class ValueTypeStackBufferRecovery
 		fill.OwnField = candidates[0];
 		fill.Capture = firstLoad;
 		return true;
+		object Normalize(object value) => new PhiGuardContext { phi = phi, definitions = definitions, method = method, fill = fill }.UnwrapMoves(value);
+		TypeAnalysisContext? OperandType(object value) => new PhiGuardContext { phi = phi, definitions = definitions, method = method, fill = fill }.ResolveType(value);
+		bool FieldReadsFourBytes(FieldAnalysisContext field) => new PhiGuardContext { phi = phi, definitions = definitions, method = method, guarded = guarded, fill = fill }.MatchesGuardedField(field);
 	}
 
 	/// <summary>

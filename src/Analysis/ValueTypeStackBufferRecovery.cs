@@ -18,7 +18,7 @@ public static partial class ValueTypeStackBufferRecovery
     internal static List<(int Offset, int CallIndex, bool SerializationIntrinsic)>? SurveyedFrameStores;
 
     [ThreadStatic]
-    internal static List<(int CallIndex, string Reason)>? RefusedFills;
+    internal static List<(int Offset, string Reason)>? RefusedFills;
 
     [ThreadStatic]
     private static List<Instruction>? LastMixedTiles;

@@ -37,7 +37,7 @@ public static partial class WriteBarrierRecovery
                         pending.Push(successor);
             }
             if (inner.Count == 0 || inner.Any(block => block == graph.EntryBlock || block == graph.ExitBlock) ||
-                graph.ExceptionalEntries.Any(entry => inner.Contains(entry.Entry)) ||
+                graph.ExceptionalEntries.Any(entry => inner.Contains(entry.Handler)) ||
                 inner.Append(gate).Any(block => block.Instructions.Any(instruction => instruction.Address != 0 &&
                                                                                        (instruction.Address < region.FillerStart || instruction.Address > region.FillerEnd))))
                 return Decline("external-edge");
@@ -68,7 +68,7 @@ public static partial class WriteBarrierRecovery
                 }
             }
 
-        var readSets = rows.ToDictionary(static instruction => instruction, CollectReadLocals);
+        var readSets = rows.ToDictionary(static instruction => instruction, ReadLocals);
         var globalDefinitions = rows.Where(static instruction => instruction.Destination is LocalVariable).ToHashSet();
         var candidates = globalDefinitions.Where(static instruction => !IsVolatile(instruction)).ToHashSet();
         var exactUses = globalDefinitions.SelectMany(instruction => readSets[instruction].Select(variable => (variable, instruction)))

@@ -271,11 +271,11 @@ public static partial class WriteBarrierRecovery
         FourthArgumentProofs=new();
     private static readonly ConditionalWeakTable
         <LibCpp2IL.Il2CppBinary,
-            ConcurrentDictionary<(ulong Method,int Register),bool>>
+            ConcurrentDictionary<(ulong Target,int Argument),bool>>
         IncomingArgumentProofs=new();
     private static readonly ConditionalWeakTable
         <LibCpp2IL.Il2CppBinary,
-            ConcurrentDictionary<(ulong Method, int Register), bool>>
+            ConcurrentDictionary<(ulong Target, int Argument), bool>>
         TransitiveIncomingArgumentProofs = new();
     private static readonly
         ConditionalWeakTable<LibCpp2IL.Il2CppBinary,Func<Iced.Intel.Instruction,bool>>
@@ -283,7 +283,7 @@ public static partial class WriteBarrierRecovery
     private static readonly
         ConditionalWeakTable<LibCpp2IL.Il2CppBinary,Func<Iced.Intel.Instruction,int,bool>>
         UnreadImportedInputs=new();
-    private static NativeValue ReadRegister(Register register,ref dkh analysis){
+    private static NativeValue ReadRegister(Register register,ref RegisterAnalysis analysis){
             return analysis.state.TryGetValue(register.GetFullRegister(),out
                 var value)
                 ? value
@@ -292,7 +292,7 @@ public static partial class WriteBarrierRecovery
         }
         private static bool TryGetTableCell(Iced.Intel.Instruction instruction,out ulong cellBase,
             out ulong wordMaximum,[Optional,DefaultParameterValue(
-            false)]bool allowOffset,ref dkh analysis)
+            false)]bool allowOffset,ref RegisterAnalysis analysis)
         {
             cellBase=0;
             wordMaximum=ulong.MaxValue;
@@ -325,7 +325,7 @@ public static partial class WriteBarrierRecovery
         /// Walks every entering path back until both registers meet; a write
         /// to either on the way must be a plain 64-bit register copy.
         /// </summary>
-        private static bool CopiesConverge(Register first,Register second,ref dkx context){
+        private static bool CopiesConverge(Register first,Register second,ref ConvergenceContext context){
             if(first.GetFullRegister()==second.GetFullRegister())return true;
             context.predecessors ??=NativePredecessorsWithEntries(
                 context.code,context.entries);
@@ -341,12 +341,12 @@ public static partial class WriteBarrierRecovery
                     (next,entering,departing)))continue;
                 if(next==0||context.predecessors[next].Count==0)return false;
                 foreach(var pr in context.predecessors[next]){
-                    if(pr<0)return false;var step=new dky{n=context.code[pr]};
+                    if(pr<0)return false;var step=new ConvergenceStep{n=context.code[pr]};
                     if(step.n.IsInvalid)return false;
                     var getter=entering;
                     var producer=departing;
                     foreach(var checked_ in new[]{entering,departing}){
-                        if(!emk(checked_,ref context,ref step))continue;
+                        if(!WritesRegister(checked_,ref context,ref step))continue;
                         if(step.n.Mnemonic!=Mnemonic.Mov||step.n.Op0Kind!=
                             OpKind.Register||step.n.Op1Kind!=
                             OpKind.Register||step.n.Op0Register!=
@@ -366,13 +366,48 @@ public static partial class WriteBarrierRecovery
             return true;
         }
         /// <summary>Exact, or one preceding assignment per entering path proves the convergence.</summary>
-        private static bool RegistersConverge(Register first,Register second,ref dkx context){
+        private static bool RegistersConverge(Register first,Register second,ref ConvergenceContext context){
             return first is Register.None or Register.RIP ? first==second :
                 first.GetSize()==second.GetSize()&&!context.clobbered.Contains(
                 first.GetFullRegister())&&CopiesConverge(first,second,ref context);
         }
 
-    internal sealed record BitmapProof(
+    /// <summary>What <see cref="ReadRegister"/> knows about each full register.</summary>
+    private struct RegisterAnalysis
+    {
+        internal Dictionary<Register, NativeValue> state;
+    }
+
+    /// <summary>The native body and arm that <see cref="RegistersConverge"/> walks back from.</summary>
+    private struct ConvergenceContext
+    {
+        internal IReadOnlyList<Iced.Intel.Instruction> code;
+        internal IReadOnlyCollection<ulong>? entries;
+        internal List<int>[]? predecessors;
+        internal int armStart;
+        internal HashSet<Register> clobbered;
+    }
+
+    /// <summary>One predecessor row on a path <see cref="CopiesConverge"/> walks.</summary>
+    private struct ConvergenceStep
+    {
+        internal Iced.Intel.Instruction n;
+    }
+
+    /// <summary>Whether the step's row writes any part of <paramref name="register"/>; a call clobbers the volatile registers.</summary>
+    private static bool WritesRegister(Register register, ref ConvergenceContext context, ref ConvergenceStep step)
+    {
+        if (step.n.FlowControl is FlowControl.Call or FlowControl.IndirectCall
+            && register is Register.RAX or Register.RCX or Register.RDX or Register.R8 or Register.R9 or Register.R10 or Register.R11)
+            return true;
+        foreach (var used in new InstructionInfoFactory().GetInfo(step.n).GetUsedRegisters())
+            if (used.Register.GetFullRegister() == register.GetFullRegister()
+                && used.Access is OpAccess.Write or OpAccess.CondWrite or OpAccess.ReadWrite or OpAccess.ReadCondWrite)
+                return true;
+        return false;
+    }
+
+    internal sealed partial record BitmapProof(
         ulong IncrementalFlag,
         ulong Bitmap
     );

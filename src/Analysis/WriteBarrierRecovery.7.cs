@@ -27,5 +27,5 @@ public static partial class WriteBarrierRecovery
         Block Exit,
         Instruction Branch,
         HashSet<Block> Inner,
-        HashSet<Instruction> Removed);
+        HashSet<Instruction> Rows);
 }

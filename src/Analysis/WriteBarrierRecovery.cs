@@ -123,7 +123,7 @@ public static partial class WriteBarrierRecovery
 							binary.GetRawBinaryContent().Slice((int)start, 2048).ToArray(), address));
 						return prefix is null
 							? null
-							: ((IReadOnlyList<Instruction>, IReadOnlyList<ulong>)(prefix, Array.Empty<ulong>()));
+							: ((IReadOnlyList<Instruction>, IReadOnlyList<ulong>)?)(prefix, Array.Empty<ulong>());
 					}
 					var entrypoints = ((LibCpp2IL.PE.PE)binary).ExceptionRegions.GetRegionsInRange(address, address + (ulong)body.Length)
 						.SelectMany(region => new[] { region.Handler, region.Continuation }).ToArray();
@@ -351,9 +351,9 @@ public static partial class WriteBarrierRecovery
 				var candidate = ReadExportBitmap(code);
 				if (candidate == null)
 					break;
-				if (proof != null && proof != candidate)
+				if (proof != null && proof != candidate with { Helper = proof.Helper })
 					return null;
-				proof = candidate;
+				proof = candidate with { Helper = proof?.Helper ?? current };
 				break;
 			}
 		}

@@ -5,7 +5,7 @@ using Iced.Intel;
 
 namespace Cpp2IL.Core.Analysis;
 
-internal static class NativeDelegateInitializerTrace
+internal static partial class NativeDelegateInitializerTrace
 {
     internal enum Kind { Constant, Receiver, MethodInfo, MethodPointer, Code, Input, Stack, Owner }
     internal readonly record struct Value(Kind Kind, long Data = 0);
@@ -19,7 +19,7 @@ internal static class NativeDelegateInitializerTrace
         Register ReceiverRegister = Register.RCX, IReadOnlyCollection<Register> ZeroInputs = null,
         bool NonNullOwner = false, bool ConditionalNonNullInput = false);
 
-    internal sealed class Walk
+    internal sealed partial class Walk
     {
         internal ulong End;
         internal readonly HashSet<ulong> Covered = new(), Executed = new();

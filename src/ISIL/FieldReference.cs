@@ -18,8 +18,8 @@ namespace Cpp2IL.Core.ISIL;
 /// </summary>
 public class FieldReference(
     FieldAnalysisContext field,
-    LocalVariable? local,
-    int offset,
+    LocalVariable? local = null,
+    int? offset = null,
     FieldReference? parent = null,
     [CallerFilePath] string? file = null,
     [CallerLineNumber] int line = 0)
@@ -30,7 +30,7 @@ public class FieldReference(
     /// entirely.
     /// </summary>
     private LocalVariable? _local = local;
-    public int Offset = offset;
+    public int Offset = offset ?? field.Offset;
     public FieldReference? Parent = parent;
 
     /// <summary>

@@ -131,6 +131,36 @@ public struct MemoryOperand
     public bool IsConstant => Base == null && Index == null && Scale == 0;
 
     /// <summary>
+    /// What the address is based on: a fixed address, the stack pointer (rsp), or another value.
+    /// </summary>
+    public Cpp2IL.Core.Analysis.MemoryBaseKind BaseKind => Base switch
+    {
+        null when Index == null => Cpp2IL.Core.Analysis.MemoryBaseKind.Absolute,
+        Register { Name: "rsp" } or LocalVariable { Register.Name: "rsp" } => Cpp2IL.Core.Analysis.MemoryBaseKind.Stack,
+        _ => Cpp2IL.Core.Analysis.MemoryBaseKind.Value,
+    };
+
+    /// <summary>
+    /// The offset from the stack pointer, for a stack-based operand.
+    /// </summary>
+    public long Stack => Addend;
+
+    /// <summary>
+    /// The storage a based address names, resolved against a candidate base type on demand; null for an
+    /// address without a base.
+    /// </summary>
+    public Lazy<ManagedStorage>? Type
+    {
+        get
+        {
+            if (Base == null)
+                return null;
+            var (addend, size) = (Addend, ValueSize);
+            return new(() => new ManagedStorage(addend, size));
+        }
+    }
+
+    /// <summary>
     /// Example: base rbx, addend 0x10, index rcx, scale 4 and size 8 prints "[rbx+10+rcx*4]:8". A
     /// lone addend of -0x10 prints "[-10]".
     /// </summary>

@@ -8,7 +8,7 @@ namespace Cpp2IL.Core.Il2CppApiFunctions;
 /// <summary>
 /// Syntactic proof of one transparent-wrapper shape.
 /// </summary>
-internal static class RuntimeAllocationStoreProof
+internal static partial class RuntimeAllocationStoreProof
 {
     /// <summary>
     /// Registers and stack slots holding the allocation on one path. <c>Key</c> is the cross-path dedup key.

@@ -7,11 +7,11 @@ namespace Cpp2IL.Core.Il2CppApiFunctions;
 
 /// <summary>Forward dataflow state over a helper function: registers, a
 /// frame slot map, guard conditions and a reaching comparison.</summary>
-internal static class RuntimeHelperFlow
+internal static partial class RuntimeHelperFlow
 {
     /// <summary>A data origin: named pointer/u64 bases, arguments and globals
     /// with known widths.</summary>
-    internal readonly record struct Value(string Origin, int Bytes, ulong SetBits = 0, string Role = "", bool ClassPointer = false)
+    internal readonly partial record struct Value(string Origin, int Bytes, ulong SetBits = 0, string Role = "", bool ClassPointer = false)
     {
         internal static Value Unknown => new("?", 0);
         internal static Value Constant(ulong value) => new("#" + value, 8, value);
@@ -35,9 +35,9 @@ internal static class RuntimeHelperFlow
     /// <summary>A guard condition between two named operands.</summary>
     internal readonly record struct Guard(string Left, string Right, bool Test, string Relation);
     /// <summary>The captured compare retains its operand widths.</summary>
-    internal readonly record struct Predicate(Value Left, Value Right, bool Test);
+    internal readonly partial record struct Predicate(Value Left, Value Right, bool Test);
     /// <summary>Per-block abstract state.</summary>
-    internal sealed class State
+    internal sealed partial class State
     {
         /// <summary>Abstract register values.</summary>
         internal Dictionary<Register, Value> Registers = [];

@@ -37,7 +37,7 @@ internal static class X86JoinedLaneStoreRecovery
                 return false;
         reason = "owned-tail-not-padding";
         for (var index = lifted.Count; index < owned.Count; index++)
-            if (owned[index].Code != Code.Nop || owned[index].Length != 1 || owned[index - 1].NextIP != owned[index].IP)
+            if (owned[index].Code != Code.Nopd || owned[index].Length != 1 || owned[index - 1].NextIP != owned[index].IP)
                 return false;
         reason = "accepted";
         return true;

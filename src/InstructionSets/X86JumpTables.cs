@@ -16,7 +16,7 @@ namespace Cpp2IL.Core.InstructionSets;
 /// and mov or movsxd from [base+origin*4] recognise offset tables. The later jump supplies a target list only if every entry
 /// is within that known bound and names a decoded block start.
 /// </remarks>
-internal static class X86JumpTables
+internal static partial class X86JumpTables
 {
     private const int MaxCases = 4096;
     private const ulong NoDefaultArm = 0UL;

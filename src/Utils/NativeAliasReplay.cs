@@ -20,7 +20,7 @@ internal static class NativeAliasReplay
         });
     }
 
-    internal static void AnalyzeAndEmit(MethodAnalysisContext method, AsmResolver.DotNet.MethodDefinition definition, Action emit)
+    internal static void AnalyzeAndEmit(MethodAnalysisContext method, global::AsmResolver.DotNet.MethodDefinition definition, Action emit)
     {
         RunEmissionTransaction(method, definition, () =>
         {
@@ -31,7 +31,7 @@ internal static class NativeAliasReplay
         });
     }
 
-    internal static void RunEmissionTransaction(MethodAnalysisContext method, AsmResolver.DotNet.MethodDefinition definition,
+    internal static void RunEmissionTransaction(MethodAnalysisContext method, global::AsmResolver.DotNet.MethodDefinition definition,
         Action transaction)
     {
         EmissionTransactions.Add(method, new());

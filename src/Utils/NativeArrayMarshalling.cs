@@ -57,7 +57,7 @@ internal static class NativeArrayMarshalling
 
         var count = NativeInlinedPInvoke.Source(body, call, Register.RCX, [Register.RSP, Register.RBP], true);
         var originalArray = NativeInlinedPInvoke.Source(body, call, proof.Output, [Register.RSP, Register.RBP], true);
-        return count.Reg != Register.RCX || originalArray.Reg != Register.RDX ? null : proof;
+        return count.Register != Register.RCX || originalArray.Register != Register.RDX ? null : proof;
     }
 
     internal static bool TrySite(MethodAnalysisContext caller, List<Instruction> body, ulong address, MethodAnalysisContext import, out NativeArrayMarshalProof.Summary proof)
@@ -81,7 +81,7 @@ internal static class NativeArrayMarshalling
 
         TypeAnalysisContext SemanticType(Register value)
         {
-            var argument = NativeInlinedPInvoke.Source(body, call, value, [Register.RSP, Register.RBP], true).Reg;
+            var argument = NativeInlinedPInvoke.Source(body, call, value, [Register.RSP, Register.RBP], true).Register;
             var index = Array.IndexOf([Register.RCX, Register.RDX, Register.R8, Register.R9], argument) - (caller.IsStatic ? 0 : 1);
             return index < 0 || index >= caller.Parameters.Count ? null : caller.Parameters[index].ParameterType;
         }

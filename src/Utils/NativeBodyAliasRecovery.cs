@@ -39,7 +39,7 @@ internal static class NativeBodyAliasRecovery
             MethodAnalysisContext? owner = null;
             foreach (var candidate in candidates)
             {
-                if (!NativeBodyEquivalence.TryCompare(app, address, candidate.Address, out _)) continue;
+                if (!NativeBodyEquivalence.TryCompare(app, address, candidate.Address, out string _)) continue;
                 if (owner != null || candidate.Methods.Count != 1) return new((MethodAnalysisContext?)null);
                 var candidateMethod = candidate.Methods[0];
                 if (candidateMethod.Definition == null || candidateMethod.IsAbstract ||

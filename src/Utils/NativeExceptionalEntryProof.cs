@@ -76,7 +76,7 @@ internal static class NativeExceptionalEntryProof
             || start != address || decodedEnd != end
             || !NativeBodyEquivalence.TryReadPeSections(binary.GetRawBinaryArray(), out _, out var sections))
             return false;
-        var records = NativeUnwindFunctionOwnership.GetRecords(binary);
+        (ulong imageBase, IReadOnlyList<NativeUnwindFunctionOwnership.RuntimeFunction> records) records = NativeUnwindFunctionOwnership.GetRecords(binary);
         ulong imageBase = records.imageBase;
         var imports = (Dictionary<ulong, string>?)null;
         var expandedEntries = new HashSet<ulong>();

@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using Cpp2IL.Core.Exceptions;
 using Register = Iced.Intel.Register;
 
 namespace Cpp2IL.Core.Utils
@@ -230,7 +231,7 @@ namespace Cpp2IL.Core.Utils
                         throw new DecompilerException("Icall by-value input has no complete reaching argument fill");
                 }
             }
-            if (!ScheduledBitmapEmissionProof.Check(body, out string error, enforceTailProducers: true))
+            if (!ScheduledBitmapEmissionProof.Check(body, out string error, certifyAggregateHomes: true))
                 throw new DecompilerException("Icall by-value input lowering is not certified: " + error);
             foreach (var group in records.Values.GroupBy(static s => s.Contract.Target))
                 if ((group.Key.GetExtraData<MethodDefinition>("AsmResolverMethod") is { } definition ? body.Instructions.Count(n => n.OpCode.Code is CilCode.Call or CilCode.Callvirt && n.Operand is IMethodDescriptor call && call.Resolve(body.Owner?.DeclaringModule?.RuntimeContext!, out var target) == ResolutionStatus.Success && target == definition) : 0) < group.Count())

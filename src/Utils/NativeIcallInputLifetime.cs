@@ -3,7 +3,7 @@ namespace Cpp2IL.Core.Utils;
 using Cpp2IL.Core.Analysis;
 using Iced.Intel;
 
-internal static class NativeIcallInputLifetime
+internal static partial class NativeIcallInputLifetime
 {
 	internal sealed record Input(Register Register, int Width);
 	private sealed record Home(ulong Setup, Register Register, long Offset, int Width);

@@ -6,6 +6,8 @@ using System.Linq;
 using Cpp2IL.Core.Analysis;
 using Cpp2IL.Core.ISIL;
 using Iced.Intel;
+using Register = Iced.Intel.Register;
+using Instruction = Iced.Intel.Instruction;
 
 internal static class NativeIcallInputTail
 {

@@ -95,13 +95,13 @@ internal static class NativeNullableUnbox
         if (outer is not { } code || !Clean(code, 33))
             return false;
         var c = code;
-        var header = Il2CppRuntimeLayout.ObjectHeaderSize();
+        var header = Il2CppRuntimeLayout.ObjectHeaderSize(is32Bit);
         if (!M(c[0], Mov, RBX, RSP, 8, 8, true) ||
             !M(c[1], Mov, RSI, RSP, 16, 8, true) ||
             !R(c[2], Push, RDI) || !I(c[3], Sub, RSP, 32) ||
             !R(c[4], Mov, RBX, RDX) || !R(c[5], Mov, RSI, RCX) ||
             !M(c[6], Mov, RDX, RDX, fields, 8) || !R(c[7], Mov, RCX, R8) ||
-            !I(c[8], Add, RDX, Il2CppRuntimeLayout.FieldInfoSize()) ||
+            !I(c[8], Add, RDX, Il2CppRuntimeLayout.FieldInfoSize(is32Bit)) ||
             !R(c[9], Mov, RDI, R8) || !Call(c[10]) ||
             !M(c[11], Mov, RDX, RBX, 64, 8) ||
             !Il2CppClassUsefulOffsets.IsElementTypePtr(64, version) ||
@@ -130,7 +130,7 @@ internal static class NativeNullableUnbox
         Memory(body[3], RAX, 40) &&
         Il2CppClassUsefulOffsets.GetOffsetName(40, version) == "byval_arg_flags" &&
         body[4].Code == Iced.Intel.Code.Lea_r64_m && body[4].Op0Register == RCX &&
-        Memory(body[4], R8, -Il2CppRuntimeLayout.ObjectHeaderSize()) && R(body[5], Cmovge, RCX, R8) &&
+        Memory(body[4], R8, -Il2CppRuntimeLayout.ObjectHeaderSize(false)) && R(body[5], Cmovge, RCX, R8) &&
         R(body[6], Mov, RAX, RCX) && body[7].Code == Iced.Intel.Code.Retnq;
 
     private static bool Clean(InstructionList c, int count)

@@ -22,7 +22,7 @@ internal static class NativeReceiverNoEscapeProof
         reason = "receiver-owned-range";
         if (depth > 4 || !ancestors.Add(target)
             || site.AppContext.Binary is not LibCpp2IL.PE.PE binary || binary.is32Bit || site.AppContext.InstructionSet is not X86InstructionSet
-            || !NativeUnwindFunctionOwnership.TryGetRange(binary, target, out var s, out var e, failClosed: false) || s != target
+            || !NativeUnwindFunctionOwnership.TryGetRange(binary, target, out var s, out var e, requireHandlerFree: false) || s != target
             || e <= s || e - s > 4096
             || !binary.IsFileBackedData(s, (int)(e - s)) || !binary.TryMapVirtualAddressToRaw(s, out var raw))
             return false;

@@ -38,7 +38,7 @@ internal static class NativeReturnWriteSummary
 	{
 		if (app.Binary is not PE || app.Binary.is32Bit || app.InstructionSet is not X86InstructionSet || target == 0)
 			return null;
-		return Cache.GetValue(app.Binary, _ => new()).GetOrAdd(target, _ =>
+		return Cache.GetValue(app.Binary, _ => new()).GetOrAdd(target, key =>
 		{
 			var bodies = new Dictionary<ulong, byte[]>();
 

@@ -350,9 +350,9 @@ public static class AsyncKickoffRefolding
         return target[at].IsStloc() && at >= 1 && IsBuilderCreate(target[at - 1]);
     }
 
-    private static bool IsBuilderCreate(CilInstruction instruction) => instruction.OpCode.Code == CilCode.Call && instruction.Operand is IMethodDescriptor { Name: "Create" } method && method.DeclaringType?.Namespace?.ToString() == CompilerServices;
+    private static bool IsBuilderCreate(CilInstruction instruction) => instruction.OpCode.Code == CilCode.Call && instruction.Operand is IMethodDescriptor { Name.Value: "Create" } method && method.DeclaringType?.Namespace?.ToString() == CompilerServices;
 
-    private static bool IsBuilderGetTask(CilInstruction instruction) => instruction.OpCode.Code == CilCode.Call && instruction.Operand is IMethodDescriptor { Name: "get_Task" } method && method.DeclaringType?.Namespace?.ToString() == CompilerServices;
+    private static bool IsBuilderGetTask(CilInstruction instruction) => instruction.OpCode.Code == CilCode.Call && instruction.Operand is IMethodDescriptor { Name.Value: "get_Task" } method && method.DeclaringType?.Namespace?.ToString() == CompilerServices;
 
     private static bool IsAddressOf(CilInstruction instruction, out CilLocalVariable? local) => (local = instruction.Operand as CilLocalVariable) != null && instruction.OpCode.Code is CilCode.Ldloca or CilCode.Ldloca_S;
 
@@ -363,7 +363,7 @@ public static class AsyncKickoffRefolding
     /// </summary>
     private static TypeDefinition? StartedMachine(CilInstruction instruction)
     {
-        if (instruction.OpCode.Code != CilCode.Call || instruction.Operand is not IMethodDescriptor { Name: "Start" } method || method.DeclaringType?.Namespace?.ToString() != CompilerServices)
+        if (instruction.OpCode.Code != CilCode.Call || instruction.Operand is not IMethodDescriptor { Name.Value: "Start" } method || method.DeclaringType?.Namespace?.ToString() != CompilerServices)
             return null;
 
         return (method as MethodSpecification)?.Signature?.TypeArguments.FirstOrDefault()?.GetUnderlyingTypeDefOrRef() as TypeDefinition;

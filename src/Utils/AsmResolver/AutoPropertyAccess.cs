@@ -348,7 +348,7 @@ public static class AutoPropertyAccess
             return;
         }
 
-        Parallel.ForEach(modules.SelectMany(module => module.GetAllTypes()).SelectMany(type => type.Methods).Where(method => method.Name is ".ctor" or ".cctor").Select(method => method.CilMethodBody).Where(body => body is { Instructions.Count: > 0 }).ToList(), body => RewriteConstructorStores(body!));
+        Parallel.ForEach(modules.SelectMany(module => module.GetAllTypes()).SelectMany(type => type.Methods).Where(method => method.Name?.Value is ".ctor" or ".cctor").Select(method => method.CilMethodBody).Where(body => body is { Instructions.Count: > 0 }).ToList(), body => RewriteConstructorStores(body!));
 
         AccessorCensus.Dump();
     }

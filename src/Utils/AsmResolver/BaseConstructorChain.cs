@@ -9,6 +9,7 @@ using AsmResolver.DotNet.Signatures;
 using AsmResolver.PE.DotNet.Cil;
 using Cpp2IL.Core.Analysis;
 using Cpp2IL.Core.Logging;
+using AsmResolver.DotNet.Collections;
 
 namespace Cpp2IL.Core.Utils.AsmResolver;
 

@@ -83,7 +83,7 @@ public static class ExactInlinedSuffixRecovery
         {
             var access = declaring.Attributes & TypeAttributes.VisibilityMask;
             var accessible = access is TypeAttributes.NestedPublic or TypeAttributes.NestedAssembly or
-                TypeAttributes.NestedFamORAssem;
+                TypeAttributes.NestedFamilyOrAssembly;
             if (!accessible)
             {
                 bool nestedAccess = false;

@@ -37,7 +37,7 @@ public static class InjectedMark
     /// exactly the members <see cref="Attach"/> diverts into the buffer, i.e. methods
     /// with a compiler-generated name inside a <c>&lt;&gt;c</c> closure class.
     /// </summary>
-    public static bool RendersAsLambda(MethodDefinition method)
+    public static bool RendersAsLambda(this MethodDefinition method)
     {
         if (method.DeclaringType?.Name?.Value is not { } type || !type.StartsWith("<>c", StringComparison.Ordinal))
             return false;
@@ -218,7 +218,7 @@ public static class InjectedMark
             MethodSignature.CreateInstance(module.CorLibTypeFactory.Void, parameters));
 
         for (var i = 0; i < names.Length; i++)
-            ctor.ParameterDefinitions.Add(new ParameterDefinition((ushort)(i + 1), names[i], ParameterAttributes.None)
+            ctor.ParameterDefinitions.Add(new ParameterDefinition((ushort)(i + 1), names[i], 0)
             );
 
         type.Methods.Add(ctor);

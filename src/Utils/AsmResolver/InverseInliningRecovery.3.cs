@@ -239,6 +239,8 @@ internal static partial class InverseInliningRecovery
             return false;
 
         var instructions = body.Instructions.ToArray();
+        bool IsProtectedEntry(CilInstruction row) => ReferenceEquals(row, callerRows[start]);
+        bool IsProtectedLeave(CilInstruction row) => ReferenceEquals(row, callerRows[start + count - 1]);
         var entry = Array.FindIndex(instructions, IsProtectedEntry);
         var leave = Array.FindIndex(instructions, IsProtectedLeave) + 1;
         var region = instructions.Skip(entry).Take(leave - entry).ToArray();

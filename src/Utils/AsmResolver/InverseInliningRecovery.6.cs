@@ -10,12 +10,6 @@ namespace Cpp2IL.Core.Utils.AsmResolver;
 
 internal static partial class InverseInliningRecovery
 {
-    private sealed class ScalarGenericAlias(MethodDefinition method, CilInstruction call, int offset)
-    {
-        internal readonly MethodDefinition Method = method;
-        internal readonly CilInstruction Call = call;
-        internal readonly int CallOffset = offset;
-    }
     private sealed partial class BodyVersion
     {
         internal readonly CilInstruction[] Rows;
@@ -33,6 +27,7 @@ internal static partial class InverseInliningRecovery
         {
             _definitions = definitions;
             _statistics = statistics;
+            Method = body.Owner;
             Rows = body.Instructions.ToArray();
             LogicalRows = [.. Rows.Where(r => r.OpCode.Code is not CilCode.Nop)];
             _locals = body.LocalVariables.ToArray();
@@ -58,7 +53,7 @@ internal static partial class InverseInliningRecovery
         {
             if (_privateFieldAction is { } result) return result;
             if (_statistics is not null) _statistics.PrivateFieldActionChecks++;
-            return (_privateFieldAction = PrivateFieldAction(method, _definitions)).Value;
+            return (_privateFieldAction = InverseInliningRecovery.PrivateFieldAction(method, _definitions)).Value;
         }
     }
     internal sealed class RunStatistics

@@ -29,6 +29,7 @@ internal static partial class InverseInliningRecovery
 		internal readonly bool Guard;
 		internal readonly int? SecondaryOffset;
 		internal readonly string SecondaryKey;
+		internal string Key => InverseInliningRecovery.Key(Version.LogicalRows[At]);
 
 		internal Candidate(MethodDefinition method, BodyVersion version, int at, int sequence, bool guard, int throwing, int count)
 		{

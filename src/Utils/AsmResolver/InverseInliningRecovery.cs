@@ -42,6 +42,7 @@ internal static partial class InverseInliningRecovery
             var currentVersions = new Dictionary<MethodDefinition, BodyVersion>();
             var anchors = new Dictionary<string, CandidateIndex>();
             var candidateSequence = 0;
+            bool recover(CilMethodBody body, CilInstruction[] rows, int start, MethodDefinition callee, BodyVersion version){if (statistics is not null) statistics.MatchAttempts++; return TryRecoverCore(body, callee, start, runtime, origins, true, statistics, version, false, version.LogicalRows, rows);}
             void refresh(MethodDefinition method){currentVersions[method] = new(method.CilMethodBody!, definitions, statistics); foreach (var c in Candidates(currentVersions[method], candidateSequence++)) { if (!anchors.TryGetValue(c.Key, out var bucket)) { bucket = new(); anchors.Add(c.Key, bucket); } bucket.Add(c); }}
             foreach (var method in bodyMethods)
                 refresh(method);

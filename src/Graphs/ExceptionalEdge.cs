@@ -1,0 +1,25 @@
+/*
+ * One protected range of a method and its handler, read from the binary's exception data. The
+ * range [ProtectedStart, ProtectedEnd) and HandlerStart are native addresses, compared against
+ * Instruction.Address. Cleanup marks a finally/fault handler (emitted as finally), otherwise the
+ * handler catches. SynchronousCppExceptions records that the range only expects exceptions thrown
+ * by calls.
+ */
+namespace Cpp2IL.Core.Graphs;
+
+public class ExceptionalEdge(ulong protectedStart, ulong protectedEnd, ulong handlerStart, bool cleanup, bool synchronousCppExceptions = false)
+{
+    public ulong ProtectedStart = protectedStart;
+    public ulong ProtectedEnd = protectedEnd;
+    public ulong HandlerStart = handlerStart;
+    public bool Cleanup = cleanup;
+    public bool SynchronousCppExceptions = synchronousCppExceptions;
+
+    /// <summary>
+    /// Whether a native address lies in the protected range. Address 0 (synthetic rows) never does.
+    /// </summary>
+    public bool Covers(ulong address) => address != 0 && address >= ProtectedStart && address < ProtectedEnd;
+
+    public override string ToString()
+        => $"[{ProtectedStart:X}, {ProtectedEnd:X}) -> {HandlerStart:X}{(Cleanup ? " cleanup" : "")}";
+}

@@ -1,0 +1,468 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Cpp2IL.Core.Analysis;
+using Cpp2IL.Core.Graphs;
+using Cpp2IL.Core.InstructionSets;
+using Cpp2IL.Core.ISIL;
+using Cpp2IL.Core.Utils;
+using LibCpp2IL.PE;
+
+namespace Cpp2IL.Core.Model.Contexts;
+
+/// <summary>
+/// The per-method pipeline: <see cref="Analyze"/> lifts the native body to ISIL, builds its control-flow graph and
+/// runs the analysis passes, leaving the graph <c>IlGenerator.GenerateIl</c> reads; <see cref="ResetAnalysis"/> and
+/// <see cref="ReleaseAnalysisData"/> undo it.
+/// </summary>
+/// <remarks>
+/// Stages, in the order their producers and consumers fix:
+/// A lift (ISIL rows, entry operands) · B graph (exception edges, frame slots, dominators) · C passes that read raw
+/// registers · D SSA and named locals, with the surveys of the fresh graph · E typing · F calls, dispatch, runtime
+/// structures and objects · G frame and value-type memory (the retain → simplify → apply → dispose protocols and the
+/// frame-fill sparing) · H simplify, leave SSA, clean up and validate.
+/// </remarks>
+public partial class MethodAnalysisContext
+{
+    /// <summary>
+    /// Analyses the method: afterwards <see cref="ControlFlowGraph"/> holds its recovered ISIL out of SSA form, with
+    /// <see cref="Locals"/> and <see cref="ParameterLocals"/> named and typed. Runs again from scratch after
+    /// <see cref="ResetAnalysis"/>.
+    /// </summary>
+    public void Analyze()
+    {
+        ClearAnalysisState();
+        using (FillStageProfile.Begin("lift"))
+            Lift();
+        using (FillStageProfile.Begin("graph"))
+            BuildGraph();
+        Stage("post-graph");
+        if (ConvertedIsil!.Count == 0)
+            return;
+
+        using (FillStageProfile.Begin("raw-registers"))
+            RunRawRegisterPasses();
+        Stage("post-raw");
+        using (FillStageProfile.Begin("locals"))
+            BuildLocals();
+        Stage("post-locals");
+        using (FillStageProfile.Begin("typing"))
+            RunTyping();
+        Stage("post-typing");
+        using (FillStageProfile.Begin("calls"))
+            RunCallAndObjectRecovery();
+        Stage("post-calls");
+        using (FillStageProfile.Begin("frame"))
+            RunFrameRecovery();
+        Stage("post-frame");
+        using (FillStageProfile.Begin("finish"))
+            Finish();
+        Stage("post-finish");
+
+        NativeAliasReplay.ValidateFinal(this);
+        foreach (var warning in AnalysisWarnings.ToList())
+            ValueLossCensus.AnalysisWarning(this, warning);
+    }
+
+    /// <summary>Puts the method back to its state before <see cref="Analyze"/>, ready to be analysed again.</summary>
+    public void ResetAnalysis()
+    {
+        NativeAggregateLanePairRecovery.Take(this);
+        ClearAnalysisState();
+    }
+
+    /// <summary>Drops what <see cref="Analyze"/> built (ISIL, graph, locals, surveys) once it is no longer read.</summary>
+    public void ReleaseAnalysisData()
+    {
+        NativeAggregateLanePairRecovery.Take(this);
+        ClearAnalysisState();
+    }
+
+    private ISILControlFlowGraph Graph => ControlFlowGraph!;
+
+    private int PointerSize => AppContext.Binary.PointerSizeBytes;
+
+    private void Stage(string stage)
+    {
+        PipelineInvariants.Check(this, stage);
+        NativeAliasReplay.Trace(this, stage);
+        AsyncRegionCensus.Record(this, stage);
+        if (DuplicatedStoreCensus.Enabled && ControlFlowGraph is { } graph)
+            DuplicatedStoreCensus.Record(graph, this, stage);
+    }
+
+    #region A: lift
+
+    private void Lift()
+    {
+        var instructionSet = AppContext.InstructionSet;
+        ConvertedIsil = instructionSet.GetIsilFromMethod(this);
+        ParameterOperands = instructionSet.GetParameterOperandsFromMethod(this).ToList();
+        HasNativeAtomicAdds = ConvertedIsil.Any(row => row.Operands.Any(operand => operand is NativeAtomicAddRecovery.Call));
+        if (UnderlyingPointer != 0 && instructionSet is X86InstructionSet)
+            UsedFrameAddressLowering = NativeFrameAddressLowering.Enabled(this, X86Utils.Iterate(this).ToList());
+    }
+
+    #endregion
+
+    #region B: graph
+
+    private void BuildGraph()
+    {
+        ControlFlowGraph = new ISILControlFlowGraph(ConvertedIsil!, SuppressExceptionalEdges ? [] : ExceptionalEdges());
+        CallTargetProbe.Record(this);
+        StackAnalyzer.Analyze(this);
+        DominatorInfo = new DominatorInfo(Graph);
+        if (NativeAffineStackRecovery.Run(this))
+            DominatorInfo = new DominatorInfo(Graph);
+    }
+
+    /// <summary>
+    /// The method's protected ranges from the binary's exception data, each with the lifted row its handler starts at:
+    /// the catch funclet when it lies in the body, otherwise the continuation the funclet returns to. A catch-all
+    /// region (no caught type) is a cleanup.
+    /// </summary>
+    private List<ExceptionalEdge> ExceptionalEdges()
+    {
+        var edges = new List<ExceptionalEdge>();
+        if (AppContext.Binary is not PE pe || UnderlyingPointer == 0 || ConvertedIsil is not { Count: > 0 } rows)
+            return edges;
+        var lifted = rows.Select(row => row.Address).Where(address => address != 0).ToHashSet();
+        foreach (var region in pe.ExceptionRegions.GetRegionsInRange(UnderlyingPointer, UnderlyingPointer + (ulong)RawBytes.Length))
+        {
+            var handler = lifted.Contains(region.Handler) ? region.Handler : region.Continuation;
+            if (!lifted.Contains(handler))
+                continue;
+            edges.Add(new ExceptionalEdge(region.ProtectedStart, region.ProtectedEnd, handler, region.TypeName is null));
+        }
+
+        return edges;
+    }
+
+    #endregion
+
+    #region C: passes over raw registers
+
+    private void RunRawRegisterPasses()
+    {
+        NoReturnCallRecovery.Run(this);
+        InterfaceDispatchRecovery.MarkCandidates(this);
+        InterfaceDispatchRecovery.CaptureStackArguments(this);
+        EarlyInterfaceIntegerArityRecovery.Run(this);
+        EarlyInterfaceScalarReturnRecovery.Run(this);
+        InterfaceScanCensus.Record(this);
+    }
+
+    #endregion
+
+    #region D: SSA and locals
+
+    private void BuildLocals()
+    {
+        SsaForm.Build(Graph);
+        DominatorInfo = new DominatorInfo(Graph);
+        LiftSurvivalCensus.RecordSurvival(this);
+        RodataConstantCensus.RecordSurvival(this);
+
+        LocalVariables.CreateAll(this);
+        AutoPropertyRecovery.Run(this);
+
+        InitialMemorySsa = MemoryValueModel.CaptureInitial(this, AppContext.ValueModel);
+        ZeroFilledFrame = FrameZeroFillSurvey.Survey(this);
+        ProbeEntryVersionReads = EntryVersionReadProbe.Classify(this);
+        FrameReturnCopyRecovery.SurveyNativeWrites(this);
+        FrameSlotAnchorCensus.Record(this);
+    }
+
+    #endregion
+
+    #region E: typing
+
+    private void RunTyping()
+    {
+        NativeReferenceSliceRecovery.Run(this);
+        LocalVariables.ResolveTypesAndFields(this);
+        LookupConsumerCensus.Record(this);
+        LocalVariables.RetypePlaceholderLocals(this);
+        LocalVariables.NarrowSlotsToProducedTypes(this);
+        LocalVariables.PropagateMethodInfoDerivedPointerTypes(this);
+        FrameSlotAddressTyping.Run(this);
+        NarrowCounterRecovery.Run(this);
+        NativeIcallReceiverBounds.Release(this);
+    }
+
+    #endregion
+
+    #region F: calls, dispatch, runtime structures, objects
+
+    private void RunCallAndObjectRecovery()
+    {
+        var graph = Graph;
+
+        // The alias replay surveys the typed graph (in its replay run it captures the frames it certified) and
+        // completes before the struct operations read its certificates.
+        var aliasProof = NativeAliasReplay.Survey(this);
+
+        // Runtime checks and control-flow cleanup on the typed SSA graph.
+        ImplicitRuntimeCheckRecovery.Run(this);
+        NullCheckRemover.Run(this);
+        ConstantBranchFolder.Run(this);
+        RuntimeInitializationRecovery.Run(this);
+        EqualityBranchInverter.Run(this);
+        RelationalConstantCanonicalisation.Run(this);
+        SignBitComparisonRecovery.Run(this);
+        FloatSignMaskRecovery.Run(this);
+        NullGuardedStoreFolding.Run(graph);
+        EquivalentPhiRecovery.Run(graph);
+        BooleanRegisterRecovery.Run(this);
+        BooleanRegisterRecovery.NormalizeProvenBooleanPhiInputs(graph, AppContext.SystemTypes.SystemBooleanType);
+
+        // Runtime metadata and generics.
+        RuntimeClassMetadataFolding.Run(this);
+        FieldAddressHelperRecovery.Run(this);
+        if (DeclaringType is { } declaringType)
+            StaticFieldAddressRecovery.Run(graph, declaringType, _ => null);
+        GenericContextMethodRecovery.Run(this);
+        GenericContextMethodRecovery.RunClassEntries(this);
+        RgctxEntryCensus.Record(this);
+        GenericInitializerClassAliases.Run(this);
+        OwnGenericStaticInitializerRecovery.Run(this);
+        OwnGenericStaticReferenceAccessRecovery.Run(this);
+        NamedMethodClassOrigins.Record(graph, DeclaringType);
+
+        // Calls: the float-argument survey first, then dispatch; the interface markers of stage C are consumed here.
+        GuardedReferenceFieldRecovery.PreserveDispatchFieldReceivers(this);
+        FloatArgumentSurvey = VirtualDispatchRecovery.SurveyFloatArguments(graph, FloatingCallArgumentSurvey.ProducerProof(this));
+        InterfaceDispatchRecovery.Run(this);
+        GenericStaticPropertyRecovery.Run(this);
+        VirtualDispatchRecovery.Run(this);
+        GenericVirtualDispatchRecovery.Run(this);
+        DelegateInvokeRecovery.Run(this);
+        SharedValueCallRecovery.Run(this);
+        NativeSharedAggregateCallProof.ValidateReceivers(this);
+        NativeSharedAggregateCallProof.Run(this);
+        NativeHelperArityRecovery.Run(this);
+        NativeReferenceIdentityRecovery.Run(this);
+        NativeStackScalarArguments.Survey(this);
+        VirtualDispatchRecovery.ReleaseStackArguments(graph);
+        TailCallTermination.JoinUndefinedReturn(graph, this);
+        TailCallTermination.JoinResolvedFloatingTailReturns(graph, this);
+        CompareExchangeRecovery.Run(this);
+        NativeArrayReceiverContracts.RestoreForRecoveredCalls(this);
+        EarlyValueReceiverArity.Run(this);
+
+        // Objects and types.
+        ObjectConstructionRecovery.Run(this);
+        NativeConstructorFactoryRecovery.TryRecover(this);
+        ObjectConstructionRecovery.Run(this, recoverBareAllocations: true);
+        TypeHierarchyCheckRecovery.Run(this);
+        UnboxTypeRecovery.Run(this);
+        RuntimeReflectionTypeRecovery.Run(this);
+        RuntimeExceptionArgumentRecovery.Run(this);
+        DeclaredMemberBaseTypes.Run(this, graph.Instructions);
+
+        // Inline expansions refolded on the ISIL graph.
+        InlinedAppendRefolding.Run(this);
+        InlinedResetRefolding.Run(this);
+        WriteBarrierRecovery.RemoveUnobservableHelperCalls(this);
+
+        // Async and iterator helpers.
+        AsyncKickoffSeedRecovery.Run(this);
+        AsyncReceiverFieldIdentity.Run(this);
+        AsyncReceiverFieldAddresses.Run(this);
+        AsyncProtectedReadTiming.Run(this);
+
+        // Field addresses and guarded receivers.
+        BooleanFieldAddressRecovery.Run(this);
+        BooleanFieldAddressRecovery.RunCaptured(this);
+        ConditionalFieldAddressRecovery.Run(this);
+        FiniteFieldAddressRecovery.Run(this);
+        GuardedReferenceFieldRecovery.ProtectCheckedInputTypes(graph);
+        GuardedReferenceFieldRecovery.Run(this);
+        GuardedReferenceFieldRecovery.PreserveCheckedReceivers(graph);
+        GuardedReferenceFieldRecovery.FoldNullTypeTestGuards(graph);
+        GuardedReferenceFieldRecovery.FoldCheckedViews(graph, Locals);
+
+        // All producers of "$recovered-dispatch" and "$object-construction" have run: trim the native call operands.
+        ManagedCallOperandRecovery.Run(graph);
+
+        NativeAliasReplay.Complete(this, aliasProof);
+    }
+
+    #endregion
+
+    #region G: frame and value-type memory
+
+    private void RunFrameRecovery()
+    {
+        var graph = Graph;
+
+        // Native-memory proofs that are only valid on the graph as it is now.
+        var unchangedMemory = HandlerNativeMemoryProof.ForUnchangedGraph(graph, KnownHelpers());
+
+        // Protocol 1: retain the rows each recovery needs as roots before simplification and liveness run.
+        using var frameHomes = FrameHomeReadRecovery.Prepare(this);
+        using var composedArguments = MemoryComposedArgumentRecovery.Prepare(this);
+        using var scalarMemory = MemoryScalarRecovery.Prepare(this);
+        using var nullableUnboxes = NullableUnboxRecovery.Retain(this);
+        using var sharedReferences = SharedReferenceCallRecovery.Capture(this);
+        using var handlerFrames = HandlerMutableFrameRecovery.Survey(this);
+        handlerFrames.RecordNativeMethodInfoProof(this);
+        handlerFrames.RecordNativeMemoryProof(unchangedMemory);
+        using var handlerPointers = HandlerFramePointerEpochRecovery.RetainCandidates(graph, FrameAccessWidths, PointerSize);
+        using var argumentFills = StraightLineArgumentFillRecovery.Retain(this);
+        NativeFieldGetterRecovery.RunDirectReferences(this);
+        NativeSelfReturnConsumerRecovery.Survey(this);
+        NativeParameterCopyArgumentRecovery.Survey(this);
+        NativeNamedAggregateConsumerRecovery.Prepare(this);
+        var methodInfoProof = NativeReferenceMethodInfoProof.Create(this);
+        var stackBoxes = StackBoxRecovery.Survey(this);
+
+        // Protocol 3: the frame fills, spared from liveness until a recovery claims them.
+        var fills = ValueTypeStackBufferRecovery.SurveyFrameFills(this, out var composed);
+        var tiled = TiledSlotSurvey.Survey(this);
+        EarlyCapturedReturnRecovery.Run(this, fills);
+        var frameRoots = new List<Instruction>();
+        NativeAggregateLanePairRecovery.RunBeforeSparing(this, NativeAggregateLanePairRecovery.Take(this), frameRoots);
+        var spared = new List<Instruction>();
+        var keptForSpared = new List<Instruction>();
+        var frameStores = fills.SelectMany(fill => fill.Stores).Concat(ValueTypeStackBufferRecovery.SplitLaneStores(fills)).Distinct().ToList();
+        DeadCodeEliminator.RunSparingFrameStores(this, frameStores, spared, keptForSpared);
+        NativePhysicalReturnCopyRecovery.Survey(this, spared);
+        NativePhysicalReturnCopyRecovery.Run(this);
+        var claimed = ClaimedReturnCopyStores;
+        ValueTypeStackBufferRecovery.Run(this, fills, tiled, composed, claimed);
+        ValueTypeStackBufferRecovery.RunLateArgumentFills(this, fills, claimed);
+        ValueTypeStackBufferRecovery.RunLateComposedFills(this, composed, claimed);
+        ValueTypeStackBufferRecovery.ClaimMemoryFills(this, composed, claimed);
+        NativeIcallInputArguments.TypeSingleComponents(this, composed);
+        DeadCodeEliminator.RemoveUnclaimed(graph, spared, claimed, keptForSpared, frameRoots);
+
+        // Return buffers and copies through the frame.
+        var frameWrites = HiddenReturnBufferRecovery.CaptureFrameWrites(this);
+        HiddenReturnBufferRecovery.Run(this);
+        HiddenReturnBufferRecovery.RecordDeletedFrameWrites(this, frameWrites);
+        CallFrameOutputRecovery.Run(this);
+        IndexedFrameCopyRecovery.Run(this);
+        HeapReturnCopyRecovery.Run(this);
+        NominalFrameReadRecovery.Run(this);
+
+        // Frame aliasing and copies of whole values.
+        EscapedFrameSlotAliasing.Run(this);
+        if (Environment.GetEnvironmentVariable("CPP2IL_ESCSTORE") == "1")
+            EscapedFrameSlotAliasing.RunStores(this);
+        FrameRegionMemberAliasing.Run(this);
+        var expansions = WideFieldCopyExpansion.Run(this);
+        WideFieldCopyExpansion.NameWholeValues(this);
+        WholeValueCopySurvey.Run(this);
+        ChunkedValueCopyFolding.Run(this);
+        PackedConstantStoreExpansion.Run(this);
+        PackedFieldSliceRecovery.Run(this, graph.Instructions);
+        NativePackedFrameSliceRecovery.Run(this, graph.Instructions);
+        NativeByteFieldTestRecovery.Run(this, graph.Instructions);
+        StaticAggregateCopyRecovery.Recover(this, graph.Instructions);
+        SingleBooleanArgumentRecovery.Run(graph.Instructions, PointerSize);
+        SingleReferenceComparisonRecovery.Run(graph.Instructions, PointerSize);
+        WideFieldCopyExpansion.RevertUnfolded(expansions);
+        WideFieldCopyExpansion.RemoveSelfCopies(this);
+
+        // Native getters, setters, returned slices and zero values.
+        NativeFieldGetterRecovery.Run(this);
+        NativeFieldSetterPairRecovery.Run(this);
+        NativeFamilyReferenceReadRecovery.Run(this);
+        NativeReturnedFrameGetterRecovery.Run(this);
+        NativeClosedReturnArgumentCopyRecovery.Run(this);
+        NativeScalarZeroArgumentRecovery.Run(this);
+        NativeScalarZeroCopyRecovery.Run(this);
+        NativeZeroEdgeValueRecovery.Run(this);
+        NativeFloatingZeroTailRecovery.Run(this);
+        NativePairedArgumentSnapshotRecovery.Run(this);
+        ScalarReceiverFillRecovery.Run(this);
+
+        // Aggregate lanes.
+        NativeAggregateLaneRecovery.Run(this);
+        NativeAggregateLaneZeroRecovery.Run(this);
+        NativeAggregateLaneBitcastRecovery.Run(this);
+        NativeAggregateLaneConstantRecovery.Run(this);
+        NativeAggregateLaneConstantPairRecovery.Run(this);
+        NativeAggregateLaneConstructionRecovery.Run(this);
+        NativeAggregateLaneParameterPairRecovery.Run(this);
+        NativeAggregateLaneReturnedSliceRecovery.Run(this);
+        NativeAggregateFactoryCaptureRecovery.Run(this);
+
+        // The value model (its stages decide what runs).
+        AggregateValueModel.Run(this, AppContext.ValueModel);
+        AggregateReferenceTransport.Run(this);
+        AggregateReferencePayloadViews.Run(this);
+        AggregateScalarArithmeticViews.Run(this);
+
+        // Exception handlers (need the exceptional entries and phis).
+        HandlerCapturedFrameRecovery.Run(this);
+        HandlerFramePointerEpochRecovery.Run(graph, FrameAccessWidths, PointerSize, provenNonClobber: unchangedMemory, retention: handlerPointers);
+
+        // One simplification and liveness round while the retained rows are roots, then the retained recoveries apply.
+        Simplifier.Simplify(this);
+        DeadCodeEliminator.Run(this);
+        frameHomes?.Apply();
+        scalarMemory?.Apply(this);
+        NullableUnboxRecovery.Run(this, nullableUnboxes);
+        sharedReferences.Apply(this);
+        handlerFrames.Apply(this, stackBoxes, KnownHelpers());
+        StackBoxRecovery.Run(this, stackBoxes);
+        NativeParameterCopyArgumentRecovery.Run(this);
+        NativeNamedAggregateConsumerRecovery.Run(this);
+        BoxedRootComparisonRecovery.Run(this);
+
+        DroppedParameterCensus.Record(this, fills, [], []);
+        FrameRootCensus.Record(this);
+    }
+
+    /// <summary>The runtime helpers the binary exports, by name (the key-function addresses that were found).</summary>
+    private IReadOnlyDictionary<string, ulong> KnownHelpers()
+    {
+        var functions = AppContext.GetOrCreateKeyFunctionAddresses();
+        return functions.GetType().GetProperties()
+            .Where(property => property.PropertyType == typeof(ulong))
+            .Select(property => (property.Name, Address: (ulong)property.GetValue(functions)!))
+            .Where(helper => helper.Address != 0)
+            .ToDictionary(helper => helper.Name, helper => helper.Address);
+    }
+
+    #endregion
+
+    #region H: simplify, leave SSA, clean up
+
+    private void Finish()
+    {
+        var graph = Graph;
+
+        Simplifier.Simplify(this);
+        StructOperationRecovery.Run(this);
+        BoxedValueRecovery.PinBoxedValues(this);
+        DeadCodeEliminator.Run(this);
+        BoxedValueRecovery.RunUntypedSlots(this);
+
+        NativeAtomicAddRecovery.RunLate(this);
+        NativeFieldGetterRecovery.RunLateDirectReferences(this);
+        NativeReferenceMethodInfoProof.ApplyFinal(this);
+        NativeZeroExtendedShiftRecovery.Run(this);
+        IteratorDispatchValueSpecialization.Run(this);
+        UnproducedCopyElimination.Run(this);
+        LocalAddressReadFolding.Run(graph, PointerSize);
+        ArrayMemoryOperandRecovery.Run(graph);
+        ArrayPointerRecovery.Run(this);
+        ArrayPointerRecovery.NormalizeElementIndices(this);
+
+        // GenerateIl reads no phi.
+        SsaForm.Leave(graph, Locals);
+        DominatorInfo = new DominatorInfo(graph);
+
+        ConditionalCopyPlacement.Run(graph, ParameterLocals);
+        TailDuplication.Run(this);
+        DominatorInfo = new DominatorInfo(graph);
+        LocalVariables.RemoveUnused(this);
+        ScaffoldReadCensus.Record(this);
+    }
+
+    #endregion
+}
