@@ -17,7 +17,7 @@ namespace Cpp2IL.Core.Analysis
             var definitions = BuildUniqueDefinitionMap(all);
             var blocks = graph.Blocks.SelectMany(block => block.Instructions.Select(instruction => (instruction, block))).ToDictionary(row => row.instruction, row => row.block);
             var dominators = DominatorInfo.ForDominanceQueries(graph); var observable = all.Where(IsObservable).SelectMany(Operands).ToHashSet();
-            bool changed; var copies = all.Where(instruction => instruction.OpCode is OpCode.Phi or OpCode.Select or OpCode.Conditional or OpCode.Move).ToArray(); do { changed = false; foreach (var instruction in copies) if (observable.Contains((LocalVariable)instruction.Destination)) foreach (var value in Operands(instruction)) changed |= observable.Add(value); } while (changed);
+            bool changed; var copies = all.Where(instruction => instruction.OpCode is OpCode.Phi or OpCode.Select or OpCode.Conditional or OpCode.Move && instruction.Destination is LocalVariable).ToArray(); do { changed = false; foreach (var instruction in copies) if (observable.Contains((LocalVariable)instruction.Destination)) foreach (var value in Operands(instruction)) changed |= observable.Add(value); } while (changed);
             var deadPhis = copies.Where(instruction => instruction.OpCode is OpCode.Phi or OpCode.Move && (observable.Contains((LocalVariable)instruction.Destination) ? Operands(instruction) : new[] { (LocalVariable)instruction.Destination }).All(local => !observable.Contains(local))).ToHashSet();
             var recovered = 0;
             foreach (var block in graph.Blocks)
