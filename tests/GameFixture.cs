@@ -1,31 +1,41 @@
 using System.Reflection;
+using Cpp2IL.Core;
+using Cpp2IL.Core.Model.Contexts;
 using PlayerBuild;
 using static Iced.Intel.AssemblerRegisters;
 
 namespace Security.Tests;
 
-/// <summary>A two-method game written by the game-build stand-in into a fresh temporary folder.</summary>
+/// <summary>
+/// A game written by the game-build stand-in into a fresh temporary folder: type Game.Calc with field `count`,
+/// methods `Add` and `Zero`, and whatever <c>more</c> adds to Game.Calc.
+/// </summary>
 internal sealed class TwoMethodGame : IDisposable
 {
-    public TwoMethodGame()
+    public TwoMethodGame(Action<GameType, CorlibTypes>? more = null)
     {
         Folder = Path.Combine(Path.GetTempPath(), "security-tests-" + Guid.NewGuid().ToString("N"));
         var game = new GameBuilder();
-        var calc = game.AddAssembly("Assembly-CSharp").AddType("Game", "Calc", TypeAttributes.Public, game.Corlib.Object);
-        calc.AddField("count", game.Corlib.Int32, FieldAttributes.Public);
-        calc.AddMethod("Add", MethodAttributes.Public, game.Corlib.Int32,
+        Calc = game.AddAssembly("Assembly-CSharp").AddType("Game", "Calc", TypeAttributes.Public, game.Corlib.Object);
+        Calc.AddField("count", game.Corlib.Int32, FieldAttributes.Public);
+        Calc.AddMethod("Add", MethodAttributes.Public, game.Corlib.Int32,
             [("a", game.Corlib.Int32), ("b", game.Corlib.Int32)],
             a => { a.lea(eax, __[rdx + r8]); a.ret(); });
-        calc.AddMethod("Zero", MethodAttributes.Public | MethodAttributes.Static, game.Corlib.Int32, [],
+        Calc.AddMethod("Zero", MethodAttributes.Public | MethodAttributes.Static, game.Corlib.Int32, [],
             a => { a.xor(eax, eax); a.ret(); });
+        more?.Invoke(Calc, game.Corlib);
         (BinaryPath, MetadataPath) = game.Write(Folder);
         OutputFolder = Path.Combine(Folder, "out");
     }
 
+    public GameType Calc { get; }
     public string Folder { get; }
     public string BinaryPath { get; }
     public string MetadataPath { get; }
     public string OutputFolder { get; }
+
+    /// <summary>The game's model, as the start builds it.</summary>
+    public ApplicationAnalysisContext Load() => Cpp2IlApi.InitializeLibCpp2Il(BinaryPath, MetadataPath);
 
     public void Dispose()
     {
