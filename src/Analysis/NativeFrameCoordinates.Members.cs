@@ -144,6 +144,9 @@ internal sealed partial class NativeFrameCoordinates
                 var value = source.Value + (long)n.MemoryDisplacement64;
                 after = n.Op0Register == Register.RBP ? state with { Rbp = value } : state with { Rsp = value };
                 return true;
+            case Code.Retnq or Code.Retnq_imm16:
+                after = state with { Rsp = state.Rsp + 8 };
+                return true;
             case Code.Leaveq when state.Rbp is { } savedFrame:
                 after = new State(savedFrame + 8, null);
                 return true;
