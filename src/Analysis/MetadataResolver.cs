@@ -468,6 +468,10 @@ public static class MetadataResolver
 
                 switch (instruction.Operands[i])
                 {
+                    case MemoryOperand memory when TryResolveStatic(method, memory, instructions) is { } staticField:
+                        instruction.Operands[i] = staticField;
+                        changed = true;
+                        break;
                     case MemoryOperand memory when TryResolve(method, memory, instructions) is { } reference:
                         instruction.Operands[i] = reference;
                         changed = true;
@@ -481,6 +485,29 @@ public static class MetadataResolver
         }
 
         return changed;
+    }
+
+    /// <summary>
+    /// A read or write of a static field: <c>[statics+off]</c> where <c>statics</c> is a local defined once as
+    /// <c>klass->static_fields</c> of a class literal (or a local holding one).
+    /// </summary>
+    private static FieldAnalysisContext? TryResolveStatic(MethodAnalysisContext method, MemoryOperand memory, List<Instruction> instructions)
+    {
+        if (memory is not { Base: LocalVariable statics, Index: null, Scale: 0, Addend: >= 0 })
+            return null;
+        var definitions = instructions.Where(row => ReferenceEquals(row.Destination, statics)).Take(2).ToList();
+        if (definitions is not [{ OpCode: OpCode.Move, NumericConversion: null, WidthExtension: null, Operands: [_, MemoryOperand { Index: null, Scale: 0 } pointer] }]
+            || pointer.ValueSize != method.AppContext.Binary.PointerSizeBytes || pointer.Addend is < 0 or > uint.MaxValue
+            || !Il2CppClassUsefulOffsets.IsStaticFieldsPtr((uint)pointer.Addend, method.AppContext.MetadataVersion, method.AppContext.Binary.is32Bit))
+            return null;
+        var owner = pointer.Base switch
+        {
+            LocalVariable { Type: RuntimeClassTypeAnalysisContext runtimeClass } => runtimeClass.RepresentedType,
+            TypeAnalysisContext type => type,
+            _ => null,
+        };
+        var field = FindStaticFieldAtOffset(owner, memory.Addend);
+        return AccessFitsField(field, memory.ValueSize, method) ? field : null;
     }
 
     private static FieldReference? TryResolve(MethodAnalysisContext method, MemoryOperand memory, List<Instruction> instructions, bool addressOnly = false)

@@ -706,12 +706,29 @@ internal sealed class X86Lifter
         return names.FirstOrDefault(HelperSignatures.ContainsKey) ?? names.FirstOrDefault();
     }
 
+    /// <summary>
+    /// A pointer-sized rip-relative load of a metadata-usage slot into a register: the class or type the slot
+    /// holds (TypeInfo / Type usages) or its string literal; null otherwise (method slots stay memory operands).
+    /// </summary>
+    private object? MetadataUsageLiteral()
+    {
+        if (!_native.IsIPRelativeMemoryOperand || !IsRegister(0) || _native.MemorySize.GetSize() != 8)
+            return null;
+        var slot = _native.IPRelativeMemoryAddress;
+        return _context.AppContext.LibCpp2IlContext.GetAnyGlobalByAddress(slot) switch
+        {
+            { IsValid: true, Type: LibCpp2IL.MetadataUsageType.StringLiteral } usage => usage.AsLiteral(),
+            { IsValid: true, Type: LibCpp2IL.MetadataUsageType.TypeInfo or LibCpp2IL.MetadataUsageType.Type } => MetadataResolver.ResolveTypeMetadataSlot(_context, slot),
+            _ => null,
+        };
+    }
+
     private bool LiftDataMovement()
     {
         switch (_native.Mnemonic)
         {
             case Mnemonic.Mov:
-                Emit(OpCode.Move, Operand(0), Operand(1));
+                Emit(OpCode.Move, Operand(0), MetadataUsageLiteral() ?? Operand(1));
                 return true;
             case Mnemonic.Movzx or Mnemonic.Movsx or Mnemonic.Movsxd:
             {

@@ -1,5 +1,6 @@
 // Stand-in for the engine's IL2CPP player build: writes GameAssembly.dll, a PE32+ for AMD64 built with
-// AsmResolver.PE: .text (the runtime exports' bodies and every method's code), .rdata (module names, the
+// AsmResolver.PE: .text (the runtime exports' bodies and every method's code), .data (metadata-usage slots,
+// when the code uses any: GameUsages), .rdata (module names, the
 // Il2CppType table, field offsets, type sizes, method pointers, codegen modules, the code and metadata
 // registrations, UNWIND_INFO and the export directory), .pdata (one RUNTIME_FUNCTION per function) and
 // .reloc (a base relocation for every pointer). The registration tables follow the engine's layout (the
@@ -19,6 +20,7 @@ internal static class BinaryFileWriter
     private const uint FileAlignment = 0x200;
     private const uint CodeSection = 0x60000020;        // code, execute, read
     private const uint ReadOnlyDataSection = 0x40000040; // initialised data, read
+    private const uint WritableDataSection = 0xC0000040; // initialised data, read, write
     private const uint RelocationSection = 0x42000040;  // initialised data, discardable, read
 
     public static void Write(GameLayout layout, string path)
@@ -27,27 +29,35 @@ internal static class BinaryFileWriter
         var text = new SectionBuffer(".text", CodeSection) { Rva = NativeCode.TextRva };
         text.Bytes(code);
         var rdata = new SectionBuffer(".rdata", ReadOnlyDataSection);
+        // Metadata-usage slots (GameUsages), placed right after .text as the code was laid out for.
+        var usages = layout.Game.Usages;
+        var data = new SectionBuffer(".data", WritableDataSection) { Rva = usages.DataRva };
+        var slots = Enumerable.Range(0, usages.Slots.Count).Select(i => data.UInt64(usages.Encoded(layout, i))).ToList();
         var pdata = new SectionBuffer(".pdata", ReadOnlyDataSection);
 
-        WriteRegistrations(layout, text, methodFunctions, rdata);
+        WriteRegistrations(layout, text, methodFunctions, rdata, slots);
         var exportDirectory = WriteExports(text, exportFunctions, rdata);
 
         // Unwind data (MSVC merges .xdata into .rdata) and the function table, sorted by start address.
-        var functions = exportFunctions.Concat(methodFunctions.Select(m => m.Function)).OrderBy(f => f.Offset).ToList();
+        var exceptionData = GameExceptionData.WriteTables(layout, text, rdata);
+        var functions = exportFunctions.Concat(RuntimeThrowHelpers.Functions).Concat(methodFunctions.Select(m => m.Function)).Concat(exceptionData.Functions).OrderBy(f => f.Offset).ToList();
         foreach (var function in functions)
         {
             var unwind = rdata.Align(4);
-            rdata.Bytes(UnwindInfoEncoder.Encode(code.AsSpan(function.Offset, function.Length),
-                GameBuilder.ImageBase + NativeCode.TextRva + (ulong)function.Offset));
+            exceptionData.WriteUnwind(function, UnwindInfoEncoder.Encode(code.AsSpan(function.Offset, function.Length),
+                GameBuilder.ImageBase + NativeCode.TextRva + (ulong)function.Offset), rdata);
             pdata.RelativeAddress(new SectionBuffer.Location(text, function.Offset));
             pdata.RelativeAddress(new SectionBuffer.Location(text, function.Offset + function.Length));
             pdata.RelativeAddress(unwind);
         }
 
         // Lay the sections out one after another, as the PE builder below does.
-        var sections = new List<SectionBuffer> { text, rdata, pdata };
+        var sections = slots.Count > 0 ? new List<SectionBuffer> { text, data, rdata, pdata } : [text, rdata, pdata];
         for (var i = 1; i < sections.Count; i++)
             sections[i].Rva = AlignUp(sections[i - 1].Rva + (uint)sections[i - 1].Length, SectionAlignment);
+        if (slots.Count > 0 && data.Rva != usages.DataRva)
+            throw new InvalidOperationException(".data was placed elsewhere than the code was laid out for");
+        exceptionData.Link();
         var relocations = new List<uint>();
         var contents = sections.Select(s => s.Resolve(relocations)).ToList();
         var relocRva = AlignUp(pdata.Rva + (uint)pdata.Length, SectionAlignment);
@@ -82,6 +92,11 @@ internal static class BinaryFileWriter
         header.SizeOfInitializedData = (uint)pe.Sections.Skip(1).Sum(s => AlignUp(s.GetPhysicalSize(), FileAlignment));
         header.SetDataDirectory(DataDirectoryIndex.ExportDirectory, new DataDirectory(exportDirectory.Start.RelativeAddress, exportDirectory.Size));
         header.SetDataDirectory(DataDirectoryIndex.ExceptionDirectory, new DataDirectory(pdata.Rva, (uint)pdata.Length));
+        if (exceptionData.ImportDirectory is { } imports)
+        {
+            header.SetDataDirectory(DataDirectoryIndex.ImportDirectory, new DataDirectory(imports.RelativeAddress, exceptionData.ImportDirectorySize));
+            header.SetDataDirectory(DataDirectoryIndex.IatDirectory, new DataDirectory(exceptionData.Iat.RelativeAddress, exceptionData.IatSize));
+        }
         header.SetDataDirectory(DataDirectoryIndex.BaseRelocationDirectory, new DataDirectory(relocRva, (uint)relocContents.Length));
         pe.Write(path);
     }
@@ -93,7 +108,7 @@ internal static class BinaryFileWriter
     /// and invoker indices, codegen modules, and the code and metadata registrations.
     /// </summary>
     private static void WriteRegistrations(GameLayout layout, SectionBuffer text,
-        List<(GameMethod Method, NativeCode.Function Function)> methodFunctions, SectionBuffer rdata)
+        List<(GameMethod Method, NativeCode.Function Function)> methodFunctions, SectionBuffer rdata, List<SectionBuffer.Location> slots)
     {
         var code = methodFunctions.ToDictionary(m => m.Method, m => new SectionBuffer.Location(text, m.Function.Offset));
 
@@ -101,6 +116,7 @@ internal static class BinaryFileWriter
 
         rdata.Align(8);
         var types = layout.Types.Select(entry => rdata.Record(new RegistrationLayout.Type { data = entry.Data, bits = entry.Bits })).ToList();
+        GameArrays.LinkElementTypes(layout, rdata, types);
 
         var fieldOffsets = layout.TypeDefinitions.Select(type =>
         {
@@ -154,6 +170,10 @@ internal static class BinaryFileWriter
             modules.Add(module);
         }
 
+        var usagesTable = rdata.Align(8);
+        foreach (var slot in slots)
+            rdata.Pointer(slot);
+
         var codeGenModules = rdata.Here;
         foreach (var module in modules)
             rdata.Pointer(module);
@@ -166,7 +186,10 @@ internal static class BinaryFileWriter
             typesCount = (ulong)types.Count,
             fieldOffsetsCount = (ulong)layout.TypeDefinitions.Count,
             typeDefinitionsSizesCount = (ulong)layout.TypeDefinitions.Count,
+            metadataUsagesCount = (ulong)slots.Count,
         });
+        if (slots.Count > 0)
+            rdata.SetPointer<MetadataRegistration>(metadataRegistration, nameof(MetadataRegistration.metadataUsages), usagesTable);
         rdata.SetPointer<MetadataRegistration>(metadataRegistration, nameof(MetadataRegistration.types), typesTable);
         rdata.SetPointer<MetadataRegistration>(metadataRegistration, nameof(MetadataRegistration.fieldOffsets), fieldOffsetsTable);
         rdata.SetPointer<MetadataRegistration>(metadataRegistration, nameof(MetadataRegistration.typeDefinitionsSizes), sizesTable);

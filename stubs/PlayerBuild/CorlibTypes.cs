@@ -51,6 +51,7 @@ public sealed class CorlibTypes
         String.AddField("m_stringLength", Int32, FieldAttributes.Private);
         String.AddField("m_firstChar", Char, FieldAttributes.Private);
         Array.InstanceSize = 0x20;                         // object header, bounds, max_length
+        RuntimeThrowHelpers.AddExceptionTypes(this);
     }
 
     public GameAssembly Assembly { get; }

@@ -32,6 +32,9 @@ public sealed class GameBuilder
 
     public CorlibTypes Corlib { get; }
 
+    /// <summary>The metadata-usage slots and string literals the code uses (see <see cref="GameUsages"/>).</summary>
+    internal GameUsages.Table Usages { get; } = new();
+
     /// <summary>All assemblies in metadata order, mscorlib first.</summary>
     public IReadOnlyList<GameAssembly> Assemblies => _assemblies;
 

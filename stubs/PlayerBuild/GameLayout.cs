@@ -87,7 +87,9 @@ internal sealed class GameLayout
     /// </summary>
     public int GetTypeIndex(GameType type, ushort attributes)
     {
-        var key = ((ulong)(uint)TypeDefinitionIndex[type],
+        // SZARRAY: the element's entry index here; the binary writer turns it into the entry's address.
+        var data = type.ArrayElementType is { } element ? (ulong)GetTypeIndex(element, 0) : (ulong)(uint)TypeDefinitionIndex[type];
+        var key = (data,
             RegistrationLayout.Type.MakeBits(attributes, type.ElementType, valueType: type.IsValueType));
         if (!_typeIndices.TryGetValue(key, out var index))
         {

@@ -7,7 +7,7 @@ using LibCpp2IL.BinaryStructures;
 
 namespace PlayerBuild;
 
-public sealed class GameType
+public sealed partial class GameType
 {
     private readonly List<GameField> _fields = [];
     private readonly List<GameMethod> _methods = [];
@@ -44,7 +44,8 @@ public sealed class GameType
 
     /// <summary>The Il2CppType kind of this definition's own type: a primitive for the corlib primitives, else VALUETYPE or CLASS.</summary>
     public Il2CppTypeEnum ElementType
-        => IsCorlib && PrimitiveKinds.TryGetValue(Name, out var kind) ? kind
+        => ArrayElementType != null ? Il2CppTypeEnum.IL2CPP_TYPE_SZARRAY
+            : IsCorlib && PrimitiveKinds.TryGetValue(Name, out var kind) ? kind
             : IsValueType ? Il2CppTypeEnum.IL2CPP_TYPE_VALUETYPE : Il2CppTypeEnum.IL2CPP_TYPE_CLASS;
 
     /// <summary>

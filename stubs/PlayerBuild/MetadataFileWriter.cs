@@ -126,8 +126,17 @@ internal static class MetadataFileWriter
 
         (int, int) Records<T>(T[] records) where T : struct => Section(MemoryMarshal.AsBytes(records.AsSpan()));
 
-        (header.stringLiteralOffset, header.stringLiteralSize) = Section([]);
-        (header.stringLiteralDataOffset, header.stringLiteralDataSize) = Section([]);
+        // String literals (StringLiteral usages index this table): lengths in bytes, data not NUL-terminated.
+        var literalData = new MemoryStream();
+        var literals = layout.Game.Usages.Literals.Select(literal =>
+        {
+            var utf8 = Encoding.UTF8.GetBytes(literal);
+            var record = new MetadataLayout.StringLiteral { length = (uint)utf8.Length, dataIndex = (int)literalData.Length };
+            literalData.Write(utf8);
+            return record;
+        }).ToArray();
+        (header.stringLiteralOffset, header.stringLiteralSize) = Records(literals);
+        (header.stringLiteralDataOffset, header.stringLiteralDataSize) = Section(literalData.ToArray());
         (header.stringOffset, header.stringSize) = Section(strings.ToArray());
         (header.eventsOffset, header.eventsSize) = Section([]);
         (header.propertiesOffset, header.propertiesSize) = Section([]);

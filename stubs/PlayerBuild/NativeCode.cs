@@ -58,16 +58,20 @@ internal static class NativeCode
         foreach (var method in layout.Methods)
             method.Address = method.Code != null ? GameBuilder.ImageBase + TextRva : 0;
 
+        var usages = layout.Game.Usages;
+        usages.LayingOut = true;
         for (var pass = 0; ; pass++)
         {
             var text = new MemoryStream();
             var exports = new List<Function>();
-            foreach (var _ in ExportNames)
+            foreach (var name in ExportNames)
             {
-                exports.Add(new Function((int)text.Length, ExportBody.Length));
-                text.Write(ExportBody);
+                var body = RuntimeThrowHelpers.ExportBody(name, GameBuilder.ImageBase + TextRva + (ulong)text.Length) ?? ExportBody;
+                exports.Add(new Function((int)text.Length, body.Length));
+                text.Write(body);
                 Pad(text);
             }
+            RuntimeThrowHelpers.Write(text);
 
             var methods = new List<(GameMethod, Function)>();
             var stable = true;
@@ -82,6 +86,7 @@ internal static class NativeCode
                 method.Code!(assembler);
                 var writer = new StreamCodeWriter(text);
                 assembler.Assemble(writer, address);
+                GameExceptionData.RecordMethod(layout, method, assembler, text, offset);
                 var length = (int)text.Length - offset;
                 if (length == 0)
                     throw new InvalidOperationException($"{method.DeclaringType}.{method.Name}: the code writes no instruction");
@@ -90,8 +95,13 @@ internal static class NativeCode
                 Pad(text);
             }
 
+            GameExceptionData.WriteFunclets(layout, text);
+            stable &= usages.PlaceAfter(TextRva + (uint)text.Length);
             if (stable)
+            {
+                usages.LayingOut = false;
                 return (text.ToArray(), exports, methods);
+            }
             if (pass == 16)
                 throw new InvalidOperationException("method addresses do not settle");
         }

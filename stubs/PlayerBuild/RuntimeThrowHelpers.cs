@@ -1,0 +1,144 @@
+// Stand-in for the engine's IL2CPP player build: the runtime's raise helpers that compiled managed code calls
+// for its implicit checks (a null `this`/array: NullReferenceException; an index not below max_length:
+// IndexOutOfRangeException). As in the engine, they are not exported: each builds its exception from the
+// corlib by name (Exception::FromNameMsg(corlib, "System", "...") -> Class::FromName) and raises it, never
+// returning (`call raise; int3`). The exported il2cpp_class_from_name jumps to the same Class::FromName.
+// They sit in .text right after the exports, at fixed addresses, with the names they load beside them.
+
+using System.Reflection;
+using System.Text;
+using Iced.Intel;
+using static Iced.Intel.AssemblerRegisters;
+
+namespace PlayerBuild;
+
+public static class RuntimeThrowHelpers
+{
+    private const int FunctionAlignment = 16;
+
+    private static readonly Lazy<(byte[] Code, List<NativeCode.Function> Functions, ulong[] Entries)> Region = new(Build);
+
+    /// <summary>Virtual address of the helper raising System.NullReferenceException (e.g. `a.call(...)`).</summary>
+    public static ulong RaiseNullReferenceException => Region.Value.Entries[2];
+
+    /// <summary>Virtual address of the helper raising System.IndexOutOfRangeException.</summary>
+    public static ulong RaiseIndexOutOfRangeException => Region.Value.Entries[3];
+
+    /// <summary>Offset of the region in .text: right after the exports, one 16-byte slot each.</summary>
+    internal static int Offset => NativeCode.ExportNames.Count * FunctionAlignment;
+
+    private static ulong Start => GameBuilder.ImageBase + NativeCode.TextRva + (ulong)Offset;
+
+    private static ulong ClassFromName => Region.Value.Entries[0];
+
+    /// <summary>The functions of the region, offsets from the start of .text (for .pdata).</summary>
+    internal static IReadOnlyList<NativeCode.Function> Functions => Region.Value.Functions;
+
+    /// <summary>The export's body when it is not the plain one: il2cpp_class_from_name jumps to Class::FromName.</summary>
+    internal static byte[]? ExportBody(string name, ulong address)
+    {
+        if (name != "il2cpp_class_from_name")
+            return null;
+        var assembler = new Assembler(64);
+        assembler.jmp(ClassFromName);
+        return Assemble(assembler, address);
+    }
+
+    /// <summary>Writes the region; <paramref name="text"/> must end at <see cref="Offset"/>.</summary>
+    internal static void Write(MemoryStream text)
+    {
+        if (text.Length != Offset)
+            throw new InvalidOperationException("the raise helpers must follow the 16-byte export slots");
+        text.Write(Region.Value.Code);
+    }
+
+    /// <summary>The System exceptions the helpers raise, each with the parameterless constructor the corlib has.</summary>
+    internal static void AddExceptionTypes(CorlibTypes corlib)
+    {
+        const TypeAttributes Class = TypeAttributes.Public | TypeAttributes.BeforeFieldInit;
+        const MethodAttributes Constructor = MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName
+                                             | MethodAttributes.RTSpecialName;
+        var systemException = corlib.Assembly.AddType("System", "SystemException", Class, corlib.Exception);
+        foreach (var name in new[] { "NullReferenceException", "IndexOutOfRangeException" })
+            corlib.Assembly.AddType("System", name, Class | TypeAttributes.Sealed, systemException)
+                .AddMethod(".ctor", Constructor, corlib.Void);
+    }
+
+    private static (byte[], List<NativeCode.Function>, ulong[]) Build()
+    {
+        var region = new MemoryStream();
+        var functions = new List<NativeCode.Function>();
+        var entries = new List<ulong>();
+        ulong Here() => Start + (ulong)region.Length;
+
+        ulong String(string value)
+        {
+            var at = Here();
+            region.Write(Encoding.ASCII.GetBytes(value + "\0"));
+            return at;
+        }
+
+        var system = String("System");
+        var nullReference = String("NullReferenceException");
+        var indexOutOfRange = String("IndexOutOfRangeException");
+        Pad(region);
+
+        void Function(Action<Assembler> code)
+        {
+            var at = Here();
+            var assembler = new Assembler(64);
+            code(assembler);
+            var bytes = Assemble(assembler, at);
+            functions.Add(new NativeCode.Function(Offset + (int)region.Length, bytes.Length));
+            entries.Add(at);
+            region.Write(bytes);
+            Pad(region);
+        }
+
+        // Class::FromName(image, namespace, name): no classes at run time in the stand-in.
+        Function(a => { a.xor(eax, eax); a.ret(); });
+        var classFromName = entries[0];
+        // Exception::FromNameMsg(image, namespace, name): the class, then a new object of it.
+        Function(a =>
+        {
+            a.sub(rsp, 0x28);
+            a.call(classFromName);
+            a.mov(rcx, rax);
+            a.call(GameBuilder.ExportAddress("il2cpp_object_new"));
+            a.add(rsp, 0x28);
+            a.ret();
+        });
+        var fromName = entries[1];
+
+        void Raise(ulong name) => Function(a =>
+        {
+            a.sub(rsp, 0x28);
+            a.call(GameBuilder.ExportAddress("il2cpp_get_corlib"));
+            a.mov(rcx, rax);
+            a.AddInstruction(Instruction.Create(Code.Lea_r64_m, Register.RDX, new MemoryOperand(Register.RIP, (long)system)));
+            a.AddInstruction(Instruction.Create(Code.Lea_r64_m, Register.R8, new MemoryOperand(Register.RIP, (long)name)));
+            a.call(fromName);
+            a.mov(rcx, rax);
+            a.xor(edx, edx);
+            a.call(GameBuilder.ExportAddress("il2cpp_raise_exception"));
+            a.int3();
+        });
+        Raise(nullReference);
+        Raise(indexOutOfRange);
+
+        return (region.ToArray(), functions, entries.ToArray());
+    }
+
+    private static byte[] Assemble(Assembler assembler, ulong address)
+    {
+        var output = new MemoryStream();
+        assembler.Assemble(new StreamCodeWriter(output), address);
+        return output.ToArray();
+    }
+
+    private static void Pad(MemoryStream stream)
+    {
+        while (stream.Length % FunctionAlignment != 0)
+            stream.WriteByte(0xCC);
+    }
+}
