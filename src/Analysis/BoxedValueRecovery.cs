@@ -95,9 +95,10 @@ public static class BoxedValueRecovery
             {
                 var instruction = instructions[i];
 
+                // The lifter names a call to a known helper; an unnamed one keeps its address.
                 if (instruction.OpCode != OpCode.Call
-                    || !instruction.Operands[0].IsNumeric()
-                    || !addresses.Contains(Convert.ToUInt64(instruction.Operands[0])))
+                    || !(instruction.Operands[0] is string helper ? BoxHelpers.Contains(helper)
+                        : instruction.Operands[0].IsNumeric() && addresses.Contains(Convert.ToUInt64(instruction.Operands[0]))))
                     continue;
 
                 if (instruction.Operands.Count != 4)

@@ -317,6 +317,9 @@ public class ISILControlFlowGraph : ControlFlowGraph
                 continue;
 
             var phis = successor.Instructions.Where(row => row.OpCode == OpCode.Phi).ToList();
+            // A handler entry carrying phi inputs keeps its block: an exceptional edge has no end to hold the copies.
+            if (phis.Count > 0 && ExceptionalEntries.Any(entry => entry.Item2 == block))
+                continue;
             var predecessors = block.Predecessors.ToList();
             if (phis.Count > 0 && predecessors.Any(predecessor => successor.Predecessors.Contains(predecessor)
                                                                 && phis.Any(phi => !Equals(PhiInput(phi, successor, predecessor), PhiInput(phi, successor, block)))))

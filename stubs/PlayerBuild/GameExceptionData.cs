@@ -36,7 +36,7 @@ public static class GameExceptionData
 
     internal sealed class Placement
     {
-        public Dictionary<int, (NativeCode.Function Method, List<Placed> Catches)> Methods { get; } = new();
+        public Dictionary<GameMethod, (NativeCode.Function Method, List<Placed> Catches)> Methods { get; } = new();
         public int ThunkOffset { get; set; } = -1;
     }
 
@@ -62,7 +62,7 @@ public static class GameExceptionData
             var (begin, end, continuation) = c.Indices(assembler);
             return new Placed(c, starts[begin], starts[end], starts[continuation], default);
         }).ToList();
-        placement.Methods[offset] = (new NativeCode.Function(offset, length), placed);
+        placement.Methods[method] = (new NativeCode.Function(offset, length), placed);
     }
 
     /// <summary>While .text is laid out, after the methods: the catch funclets and the personality routine's thunk.</summary>
@@ -71,7 +71,7 @@ public static class GameExceptionData
         if (!Placements.TryGetValue(layout, out var placement))
             return;
         var address = (int offset) => GameBuilder.ImageBase + NativeCode.TextRva + (ulong)offset;
-        foreach (var (offset, (method, catches)) in placement.Methods.OrderBy(m => m.Key).ToList())
+        foreach (var (key, (method, catches)) in placement.Methods.OrderBy(m => m.Value.Method.Offset).ToList())
         {
             for (var i = 0; i < catches.Count; i++)
             {
@@ -94,7 +94,7 @@ public static class GameExceptionData
                 catches[i] = catches[i] with { Funclet = new NativeCode.Function(start, (int)text.Length - start) };
                 Pad(text);
             }
-            placement.Methods[offset] = (method, catches);
+            placement.Methods[key] = (method, catches);
         }
 
         placement.ThunkOffset = (int)text.Length;
@@ -150,8 +150,9 @@ public static class GameExceptionData
             ImportDirectorySize = 40;
 
             var typeDescriptors = new Dictionary<string, SectionBuffer.Location>();
-            foreach (var (offset, (method, catches)) in placement.Methods)
+            foreach (var (method, catches) in placement.Methods.Values)
             {
+                var offset = method.Offset;
                 // TypeDescriptor { pVFTable, spare, name } of each caught type.
                 foreach (var name in catches.Select(c => c.TryCatch.CaughtTypeName).Where(n => !typeDescriptors.ContainsKey(n)))
                 {

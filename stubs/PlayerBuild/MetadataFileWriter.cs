@@ -50,6 +50,16 @@ internal static class MetadataFileWriter
             },
         }).ToArray();
 
+        // Each type's vtable (GameVirtuals): a run of vtableMethods entries.
+        var vtableMethods = new List<uint>();
+        var vtables = layout.TypeDefinitions.ToDictionary(type => type, type =>
+        {
+            var vtable = GameVirtuals.VTable(type);
+            var start = vtable.Count == 0 ? -1 : vtableMethods.Count;
+            vtableMethods.AddRange(vtable.Select(method => GameVirtuals.Encode(layout, method)));
+            return (Start: start, Count: (ushort)vtable.Count);
+        });
+
         var typeDefinitions = layout.TypeDefinitions.Select(type =>
         {
             var bits = (type.IsValueType ? 1u : 0) << MetadataLayout.TypeBits.ValueType
@@ -73,10 +83,11 @@ internal static class MetadataFileWriter
                 propertyStart = -1,
                 nestedTypesStart = -1,
                 interfacesStart = -1,
-                vtableStart = -1,
+                vtableStart = vtables[type].Start,
                 interfaceOffsetsStart = -1,
                 method_count = (ushort)type.Methods.Count,
                 field_count = (ushort)type.Fields.Count,
+                vtable_count = vtables[type].Count,
                 bitfield = bits,
                 token = layout.TypeTokens[type],
             };
@@ -92,7 +103,7 @@ internal static class MetadataFileWriter
             token = layout.MethodTokens[method],
             flags = (ushort)method.Attributes,
             iflags = (ushort)method.ImplAttributes,
-            slot = 0xFFFF,
+            slot = method.VTableSlot(),
             parameterCount = (ushort)method.Parameters.Count,
         }).ToArray();
 
@@ -152,7 +163,7 @@ internal static class MetadataFileWriter
         (header.genericContainersOffset, header.genericContainersSize) = Section([]);
         (header.nestedTypesOffset, header.nestedTypesSize) = Section([]);
         (header.interfacesOffset, header.interfacesSize) = Section([]);
-        (header.vtableMethodsOffset, header.vtableMethodsSize) = Section([]);
+        (header.vtableMethodsOffset, header.vtableMethodsSize) = Records(vtableMethods.ToArray());
         (header.interfaceOffsetsOffset, header.interfaceOffsetsSize) = Section([]);
         (header.typeDefinitionsOffset, header.typeDefinitionsSize) = Records(typeDefinitions);
         (header.imagesOffset, header.imagesSize) = Records(images);

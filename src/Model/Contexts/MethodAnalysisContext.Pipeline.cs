@@ -283,9 +283,6 @@ public partial class MethodAnalysisContext
         GuardedReferenceFieldRecovery.FoldNullTypeTestGuards(graph);
         GuardedReferenceFieldRecovery.FoldCheckedViews(graph, Locals);
 
-        // All producers of "$recovered-dispatch" and "$object-construction" have run: trim the native call operands.
-        ManagedCallOperandRecovery.Run(graph);
-
         NativeAliasReplay.Complete(this, aliasProof);
     }
 
@@ -441,6 +438,10 @@ public partial class MethodAnalysisContext
         BoxedValueRecovery.PinBoxedValues(this);
         DeadCodeEliminator.Run(this);
         BoxedValueRecovery.RunUntypedSlots(this);
+
+        // All producers of "$recovered-dispatch" and "$object-construction" (the box passes of G and H too) have run:
+        // trim the native call operands.
+        ManagedCallOperandRecovery.Run(graph);
 
         NativeAtomicAddRecovery.RunLate(this);
         NativeFieldGetterRecovery.RunLateDirectReferences(this);
