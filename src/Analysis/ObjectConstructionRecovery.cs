@@ -27,6 +27,7 @@ public static partial class ObjectConstructionRecovery
         "Unity.Collections.LowLevel.Unsafe.UnsafeUtility$$Malloc",
         "Unity.Collections.LowLevel.Unsafe.UnsafeUtility$$MallocTracked",
         "Unity.Collections.LowLevel.Unsafe.UnsafeUtility$$Free",
+        "il2cpp_codegen_object_new", "il2cpp_vm_object_new", "il2cpp_object_new",
         "Cpp2IL.Injected$$OBJECTNEW",
         "Cpp2IL.Injected$$OBJECTDELETE",
         "AsmResolver.PE.File.PEFile$$FromBytes", "AsmResolver.PE.PEReader$$OpenFile", "AsmResolver.PE.PEReader$$OpenStream",

@@ -185,7 +185,13 @@ public partial class MethodAnalysisContext
         LookupConsumerCensus.Record(this);
         LocalVariables.RetypePlaceholderLocals(this);
         LocalVariables.NarrowSlotsToProducedTypes(this);
+        // Untyped locals default to handles here, but the unbox recoveries (UnboxTypeRecovery, the generator's aliased
+        // unbox admission) type the results of il2cpp_object_unbox calls that are still untyped, so those stay untyped.
+        var untypedUnboxes = Graph.Instructions
+            .Where(row => row is { OpCode: OpCode.Call, Operands: ["il2cpp_object_unbox" or "il2cpp_vm_object_unbox", LocalVariable { Type: null }, ..] })
+            .Select(row => (LocalVariable)row.Operands[1]).ToList();
         LocalVariables.PropagateMethodInfoDerivedPointerTypes(this);
+        untypedUnboxes.ForEach(result => result.Type = null);
         FrameSlotAddressTyping.Run(this);
         NarrowCounterRecovery.Run(this);
         NativeIcallReceiverBounds.Release(this);
@@ -251,7 +257,9 @@ public partial class MethodAnalysisContext
         NativeArrayReceiverContracts.RestoreForRecoveredCalls(this);
         EarlyValueReceiverArity.Run(this);
 
-        // Objects and types.
+        // Objects and types. The construction match needs the allocation's own local at the constructor call
+        // (`mov rcx, rax` after the allocator is a register copy), so copies are propagated first.
+        Simplifier.InlineLocals(graph);
         ObjectConstructionRecovery.Run(this);
         NativeConstructorFactoryRecovery.TryRecover(this);
         ObjectConstructionRecovery.Run(this, recoverBareAllocations: true);
