@@ -146,7 +146,8 @@ public static partial class IlGenerator
                     reason = "boxed-storage-return-buffer";
                     return false;
                 }
-                if (row.instruction.Operands.Any(operand => operand is MemoryOperand { Base: { } memoryBase } && identities.Contains(memoryBase)))
+                if (row.instruction.Operands.Any(operand => operand is MemoryOperand { Base: { } memoryBase } && identities.Contains(memoryBase)) &&
+                    row.instruction is not { OpCode: OpCode.Move, Operands: [LocalVariable { Type: RuntimeClassTypeAnalysisContext }, MemoryOperand { Index: null, Addend: 0 }] })
                     return false;
                 if (row.instruction.OpCode is OpCode.Call or OpCode.Tail && row.instruction.Operands[0] is MethodAnalysisContext target)
                 {

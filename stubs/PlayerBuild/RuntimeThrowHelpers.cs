@@ -1,6 +1,6 @@
 // Stand-in for the engine's IL2CPP player build: the runtime's raise helpers that compiled managed code calls
 // for its implicit checks (a null `this`/array: NullReferenceException; an index not below max_length:
-// IndexOutOfRangeException). As in the engine, they are not exported: each builds its exception from the
+// IndexOutOfRangeException; an unbox of a box of another class: InvalidCastException). As in the engine, they are not exported: each builds its exception from the
 // corlib by name (Exception::FromNameMsg(corlib, "System", "...") -> Class::FromName) and raises it, never
 // returning (`call raise; int3`). The exported il2cpp_class_from_name jumps to the same Class::FromName.
 // They sit in .text right after the exports, at fixed addresses, with the names they load beside them.
@@ -23,6 +23,9 @@ public static class RuntimeThrowHelpers
 
     /// <summary>Virtual address of the helper raising System.IndexOutOfRangeException.</summary>
     public static ulong RaiseIndexOutOfRangeException => Region.Value.Entries[3];
+
+    /// <summary>Virtual address of the helper raising System.InvalidCastException.</summary>
+    public static ulong RaiseInvalidCastException => Region.Value.Entries[4];
 
     /// <summary>Offset of the region in .text: right after the exports, one 16-byte slot each.</summary>
     internal static int Offset => NativeCode.ExportNames.Count * FunctionAlignment;
@@ -59,7 +62,7 @@ public static class RuntimeThrowHelpers
         const MethodAttributes Constructor = MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName
                                              | MethodAttributes.RTSpecialName;
         var systemException = corlib.Assembly.AddType("System", "SystemException", Class, corlib.Exception);
-        foreach (var name in new[] { "NullReferenceException", "IndexOutOfRangeException" })
+        foreach (var name in new[] { "NullReferenceException", "IndexOutOfRangeException", "InvalidCastException" })
             corlib.Assembly.AddType("System", name, Class | TypeAttributes.Sealed, systemException)
                 .AddMethod(".ctor", Constructor, corlib.Void);
     }
@@ -81,6 +84,7 @@ public static class RuntimeThrowHelpers
         var system = String("System");
         var nullReference = String("NullReferenceException");
         var indexOutOfRange = String("IndexOutOfRangeException");
+        var invalidCast = String("InvalidCastException");
         Pad(region);
 
         void Function(Action<Assembler> code)
@@ -125,6 +129,7 @@ public static class RuntimeThrowHelpers
         });
         Raise(nullReference);
         Raise(indexOutOfRange);
+        Raise(invalidCast);
 
         return (region.ToArray(), functions, entries.ToArray());
     }
