@@ -66,12 +66,14 @@ internal static class NativeCode
             var exports = new List<Function>();
             foreach (var name in ExportNames)
             {
-                var body = RuntimeThrowHelpers.ExportBody(name, GameBuilder.ImageBase + TextRva + (ulong)text.Length) ?? ExportBody;
+                var body = RuntimeThrowHelpers.ExportBody(name, GameBuilder.ImageBase + TextRva + (ulong)text.Length)
+                           ?? GameWriteBarrier.ExportBody(name, GameBuilder.ImageBase + TextRva + (ulong)text.Length) ?? ExportBody;
                 exports.Add(new Function((int)text.Length, body.Length));
                 text.Write(body);
                 Pad(text);
             }
             RuntimeThrowHelpers.Write(text);
+            GameWriteBarrier.Write(text);
 
             var methods = new List<(GameMethod, Function)>();
             var stable = true;
