@@ -765,6 +765,15 @@ internal sealed class X86Lifter
             case Mnemonic.Pop:
                 Emit(OpCode.ShiftStack, 8);
                 return true;
+            case Mnemonic.Xadd when _native.HasLockPrefix && !IsRegister(0) && IsRegister(1) && Size(1) is 4 or 8:
+            {
+                // lock xadd: the register gets the old value; Interlocked.Add returns the new one.
+                var addend = Temporary("addend");
+                Emit(OpCode.Move, addend, Operand(1));
+                Emit(OpCode.Call, new NativeAtomicAddRecovery.Call(Size(1)), Operand(1), Memory(Size(1)), addend);
+                Emit(OpCode.Subtract, Operand(1), Operand(1), addend);
+                return true;
+            }
             case Mnemonic.Xchg when SameRegisters():
                 Emit(OpCode.Nop);
                 return true;

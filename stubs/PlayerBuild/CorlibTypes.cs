@@ -52,6 +52,7 @@ public sealed class CorlibTypes
         String.AddField("m_firstChar", Char, FieldAttributes.Private);
         Array.InstanceSize = 0x20;                         // object header, bounds, max_length
         RuntimeThrowHelpers.AddExceptionTypes(this);
+        GameByRefs.AddInterlocked(this);
     }
 
     public GameAssembly Assembly { get; }

@@ -87,10 +87,12 @@ internal sealed class GameLayout
     /// </summary>
     public int GetTypeIndex(GameType type, ushort attributes)
     {
+        var byRef = type.ByRefElementType != null;
+        type = type.ByRefElementType ?? type;
         // SZARRAY: the element's entry index here; the binary writer turns it into the entry's address.
         var data = type.ArrayElementType is { } element ? (ulong)GetTypeIndex(element, 0) : (ulong)(uint)TypeDefinitionIndex[type];
         var key = (data,
-            RegistrationLayout.Type.MakeBits(attributes, type.ElementType, valueType: type.IsValueType));
+            RegistrationLayout.Type.MakeBits(attributes, type.ElementType, byRef, valueType: type.IsValueType));
         if (!_typeIndices.TryGetValue(key, out var index))
         {
             index = Types.Count;
