@@ -217,7 +217,10 @@ public sealed class Il2CppMetadata
 
             var offsets = binary.GetFieldOffsets(type.Index, type.Fields.Length);
             for (var i = 0; i < type.Fields.Length; i++)
-                type.Fields[i].Offset = offsets?[i] ?? -1;
+                type.Fields[i].Offset = offsets?[i] is >= 0 and var at && type.IsValueType
+                                        && ((binary.GetTypeByIndex(type.Fields[i].typeIndex)?.Attrs ?? 0) & (ushort)System.Reflection.FieldAttributes.Static) == 0
+                    ? at - 2 * 8 // instance fields of a value type: offset in the unboxed value
+                    : offsets?[i] ?? -1;
             type.FieldInfos = type.Fields.Select(f => new FieldBackingData(f, f.Offset)).ToArray();
         }
 
