@@ -140,6 +140,10 @@ public static partial class IlGenerator
                     && IsNumericValued(instruction.Operands[1], context))
                 {
                     LoadOperandForType(instruction.Operands[1], zeroExtend.Item2, context, method, locals);
+                    // A byte or word taken from a wider value is cut to its width before it is extended.
+                    if (GetOperandType(instruction.Operands[1]) is { } loaded && !SameType(loaded, zeroExtend.Item2)
+                        && (NarrowingConversion(zeroExtend.Item2, 1) ?? NarrowingConversion(zeroExtend.Item2, 2)) is { } narrowing)
+                        method.CilMethodBody.Instructions.Add(narrowing);
                     EmitLiftedNumericConversion(zeroExtend.Item2, zeroExtend.Item1, method.CilMethodBody.Instructions);
                     StoreToOperand(instruction.Operands[0], context, method, locals);
                     break;

@@ -571,7 +571,7 @@ internal sealed class X86Lifter
     {
         if (_tables != null && _tables.Dispatches.TryGetValue(_native.IP, out var dispatch))
         {
-            var operands = new List<object> { Reg(dispatch.IndexRegister) };
+            var operands = new List<object> { Reg(SwitchIndex(dispatch.IndexRegister)) };
             operands.AddRange(dispatch.Targets.Select(target => (object)target));
             Emit(OpCode.Switch, operands.ToArray());
             Emit(OpCode.Jump, dispatch.DefaultTarget);
@@ -584,6 +584,38 @@ internal sealed class X86Lifter
             LiftIndirectCall(true);
         else
             Emit(OpCode.IndirectJump, Operand(0));
+    }
+
+    /// <summary>
+    /// The register a switch reads: the 32-bit register the index was widened from when the dispatch
+    /// widened it (the switch takes an int32), else the index register.
+    /// </summary>
+    private string SwitchIndex(string index)
+    {
+        // From the table read indexed by the register, back to the register's write.
+        var position = _body.FindIndex(instruction => instruction.IP == _native.IP);
+        while (position > 0 && !(_body[position].Op1Kind == OpKind.Memory && _body[position].MemoryIndex != Register.None &&
+                                 X86Utils.GetRegisterName(_body[position].MemoryIndex) == index))
+            if (_body[--position].FlowControl != FlowControl.Next)
+                return index;
+        for (var i = position - 1; i >= 0 && _body[i].FlowControl == FlowControl.Next; i--)
+        {
+            var instruction = _body[i];
+            if (instruction.Op0Kind != OpKind.Register || X86Utils.GetRegisterName(instruction.Op0Register) != index)
+                continue;
+            if (instruction.Mnemonic is not (Mnemonic.Movsxd or Mnemonic.Movzx) || instruction.Op1Kind != OpKind.Register ||
+                instruction.Op1Register.GetSize() != 4)
+                return index;
+
+            var source = X86Utils.GetRegisterName(instruction.Op1Register);
+            for (var j = i + 1; j < position; j++)
+                if (_information.GetInfo(_body[j]).GetUsedRegisters().Any(used => X86Utils.GetRegisterName(used.Register) == source &&
+                        used.Access is OpAccess.Write or OpAccess.CondWrite or OpAccess.ReadWrite or OpAccess.ReadCondWrite))
+                    return index;
+            return source;
+        }
+
+        return index;
     }
 
     /// <summary>
@@ -737,6 +769,7 @@ internal sealed class X86Lifter
                 var mnemonic = _native.Mnemonic.ToString().ToLowerInvariant();
                 var row = Emit(OpCode.Move, Operand(0), Operand(1));
                 row.WidthExtension = (mnemonic, destinationBytes, sourceBytes);
+                row.NumericConversion = Widening(destinationBytes, sourceBytes, _native.Mnemonic != Mnemonic.Movzx);
                 WidthExtensionProbe.RecordLift(mnemonic, destinationBytes, sourceBytes, _context);
                 return true;
             }
@@ -753,6 +786,7 @@ internal sealed class X86Lifter
                 var mnemonic = _native.Mnemonic.ToString().ToLowerInvariant();
                 var row = Emit(OpCode.Move, Reg("rax"), Reg("rax"));
                 row.WidthExtension = (mnemonic, destinationBytes, sourceBytes);
+                row.NumericConversion = Widening(destinationBytes, sourceBytes, true);
                 WidthExtensionProbe.RecordLift(mnemonic, destinationBytes, sourceBytes, _context);
                 return true;
             }
@@ -788,6 +822,23 @@ internal sealed class X86Lifter
             default:
                 return false;
         }
+    }
+
+    /// <summary>
+    /// The conversion a widening move spells: to the signed integer of the destination's width, from the
+    /// integer of the source's width, signed for a sign extension and unsigned for a zero extension.
+    /// </summary>
+    private (TypeAnalysisContext, TypeAnalysisContext) Widening(int destinationBytes, int sourceBytes, bool signed)
+    {
+        var types = _context.AppContext.SystemTypes;
+        TypeAnalysisContext Integer(int bytes, bool withSign) => bytes switch
+        {
+            1 => withSign ? types.SystemSByteType : types.SystemByteType,
+            2 => withSign ? types.SystemInt16Type : types.SystemUInt16Type,
+            4 => withSign ? types.SystemInt32Type : types.SystemUInt32Type,
+            _ => withSign ? types.SystemInt64Type : types.SystemUInt64Type,
+        };
+        return (Integer(destinationBytes, true), Integer(sourceBytes, signed));
     }
 
     /// <summary>
