@@ -1,6 +1,6 @@
 // Stand-in for the engine's IL2CPP player build: writes GameAssembly.dll, a PE32+ for AMD64 built with
-// AsmResolver.PE: .text (the runtime exports' bodies and every method's code), .data (metadata-usage slots,
-// when the code uses any: GameUsages), .rdata (module names, the
+// AsmResolver.PE: .text (the runtime exports' bodies, every method's code and the helper functions), .data (the
+// game's globals and metadata-usage slots, when there are any: GameGlobal, GameUsages), .rdata (module names, the
 // Il2CppType table, field offsets, type sizes, method pointers, codegen modules, the code and metadata
 // registrations, UNWIND_INFO and the export directory), .pdata (one RUNTIME_FUNCTION per function) and
 // .reloc (a base relocation for every pointer). The registration tables follow the engine's layout (the
@@ -25,13 +25,15 @@ internal static class BinaryFileWriter
 
     public static void Write(GameLayout layout, string path)
     {
-        var (code, exportFunctions, methodFunctions) = NativeCode.Build(layout);
+        var (code, exportFunctions, methodFunctions, helperFunctions) = NativeCode.Build(layout);
         var text = new SectionBuffer(".text", CodeSection) { Rva = NativeCode.TextRva };
         text.Bytes(code);
         var rdata = new SectionBuffer(".rdata", ReadOnlyDataSection);
         // Metadata-usage slots (GameUsages), placed right after .text as the code was laid out for.
         var usages = layout.Game.Usages;
         var data = new SectionBuffer(".data", WritableDataSection) { Rva = usages.DataRva };
+        foreach (var global in usages.Globals)
+            data.UInt64(global.InitialValue);
         var slots = Enumerable.Range(0, usages.Slots.Count).Select(i => data.UInt64(usages.Encoded(layout, i))).ToList();
         var pdata = new SectionBuffer(".pdata", ReadOnlyDataSection);
 
@@ -40,7 +42,7 @@ internal static class BinaryFileWriter
 
         // Unwind data (MSVC merges .xdata into .rdata) and the function table, sorted by start address.
         var exceptionData = GameExceptionData.WriteTables(layout, text, rdata);
-        var functions = exportFunctions.Concat(RuntimeThrowHelpers.Functions).Concat(methodFunctions.Select(m => m.Function)).Concat(exceptionData.Functions).OrderBy(f => f.Offset).ToList();
+        var functions = exportFunctions.Concat(RuntimeThrowHelpers.Functions).Concat(methodFunctions.Select(m => m.Function)).Concat(helperFunctions).Concat(exceptionData.Functions).OrderBy(f => f.Offset).ToList();
         foreach (var function in functions)
         {
             var unwind = rdata.Align(4);
@@ -52,10 +54,10 @@ internal static class BinaryFileWriter
         }
 
         // Lay the sections out one after another, as the PE builder below does.
-        var sections = slots.Count > 0 ? new List<SectionBuffer> { text, data, rdata, pdata } : [text, rdata, pdata];
+        var sections = data.Length > 0 ? new List<SectionBuffer> { text, data, rdata, pdata } : [text, rdata, pdata];
         for (var i = 1; i < sections.Count; i++)
             sections[i].Rva = AlignUp(sections[i - 1].Rva + (uint)sections[i - 1].Length, SectionAlignment);
-        if (slots.Count > 0 && data.Rva != usages.DataRva)
+        if (data.Length > 0 && data.Rva != usages.DataRva)
             throw new InvalidOperationException(".data was placed elsewhere than the code was laid out for");
         exceptionData.Link();
         var relocations = new List<uint>();

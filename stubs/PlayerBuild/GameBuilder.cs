@@ -22,6 +22,7 @@ public sealed class GameBuilder
     public const ulong ImageBase = 0x180000000;
 
     private readonly List<GameAssembly> _assemblies = [];
+    private readonly List<GameFunction> _functions = [];
 
     public GameBuilder()
     {
@@ -44,6 +45,25 @@ public sealed class GameBuilder
         var assembly = new GameAssembly(this, name, isCorlib: false);
         _assemblies.Add(assembly);
         return assembly;
+    }
+
+    /// <summary>Helper functions (native code that is not a method), in .text after the methods.</summary>
+    public IReadOnlyList<GameFunction> Functions => _functions;
+
+    /// <summary>Adds a helper function with its own .pdata entry; method code calls it with `a.call(f.Address)`.</summary>
+    public GameFunction AddFunction(string name, Action<Iced.Intel.Assembler> code)
+    {
+        var function = new GameFunction(name, code);
+        _functions.Add(function);
+        return function;
+    }
+
+    /// <summary>Adds a writable 8-byte global in .data holding <paramref name="initialValue"/> on disk (a cache slot).</summary>
+    public GameGlobal AddGlobal(string name, ulong initialValue = 0)
+    {
+        var global = new GameGlobal(Usages, name, initialValue, Usages.Globals.Count);
+        Usages.Globals.Add(global);
+        return global;
     }
 
     /// <summary>The il2cpp_* runtime API functions GameAssembly.dll exports (each a small body of its own).</summary>

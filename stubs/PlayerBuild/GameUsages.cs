@@ -50,6 +50,9 @@ public static class GameUsages
         /// <summary>(kind, GameType or literal) of each slot.</summary>
         public List<(MetadataUsageType Kind, object Target)> Slots { get; } = [];
 
+        /// <summary>The game's own globals (<see cref="GameBuilder.AddGlobal"/>), which open .data before the slots.</summary>
+        public List<GameGlobal> Globals { get; } = [];
+
         /// <summary>The string literals in StringLiteral-index order.</summary>
         public List<string> Literals { get; } = [];
 
@@ -70,7 +73,7 @@ public static class GameUsages
                 if (kind == MetadataUsageType.StringLiteral)
                     Literals.Add((string)target);
             }
-            return GameBuilder.ImageBase + DataRva + (ulong)(8 * index);
+            return GameBuilder.ImageBase + DataRva + (ulong)(8 * (Globals.Count + index));
         }
 
         /// <summary>Places .data after code ending at <paramref name="textEnd"/> (an RVA); false when the place moved.</summary>

@@ -1,6 +1,6 @@
 // Stand-in for the engine's IL2CPP player build: lays out and assembles the code section of GameAssembly.dll:
 // first the exported il2cpp_* runtime API functions (small bodies of their own), then every described
-// method's body, each 16-aligned and padded with int3 as MSVC does.
+// method's body, then the helper functions (GameFunction), each 16-aligned and padded with int3 as MSVC does.
 
 using Iced.Intel;
 
@@ -52,7 +52,7 @@ internal static class NativeCode
     /// Assembles the code section. Methods may refer to each other's <see cref="GameMethod.Address"/>, so the
     /// layout is repeated until every address stays the same.
     /// </summary>
-    public static (byte[] Text, List<Function> Exports, List<(GameMethod Method, Function Function)> Methods) Build(GameLayout layout)
+    public static (byte[] Text, List<Function> Exports, List<(GameMethod Method, Function Function)> Methods, List<Function> Helpers) Build(GameLayout layout)
     {
         var withCode = layout.Methods.Where(m => m.Code != null).ToList();
         foreach (var method in layout.Methods)
@@ -97,12 +97,28 @@ internal static class NativeCode
                 Pad(text);
             }
 
+            var helpers = new List<Function>();
+            foreach (var function in layout.Game.Functions)
+            {
+                var offset = (int)text.Length;
+                var address = GameBuilder.ImageBase + TextRva + (ulong)offset;
+                stable &= function.Address == address;
+                function.Address = address;
+                var assembler = new Assembler(64);
+                function.Code(assembler);
+                assembler.Assemble(new StreamCodeWriter(text), address);
+                if (text.Length == offset)
+                    throw new InvalidOperationException($"{function.Name}: the code writes no instruction");
+                helpers.Add(new Function(offset, (int)text.Length - offset));
+                Pad(text);
+            }
+
             GameExceptionData.WriteFunclets(layout, text);
             stable &= usages.PlaceAfter(TextRva + (uint)text.Length);
             if (stable)
             {
                 usages.LayingOut = false;
-                return (text.ToArray(), exports, methods);
+                return (text.ToArray(), exports, methods, helpers);
             }
             if (pass == 16)
                 throw new InvalidOperationException("method addresses do not settle");

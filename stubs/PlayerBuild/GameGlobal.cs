@@ -1,0 +1,31 @@
+// Stand-in for the engine's IL2CPP player build: a writable 8-byte global in .data that is not a metadata usage,
+// e.g. a cache slot the generated code fills on first use (a P/Invoke target or an icall's function pointer).
+// The globals open .data, before the metadata-usage slots.
+
+namespace PlayerBuild;
+
+/// <summary>A global of <see cref="GameBuilder.AddGlobal"/>; code loads or stores it by <see cref="Address"/> (e.g. `a.LoadSlot(rax, g.Address)`).</summary>
+public sealed class GameGlobal
+{
+    private readonly GameUsages.Table _table;
+
+    internal GameGlobal(GameUsages.Table table, string name, ulong initialValue, int index)
+    {
+        _table = table;
+        Name = name;
+        InitialValue = initialValue;
+        Index = index;
+    }
+
+    public string Name { get; }
+
+    /// <summary>The 8 bytes the global holds on disk.</summary>
+    public ulong InitialValue { get; }
+
+    internal int Index { get; }
+
+    /// <summary>Virtual address of the global: known while the build lays the code out (in method or function code) and after it.</summary>
+    public ulong Address => GameBuilder.ImageBase + _table.DataRva + (ulong)(8 * Index);
+
+    public override string ToString() => Name;
+}
