@@ -26,7 +26,7 @@ public class StaticAndStringTests
                 var ready = a.CreateLabel();
                 a.sub(rsp, 0x28);
                 a.LoadSlot(rcx, game.TypeInfoSlot(config));
-                a.test(__byte_ptr[rcx + 0x131], 1);
+                a.test(__byte_ptr[rcx + 0x135], 1); // Il2CppClass.flags1 (v31)
                 a.jne(ready);
                 a.call(GameBuilder.ExportAddress("il2cpp_runtime_class_init"));
                 a.LoadSlot(rcx, game.TypeInfoSlot(config));

@@ -1,14 +1,14 @@
 // Stand-in for the reader of IL2CPP binaries and metadata (outside code): the loaded game (binary +
 // metadata) and the lookups of metadata-usage globals.
-// It reads one metadata version, 29 (Unity 2021.2 - 2022.3), and x86-64 PE binaries. The inputs carry
-// no Unity version of their own, so UnityVersion is 2022.3.0 for v29 metadata (the last engine line
-// that writes v29).
+// It reads one metadata version, 31 (Unity 2022.2 - 6000.0), and x86-64 PE binaries. The inputs carry
+// no Unity version of their own, so UnityVersion is 2022.3.0 for v31 metadata (the long-term-support
+// line that writes it).
 //
 // MODEL-FACING SURFACE (what an application model needs; every object is one shared instance per
 // metadata / binary index, so reference equality and dictionary keys work):
 //   var ctx = LibCpp2IlContext.Load(binaryPath, metadataPath);
 //   ctx.Binary (Il2CppBinary; runtime type LibCpp2IL.PE.PE), ctx.Metadata (Il2CppMetadata),
-//   ctx.MetadataVersion (29f), ctx.UnityVersion (2022.3.0).
+//   ctx.MetadataVersion (31f), ctx.UnityVersion (2022.3.0).
 // Images -> types -> members:
 //   Metadata.ImageDefinitions[i]: Name ("X.dll"), Assembly (.AssemblyName: Name, Culture, Version,
 //     PublicKeyToken), Types (Il2CppTypeDefinition[], nested ones included, in metadata order).

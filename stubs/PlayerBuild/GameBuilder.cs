@@ -1,6 +1,6 @@
 // Stand-in for the engine's IL2CPP player build (the program's input maker): a short description of a game
 // (assemblies, types, fields, methods with their x86-64 code written with Iced's Assembler) from which it
-// writes the pair the engine writes: GameAssembly.dll and global-metadata.dat (metadata version 29).
+// writes the pair the engine writes: GameAssembly.dll and global-metadata.dat (metadata version 31).
 
 namespace PlayerBuild;
 

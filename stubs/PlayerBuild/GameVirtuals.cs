@@ -21,7 +21,7 @@ namespace PlayerBuild;
 /// </example>
 public static class GameVirtuals
 {
-    /// <summary>Byte offset of Il2CppClass.vtable (metadata v29, x64, without stack_slot_size).</summary>
+    /// <summary>Byte offset of Il2CppClass.vtable (metadata v31, x64, with stack_slot_size; the same in v29).</summary>
     public const int ClassVTableOffset = 0x138;
 
     /// <summary>Bytes of one VirtualInvokeData (methodPtr, method).</summary>

@@ -1,4 +1,4 @@
-// Stand-in for the engine's IL2CPP player build: writes global-metadata.dat, version 29, with the engine's
+// Stand-in for the engine's IL2CPP player build: writes global-metadata.dat, version 31, with the engine's
 // record layouts (the reader stand-in's LibCpp2IL.Metadata.MetadataLayout): header, then the sections in
 // header order, each 4-aligned.
 
@@ -98,6 +98,7 @@ internal static class MetadataFileWriter
             nameIndex = strings.Add(method.Name),
             declaringType = layout.TypeDefinitionIndex[method.DeclaringType],
             returnType = layout.ReturnTypeIndex[method],
+            returnParameterToken = 0x08000000, // no Param row for the return value
             parameterStart = layout.ParameterStart[method],
             genericContainerIndex = -1,
             token = layout.MethodTokens[method],

@@ -1,5 +1,5 @@
 // Stand-in for the reader of IL2CPP binaries and metadata (outside code): one Il2CppCodeGenModule of
-// the binary's code registration (v29), read: its name, its method pointers (by method RID - 1) and its
+// the binary's code registration (v31), read: its name, its method pointers (by method RID - 1) and its
 // runtime generic context entries grouped by the owning type or method token.
 
 namespace LibCpp2IL.BinaryStructures;

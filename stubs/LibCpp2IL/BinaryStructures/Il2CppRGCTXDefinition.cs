@@ -1,5 +1,5 @@
 // Stand-in for the reader of IL2CPP binaries and metadata (outside code): one runtime generic context
-// entry of a codegen module (module.rgctxs[i], v29: kind + pointer to its data), resolved.
+// entry of a codegen module (module.rgctxs[i], v31: kind + pointer to its data), resolved.
 
 namespace LibCpp2IL.BinaryStructures;
 

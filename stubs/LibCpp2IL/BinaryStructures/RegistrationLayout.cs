@@ -1,5 +1,5 @@
 // Stand-in for the reader of IL2CPP binaries and metadata (outside code): the in-binary layout of the
-// registration tables of metadata version 29, x86-64 (every pointer and every size_t 8 bytes; every
+// registration tables of metadata version 31, x86-64 (every pointer and every size_t 8 bytes; every
 // 32-bit count that precedes a pointer is padded to 8 bytes, so those fields are declared ulong here).
 // Records are Pack = 1 blittable structs with the engine's exact field order and width, so
 // MemoryMarshal.Read<T>/Write<T> on the file bytes give the real layout. Pointers are virtual
@@ -15,8 +15,8 @@
 //   candidate module's VA is a candidate element of the codeGenModules array; for each position i the
 //   element could have (0 <= i < image count), arrayStart = elementVA - 8*i, and every 8-aligned qword
 //   equal to arrayStart whose preceding qword equals the image count is CodeRegistration.codeGenModules,
-//   so the CodeRegistration starts 112 bytes before it (codeGenModulesCount at +104, codeGenModules at
-//   +112). Accepted when all codeGenModulesCount modules have a moduleName that is an image name.
+//   so the CodeRegistration starts 128 bytes before it (codeGenModulesCount at +120, codeGenModules at
+//   +128). Accepted when all codeGenModulesCount modules have a moduleName that is an image name.
 //   Module for image X = the module whose moduleName equals X's name exactly.
 // * Metadata registration: the reader scans 8-aligned qwords for fieldOffsetsCount (at +80) ==
 //   metadata type-definition count, with typeDefinitionsSizesCount (+96) == the same count, and
@@ -55,12 +55,12 @@ namespace LibCpp2IL.BinaryStructures;
 
 public static class RegistrationLayout
 {
-    /// <summary>Il2CppCodeRegistration, v29: 15 qwords = 120 bytes.</summary>
+    /// <summary>Il2CppCodeRegistration, v31 (v29.1+): 17 qwords = 136 bytes.</summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct CodeRegistration
     {
-        public const int Size = 120;
-        public const int CodeGenModulesCountOffset = 104;
+        public const int Size = 136;
+        public const int CodeGenModulesCountOffset = 120;
         public ulong reversePInvokeWrapperCount;
         public ulong reversePInvokeWrappers;
         public ulong genericMethodPointersCount;
@@ -70,6 +70,8 @@ public static class RegistrationLayout
         public ulong invokerPointers;
         public ulong unresolvedVirtualCallCount;
         public ulong unresolvedVirtualCallPointers;
+        public ulong unresolvedInstanceCallPointers;
+        public ulong unresolvedStaticCallPointers;
         public ulong interopDataCount;
         public ulong interopData;
         public ulong windowsRuntimeFactoryCount;
@@ -78,7 +80,7 @@ public static class RegistrationLayout
         public ulong codeGenModules;              // ulong[codeGenModulesCount] -> CodeGenModule
     }
 
-    /// <summary>Il2CppCodeGenModule, v29: 17 qwords = 136 bytes.</summary>
+    /// <summary>Il2CppCodeGenModule, v29 - v31: 17 qwords = 136 bytes.</summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct CodeGenModule
     {
@@ -102,7 +104,7 @@ public static class RegistrationLayout
         public ulong codeRegistration;            // per-assembly mode only, else 0
     }
 
-    /// <summary>Il2CppMetadataRegistration, v29: 16 qwords = 128 bytes.</summary>
+    /// <summary>Il2CppMetadataRegistration, v29 - v31: 16 qwords = 128 bytes.</summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct MetadataRegistration
     {
@@ -224,7 +226,7 @@ public static class RegistrationLayout
         public ulong adjustorThunk;
     }
 
-    /// <summary>Il2CppRGCTXDefinition, v29: type (enum, padded) + pointer to its data = 16 bytes.</summary>
+    /// <summary>Il2CppRGCTXDefinition, v29 - v31: type (enum, padded) + pointer to its data = 16 bytes.</summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct RGCTXDefinition
     {

@@ -1,5 +1,5 @@
 // Stand-in for the reader of IL2CPP binaries and metadata (outside code): global-metadata.dat of
-// version 29 (as Unity 2021.2 - 2022.3 write it; layout in MetadataLayout.cs). Reads the header and
+// version 31 (as Unity 2022.2 - 6000.0 write it; layout in MetadataLayout.cs). Reads the header and
 // the tables the model needs (strings, string literals, images, assemblies, type definitions, methods,
 // fields, parameters, properties, generic containers / parameters / constraints, nested types,
 // interfaces, vtable methods) into one shared object per index; Link() then joins them with the
@@ -66,7 +66,7 @@ public sealed class Il2CppMetadata
         LinkMetadataOnly();
     }
 
-    /// <summary>The header version as a float (29).</summary>
+    /// <summary>The header version as a float (31).</summary>
     public float MetadataVersion { get; }
 
     public Il2CppImageDefinition[] ImageDefinitions { get; }

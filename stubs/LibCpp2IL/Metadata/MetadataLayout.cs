@@ -1,11 +1,11 @@
 // Stand-in for the reader of IL2CPP binaries and metadata (outside code): the on-disk layout of
-// global-metadata.dat, version 29 (as Unity 2021.2 - 2022.3 write it), as plain blittable records.
+// global-metadata.dat, version 31 (as Unity 2022.2 - 6000.0 write it), as plain blittable records.
 //
 // Every record is Pack = 1, little-endian, with exactly the field order and width of the engine's file,
 // so MemoryMarshal.Read<T>/Write<T> (or Unsafe.SizeOf<T>()) on the raw bytes give the real layout.
 // The game-build stand-in (stubs/PlayerBuild) serialises with these same records.
 //
-// File shape: Header at offset 0 (sanity 0xFAB11BAF, version 29, then 31 (offset, size) pairs in the
+// File shape: Header at offset 0 (sanity 0xFAB11BAF, version 31, then 31 (offset, size) pairs in the
 // order below; sizes are in BYTES), then the sections wherever the offsets say. Strings (nameIndex
 // etc.) are byte offsets into the string section, NUL-terminated UTF-8.
 // Indices: -1 means "none" everywhere (TypeIndex, GenericContainerIndex, FieldIndex ...).
@@ -13,7 +13,8 @@
 // EncodedMethodIndex (vtableMethods, Il2CppRGCTX constrained data): (usage << 29) | (index << 1) | 1,
 // usage 3 = MethodDef (index into methods), 6 = MethodRef (index into the binary's methodSpecs).
 //
-// Stable; any later change is noted here.
+// Stable; any later change is noted here. Moved from version 29 to 31: MethodDefinition gained
+// returnParameterToken (and the binary's CodeRegistration its two unresolved-call tables).
 
 using System.Runtime.InteropServices;
 
@@ -22,9 +23,9 @@ namespace LibCpp2IL.Metadata;
 public static class MetadataLayout
 {
     public const uint Sanity = 0xFAB11BAF;
-    public const int Version = 29;
+    public const int Version = 31;
 
-    /// <summary>Il2CppGlobalMetadataHeader, v29: 8 + 31 * 8 = 256 bytes.</summary>
+    /// <summary>Il2CppGlobalMetadataHeader, v29 - v31: 8 + 31 * 8 = 256 bytes.</summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct Header
     {
@@ -169,14 +170,15 @@ public static class MetadataLayout
         public const int IsByRefLike = 16;          // 1 bit
     }
 
-    /// <summary>Il2CppMethodDefinition, v29 (no returnParameterToken): 32 bytes.</summary>
+    /// <summary>Il2CppMethodDefinition, v31: 36 bytes.</summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct MethodDefinition
     {
-        public const int Size = 32;
+        public const int Size = 36;
         public int nameIndex;
         public int declaringType;        // TypeDefinitionIndex
         public int returnType;           // TypeIndex
+        public uint returnParameterToken;// 0x08000000 | rid of the return value's Param row (rid 0: none)
         public int parameterStart;       // ParameterIndex (or -1 when no parameters)
         public int genericContainerIndex;// or -1
         public uint token;               // 0x06000000 | rid (rid counted per image, from 1, in metadata order)
