@@ -34,7 +34,7 @@ public static class MetadataResolver
     /// <summary>
     /// The field of <paramref name="type"/> that starts exactly at <paramref name="offset"/>: an instance field
     /// (including inherited ones of reference types), or with <paramref name="isStatic"/> a static field at that offset
-    /// of the class's static storage. Pointers and by-refs to value types resolve against their element type.
+    /// of the class's static storage. Pointers and by-refs to structs resolve against their element type.
     /// </summary>
     public static FieldAnalysisContext? FindFieldAtOffset(TypeAnalysisContext? type, long offset, bool isStatic = false)
         => isStatic ? FindStaticFieldAtOffset(type, offset) : Find(type, offset, followNestedStructs: false, throwExceptions: false);
@@ -284,6 +284,8 @@ public static class MetadataResolver
     /// <summary>By-refs and pointers to value types are resolved against the value type.</summary>
     private static TypeAnalysisContext? Unwrap(TypeAnalysisContext? type) => type switch
     {
+        // `ref int` (or int*) points at the number itself: its element has no field to read there.
+        WrappedTypeAnalysisContext { ElementType: { IsValueType: true } element } when IsScalarPrimitive(element) || element.IsEnumType => null,
         ByRefTypeAnalysisContext { ElementType: { IsValueType: true } element } => element,
         PointerTypeAnalysisContext { ElementType: { IsValueType: true } element } => element,
         RuntimeClassTypeAnalysisContext => null,

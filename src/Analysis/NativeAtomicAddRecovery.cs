@@ -33,8 +33,11 @@ internal static class NativeAtomicAddRecovery
 
         if (location is FieldAnalysisContext { IsStatic: true } field)
             location = new FieldReference(field, null, field.Offset);
+        // Through a `ref int`/`ref long` the reference itself is the location.
+        var byRefLocation = location is MemoryOperand { Base: LocalVariable { Type: ByRefTypeAnalysisContext } byRef, Index: null, Addend: 0 } ? byRef : null;
         var locationType = location switch
         {
+            _ when byRefLocation is { Type: ByRefTypeAnalysisContext { ElementType: var referent } } => referent,
             FieldReference reference => reference.Field.FieldType,
             ElementReference element => element.ElementType,
             _ => null,
@@ -61,7 +64,7 @@ internal static class NativeAtomicAddRecovery
             return false;
         }
 
-        row.Operands = [target, result, new AddressOfOperand(location), value];
+        row.Operands = [target, result, byRefLocation ?? (object)new AddressOfOperand(location), value];
         result.Type = type;
         return true;
     }

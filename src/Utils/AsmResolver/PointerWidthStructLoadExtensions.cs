@@ -26,6 +26,8 @@ public static class PointerWidthStructLoadExtensions
                 return valueSize == 4 ? CilOpCodes.Ldind_R4 : null;
             case Il2CppTypeEnum.IL2CPP_TYPE_R8:
                 return valueSize == 8 ? CilOpCodes.Ldind_R8 : null;
+            case Il2CppTypeEnum.IL2CPP_TYPE_I8 or Il2CppTypeEnum.IL2CPP_TYPE_U8:
+                return valueSize == 8 ? CilOpCodes.Ldind_I8 : null;
             case Il2CppTypeEnum.IL2CPP_TYPE_I or Il2CppTypeEnum.IL2CPP_TYPE_U or Il2CppTypeEnum.IL2CPP_TYPE_PTR or Il2CppTypeEnum.IL2CPP_TYPE_FNPTR:
                 return valueSize == pointerSize ? CilOpCodes.Ldind_I : null;
         }
