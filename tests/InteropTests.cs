@@ -1,6 +1,7 @@
 using System.Reflection;
 using AsmResolver.DotNet;
 using AsmResolver.PE.DotNet.Cil;
+using PlayerBuild;
 using Xunit;
 using static Iced.Intel.AssemblerRegisters;
 
@@ -8,23 +9,39 @@ namespace Security.Tests;
 
 public class InteropTests
 {
-    private static Func<string, string[]> Bodies(TwoMethodGame game)
+    private const MethodAttributes Static = MethodAttributes.Public | MethodAttributes.Static;
+
+    /// <summary>Writes a game with type Game.Calc (given to <paramref name="describe"/>), runs the start on it and returns each method's IL, nops dropped.</summary>
+    private static Func<string, string[]> Bodies(Action<GameBuilder, GameType> describe)
     {
-        Assert.Equal(0, Program.Main([game.BinaryPath, game.MetadataPath, game.OutputFolder]));
-        var calc = ModuleDefinition.FromFile(Path.Combine(game.OutputFolder, "Assembly-CSharp.dll"))
-            .TopLevelTypes.Single(t => t.FullName == "Game.Calc");
-        return name => calc.Methods.Single(m => m.Name == name).CilMethodBody!.Instructions
-            .Where(i => i.OpCode.Code != CilCode.Nop)
-            .Select(i => i.Operand is IMethodDescriptor callee ? i.OpCode.Code + " " + callee.FullName : i.OpCode.Code.ToString())
-            .ToArray();
+        var folder = Path.Combine(Path.GetTempPath(), "security-tests-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var game = new GameBuilder();
+            var calc = game.AddAssembly("Assembly-CSharp").AddType("Game", "Calc", TypeAttributes.Public, game.Corlib.Object);
+            describe(game, calc);
+            var (binary, metadata) = game.Write(folder);
+            Assert.Equal(0, Program.Main([binary, metadata, Path.Combine(folder, "out")]));
+            var type = ModuleDefinition.FromFile(Path.Combine(folder, "out", "Assembly-CSharp.dll"))
+                .TopLevelTypes.Single(t => t.FullName == "Game.Calc");
+            return name => type.Methods.Single(m => m.Name == name).CilMethodBody!.Instructions
+                .Where(i => i.OpCode.Code != CilCode.Nop)
+                .Select(i => i.Operand is IMemberDescriptor member ? i.OpCode.Code + " " + member.FullName : i.OpCode.Code.ToString())
+                .ToArray();
+        }
+        finally
+        {
+            try { Directory.Delete(folder, true); } catch (IOException) { }
+        }
     }
 
     [Fact]
-    public void AtomicsAndStoresThroughAByRefParameterGoThroughTheReference()
+    public void AtomicsThroughAByRefParameterAndOnAFieldComeBack()
     {
-        const MethodAttributes Static = MethodAttributes.Public | MethodAttributes.Static;
-        using var game = new TwoMethodGame((calc, corlib) =>
+        var body = Bodies((game, calc) =>
         {
+            var corlib = game.Corlib;
+            var count = calc.AddField("count", corlib.Int32, FieldAttributes.Public);
             // Interlocked.Add(ref x, 1) through a `ref int`; `x = 7` through an `out int`; `return x` from a `ref long`.
             calc.AddMethod("AddRef", Static, corlib.Int32, [("x", corlib.Int32.MakeByRefType())], a =>
             {
@@ -38,11 +55,53 @@ public class InteropTests
             {
                 a.mov(rax, __qword_ptr[rcx]); a.ret();
             });
+            // Interlocked.CompareExchange(ref count, v, e): a locked cmpxchg with the expected value in eax.
+            calc.AddMethod("Swap", MethodAttributes.Public, corlib.Int32, [("v", corlib.Int32), ("e", corlib.Int32)], a =>
+            {
+                a.mov(eax, r8d); a.@lock.cmpxchg(__dword_ptr[rcx + count.Offset], edx); a.ret();
+            });
         });
 
-        var body = Bodies(game);
         Assert.Equal(["Ldarg_0", "Ldc_I4_1", "Call System.Int32 System.Threading.Interlocked::Add(System.Int32&, System.Int32)"], body("AddRef")[..3]);
         Assert.Equal(["Ldarg_0", "Ldc_I4_7", "Stind_I4", "Ret"], body("StoreOut"));
         Assert.Equal(["Ldarg_0", "Ldind_I8", "Ret"], body("LoadRef"));
+        Assert.Equal(["Ldarg_0", "Ldflda System.Int32 Game.Calc::count", "Ldarg_1", "Ldarg_2",
+            "Call System.Int32 System.Threading.Interlocked::CompareExchange(System.Int32&, System.Int32, System.Int32)", "Ret"], body("Swap"));
+    }
+
+    [Fact]
+    public void ReferenceStoresKeepTheirStoreWithEitherWriteBarrier()
+    {
+        var body = Bodies((game, calc) =>
+        {
+            var corlib = game.Corlib;
+            calc.AddField("limit", corlib.Int32, FieldAttributes.Public | FieldAttributes.Static);
+            var shared = calc.AddField("shared", corlib.Object, FieldAttributes.Public | FieldAttributes.Static);
+            // a[i] = v: checks, the element's address computed for the card-marking barrier, stored through, then marked.
+            calc.AddMethod("SetAt", Static, corlib.Void, [("a", corlib.Object.MakeArrayType()), ("i", corlib.Int32), ("v", corlib.Object)], a =>
+            {
+                var nullThrow = a.CreateLabel();
+                var rangeThrow = a.CreateLabel();
+                a.sub(rsp, 0x28); a.test(rcx, rcx); a.je(nullThrow);
+                a.cmp(edx, __dword_ptr[rcx + 0x18]); a.jae(rangeThrow);
+                a.movsxd(rax, edx); a.lea(rcx, __qword_ptr[rcx + rax * 8 + 0x20]); a.mov(__qword_ptr[rcx], r8);
+                a.call(GameWriteBarrier.Address);
+                a.add(rsp, 0x28); a.ret();
+                a.Label(ref nullThrow); a.call(RuntimeThrowHelpers.RaiseNullReferenceException);
+                a.Label(ref rangeThrow); a.call(RuntimeThrowHelpers.RaiseIndexOutOfRangeException);
+            });
+            // shared = v: il2cpp_gc_wbarrier_set_field(null, &klass->static_fields->shared, v).
+            calc.AddMethod("SetShared", Static, corlib.Void, [("v", corlib.Object)], a =>
+            {
+                a.sub(rsp, 0x28); a.mov(r8, rcx);
+                a.LoadSlot(rax, game.TypeInfoSlot(calc)); a.mov(rax, __qword_ptr[rax + 0xB8]);
+                a.lea(rdx, __qword_ptr[rax + shared.Offset]); a.xor(ecx, ecx);
+                a.call(GameBuilder.ExportAddress("il2cpp_gc_wbarrier_set_field"));
+                a.add(rsp, 0x28); a.ret();
+            });
+        });
+
+        Assert.Equal(["Ldarg_0", "Ldarg_1", "Ldarg_2", "Stelem System.Object", "Ret"], body("SetAt"));
+        Assert.Equal(["Ldarg_0", "Stsfld System.Object Game.Calc::shared", "Ret"], body("SetShared"));
     }
 }

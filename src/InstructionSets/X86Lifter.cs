@@ -28,7 +28,7 @@ namespace Cpp2IL.Core.InstructionSets;
 /// <summary>
 /// Lifts one method's x86-64 body to ISIL rows.
 /// </summary>
-internal sealed class X86Lifter
+internal sealed partial class X86Lifter
 {
     private static readonly string[] ArgumentRegisters = ["rcx", "rdx", "r8", "r9"];
 
@@ -499,6 +499,8 @@ internal sealed class X86Lifter
             return;
         }
 
+        if (LiftInterop(index))
+            return;
         if (LiftControlFlow(index))
             return;
         if (LiftDataMovement())
@@ -646,6 +648,8 @@ internal sealed class X86Lifter
         bool returns;
         var floatingReturn = false;
         List<object> arguments;
+        if (LiftSetFieldBarrier(target, tail))
+            return;
 
         _keyFunctions ??= app.GetOrCreateKeyFunctionAddresses();
         if (_keyFunctions.IsKeyFunctionAddress(target) && HelperName(target) is { } helper)

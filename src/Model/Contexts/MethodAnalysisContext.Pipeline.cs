@@ -254,6 +254,7 @@ public partial class MethodAnalysisContext
         TailCallTermination.JoinUndefinedReturn(graph, this);
         TailCallTermination.JoinResolvedFloatingTailReturns(graph, this);
         CompareExchangeRecovery.Run(this);
+        NativeCompareExchangeRecovery.Run(this);
         NativeArrayReceiverContracts.RestoreForRecoveredCalls(this);
         EarlyValueReceiverArity.Run(this);
 

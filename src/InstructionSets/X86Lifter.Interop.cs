@@ -1,0 +1,169 @@
+/*
+ * The lifter's interop and memory-model rows: the locked compare-exchange, the store that the GC's
+ * field write barrier (il2cpp_gc_wbarrier_set_field) performs, and a reference store through an
+ * element address that a lea computed just before (the address the card-marking barrier is then
+ * called with), spelled as the element access it is.
+ */
+using System.Collections.Generic;
+using System.Linq;
+using Cpp2IL.Core.Analysis;
+using Cpp2IL.Core.ISIL;
+using Iced.Intel;
+using MemoryOperand = Cpp2IL.Core.ISIL.MemoryOperand;
+using NativeInstruction = Iced.Intel.Instruction;
+using Register = Iced.Intel.Register;
+
+namespace Cpp2IL.Core.InstructionSets;
+
+internal sealed partial class X86Lifter
+{
+    private ulong? _setFieldBarrier;
+    private int _index = -1;
+    private readonly Dictionary<ulong, MemoryOperand> _keptLeas = [];
+
+    /// <summary>The rows of this file for the instruction at <paramref name="index"/>; false when it is none of theirs.</summary>
+    private bool LiftInterop(int index)
+    {
+        _index = index;
+        return _native.Mnemonic switch
+        {
+            Mnemonic.Cmpxchg => LiftCompareExchange(index),
+            Mnemonic.Mov => LiftElementAddressStore(index),
+            Mnemonic.Lea => KeepLeaOperands(index),
+            _ => false,
+        };
+    }
+
+    /// <summary>
+    /// lock cmpxchg [m], r: rax receives the old value of [m], which takes r when it equalled rax; the flags tell
+    /// whether it did. Lifted as the exchange call with the expected value kept aside, and a Check per consumer.
+    /// </summary>
+    private bool LiftCompareExchange(int index)
+    {
+        if (!_native.HasLockPrefix || IsRegister(0) || !IsRegister(1) || Size(1) is not (4 or 8))
+            return false;
+        var expected = Temporary("expected");
+        Emit(OpCode.Move, expected, Reg("rax"));
+        Emit(OpCode.Call, new NativeCompareExchangeRecovery.Call(Size(1)), Reg("rax"), Memory(Size(1)), Operand(1), expected);
+        foreach (var consumer in _consumers.GetValueOrDefault(index) ?? [])
+            EmitCheck(consumer, Reg("rax"), expected, null);
+        return true;
+    }
+
+    /// <summary>
+    /// A pointer-sized store through a register that a lea in the same straight line set to an element address
+    /// ([base+index*scale+disp]): the store addresses that element.
+    /// </summary>
+    private bool LiftElementAddressStore(int index)
+    {
+        if (_native.Op0Kind != OpKind.Memory || _native.MemoryIndex != Register.None || _native.MemoryDisplacement64 != 0
+            || _native.SegmentPrefix != Register.None || Size(0) != 8 || !IsRegister(1)
+            || LeaAddress(index, _native.MemoryBase, 8) is not { Index: not null } element)
+            return false;
+        Emit(OpCode.Move, element, Operand(1));
+        return true;
+    }
+
+    /// <summary>
+    /// il2cpp_gc_wbarrier_set_field(obj, target, value) stores value at target (then marks it for the collector):
+    /// lifted as that store, through the lea'd address where there is one.
+    /// </summary>
+    private bool LiftSetFieldBarrier(ulong target, bool tail)
+    {
+        if (!IsSetFieldBarrier(target))
+            return false;
+        var index = _index >= 0 && _body[_index].IP == _native.IP ? _index : -1;
+        var destination = (index < 0 ? null : LeaAddress(index, Register.RDX, 8)) ?? new MemoryOperand(Reg("rdx"), null, 0, 0, 8);
+        Emit(OpCode.Move, destination, Reg("r8"));
+        if (tail)
+            EmitReturn();
+        return true;
+    }
+
+    private bool IsSetFieldBarrier(ulong target)
+    {
+        _setFieldBarrier ??= SetFieldBarrierAddress();
+        return _setFieldBarrier != 0 && (target == _setFieldBarrier || FollowJump(target) == _setFieldBarrier);
+    }
+
+    private ulong SetFieldBarrierAddress()
+    {
+        var export = _context.AppContext.Binary.GetExportedFunctions().FirstOrDefault(e => e.Key == "il2cpp_gc_wbarrier_set_field").Value;
+        return export == 0 ? 0 : FollowJump(export);
+    }
+
+    /// <summary>The target of the direct jmp at the address (an export's thunk), else the address.</summary>
+    private ulong FollowJump(ulong address)
+    {
+        var binary = _context.AppContext.Binary;
+        if (!binary.TryMapVirtualAddressToRaw(address, out var raw) || raw < 0 || raw + 16 > binary.RawLength)
+            return address;
+        var bytes = Enumerable.Range(0, 16).Select(i => binary.GetByteAtRawAddress((ulong)raw + (ulong)i)).ToArray();
+        var decoder = Decoder.Create(64, bytes, address);
+        var instruction = decoder.Decode();
+        return instruction.Mnemonic == Mnemonic.Jmp && instruction.Op0Kind == OpKind.NearBranch64 ? instruction.NearBranchTarget : address;
+    }
+
+    /// <summary>
+    /// At a lea whose 64-bit result is then, in the same straight line, the address of a pointer-sized register store
+    /// or the target of il2cpp_gc_wbarrier_set_field: its base and index are kept aside first, so that the store can
+    /// name the element or field it writes (the lea or the barrier's arguments may overwrite them). Lifts nothing.
+    /// </summary>
+    private bool KeepLeaOperands(int index)
+    {
+        if (_native.IsIPRelativeMemoryOperand || _native.MemoryBase is Register.None or Register.RSP or Register.RBP
+            || !IsRegister(0) || _native.Op0Register.GetSize() != 8)
+            return false;
+        var destination = _native.Op0Register;
+        for (var i = index + 1; i < _body.Count && !_entries.ContainsKey(_body[i].IP); i++)
+        {
+            var row = _body[i];
+            var store = row is { Mnemonic: Mnemonic.Mov, Op0Kind: OpKind.Memory, MemoryIndex: Register.None, MemoryDisplacement64: 0, Op1Kind: OpKind.Register }
+                        && row.MemoryBase == destination && row.MemorySize.GetSize() == 8;
+            var barrier = row.Mnemonic == Mnemonic.Call && row.Op0Kind == OpKind.NearBranch64 && destination == Register.RDX && IsSetFieldBarrier(row.NearBranchTarget);
+            if (store || barrier)
+            {
+                // Operands still standing at the store need no copy.
+                var overwritten = Enumerable.Range(index, i - index + 1).Any(j => Writes(_body[j], _native.MemoryBase)
+                    || _native.MemoryIndex != Register.None && Writes(_body[j], _native.MemoryIndex));
+                if (!overwritten)
+                {
+                    _keptLeas[_native.IP] = new MemoryOperand(Reg(_native.MemoryBase), _native.MemoryIndex == Register.None ? null : Reg(_native.MemoryIndex),
+                        (long)_native.MemoryDisplacement64, _native.MemoryIndex == Register.None ? 0 : _native.MemoryIndexScale, 8);
+                    return false;
+                }
+                var kept = Temporary("leabase");
+                Emit(OpCode.Move, kept, Reg(_native.MemoryBase));
+                object? keptIndex = null;
+                if (_native.MemoryIndex != Register.None)
+                    Emit(OpCode.Move, keptIndex = Temporary("leaindex"), Reg(_native.MemoryIndex));
+                _keptLeas[_native.IP] = new MemoryOperand(kept, keptIndex, (long)_native.MemoryDisplacement64, keptIndex == null ? 0 : _native.MemoryIndexScale, 8);
+                return false;
+            }
+            if (row.FlowControl != FlowControl.Next || Writes(row, destination))
+                return false;
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// The memory a register addresses before the instruction at <paramref name="index"/> when the last write of it
+    /// in the same straight line was a lea whose operands were kept aside; null otherwise.
+    /// </summary>
+    private MemoryOperand? LeaAddress(int index, Register register, int size)
+    {
+        for (var i = index - 1; i >= 0; i--)
+        {
+            var row = _body[i];
+            if (row.FlowControl != FlowControl.Next || _entries.ContainsKey(_body[i + 1].IP))
+                return null;
+            if (Writes(row, register))
+                return _keptLeas.TryGetValue(row.IP, out var kept) ? kept : null;
+        }
+        return null;
+    }
+
+    private bool Writes(NativeInstruction row, Register register)
+        => _information.GetInfo(row).GetUsedRegisters().Any(used => used.Register.GetFullRegister() == register.GetFullRegister()
+            && used.Access is OpAccess.Write or OpAccess.CondWrite or OpAccess.ReadWrite or OpAccess.ReadCondWrite);
+}
