@@ -104,4 +104,37 @@ public class InteropTests
         Assert.Equal(["Ldarg_0", "Ldarg_1", "Ldarg_2", "Stelem System.Object", "Ret"], body("SetAt"));
         Assert.Equal(["Ldarg_0", "Stsfld System.Object Game.Calc::shared", "Ret"], body("SetShared"));
     }
+
+    [Fact]
+    public void AnInlinedPInvokeBecomesACallOfTheExternMethodUnlessItsSlotIsRewritten()
+    {
+        var body = Bodies((game, calc) =>
+        {
+            var corlib = game.Corlib;
+            var slot = game.AddGlobal("Square_pinvoke_cache");
+            var descriptor = game.AddGlobal("Square_pinvoke_arguments");
+            var resolver = game.AddFunction("resolve_pinvoke", a => { a.xor(eax, eax); a.ret(); });
+            // The wrapper's lazy resolution (load the cached pointer; when null resolve it and cache it), then the call.
+            void Inline(Iced.Intel.Assembler a, bool tail, bool rewrite)
+            {
+                var join = a.CreateLabel();
+                a.push(rbx); a.sub(rsp, 0x20); a.mov(ebx, ecx);
+                a.LoadSlot(rax, slot.Address); a.test(rax, rax); a.jne(join);
+                a.AddInstruction(Iced.Intel.Instruction.Create(Iced.Intel.Code.Lea_r64_m, Iced.Intel.Register.RCX, GameUsages.RipRelative(descriptor.Address)));
+                a.call(resolver.Address); a.StoreSlot(slot.Address, rax);
+                a.Label(ref join);
+                a.mov(ecx, ebx);
+                if (tail) { a.add(rsp, 0x20); a.pop(rbx); a.jmp(rax); return; }
+                a.call(rax);
+                if (rewrite) a.StoreSlot(slot.Address, rbx);
+                a.add(eax, eax); a.add(rsp, 0x20); a.pop(rbx); a.ret();
+            }
+            calc.AddMethod("Square", Static | MethodAttributes.PinvokeImpl | MethodAttributes.HideBySig, corlib.Int32, [("x", corlib.Int32)], a => Inline(a, true, false));
+            calc.AddMethod("Twice", Static, corlib.Int32, [("v", corlib.Int32)], a => Inline(a, false, false));
+            calc.AddMethod("Rewritten", Static, corlib.Int32, [("v", corlib.Int32)], a => Inline(a, false, true));
+        });
+
+        Assert.Equal(["Ldarg_0", "Call System.Int32 Game.Calc::Square(System.Int32)", "Dup", "Add", "Ret"], body("Twice"));
+        Assert.DoesNotContain(body("Rewritten"), i => i.StartsWith("Call"));
+    }
 }

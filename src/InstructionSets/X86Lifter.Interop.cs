@@ -8,6 +8,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Cpp2IL.Core.Analysis;
 using Cpp2IL.Core.ISIL;
+using Cpp2IL.Core.Model.Contexts;
+using Cpp2IL.Core.Utils;
 using Iced.Intel;
 using MemoryOperand = Cpp2IL.Core.ISIL.MemoryOperand;
 using NativeInstruction = Iced.Intel.Instruction;
@@ -18,6 +20,7 @@ namespace Cpp2IL.Core.InstructionSets;
 internal sealed partial class X86Lifter
 {
     private ulong? _setFieldBarrier;
+    private NativeInlinedPInvoke.Sites? _imports;
     private int _index = -1;
     private readonly Dictionary<ulong, MemoryOperand> _keptLeas = [];
 
@@ -25,6 +28,14 @@ internal sealed partial class X86Lifter
     private bool LiftInterop(int index)
     {
         _index = index;
+        if (_imports != null && _imports.Guards.TryGetValue(_native.IP, out var join))
+        {
+            // The cache slot's test: the resolved pointer stands, the resolution is not the method's.
+            Emit(OpCode.Jump, join);
+            return true;
+        }
+        if (_imports != null && _imports.Calls.TryGetValue(_native.IP, out var import) && LiftImportCall(import))
+            return true;
         return _native.Mnemonic switch
         {
             Mnemonic.Cmpxchg => LiftCompareExchange(index),
@@ -32,6 +43,47 @@ internal sealed partial class X86Lifter
             Mnemonic.Lea => KeepLeaOperands(index),
             _ => false,
         };
+    }
+
+    /// <summary>
+    /// The inlined P/Invoke sites (the wrapper's cached-pointer resolution copied into this body): each guard on the
+    /// cache slot, and each call through the resolved pointer with the import it calls.
+    /// </summary>
+    private void FindInlinedImports()
+    {
+        if (_context.AppContext.Binary is LibCpp2IL.PE.PE)
+            _imports = NativeInlinedPInvoke.Find(_context, _body, NativeInlinedPInvoke.BranchTargets(_body));
+    }
+
+    /// <summary>A guard's fall-through (the resolution up to the join) is reached only from the guard, which now jumps.</summary>
+    private void CloseImportGuards()
+    {
+        if (_imports == null)
+            return;
+        foreach (var (guard, join) in _imports.Guards)
+        {
+            var from = _body.FindIndex(row => row.IP == guard);
+            for (var i = from + 1; from >= 0 && i < _body.Count && _body[i].IP < join; i++)
+                _reachable.Remove(i);
+        }
+    }
+
+    /// <summary>The call through the resolved pointer: a call of the import (the extern method) with its arguments.</summary>
+    private bool LiftImportCall(MethodAnalysisContext import)
+    {
+        if (import.UnderlyingPointer == 0 || !_context.AppContext.MethodsByAddress.TryGetValue(import.UnderlyingPointer, out var methods)
+            || methods is not [var only] || !ReferenceEquals(only, import))
+            return false;
+        var tail = _native.FlowControl == FlowControl.IndirectBranch;
+        var first = _rows.Count;
+        LiftDirectCall(import.UnderlyingPointer, tail);
+        var call = _rows[first];
+        call.InlinedImport = true;
+        if (_imports!.FrameArguments.TryGetValue(_native.IP, out var frames))
+            call.ImportFrameArguments = frames;
+        if (!tail)
+            _lanes.ForgetCallClobbered();
+        return true;
     }
 
     /// <summary>

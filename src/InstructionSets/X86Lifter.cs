@@ -121,8 +121,10 @@ internal sealed partial class X86Lifter
             foreach (var dispatch in _tables.Dispatches.Values)
                 foreach (var target in dispatch.Targets.Append(dispatch.DefaultTarget))
                     Entry(target, 0);
+        FindInlinedImports();
 
         ComputeReachable();
+        CloseImportGuards();
 
         var closedEntries = NativeAggregateEntryClosure.HasClosedEntries(_context, _start, checked((int)(_end - _start)));
         var entries = _entries.Keys.ToHashSet();
@@ -487,6 +489,9 @@ internal sealed partial class X86Lifter
             return;
         }
 
+        if (LiftInterop(index))
+            return;
+
         if (_consumers.ContainsKey(index) || IsFlagOnly(_native))
         {
             if (LiftFlagSetter(index))
@@ -499,8 +504,6 @@ internal sealed partial class X86Lifter
             return;
         }
 
-        if (LiftInterop(index))
-            return;
         if (LiftControlFlow(index))
             return;
         if (LiftDataMovement())
