@@ -21,6 +21,8 @@ internal sealed partial class X86Lifter
 {
     private ulong? _setFieldBarrier;
     private NativeInlinedPInvoke.Sites? _imports;
+    private readonly Dictionary<ulong, ulong> _importGuards = [];
+    private readonly Dictionary<ulong, MethodAnalysisContext> _importCalls = [];
     private int _index = -1;
     private readonly Dictionary<ulong, MemoryOperand> _keptLeas = [];
 
@@ -28,13 +30,13 @@ internal sealed partial class X86Lifter
     private bool LiftInterop(int index)
     {
         _index = index;
-        if (_imports != null && _imports.Guards.TryGetValue(_native.IP, out var join))
+        if (_importGuards.TryGetValue(_native.IP, out var join))
         {
             // The cache slot's test: the resolved pointer stands, the resolution is not the method's.
             Emit(OpCode.Jump, join);
             return true;
         }
-        if (_imports != null && _imports.Calls.TryGetValue(_native.IP, out var import) && LiftImportCall(import))
+        if (_importCalls.TryGetValue(_native.IP, out var import) && LiftImportCall(import))
             return true;
         return _native.Mnemonic switch
         {
@@ -51,16 +53,19 @@ internal sealed partial class X86Lifter
     /// </summary>
     private void FindInlinedImports()
     {
-        if (_context.AppContext.Binary is LibCpp2IL.PE.PE)
-            _imports = NativeInlinedPInvoke.Find(_context, _body, NativeInlinedPInvoke.BranchTargets(_body));
+        if (_context.AppContext.Binary is not LibCpp2IL.PE.PE)
+            return;
+        _imports = NativeInlinedPInvoke.Find(_context, _body, NativeInlinedPInvoke.BranchTargets(_body));
+        foreach (var (guard, join) in _imports?.Guards ?? [])
+            _importGuards[guard] = join;
+        foreach (var (call, target) in _imports?.Calls ?? [])
+            _importCalls[call] = target;
     }
 
     /// <summary>A guard's fall-through (the resolution up to the join) is reached only from the guard, which now jumps.</summary>
     private void CloseImportGuards()
     {
-        if (_imports == null)
-            return;
-        foreach (var (guard, join) in _imports.Guards)
+        foreach (var (guard, join) in _importGuards)
         {
             var from = _body.FindIndex(row => row.IP == guard);
             for (var i = from + 1; from >= 0 && i < _body.Count && _body[i].IP < join; i++)
@@ -79,7 +84,7 @@ internal sealed partial class X86Lifter
         LiftDirectCall(import.UnderlyingPointer, tail);
         var call = _rows[first];
         call.InlinedImport = true;
-        if (_imports!.FrameArguments.TryGetValue(_native.IP, out var frames))
+        if (_imports != null && _imports.FrameArguments.TryGetValue(_native.IP, out var frames))
             call.ImportFrameArguments = frames;
         if (!tail)
             _lanes.ForgetCallClobbered();
