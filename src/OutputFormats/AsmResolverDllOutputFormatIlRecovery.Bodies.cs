@@ -36,6 +36,12 @@ public partial class AsmResolverDllOutputFormatIlRecovery
         MethodAttributionProbe.Dump(context);
         SharedEnumProbe.Survey(context);
 
+        // A generic definition has no pointer of its own: its body is the fully shared instance's.
+        foreach (var method in context.Assemblies.SelectMany(a => a.Types).SelectMany(t => t.Methods))
+            if (method.UnderlyingPointer == 0 && method.Definition is { } definition
+                && context.Binary.ConcreteGenericMethods.TryGetValue(definition, out var instances))
+                method.SharedBodyPointer = GenericMethodBodySelection.FullySharedBody(definition, instances);
+
         var methods = context.Assemblies.SelectMany(a => a.Types).SelectMany(t => t.Methods)
             .Where(m => m.UnderlyingPointer != 0 && m.GetExtraData<MethodDefinition>("AsmResolverMethod") is { CilMethodBody: not null })
             .ToList();

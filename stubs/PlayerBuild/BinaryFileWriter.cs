@@ -113,6 +113,8 @@ internal static class BinaryFileWriter
         var code = methodFunctions.ToDictionary(m => m.Method, m => new SectionBuffer.Location(text, m.Function.Offset));
 
         var moduleNames = layout.Images.Select(image => rdata.CString(image.Assembly.ImageName)).ToList();
+        var generics = GameGenerics.Of(layout);
+        generics.Prepare();
 
         rdata.Align(8);
         var types = layout.Types.Select(entry => rdata.Record(new RegistrationLayout.Type { data = entry.Data, bits = entry.Bits })).ToList();
@@ -159,8 +161,14 @@ internal static class BinaryFileWriter
             foreach (var _ in methods)
                 rdata.UInt32(uint.MaxValue);
 
+            var rgctx = generics.WriteRgctxs(layout.Images[i].Assembly, rdata);
             var module = rdata.Align(8);
-            rdata.Record(new CodeGenModule { methodPointerCount = (ulong)methods.Count });
+            rdata.Record(new CodeGenModule
+            {
+                methodPointerCount = (ulong)methods.Count, rgctxRangesCount = (ulong)rgctx.RangeCount, rgctxsCount = (ulong)rgctx.EntryCount,
+            });
+            rdata.SetPointer<CodeGenModule>(module, nameof(CodeGenModule.rgctxRanges), rgctx.Ranges);
+            rdata.SetPointer<CodeGenModule>(module, nameof(CodeGenModule.rgctxs), rgctx.Entries);
             rdata.SetPointer<CodeGenModule>(module, nameof(CodeGenModule.moduleName), moduleNames[i]);
             if (methods.Count > 0)
             {
@@ -193,6 +201,7 @@ internal static class BinaryFileWriter
         rdata.SetPointer<MetadataRegistration>(metadataRegistration, nameof(MetadataRegistration.types), typesTable);
         rdata.SetPointer<MetadataRegistration>(metadataRegistration, nameof(MetadataRegistration.fieldOffsets), fieldOffsetsTable);
         rdata.SetPointer<MetadataRegistration>(metadataRegistration, nameof(MetadataRegistration.typeDefinitionsSizes), sizesTable);
+        generics.Write(rdata, types, code, codeRegistration, metadataRegistration);
     }
 
     /// <summary>The export directory of the runtime API functions (names sorted, ordinals from 1).</summary>

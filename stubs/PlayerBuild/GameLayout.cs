@@ -90,7 +90,9 @@ internal sealed class GameLayout
         var byRef = type.ByRefElementType != null;
         type = type.ByRefElementType ?? type;
         // SZARRAY: the element's entry index here; the binary writer turns it into the entry's address.
-        var data = type.ArrayElementType is { } element ? (ulong)GetTypeIndex(element, 0) : (ulong)(uint)TypeDefinitionIndex[type];
+        // VAR/MVAR: the generic parameter's index; GENERICINST: its genericClasses index, linked like SZARRAY.
+        var data = type.ArrayElementType is { } element ? (ulong)GetTypeIndex(element, 0)
+            : GameGenerics.Of(this).TypeData(type) ?? (ulong)(uint)TypeDefinitionIndex[type];
         var key = (data,
             RegistrationLayout.Type.MakeBits(attributes, type.ElementType, byRef, valueType: type.IsValueType));
         if (!_typeIndices.TryGetValue(key, out var index))

@@ -11,7 +11,7 @@ namespace PlayerBuild;
 /// argument); null means no native body (no method pointer), as for abstract methods or corlib methods
 /// the game does not need.
 /// </summary>
-public sealed class GameMethod
+public sealed partial class GameMethod
 {
     internal GameMethod(GameType declaringType, string name, MethodAttributes attributes, GameType returnType,
         IReadOnlyList<GameParameter> parameters, Action<Assembler>? code)

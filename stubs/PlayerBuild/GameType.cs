@@ -45,6 +45,7 @@ public sealed partial class GameType
     /// <summary>The Il2CppType kind of this definition's own type: a primitive for the corlib primitives, else VALUETYPE or CLASS.</summary>
     public Il2CppTypeEnum ElementType
         => ArrayElementType != null ? Il2CppTypeEnum.IL2CPP_TYPE_SZARRAY
+            : GenericElementType is { } generic ? generic
             : IsCorlib && PrimitiveKinds.TryGetValue(Name, out var kind) ? kind
             : IsValueType ? Il2CppTypeEnum.IL2CPP_TYPE_VALUETYPE : Il2CppTypeEnum.IL2CPP_TYPE_CLASS;
 

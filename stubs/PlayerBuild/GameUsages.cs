@@ -86,9 +86,12 @@ public static class GameUsages
         public ulong Encoded(GameLayout layout, int slot)
         {
             var (kind, target) = Slots[slot];
-            var index = kind == MetadataUsageType.StringLiteral
-                ? Literals.IndexOf((string)target)
-                : layout.GetTypeIndex((GameType)target, 0);
+            var index = kind switch
+            {
+                MetadataUsageType.StringLiteral => Literals.IndexOf((string)target),
+                MetadataUsageType.MethodDef or MetadataUsageType.MethodRef => GameGenerics.Of(layout).UsageIndex(kind, target),
+                _ => layout.GetTypeIndex((GameType)target, 0),
+            };
             return ((ulong)kind << 29) | ((ulong)(uint)index << 1) | 1;
         }
     }

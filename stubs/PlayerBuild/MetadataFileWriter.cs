@@ -75,7 +75,7 @@ internal static class MetadataFileWriter
                 declaringTypeIndex = -1,
                 parentIndex = type.BaseType is { } baseType ? layout.ByvalTypeIndex[baseType] : -1,
                 elementTypeIndex = -1,
-                genericContainerIndex = -1,
+                genericContainerIndex = GameGenerics.Of(layout).ContainerIndex(type),
                 flags = (uint)type.Attributes,
                 fieldStart = layout.FieldStart[type],
                 methodStart = layout.MethodStart[type],
@@ -99,7 +99,7 @@ internal static class MetadataFileWriter
             declaringType = layout.TypeDefinitionIndex[method.DeclaringType],
             returnType = layout.ReturnTypeIndex[method],
             parameterStart = layout.ParameterStart[method],
-            genericContainerIndex = -1,
+            genericContainerIndex = GameGenerics.Of(layout).ContainerIndex(method),
             token = layout.MethodTokens[method],
             flags = (ushort)method.Attributes,
             iflags = (ushort)method.ImplAttributes,
@@ -120,6 +120,8 @@ internal static class MetadataFileWriter
             typeIndex = layout.FieldTypeIndex[field],
             token = layout.FieldTokens[field],
         }).ToArray();
+
+        var genericParameters = GameGenerics.Of(layout).GenericParameters(strings.Add);
 
         // Header, then every section in header order.
         var file = new MemoryStream();
@@ -158,9 +160,9 @@ internal static class MetadataFileWriter
         (header.fieldMarshaledSizesOffset, header.fieldMarshaledSizesSize) = Section([]);
         (header.parametersOffset, header.parametersSize) = Records(parameters);
         (header.fieldsOffset, header.fieldsSize) = Records(fields);
-        (header.genericParametersOffset, header.genericParametersSize) = Section([]);
+        (header.genericParametersOffset, header.genericParametersSize) = Records(genericParameters);
         (header.genericParameterConstraintsOffset, header.genericParameterConstraintsSize) = Section([]);
-        (header.genericContainersOffset, header.genericContainersSize) = Section([]);
+        (header.genericContainersOffset, header.genericContainersSize) = Records(GameGenerics.Of(layout).Containers());
         (header.nestedTypesOffset, header.nestedTypesSize) = Section([]);
         (header.interfacesOffset, header.interfacesSize) = Section([]);
         (header.vtableMethodsOffset, header.vtableMethodsSize) = Records(vtableMethods.ToArray());

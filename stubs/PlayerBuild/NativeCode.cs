@@ -54,8 +54,8 @@ internal static class NativeCode
     /// </summary>
     public static (byte[] Text, List<Function> Exports, List<(GameMethod Method, Function Function)> Methods) Build(GameLayout layout)
     {
-        var withCode = layout.Methods.Where(m => m.Code != null).ToList();
-        foreach (var method in layout.Methods)
+        var withCode = layout.Methods.Concat(GameGenerics.InstanceBodies(layout.Game)).Where(m => m.Code != null).ToList();
+        foreach (var method in layout.Methods.Concat(withCode))
             method.Address = method.Code != null ? GameBuilder.ImageBase + TextRva : 0;
 
         var usages = layout.Game.Usages;

@@ -62,8 +62,13 @@ public partial class MethodAnalysisContext : ContextWithExtraData
     #region Metadata
 
     /// <summary>The native entry point: the method's code address from the binary's code registration, 0 when it has
-    /// no native body (abstract, extern without stub, or a generic definition, whose code lives in its instances).</summary>
-    public virtual ulong UnderlyingPointer => Definition?.MethodPointer ?? 0;
+    /// no native body (abstract, extern without stub, or a generic definition, whose code lives in its instances).
+    /// A generic definition answers the shared body chosen for it (<see cref="SharedBodyPointer"/>).</summary>
+    public virtual ulong UnderlyingPointer => Definition?.MethodPointer is > 0 and var pointer ? pointer : SharedBodyPointer;
+
+    /// <summary>For a generic definition: the registered instance body that stands for it
+    /// (<see cref="GenericMethodBodySelection.FullySharedBody"/>, set by the output format), else 0.</summary>
+    public ulong SharedBodyPointer { get; internal set; }
 
     public Memory<byte> RawBytes
     {

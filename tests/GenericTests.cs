@@ -1,0 +1,121 @@
+using System.Reflection;
+using AsmResolver.DotNet;
+using AsmResolver.PE.DotNet.Cil;
+using LibCpp2IL.BinaryStructures;
+using PlayerBuild;
+using Xunit;
+using Xunit.Abstractions;
+using static Iced.Intel.AssemblerRegisters;
+
+namespace Security.Tests;
+
+public class GenericTests(ITestOutputHelper output)
+{
+    [Fact]
+    public void Explore()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "security-tests-" + Guid.NewGuid().ToString("N"));
+        var game = new GameBuilder();
+        var c = game.Corlib;
+        var shared = game.FullySharedGenericType();
+        var asm = game.AddAssembly("Assembly-CSharp");
+
+        var crate = asm.AddType("Game", "Crate`1", TypeAttributes.Public, c.Object);
+        var t = crate.AddGenericParameter("T");
+        crate.AddField("value", t, FieldAttributes.Private);
+        var get = crate.AddMethod("Get", MethodAttributes.Public, t);
+        var put = crate.AddMethod("Put", MethodAttributes.Public, c.Void, [("item", t)]);
+
+        var holder = asm.AddType("Game", "Holder`1", TypeAttributes.Public, c.Object);
+        var ht = holder.AddGenericParameter("T");
+        holder.AddField("item", ht, FieldAttributes.Public | FieldAttributes.Static);
+        var peek = crate.AddMethod("Peek", MethodAttributes.Public | MethodAttributes.Static, t);
+        crate.Rgctx.Add(new GameRgctxEntry(Il2CppRGCTXDataType.IL2CPP_RGCTX_DATA_CLASS, holder.MakeGenericType(t)));
+
+        var util = asm.AddType("Game", "Util", TypeAttributes.Public, c.Object);
+        var first = util.AddGenericMethod("First", MethodAttributes.Public | MethodAttributes.Static, ["U"],
+            g => (g[0], [("items", g[0].MakeArrayType())]));
+        var id = util.AddGenericMethod("Id", MethodAttributes.Public | MethodAttributes.Static, ["U"],
+            g => (g[0], [("x", g[0])]), GenericParameterAttributes.ReferenceTypeConstraint);
+        var twice = util.AddGenericMethod("Twice", MethodAttributes.Public | MethodAttributes.Static, ["U"],
+            g => (g[0], [("x", g[0])]), GenericParameterAttributes.ReferenceTypeConstraint);
+        var idOfTwice = game.MethodSpec(id, [], [twice.GenericParameters[0]]);
+        twice.Rgctx.Add(new GameRgctxEntry(Il2CppRGCTXDataType.IL2CPP_RGCTX_DATA_METHOD, Method: idOfTwice));
+
+        // Registered instances: int has its own code; object and the fully shared placeholder share one body.
+        game.AddGenericInstance(get, [c.Int32], code: a => { a.mov(eax, __dword_ptr[rcx + 0x10]); a.ret(); });
+        var getObject = game.AddGenericInstance(get, [c.Object], code: a => { a.mov(rax, __qword_ptr[rcx + 0x10]); a.ret(); });
+        game.AddGenericInstance(get, [shared], sharesCodeOf: getObject);
+        game.AddGenericInstance(put, [c.Int32], code: a => { a.mov(__dword_ptr[rcx + 0x10], edx); a.ret(); });
+        var putObject = game.AddGenericInstance(put, [c.Object], code: a => { a.mov(__qword_ptr[rcx + 0x10], rdx); a.ret(); });
+        game.AddGenericInstance(put, [shared], sharesCodeOf: putObject);
+        var peekObject = game.AddGenericInstance(peek, [c.Object], code: a =>
+        {
+            a.mov(rax, __qword_ptr[rcx + 0x20]);   // methodInfo->klass
+            a.mov(rax, __qword_ptr[rax + 0xC0]);   // klass->rgctx_data
+            a.mov(rax, __qword_ptr[rax]);          // rgctx[0]: Holder<T>
+            a.mov(rax, __qword_ptr[rax + 0xB8]);   // static_fields
+            a.mov(rax, __qword_ptr[rax]);          // item
+            a.ret();
+        });
+        game.AddGenericInstance(peek, [shared], sharesCodeOf: peekObject);
+        var firstObject = game.AddGenericInstance(first, [], [c.Object], code: a =>
+        {
+            var nullThrow = a.CreateLabel();
+            var rangeThrow = a.CreateLabel();
+            a.sub(rsp, 0x28); a.test(rcx, rcx); a.je(nullThrow);
+            a.cmp(__dword_ptr[rcx + 0x18], 0); a.jbe(rangeThrow);
+            a.mov(rax, __qword_ptr[rcx + 0x20]); a.add(rsp, 0x28); a.ret();
+            a.Label(ref nullThrow); a.call(RuntimeThrowHelpers.RaiseNullReferenceException);
+            a.Label(ref rangeThrow); a.call(RuntimeThrowHelpers.RaiseIndexOutOfRangeException);
+        });
+        game.AddGenericInstance(first, [], [shared], sharesCodeOf: firstObject);
+        var idObject = game.AddGenericInstance(id, [], [c.Object], code: a => { a.mov(rax, rcx); a.ret(); });
+        game.AddGenericInstance(id, [], [shared], sharesCodeOf: idObject);
+        var twiceObject = game.AddGenericInstance(twice, [], [c.Object], code: a =>
+        {
+            a.sub(rsp, 0x28);
+            a.mov(rax, __qword_ptr[rdx + 0x38]);   // methodInfo->rgctx_data
+            a.mov(rdx, __qword_ptr[rax]);          // rgctx[0]: Id<U>
+            a.call(idObject.Address);
+            a.add(rsp, 0x28);
+            a.ret();
+        });
+        game.AddGenericInstance(twice, [], [shared], sharesCodeOf: twiceObject);
+
+        var user = asm.AddType("Game", "User", TypeAttributes.Public, c.Object);
+        var crateInt = crate.MakeGenericType(c.Int32);
+        var getInt = game.MethodSpec(get, [c.Int32]);
+        user.AddMethod("UseInt", MethodAttributes.Public | MethodAttributes.Static, c.Int32, [("c", crateInt)], a =>
+        {
+            a.LoadSlot(rdx, game.MethodRefSlot(getInt));
+            a.jmp(getInt.Address);
+        });
+
+        var crateObject = crate.MakeGenericType(c.Object);
+        var getObj = game.MethodSpec(get, [c.Object]);
+        user.AddMethod("UseObject", MethodAttributes.Public | MethodAttributes.Static, c.Object, [("c", crateObject)], a =>
+        {
+            a.LoadSlot(rdx, game.MethodRefSlot(getObj));
+            a.jmp(getObj.Address);
+        });
+        var firstInt = game.AddGenericInstance(first, [], [c.Int32], code: a => { a.mov(eax, __dword_ptr[rcx + 0x20]); a.ret(); });
+        user.AddMethod("FirstInt", MethodAttributes.Public | MethodAttributes.Static, c.Int32, [("items", c.Int32.MakeArrayType())], a =>
+        {
+            a.LoadSlot(rdx, game.MethodRefSlot(firstInt));
+            a.jmp(firstInt.Address);
+        });
+
+        var (binary, metadata) = game.Write(folder);
+        var outDir = Path.Combine(folder, "out");
+        Assert.Equal(0, Program.Main([binary, metadata, outDir]));
+        var module = ModuleDefinition.FromFile(Path.Combine(outDir, "Assembly-CSharp.dll"));
+        foreach (var type in module.TopLevelTypes)
+        foreach (var m in type.Methods)
+        {
+            output.WriteLine($"== {m.FullName}");
+            foreach (var i in m.CilMethodBody?.Instructions.ToArray() ?? [])
+                output.WriteLine("   " + i);
+        }
+    }
+}
