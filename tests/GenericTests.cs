@@ -11,8 +11,13 @@ namespace Security.Tests;
 
 public class GenericTests(ITestOutputHelper output)
 {
+    /// <summary>
+    /// Crate`1&lt;T&gt; (Get, Put, a static Peek reading Holder`1&lt;T&gt;.item through the class rgctx), Util's generic
+    /// First/Id/Twice (Twice calls Id&lt;U&gt; through the method rgctx) and Wrong (takes its MethodInfo* from a CLASS
+    /// entry): the definitions carry no code, their instances are registered, fully shared ones share one body.
+    /// </summary>
     [Fact]
-    public void Explore()
+    public void SharedBodiesAreAnalysedOnTheDefinitionsAndRgctxCallsBecomeGenericCalls()
     {
         var folder = Path.Combine(Path.GetTempPath(), "security-tests-" + Guid.NewGuid().ToString("N"));
         var game = new GameBuilder();
@@ -82,6 +87,20 @@ public class GenericTests(ITestOutputHelper output)
             a.ret();
         });
         game.AddGenericInstance(twice, [], [shared], sharesCodeOf: twiceObject);
+        // Refused: the rgctx entry the call takes its MethodInfo* from is a CLASS entry, not a method.
+        var wrong = util.AddGenericMethod("Wrong", MethodAttributes.Public | MethodAttributes.Static, ["U"],
+            g => (g[0], [("x", g[0])]), GenericParameterAttributes.ReferenceTypeConstraint);
+        wrong.Rgctx.Add(new GameRgctxEntry(Il2CppRGCTXDataType.IL2CPP_RGCTX_DATA_CLASS, holder.MakeGenericType(wrong.GenericParameters[0])));
+        var wrongObject = game.AddGenericInstance(wrong, [], [c.Object], code: a =>
+        {
+            a.sub(rsp, 0x28);
+            a.mov(rax, __qword_ptr[rdx + 0x38]);
+            a.mov(rdx, __qword_ptr[rax]);
+            a.call(idObject.Address);
+            a.add(rsp, 0x28);
+            a.ret();
+        });
+        game.AddGenericInstance(wrong, [], [shared], sharesCodeOf: wrongObject);
 
         var user = asm.AddType("Game", "User", TypeAttributes.Public, c.Object);
         var crateInt = crate.MakeGenericType(c.Int32);
@@ -110,12 +129,37 @@ public class GenericTests(ITestOutputHelper output)
         var outDir = Path.Combine(folder, "out");
         Assert.Equal(0, Program.Main([binary, metadata, outDir]));
         var module = ModuleDefinition.FromFile(Path.Combine(outDir, "Assembly-CSharp.dll"));
-        foreach (var type in module.TopLevelTypes)
-        foreach (var m in type.Methods)
+        try
         {
-            output.WriteLine($"== {m.FullName}");
-            foreach (var i in m.CilMethodBody?.Instructions.ToArray() ?? [])
-                output.WriteLine("   " + i);
+            string[] Body(string type, string name) => Bodies.Of(module, type, name, output);
+            Assert.Equal(["Ldarg_0", "Ldfld !0 Game.Crate`1<!0>::value", "Ret"], Body("Game.Crate`1", "Get"));
+            Assert.Equal(["Ldarg_0", "Ldarg_1", "Stfld !0 Game.Crate`1<!0>::value", "Ret"], Body("Game.Crate`1", "Put"));
+            Assert.Equal(["Ldarg_0", "Call !!0 Game.Util::Id<!!0>(!!0)", "Ret"], Body("Game.Util", "Twice"));
+            Assert.Equal(["Ldarg_0", "Callvirt !0 Game.Crate`1<System.Int32>::Get()", "Ret"], Body("Game.User", "UseInt"));
+            Assert.Equal(["Ldarg_0", "Call !!0 Game.Util::First<System.Int32>(!!0[])", "Ret"], Body("Game.User", "FirstInt"));
+            Assert.DoesNotContain(Body("Game.Util", "Wrong"), i => i.StartsWith("Call"));
         }
+        finally
+        {
+            try { Directory.Delete(folder, true); } catch (IOException) { }
+        }
+    }
+}
+
+/// <summary>A written method's CIL as "OpCode operand" lines (nops left out), printed to the test output.</summary>
+internal static class Bodies
+{
+    public static string[] Of(ModuleDefinition module, string type, string name, ITestOutputHelper output)
+    {
+        var method = module.GetAllTypes().Single(t => t.FullName == type).Methods.Single(m => m.Name == name);
+        var lines = method.CilMethodBody!.Instructions.Where(i => i.OpCode.Code != CilCode.Nop)
+            .Select(i => i.OpCode.Code + (i.Operand switch
+            {
+                IMemberDescriptor member => " " + member.FullName,
+                null => "",
+                var other => " " + other,
+            })).ToArray();
+        output.WriteLine(method.FullName + "\n  " + string.Join("\n  ", lines));
+        return lines;
     }
 }
