@@ -75,7 +75,7 @@ internal static class MetadataFileWriter
                 declaringTypeIndex = -1,
                 parentIndex = type.BaseType is { } baseType ? layout.ByvalTypeIndex[baseType] : -1,
                 elementTypeIndex = -1,
-                genericContainerIndex = -1,
+                genericContainerIndex = GameGenerics.Of(layout).ContainerIndex(type),
                 flags = (uint)type.Attributes,
                 fieldStart = layout.FieldStart[type],
                 methodStart = layout.MethodStart[type],
@@ -100,7 +100,7 @@ internal static class MetadataFileWriter
             returnType = layout.ReturnTypeIndex[method],
             returnParameterToken = 0x08000000, // no Param row for the return value
             parameterStart = layout.ParameterStart[method],
-            genericContainerIndex = -1,
+            genericContainerIndex = GameGenerics.Of(layout).ContainerIndex(method),
             token = layout.MethodTokens[method],
             flags = (ushort)method.Attributes,
             iflags = (ushort)method.ImplAttributes,
@@ -121,6 +121,8 @@ internal static class MetadataFileWriter
             typeIndex = layout.FieldTypeIndex[field],
             token = layout.FieldTokens[field],
         }).ToArray();
+
+        var genericParameters = GameGenerics.Of(layout).GenericParameters(strings.Add);
 
         // Header, then every section in header order.
         var file = new MemoryStream();
@@ -159,9 +161,9 @@ internal static class MetadataFileWriter
         (header.fieldMarshaledSizesOffset, header.fieldMarshaledSizesSize) = Section([]);
         (header.parametersOffset, header.parametersSize) = Records(parameters);
         (header.fieldsOffset, header.fieldsSize) = Records(fields);
-        (header.genericParametersOffset, header.genericParametersSize) = Section([]);
+        (header.genericParametersOffset, header.genericParametersSize) = Records(genericParameters);
         (header.genericParameterConstraintsOffset, header.genericParameterConstraintsSize) = Section([]);
-        (header.genericContainersOffset, header.genericContainersSize) = Section([]);
+        (header.genericContainersOffset, header.genericContainersSize) = Records(GameGenerics.Of(layout).Containers());
         (header.nestedTypesOffset, header.nestedTypesSize) = Section([]);
         (header.interfacesOffset, header.interfacesSize) = Section([]);
         (header.vtableMethodsOffset, header.vtableMethodsSize) = Records(vtableMethods.ToArray());
