@@ -106,7 +106,7 @@ public class InteropTests
     }
 
     [Fact]
-    public void AnInlinedPInvokeBecomesACallOfTheExternMethodUnlessItsSlotIsRewritten()
+    public void InlinedPInvokesAndInternalCallsBecomeCallsOfTheirMethodsUnlessTheSlotIsRewritten()
     {
         var body = Bodies((game, calc) =>
         {
@@ -132,9 +132,29 @@ public class InteropTests
             calc.AddMethod("Square", Static | MethodAttributes.PinvokeImpl | MethodAttributes.HideBySig, corlib.Int32, [("x", corlib.Int32)], a => Inline(a, true, false));
             calc.AddMethod("Twice", Static, corlib.Int32, [("v", corlib.Int32)], a => Inline(a, false, false));
             calc.AddMethod("Rewritten", Static, corlib.Int32, [("v", corlib.Int32)], a => Inline(a, false, true));
+
+            // An internal call resolved by name through il2cpp_resolve_icall and cached: in its own wrapper (a tail
+            // jump) and inlined into a caller. The name is a C string in .data.
+            var icallSlot = game.AddGlobal("Title_icall_cache");
+            var text = System.Text.Encoding.ASCII.GetBytes("Game.Calc::Title()").Concat(new byte[8]).ToArray();
+            var name = Enumerable.Range(0, text.Length / 8).Select(i => game.AddGlobal("Title_name" + i, BitConverter.ToUInt64(text, i * 8))).ToArray()[0];
+            void Icall(Iced.Intel.Assembler a, bool tail)
+            {
+                var join = a.CreateLabel();
+                a.sub(rsp, 0x28);
+                a.LoadSlot(rax, icallSlot.Address); a.test(rax, rax); a.jne(join);
+                a.AddInstruction(Iced.Intel.Instruction.Create(Iced.Intel.Code.Lea_r64_m, Iced.Intel.Register.RCX, GameUsages.RipRelative(name.Address)));
+                a.call(GameBuilder.ExportAddress("il2cpp_resolve_icall")); a.StoreSlot(icallSlot.Address, rax);
+                a.Label(ref join);
+                if (tail) { a.add(rsp, 0x28); a.jmp(rax); return; }
+                a.call(rax); a.add(rsp, 0x28); a.ret();
+            }
+            calc.AddMethod("Title", Static | MethodAttributes.HideBySig, corlib.String, [], a => Icall(a, true)).ImplAttributes = MethodImplAttributes.InternalCall;
+            calc.AddMethod("Heading", Static, corlib.Object, [], a => Icall(a, false));
         });
 
         Assert.Equal(["Ldarg_0", "Call System.Int32 Game.Calc::Square(System.Int32)", "Dup", "Add", "Ret"], body("Twice"));
         Assert.DoesNotContain(body("Rewritten"), i => i.StartsWith("Call"));
+        Assert.Equal(["Call System.String Game.Calc::Title()", "Ret"], body("Heading"));
     }
 }

@@ -23,6 +23,7 @@ internal sealed partial class X86Lifter
     private NativeInlinedPInvoke.Sites? _imports;
     private readonly Dictionary<ulong, ulong> _importGuards = [];
     private readonly Dictionary<ulong, MethodAnalysisContext> _importCalls = [];
+    private readonly HashSet<ulong> _icallTargets = [];
     private int _index = -1;
     private readonly Dictionary<ulong, MemoryOperand> _keptLeas = [];
 
@@ -48,8 +49,8 @@ internal sealed partial class X86Lifter
     }
 
     /// <summary>
-    /// The inlined P/Invoke sites (the wrapper's cached-pointer resolution copied into this body): each guard on the
-    /// cache slot, and each call through the resolved pointer with the import it calls.
+    /// The inlined P/Invoke and internal-call sites (the wrapper's cached-pointer resolution copied into this body):
+    /// each guard on the cache slot, and each call through the resolved pointer with the method it calls.
     /// </summary>
     private void FindInlinedImports()
     {
@@ -60,6 +61,24 @@ internal sealed partial class X86Lifter
             _importGuards[guard] = join;
         foreach (var (call, target) in _imports?.Calls ?? [])
             _importCalls[call] = target;
+
+        // Internal calls: a site binds where the argument replay allows its result; the input contracts and the
+        // receiver bounds are recorded for the passes that read them.
+        if (NativeInlinedIcall.Find(_context, _body) is not { } icalls)
+            return;
+        foreach (var (call, target) in icalls.Calls)
+        {
+            var guards = icalls.Guards.Where(pair => pair.Value <= call && !icalls.Calls.Keys.Any(other => other < call && other >= pair.Value)).ToList();
+            if (!NativeEmbeddedArgumentReplay.CanBind(_context, target.ReturnType))
+                continue;
+            foreach (var (guard, join) in guards)
+                _importGuards[guard] = join;
+            _importCalls[call] = target;
+            _icallTargets.Add(call);
+            NativeIcallReceiverBounds.Record(_context, target);
+            if (icalls.InputArguments?.TryGetValue(call, out var contract) == true)
+                NativeIcallInputArguments.Record(_context, call, contract, icalls.Guards);
+        }
     }
 
     /// <summary>A guard's fall-through (the resolution up to the join) is reached only from the guard, which now jumps.</summary>
@@ -86,6 +105,8 @@ internal sealed partial class X86Lifter
         call.InlinedImport = true;
         if (_imports != null && _imports.FrameArguments.TryGetValue(_native.IP, out var frames))
             call.ImportFrameArguments = frames;
+        if (_icallTargets.Contains(_native.IP))
+            NativeEmbeddedArgumentReplay.Bound(_context, call, import);
         if (!tail)
             _lanes.ForgetCallClobbered();
         return true;

@@ -115,6 +115,8 @@ public partial class MethodAnalysisContext
         DominatorInfo = new DominatorInfo(Graph);
         if (NativeAffineStackRecovery.Run(this))
             DominatorInfo = new DominatorInfo(Graph);
+        if (NativeIcallInputArguments.JoinCacheContinuations(this))
+            DominatorInfo = new DominatorInfo(Graph);
     }
 
     /// <summary>
