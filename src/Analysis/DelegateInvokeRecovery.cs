@@ -61,7 +61,7 @@ public static class DelegateInvokeRecovery
             recoveredOperands.AddRange(arguments);
             recoveredOperands.Add("$recovered-dispatch");
 
-            instruction.OpCode = isVoid ? OpCode.Call : OpCode.CallResult;
+            instruction.OpCode = isVoid ? OpCode.CallVoid : OpCode.CallResult;
             instruction.Operands = recoveredOperands;
             if (isTail && !isVoid && TailCallTermination.ReturnsWhatTheCallerReturns(currentMethod!, invoke))
                 TailCallTermination.Terminate(graph, instruction, isVoid: false);

@@ -184,7 +184,7 @@ public static partial class GenericContextMethodRecovery
             }
             newOperands.AddRange(arguments);
             newOperands.Add("$recovered-dispatch");
-            indirect.OpCode = returns ? OpCode.Call : OpCode.CallResult;
+            indirect.OpCode = returns ? OpCode.CallVoid : OpCode.CallResult;
             indirect.Operands = newOperands;
             RemoveNativeFallback(graph, indirect, isNoReturn);
             changed = true;

@@ -77,7 +77,7 @@ public static partial class InterfaceDispatchRecovery
             }
             replacement.Add("$recovered-dispatch");
             HelperShapeCensus.Record(currentMethod, instruction, target);
-            instruction.OpCode = IsVoid(target) ? OpCode.Call : OpCode.CallAndStoreResult;
+            instruction.OpCode = IsVoid(target) ? OpCode.CallVoid : OpCode.CallAndStoreResult;
             instruction.Operands = replacement; changed = true;
         }
 
