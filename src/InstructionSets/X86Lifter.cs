@@ -28,7 +28,7 @@ namespace Cpp2IL.Core.InstructionSets;
 /// <summary>
 /// Lifts one method's x86-64 body to ISIL rows.
 /// </summary>
-internal sealed class X86Lifter
+internal sealed partial class X86Lifter
 {
     private static readonly string[] ArgumentRegisters = ["rcx", "rdx", "r8", "r9"];
 
@@ -121,8 +121,10 @@ internal sealed class X86Lifter
             foreach (var dispatch in _tables.Dispatches.Values)
                 foreach (var target in dispatch.Targets.Append(dispatch.DefaultTarget))
                     Entry(target, 0);
+        FindInlinedImports();
 
         ComputeReachable();
+        CloseImportGuards();
 
         var closedEntries = NativeAggregateEntryClosure.HasClosedEntries(_context, _start, checked((int)(_end - _start)));
         var entries = _entries.Keys.ToHashSet();
@@ -487,6 +489,9 @@ internal sealed class X86Lifter
             return;
         }
 
+        if (LiftInterop(index))
+            return;
+
         if (_consumers.ContainsKey(index) || IsFlagOnly(_native))
         {
             if (LiftFlagSetter(index))
@@ -678,6 +683,8 @@ internal sealed class X86Lifter
         bool returns;
         var floatingReturn = false;
         List<object> arguments;
+        if (LiftSetFieldBarrier(target, tail))
+            return;
 
         _keyFunctions ??= app.GetOrCreateKeyFunctionAddresses();
         if (_keyFunctions.IsKeyFunctionAddress(target) && HelperName(target) is { } helper)
