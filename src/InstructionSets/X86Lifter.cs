@@ -142,6 +142,8 @@ internal sealed partial class X86Lifter
                 _lanes.ForgetAcrossJoin(_native.IP, sources.Min(), sources.Max());
 
             var before = _rows.Count;
+            if (!(closedEntries && NativeZeroExtendedShiftRecovery.TryWindow(_body, index, entries, out _)))
+                WidenUpperClearedReads(index);
             if (_tables != null && _tables.Suppressed.Contains(_native.IP))
                 Emit(OpCode.Nop);
             else
@@ -480,6 +482,69 @@ internal sealed partial class X86Lifter
     #endregion
 
     #region Instructions
+
+    /// <summary>
+    /// A 32-bit register write clears the register's upper half. Where the instruction reads at 64 bits a
+    /// register that a 32-bit write set earlier in the straight line, the value it reads is that 32-bit
+    /// value zero-extended: a widening move from UInt32 goes first. A return of a 64-bit integer reads rax
+    /// so. Constant writes need none: their immediates are already zero-extended.
+    /// </summary>
+    private void WidenUpperClearedReads(int index)
+    {
+        if (_native.IsInvalid)
+            return;
+
+        var read = new List<Register>();
+        if (_native.Mnemonic == Mnemonic.Ret)
+        {
+            if (!_context.IsVoid && _context.ReturnType.Type is LibCpp2IL.BinaryStructures.Il2CppTypeEnum.IL2CPP_TYPE_I8
+                    or LibCpp2IL.BinaryStructures.Il2CppTypeEnum.IL2CPP_TYPE_U8)
+                read.Add(Register.RAX);
+        }
+        else if (_native.Mnemonic is not (Mnemonic.Push or Mnemonic.Pop or Mnemonic.Movsxd or Mnemonic.Xchg) && !IsFlagConsumer(_native))
+        {
+            var reads = _information.GetInfo(_native).GetUsedRegisters()
+                .Where(used => used.Access is OpAccess.Read or OpAccess.ReadWrite or OpAccess.ReadCondWrite or OpAccess.CondRead)
+                .Select(used => used.Register).ToHashSet();
+            for (var operand = 0; operand < _native.OpCount; operand++)
+                if (_native.GetOpKind(operand) == OpKind.Register && _native.GetOpRegister(operand) is var register && register.IsGPR64() &&
+                    register != Register.RSP && reads.Contains(register) && !read.Contains(register))
+                    read.Add(register);
+        }
+
+        foreach (var register in read)
+            if (WrittenAt32Bits(index, register))
+                Emit(OpCode.Move, Reg(register), Reg(register)).NumericConversion =
+                    (_context.AppContext.SystemTypes.SystemInt64Type, _context.AppContext.SystemTypes.SystemUInt32Type);
+    }
+
+    /// <summary>
+    /// Whether the last write of <paramref name="register"/> before the instruction at <paramref name="index"/>,
+    /// in the straight line with no entry between, is a 32-bit write of a value that is not a constant.
+    /// </summary>
+    private bool WrittenAt32Bits(int index, Register register)
+    {
+        if (_entries.ContainsKey(_body[index].IP))
+            return false;
+        for (var i = index - 1; i >= 0; i--)
+        {
+            var instruction = _body[i];
+            if (instruction.IsInvalid || instruction.FlowControl != FlowControl.Next)
+                return false;
+
+            var written = _information.GetInfo(instruction).GetUsedRegisters().Where(used => used.Register.GetFullRegister() == register &&
+                used.Access is OpAccess.Write or OpAccess.CondWrite or OpAccess.ReadWrite or OpAccess.ReadCondWrite).ToList();
+            if (written.Count > 0)
+                return written.All(used => used.Access != OpAccess.CondWrite) && instruction.Op0Kind == OpKind.Register &&
+                       instruction.Op0Register.IsGPR32() && instruction.Op0Register.GetFullRegister() == register &&
+                       !(instruction.Mnemonic == Mnemonic.Mov && IsImmediate(instruction.Op1Kind)) &&
+                       !(instruction.Mnemonic is Mnemonic.Xor or Mnemonic.Sub && instruction.Op1Kind == OpKind.Register && instruction.Op0Register == instruction.Op1Register);
+            if (_entries.ContainsKey(instruction.IP))
+                return false;
+        }
+
+        return false;
+    }
 
     private void LiftInstruction(int index)
     {
