@@ -9,9 +9,12 @@ using AsmResolver.DotNet.Signatures;
 using AsmResolver.PE.DotNet.Cil;
 using Cpp2IL.Core.Logging;
 using Cpp2IL.Core.Model.Contexts;
+using Cpp2IL.Core.Utils;
 using Cpp2IL.Core.Utils.AsmResolver;
+using EventAttributes = AsmResolver.PE.DotNet.Metadata.Tables.EventAttributes;
 using FieldAttributes = AsmResolver.PE.DotNet.Metadata.Tables.FieldAttributes;
 using GenericParameterAttributes = AsmResolver.PE.DotNet.Metadata.Tables.GenericParameterAttributes;
+using ImplementationMapAttributes = AsmResolver.PE.DotNet.Metadata.Tables.ImplementationMapAttributes;
 using MethodAttributes = AsmResolver.PE.DotNet.Metadata.Tables.MethodAttributes;
 using MethodImplAttributes = AsmResolver.PE.DotNet.Metadata.Tables.MethodImplAttributes;
 using MethodSemanticsAttributes = AsmResolver.PE.DotNet.Metadata.Tables.MethodSemanticsAttributes;
@@ -24,7 +27,8 @@ namespace Cpp2IL.Core.OutputFormats;
 /// <summary>
 /// The output format that writes one .NET assembly per game assembly with CIL bodies recovered from the native code.
 /// It builds an AsmResolver module per assembly of the model (types with their nesting, base types, interfaces and
-/// generic parameters; fields; methods with their signatures, parameters and explicit overrides; properties), recovers
+/// generic parameters; fields with their constants; methods with their signatures, parameters, explicit overrides and
+/// P/Invoke maps; properties and events), recovers
 /// the body of every method with native code (AsmResolverDllOutputFormatIlRecovery.Bodies.cs), runs the module-level
 /// passes over the finished modules, and writes the assemblies into the output folder.
 /// </summary>
@@ -171,6 +175,8 @@ public partial class AsmResolverDllOutputFormatIlRecovery
             var fieldDefinition = new FieldDefinition(field.Name, (FieldAttributes)field.Attributes, new FieldSignature(field.FieldType.ToTypeSignature(module)));
             if (explicitLayout && !field.IsStatic)
                 fieldDefinition.FieldOffset = Math.Max(0, field.Offset - HeaderSize(type, pointerSize));
+            if (((FieldAttributes)field.Attributes & FieldAttributes.HasDefault) != 0 && ConstantOf(field.DefaultValue) is { } constant)
+                fieldDefinition.Constant = constant;
             definition.Fields.Add(fieldDefinition);
             field.PutExtraData("AsmResolverField", fieldDefinition);
         }
@@ -203,6 +209,8 @@ public partial class AsmResolverDllOutputFormatIlRecovery
                 foreach (var constraint in parameter.ConstraintTypes)
                     declared.Constraints.Add(new GenericParameterConstraint(TypeDefOrRef(constraint, module)));
 
+            if (methodDefinition.IsPInvokeImpl)
+                MapImport(method, methodDefinition, module);
             if (NeedsBody(methodDefinition))
                 methodDefinition.CilMethodBody = ThrowingBody(methodDefinition, method.UnderlyingPointer == 0
                     ? "This method has no native code in the game binary."
@@ -230,6 +238,75 @@ public partial class AsmResolverDllOutputFormatIlRecovery
                 propertyDefinition.Semantics.Add(new MethodSemantics(setMethod, MethodSemanticsAttributes.Setter));
             definition.Properties.Add(propertyDefinition);
         }
+
+        foreach (var declared in type.Events)
+        {
+            if (declared.EventType is not { } eventType)
+                continue;
+            var eventDefinition = new EventDefinition(declared.Name, (EventAttributes)declared.Attributes, TypeDefOrRef(eventType, module));
+            foreach (var (accessor, semantics) in new[] { (declared.Adder, MethodSemanticsAttributes.AddOn),
+                         (declared.Remover, MethodSemanticsAttributes.RemoveOn), (declared.Raiser, MethodSemanticsAttributes.Fire) })
+                if (accessor?.GetExtraData<MethodDefinition>("AsmResolverMethod") is { } accessorMethod)
+                    eventDefinition.Semantics.Add(new MethodSemantics(accessorMethod, semantics));
+            definition.Events.Add(eventDefinition);
+        }
+    }
+
+    /// <summary>A field's constant as a metadata Constant row (the types a constant can have), or null.</summary>
+    private static Constant? ConstantOf(object? value) => value switch
+    {
+        bool v => Constant.FromValue(v),
+        char v => Constant.FromValue(v),
+        sbyte v => Constant.FromValue(v),
+        byte v => Constant.FromValue(v),
+        short v => Constant.FromValue(v),
+        ushort v => Constant.FromValue(v),
+        int v => Constant.FromValue(v),
+        uint v => Constant.FromValue(v),
+        long v => Constant.FromValue(v),
+        ulong v => Constant.FromValue(v),
+        float v => Constant.FromValue(v),
+        double v => Constant.FromValue(v),
+        string v => Constant.FromValue(v),
+        _ => null,
+    };
+
+    /// <summary>
+    /// A P/Invoke method's ImplementationMap (module reference, entry point, character set, calling convention), read
+    /// from the descriptor its native wrapper builds for the runtime's resolver (NativeInlinedPInvoke.TryReadDescriptor).
+    /// Without a descriptor the method is written as an ordinary one, since PinvokeImpl without a map is invalid.
+    /// </summary>
+    private static void MapImport(MethodAnalysisContext method, MethodDefinition definition, ModuleDefinition module)
+    {
+        if (!NativeInlinedPInvoke.TryReadDescriptor(method, out var descriptor) || descriptor is null)
+        {
+            definition.IsPInvokeImpl = false;
+            return;
+        }
+
+        var moduleReference = module.ModuleReferences.FirstOrDefault(m => m.Name == descriptor.Module);
+        if (moduleReference is null)
+        {
+            moduleReference = new ModuleReference(descriptor.Module);
+            module.ModuleReferences.Add(moduleReference);
+        }
+        // The runtime's Il2CppCharSet (Ansi, Unicode, NotSpecified) and Il2CppCallConvention (default, C, stdcall, thiscall, fastcall).
+        var charSet = descriptor.CharSet switch
+        {
+            0 => ImplementationMapAttributes.CharSetAnsi,
+            1 => ImplementationMapAttributes.CharSetUnicode,
+            _ => ImplementationMapAttributes.CharSetNotSpec,
+        };
+        var convention = descriptor.CallingConvention switch
+        {
+            1 => ImplementationMapAttributes.CallConvCdecl,
+            2 => ImplementationMapAttributes.CallConvStdcall,
+            3 => ImplementationMapAttributes.CallConvThiscall,
+            4 => ImplementationMapAttributes.CallConvFastcall,
+            _ => ImplementationMapAttributes.CallConvWinapi,
+        };
+        definition.ImplementationMap = new ImplementationMap(moduleReference, descriptor.Entry,
+            charSet | convention | (descriptor.NoMangle ? ImplementationMapAttributes.NoMangle : 0));
     }
 
     /// <summary>The type as a base type, interface or constraint: definitions directly, generic instances as specifications.</summary>

@@ -33,7 +33,10 @@ internal static class BinaryFileWriter
         var usages = layout.Game.Usages;
         var data = new SectionBuffer(".data", WritableDataSection) { Rva = usages.DataRva };
         foreach (var global in usages.Globals)
-            data.UInt64(global.InitialValue);
+        {
+            data.Bytes(global.InitialBytes);
+            data.Align(8);
+        }
         var slots = Enumerable.Range(0, usages.Slots.Count).Select(i => data.UInt64(usages.Encoded(layout, i))).ToList();
         var pdata = new SectionBuffer(".pdata", ReadOnlyDataSection);
 
@@ -117,6 +120,7 @@ internal static class BinaryFileWriter
         var moduleNames = layout.Images.Select(image => rdata.CString(image.Assembly.ImageName)).ToList();
         var generics = GameGenerics.Of(layout);
         generics.Prepare();
+        GameDeclarationTables.Of(layout);
 
         rdata.Align(8);
         var types = layout.Types.Select(entry => rdata.Record(new RegistrationLayout.Type { data = entry.Data, bits = entry.Bits })).ToList();

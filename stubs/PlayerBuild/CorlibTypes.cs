@@ -50,6 +50,8 @@ public sealed class CorlibTypes
         TypedReference.InstanceSize = 0x28;                // type, value, klass pointers
         String.AddField("m_stringLength", Int32, FieldAttributes.Private);
         String.AddField("m_firstChar", Char, FieldAttributes.Private);
+        String.AddProperty("Length", String.AddMethod("get_Length",
+            MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName, Int32), null);
         Array.InstanceSize = 0x20;                         // object header, bounds, max_length
         RuntimeThrowHelpers.AddExceptionTypes(this);
         GameByRefs.AddInterlocked(this);

@@ -59,9 +59,12 @@ public sealed class GameBuilder
     }
 
     /// <summary>Adds a writable 8-byte global in .data holding <paramref name="initialValue"/> on disk (a cache slot).</summary>
-    public GameGlobal AddGlobal(string name, ulong initialValue = 0)
+    public GameGlobal AddGlobal(string name, ulong initialValue = 0) => AddGlobal(name, BitConverter.GetBytes(initialValue));
+
+    /// <summary>Adds a global in .data holding <paramref name="initialBytes"/> (e.g. a NUL-terminated name code points at).</summary>
+    public GameGlobal AddGlobal(string name, byte[] initialBytes)
     {
-        var global = new GameGlobal(Usages, name, initialValue, Usages.Globals.Count);
+        var global = new GameGlobal(Usages, name, initialBytes, Usages.GlobalsSize);
         Usages.Globals.Add(global);
         return global;
     }

@@ -28,6 +28,9 @@ public sealed class GameField
 
     internal int? RequestedOffset { get; }
 
+    /// <summary>The constant of a field with <see cref="FieldAttributes.HasDefault"/> (enum literals, `const`), written to the metadata's default values.</summary>
+    public object? DefaultValue { get; set; }
+
     /// <summary>The recorded offset (valid once the type's layout is computed, e.g. after <see cref="GameBuilder.Write"/>).</summary>
     public int Offset => DeclaringType.GetFieldOffset(this);
 }

@@ -53,6 +53,9 @@ public static class GameUsages
         /// <summary>The game's own globals (<see cref="GameBuilder.AddGlobal"/>), which open .data before the slots.</summary>
         public List<GameGlobal> Globals { get; } = [];
 
+        /// <summary>Bytes the globals take, each padded to 8.</summary>
+        public int GlobalsSize => Globals.Sum(g => (g.InitialBytes.Length + 7) / 8 * 8);
+
         /// <summary>The string literals in StringLiteral-index order.</summary>
         public List<string> Literals { get; } = [];
 
@@ -73,7 +76,7 @@ public static class GameUsages
                 if (kind == MetadataUsageType.StringLiteral)
                     Literals.Add((string)target);
             }
-            return GameBuilder.ImageBase + DataRva + (ulong)(8 * (Globals.Count + index));
+            return GameBuilder.ImageBase + DataRva + (ulong)(GlobalsSize + 8 * index);
         }
 
         /// <summary>Places .data after code ending at <paramref name="textEnd"/> (an RVA); false when the place moved.</summary>

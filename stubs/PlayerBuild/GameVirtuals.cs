@@ -44,9 +44,19 @@ public static class GameVirtuals
     public static int VTableMethodInfoOffset(this GameMethod method) => method.VTableMethodPointerOffset() + 8;
 
     /// <summary>The vtable of <paramref name="type"/>: the method in each slot (base slots first).</summary>
-    public static List<GameMethod> VTable(GameType type)
+    public static List<GameMethod> VTable(GameType type) => Layout(type).VTable;
+
+    /// <summary>
+    /// Where each interface's slots start in <paramref name="type"/>'s vtable (Il2CppClass.interfaceOffsets): an
+    /// interface the type (or an interface it implements) names and its base does not implement gets a run of slots
+    /// after the type's own, one per interface vtable slot, holding the type's implementation (the public virtual
+    /// method of that name and signature, or the explicit "Namespace.IName.Method").
+    /// </summary>
+    public static List<(GameType Interface, int Offset)> InterfaceOffsets(GameType type) => Layout(type).Offsets;
+
+    private static (List<GameMethod> VTable, List<(GameType Interface, int Offset)> Offsets) Layout(GameType type)
     {
-        var vtable = type.BaseType is { } baseType ? VTable(baseType) : [];
+        var (vtable, offsets) = type.BaseType is { } baseType ? Layout(baseType) : ([], []);
         foreach (var method in type.Methods)
         {
             if ((method.Attributes & MethodAttributes.Virtual) == 0)
@@ -57,7 +67,26 @@ public static class GameVirtuals
             else
                 vtable.Add(method);
         }
-        return vtable;
+        if (type.IsInterface)
+            return (vtable, []);
+        foreach (var implemented in type.Interfaces.SelectMany(i => InterfaceOffsets(i).Select(o => o.Interface).Prepend(i)))
+        {
+            if (offsets.Any(o => o.Interface == implemented))
+                continue;
+            offsets.Add((implemented, vtable.Count));
+            foreach (var slot in VTable(implemented))
+                vtable.Add(Implementation(type, implemented, slot) ?? slot);
+        }
+        return (vtable, offsets);
+    }
+
+    private static GameMethod? Implementation(GameType type, GameType implemented, GameMethod slot)
+    {
+        for (var current = type; current != null; current = current.BaseType)
+            if (current.Methods.FirstOrDefault(m => (m.Attributes & MethodAttributes.Virtual) != 0
+                    && (m.Name == implemented.FullName + "." + slot.Name || m.Name == slot.Name) && SameSignature(m, slot, byName: false)) is { } found)
+                return found;
+        return null;
     }
 
     /// <summary>The encoded vtableMethods entry of a method: a MethodDef usage.</summary>
@@ -68,7 +97,7 @@ public static class GameVirtuals
         ? slot
         : throw new ArgumentException($"{method.DeclaringType}.{method.Name} is not virtual", nameof(method));
 
-    private static bool SameSignature(GameMethod a, GameMethod b)
-        => a.Name == b.Name && a.ReturnType == b.ReturnType
+    private static bool SameSignature(GameMethod a, GameMethod b, bool byName = true)
+        => (!byName || a.Name == b.Name) && a.ReturnType == b.ReturnType
            && a.Parameters.Select(p => p.Type).SequenceEqual(b.Parameters.Select(p => p.Type));
 }

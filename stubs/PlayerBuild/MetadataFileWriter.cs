@@ -60,6 +60,8 @@ internal static class MetadataFileWriter
             return (Start: start, Count: (ushort)vtable.Count);
         });
 
+        var declarations = GameDeclarationTables.Of(layout);
+        uint propertyRid = 0, eventRid = 0;
         var typeDefinitions = layout.TypeDefinitions.Select(type =>
         {
             var bits = (type.IsValueType ? 1u : 0) << MetadataLayout.TypeBits.ValueType
@@ -67,7 +69,9 @@ internal static class MetadataFileWriter
                        | (type.Methods.Any(m => m.Name == ".cctor") ? 1u : 0) << MetadataLayout.TypeBits.HasCctor
                        | 1u << MetadataLayout.TypeBits.PackingSizeIsDefault
                        | 1u << MetadataLayout.TypeBits.ClassSizeIsDefault;
-            return new MetadataLayout.TypeDefinition
+            if (type.Assembly.ModuleType == type)
+                propertyRid = eventRid = 0;
+            var definition = new MetadataLayout.TypeDefinition
             {
                 nameIndex = strings.Add(type.Name),
                 namespaceIndex = strings.Add(type.Namespace),
@@ -91,6 +95,8 @@ internal static class MetadataFileWriter
                 bitfield = bits,
                 token = layout.TypeTokens[type],
             };
+            declarations.Fill(type, ref definition, strings.Add, ref propertyRid, ref eventRid);
+            return definition;
         }).ToArray();
 
         var methods = layout.Methods.Select(method => new MetadataLayout.MethodDefinition
@@ -152,22 +158,22 @@ internal static class MetadataFileWriter
         (header.stringLiteralOffset, header.stringLiteralSize) = Records(literals);
         (header.stringLiteralDataOffset, header.stringLiteralDataSize) = Section(literalData.ToArray());
         (header.stringOffset, header.stringSize) = Section(strings.ToArray());
-        (header.eventsOffset, header.eventsSize) = Section([]);
-        (header.propertiesOffset, header.propertiesSize) = Section([]);
+        (header.eventsOffset, header.eventsSize) = Records(declarations.Events.ToArray());
+        (header.propertiesOffset, header.propertiesSize) = Records(declarations.Properties.ToArray());
         (header.methodsOffset, header.methodsSize) = Records(methods);
         (header.parameterDefaultValuesOffset, header.parameterDefaultValuesSize) = Section([]);
-        (header.fieldDefaultValuesOffset, header.fieldDefaultValuesSize) = Section([]);
-        (header.fieldAndParameterDefaultValueDataOffset, header.fieldAndParameterDefaultValueDataSize) = Section([]);
+        (header.fieldDefaultValuesOffset, header.fieldDefaultValuesSize) = Records(declarations.FieldDefaultValues.ToArray());
+        (header.fieldAndParameterDefaultValueDataOffset, header.fieldAndParameterDefaultValueDataSize) = Section(declarations.DefaultValueData);
         (header.fieldMarshaledSizesOffset, header.fieldMarshaledSizesSize) = Section([]);
         (header.parametersOffset, header.parametersSize) = Records(parameters);
         (header.fieldsOffset, header.fieldsSize) = Records(fields);
         (header.genericParametersOffset, header.genericParametersSize) = Records(genericParameters);
         (header.genericParameterConstraintsOffset, header.genericParameterConstraintsSize) = Section([]);
         (header.genericContainersOffset, header.genericContainersSize) = Records(GameGenerics.Of(layout).Containers());
-        (header.nestedTypesOffset, header.nestedTypesSize) = Section([]);
-        (header.interfacesOffset, header.interfacesSize) = Section([]);
+        (header.nestedTypesOffset, header.nestedTypesSize) = Records(declarations.NestedTypes.ToArray());
+        (header.interfacesOffset, header.interfacesSize) = Records(declarations.Interfaces.ToArray());
         (header.vtableMethodsOffset, header.vtableMethodsSize) = Records(vtableMethods.ToArray());
-        (header.interfaceOffsetsOffset, header.interfaceOffsetsSize) = Section([]);
+        (header.interfaceOffsetsOffset, header.interfaceOffsetsSize) = Records(declarations.InterfaceOffsets.ToArray());
         (header.typeDefinitionsOffset, header.typeDefinitionsSize) = Records(typeDefinitions);
         (header.imagesOffset, header.imagesSize) = Records(images);
         (header.assembliesOffset, header.assembliesSize) = Records(assemblies);

@@ -115,7 +115,7 @@ public partial class ApplicationAnalysisContext : ContextWithExtraData
                      ?? Assemblies.First(a => a.GetTypeByFullName("System.Object") != null);
         SystemTypes = new SystemTypesContext(corlib);
 
-        // Members: methods (with parameters and generic parameters), fields with their offsets, properties.
+        // Members: methods (with parameters and generic parameters), fields with their offsets, properties, events.
         foreach (var (definition, type) in _typesByDefinition)
         {
             foreach (var methodDefinition in definition.Methods)
@@ -144,6 +144,12 @@ public partial class ApplicationAnalysisContext : ContextWithExtraData
                 type.Properties.Add(new PropertyAnalysisContext(property, type,
                     property.Getter != null ? _methodsByDefinition.GetValueOrDefault(property.Getter) : null,
                     property.Setter != null ? _methodsByDefinition.GetValueOrDefault(property.Setter) : null));
+
+            foreach (var declared in definition.Events)
+                type.Events.Add(new EventAnalysisContext(declared, type,
+                    declared.Adder != null ? _methodsByDefinition.GetValueOrDefault(declared.Adder) : null,
+                    declared.Remover != null ? _methodsByDefinition.GetValueOrDefault(declared.Remover) : null,
+                    declared.Raiser != null ? _methodsByDefinition.GetValueOrDefault(declared.Raiser) : null));
         }
 
         // The generic method instances the binary has code (or a registration) for.

@@ -49,6 +49,9 @@ public partial class FieldAnalysisContext : ContextWithExtraData
 
     public bool IsStatic => (Attributes & FieldAttributes.Static) != 0;
 
+    /// <summary>The constant of a literal or HasDefault field, as the metadata records it; null when none.</summary>
+    public virtual object? DefaultValue => BackingData?.Field.DefaultValue;
+
     /// <summary>This field (of a generic type definition) as a member of the instance over <paramref name="genericArguments"/>.</summary>
     public FieldAnalysisContext MakeConcreteGenericField(IEnumerable<TypeAnalysisContext> genericArguments)
     {

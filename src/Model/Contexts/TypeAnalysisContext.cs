@@ -36,6 +36,8 @@ public partial class TypeAnalysisContext : ContextWithExtraData
 
     public List<PropertyAnalysisContext> Properties { get; } = [];
 
+    public List<EventAnalysisContext> Events { get; } = [];
+
     /// <summary>The type's own generic parameters (empty for non-generic types and for made types).</summary>
     internal List<GenericParameterTypeAnalysisContext> OwnGenericParameters { get; } = [];
 

@@ -38,5 +38,8 @@ public sealed class Il2CppFieldDefinition
     /// <summary>The field's offset from the binary (-1 when the binary has none).</summary>
     public int Offset { get; internal set; } = -1;
 
+    /// <summary>The constant of a HasDefault field (fieldDefaultValues), typed as its Il2CppType says; null when none.</summary>
+    public object? DefaultValue { get; internal set; }
+
     public override string ToString() => $"{DeclaringType?.FullName}::{Name}";
 }

@@ -1,7 +1,7 @@
 // Stand-in for the reader of IL2CPP binaries and metadata (outside code): global-metadata.dat of
 // version 31 (as Unity 2022.2 - 6000.0 write it; layout in MetadataLayout.cs). Reads the header and
 // the tables the model needs (strings, string literals, images, assemblies, type definitions, methods,
-// fields, parameters, properties, generic containers / parameters / constraints, nested types,
+// fields (with their default values), parameters, properties, events, interface offsets, generic containers / parameters / constraints, nested types,
 // interfaces, vtable methods) into one shared object per index; Link() then joins them with the
 // binary's tables (types, sizes, field offsets, method pointers, RGCTX, method specs).
 
@@ -23,6 +23,8 @@ public sealed class Il2CppMetadata
     internal readonly int[] InterfaceIndices;
     internal readonly uint[] VTableMethodIndices;
     internal readonly int[] GenericParameterConstraintIndices;
+    private readonly MetadataLayout.InterfaceOffsetPair[] _interfaceOffsets;
+    private readonly MetadataLayout.DefaultValue[] _fieldDefaultValues;
 
     public Il2CppMetadata(byte[] bytes)
     {
@@ -43,6 +45,9 @@ public sealed class Il2CppMetadata
         var fields = Table<MetadataLayout.FieldDefinition>(Header.fieldsOffset, Header.fieldsSize);
         var parameters = Table<MetadataLayout.ParameterDefinition>(Header.parametersOffset, Header.parametersSize);
         var properties = Table<MetadataLayout.PropertyDefinition>(Header.propertiesOffset, Header.propertiesSize);
+        var events = Table<MetadataLayout.EventDefinition>(Header.eventsOffset, Header.eventsSize);
+        _interfaceOffsets = Table<MetadataLayout.InterfaceOffsetPair>(Header.interfaceOffsetsOffset, Header.interfaceOffsetsSize);
+        _fieldDefaultValues = Table<MetadataLayout.DefaultValue>(Header.fieldDefaultValuesOffset, Header.fieldDefaultValuesSize);
         var containers = Table<MetadataLayout.GenericContainer>(Header.genericContainersOffset, Header.genericContainersSize);
         var genericParameters = Table<MetadataLayout.GenericParameter>(Header.genericParametersOffset, Header.genericParametersSize);
         var literals = Table<MetadataLayout.StringLiteral>(Header.stringLiteralOffset, Header.stringLiteralSize);
@@ -59,6 +64,7 @@ public sealed class Il2CppMetadata
         FieldDefinitions = fields.Select((r, i) => new Il2CppFieldDefinition(i, r, GetStringFromIndex(r.nameIndex))).ToArray();
         ParameterDefinitions = parameters.Select((r, i) => new Il2CppParameterDefinition(i, r, GetStringFromIndex(r.nameIndex))).ToArray();
         PropertyDefinitions = properties.Select((r, i) => new Il2CppPropertyDefinition(i, r, GetStringFromIndex(r.nameIndex))).ToArray();
+        EventDefinitions = events.Select((r, i) => new Il2CppEventDefinition(i, r, GetStringFromIndex(r.nameIndex))).ToArray();
         GenericContainers = containers.Select((r, i) => new Il2CppGenericContainer(i, r)).ToArray();
         GenericParameters = genericParameters.Select((r, i) => new Il2CppGenericParameter(i, r, GetStringFromIndex(r.nameIndex))).ToArray();
         StringLiterals = literals.Select(l => Encoding.UTF8.GetString(Slice(Header.stringLiteralDataOffset + l.dataIndex, (int)l.length))).ToArray();
@@ -82,6 +88,8 @@ public sealed class Il2CppMetadata
     public Il2CppParameterDefinition[] ParameterDefinitions { get; }
 
     public Il2CppPropertyDefinition[] PropertyDefinitions { get; }
+
+    public Il2CppEventDefinition[] EventDefinitions { get; }
 
     public Il2CppGenericContainer[] GenericContainers { get; }
 
@@ -159,6 +167,14 @@ public sealed class Il2CppMetadata
                 property.Getter = property.Raw.get >= 0 ? At(type.Methods, property.Raw.get) : null;
                 property.Setter = property.Raw.set >= 0 ? At(type.Methods, property.Raw.set) : null;
             }
+            type.Events = Range(EventDefinitions, raw.eventStart, raw.event_count);
+            foreach (var declared in type.Events)
+            {
+                declared.DeclaringType = type;
+                declared.Adder = At(type.Methods, declared.Raw.add);
+                declared.Remover = At(type.Methods, declared.Raw.remove);
+                declared.Raiser = At(type.Methods, declared.Raw.raise);
+            }
 
             type.NestedTypes = Indices(NestedTypeIndices, raw.nestedTypesStart, raw.nested_type_count)
                 .Select(i => At(TypeDefinitions, i)).OfType<Il2CppTypeDefinition>().ToArray();
@@ -205,6 +221,8 @@ public sealed class Il2CppMetadata
                 type.DeclaringType = binary.GetTypeByIndex(raw.declaringTypeIndex)?.TypeDefinition;
             type.Interfaces = Indices(InterfaceIndices, raw.interfacesStart, raw.interfaces_count)
                 .Select(binary.GetTypeByIndex).OfType<Il2CppType>().ToArray();
+            type.InterfaceOffsets = Range(_interfaceOffsets, raw.interfaceOffsetsStart, raw.interface_offsets_count)
+                .Select(pair => (binary.GetTypeByIndex(pair.interfaceTypeIndex), pair.offset)).Where(pair => pair.Item1 != null).ToArray()!;
             type.VTable = Indices(VTableMethodIndices, raw.vtableStart, raw.vtable_count)
                 .Select(encoded => encoded == 0 ? null : MetadataUsage.FromEncodedIndex(this, binary, encoded, 0, false)).ToArray();
 
@@ -226,6 +244,11 @@ public sealed class Il2CppMetadata
 
         foreach (var field in FieldDefinitions)
             field.RawFieldType = binary.GetTypeByIndex(field.typeIndex);
+        foreach (var row in _fieldDefaultValues)
+            if (At(FieldDefinitions, row.ownerIndex) is { } field && row.dataIndex >= 0 && binary.GetTypeByIndex(row.typeIndex) is { } constantType)
+                field.DefaultValue = ReadDefaultValue(constantType.Type, Header.fieldAndParameterDefaultValueDataOffset + row.dataIndex);
+        foreach (var declared in EventDefinitions)
+            declared.RawType = binary.GetTypeByIndex(declared.Raw.typeIndex);
         foreach (var parameter in ParameterDefinitions)
             parameter.RawType = binary.GetTypeByIndex(parameter.typeIndex);
         foreach (var parameter in GenericParameters)
@@ -248,6 +271,60 @@ public sealed class Il2CppMetadata
                 }
             }
         }
+    }
+
+    /// <summary>A constant in fieldAndParameterDefaultValueData (v29+: I4/U4 and string lengths compressed).</summary>
+    private object? ReadDefaultValue(Il2CppTypeEnum type, int offset)
+    {
+        var at = offset;
+        var data = _bytes.AsSpan();
+        return type switch
+        {
+            Il2CppTypeEnum.IL2CPP_TYPE_BOOLEAN => data[at] != 0,
+            Il2CppTypeEnum.IL2CPP_TYPE_I1 => (sbyte)data[at],
+            Il2CppTypeEnum.IL2CPP_TYPE_U1 => data[at],
+            Il2CppTypeEnum.IL2CPP_TYPE_CHAR => (char)BitConverter.ToUInt16(data[at..]),
+            Il2CppTypeEnum.IL2CPP_TYPE_I2 => BitConverter.ToInt16(data[at..]),
+            Il2CppTypeEnum.IL2CPP_TYPE_U2 => BitConverter.ToUInt16(data[at..]),
+            Il2CppTypeEnum.IL2CPP_TYPE_I4 => DecodeSigned(ReadCompressed(ref at)),
+            Il2CppTypeEnum.IL2CPP_TYPE_U4 => ReadCompressed(ref at),
+            Il2CppTypeEnum.IL2CPP_TYPE_I8 => BitConverter.ToInt64(data[at..]),
+            Il2CppTypeEnum.IL2CPP_TYPE_U8 => BitConverter.ToUInt64(data[at..]),
+            Il2CppTypeEnum.IL2CPP_TYPE_R4 => BitConverter.ToSingle(data[at..]),
+            Il2CppTypeEnum.IL2CPP_TYPE_R8 => BitConverter.ToDouble(data[at..]),
+            Il2CppTypeEnum.IL2CPP_TYPE_STRING => ReadString(ref at),
+            _ => null,
+        };
+    }
+
+    private string ReadString(ref int at)
+    {
+        var length = DecodeSigned(ReadCompressed(ref at));
+        return Encoding.UTF8.GetString(Slice(at, length));
+    }
+
+    private static int DecodeSigned(uint encoded)
+        => encoded == uint.MaxValue ? int.MinValue : (encoded & 1) != 0 ? -(int)(encoded >> 1) - 1 : (int)(encoded >> 1);
+
+    private uint ReadCompressed(ref int at)
+    {
+        var first = _bytes[at++];
+        if ((first & 0x80) == 0)
+            return first;
+        if ((first & 0xC0) == 0x80)
+            return ((first & 0x3Fu) << 8) | _bytes[at++];
+        if ((first & 0xE0) == 0xC0)
+        {
+            var value = ((first & 0x1Fu) << 24) | ((uint)_bytes[at] << 16) | ((uint)_bytes[at + 1] << 8) | _bytes[at + 2];
+            at += 3;
+            return value;
+        }
+        if (first == 0xF0)
+        {
+            at += 4;
+            return BitConverter.ToUInt32(_bytes, at - 4);
+        }
+        return first == 0xFE ? uint.MaxValue - 1 : uint.MaxValue;
     }
 
     private static T[] Range<T>(T[] table, int start, int count)

@@ -95,6 +95,11 @@ public sealed class Il2CppTypeDefinition
 
     public Il2CppPropertyDefinition[] Properties { get; internal set; } = [];
 
+    public Il2CppEventDefinition[] Events { get; internal set; } = [];
+
+    /// <summary>interfaceOffsets[interfaceOffsetsStart ..]: each interface and the first slot of its methods in the vtable.</summary>
+    public (Il2CppType Interface, int Offset)[] InterfaceOffsets { get; internal set; } = [];
+
     /// <summary>vtableMethods[vtableStart .. +vtable_count] as MethodDef / MethodRef usages (null for empty slots).</summary>
     public MetadataUsage?[] VTable { get; internal set; } = [];
 
