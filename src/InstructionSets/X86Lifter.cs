@@ -1314,7 +1314,9 @@ internal sealed partial class X86Lifter
 
         var flag = FlagRegister(consumer);
         var row = Emit(found.OpCode, flag, left, right);
-        row.Unsigned = found.Unsigned && floating == null;
+        // After a float compare the carry is also set for unordered operands: b and be are true on NaN
+        // (the unordered comparison), a and ae false (the ordered one).
+        row.Unsigned = found.Unsigned && (floating == null || condition is ConditionCode.b or ConditionCode.be);
         row.FloatingDomain = floating;
         _conditions[consumer] = new Condition(flag, null);
     }
