@@ -11,7 +11,7 @@ public class InteropTests
 {
     private const MethodAttributes Static = MethodAttributes.Public | MethodAttributes.Static;
 
-    /// <summary>Writes a game with type Game.Calc (given to <paramref name="describe"/>), runs the start on it and returns each method's IL, nops dropped.</summary>
+    /// <summary>Writes a game with type Game.Calc (given to <paramref name="describe"/>), runs the start on it and returns each method's IL (by name, in any type), nops dropped.</summary>
     private static Func<string, string[]> Bodies(Action<GameBuilder, GameType> describe)
     {
         var folder = Path.Combine(Path.GetTempPath(), "security-tests-" + Guid.NewGuid().ToString("N"));
@@ -22,9 +22,9 @@ public class InteropTests
             describe(game, calc);
             var (binary, metadata) = game.Write(folder);
             Assert.Equal(0, Program.Main([binary, metadata, Path.Combine(folder, "out")]));
-            var type = ModuleDefinition.FromFile(Path.Combine(folder, "out", "Assembly-CSharp.dll"))
-                .TopLevelTypes.Single(t => t.FullName == "Game.Calc");
-            return name => type.Methods.Single(m => m.Name == name).CilMethodBody!.Instructions
+            var methods = ModuleDefinition.FromFile(Path.Combine(folder, "out", "Assembly-CSharp.dll"))
+                .TopLevelTypes.SelectMany(t => t.Methods).ToList();
+            return name => methods.Single(m => m.Name == name).CilMethodBody!.Instructions
                 .Where(i => i.OpCode.Code != CilCode.Nop)
                 .Select(i => i.Operand is IMemberDescriptor member ? i.OpCode.Code + " " + member.FullName : i.OpCode.Code.ToString())
                 .ToArray();
@@ -135,26 +135,60 @@ public class InteropTests
 
             // An internal call resolved by name through il2cpp_resolve_icall and cached: in its own wrapper (a tail
             // jump) and inlined into a caller. The name is a C string in .data.
-            var icallSlot = game.AddGlobal("Title_icall_cache");
-            var text = System.Text.Encoding.ASCII.GetBytes("Game.Calc::Title()").Concat(new byte[8]).ToArray();
-            var name = Enumerable.Range(0, text.Length / 8).Select(i => game.AddGlobal("Title_name" + i, BitConverter.ToUInt64(text, i * 8))).ToArray()[0];
+            GameGlobal Name(string icall)
+            {
+                var text = System.Text.Encoding.ASCII.GetBytes(icall).Concat(new byte[8]).ToArray();
+                return Enumerable.Range(0, text.Length / 8).Select(i => game.AddGlobal(icall + i, BitConverter.ToUInt64(text, i * 8))).ToArray()[0];
+            }
+            void Resolve(Iced.Intel.Assembler a, GameGlobal cache, GameGlobal name, ref Iced.Intel.Label join)
+            {
+                a.LoadSlot(rax, cache.Address); a.test(rax, rax); a.jne(join);
+                a.AddInstruction(Iced.Intel.Instruction.Create(Iced.Intel.Code.Lea_r64_m, Iced.Intel.Register.RCX, GameUsages.RipRelative(name.Address)));
+                a.call(GameBuilder.ExportAddress("il2cpp_resolve_icall")); a.StoreSlot(cache.Address, rax);
+                a.Label(ref join);
+            }
+            var titleCache = game.AddGlobal("Title_icall_cache");
+            var title = Name("Game.Calc::Title()");
             void Icall(Iced.Intel.Assembler a, bool tail)
             {
                 var join = a.CreateLabel();
-                a.sub(rsp, 0x28);
-                a.LoadSlot(rax, icallSlot.Address); a.test(rax, rax); a.jne(join);
-                a.AddInstruction(Iced.Intel.Instruction.Create(Iced.Intel.Code.Lea_r64_m, Iced.Intel.Register.RCX, GameUsages.RipRelative(name.Address)));
-                a.call(GameBuilder.ExportAddress("il2cpp_resolve_icall")); a.StoreSlot(icallSlot.Address, rax);
-                a.Label(ref join);
+                a.sub(rsp, 0x28); Resolve(a, titleCache, title, ref join);
                 if (tail) { a.add(rsp, 0x28); a.jmp(rax); return; }
                 a.call(rax); a.add(rsp, 0x28); a.ret();
             }
             calc.AddMethod("Title", Static | MethodAttributes.HideBySig, corlib.String, [], a => Icall(a, true)).ImplAttributes = MethodImplAttributes.InternalCall;
             calc.AddMethod("Heading", Static, corlib.Object, [], a => Icall(a, false));
+
+            // An out-ref icall (private `GetSize_Injected(out Size)`), its public getter `Size GetSize()` that passes its
+            // hidden return buffer, and a caller in another type with the icall inlined on a frame home.
+            var size = calc.Assembly.AddType("Game", "Size", TypeAttributes.Public | TypeAttributes.Sealed | TypeAttributes.SequentialLayout, corlib.ValueType);
+            foreach (var field in new[] { "w", "h", "d" })
+                size.AddField(field, corlib.Int32, FieldAttributes.Public);
+            var sizeCache = game.AddGlobal("GetSize_icall_cache");
+            var getSize = Name("Game.Calc::GetSize_Injected(Game.Size&)");
+            void Wrapper(Iced.Intel.Assembler a, bool getter)
+            {
+                var join = a.CreateLabel();
+                a.push(rbx); a.sub(rsp, 0x20); a.mov(rbx, rcx); Resolve(a, sizeCache, getSize, ref join);
+                a.mov(rcx, rbx);
+                if (!getter) { a.add(rsp, 0x20); a.pop(rbx); a.jmp(rax); return; }
+                a.call(rax); a.mov(rax, rbx); a.add(rsp, 0x20); a.pop(rbx); a.ret();
+            }
+            calc.AddMethod("GetSize_Injected", MethodAttributes.Private | MethodAttributes.Static | MethodAttributes.HideBySig, corlib.Void,
+                [("ret", size.MakeByRefType())], a => Wrapper(a, false)).ImplAttributes = MethodImplAttributes.InternalCall;
+            calc.AddMethod("GetSize", Static | MethodAttributes.HideBySig, size, [], a => Wrapper(a, true));
+            var user = calc.Assembly.AddType("Game", "User", TypeAttributes.Public, corlib.Object);
+            user.AddMethod("Height", Static, corlib.Int32, [], a =>
+            {
+                var join = a.CreateLabel();
+                a.sub(rsp, 0x38); Resolve(a, sizeCache, getSize, ref join);
+                a.lea(rcx, __[rsp + 0x20]); a.call(rax); a.mov(eax, __dword_ptr[rsp + 0x24]); a.add(rsp, 0x38); a.ret();
+            });
         });
 
         Assert.Equal(["Ldarg_0", "Call System.Int32 Game.Calc::Square(System.Int32)", "Dup", "Add", "Ret"], body("Twice"));
         Assert.DoesNotContain(body("Rewritten"), i => i.StartsWith("Call"));
         Assert.Equal(["Call System.String Game.Calc::Title()", "Ret"], body("Heading"));
+        Assert.Equal(["Call Game.Size Game.Calc::GetSize()", "Stloc_0", "Ldloca_S", "Ldfld System.Int32 Game.Size::h", "Ret"], body("Height"));
     }
 }

@@ -24,6 +24,7 @@ internal sealed partial class X86Lifter
     private readonly Dictionary<ulong, ulong> _importGuards = [];
     private readonly Dictionary<ulong, MethodAnalysisContext> _importCalls = [];
     private readonly HashSet<ulong> _icallTargets = [];
+    private readonly Dictionary<ulong, NativeIcallOutRefReturns.Contract> _outRefCalls = [];
     private int _index = -1;
     private readonly Dictionary<ulong, MemoryOperand> _keptLeas = [];
 
@@ -69,12 +70,20 @@ internal sealed partial class X86Lifter
         foreach (var (call, target) in icalls.Calls)
         {
             var guards = icalls.Guards.Where(pair => pair.Value <= call && !icalls.Calls.Keys.Any(other => other < call && other >= pair.Value)).ToList();
-            if (!NativeEmbeddedArgumentReplay.CanBind(_context, target.ReturnType))
+            // A value in rax binds where the replay allows it; a void call or a getter filling a buffer returns none.
+            var outRef = icalls.OutRefReturns?.ContainsKey(call) == true;
+            if (!target.IsVoid && !outRef && !NativeEmbeddedArgumentReplay.CanBind(_context, target.ReturnType))
+                continue;
+            // A getter handing its own hidden return buffer to the icall's out-ref: no spelling of that argument yet.
+            if (!outRef && X64CallingConventionResolver.IsReturningAnOversizedStructure(_context)
+                && target.Parameters.Any(parameter => parameter.ParameterType is ByRefTypeAnalysisContext))
                 continue;
             foreach (var (guard, join) in guards)
                 _importGuards[guard] = join;
             _importCalls[call] = target;
             _icallTargets.Add(call);
+            if (outRef)
+                _outRefCalls[call] = icalls.OutRefReturns![call];
             NativeIcallReceiverBounds.Record(_context, target);
             if (icalls.InputArguments?.TryGetValue(call, out var contract) == true)
                 NativeIcallInputArguments.Record(_context, call, contract, icalls.Guards);
@@ -100,7 +109,18 @@ internal sealed partial class X86Lifter
             return false;
         var tail = _native.FlowControl == FlowControl.IndirectBranch;
         var first = _rows.Count;
-        LiftDirectCall(import.UnderlyingPointer, tail);
+        if (_outRefCalls.TryGetValue(_native.IP, out var output))
+        {
+            // The icall's output pointer is the getter's hidden buffer: receiver first, then the buffer.
+            var arguments = output.NativeArguments.Select(argument => (object)Reg(argument.Register)).ToList();
+            arguments.Insert(import.IsStatic ? 0 : 1, Reg(output.NativeOutput));
+            Emit(OpCode.Call, [import, Reg("rax"), ..arguments]);
+            NativeIcallOutRefReturns.Normalize(_context, _rows[first]);
+            if (tail)
+                EmitReturn();
+        }
+        else
+            LiftDirectCall(import.UnderlyingPointer, tail);
         var call = _rows[first];
         call.InlinedImport = true;
         if (_imports != null && _imports.FrameArguments.TryGetValue(_native.IP, out var frames))

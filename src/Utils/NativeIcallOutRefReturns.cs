@@ -1,4 +1,11 @@
+using System.Collections.Concurrent;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using AsmResolver.DotNet;
 using AsmResolver.DotNet.Code.Cil;
+using AsmResolver.PE.DotNet.Cil;
+using Cpp2IL.Core.Analysis;
+using Cpp2IL.Core.Exceptions;
 using Cpp2IL.Core.ISIL;
 using Cpp2IL.Core.Model.Contexts;
 using Iced.Intel;
@@ -12,8 +19,9 @@ namespace Cpp2IL.Core.Utils;
 /// managed getters that wrap them. A selected contract lets an inlined icall site be spelled as a call of the getter,
 /// its out-ref argument normalised into the getter's hidden return buffer; the recovery, lowering and emission checks
 /// below then require every such normalised call to have been recovered and emitted.
-/// No contract is selected in this build: no lifter step lowers an out-ref icall site into a normalised getter call,
-/// so <see cref="TrySelect"/> refuses every candidate, no call is normalised, and the requirements hold trivially.
+/// A contract is selected for an icall whose only argument (after the receiver) is the out-ref of a struct returned
+/// through a hidden buffer, so the icall's native arguments are the getter's: receiver, then the buffer. The lifter
+/// lowers a bound site to the getter call (<see cref="Normalize"/>), whose output pointer is the getter's buffer.
 /// </summary>
 internal static class NativeIcallOutRefReturns
 {
@@ -52,46 +60,119 @@ internal static class NativeIcallOutRefReturns
         /// </summary>
         public bool OwnsOutput(NativeIcallCacheProof.Site site, Contract output)
         {
-            Refusal = "no-normalised-lowering";
-            return false;
+            // The output pointer is set after the join to a home of the caller's own frame that no other input shares.
+            if (!resolverCalls.Contains(site.Call) && body.All(row => row.IP != site.Call))
+            {
+                Refusal = "call";
+                return false;
+            }
+            var owned = NativeIcallInputLifetime.Proves(body, site, [], output.NativeArguments.Length + 1, [.. handlerEntries], out var why,
+                new NativeIcallInputLifetime.Input(output.NativeOutput, output.Width), ownsIncomingHomes);
+            Refusal = owned ? "" : why;
+            return owned;
         }
     }
 
+    private static readonly ConditionalWeakTable<MethodAnalysisContext, HashSet<Instruction>> NormalizedCalls = new();
+    private static readonly ConditionalWeakTable<Instruction, MethodAnalysisContext> NormalizedRows = new();
+    private static readonly ConditionalWeakTable<ApplicationAnalysisContext, ConcurrentDictionary<MethodAnalysisContext, Contract[]>> Getters = new();
+
     /// <summary>
-    /// Selects the getter contract for an inlined icall of <paramref name="target"/> in <paramref name="caller"/>.
-    /// Always refuses in this build (see the class summary).
+    /// Selects the getter contract for an inlined icall of <paramref name="target"/> in <paramref name="caller"/>: the one
+    /// public method of the icall's type, with its receiver and no parameters, returning the out-ref's struct through a
+    /// hidden buffer, whose own body is the same cached icall (slot, name, resolver, failure) called with its buffer.
     /// </summary>
     internal static bool TrySelect(MethodAnalysisContext caller, MethodAnalysisContext target, NativeIcallCacheProof.Site site,
         Func<ulong, bool> resolver, out Contract? output)
     {
         output = null;
-        return false;
+        if (!target.IsVoid || target.Parameters is not [{ ParameterType: ByRefTypeAnalysisContext { ElementType: { IsValueType: true } value } }]
+            || target.GenericParameters.Count != 0 || NativeIcallArgumentProof.Arguments(target) is not { } arguments)
+            return false;
+        var width = HiddenReturnBufferRecovery.GetExactReturnSize(value);
+        if (width <= 8)
+            return false;
+        var candidates = Getters.GetValue(caller.AppContext, _ => new()).GetOrAdd(target, icall =>
+        {
+            var found = new List<Contract>();
+            foreach (var getter in icall.DeclaringType!.Methods)
+            {
+                if (ReferenceEquals(getter, icall) || getter.IsStatic != icall.IsStatic || getter.Parameters.Count != 0 || getter.GenericParameters.Count != 0
+                    || !ReferenceEquals(getter.DefaultReturnType, value) || getter.UnderlyingPointer == 0
+                    || (getter.DefaultAttributes & MethodAttributes.MemberAccessMask) != MethodAttributes.Public
+                    || !X64CallingConventionResolver.IsReturningAnOversizedStructure(getter)
+                    || !NativeIcallWrapperBody.TryRead(getter.AppContext.Binary, getter.UnderlyingPointer, out var bytes))
+                    continue;
+                var body = X86Utils.Disassemble(bytes, getter.UnderlyingPointer).ToArray();
+                if (NativeIcallCacheProof.Find(body, resolver).ToArray() is not [var proven] || proven.Slot != site.Slot || proven.Literal != site.Literal
+                    || proven.Resolver != site.Resolver || !NativeInlinedIcall.SameFailure(getter.AppContext, proven, site, out _)
+                    || !NativeIcallArgumentProof.ProvesVoidCall(body, proven, arguments))
+                    continue;
+                var entry = getter.UnderlyingPointer;
+                found.Add(new(getter, width, null, arguments[..^1], arguments[^1].Register,
+                    () => getter.UnderlyingPointer == entry && NativeIcallWrapperBody.TryRead(getter.AppContext.Binary, entry, out var now) && now.SequenceEqual(bytes)));
+            }
+            return found.ToArray();
+        });
+        if (candidates is not [var contract] || contract.Getter == caller || !contract.StillValid() || !NativeInlinedPInvoke.Accessible(contract.Getter, caller))
+            return false;
+        output = contract;
+        return true;
     }
 
-    /// <summary>True if the caller's incoming argument homes belong to normalised output calls; none do.</summary>
+    /// <summary>
+    /// Records <paramref name="call"/> (the lifted getter call of an out-ref site, its output pointer in the buffer
+    /// position) as a normalised output call of <paramref name="method"/>.
+    /// </summary>
+    internal static void Normalize(MethodAnalysisContext method, Instruction call)
+    {
+        NormalizedCalls.GetValue(method, _ => []).Add(call);
+        NormalizedRows.AddOrUpdate(call, method);
+    }
+
+    /// <summary>True if the caller's incoming argument homes belong to normalised output calls; none are lowered there.</summary>
     internal static bool OwnsIncomingHomes(MethodAnalysisContext caller) => false;
 
     /// <summary>True if <paramref name="target"/> is called in <paramref name="method"/> with a normalised output.</summary>
-    internal static bool UsesNormalizedOutput(MethodAnalysisContext method, MethodAnalysisContext target) => false;
+    internal static bool UsesNormalizedOutput(MethodAnalysisContext method, MethodAnalysisContext target)
+        => NormalizedCalls.TryGetValue(method, out var calls) && calls.Any(call => call.Operands.FirstOrDefault() == target);
 
     /// <summary>True if <paramref name="instruction"/> is a normalised out-ref getter call.</summary>
-    internal static bool IsNormalizedOutputCall(Instruction instruction) => false;
+    internal static bool IsNormalizedOutputCall(Instruction instruction)
+        => NormalizedRows.TryGetValue(instruction, out _);
 
     /// <summary>True if <paramref name="producer"/> is a certified normalised call of <paramref name="method"/>.</summary>
-    internal static bool IsCertifiedCall(MethodAnalysisContext method, Instruction producer) => false;
+    internal static bool IsCertifiedCall(MethodAnalysisContext method, Instruction producer)
+        => NormalizedCalls.TryGetValue(method, out var calls) && calls.Contains(producer);
 
     /// <summary>Requires every normalised call of <paramref name="method"/> to have had its output recovered.</summary>
     internal static void RequireRecovered(MethodAnalysisContext method)
     {
+        foreach (var call in Live(method))
+            if (!call.ReturnBufferRecovered && call.Operands.Count > 2 && call.Operands[2] is not (AddressOfOperand or LocalVariable { Type: not null }))
+                throw new DecompilerException($"The output of the out-ref icall getter call was not recovered: {call}");
     }
 
     /// <summary>Requires that no normalised call of <paramref name="context"/> reaches emission unlowered.</summary>
     internal static void RequireLoweredCall(MethodAnalysisContext context)
     {
+        foreach (var call in Live(context))
+            if (call.Operands.FirstOrDefault() is not MethodAnalysisContext)
+                throw new DecompilerException($"An out-ref icall getter call reached emission unlowered: {call}");
     }
 
     /// <summary>Requires the emitted <paramref name="body"/> to carry every normalised call of <paramref name="caller"/>.</summary>
     internal static void CertifyEmission(MethodAnalysisContext caller, CilMethodBody body)
     {
+        foreach (var getter in Live(caller).Select(call => call.Operands[0]).OfType<MethodAnalysisContext>().Distinct())
+            if (!body.Instructions.Any(row => row.OpCode.Code == CilCode.Call && row.Operand is IMethodDescriptor called
+                                              && called.Name == getter.Name && called.DeclaringType?.FullName == getter.DeclaringType?.FullName))
+                throw new DecompilerException($"The emitted body lost the out-ref icall getter call of {getter.FullName}");
     }
+
+    /// <summary>The normalised calls of the method still in its graph.</summary>
+    private static IEnumerable<Instruction> Live(MethodAnalysisContext method)
+        => NormalizedCalls.TryGetValue(method, out var calls) && method.ControlFlowGraph is { } graph
+            ? graph.Instructions.Where(calls.Contains).ToList()
+            : [];
 }
