@@ -38,6 +38,8 @@ public class DeclarationTests
             shape.AddMethod("Area", MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.Abstract | MethodAttributes.NewSlot
                                     | MethodAttributes.HideBySig, corlib.Int32);
             var handler = assembly.AddType("Game", "Handler", TypeAttributes.Public | TypeAttributes.Sealed, corlib.MulticastDelegate);
+            handler.AddMethod(".ctor", MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName,
+                corlib.Void, [("object", corlib.Object), ("method", corlib.IntPtr)]).ImplAttributes = MethodImplAttributes.Runtime;
             handler.AddMethod("Invoke", MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.NewSlot | MethodAttributes.HideBySig,
                 corlib.Void).ImplAttributes = MethodImplAttributes.Runtime;
             var square = assembly.AddType("Game", "Square", TypeAttributes.Public | TypeAttributes.BeforeFieldInit, corlib.Object).AddInterface(shape);
@@ -54,6 +56,9 @@ public class DeclarationTests
             square.AddEvent("Changed", handler,
                 square.AddMethod("add_Changed", Accessor, corlib.Void, [("value", handler)], a => a.ret()),
                 square.AddMethod("remove_Changed", Accessor, corlib.Void, [("value", handler)], a => a.ret()));
+            // static int Measure(string s) => s.Length;  (m_stringLength at 0x10)
+            square.AddMethod("Measure", MethodAttributes.Public | MethodAttributes.Static, corlib.Int32, [("s", corlib.String)],
+                a => { a.mov(eax, __dword_ptr[rcx + 0x10]); a.ret(); });
             square.AddNestedType("Corner", TypeAttributes.NestedPublic | TypeAttributes.BeforeFieldInit, corlib.Object)
                 .AddMethod("Zero", MethodAttributes.Public | MethodAttributes.Static, corlib.Int32, [], a => { a.xor(eax, eax); a.ret(); });
             var color = assembly.AddType("Game", "Color", TypeAttributes.Public | TypeAttributes.Sealed, corlib.Enum);
@@ -113,6 +118,11 @@ public class DeclarationTests
             var area = written.Methods.Single(m => m.Name == "Area").CilMethodBody!.Instructions.Where(i => i.OpCode.Code != CilCode.Nop)
                 .Select(i => i.OpCode.Code + (i.Operand is IMemberDescriptor member ? " " + member.Name : ""));
             Assert.Equal(["Ldarg_0", "Call get_Side", "Ldarg_0", "Call get_Side", "Mul", "Ret"], area);
+            Assert.All(new IHasCustomAttribute[] { written.Fields.Single(f => f.Name == "<Side>k__BackingField"), property.GetMethod, property.SetMethod },
+                member => Assert.Equal("System.Runtime.CompilerServices.CompilerGeneratedAttribute", Assert.Single(member.CustomAttributes).Constructor!.DeclaringType!.FullName));
+            var measure = written.Methods.Single(m => m.Name == "Measure").CilMethodBody!.Instructions.Where(i => i.OpCode.Code != CilCode.Nop)
+                .Select(i => i.OpCode.Code + (i.Operand is IMemberDescriptor member ? " " + member.FullName : ""));
+            Assert.Equal(["Ldarg_0", "Callvirt System.Int32 System.String::get_Length()", "Ret"], measure);
             var beep = types["Game.Native"].Methods.Single(m => m.Name == "Beep");
             Assert.Null(beep.CilMethodBody);
             Assert.Equal(("user32.dll", "MessageBeep"), (beep.ImplementationMap!.Scope!.Name!.Value, beep.ImplementationMap.Name!.Value));
@@ -127,6 +137,24 @@ public class DeclarationTests
             Assert.Equal(4, reader.GetTableRowCount(TableIndex.Constant));
             Assert.Equal(1, reader.GetTableRowCount(TableIndex.NestedClass));
             Assert.Equal(1, reader.GetTableRowCount(TableIndex.InterfaceImpl));
+
+            // dotnet loads the types.
+            var context = new System.Runtime.Loader.AssemblyLoadContext("declarations", isCollectible: true);
+            try
+            {
+                var loaded = context.LoadFromAssemblyPath(path);
+                var squareType = loaded.GetType("Game.Square")!;
+                Assert.Equal("IShape", Assert.Single(squareType.GetInterfaces()).Name);
+                Assert.Equal(("Side", "Changed", "Corner"), (Assert.Single(squareType.GetProperties()).Name, Assert.Single(squareType.GetEvents()).Name,
+                    Assert.Single(squareType.GetNestedTypes()).Name));
+                Assert.Equal(-5, loaded.GetType("Game.Color")!.GetField("Blue")!.GetRawConstantValue());
+                var dllImport = loaded.GetType("Game.Native")!.GetMethod("Beep")!.GetCustomAttributesData().Single();
+                Assert.Equal("user32.dll", dllImport.ConstructorArguments.Single().Value);
+            }
+            finally
+            {
+                context.Unload();
+            }
         }
         finally
         {

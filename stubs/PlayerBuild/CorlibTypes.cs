@@ -55,6 +55,9 @@ public sealed class CorlibTypes
         Array.InstanceSize = 0x20;                         // object header, bounds, max_length
         RuntimeThrowHelpers.AddExceptionTypes(this);
         GameByRefs.AddInterlocked(this);
+        // The marker the output's auto-property pass puts on an auto-property's accessors and backing field.
+        Assembly.AddType("System.Runtime.CompilerServices", "CompilerGeneratedAttribute", Class | TypeAttributes.Sealed, Attribute)
+            .AddMethod(".ctor", MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName, Void);
     }
 
     public GameAssembly Assembly { get; }
