@@ -174,6 +174,7 @@ public class ISILControlFlowGraph : ControlFlowGraph
                 case OpCode.Tail:
                 case OpCode.EndFinally:
                 case OpCode.IndirectJump:
+                case OpCode.CallVoid when IsRaise(last):
                     AddSuccessor(ExitBlock);
                     break;
                 case OpCode.Interrupt:
@@ -227,8 +228,15 @@ public class ISILControlFlowGraph : ControlFlowGraph
         OpCode.Switch => !(i + 1 < rows.Count && rows[i + 1].OpCode == OpCode.Jump),
         OpCode.Jump or OpCode.ConditionalJump or OpCode.CompareAndJump or OpCode.IndirectJump or OpCode.Return or OpCode.Tail
             or OpCode.Interrupt or OpCode.Throw or OpCode.Leave or OpCode.EndFinally => true,
+        // A call the native code follows with a trap ends its block, so a no-return call ends it as the passes
+        // expect (NoReturnCallRecovery); a call of the runtime's raise never returns.
+        OpCode.Call or OpCode.CallVoid => i + 1 < rows.Count && rows[i + 1].OpCode == OpCode.Interrupt || IsRaise(rows[i]),
         _ => false,
     };
+
+    /// <summary>A call of the runtime's raise (vm::Exception::Raise and the helpers leading to it), which never returns.</summary>
+    private static bool IsRaise(Instruction row)
+        => row is { OpCode: OpCode.CallVoid, Operands: ["il2cpp_raise_exception" or "il2cpp_vm_exception_raise" or "il2cpp_codegen_raise_exception", ..] };
 
     protected internal override IEnumerable<Block> AdditionalRoots() => ExceptionalEntries.Select(entry => entry.Item2);
 

@@ -78,18 +78,40 @@ public static class GameExceptionData
                 var start = (int)text.Length;
                 var slot = catches[i].TryCatch;
                 var a = new Assembler(64);
+                var rethrow = a.CreateLabel();
                 a.mov(__qword_ptr[rsp + 0x10], rdx); // the establisher frame (the method's rsp after its prolog)
                 a.push(rbp);
                 a.sub(rsp, 0x20);
                 a.mov(rbp, rdx);
-                a.mov(rax, __qword_ptr[rbp + slot.CatchObjectSlot]); // &wrapper
-                a.mov(rax, __qword_ptr[rax]);                        // wrapper.ex
-                a.mov(__qword_ptr[rbp + slot.ExceptionSlot], rax);
+                if (slot.CaughtClass is { } caught)
+                {
+                    a.mov(rax, __qword_ptr[rbp + slot.CatchObjectSlot]);
+                    a.mov(rax, __qword_ptr[rax]);
+                    a.mov(rdx, __qword_ptr[rax]);                    // ex->klass
+                    a.LoadSlot(rcx, layout.Game.TypeInfoSlot(caught));
+                    a.call(GameBuilder.ExportAddress("il2cpp_class_is_assignable_from"));
+                    a.test(al, al);
+                    a.je(rethrow);
+                }
+                if (slot.CaughtTypeName != null)
+                {
+                    a.mov(rax, __qword_ptr[rbp + slot.CatchObjectSlot]); // &wrapper
+                    a.mov(rax, __qword_ptr[rax]);                        // wrapper.ex
+                    a.mov(__qword_ptr[rbp + slot.ExceptionSlot], rax);
+                }
                 a.AddInstruction(Instruction.Create(Code.Lea_r64_m, Register.RAX,
                     new MemoryOperand(Register.RIP, (long)address(catches[i].Continuation))));
                 a.add(rsp, 0x20);
                 a.pop(rbp);
                 a.ret();
+                if (slot.CaughtClass != null)
+                {
+                    a.Label(ref rethrow);
+                    a.xor(ecx, ecx); // throw; rethrows the exception being handled
+                    a.xor(edx, edx);
+                    a.call(RuntimeThrowHelpers.CxxThrowException);
+                    a.int3();
+                }
                 a.Assemble(new StreamCodeWriter(text), address(start));
                 catches[i] = catches[i] with { Funclet = new NativeCode.Function(start, (int)text.Length - start) };
                 Pad(text);
@@ -154,7 +176,7 @@ public static class GameExceptionData
             {
                 var offset = method.Offset;
                 // TypeDescriptor { pVFTable, spare, name } of each caught type.
-                foreach (var name in catches.Select(c => c.TryCatch.CaughtTypeName).Where(n => !typeDescriptors.ContainsKey(n)))
+                foreach (var name in catches.Select(c => c.TryCatch.CaughtTypeName).OfType<string>().Where(n => !typeDescriptors.ContainsKey(n)))
                 {
                     typeDescriptors[name] = rdata.Align(8);
                     rdata.UInt64(0);
@@ -175,10 +197,18 @@ public static class GameExceptionData
                 {
                     handlerMaps.Add(rdata.Here);
                     rdata.Bytes(Compressed(1));
-                    rdata.Bytes([0x17]); // adjectives, type, catch object, one continuation as a function offset
-                    rdata.Bytes(Compressed(0x08)); // HT_IsReference
-                    rdata.RelativeAddress(typeDescriptors[placed.TryCatch.CaughtTypeName]);
-                    rdata.Bytes(Compressed((uint)placed.TryCatch.CatchObjectSlot));
+                    if (placed.TryCatch.CaughtTypeName is { } caughtName)
+                    {
+                        rdata.Bytes([0x17]); // adjectives, type, catch object, one continuation as a function offset
+                        rdata.Bytes(Compressed(0x08)); // HT_IsReference
+                        rdata.RelativeAddress(typeDescriptors[caughtName]);
+                        rdata.Bytes(Compressed((uint)placed.TryCatch.CatchObjectSlot));
+                    }
+                    else
+                    {
+                        rdata.Bytes([0x11]); // adjectives, one continuation as a function offset: catch (...)
+                        rdata.Bytes(Compressed(0x40)); // HT_IsStdDotDot
+                    }
                     rdata.RelativeAddress(new SectionBuffer.Location(text, placed.Funclet.Offset));
                     rdata.Bytes(Compressed((uint)(placed.Continuation - offset)));
                 }

@@ -3,6 +3,9 @@
 // and MSVC compiles it for Windows x64: the protected code stays in the method, the catch block becomes a catch
 // funclet (a function of its own) that stores the exception object into the method's frame and returns the address
 // where the method continues (the managed catch body) in rax. See GameExceptionData for the tables.
+// A typed managed catch (`catch (OopsError e)`) keeps its type in the funclet: it tests the exception's class with
+// il2cpp_class_is_assignable_from and rethrows (`throw;`) when it does not match. A C++ `catch (...)` (no caught type,
+// no catch object) only returns the continuation.
 
 using Iced.Intel;
 
@@ -23,8 +26,11 @@ public sealed class GameTryCatch(int exceptionSlot, int catchObjectSlot)
 
     public int CatchObjectSlot { get; } = catchObjectSlot;
 
-    /// <summary>The caught C++ type's decorated name (IL2CPP catches its wrapper of managed exceptions).</summary>
-    public string CaughtTypeName { get; init; } = ".?AUIl2CppExceptionWrapper@@";
+    /// <summary>The caught C++ type's decorated name (IL2CPP catches its wrapper of managed exceptions); null for `catch (...)`.</summary>
+    public string? CaughtTypeName { get; init; } = ".?AUIl2CppExceptionWrapper@@";
+
+    /// <summary>The managed class a typed catch catches (its funclet tests the exception against it); null catches every exception.</summary>
+    public GameType? CaughtClass { get; init; }
 
     public void BeginTry(Assembler a) => Mark(0, a);
 

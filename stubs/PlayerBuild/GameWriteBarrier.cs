@@ -46,6 +46,9 @@ public static class GameWriteBarrier
         }
     }
 
+    /// <summary>The end of the region (16-aligned): the runtime's resolvers follow.</summary>
+    internal static ulong End => Start + (ulong)Region.Value.Code.Length;
+
     internal static byte[]? ExportBody(string name, ulong address)
     {
         if (name != "il2cpp_gc_wbarrier_set_field")

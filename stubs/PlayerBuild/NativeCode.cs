@@ -15,11 +15,12 @@ internal static class NativeCode
 
     /// <summary>
     /// The runtime API functions the program looks up by export name, sorted by name as the export name table
-    /// is. Each is a tiny body returning 0/null: the runtime itself is not part of the stand-in.
+    /// is. Each is a tiny body returning 0/null unless the raise helpers, write barriers or resolvers give it one: the runtime itself is not part of the stand-in.
     /// </summary>
     public static readonly IReadOnlyList<string> ExportNames = new[]
     {
         "il2cpp_array_new_specific",
+        "il2cpp_class_is_assignable_from",
         "il2cpp_class_from_name",
         "il2cpp_gc_wbarrier_set_field",
         "il2cpp_get_corlib",
@@ -67,13 +68,15 @@ internal static class NativeCode
             foreach (var name in ExportNames)
             {
                 var body = RuntimeThrowHelpers.ExportBody(name, GameBuilder.ImageBase + TextRva + (ulong)text.Length)
-                           ?? GameWriteBarrier.ExportBody(name, GameBuilder.ImageBase + TextRva + (ulong)text.Length) ?? ExportBody;
+                           ?? GameWriteBarrier.ExportBody(name, GameBuilder.ImageBase + TextRva + (ulong)text.Length)
+                           ?? RuntimeResolvers.ExportBody(name, GameBuilder.ImageBase + TextRva + (ulong)text.Length) ?? ExportBody;
                 exports.Add(new Function((int)text.Length, body.Length));
                 text.Write(body);
                 Pad(text);
             }
             RuntimeThrowHelpers.Write(text);
             GameWriteBarrier.Write(text);
+            RuntimeResolvers.Write(text);
 
             var methods = new List<(GameMethod, Function)>();
             var stable = true;

@@ -4,6 +4,10 @@
 // corlib by name (Exception::FromNameMsg(corlib, "System", "...") -> Class::FromName) and raises it, never
 // returning (`call raise; int3`). The exported il2cpp_class_from_name jumps to the same Class::FromName.
 // They sit in .text right after the exports, at fixed addresses, with the names they load beside them.
+// Then the raise itself: il2cpp_raise_exception(ex) passes a null last managed frame and jumps to
+// vm::Exception::Raise(ex, lastManagedFrame), which throws the Il2CppExceptionWrapper { ex } as a C++ exception
+// (_CxxThrowException, whose unwinding by the OS the stand-in does not model: it traps) and never returns.
+// Generated code raises a managed exception by calling vm::Exception::Raise (`call raise; int3`).
 
 using System.Reflection;
 using System.Text;
@@ -27,6 +31,12 @@ public static class RuntimeThrowHelpers
     /// <summary>Virtual address of the helper raising System.InvalidCastException.</summary>
     public static ulong RaiseInvalidCastException => Region.Value.Entries[4];
 
+    /// <summary>Virtual address of vm::Exception::Raise(ex, lastManagedFrame), which never returns (e.g. `a.call(...); a.int3()`).</summary>
+    public static ulong Raise => Region.Value.Entries[6];
+
+    /// <summary>Virtual address of _CxxThrowException(object, throwInfo) (both null: rethrow the exception being handled).</summary>
+    public static ulong CxxThrowException => Region.Value.Entries[5];
+
     /// <summary>Offset of the region in .text: right after the exports, one 16-byte slot each.</summary>
     internal static int Offset => NativeCode.ExportNames.Count * FunctionAlignment;
 
@@ -37,13 +47,22 @@ public static class RuntimeThrowHelpers
     /// <summary>The functions of the region, offsets from the start of .text (for .pdata).</summary>
     internal static IReadOnlyList<NativeCode.Function> Functions => Region.Value.Functions;
 
-    /// <summary>The export's body when it is not the plain one: il2cpp_class_from_name jumps to Class::FromName.</summary>
+    /// <summary>The export's body when it is not the plain one: il2cpp_class_from_name jumps to Class::FromName, il2cpp_raise_exception to vm::Exception::Raise.</summary>
     internal static byte[]? ExportBody(string name, ulong address)
     {
-        if (name != "il2cpp_class_from_name")
-            return null;
         var assembler = new Assembler(64);
-        assembler.jmp(ClassFromName);
+        switch (name)
+        {
+            case "il2cpp_class_from_name":
+                assembler.jmp(ClassFromName);
+                break;
+            case "il2cpp_raise_exception":
+                assembler.xor(edx, edx); // no last managed frame
+                assembler.jmp(Raise);
+                break;
+            default:
+                return null;
+        }
         return Assemble(assembler, address);
     }
 
@@ -130,6 +149,19 @@ public static class RuntimeThrowHelpers
         Raise(nullReference);
         Raise(indexOutOfRange);
         Raise(invalidCast);
+
+        // _CxxThrowException(object, throwInfo): the OS unwinder takes over; not modelled, it traps.
+        Function(a => a.ud2());
+        var cxxThrow = entries[5];
+        // vm::Exception::Raise(ex, lastManagedFrame): throws Il2CppExceptionWrapper { ex } from its frame.
+        Function(a =>
+        {
+            a.sub(rsp, 0x38);
+            a.mov(__qword_ptr[rsp + 0x20], rcx);
+            a.lea(rcx, __[rsp + 0x20]);
+            a.call(cxxThrow);
+            a.int3();
+        });
 
         return (region.ToArray(), functions, entries.ToArray());
     }

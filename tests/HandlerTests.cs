@@ -1,0 +1,67 @@
+using System.Reflection;
+using AsmResolver.DotNet;
+using AsmResolver.DotNet.Code.Cil;
+using AsmResolver.PE.DotNet.Cil;
+using PlayerBuild;
+using Xunit;
+using static Iced.Intel.AssemblerRegisters;
+
+namespace Security.Tests;
+
+public class HandlerTests
+{
+    [Fact]
+    public void ARaiseEndsItsPathAndACatchAllCleanupBecomesAFinally()
+    {
+        using var game = new TwoMethodGame((calc, corlib) =>
+        {
+            var zero = calc.Methods.Single(m => m.Name == "Zero");
+            var twice = calc.AddMethod("Twice", MethodAttributes.Public | MethodAttributes.Static, corlib.Int32, [("x", corlib.Int32)],
+                a => { a.lea(eax, __[rcx + rcx]); a.ret(); });
+            // static void Fail(Exception e) => throw e;  vm::Exception::Raise(e, method) never returns.
+            calc.AddMethod("Fail", MethodAttributes.Public | MethodAttributes.Static, corlib.Void, [("e", corlib.Exception)], a =>
+            {
+                a.sub(rsp, 0x28);
+                a.xor(edx, edx);
+                a.call(RuntimeThrowHelpers.Raise);
+                a.int3();
+            });
+            // static int Fin(int x) { int r; try { r = Twice(x); } finally { Zero(); } return r; }  the cleanup is a
+            // catch (...) continuing at the finally code, which rethrows; the normal path runs its own copy.
+            var cleanup = new GameTryCatch(exceptionSlot: 0x20, catchObjectSlot: 0x30) { CaughtTypeName = null };
+            calc.AddMethod("Fin", MethodAttributes.Public | MethodAttributes.Static, corlib.Int32, [("x", corlib.Int32)], a =>
+            {
+                a.sub(rsp, 0x38);
+                cleanup.BeginTry(a);
+                a.xor(edx, edx);
+                a.call(twice.Address);
+                a.mov(__dword_ptr[rsp + 0x28], eax);
+                cleanup.EndTry(a);
+                a.call(zero.Address);
+                a.mov(eax, __dword_ptr[rsp + 0x28]);
+                a.add(rsp, 0x38);
+                a.ret();
+                cleanup.Continuation(a);
+                a.call(zero.Address);
+                a.xor(ecx, ecx);
+                a.xor(edx, edx);
+                a.call(RuntimeThrowHelpers.CxxThrowException);
+                a.int3();
+            }).AddTryCatch(cleanup);
+        });
+
+        Assert.Equal(0, Program.Main([game.BinaryPath, game.MetadataPath, game.OutputFolder]));
+
+        var methods = ModuleDefinition.FromFile(Path.Combine(game.OutputFolder, "Assembly-CSharp.dll"))
+            .TopLevelTypes.Single(t => t.FullName == "Game.Calc").Methods;
+        var fail = methods.Single(m => m.Name == "Fail").CilMethodBody!.Instructions;
+        Assert.Equal([CilCode.Ldarg_0, CilCode.Throw], fail.Where(i => i.OpCode.Code != CilCode.Nop).Select(i => i.OpCode.Code));
+
+        var fin = methods.Single(m => m.Name == "Fin").CilMethodBody!;
+        var handler = Assert.Single(fin.ExceptionHandlers);
+        Assert.Equal(CilExceptionHandlerType.Finally, handler.HandlerType);
+        var handlerStart = fin.Instructions.IndexOf(((CilInstructionLabel)handler.HandlerStart!).Instruction!);
+        Assert.Contains(fin.Instructions.Skip(handlerStart), i => i.OpCode.Code == CilCode.Call && i.Operand is IMethodDescriptor { Name.Value: "Zero" });
+        Assert.Equal(CilCode.Endfinally, fin.Instructions.Last(i => i.OpCode.Code != CilCode.Nop).OpCode.Code);
+    }
+}
