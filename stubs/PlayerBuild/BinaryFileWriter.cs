@@ -33,7 +33,10 @@ internal static class BinaryFileWriter
         var usages = layout.Game.Usages;
         var data = new SectionBuffer(".data", WritableDataSection) { Rva = usages.DataRva };
         foreach (var global in usages.Globals)
-            data.UInt64(global.InitialValue);
+        {
+            data.Bytes(global.InitialBytes);
+            data.Align(8);
+        }
         var slots = Enumerable.Range(0, usages.Slots.Count).Select(i => data.UInt64(usages.Encoded(layout, i))).ToList();
         var pdata = new SectionBuffer(".pdata", ReadOnlyDataSection);
 
@@ -115,6 +118,9 @@ internal static class BinaryFileWriter
         var code = methodFunctions.ToDictionary(m => m.Method, m => new SectionBuffer.Location(text, m.Function.Offset));
 
         var moduleNames = layout.Images.Select(image => rdata.CString(image.Assembly.ImageName)).ToList();
+        var generics = GameGenerics.Of(layout);
+        generics.Prepare();
+        GameDeclarationTables.Of(layout);
 
         rdata.Align(8);
         var types = layout.Types.Select(entry => rdata.Record(new RegistrationLayout.Type { data = entry.Data, bits = entry.Bits })).ToList();
@@ -161,8 +167,14 @@ internal static class BinaryFileWriter
             foreach (var _ in methods)
                 rdata.UInt32(uint.MaxValue);
 
+            var rgctx = generics.WriteRgctxs(layout.Images[i].Assembly, rdata);
             var module = rdata.Align(8);
-            rdata.Record(new CodeGenModule { methodPointerCount = (ulong)methods.Count });
+            rdata.Record(new CodeGenModule
+            {
+                methodPointerCount = (ulong)methods.Count, rgctxRangesCount = (ulong)rgctx.RangeCount, rgctxsCount = (ulong)rgctx.EntryCount,
+            });
+            rdata.SetPointer<CodeGenModule>(module, nameof(CodeGenModule.rgctxRanges), rgctx.Ranges);
+            rdata.SetPointer<CodeGenModule>(module, nameof(CodeGenModule.rgctxs), rgctx.Entries);
             rdata.SetPointer<CodeGenModule>(module, nameof(CodeGenModule.moduleName), moduleNames[i]);
             if (methods.Count > 0)
             {
@@ -195,6 +207,7 @@ internal static class BinaryFileWriter
         rdata.SetPointer<MetadataRegistration>(metadataRegistration, nameof(MetadataRegistration.types), typesTable);
         rdata.SetPointer<MetadataRegistration>(metadataRegistration, nameof(MetadataRegistration.fieldOffsets), fieldOffsetsTable);
         rdata.SetPointer<MetadataRegistration>(metadataRegistration, nameof(MetadataRegistration.typeDefinitionsSizes), sizesTable);
+        generics.Write(rdata, types, code, codeRegistration, metadataRegistration);
     }
 
     /// <summary>The export directory of the runtime API functions (names sorted, ordinals from 1).</summary>

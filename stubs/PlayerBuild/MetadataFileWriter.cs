@@ -1,4 +1,4 @@
-// Stand-in for the engine's IL2CPP player build: writes global-metadata.dat, version 29, with the engine's
+// Stand-in for the engine's IL2CPP player build: writes global-metadata.dat, version 31, with the engine's
 // record layouts (the reader stand-in's LibCpp2IL.Metadata.MetadataLayout): header, then the sections in
 // header order, each 4-aligned.
 
@@ -60,6 +60,8 @@ internal static class MetadataFileWriter
             return (Start: start, Count: (ushort)vtable.Count);
         });
 
+        var declarations = GameDeclarationTables.Of(layout);
+        uint propertyRid = 0, eventRid = 0;
         var typeDefinitions = layout.TypeDefinitions.Select(type =>
         {
             var bits = (type.IsValueType ? 1u : 0) << MetadataLayout.TypeBits.ValueType
@@ -67,7 +69,9 @@ internal static class MetadataFileWriter
                        | (type.Methods.Any(m => m.Name == ".cctor") ? 1u : 0) << MetadataLayout.TypeBits.HasCctor
                        | 1u << MetadataLayout.TypeBits.PackingSizeIsDefault
                        | 1u << MetadataLayout.TypeBits.ClassSizeIsDefault;
-            return new MetadataLayout.TypeDefinition
+            if (type.Assembly.ModuleType == type)
+                propertyRid = eventRid = 0;
+            var definition = new MetadataLayout.TypeDefinition
             {
                 nameIndex = strings.Add(type.Name),
                 namespaceIndex = strings.Add(type.Namespace),
@@ -75,7 +79,7 @@ internal static class MetadataFileWriter
                 declaringTypeIndex = -1,
                 parentIndex = type.BaseType is { } baseType ? layout.ByvalTypeIndex[baseType] : -1,
                 elementTypeIndex = -1,
-                genericContainerIndex = -1,
+                genericContainerIndex = GameGenerics.Of(layout).ContainerIndex(type),
                 flags = (uint)type.Attributes,
                 fieldStart = layout.FieldStart[type],
                 methodStart = layout.MethodStart[type],
@@ -91,6 +95,8 @@ internal static class MetadataFileWriter
                 bitfield = bits,
                 token = layout.TypeTokens[type],
             };
+            declarations.Fill(type, ref definition, strings.Add, ref propertyRid, ref eventRid);
+            return definition;
         }).ToArray();
 
         var methods = layout.Methods.Select(method => new MetadataLayout.MethodDefinition
@@ -98,8 +104,9 @@ internal static class MetadataFileWriter
             nameIndex = strings.Add(method.Name),
             declaringType = layout.TypeDefinitionIndex[method.DeclaringType],
             returnType = layout.ReturnTypeIndex[method],
+            returnParameterToken = 0x08000000, // no Param row for the return value
             parameterStart = layout.ParameterStart[method],
-            genericContainerIndex = -1,
+            genericContainerIndex = GameGenerics.Of(layout).ContainerIndex(method),
             token = layout.MethodTokens[method],
             flags = (ushort)method.Attributes,
             iflags = (ushort)method.ImplAttributes,
@@ -120,6 +127,8 @@ internal static class MetadataFileWriter
             typeIndex = layout.FieldTypeIndex[field],
             token = layout.FieldTokens[field],
         }).ToArray();
+
+        var genericParameters = GameGenerics.Of(layout).GenericParameters(strings.Add);
 
         // Header, then every section in header order.
         var file = new MemoryStream();
@@ -149,22 +158,22 @@ internal static class MetadataFileWriter
         (header.stringLiteralOffset, header.stringLiteralSize) = Records(literals);
         (header.stringLiteralDataOffset, header.stringLiteralDataSize) = Section(literalData.ToArray());
         (header.stringOffset, header.stringSize) = Section(strings.ToArray());
-        (header.eventsOffset, header.eventsSize) = Section([]);
-        (header.propertiesOffset, header.propertiesSize) = Section([]);
+        (header.eventsOffset, header.eventsSize) = Records(declarations.Events.ToArray());
+        (header.propertiesOffset, header.propertiesSize) = Records(declarations.Properties.ToArray());
         (header.methodsOffset, header.methodsSize) = Records(methods);
         (header.parameterDefaultValuesOffset, header.parameterDefaultValuesSize) = Section([]);
-        (header.fieldDefaultValuesOffset, header.fieldDefaultValuesSize) = Section([]);
-        (header.fieldAndParameterDefaultValueDataOffset, header.fieldAndParameterDefaultValueDataSize) = Section([]);
+        (header.fieldDefaultValuesOffset, header.fieldDefaultValuesSize) = Records(declarations.FieldDefaultValues.ToArray());
+        (header.fieldAndParameterDefaultValueDataOffset, header.fieldAndParameterDefaultValueDataSize) = Section(declarations.DefaultValueData);
         (header.fieldMarshaledSizesOffset, header.fieldMarshaledSizesSize) = Section([]);
         (header.parametersOffset, header.parametersSize) = Records(parameters);
         (header.fieldsOffset, header.fieldsSize) = Records(fields);
-        (header.genericParametersOffset, header.genericParametersSize) = Section([]);
+        (header.genericParametersOffset, header.genericParametersSize) = Records(genericParameters);
         (header.genericParameterConstraintsOffset, header.genericParameterConstraintsSize) = Section([]);
-        (header.genericContainersOffset, header.genericContainersSize) = Section([]);
-        (header.nestedTypesOffset, header.nestedTypesSize) = Section([]);
-        (header.interfacesOffset, header.interfacesSize) = Section([]);
+        (header.genericContainersOffset, header.genericContainersSize) = Records(GameGenerics.Of(layout).Containers());
+        (header.nestedTypesOffset, header.nestedTypesSize) = Records(declarations.NestedTypes.ToArray());
+        (header.interfacesOffset, header.interfacesSize) = Records(declarations.Interfaces.ToArray());
         (header.vtableMethodsOffset, header.vtableMethodsSize) = Records(vtableMethods.ToArray());
-        (header.interfaceOffsetsOffset, header.interfaceOffsetsSize) = Section([]);
+        (header.interfaceOffsetsOffset, header.interfaceOffsetsSize) = Records(declarations.InterfaceOffsets.ToArray());
         (header.typeDefinitionsOffset, header.typeDefinitionsSize) = Records(typeDefinitions);
         (header.imagesOffset, header.imagesSize) = Records(images);
         (header.assembliesOffset, header.assembliesSize) = Records(assemblies);
