@@ -292,7 +292,7 @@ internal sealed partial class X86Lifter
 
     private static bool IsFlagConsumer(NativeInstruction instruction)
         => instruction.ConditionCode != ConditionCode.None && (instruction.IsJccShortOrNear || IsSetcc(instruction) || IsCmovcc(instruction))
-           || IsCarryMask(instruction);
+           || IsCarryMask(instruction) || instruction.Mnemonic == Mnemonic.Adc;
 
     /// <summary>sbb r, r: the register becomes all ones when the carry is set, else zero.</summary>
     private static bool IsCarryMask(NativeInstruction instruction)
@@ -883,6 +883,17 @@ internal sealed partial class X86Lifter
             case Mnemonic.Xchg when SameRegisters():
                 Emit(OpCode.Nop);
                 return true;
+            case Mnemonic.Xchg when IsRegister(0) != IsRegister(1):
+            {
+                // A swap of a register with memory (its implied lock makes it atomic; the values are these).
+                var register = IsRegister(0) ? Operand(0) : Operand(1);
+                var memory = Memory(_native.MemorySize.GetSize());
+                var swap = Temporary("swap");
+                Emit(OpCode.Move, swap, memory);
+                Emit(OpCode.Move, memory, register);
+                Emit(OpCode.Move, register, swap);
+                return true;
+            }
             case Mnemonic.Xchg when IsRegister(0) && IsRegister(1):
             {
                 var swap = Temporary("swap");
@@ -1028,6 +1039,30 @@ internal sealed partial class X86Lifter
                 Emit(OpCode.Multiply, destination, destination, Operand(1)).NarrowArithmeticBytes = NarrowBytes();
                 return true;
             }
+            case Mnemonic.Imul or Mnemonic.Mul when _native.OpCount == 1 && Size(0) is 4 or 8:
+                LiftWideMultiply();
+                return true;
+            case Mnemonic.Popcnt when Size(0) is 4 or 8:
+                LiftPopulationCount();
+                return true;
+            case Mnemonic.Rol or Mnemonic.Ror when _native.Op1Kind == OpKind.Register && Size(0) is 4 or 8:
+            {
+                // By cl: (x << n) | (x >>> (-n & mask)) for rol, mirrored for ror; n is taken modulo the width.
+                var bits = (ulong)Size(0) * 8 - 1;
+                var value = Temporary("rotated");
+                var count = Temporary("count");
+                var back = Temporary("back");
+                var other = Temporary("other");
+                Emit(OpCode.Move, value, Operand(0)).NumericConversion = Widening(Size(0), Size(0), false);
+                Emit(OpCode.And, count, Operand(1), bits);
+                Emit(OpCode.Negate, back, count);
+                Emit(OpCode.And, back, back, bits);
+                var left = _native.Mnemonic == Mnemonic.Rol;
+                Emit(left ? OpCode.ShiftLeft : OpCode.ShiftRight, other, value, count).Unsigned = !left;
+                Emit(left ? OpCode.ShiftRight : OpCode.ShiftLeft, value, value, back).Unsigned = left;
+                Emit(OpCode.Or, Operand(0), value, other);
+                return true;
+            }
             case Mnemonic.Idiv or Mnemonic.Div:
             {
                 // The remainder reads the dividend before the quotient replaces it.
@@ -1058,6 +1093,101 @@ internal sealed partial class X86Lifter
             default:
                 return false;
         }
+    }
+
+    /// <summary>
+    /// One-operand mul/imul: rdx:rax (edx:eax) = rax * operand, the high half in rdx. At 32 bits the product
+    /// is taken at 64; at 64 bits the high half is built from the 32-bit halves, and for imul corrected by
+    /// the operands' signs.
+    /// </summary>
+    private void LiftWideMultiply()
+    {
+        var signed = _native.Mnemonic == Mnemonic.Imul;
+        var types = _context.AppContext.SystemTypes;
+        if (Size(0) == 4)
+        {
+            var wide = signed ? types.SystemInt64Type : types.SystemUInt64Type;
+            var narrow = signed ? types.SystemInt32Type : types.SystemUInt32Type;
+            var product = Temporary("product");
+            var factor = Temporary("factor");
+            var high = Temporary("high");
+            Emit(OpCode.Move, product, Reg("rax")).NumericConversion = (wide, narrow);
+            Emit(OpCode.Move, factor, Operand(0)).NumericConversion = (wide, narrow);
+            Emit(OpCode.Multiply, product, product, factor);
+            Emit(OpCode.ShiftRight, high, product, 32UL).Unsigned = !signed;
+            Emit(OpCode.Move, Reg("rax"), product).NumericConversion = (types.SystemInt32Type, wide);
+            Emit(OpCode.Move, Reg("rdx"), high).NumericConversion = (types.SystemInt32Type, wide);
+            return;
+        }
+
+        const ulong low = 0xFFFFFFFF;
+        IsilRegister Part(string name) => Temporary("mul" + name);
+        var (a, b, aLow, aHigh, bLow, bHigh) = (Part("a"), Part("b"), Part("al"), Part("ah"), Part("bl"), Part("bh"));
+        var (lowLow, lowHigh, highLow, highHigh, middle, top, carry) = (Part("ll"), Part("lh"), Part("hl"), Part("hh"), Part("mid"), Part("hi"), Part("t"));
+
+        // Every part is a 64-bit value: each result is kept in a typed copy.
+        void Typed(IsilRegister part, object value) => Emit(OpCode.Move, part, value).NumericConversion = Widening(8, 8, true);
+        void Part64(OpCode opCode, IsilRegister part, object left, object right, bool unsigned = false)
+        {
+            Emit(opCode, part, left, right).Unsigned = unsigned;
+            Typed(part, part);
+        }
+
+        Typed(a, Reg("rax"));
+        Typed(b, Operand(0));
+        Part64(OpCode.And, aLow, a, low);
+        Part64(OpCode.ShiftRight, aHigh, a, 32UL, true);
+        Part64(OpCode.And, bLow, b, low);
+        Part64(OpCode.ShiftRight, bHigh, b, 32UL, true);
+        Part64(OpCode.Multiply, lowLow, aLow, bLow);
+        Part64(OpCode.Multiply, lowHigh, aLow, bHigh);
+        Part64(OpCode.Multiply, highLow, aHigh, bLow);
+        Part64(OpCode.Multiply, highHigh, aHigh, bHigh);
+        Part64(OpCode.ShiftRight, middle, lowLow, 32UL, true);
+        Part64(OpCode.And, carry, lowHigh, low);
+        Part64(OpCode.Add, middle, middle, carry);
+        Part64(OpCode.Add, middle, middle, highLow);
+        Part64(OpCode.ShiftRight, top, lowHigh, 32UL, true);
+        Part64(OpCode.Add, top, top, highHigh);
+        Part64(OpCode.ShiftRight, carry, middle, 32UL, true);
+        Part64(OpCode.Add, top, top, carry);
+        if (signed)
+        {
+            // high(signed) = high(unsigned) - (a < 0 ? b : 0) - (b < 0 ? a : 0)
+            Part64(OpCode.ShiftRight, carry, a, 63UL);
+            Part64(OpCode.And, carry, carry, b);
+            Part64(OpCode.Subtract, top, top, carry);
+            Part64(OpCode.ShiftRight, carry, b, 63UL);
+            Part64(OpCode.And, carry, carry, a);
+            Part64(OpCode.Subtract, top, top, carry);
+        }
+
+        Emit(OpCode.Multiply, Reg("rax"), a, b);
+        Emit(OpCode.Move, Reg("rdx"), top);
+    }
+
+    /// <summary>popcnt: the bits counted in pairs, nibbles and bytes, the bytes summed by a multiply.</summary>
+    private void LiftPopulationCount()
+    {
+        var width = Size(0);
+        var (fives, threes, nibbles, ones) = width == 4
+            ? (0x55555555UL, 0x33333333UL, 0x0F0F0F0FUL, 0x01010101UL)
+            : (0x5555555555555555UL, 0x3333333333333333UL, 0x0F0F0F0F0F0F0F0FUL, 0x0101010101010101UL);
+        var value = Temporary("bits");
+        var part = Temporary("pairs");
+        Emit(OpCode.Move, value, Operand(1)).NumericConversion = Widening(width, width, false);
+        Emit(OpCode.ShiftRight, part, value, 1UL).Unsigned = true;
+        Emit(OpCode.And, part, part, fives);
+        Emit(OpCode.Subtract, value, value, part);
+        Emit(OpCode.ShiftRight, part, value, 2UL).Unsigned = true;
+        Emit(OpCode.And, part, part, threes);
+        Emit(OpCode.And, value, value, threes);
+        Emit(OpCode.Add, value, value, part);
+        Emit(OpCode.ShiftRight, part, value, 4UL).Unsigned = true;
+        Emit(OpCode.Add, value, value, part);
+        Emit(OpCode.And, value, value, nibbles);
+        Emit(OpCode.Multiply, value, value, ones);
+        Emit(OpCode.ShiftRight, Operand(0), value, (ulong)(width * 8 - 8)).Unsigned = true;
     }
 
     private bool LiftVector()
@@ -1238,6 +1368,30 @@ internal sealed partial class X86Lifter
                 _rows[^1].IntegerFlagsRead = consumers.Count > 0;
                 return true;
             }
+            case Mnemonic.Add when !(IsRegister(0) && _native.Op0Register == Register.RSP)
+                                   && consumers.Any(consumer => ConsumerCondition(consumer) is ConditionCode.b or ConditionCode.ae):
+            {
+                // The carry of an addition: the sum wrapped, so it is below the first operand it replaced.
+                var addend = Temporary("augend");
+                Emit(OpCode.Move, addend, Operand(0));
+                if (!LiftArithmetic(index))
+                    return false;
+                foreach (var consumer in consumers)
+                {
+                    if (ConsumerCondition(consumer) is not (ConditionCode.b or ConditionCode.ae))
+                    {
+                        EmitResultCheck(consumer, Operand(0), false, false);
+                        continue;
+                    }
+
+                    var flag = FlagRegister(consumer);
+                    Emit(ConsumerCondition(consumer) == ConditionCode.b ? OpCode.CheckLess : OpCode.CheckGreaterOrEqual, flag, Operand(0), addend)
+                        .Unsigned = true;
+                    _conditions[consumer] = new Condition(flag, null);
+                }
+
+                return true;
+            }
             case Mnemonic.Add or Mnemonic.And or Mnemonic.Or or Mnemonic.Xor or Mnemonic.Inc or Mnemonic.Dec or Mnemonic.Neg
                 or Mnemonic.Shl or Mnemonic.Shr or Mnemonic.Sar or Mnemonic.Sub:
             {
@@ -1272,7 +1426,7 @@ internal sealed partial class X86Lifter
     private ConditionCode ConsumerCondition(int consumer)
     {
         var instruction = _body[consumer];
-        if (IsCarryMask(instruction))
+        if (IsCarryMask(instruction) || instruction.Mnemonic == Mnemonic.Adc)
             return ConditionCode.b;
         if (!IsCmovcc(instruction))
             return instruction.ConditionCode;
@@ -1399,6 +1553,22 @@ internal sealed partial class X86Lifter
             }
             else
                 Emit(OpCode.Nop);
+            return;
+        }
+
+        if (_native.Mnemonic == Mnemonic.Adc)
+        {
+            // adc: the sum and the carry, as 0 or 1 of the operation's width.
+            var sum = Operand(0);
+            Emit(OpCode.Add, sum, sum, Operand(1));
+            if (condition.Flag is { } carried)
+            {
+                var carry = Temporary("carry");
+                Emit(OpCode.Move, carry, carried).NumericConversion = Widening(Size(0), 1, false);
+                Emit(OpCode.Add, sum, sum, carry);
+            }
+            else if (condition.Constant == true)
+                Emit(OpCode.Add, sum, sum, 1UL);
             return;
         }
 
