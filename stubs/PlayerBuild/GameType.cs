@@ -46,7 +46,7 @@ public sealed partial class GameType
     public Il2CppTypeEnum ElementType
         => ArrayElementType != null ? Il2CppTypeEnum.IL2CPP_TYPE_SZARRAY
             : GenericElementType is { } generic ? generic
-            : IsCorlib && PrimitiveKinds.TryGetValue(Name, out var kind) ? kind
+            : IsCorlib && Il2CppPrimitiveTypes.ByName.TryGetValue(Name, out var kind) ? kind
             : IsValueType ? Il2CppTypeEnum.IL2CPP_TYPE_VALUETYPE : Il2CppTypeEnum.IL2CPP_TYPE_CLASS;
 
     /// <summary>
@@ -89,28 +89,6 @@ public sealed partial class GameType
     }
 
     // ----- layout as the engine's C++ compiler makes it (x64) ------------------------------------------
-
-    private static readonly Dictionary<string, Il2CppTypeEnum> PrimitiveKinds = new()
-    {
-        ["Void"] = Il2CppTypeEnum.IL2CPP_TYPE_VOID,
-        ["Boolean"] = Il2CppTypeEnum.IL2CPP_TYPE_BOOLEAN,
-        ["Char"] = Il2CppTypeEnum.IL2CPP_TYPE_CHAR,
-        ["SByte"] = Il2CppTypeEnum.IL2CPP_TYPE_I1,
-        ["Byte"] = Il2CppTypeEnum.IL2CPP_TYPE_U1,
-        ["Int16"] = Il2CppTypeEnum.IL2CPP_TYPE_I2,
-        ["UInt16"] = Il2CppTypeEnum.IL2CPP_TYPE_U2,
-        ["Int32"] = Il2CppTypeEnum.IL2CPP_TYPE_I4,
-        ["UInt32"] = Il2CppTypeEnum.IL2CPP_TYPE_U4,
-        ["Int64"] = Il2CppTypeEnum.IL2CPP_TYPE_I8,
-        ["UInt64"] = Il2CppTypeEnum.IL2CPP_TYPE_U8,
-        ["Single"] = Il2CppTypeEnum.IL2CPP_TYPE_R4,
-        ["Double"] = Il2CppTypeEnum.IL2CPP_TYPE_R8,
-        ["String"] = Il2CppTypeEnum.IL2CPP_TYPE_STRING,
-        ["TypedReference"] = Il2CppTypeEnum.IL2CPP_TYPE_TYPEDBYREF,
-        ["IntPtr"] = Il2CppTypeEnum.IL2CPP_TYPE_I,
-        ["UIntPtr"] = Il2CppTypeEnum.IL2CPP_TYPE_U,
-        ["Object"] = Il2CppTypeEnum.IL2CPP_TYPE_OBJECT,
-    };
 
     private const int ObjectHeaderSize = 0x10;
 

@@ -145,35 +145,13 @@ public partial class TypeAnalysisContext : ContextWithExtraData
             if (Definition.RawType is { Type: not (Il2CppTypeEnum.IL2CPP_TYPE_CLASS or Il2CppTypeEnum.IL2CPP_TYPE_VALUETYPE) } raw)
                 return raw.Type;
             if (DeclaringType == null && DeclaringAssembly.Image.Name == "mscorlib.dll"
-                && DefaultNamespace == "System" && PrimitiveTypes.TryGetValue(DefaultName, out var primitive))
+                && DefaultNamespace == "System" && Il2CppPrimitiveTypes.ByName.TryGetValue(DefaultName, out var primitive))
                 return primitive;
             if (IsEnumType)
                 return Il2CppTypeEnum.IL2CPP_TYPE_ENUM;
             return IsValueType ? Il2CppTypeEnum.IL2CPP_TYPE_VALUETYPE : Il2CppTypeEnum.IL2CPP_TYPE_CLASS;
         }
     }
-
-    private static readonly Dictionary<string, Il2CppTypeEnum> PrimitiveTypes = new()
-    {
-        ["Void"] = Il2CppTypeEnum.IL2CPP_TYPE_VOID,
-        ["Boolean"] = Il2CppTypeEnum.IL2CPP_TYPE_BOOLEAN,
-        ["Char"] = Il2CppTypeEnum.IL2CPP_TYPE_CHAR,
-        ["SByte"] = Il2CppTypeEnum.IL2CPP_TYPE_I1,
-        ["Byte"] = Il2CppTypeEnum.IL2CPP_TYPE_U1,
-        ["Int16"] = Il2CppTypeEnum.IL2CPP_TYPE_I2,
-        ["UInt16"] = Il2CppTypeEnum.IL2CPP_TYPE_U2,
-        ["Int32"] = Il2CppTypeEnum.IL2CPP_TYPE_I4,
-        ["UInt32"] = Il2CppTypeEnum.IL2CPP_TYPE_U4,
-        ["Int64"] = Il2CppTypeEnum.IL2CPP_TYPE_I8,
-        ["UInt64"] = Il2CppTypeEnum.IL2CPP_TYPE_U8,
-        ["Single"] = Il2CppTypeEnum.IL2CPP_TYPE_R4,
-        ["Double"] = Il2CppTypeEnum.IL2CPP_TYPE_R8,
-        ["String"] = Il2CppTypeEnum.IL2CPP_TYPE_STRING,
-        ["TypedReference"] = Il2CppTypeEnum.IL2CPP_TYPE_TYPEDBYREF,
-        ["IntPtr"] = Il2CppTypeEnum.IL2CPP_TYPE_I,
-        ["UIntPtr"] = Il2CppTypeEnum.IL2CPP_TYPE_U,
-        ["Object"] = Il2CppTypeEnum.IL2CPP_TYPE_OBJECT,
-    };
 
     /// <summary>Structs and enums, as the metadata marks them.</summary>
     public virtual bool IsValueType => Definition?.IsValueType ?? false;
