@@ -37,6 +37,8 @@ public class DeclarationTests
             var shape = assembly.AddType("Game", "IShape", TypeAttributes.Public | TypeAttributes.Interface | TypeAttributes.Abstract, null);
             shape.AddMethod("Area", MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.Abstract | MethodAttributes.NewSlot
                                     | MethodAttributes.HideBySig, corlib.Int32);
+            shape.AddMethod("Corners", MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.Abstract | MethodAttributes.NewSlot
+                                       | MethodAttributes.HideBySig, corlib.Int32);
             var handler = assembly.AddType("Game", "Handler", TypeAttributes.Public | TypeAttributes.Sealed, corlib.MulticastDelegate);
             handler.AddMethod(".ctor", MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName,
                 corlib.Void, [("object", corlib.Object), ("method", corlib.IntPtr)]).ImplAttributes = MethodImplAttributes.Runtime;
@@ -53,6 +55,10 @@ public class DeclarationTests
             square.AddMethod("Area", MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.Final | MethodAttributes.NewSlot
                                      | MethodAttributes.HideBySig, corlib.Int32, [],
                 a => { a.mov(eax, __dword_ptr[rcx + side.Offset]); a.imul(eax, eax); a.ret(); });
+            // int IShape.Corners() => 4;  an explicit implementation
+            square.AddMethod("Game.IShape.Corners", MethodAttributes.Private | MethodAttributes.Virtual | MethodAttributes.Final
+                                                    | MethodAttributes.NewSlot | MethodAttributes.HideBySig, corlib.Int32, [],
+                a => { a.mov(eax, 4); a.ret(); });
             square.AddEvent("Changed", handler,
                 square.AddMethod("add_Changed", Accessor, corlib.Void, [("value", handler)], a => a.ret()),
                 square.AddMethod("remove_Changed", Accessor, corlib.Void, [("value", handler)], a => a.ret()));
@@ -107,6 +113,8 @@ public class DeclarationTests
             var written = types["Game.Square"];
             Assert.Equal("Game.IShape", Assert.Single(written.Interfaces).Interface!.FullName);
             Assert.Equal("Game.Square+Corner", Assert.Single(written.NestedTypes).FullName);
+            var implementation = Assert.Single(written.MethodImplementations);
+            Assert.Equal(("Corners", "Game.IShape.Corners"), (implementation.Declaration!.Name!.Value, implementation.Body!.Name!.Value));
             var property = Assert.Single(written.Properties);
             Assert.Equal(("Side", "get_Side", "set_Side"), (property.Name!.Value, property.GetMethod!.Name!.Value, property.SetMethod!.Name!.Value));
             var changed = Assert.Single(written.Events);
