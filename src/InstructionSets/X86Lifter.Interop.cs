@@ -58,10 +58,17 @@ internal sealed partial class X86Lifter
         if (_context.AppContext.Binary is not LibCpp2IL.PE.PE)
             return;
         _imports = NativeInlinedPInvoke.Find(_context, _body, NativeInlinedPInvoke.BranchTargets(_body));
-        foreach (var (guard, join) in _imports?.Guards ?? [])
-            _importGuards[guard] = join;
+        // A site whose arrays the runtime marshals is left unbound: its copy-back (NativeArrayMarshalProof.Summary) is
+        // not lowered here.
         foreach (var (call, target) in _imports?.Calls ?? [])
+        {
+            var guards = _imports!.Guards.Where(pair => pair.Value <= call && !_imports.Calls.Keys.Any(other => other < call && other >= pair.Value)).ToList();
+            if (_imports.MarshalledArrays.ContainsKey(call))
+                continue;
+            foreach (var (guard, join) in guards)
+                _importGuards[guard] = join;
             _importCalls[call] = target;
+        }
 
         // Internal calls: a site binds where the argument replay allows its result; the input contracts and the
         // receiver bounds are recorded for the passes that read them.

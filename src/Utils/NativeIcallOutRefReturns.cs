@@ -61,7 +61,7 @@ internal static class NativeIcallOutRefReturns
         public bool OwnsOutput(NativeIcallCacheProof.Site site, Contract output)
         {
             // The output pointer is set after the join to a home of the caller's own frame that no other input shares.
-            if (!resolverCalls.Contains(site.Call) && body.All(row => row.IP != site.Call))
+            if (body.All(row => row.IP != site.Call) || resolverCalls.Length == 0)
             {
                 Refusal = "call";
                 return false;
