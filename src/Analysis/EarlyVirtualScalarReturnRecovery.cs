@@ -27,6 +27,117 @@ internal static class EarlyVirtualScalarReturnRecovery
             && parameter.OverrideAttributes is null
             && ReferenceEquals(parameter.DefaultParameterType, owner);
 
+    /// <summary>
+    /// Runs <see cref="Apply"/> on the method's raw-register graph with the candidates its native body gives: the
+    /// register calls whose target was loaded from a vtable slot of an incoming owner's class
+    /// (<c>mov rax, [rcx]; mov rax, [rax + vtable + 16 * slot]; call rax</c>), where the owner's declared type puts
+    /// a parameterless, non-generic method returning <c>float</c> or <c>double</c> in that slot.
+    /// </summary>
+    internal static bool Run(MethodAnalysisContext method)
+    {
+        if (method.ControlFlowGraph is not { } graph || method.UnderlyingPointer == 0 || method.AppContext.Binary.is32Bit
+            || Il2CppClassUsefulOffsets.GetVtableOffset(method.AppContext.MetadataVersion, false) is not { } vtableOffset)
+            return false;
+
+        // Value kinds: an incoming owner (Origin its register), that owner's class, the code pointer of one slot.
+        const int Owner = 0, Class = 1, Code = 2;
+        AsmReg[] arguments = [AsmReg.RCX, AsmReg.RDX, AsmReg.R8, AsmReg.R9];
+        var owners = new Dictionary<AsmReg, (TypeAnalysisContext Type, bool Parameter)>();
+        if (!method.IsStatic)
+            owners[AsmReg.RCX] = (method.DeclaringType, false);
+        foreach (var parameter in method.Parameters)
+            if (parameter.ParameterIndex + (method.IsStatic ? 0 : 1) is var at && at < arguments.Length
+                && IsOriginalOwnerParameter(parameter, parameter.DefaultParameterType))
+                owners[arguments[at]] = (parameter.DefaultParameterType, true);
+
+        var native = X86Utils.Iterate(method).ToList();
+        var analysis = new Analysis
+        {
+            byAddress = native.Select((n, i) => (n.IP, i)).DistinctBy(p => p.IP).ToDictionary(p => p.IP, p => p.i),
+            incoming = new(),
+            pending = new(),
+        };
+        var leaders = native.Where(n => n.FlowControl is Iced.Intel.FlowControl.ConditionalBranch or Iced.Intel.FlowControl.UnconditionalBranch)
+            .SelectMany(n => new[] { n.NearBranchTarget, n.NextIP }).ToHashSet();
+        var candidates = new HashSet<ulong>();
+        var scalarReturns = new Dictionary<ulong, Il2CppTypeEnum>();
+        var parameterCalls = new HashSet<ulong>();
+        var factory = new Iced.Intel.InstructionInfoFactory();
+        if (native.Count == 0 || owners.Count == 0)
+            return false;
+        Meet(native[0].IP, owners.ToDictionary(o => o.Key, o => new Value(Owner, Origin: o.Key)), ref analysis);
+        for (var budget = native.Count * 16; analysis.pending.TryDequeue(out var start) && budget > 0; budget--)
+        {
+            var state = new Dictionary<AsmReg, Value>(analysis.incoming[start]);
+            for (var i = start; i < native.Count; i++)
+            {
+                var n = native[i];
+                if (i != start && leaders.Contains(n.IP))
+                {
+                    Meet(n.IP, state, ref analysis);
+                    break;
+                }
+                if (n.FlowControl is Iced.Intel.FlowControl.ConditionalBranch or Iced.Intel.FlowControl.UnconditionalBranch)
+                {
+                    Meet(n.NearBranchTarget, state, ref analysis);
+                    if (n.FlowControl == Iced.Intel.FlowControl.ConditionalBranch)
+                        Meet(n.NextIP, state, ref analysis);
+                    break;
+                }
+                if (n.FlowControl is not (Iced.Intel.FlowControl.Next or Iced.Intel.FlowControl.Call or Iced.Intel.FlowControl.IndirectCall))
+                    break;
+                if (n.FlowControl == Iced.Intel.FlowControl.IndirectCall && n.Op0Kind == Iced.Intel.OpKind.Register
+                    && state.GetValueOrDefault(n.Op0Register) is { Kind: Code } target
+                    && ScalarSlot(owners[target.Origin].Type, target.Slot) is { } returns)
+                {
+                    candidates.Add(n.IP);
+                    scalarReturns[n.IP] = returns;
+                    if (owners[target.Origin].Parameter)
+                        parameterCalls.Add(n.IP);
+                    Note(method, $"call at {n.IP:X} through slot {target.Slot} of {owners[target.Origin].Type.FullName} returns {returns}");
+                }
+
+                var loaded = default(Value?);
+                if (Ordinary(n) && n.Mnemonic == Iced.Intel.Mnemonic.Mov && n.Op0Kind == Iced.Intel.OpKind.Register && Iced.Intel.RegisterExtensions.GetSize(n.Op0Register) == 8)
+                {
+                    var displacement = (long)n.MemoryDisplacement64;
+                    loaded = n.Op1Kind switch
+                    {
+                        Iced.Intel.OpKind.Register => state.GetValueOrDefault(n.Op1Register),
+                        Iced.Intel.OpKind.Memory when n.MemoryIndex == AsmReg.None && state.TryGetValue(n.MemoryBase, out var source) => source.Kind switch
+                        {
+                            Owner when displacement == 0 => source with { Kind = Class },
+                            Class when displacement >= vtableOffset && (displacement - vtableOffset) % 16 == 0 && (displacement - vtableOffset) / 16 < int.MaxValue
+                                => source with { Kind = Code, Slot = (int)((displacement - vtableOffset) / 16) },
+                            _ => null,
+                        },
+                        _ => null,
+                    };
+                }
+                foreach (var used in factory.GetInfo(n).GetUsedRegisters())
+                    if (used.Access is not (Iced.Intel.OpAccess.Read or Iced.Intel.OpAccess.CondRead or Iced.Intel.OpAccess.NoMemAccess or Iced.Intel.OpAccess.None))
+                        state.Remove(Iced.Intel.RegisterExtensions.GetFullRegister(used.Register));
+                if (n.FlowControl != Iced.Intel.FlowControl.Next)
+                    foreach (var clobbered in Volatile)
+                        state.Remove(clobbered);
+                if (loaded is { } value)
+                    state[n.Op0Register] = value;
+            }
+        }
+
+        return candidates.Count > 0 && Apply(graph, native, candidates, scalarReturns, parameterCalls);
+
+        Il2CppTypeEnum? ScalarSlot(TypeAnalysisContext owner, int slot)
+        {
+            if (owner.Definition?.VTable is not { } table || slot < 0 || slot >= table.Length
+                || method.AppContext.ResolveContextForMethod(table[slot]) is not { IsStatic: false, IsVirtual: true, Parameters.Count: 0, GenericParameters.Count: 0 } target
+                || target is ConcreteGenericMethodAnalysisContext
+                || target.ReturnType.Type is not (Il2CppTypeEnum.IL2CPP_TYPE_R4 or Il2CppTypeEnum.IL2CPP_TYPE_R8))
+                return null;
+            return target.ReturnType.Type;
+        }
+    }
+
     internal static bool Apply(
         ISILControlFlowGraph graph, IReadOnlyList<Iced.Intel.Instruction> native,
         ISet<ulong> candidates,

@@ -40,7 +40,7 @@ public partial class AsmResolverDllOutputFormatIlRecovery
             .Where(m => m.UnderlyingPointer != 0 && m.GetExtraData<MethodDefinition>("AsmResolverMethod") is { CilMethodBody: not null })
             .ToList();
 
-        ObjectConstructionRecovery.PrepareProfiles(context);
+        ObjectConstructionRecovery.PrepareProfiles(context, methods.ToHashSet());
         using (FillStageProfile.StartPhase())
             MiscUtils.ExecuteParallel(methods, method => Recover(method.GetExtraData<MethodDefinition>("AsmResolverMethod")!, method));
         Logger.InfoNewline($"Recovered {_recovered} method bodies, {_failed} kept a throwing body, {RetriedWithoutExceptionHandlers} retried without exception handlers", Source);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Threading;
 using AsmResolver.DotNet;
 using AsmResolver.DotNet.Code.Cil;
@@ -55,11 +56,32 @@ public partial class AsmResolverDllOutputFormatIlRecovery
             foreach (var body in module.GetAllTypes().SelectMany(t => t.Methods).Select(m => m.CilMethodBody).OfType<CilMethodBody>())
                 body.Instructions.OptimizeMacros();
             var path = Path.Combine(outputRoot, module.Name!.ToString());
-            module.Write(path);
+            WriteDeterministic(module, path);
             written.Add(path);
         }
 
         return written;
+    }
+
+    /// <summary>
+    /// Writes <paramref name="module"/> so that the same game gives the same bytes: the injected marker types, which the
+    /// parallel recovery creates in whatever order its bodies finish, in name order, and the module version id taken
+    /// from the module's own content.
+    /// </summary>
+    private static void WriteDeterministic(ModuleDefinition module, string path)
+    {
+        var injected = module.TopLevelTypes.Where(type => type.Namespace == InjectedMark.Namespace).ToList();
+        foreach (var type in injected.OrderBy(type => type.Name?.Value, StringComparer.Ordinal))
+        {
+            module.TopLevelTypes.Remove(type);
+            module.TopLevelTypes.Add(type);
+        }
+
+        module.Mvid = Guid.Empty;
+        using var image = new MemoryStream();
+        module.Write(image);
+        module.Mvid = new Guid(SHA256.HashData(image.ToArray()).AsSpan(0, 16));
+        module.Write(path);
     }
 
     /// <summary>

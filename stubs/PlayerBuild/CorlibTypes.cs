@@ -51,6 +51,8 @@ public sealed class CorlibTypes
         String.AddField("m_stringLength", Int32, FieldAttributes.Private);
         String.AddField("m_firstChar", Char, FieldAttributes.Private);
         Array.InstanceSize = 0x20;                         // object header, bounds, max_length
+        Object.AddMethod(".ctor", MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName
+                                  | MethodAttributes.RTSpecialName, Void);
         RuntimeThrowHelpers.AddExceptionTypes(this);
         GameByRefs.AddInterlocked(this);
     }

@@ -5,4 +5,8 @@ using System.Reflection;
 namespace PlayerBuild;
 
 /// <summary>A method parameter: its name, type and attributes (IL2CPP keeps the attributes in the parameter's Il2CppType).</summary>
-public sealed record GameParameter(string Name, GameType Type, ParameterAttributes Attributes = ParameterAttributes.None);
+public sealed record GameParameter(string Name, GameType Type, ParameterAttributes Attributes = ParameterAttributes.None)
+{
+    /// <summary>A parameter without attributes, written as <c>("name", type)</c>.</summary>
+    public static implicit operator GameParameter((string Name, GameType Type) parameter) => new(parameter.Name, parameter.Type);
+}

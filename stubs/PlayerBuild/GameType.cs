@@ -71,10 +71,9 @@ public sealed partial class GameType
 
     /// <summary>Adds a method; <paramref name="code"/> writes its native body (null: no method pointer).</summary>
     public GameMethod AddMethod(string name, MethodAttributes attributes, GameType returnType,
-        (string Name, GameType Type)[]? parameters = null, Action<Assembler>? code = null)
+        GameParameter[]? parameters = null, Action<Assembler>? code = null)
     {
-        var method = new GameMethod(this, name, attributes, returnType,
-            (parameters ?? []).Select(p => new GameParameter(p.Name, p.Type)).ToArray(), code);
+        var method = new GameMethod(this, name, attributes, returnType, parameters ?? [], code);
         _methods.Add(method);
         return method;
     }

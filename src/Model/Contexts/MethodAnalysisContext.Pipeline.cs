@@ -150,6 +150,7 @@ public partial class MethodAnalysisContext
         InterfaceDispatchRecovery.CaptureStackArguments(this);
         EarlyInterfaceIntegerArityRecovery.Run(this);
         EarlyInterfaceScalarReturnRecovery.Run(this);
+        EarlyVirtualScalarReturnRecovery.Run(this);
         InterfaceScanCensus.Record(this);
     }
 
@@ -227,7 +228,7 @@ public partial class MethodAnalysisContext
         RuntimeClassMetadataFolding.Run(this);
         FieldAddressHelperRecovery.Run(this);
         if (DeclaringType is { } declaringType)
-            StaticFieldAddressRecovery.Run(graph, declaringType, _ => null);
+            StaticFieldAddressRecovery.Run(graph, declaringType, StaticFieldsOwner);
         GenericContextMethodRecovery.Run(this);
         GenericContextMethodRecovery.RunClassEntries(this);
         RgctxEntryCensus.Record(this);
@@ -294,6 +295,23 @@ public partial class MethodAnalysisContext
         NativeAliasReplay.Complete(this, aliasProof);
     }
 
+    /// <summary>
+    /// The class whose static fields <paramref name="receiver"/> points at: its one definition loads
+    /// <c>klass->static_fields</c> from a class that its copies name (what the metadata folding made of a class slot).
+    /// </summary>
+    private TypeAnalysisContext? StaticFieldsOwner(LocalVariable receiver)
+    {
+        var definitions = Graph.Instructions.Where(row => ReferenceEquals(row.Destination, receiver)).Take(2).ToList();
+        if (definitions is not [{ OpCode: OpCode.Move, Operands: [_, MemoryOperand { Addend: >= 0 and <= uint.MaxValue } load] }]
+            || !Il2CppClassUsefulOffsets.IsStaticFieldsPtr((uint)load.Addend, AppContext.MetadataVersion, AppContext.Binary.is32Bit))
+            return null;
+        var operand = load.Base;
+        for (var seen = new HashSet<LocalVariable>(); operand is LocalVariable local && seen.Add(local);)
+            operand = Graph.Instructions.Where(row => ReferenceEquals(row.Destination, local)).Take(2).ToList()
+                is [{ OpCode: OpCode.Move, Operands: [_, var source] }] ? source : null;
+        return operand as TypeAnalysisContext;
+    }
+
     #endregion
 
     #region G: frame and value-type memory
@@ -324,6 +342,7 @@ public partial class MethodAnalysisContext
         var stackBoxes = StackBoxRecovery.Survey(this);
 
         // Protocol 3: the frame fills, spared from liveness until a recovery claims them.
+        ValueTypeStackBufferRecovery.DiscoveredBuffers = null;
         var fills = ValueTypeStackBufferRecovery.SurveyFrameFills(this, out var composed);
         var tiled = TiledSlotSurvey.Survey(this);
         EarlyCapturedReturnRecovery.Run(this, fills);
@@ -418,7 +437,8 @@ public partial class MethodAnalysisContext
         NativeNamedAggregateConsumerRecovery.Run(this);
         BoxedRootComparisonRecovery.Run(this);
 
-        DroppedParameterCensus.Record(this, fills, [], []);
+        DroppedParameterCensus.Record(this, fills, ValueTypeStackBufferRecovery.DiscoveredBuffers ?? [],
+            ValueTypeStackBufferRecovery.SurveyedFrameStores ?? []);
         FrameRootCensus.Record(this);
     }
 
