@@ -28,7 +28,7 @@ namespace Cpp2IL.Core.InstructionSets;
 /// <summary>
 /// Lifts one method's x86-64 body to ISIL rows.
 /// </summary>
-internal sealed class X86Lifter
+internal sealed partial class X86Lifter
 {
     private static readonly string[] ArgumentRegisters = ["rcx", "rdx", "r8", "r9"];
 
@@ -121,8 +121,10 @@ internal sealed class X86Lifter
             foreach (var dispatch in _tables.Dispatches.Values)
                 foreach (var target in dispatch.Targets.Append(dispatch.DefaultTarget))
                     Entry(target, 0);
+        FindInlinedImports();
 
         ComputeReachable();
+        CloseImportGuards();
 
         var closedEntries = NativeAggregateEntryClosure.HasClosedEntries(_context, _start, checked((int)(_end - _start)));
         var entries = _entries.Keys.ToHashSet();
@@ -140,6 +142,8 @@ internal sealed class X86Lifter
                 _lanes.ForgetAcrossJoin(_native.IP, sources.Min(), sources.Max());
 
             var before = _rows.Count;
+            if (!(closedEntries && NativeZeroExtendedShiftRecovery.TryWindow(_body, index, entries, out _)))
+                WidenUpperClearedReads(index);
             if (_tables != null && _tables.Suppressed.Contains(_native.IP))
                 Emit(OpCode.Nop);
             else
@@ -479,6 +483,69 @@ internal sealed class X86Lifter
 
     #region Instructions
 
+    /// <summary>
+    /// A 32-bit register write clears the register's upper half. Where the instruction reads at 64 bits a
+    /// register that a 32-bit write set earlier in the straight line, the value it reads is that 32-bit
+    /// value zero-extended: a widening move from UInt32 goes first. A return of a 64-bit integer reads rax
+    /// so. Constant writes need none: their immediates are already zero-extended.
+    /// </summary>
+    private void WidenUpperClearedReads(int index)
+    {
+        if (_native.IsInvalid)
+            return;
+
+        var read = new List<Register>();
+        if (_native.Mnemonic == Mnemonic.Ret)
+        {
+            if (!_context.IsVoid && _context.ReturnType.Type is LibCpp2IL.BinaryStructures.Il2CppTypeEnum.IL2CPP_TYPE_I8
+                    or LibCpp2IL.BinaryStructures.Il2CppTypeEnum.IL2CPP_TYPE_U8)
+                read.Add(Register.RAX);
+        }
+        else if (_native.Mnemonic is not (Mnemonic.Push or Mnemonic.Pop or Mnemonic.Movsxd or Mnemonic.Xchg) && !IsFlagConsumer(_native))
+        {
+            var reads = _information.GetInfo(_native).GetUsedRegisters()
+                .Where(used => used.Access is OpAccess.Read or OpAccess.ReadWrite or OpAccess.ReadCondWrite or OpAccess.CondRead)
+                .Select(used => used.Register).ToHashSet();
+            for (var operand = 0; operand < _native.OpCount; operand++)
+                if (_native.GetOpKind(operand) == OpKind.Register && _native.GetOpRegister(operand) is var register && register.IsGPR64() &&
+                    register != Register.RSP && reads.Contains(register) && !read.Contains(register))
+                    read.Add(register);
+        }
+
+        foreach (var register in read)
+            if (WrittenAt32Bits(index, register))
+                Emit(OpCode.Move, Reg(register), Reg(register)).NumericConversion =
+                    (_context.AppContext.SystemTypes.SystemInt64Type, _context.AppContext.SystemTypes.SystemUInt32Type);
+    }
+
+    /// <summary>
+    /// Whether the last write of <paramref name="register"/> before the instruction at <paramref name="index"/>,
+    /// in the straight line with no entry between, is a 32-bit write of a value that is not a constant.
+    /// </summary>
+    private bool WrittenAt32Bits(int index, Register register)
+    {
+        if (_entries.ContainsKey(_body[index].IP))
+            return false;
+        for (var i = index - 1; i >= 0; i--)
+        {
+            var instruction = _body[i];
+            if (instruction.IsInvalid || instruction.FlowControl != FlowControl.Next)
+                return false;
+
+            var written = _information.GetInfo(instruction).GetUsedRegisters().Where(used => used.Register.GetFullRegister() == register &&
+                used.Access is OpAccess.Write or OpAccess.CondWrite or OpAccess.ReadWrite or OpAccess.ReadCondWrite).ToList();
+            if (written.Count > 0)
+                return written.All(used => used.Access != OpAccess.CondWrite) && instruction.Op0Kind == OpKind.Register &&
+                       instruction.Op0Register.IsGPR32() && instruction.Op0Register.GetFullRegister() == register &&
+                       !(instruction.Mnemonic == Mnemonic.Mov && IsImmediate(instruction.Op1Kind)) &&
+                       !(instruction.Mnemonic is Mnemonic.Xor or Mnemonic.Sub && instruction.Op1Kind == OpKind.Register && instruction.Op0Register == instruction.Op1Register);
+            if (_entries.ContainsKey(instruction.IP))
+                return false;
+        }
+
+        return false;
+    }
+
     private void LiftInstruction(int index)
     {
         if (_native.IsInvalid)
@@ -486,6 +553,9 @@ internal sealed class X86Lifter
             Emit(OpCode.NotImplemented, $"Undecodable bytes at 0x{_native.IP:X}");
             return;
         }
+
+        if (LiftInterop(index))
+            return;
 
         if (_consumers.ContainsKey(index) || IsFlagOnly(_native))
         {
@@ -571,7 +641,7 @@ internal sealed class X86Lifter
     {
         if (_tables != null && _tables.Dispatches.TryGetValue(_native.IP, out var dispatch))
         {
-            var operands = new List<object> { Reg(dispatch.IndexRegister) };
+            var operands = new List<object> { Reg(SwitchIndex(dispatch.IndexRegister)) };
             operands.AddRange(dispatch.Targets.Select(target => (object)target));
             Emit(OpCode.Switch, operands.ToArray());
             Emit(OpCode.Jump, dispatch.DefaultTarget);
@@ -584,6 +654,38 @@ internal sealed class X86Lifter
             LiftIndirectCall(true);
         else
             Emit(OpCode.IndirectJump, Operand(0));
+    }
+
+    /// <summary>
+    /// The register a switch reads: the 32-bit register the index was widened from when the dispatch
+    /// widened it (the switch takes an int32), else the index register.
+    /// </summary>
+    private string SwitchIndex(string index)
+    {
+        // From the table read indexed by the register, back to the register's write.
+        var position = _body.FindIndex(instruction => instruction.IP == _native.IP);
+        while (position > 0 && !(_body[position].Op1Kind == OpKind.Memory && _body[position].MemoryIndex != Register.None &&
+                                 X86Utils.GetRegisterName(_body[position].MemoryIndex) == index))
+            if (_body[--position].FlowControl != FlowControl.Next)
+                return index;
+        for (var i = position - 1; i >= 0 && _body[i].FlowControl == FlowControl.Next; i--)
+        {
+            var instruction = _body[i];
+            if (instruction.Op0Kind != OpKind.Register || X86Utils.GetRegisterName(instruction.Op0Register) != index)
+                continue;
+            if (instruction.Mnemonic is not (Mnemonic.Movsxd or Mnemonic.Movzx) || instruction.Op1Kind != OpKind.Register ||
+                instruction.Op1Register.GetSize() != 4)
+                return index;
+
+            var source = X86Utils.GetRegisterName(instruction.Op1Register);
+            for (var j = i + 1; j < position; j++)
+                if (_information.GetInfo(_body[j]).GetUsedRegisters().Any(used => X86Utils.GetRegisterName(used.Register) == source &&
+                        used.Access is OpAccess.Write or OpAccess.CondWrite or OpAccess.ReadWrite or OpAccess.ReadCondWrite))
+                    return index;
+            return source;
+        }
+
+        return index;
     }
 
     /// <summary>
@@ -646,6 +748,8 @@ internal sealed class X86Lifter
         bool returns;
         var floatingReturn = false;
         List<object> arguments;
+        if (LiftSetFieldBarrier(target, tail))
+            return;
 
         _keyFunctions ??= app.GetOrCreateKeyFunctionAddresses();
         if (_keyFunctions.IsKeyFunctionAddress(target) && HelperName(target) is { } helper)
@@ -737,6 +841,7 @@ internal sealed class X86Lifter
                 var mnemonic = _native.Mnemonic.ToString().ToLowerInvariant();
                 var row = Emit(OpCode.Move, Operand(0), Operand(1));
                 row.WidthExtension = (mnemonic, destinationBytes, sourceBytes);
+                row.NumericConversion = Widening(destinationBytes, sourceBytes, _native.Mnemonic != Mnemonic.Movzx);
                 WidthExtensionProbe.RecordLift(mnemonic, destinationBytes, sourceBytes, _context);
                 return true;
             }
@@ -753,6 +858,7 @@ internal sealed class X86Lifter
                 var mnemonic = _native.Mnemonic.ToString().ToLowerInvariant();
                 var row = Emit(OpCode.Move, Reg("rax"), Reg("rax"));
                 row.WidthExtension = (mnemonic, destinationBytes, sourceBytes);
+                row.NumericConversion = Widening(destinationBytes, sourceBytes, true);
                 WidthExtensionProbe.RecordLift(mnemonic, destinationBytes, sourceBytes, _context);
                 return true;
             }
@@ -788,6 +894,23 @@ internal sealed class X86Lifter
             default:
                 return false;
         }
+    }
+
+    /// <summary>
+    /// The conversion a widening move spells: to the signed integer of the destination's width, from the
+    /// integer of the source's width, signed for a sign extension and unsigned for a zero extension.
+    /// </summary>
+    private (TypeAnalysisContext, TypeAnalysisContext) Widening(int destinationBytes, int sourceBytes, bool signed)
+    {
+        var types = _context.AppContext.SystemTypes;
+        TypeAnalysisContext Integer(int bytes, bool withSign) => bytes switch
+        {
+            1 => withSign ? types.SystemSByteType : types.SystemByteType,
+            2 => withSign ? types.SystemInt16Type : types.SystemUInt16Type,
+            4 => withSign ? types.SystemInt32Type : types.SystemUInt32Type,
+            _ => withSign ? types.SystemInt64Type : types.SystemUInt64Type,
+        };
+        return (Integer(destinationBytes, true), Integer(sourceBytes, signed));
     }
 
     /// <summary>

@@ -50,6 +50,12 @@ public static class GameUsages
         /// <summary>(kind, GameType or literal) of each slot.</summary>
         public List<(MetadataUsageType Kind, object Target)> Slots { get; } = [];
 
+        /// <summary>The game's own globals (<see cref="GameBuilder.AddGlobal"/>), which open .data before the slots.</summary>
+        public List<GameGlobal> Globals { get; } = [];
+
+        /// <summary>Bytes the globals take, each padded to 8.</summary>
+        public int GlobalsSize => Globals.Sum(g => (g.InitialBytes.Length + 7) / 8 * 8);
+
         /// <summary>The string literals in StringLiteral-index order.</summary>
         public List<string> Literals { get; } = [];
 
@@ -70,7 +76,7 @@ public static class GameUsages
                 if (kind == MetadataUsageType.StringLiteral)
                     Literals.Add((string)target);
             }
-            return GameBuilder.ImageBase + DataRva + (ulong)(8 * index);
+            return GameBuilder.ImageBase + DataRva + (ulong)(GlobalsSize + 8 * index);
         }
 
         /// <summary>Places .data after code ending at <paramref name="textEnd"/> (an RVA); false when the place moved.</summary>
@@ -86,9 +92,12 @@ public static class GameUsages
         public ulong Encoded(GameLayout layout, int slot)
         {
             var (kind, target) = Slots[slot];
-            var index = kind == MetadataUsageType.StringLiteral
-                ? Literals.IndexOf((string)target)
-                : layout.GetTypeIndex((GameType)target, 0);
+            var index = kind switch
+            {
+                MetadataUsageType.StringLiteral => Literals.IndexOf((string)target),
+                MetadataUsageType.MethodDef or MetadataUsageType.MethodRef => GameGenerics.Of(layout).UsageIndex(kind, target),
+                _ => layout.GetTypeIndex((GameType)target, 0),
+            };
             return ((ulong)kind << 29) | ((ulong)(uint)index << 1) | 1;
         }
     }

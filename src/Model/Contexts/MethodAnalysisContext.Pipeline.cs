@@ -115,6 +115,8 @@ public partial class MethodAnalysisContext
         DominatorInfo = new DominatorInfo(Graph);
         if (NativeAffineStackRecovery.Run(this))
             DominatorInfo = new DominatorInfo(Graph);
+        if (NativeIcallInputArguments.JoinCacheContinuations(this))
+            DominatorInfo = new DominatorInfo(Graph);
     }
 
     /// <summary>
@@ -255,6 +257,7 @@ public partial class MethodAnalysisContext
         TailCallTermination.JoinUndefinedReturn(graph, this);
         TailCallTermination.JoinResolvedFloatingTailReturns(graph, this);
         CompareExchangeRecovery.Run(this);
+        NativeCompareExchangeRecovery.Run(this);
         NativeArrayReceiverContracts.RestoreForRecoveredCalls(this);
         EarlyValueReceiverArity.Run(this);
 
