@@ -86,7 +86,7 @@ public sealed partial class GameType
         var parameters = genericParameters.Select((n, i) => new GameType(Assembly, "", n, 0, null)
             { GenericParameterPosition = i, GenericParameterAttributes = parameterAttributes }).ToArray();
         var (returnType, methodParameters) = signature(parameters);
-        var method = AddMethod(name, attributes, returnType, methodParameters);
+        var method = AddMethod(name, attributes, returnType, methodParameters.Select(p => (GameParameter)p).ToArray());
         foreach (var parameter in parameters)
             parameter.GenericParameterOwner = method;
         method.GenericParameters = parameters;
