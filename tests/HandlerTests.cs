@@ -11,7 +11,7 @@ namespace Security.Tests;
 public class HandlerTests
 {
     [Fact]
-    public void ARaiseEndsItsPathAndACatchAllCleanupBecomesAFinally()
+    public void ARaiseEndsItsPathACatchAllCleanupBecomesAFinallyAndATryReturningAfterItsRangeCloses()
     {
         using var game = new TwoMethodGame((calc, corlib) =>
         {
@@ -48,6 +48,26 @@ public class HandlerTests
                 a.call(RuntimeThrowHelpers.CxxThrowException);
                 a.int3();
             }).AddTryCatch(cleanup);
+            // static int Guarded(int x) { try { return Twice(x); } catch (Exception) { return -1; } }  with the value model
+            // off (the default): the try's result is stored in the frame and returned after the protected range.
+            var guard = new GameTryCatch(exceptionSlot: 0x20, catchObjectSlot: 0x30);
+            calc.AddMethod("Guarded", MethodAttributes.Public | MethodAttributes.Static, corlib.Int32, [("x", corlib.Int32)], a =>
+            {
+                a.sub(rsp, 0x38);
+                a.mov(__qword_ptr[rsp + 0x20], 0);
+                guard.BeginTry(a);
+                a.xor(edx, edx);
+                a.call(twice.Address);
+                a.mov(__dword_ptr[rsp + 0x28], eax);
+                guard.EndTry(a);
+                a.mov(eax, __dword_ptr[rsp + 0x28]);
+                a.add(rsp, 0x38);
+                a.ret();
+                guard.Continuation(a);
+                a.mov(eax, -1);
+                a.add(rsp, 0x38);
+                a.ret();
+            }).AddTryCatch(guard);
         });
 
         Assert.Equal(0, Program.Main([game.BinaryPath, game.MetadataPath, game.OutputFolder]));
@@ -63,5 +83,11 @@ public class HandlerTests
         var handlerStart = fin.Instructions.IndexOf(((CilInstructionLabel)handler.HandlerStart!).Instruction!);
         Assert.Contains(fin.Instructions.Skip(handlerStart), i => i.OpCode.Code == CilCode.Call && i.Operand is IMethodDescriptor { Name.Value: "Zero" });
         Assert.Equal(CilCode.Endfinally, fin.Instructions.Last(i => i.OpCode.Code != CilCode.Nop).OpCode.Code);
+
+        var guarded = methods.Single(m => m.Name == "Guarded").CilMethodBody!;
+        var caught = Assert.Single(guarded.ExceptionHandlers);
+        Assert.Equal("System.Exception", caught.ExceptionType?.FullName);
+        var tryEnd = guarded.Instructions.IndexOf(((CilInstructionLabel)caught.TryEnd!).Instruction!);
+        Assert.Equal([CilCode.Stloc_0, CilCode.Leave_S, CilCode.Ldloc_0, CilCode.Ret], guarded.Instructions.Skip(tryEnd - 2).Take(4).Select(i => i.OpCode.Code));
     }
 }

@@ -13,7 +13,9 @@ public static class RedundantTemporaryElimination
 {
     public static void Run(CilMethodBody body, HashSet<CilLocalVariable>? erasedCallArguments = null, bool guardsExceptions = false)
     {
-        EliminateStoreLoadPairs(body);
+        // Before the handlers are placed their boundaries are unknown: pairs are left to the run after them.
+        if (!guardsExceptions || body.ExceptionHandlers.Count > 0)
+            EliminateStoreLoadPairs(body);
         EliminateDeadStores(body, guardsExceptions ? null : erasedCallArguments);
         EliminateUnusedGenericDefaults(body);
         EliminateDiscardedLocalFieldReads(body, guardsExceptions);
