@@ -55,6 +55,12 @@ public class InteropTests
             {
                 a.mov(rax, __qword_ptr[rcx]); a.ret();
             });
+            // Interlocked.CompareExchange(ref owner, me, null): the expected null in rax.
+            var owner = calc.AddField("owner", corlib.Object, FieldAttributes.Public);
+            calc.AddMethod("Claim", MethodAttributes.Public, corlib.Object, [("me", corlib.Object)], a =>
+            {
+                a.xor(eax, eax); a.@lock.cmpxchg(__qword_ptr[rcx + owner.Offset], rdx); a.ret();
+            });
             // Interlocked.CompareExchange(ref count, v, e): a locked cmpxchg with the expected value in eax.
             calc.AddMethod("Swap", MethodAttributes.Public, corlib.Int32, [("v", corlib.Int32), ("e", corlib.Int32)], a =>
             {
@@ -67,6 +73,8 @@ public class InteropTests
         Assert.Equal(["Ldarg_0", "Ldind_I8", "Ret"], body("LoadRef"));
         Assert.Equal(["Ldarg_0", "Ldflda System.Int32 Game.Calc::count", "Ldarg_1", "Ldarg_2",
             "Call System.Int32 System.Threading.Interlocked::CompareExchange(System.Int32&, System.Int32, System.Int32)", "Ret"], body("Swap"));
+        Assert.Equal(["Ldarg_0", "Ldflda System.Object Game.Calc::owner", "Ldarg_1", "Ldnull",
+            "Call !!0 System.Threading.Interlocked::CompareExchange<System.Object>(!!0&, !!0, !!0)", "Ret"], body("Claim"));
     }
 
     [Fact]

@@ -19,7 +19,7 @@ public sealed partial class GameType
 
 internal static class GameByRefs
 {
-    /// <summary>System.Threading.Interlocked with the `Add` and `CompareExchange` overloads of int and long (no method bodies).</summary>
+    /// <summary>System.Threading.Interlocked with the `Add` and `CompareExchange` overloads of int and long and `CompareExchange&lt;T&gt;` (no method bodies).</summary>
     internal static void AddInterlocked(CorlibTypes corlib)
     {
         var interlocked = corlib.Assembly.AddType("System.Threading", "Interlocked",
@@ -30,5 +30,8 @@ internal static class GameByRefs
         foreach (var type in new[] { corlib.Int32, corlib.Int64 })
             interlocked.AddMethod("CompareExchange", MethodAttributes.Public | MethodAttributes.Static | MethodAttributes.HideBySig, type,
                 [("location1", type.MakeByRefType()), ("value", type), ("comparand", type)]);
+        interlocked.AddGenericMethod("CompareExchange", MethodAttributes.Public | MethodAttributes.Static | MethodAttributes.HideBySig, ["T"],
+            t => (t[0], [("location1", t[0].MakeByRefType()), ("value", t[0]), ("comparand", t[0])]),
+            GenericParameterAttributes.ReferenceTypeConstraint);
     }
 }
