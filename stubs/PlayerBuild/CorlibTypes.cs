@@ -53,6 +53,8 @@ public sealed class CorlibTypes
         String.AddProperty("Length", String.AddMethod("get_Length",
             MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName, Int32), null);
         Array.InstanceSize = 0x20;                         // object header, bounds, max_length
+        Object.AddMethod(".ctor", MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName
+                                  | MethodAttributes.RTSpecialName, Void);
         RuntimeThrowHelpers.AddExceptionTypes(this);
         GameByRefs.AddInterlocked(this);
         // The marker the output's auto-property pass puts on an auto-property's accessors and backing field.
