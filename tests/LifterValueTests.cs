@@ -23,7 +23,7 @@ public class LifterValueTests
     }
 
     [Fact]
-    public void WideningAndThirtyTwoBitWritesKeepTheirWidths()
+    public void WideningThirtyTwoBitWritesAndFloatMovesKeepTheirWidthsAndBits()
     {
         using var game = new TwoMethodGame((calc, c) =>
         {
@@ -39,6 +39,9 @@ public class LifterValueTests
             // static long Low(long a) => (uint)a;   static int Short(int a) => (short)a;
             calc.AddMethod("Low", Static, c.Int64, [("a", c.Int64)], a => { a.mov(eax, ecx); a.ret(); });
             calc.AddMethod("Short", Static, c.Int32, [("a", c.Int32)], a => { a.movsx(eax, cx); a.ret(); });
+            // static int Bits(float f) => BitConverter.SingleToInt32Bits(f);   static int Nearest(float f) => (int)Math.Round(f);
+            calc.AddMethod("Bits", Static, c.Int32, [("f", c.Single)], a => { a.movd(eax, xmm0); a.ret(); });
+            calc.AddMethod("Nearest", Static, c.Int32, [("f", c.Single)], a => { a.cvtss2si(eax, xmm0); a.ret(); });
         });
 
         var (written, run) = Start(game);
@@ -47,6 +50,8 @@ public class LifterValueTests
         Assert.Equal(3628800L, run("Factorial", [10]));
         Assert.Equal(0xFFFFFFFBL, run("Low", [-5L]));
         Assert.Equal(-32767, run("Short", [0x18001]));
+        Assert.Equal(0x3FC00000, run("Bits", [1.5f]));
+        Assert.Equal(4, run("Nearest", [3.5f]));
     }
 
     [Fact]

@@ -1190,10 +1190,61 @@ internal sealed partial class X86Lifter
         Emit(OpCode.ShiftRight, Operand(0), value, (ulong)(width * 8 - 8)).Unsigned = true;
     }
 
+    /// <summary>A static one-parameter method of the game's corlib, found by its type, name and parameter type.</summary>
+    private MethodAnalysisContext? CorlibMethod(string type, string name, TypeAnalysisContext parameter)
+        => _context.AppContext.GetAssemblyByName("mscorlib")?.GetTypeByFullName(type)?.Methods.FirstOrDefault(method =>
+            method.Name == name && method.IsStatic && method.Parameters.Count == 1 && method.Parameters[0].ParameterType.FullName == parameter.FullName);
+
+    /// <summary>For a movd/movq between a general and an xmm register, the BitConverter method that keeps its bits.</summary>
+    private MethodAnalysisContext? BitReinterpretation()
+    {
+        var types = _context.AppContext.SystemTypes;
+        var wide = Size(IsVector(0) ? 1 : 0) == 8;
+        return IsVector(0)
+            ? wide ? CorlibMethod("System.BitConverter", "Int64BitsToDouble", types.SystemInt64Type) : CorlibMethod("System.BitConverter", "Int32BitsToSingle", types.SystemInt32Type)
+            : wide ? CorlibMethod("System.BitConverter", "DoubleToInt64Bits", DoubleType) : CorlibMethod("System.BitConverter", "SingleToInt32Bits", SingleType);
+    }
+
+    /// <summary>
+    /// Whether the general register of operand <paramref name="operand"/> holds a constant a mov or zeroing xor
+    /// set in the straight line (the float constants spelled from their bits).
+    /// </summary>
+    private bool ConstantInRegister(int operand)
+    {
+        var register = _native.GetOpRegister(operand).GetFullRegister();
+        var index = _body.FindIndex(instruction => instruction.IP == _native.IP);
+        for (var i = index - 1; i >= 0 && _body[i].FlowControl == FlowControl.Next; i--)
+        {
+            var instruction = _body[i];
+            if (!_information.GetInfo(instruction).GetUsedRegisters().Any(used => used.Register.GetFullRegister() == register &&
+                    used.Access is OpAccess.Write or OpAccess.CondWrite or OpAccess.ReadWrite or OpAccess.ReadCondWrite))
+            {
+                if (_entries.ContainsKey(instruction.IP))
+                    return false;
+                continue;
+            }
+
+            return instruction.Mnemonic == Mnemonic.Mov && IsImmediate(instruction.Op1Kind)
+                   || instruction.Mnemonic == Mnemonic.Xor && instruction.Op1Kind == OpKind.Register && instruction.Op0Register == instruction.Op1Register;
+        }
+
+        return false;
+    }
+
     private bool LiftVector()
     {
         switch (_native.Mnemonic)
         {
+            case Mnemonic.Movd or Mnemonic.Movq or Mnemonic.Vmovd or Mnemonic.Vmovq
+                when IsRegister(0) && IsRegister(1) && IsVector(0) != IsVector(1) && !(IsVector(0) && ConstantInRegister(1))
+                     && BitReinterpretation() is { } reinterpretation:
+            {
+                // A move between a general and an xmm register keeps the bits: BitConverter's reinterpretation.
+                Emit(OpCode.Call, reinterpretation, Operand(0), Operand(1));
+                if (IsVector(0))
+                    _lanes.Define(X86Utils.GetRegisterName(_native.Op0Register), 1, false);
+                return true;
+            }
             case Mnemonic.Movss or Mnemonic.Vmovss or Mnemonic.Movsd or Mnemonic.Vmovsd when _native.OpCount == 2:
             case Mnemonic.Movaps or Mnemonic.Movups or Mnemonic.Movapd or Mnemonic.Movupd or Mnemonic.Movdqa or Mnemonic.Movdqu
                 or Mnemonic.Vmovaps or Mnemonic.Vmovups or Mnemonic.Vmovapd or Mnemonic.Vmovupd or Mnemonic.Vmovdqa or Mnemonic.Vmovdqu
@@ -1223,7 +1274,18 @@ internal sealed partial class X86Lifter
             {
                 var from = _native.Mnemonic.ToString().Contains("ss2", StringComparison.Ordinal) ? SingleType : DoubleType;
                 var to = _native.Op0Register.GetSize() == 8 ? _context.AppContext.SystemTypes.SystemInt64Type : _context.AppContext.SystemTypes.SystemInt32Type;
-                Emit(OpCode.Move, Operand(0), Operand(1)).NumericConversion = (to, from);
+                var source = Operand(_native.OpCount - 1);
+                // cvtss2si/cvtsd2si round to nearest (even), the cvtt forms truncate as conv does.
+                if (!_native.Mnemonic.ToString().StartsWith("Cvtt", StringComparison.Ordinal) && !_native.Mnemonic.ToString().StartsWith("Vcvtt", StringComparison.Ordinal)
+                    && CorlibMethod("System.Math", "Round", DoubleType) is { } round)
+                {
+                    var rounded = Temporary("rounded");
+                    Emit(OpCode.Call, round, rounded, source);
+                    source = rounded;
+                    from = DoubleType;
+                }
+
+                Emit(OpCode.Move, Operand(0), source).NumericConversion = (to, from);
                 return true;
             }
             case Mnemonic.Cvtss2sd or Mnemonic.Vcvtss2sd:

@@ -57,6 +57,7 @@ public sealed class CorlibTypes
                                   | MethodAttributes.RTSpecialName, Void);
         RuntimeThrowHelpers.AddExceptionTypes(this);
         GameByRefs.AddInterlocked(this);
+        GameNumerics.AddNumericHelpers(this);
         // The marker the output's auto-property pass puts on an auto-property's accessors and backing field.
         Assembly.AddType("System.Runtime.CompilerServices", "CompilerGeneratedAttribute", Class | TypeAttributes.Sealed, Attribute)
             .AddMethod(".ctor", MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName, Void);
