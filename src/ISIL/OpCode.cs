@@ -51,6 +51,9 @@ public enum OpCode
     Modulo,
     ShiftLeft,
     ShiftRight,
+    // An unsigned shift spelled on its own. The lifter writes a logical shift as ShiftRight with
+    // Unsigned set, which is what the emitter reads; nothing produces this member.
+    UnsignedShiftRight,
     And,
     Or,
     Xor,
@@ -63,6 +66,11 @@ public enum OpCode
     CheckLess,
     CheckGreaterOrEqual,
     CheckLessOrEqual,
+
+    // Signed-only comparisons, which the matchers that name them keep apart from the Check*
+    // rows (an unsigned compare must not match them). Nothing produces them yet.
+    SignedLessThan,
+    SignedGreaterEqual,
 
     // Operations with no core counterpart. Nothing produces them yet.
     LoadAddress,
@@ -135,10 +143,8 @@ public enum OpCode
     GreaterThan = CheckGreater,
     CheckLessThan = CheckLess,
     LessThan = CheckLess,
-    SignedLessThan = CheckLess,
     CheckGreaterEqual = CheckGreaterOrEqual,
     GreaterThanOrEqual = CheckGreaterOrEqual,
-    SignedGreaterEqual = CheckGreaterOrEqual,
     LessThanOrEqual = CheckLessOrEqual,
 
     // Alternative spellings of the arithmetic.
@@ -172,8 +178,7 @@ public enum OpCode
     IShl = ShiftLeft,
     Shr = ShiftRight,
     IShr = ShiftRight,
-    UShr = ShiftRight,
-    UnsignedShiftRight = ShiftRight,
+    UShr = UnsignedShiftRight,
 
     // Alternative spellings of the calls. A call without a destination is CallVoid, one with a
     // destination is Call.
