@@ -61,6 +61,13 @@ public class InteropTests
             {
                 a.xor(eax, eax); a.@lock.cmpxchg(__qword_ptr[rcx + owner.Offset], rdx); a.ret();
             });
+            // The same on another field through an outlined compare-exchange helper (not a method): (&next, me, null).
+            var next = calc.AddField("next", corlib.Object, FieldAttributes.Public);
+            var exchange = game.AddFunction("InterlockedCompareExchangePointer", a => { a.mov(rax, r8); a.@lock.cmpxchg(__qword_ptr[rcx], rdx); a.ret(); });
+            calc.AddMethod("ClaimOutlined", MethodAttributes.Public, corlib.Object, [("me", corlib.Object)], a =>
+            {
+                a.sub(rsp, 0x28); a.lea(rcx, __[rcx + next.Offset]); a.xor(r8d, r8d); a.call(exchange.Address); a.add(rsp, 0x28); a.ret();
+            });
             // Interlocked.CompareExchange(ref count, v, e): a locked cmpxchg with the expected value in eax.
             calc.AddMethod("Swap", MethodAttributes.Public, corlib.Int32, [("v", corlib.Int32), ("e", corlib.Int32)], a =>
             {
@@ -75,6 +82,7 @@ public class InteropTests
             "Call System.Int32 System.Threading.Interlocked::CompareExchange(System.Int32&, System.Int32, System.Int32)", "Ret"], body("Swap"));
         Assert.Equal(["Ldarg_0", "Ldflda System.Object Game.Calc::owner", "Ldarg_1", "Ldnull",
             "Call !!0 System.Threading.Interlocked::CompareExchange<System.Object>(!!0&, !!0, !!0)", "Ret"], body("Claim"));
+        Assert.Equal(body("Claim").Select(i => i.Replace("owner", "next")), body("ClaimOutlined"));
     }
 
     [Fact]
