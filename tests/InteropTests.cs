@@ -12,7 +12,7 @@ public class InteropTests
     private const MethodAttributes Static = MethodAttributes.Public | MethodAttributes.Static;
 
     /// <summary>Writes a game with type Game.Calc (given to <paramref name="describe"/>), runs the start on it and returns each method's IL (by name, in any type), nops dropped.</summary>
-    private static Func<string, string[]> Bodies(Action<GameBuilder, GameType> describe)
+    private static (Func<string, string[]> Body, Func<string, MethodDefinition> Method) Bodies(Action<GameBuilder, GameType> describe)
     {
         var folder = Path.Combine(Path.GetTempPath(), "security-tests-" + Guid.NewGuid().ToString("N"));
         try
@@ -24,10 +24,10 @@ public class InteropTests
             Assert.Equal(0, Program.Main([binary, metadata, Path.Combine(folder, "out")]));
             var methods = ModuleDefinition.FromFile(Path.Combine(folder, "out", "Assembly-CSharp.dll"))
                 .TopLevelTypes.SelectMany(t => t.Methods).ToList();
-            return name => methods.Single(m => m.Name == name).CilMethodBody!.Instructions
+            return (name => methods.Single(m => m.Name == name).CilMethodBody!.Instructions
                 .Where(i => i.OpCode.Code != CilCode.Nop)
                 .Select(i => i.Operand is IMemberDescriptor member ? i.OpCode.Code + " " + member.FullName : i.OpCode.Code.ToString())
-                .ToArray();
+                .ToArray(), name => methods.Single(m => m.Name == name));
         }
         finally
         {
@@ -38,7 +38,7 @@ public class InteropTests
     [Fact]
     public void AtomicsThroughAByRefParameterAndOnAFieldComeBack()
     {
-        var body = Bodies((game, calc) =>
+        var (body, method) = Bodies((game, calc) =>
         {
             var corlib = game.Corlib;
             var count = calc.AddField("count", corlib.Int32, FieldAttributes.Public);
@@ -88,7 +88,7 @@ public class InteropTests
     [Fact]
     public void ReferenceStoresKeepTheirStoreWithEitherWriteBarrier()
     {
-        var body = Bodies((game, calc) =>
+        var (body, method) = Bodies((game, calc) =>
         {
             var corlib = game.Corlib;
             calc.AddField("limit", corlib.Int32, FieldAttributes.Public | FieldAttributes.Static);
@@ -124,38 +124,39 @@ public class InteropTests
     [Fact]
     public void InlinedPInvokesAndInternalCallsBecomeCallsOfTheirMethodsUnlessTheSlotIsRewritten()
     {
-        var body = Bodies((game, calc) =>
+        var (body, method) = Bodies((game, calc) =>
         {
             var corlib = game.Corlib;
             var slot = game.AddGlobal("Square_pinvoke_cache");
-            var descriptor = game.AddGlobal("Square_pinvoke_arguments");
-            var resolver = game.AddFunction("resolve_pinvoke", a => { a.xor(eax, eax); a.ret(); });
-            // The wrapper's lazy resolution (load the cached pointer; when null resolve it and cache it), then the call.
-            void Inline(Iced.Intel.Assembler a, bool tail, bool rewrite)
+            var module = game.AddGlobal("native_name", System.Text.Encoding.Unicode.GetBytes("native.dll\0"));
+            var entry = game.AddGlobal("Square_name", System.Text.Encoding.ASCII.GetBytes("Square\0"));
+            // The wrapper's lazy resolution (load the cached pointer; when null build the runtime's PInvokeArguments on
+            // the stack, resolve and cache), then the call.
+            void Inline(Iced.Intel.Assembler a, bool twice, bool rewrite)
             {
                 var join = a.CreateLabel();
-                a.push(rbx); a.sub(rsp, 0x20); a.mov(ebx, ecx);
+                a.push(rbx); a.sub(rsp, 0x50); a.mov(ebx, ecx);
                 a.LoadSlot(rax, slot.Address); a.test(rax, rax); a.jne(join);
-                a.AddInstruction(Iced.Intel.Instruction.Create(Iced.Intel.Code.Lea_r64_m, Iced.Intel.Register.RCX, GameUsages.RipRelative(descriptor.Address)));
-                a.call(resolver.Address); a.StoreSlot(slot.Address, rax);
+                a.AddInstruction(Iced.Intel.Instruction.Create(Iced.Intel.Code.Lea_r64_m, Iced.Intel.Register.RAX, GameUsages.RipRelative(module.Address)));
+                a.mov(__qword_ptr[rsp + 0x20], rax); a.mov(__qword_ptr[rsp + 0x28], 10);
+                a.AddInstruction(Iced.Intel.Instruction.Create(Iced.Intel.Code.Lea_r64_m, Iced.Intel.Register.RAX, GameUsages.RipRelative(entry.Address)));
+                a.mov(__qword_ptr[rsp + 0x30], rax); a.mov(__qword_ptr[rsp + 0x38], 6);
+                a.mov(__dword_ptr[rsp + 0x40], 1); a.mov(__dword_ptr[rsp + 0x44], 0); a.mov(__dword_ptr[rsp + 0x48], 4); a.mov(__byte_ptr[rsp + 0x4C], 0);
+                a.lea(rcx, __[rsp + 0x20]);
+                a.call(RuntimeResolvers.ResolvePInvoke); a.StoreSlot(slot.Address, rax);
                 a.Label(ref join);
-                a.mov(ecx, ebx);
-                if (tail) { a.add(rsp, 0x20); a.pop(rbx); a.jmp(rax); return; }
-                a.call(rax);
+                a.mov(ecx, ebx); a.call(rax);
                 if (rewrite) a.StoreSlot(slot.Address, rbx);
-                a.add(eax, eax); a.add(rsp, 0x20); a.pop(rbx); a.ret();
+                if (twice) a.add(eax, eax);
+                a.add(rsp, 0x50); a.pop(rbx); a.ret();
             }
-            calc.AddMethod("Square", Static | MethodAttributes.PinvokeImpl | MethodAttributes.HideBySig, corlib.Int32, [("x", corlib.Int32)], a => Inline(a, true, false));
-            calc.AddMethod("Twice", Static, corlib.Int32, [("v", corlib.Int32)], a => Inline(a, false, false));
-            calc.AddMethod("Rewritten", Static, corlib.Int32, [("v", corlib.Int32)], a => Inline(a, false, true));
+            calc.AddMethod("Square", Static | MethodAttributes.PinvokeImpl | MethodAttributes.HideBySig, corlib.Int32, [("x", corlib.Int32)], a => Inline(a, false, false));
+            calc.AddMethod("Twice", Static, corlib.Int32, [("v", corlib.Int32)], a => Inline(a, true, false));
+            calc.AddMethod("Rewritten", Static, corlib.Int32, [("v", corlib.Int32)], a => Inline(a, true, true));
 
             // An internal call resolved by name through il2cpp_resolve_icall and cached: in its own wrapper (a tail
             // jump) and inlined into a caller. The name is a C string in .data.
-            GameGlobal Name(string icall)
-            {
-                var text = System.Text.Encoding.ASCII.GetBytes(icall).Concat(new byte[8]).ToArray();
-                return Enumerable.Range(0, text.Length / 8).Select(i => game.AddGlobal(icall + i, BitConverter.ToUInt64(text, i * 8))).ToArray()[0];
-            }
+            GameGlobal Name(string icall) => game.AddGlobal(icall, System.Text.Encoding.ASCII.GetBytes(icall + "\0"));
             void Resolve(Iced.Intel.Assembler a, GameGlobal cache, GameGlobal name, ref Iced.Intel.Label join)
             {
                 a.LoadSlot(rax, cache.Address); a.test(rax, rax); a.jne(join);
@@ -203,6 +204,7 @@ public class InteropTests
         });
 
         Assert.Equal(["Ldarg_0", "Call System.Int32 Game.Calc::Square(System.Int32)", "Dup", "Add", "Ret"], body("Twice"));
+        Assert.Equal(("native.dll", "Square"), (method("Square").ImplementationMap!.Scope!.Name!.Value, method("Square").ImplementationMap!.Name!.Value));
         Assert.DoesNotContain(body("Rewritten"), i => i.StartsWith("Call"));
         Assert.Equal(["Call System.String Game.Calc::Title()", "Ret"], body("Heading"));
         Assert.Equal(["Call Game.Size Game.Calc::GetSize()", "Stloc_0", "Ldloca_S", "Ldfld System.Int32 Game.Size::h", "Ret"], body("Height"));
