@@ -1,5 +1,7 @@
 /*
- * The lifter's interop and memory-model rows: the locked compare-exchange, the store that the GC's
+ * The lifter's interop and memory-model rows: inlined P/Invoke and internal-call sites (the cached
+ * resolution skipped, the call through the pointer made a call of the method), the locked
+ * compare-exchange, the store that the GC's
  * field write barrier (il2cpp_gc_wbarrier_set_field) performs, and a reference store through an
  * element address that a lea computed just before (the address the card-marking barrier is then
  * called with), spelled as the element access it is.
@@ -38,8 +40,11 @@ internal sealed partial class X86Lifter
             Emit(OpCode.Jump, join);
             return true;
         }
-        if (_importCalls.TryGetValue(_native.IP, out var import) && LiftImportCall(import))
+        if (_importCalls.TryGetValue(_native.IP, out var import))
+        {
+            LiftImportCall(import);
             return true;
+        }
         return _native.Mnemonic switch
         {
             Mnemonic.Cmpxchg => LiftCompareExchange(index),
@@ -63,7 +68,7 @@ internal sealed partial class X86Lifter
         foreach (var (call, target) in _imports?.Calls ?? [])
         {
             var guards = _imports!.Guards.Where(pair => pair.Value <= call && !_imports.Calls.Keys.Any(other => other < call && other >= pair.Value)).ToList();
-            if (_imports.MarshalledArrays.ContainsKey(call))
+            if (_imports.MarshalledArrays.ContainsKey(call) || !Callable(target))
                 continue;
             foreach (var (guard, join) in guards)
                 _importGuards[guard] = join;
@@ -79,7 +84,7 @@ internal sealed partial class X86Lifter
             var guards = icalls.Guards.Where(pair => pair.Value <= call && !icalls.Calls.Keys.Any(other => other < call && other >= pair.Value)).ToList();
             // A value in rax binds where the replay allows it; a void call or a getter filling a buffer returns none.
             var outRef = icalls.OutRefReturns?.ContainsKey(call) == true;
-            if (!target.IsVoid && !outRef && !NativeEmbeddedArgumentReplay.CanBind(_context, target.ReturnType))
+            if (!Callable(target) || !target.IsVoid && !outRef && !NativeEmbeddedArgumentReplay.CanBind(_context, target.ReturnType))
                 continue;
             // A getter handing its own hidden return buffer to the icall's out-ref: no spelling of that argument yet.
             if (!outRef && X64CallingConventionResolver.IsReturningAnOversizedStructure(_context)
@@ -108,19 +113,21 @@ internal sealed partial class X86Lifter
         }
     }
 
+    /// <summary>A method whose body is its own: a call of its address names it.</summary>
+    private bool Callable(MethodAnalysisContext method)
+        => method.UnderlyingPointer != 0 && _context.AppContext.MethodsByAddress.TryGetValue(method.UnderlyingPointer, out var methods)
+           && methods is [var only] && ReferenceEquals(only, method);
+
     /// <summary>The call through the resolved pointer: a call of the import (the extern method) with its arguments.</summary>
-    private bool LiftImportCall(MethodAnalysisContext import)
+    private void LiftImportCall(MethodAnalysisContext import)
     {
-        if (import.UnderlyingPointer == 0 || !_context.AppContext.MethodsByAddress.TryGetValue(import.UnderlyingPointer, out var methods)
-            || methods is not [var only] || !ReferenceEquals(only, import))
-            return false;
         var tail = _native.FlowControl == FlowControl.IndirectBranch;
         var first = _rows.Count;
         if (_outRefCalls.TryGetValue(_native.IP, out var output))
         {
-            // The icall's output pointer is the getter's hidden buffer: receiver first, then the buffer.
+            // The icall's output pointer is the getter's hidden buffer, which comes first (then the receiver).
             var arguments = output.NativeArguments.Select(argument => (object)Reg(argument.Register)).ToList();
-            arguments.Insert(import.IsStatic ? 0 : 1, Reg(output.NativeOutput));
+            arguments.Insert(0, Reg(output.NativeOutput));
             Emit(OpCode.Call, [import, Reg("rax"), ..arguments]);
             NativeIcallOutRefReturns.Normalize(_context, _rows[first]);
             if (tail)
@@ -136,7 +143,6 @@ internal sealed partial class X86Lifter
             NativeEmbeddedArgumentReplay.Bound(_context, call, import);
         if (!tail)
             _lanes.ForgetCallClobbered();
-        return true;
     }
 
     /// <summary>

@@ -19,9 +19,10 @@ namespace Cpp2IL.Core.Utils;
 /// managed getters that wrap them. A selected contract lets an inlined icall site be spelled as a call of the getter,
 /// its out-ref argument normalised into the getter's hidden return buffer; the recovery, lowering and emission checks
 /// below then require every such normalised call to have been recovered and emitted.
-/// A contract is selected for an icall whose only argument (after the receiver) is the out-ref of a struct returned
-/// through a hidden buffer, so the icall's native arguments are the getter's: receiver, then the buffer. The lifter
-/// lowers a bound site to the getter call (<see cref="Normalize"/>), whose output pointer is the getter's buffer.
+/// A contract is selected for an icall whose only argument (after the receiver) is the out-ref of a struct that the
+/// getter returns through a hidden buffer, when the getter's own body hands its entry registers to the same cached
+/// icall unchanged. The lifter lowers a bound site to the getter call (<see cref="Normalize"/>), the output pointer
+/// in the buffer's place.
 /// </summary>
 internal static class NativeIcallOutRefReturns
 {
