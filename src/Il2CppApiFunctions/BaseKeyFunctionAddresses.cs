@@ -114,19 +114,21 @@ public class BaseKeyFunctionAddresses
     /// <summary>True if <paramref name="target"/> is the address of one of the helpers found.</summary>
     public bool IsKeyFunctionAddress(ulong target) => target != 0 && _addresses.Contains(target);
 
+    private static ulong FindExport(Il2CppBinary binary, string name)
+    {
+        try
+        {
+            return binary.GetVirtualAddressOfExportedFunctionByName(name);
+        }
+        catch (Exception)
+        {
+            return 0;
+        }
+    }
+
     private void FindExports(Il2CppBinary binary)
     {
-        ulong Export(string name)
-        {
-            try
-            {
-                return binary.GetVirtualAddressOfExportedFunctionByName(name);
-            }
-            catch (Exception)
-            {
-                return 0;
-            }
-        }
+        ulong Export(string name) => FindExport(binary, name);
 
         il2cpp_object_new = Export("il2cpp_object_new");
         il2cpp_array_new_specific = Export("il2cpp_array_new_specific");
@@ -198,6 +200,18 @@ public class BaseKeyFunctionAddresses
             il2cpp_vm_metadatacache_initializemethodmetadata = behind != il2cpp_codegen_initialize_method ? behind : 0;
         }
 
+        // vm::Object::IsInst is not exported: it is the callee that null-tests its object and asks
+        // il2cpp_class_is_assignable_from (or the implementation behind it) about the object's class.
+        var assignable = FindExport(binary, "il2cpp_class_is_assignable_from");
+        if (assignable != 0)
+        {
+            var assignableActual = FollowThunks(binary, assignable);
+            foreach (var callee in callees)
+                if (IsInstanceTest(binary, callee, assignable, assignableActual))
+                    il2cpp_vm_object_is_inst = Pick(il2cpp_vm_object_is_inst, callee);
+            il2cpp_vm_object_is_inst = Settle(il2cpp_vm_object_is_inst);
+        }
+
         foreach (var callee in callees)
         {
             var resolved = FollowThunks(binary, callee);
@@ -210,6 +224,8 @@ public class BaseKeyFunctionAddresses
                 SzArrayNew = Pick(SzArrayNew, callee);
             else if (resolved == il2cpp_vm_exception_raise || resolved == il2cpp_raise_exception && resolved != 0)
                 il2cpp_codegen_raise_exception = Pick(il2cpp_codegen_raise_exception, callee);
+            else if (resolved == il2cpp_vm_object_is_inst && resolved != 0)
+                il2cpp_codegen_object_is_inst = Pick(il2cpp_codegen_object_is_inst, callee);
             else if (resolved == il2cpp_vm_string_newWrapper || resolved == il2cpp_string_new_wrapper && resolved != 0)
                 il2cpp_codegen_string_new_wrapper = Pick(il2cpp_codegen_string_new_wrapper, callee);
         }
@@ -219,6 +235,20 @@ public class BaseKeyFunctionAddresses
         SzArrayNew = Settle(SzArrayNew);
         il2cpp_codegen_raise_exception = Settle(il2cpp_codegen_raise_exception);
         il2cpp_codegen_string_new_wrapper = Settle(il2cpp_codegen_string_new_wrapper);
+        il2cpp_codegen_object_is_inst = Settle(il2cpp_codegen_object_is_inst);
+    }
+
+    /// <summary>
+    /// A body that opens with <c>test rcx, rcx</c> and makes a direct call of the class-assignability test.
+    /// </summary>
+    private static bool IsInstanceTest(Il2CppBinary binary, ulong callee, ulong assignable, ulong assignableActual)
+    {
+        var (end, exact) = BodyEnd(binary, callee);
+        var body = Decode(binary, callee, exact ? end : callee + 0x100, stopAtReturn: false, 64);
+        return body is [{ Mnemonic: Mnemonic.Test, Op0Register: Register.RCX, Op1Register: Register.RCX }, ..]
+               && body.Any(instruction => instruction.Code == Code.Call_rel32_64
+                                          && FollowThunks(binary, instruction.NearBranchTarget) is var target
+                                          && (target == assignable || target == assignableActual));
     }
 
     private const ulong Ambiguous = ulong.MaxValue;

@@ -4,7 +4,8 @@
 // - InternalCalls::Resolve(name), behind the exported il2cpp_resolve_icall: the registered internal calls;
 // - PlatformInvoke::Resolve(const PInvokeArguments* args), args = { moduleName, entryPoint, ... }: the entry point
 //   among the exports of the native libraries loaded so far.
-// Both are leaves without a frame.
+// Both are leaves without a frame. After them, vm::Object::IsInst(obj, klass), which generated code calls for a
+// cast it does not inline: obj when its class is klass or derives from it (il2cpp_class_is_assignable_from), else null.
 
 using Iced.Intel;
 using static Iced.Intel.AssemblerRegisters;
@@ -22,6 +23,9 @@ public static class RuntimeResolvers
 
     /// <summary>Entry of PlatformInvoke::Resolve(args), the P/Invoke resolver generated code calls before caching the target.</summary>
     public static ulong ResolvePInvoke => Region.Value.Entries[2];
+
+    /// <summary>Entry of vm::Object::IsInst(obj, klass) (e.g. `a.call(...)` with the object in rcx, the class in rdx).</summary>
+    public static ulong IsInst => Region.Value.Entries[3];
 
     // The region begins with the two list heads.
     private static ulong InternalCalls => Start;
@@ -108,6 +112,27 @@ public static class RuntimeResolvers
             a.mov(rdx, __qword_ptr[rcx + 8]); // args->entryPoint
             a.AddInstruction(Instruction.Create(Code.Mov_r64_rm64, Register.RCX, new MemoryOperand(Register.RIP, (long)LoadedExports)));
             a.jmp(lookup);
+        });
+        Function(a =>
+        {
+            var none = a.CreateLabel();
+            a.test(rcx, rcx);
+            a.je(none);
+            a.push(rbx);
+            a.sub(rsp, 0x20);
+            a.mov(rbx, rcx);
+            a.mov(rcx, rdx);
+            a.mov(rdx, __qword_ptr[rbx]); // obj->klass
+            a.call(GameBuilder.ExportAddress("il2cpp_class_is_assignable_from"));
+            a.test(al, al);
+            a.mov(eax, 0);
+            a.cmovne(rax, rbx);
+            a.add(rsp, 0x20);
+            a.pop(rbx);
+            a.ret();
+            a.Label(ref none);
+            a.xor(eax, eax);
+            a.ret();
         });
         return (region.ToArray(), entries.ToArray());
     }
