@@ -49,7 +49,7 @@ public static partial class IlGenerator
                     ? relop == OpCode.CheckGreaterOrEqual ? CilOpCodes.Bge_Un : CilOpCodes.Ble_Un
                     : GetOperandType(left) is { } a && IsFloatingPointStackType(a)
                       || GetOperandType(right) is { } b && IsFloatingPointStackType(b)
-                        ? relop == OpCode.CheckGreaterOrEqual ? CilOpCodes.Bge_Un : CilOpCodes.Ble_Un
+                        ? relop == OpCode.CheckGreaterOrEqual ? CilOpCodes.Bge : CilOpCodes.Ble
                         : GetOperandType(left) is { } leftOperandType && IsIntegerStackType(leftOperandType)
                           && GetOperandType(right) is { } rightOperandType && IsIntegerStackType(rightOperandType)
                             ? relop == OpCode.CheckGreaterOrEqual ? CilOpCodes.Bge : CilOpCodes.Ble

@@ -70,6 +70,12 @@ public class LifterValueTests
                 var below = a.CreateLabel();
                 a.ucomiss(xmm0, xmm1); a.jb(below); a.xor(eax, eax); a.ret(); a.Label(ref below); a.mov(eax, 1); a.ret();
             });
+            // static int AtLeast(double a, double b) => a >= b ? 1 : 0;   (ucomisd; jae: false on NaN)
+            calc.AddMethod("AtLeast", Static, c.Int32, [("a", c.Double), ("b", c.Double)], a =>
+            {
+                var atLeast = a.CreateLabel();
+                a.ucomisd(xmm0, xmm1); a.jae(atLeast); a.xor(eax, eax); a.ret(); a.Label(ref atLeast); a.mov(eax, 1); a.ret();
+            });
             // static bool Carries(uint a, uint b) => a + b < a;   static int Rotate(int x, int n) => rol(x, n);
             calc.AddMethod("Carries", Static, c.Boolean, [("a", c.UInt32), ("b", c.UInt32)], a => { a.add(ecx, edx); a.setb(al); a.ret(); });
             calc.AddMethod("Rotate", Static, c.Int32, [("x", c.Int32), ("n", c.Int32)], a => { a.mov(eax, ecx); a.mov(ecx, edx); a.rol(eax, cl); a.ret(); });
@@ -81,6 +87,8 @@ public class LifterValueTests
         Assert.Equal(-12345678, run("Tenth", [-123456789]));
         Assert.Equal(1, run("Below", [float.NaN, 1f]));
         Assert.Equal(0, run("Below", [2f, 1f]));
+        Assert.Equal(0, run("AtLeast", [double.NaN, 1.0]));
+        Assert.Equal(1, run("AtLeast", [1.0, 1.0]));
         Assert.Equal(true, run("Carries", [0xFFFFFFFFu, 1u]));
         Assert.Equal(false, run("Carries", [5u, 1u]));
         Assert.Equal(0x18, run("Rotate", [unchecked((int)0x80000001), 36]));
