@@ -85,4 +85,35 @@ public class PipelineJoinTests
         foreach (var file in Directory.GetFiles(game.OutputFolder))
             Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Path.Combine(again, Path.GetFileName(file))));
     }
+
+    [Fact]
+    public void ADroppedCallIsReportedToTheUser()
+    {
+        using var game = new TwoMethodGame((calc, corlib) =>
+        {
+            var helper = calc.Assembly.Game.AddFunction("Mix", a => { a.lea(eax, __[rcx + rcx * 2]); a.xor(eax, edx); a.ret(); });
+            // static int Lost(int x) => <a native helper no metadata names>(x, 5);
+            calc.AddMethod("Lost", MethodAttributes.Public | MethodAttributes.Static, corlib.Int32, [("x", corlib.Int32)], a =>
+            {
+                a.sub(rsp, 0x28);
+                a.mov(edx, 5);
+                a.call(helper.Address);
+                a.add(rsp, 0x28);
+                a.ret();
+            });
+        });
+        var log = new StringWriter();
+        var error = Console.Error;
+        Console.SetError(log);
+        try
+        {
+            Assert.Equal(0, Program.Main([game.BinaryPath, game.MetadataPath, game.OutputFolder]));
+        }
+        finally
+        {
+            Console.SetError(error);
+        }
+
+        Assert.Contains("Game.Calc::Lost(System.Int32): Emitting placeholder for unresolved native call", log.ToString());
+    }
 }

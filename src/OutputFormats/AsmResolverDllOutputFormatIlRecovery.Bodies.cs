@@ -109,6 +109,9 @@ public partial class AsmResolverDllOutputFormatIlRecovery
         }
         finally
         {
+            // What the analysis dropped or invented (AddWarning) reaches the user in the log, before the data goes.
+            foreach (var warning in method.AnalysisWarnings.Distinct())
+                Logger.WarnNewline($"{method.FullNameWithSignature}: {warning}", Source);
             method.ReleaseAnalysisData();
         }
     }
