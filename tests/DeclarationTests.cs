@@ -15,6 +15,7 @@ using FieldAttributes = System.Reflection.FieldAttributes;
 using MethodImplAttributes = System.Reflection.MethodImplAttributes;
 using ModuleDefinition = AsmResolver.DotNet.ModuleDefinition;
 using TableIndex = System.Reflection.Metadata.Ecma335.TableIndex;
+using ParameterAttributes = AsmResolver.PE.DotNet.Metadata.Tables.ParameterAttributes;
 
 namespace Security.Tests;
 
@@ -62,8 +63,9 @@ public class DeclarationTests
             square.AddEvent("Changed", handler,
                 square.AddMethod("add_Changed", Accessor, corlib.Void, [("value", handler)], a => a.ret()),
                 square.AddMethod("remove_Changed", Accessor, corlib.Void, [("value", handler)], a => a.ret()));
-            // static int Measure(string s) => s.Length;  (m_stringLength at 0x10)
-            square.AddMethod("Measure", MethodAttributes.Public | MethodAttributes.Static, corlib.Int32, [("s", corlib.String)],
+            // static int Measure(string s, int unit = 3) => s.Length;  (m_stringLength at 0x10)
+            square.AddMethod("Measure", MethodAttributes.Public | MethodAttributes.Static, corlib.Int32,
+                [("s", corlib.String), new GameParameter("unit", corlib.Int32) { DefaultValue = 3 }],
                 a => { a.mov(eax, __dword_ptr[rcx + 0x10]); a.ret(); });
             square.AddNestedType("Corner", TypeAttributes.NestedPublic | TypeAttributes.BeforeFieldInit, corlib.Object)
                 .AddMethod("Zero", MethodAttributes.Public | MethodAttributes.Static, corlib.Int32, [], a => { a.xor(eax, eax); a.ret(); });
@@ -131,6 +133,9 @@ public class DeclarationTests
             var measure = written.Methods.Single(m => m.Name == "Measure").CilMethodBody!.Instructions.Where(i => i.OpCode.Code != CilCode.Nop)
                 .Select(i => i.OpCode.Code + (i.Operand is IMemberDescriptor member ? " " + member.FullName : ""));
             Assert.Equal(["Ldarg_0", "Callvirt System.Int32 System.String::get_Length()", "Ret"], measure);
+            var unit = written.Methods.Single(m => m.Name == "Measure").ParameterDefinitions.Single(p => p.Name == "unit");
+            Assert.Equal((ParameterAttributes.Optional | ParameterAttributes.HasDefault, 3),
+                (unit.Attributes, BitConverter.ToInt32(unit.Constant!.Value!.Data)));
             var beep = types["Game.Native"].Methods.Single(m => m.Name == "Beep");
             Assert.Null(beep.CilMethodBody);
             Assert.Equal(("user32.dll", "MessageBeep"), (beep.ImplementationMap!.Scope!.Name!.Value, beep.ImplementationMap.Name!.Value));
@@ -142,7 +147,7 @@ public class DeclarationTests
             var import = reader.GetMethodDefinition(reader.MethodDefinitions.Single(h => reader.GetString(reader.GetMethodDefinition(h).Name) == "Beep")).GetImport();
             Assert.Equal("MessageBeep", reader.GetString(import.Name));
             Assert.Equal("user32.dll", reader.GetString(reader.GetModuleReference(import.Module).Name));
-            Assert.Equal(4, reader.GetTableRowCount(TableIndex.Constant));
+            Assert.Equal(5, reader.GetTableRowCount(TableIndex.Constant));
             Assert.Equal(1, reader.GetTableRowCount(TableIndex.NestedClass));
             Assert.Equal(1, reader.GetTableRowCount(TableIndex.InterfaceImpl));
 

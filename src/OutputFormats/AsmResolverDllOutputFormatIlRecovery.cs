@@ -226,7 +226,10 @@ public partial class AsmResolverDllOutputFormatIlRecovery
                 : MethodSignature.CreateInstance(returnType, methodDefinition.GenericParameters.Count, parameterTypes);
             foreach (var parameter in method.Parameters)
                 methodDefinition.ParameterDefinitions.Add(new ParameterDefinition((ushort)(parameter.ParameterIndex + 1), parameter.ParameterName,
-                    (ParameterAttributes)parameter.Attributes));
+                    (ParameterAttributes)parameter.Attributes)
+                {
+                    Constant = ((ParameterAttributes)parameter.Attributes & ParameterAttributes.HasDefault) != 0 ? ConstantOf(parameter.DefaultValue) : null,
+                });
             foreach (var (parameter, declared) in method.GenericParameters.OfType<GenericParameterTypeAnalysisContext>().Zip(methodDefinition.GenericParameters))
                 foreach (var constraint in parameter.ConstraintTypes)
                     declared.Constraints.Add(new GenericParameterConstraint(TypeDefOrRef(constraint, module)));
@@ -274,7 +277,7 @@ public partial class AsmResolverDllOutputFormatIlRecovery
         }
     }
 
-    /// <summary>A field's constant as a metadata Constant row (the types a constant can have), or null.</summary>
+    /// <summary>A field's or parameter's constant as a metadata Constant row (the types a constant can have), or null.</summary>
     private static Constant? ConstantOf(object? value) => value switch
     {
         bool v => Constant.FromValue(v),

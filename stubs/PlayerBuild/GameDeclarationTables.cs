@@ -2,7 +2,7 @@
 // (GameDeclarations): nestedTypes (TypeDefinitionIndex runs), interfaces (TypeIndex runs), interfaceOffsets
 // (interface TypeIndex, first vtable slot), properties and events (accessors as method indices relative to the
 // declaring type's methodStart, tokens 0x17/0x14 with rids counted per image), and field default values
-// (fieldDefaultValues rows with the constant's TypeIndex and an offset into fieldAndParameterDefaultValueData).
+// and parameter default values (fieldDefaultValues / parameterDefaultValues rows with the constant's TypeIndex and an offset into fieldAndParameterDefaultValueData).
 // Default value data, v29+: bool/I1/U1 1 byte, char/I2/U2 2 bytes, I4/U4 compressed, I8/U8/R8 8 bytes, R4 4
 // bytes, strings a compressed int32 length then UTF-8; a null constant has dataIndex -1.
 
@@ -40,6 +40,11 @@ internal sealed class GameDeclarationTables
     public List<MetadataLayout.PropertyDefinition> Properties { get; } = [];
     public List<MetadataLayout.EventDefinition> Events { get; } = [];
     public List<MetadataLayout.DefaultValue> FieldDefaultValues { get; } = [];
+
+    /// <summary>The parameterDefaultValues rows (owner: the global parameter index).</summary>
+    public MetadataLayout.DefaultValue[] ParameterDefaultValues() => _layout.Parameters
+        .Select((entry, index) => (entry.Parameter, index)).Where(p => p.Parameter.DefaultValue != null)
+        .Select(p => DefaultValue(p.index, p.Parameter.Type, p.Parameter.DefaultValue, $"parameter {p.Parameter.Name}")).ToArray();
     public byte[] DefaultValueData => _defaultValueData.ToArray();
 
     internal static GameDeclarationTables Of(GameLayout layout) => Laid.GetValue(layout, l => new GameDeclarationTables(l));
@@ -77,7 +82,7 @@ internal sealed class GameDeclarationTables
         (definition.eventStart, definition.event_count) = Run(Events, events);
 
         foreach (var field in type.Fields.Where(f => (f.Attributes & FieldAttributes.HasDefault) != 0))
-            FieldDefaultValues.Add(DefaultValue(field));
+            FieldDefaultValues.Add(DefaultValue(_layout.Fields.IndexOf(field), field.FieldType, field.DefaultValue, $"{field.DeclaringType}.{field.Name}"));
     }
 
     private static (int Start, ushort Count) Run<T>(List<T> table, IEnumerable<T> rows)
@@ -87,15 +92,15 @@ internal sealed class GameDeclarationTables
         return table.Count == start ? (-1, (ushort)0) : (start, (ushort)(table.Count - start));
     }
 
-    /// <summary>The default value row of a constant field: an enum literal's constant has the enum's underlying type.</summary>
-    private MetadataLayout.DefaultValue DefaultValue(GameField field)
+    /// <summary>The default value row of a constant field or parameter: an enum's constant has the enum's underlying type.</summary>
+    private MetadataLayout.DefaultValue DefaultValue(int owner, GameType type, object? constant, string what)
     {
-        var constantType = field.FieldType.IsEnum ? field.FieldType.Fields.First(f => !f.IsStatic).FieldType : field.FieldType;
+        var constantType = type.IsEnum ? type.Fields.First(f => !f.IsStatic).FieldType : type;
         var row = new MetadataLayout.DefaultValue
         {
-            ownerIndex = _layout.Fields.IndexOf(field), typeIndex = _layout.ByvalTypeIndex[constantType], dataIndex = -1,
+            ownerIndex = owner, typeIndex = _layout.ByvalTypeIndex[constantType], dataIndex = -1,
         };
-        if (field.DefaultValue is not { } value)
+        if (constant is not { } value)
             return row;
         row.dataIndex = (int)_defaultValueData.Length;
         var writer = new BinaryWriter(_defaultValueData);
@@ -119,7 +124,7 @@ internal sealed class GameDeclarationTables
                 writer.Write(utf8);
                 break;
             default:
-                throw new ArgumentException($"{field.DeclaringType}.{field.Name}: no constant of type {constantType}");
+                throw new ArgumentException($"{what}: no constant of type {constantType}");
         }
         return row;
     }

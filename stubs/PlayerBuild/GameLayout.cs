@@ -52,7 +52,7 @@ internal sealed class GameLayout
                     ParameterStart[method] = method.Parameters.Count == 0 ? -1 : Parameters.Count;
                     foreach (var parameter in method.Parameters)
                         Parameters.Add(new ParameterEntry(parameter, 0x08000000u | ++parameterRid,
-                            GetTypeIndex(parameter.Type, (ushort)parameter.Attributes)));
+                            GetTypeIndex(parameter.Type, (ushort)parameter.RecordedAttributes)));
                     Methods.Add(method);
                 }
             }

@@ -9,4 +9,11 @@ public sealed record GameParameter(string Name, GameType Type, ParameterAttribut
 {
     /// <summary>A parameter without attributes, written as <c>("name", type)</c>.</summary>
     public static implicit operator GameParameter((string Name, GameType Type) parameter) => new(parameter.Name, parameter.Type);
+
+    /// <summary>The default of an optional parameter (`int x = 3`), written to the metadata's parameter default values.</summary>
+    public object? DefaultValue { get; init; }
+
+    /// <summary>The attributes as the metadata records them: an optional parameter with a default is [opt] and HasDefault.</summary>
+    internal ParameterAttributes RecordedAttributes
+        => Attributes | (DefaultValue != null ? ParameterAttributes.Optional | ParameterAttributes.HasDefault : 0);
 }

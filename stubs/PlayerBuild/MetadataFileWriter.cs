@@ -161,7 +161,7 @@ internal static class MetadataFileWriter
         (header.eventsOffset, header.eventsSize) = Records(declarations.Events.ToArray());
         (header.propertiesOffset, header.propertiesSize) = Records(declarations.Properties.ToArray());
         (header.methodsOffset, header.methodsSize) = Records(methods);
-        (header.parameterDefaultValuesOffset, header.parameterDefaultValuesSize) = Section([]);
+        (header.parameterDefaultValuesOffset, header.parameterDefaultValuesSize) = Records(declarations.ParameterDefaultValues());
         (header.fieldDefaultValuesOffset, header.fieldDefaultValuesSize) = Records(declarations.FieldDefaultValues.ToArray());
         (header.fieldAndParameterDefaultValueDataOffset, header.fieldAndParameterDefaultValueDataSize) = Section(declarations.DefaultValueData);
         (header.fieldMarshaledSizesOffset, header.fieldMarshaledSizesSize) = Section([]);

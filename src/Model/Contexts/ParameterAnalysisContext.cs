@@ -48,6 +48,9 @@ public partial class ParameterAnalysisContext : ContextWithExtraData
 
     public ParameterAttributes Attributes => OverrideAttributes ?? DefaultAttributes;
 
+    /// <summary>The default of an optional parameter, as the metadata records it; null when none.</summary>
+    public virtual object? DefaultValue => Definition?.DefaultValue;
+
     /// <summary>Passed by reference (ref, out or in).</summary>
     public bool IsRef => ParameterType is ByRefTypeAnalysisContext;
 

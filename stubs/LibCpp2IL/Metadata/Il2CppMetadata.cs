@@ -1,7 +1,7 @@
 // Stand-in for the reader of IL2CPP binaries and metadata (outside code): global-metadata.dat of
 // version 31 (as Unity 2022.2 - 6000.0 write it; layout in MetadataLayout.cs). Reads the header and
 // the tables the model needs (strings, string literals, images, assemblies, type definitions, methods,
-// fields (with their default values), parameters, properties, events, interface offsets, generic containers / parameters / constraints, nested types,
+// fields and parameters (with their default values), properties, events, interface offsets, generic containers / parameters / constraints, nested types,
 // interfaces, vtable methods) into one shared object per index; Link() then joins them with the
 // binary's tables (types, sizes, field offsets, method pointers, RGCTX, method specs).
 
@@ -25,6 +25,7 @@ public sealed class Il2CppMetadata
     internal readonly int[] GenericParameterConstraintIndices;
     private readonly MetadataLayout.InterfaceOffsetPair[] _interfaceOffsets;
     private readonly MetadataLayout.DefaultValue[] _fieldDefaultValues;
+    private readonly MetadataLayout.DefaultValue[] _parameterDefaultValues;
 
     public Il2CppMetadata(byte[] bytes)
     {
@@ -48,6 +49,7 @@ public sealed class Il2CppMetadata
         var events = Table<MetadataLayout.EventDefinition>(Header.eventsOffset, Header.eventsSize);
         _interfaceOffsets = Table<MetadataLayout.InterfaceOffsetPair>(Header.interfaceOffsetsOffset, Header.interfaceOffsetsSize);
         _fieldDefaultValues = Table<MetadataLayout.DefaultValue>(Header.fieldDefaultValuesOffset, Header.fieldDefaultValuesSize);
+        _parameterDefaultValues = Table<MetadataLayout.DefaultValue>(Header.parameterDefaultValuesOffset, Header.parameterDefaultValuesSize);
         var containers = Table<MetadataLayout.GenericContainer>(Header.genericContainersOffset, Header.genericContainersSize);
         var genericParameters = Table<MetadataLayout.GenericParameter>(Header.genericParametersOffset, Header.genericParametersSize);
         var literals = Table<MetadataLayout.StringLiteral>(Header.stringLiteralOffset, Header.stringLiteralSize);
@@ -247,6 +249,9 @@ public sealed class Il2CppMetadata
         foreach (var row in _fieldDefaultValues)
             if (At(FieldDefinitions, row.ownerIndex) is { } field && row.dataIndex >= 0 && binary.GetTypeByIndex(row.typeIndex) is { } constantType)
                 field.DefaultValue = ReadDefaultValue(constantType.Type, Header.fieldAndParameterDefaultValueDataOffset + row.dataIndex);
+        foreach (var row in _parameterDefaultValues)
+            if (At(ParameterDefinitions, row.ownerIndex) is { } parameter && row.dataIndex >= 0 && binary.GetTypeByIndex(row.typeIndex) is { } constantType)
+                parameter.DefaultValue = ReadDefaultValue(constantType.Type, Header.fieldAndParameterDefaultValueDataOffset + row.dataIndex);
         foreach (var declared in EventDefinitions)
             declared.RawType = binary.GetTypeByIndex(declared.Raw.typeIndex);
         foreach (var parameter in ParameterDefinitions)

@@ -35,5 +35,8 @@ public sealed class Il2CppParameterDefinition
 
     public Il2CppMethodDefinition Method { get; internal set; }
 
+    /// <summary>The default of an optional parameter (parameterDefaultValues), typed as its Il2CppType says; null when none.</summary>
+    public object? DefaultValue { get; internal set; }
+
     public override string ToString() => $"{RawType} {Name}";
 }
