@@ -15,6 +15,7 @@ using FieldAttributes = System.Reflection.FieldAttributes;
 using MethodImplAttributes = System.Reflection.MethodImplAttributes;
 using ModuleDefinition = AsmResolver.DotNet.ModuleDefinition;
 using TableIndex = System.Reflection.Metadata.Ecma335.TableIndex;
+using ParameterAttributes = AsmResolver.PE.DotNet.Metadata.Tables.ParameterAttributes;
 
 namespace Security.Tests;
 
@@ -37,6 +38,8 @@ public class DeclarationTests
             var shape = assembly.AddType("Game", "IShape", TypeAttributes.Public | TypeAttributes.Interface | TypeAttributes.Abstract, null);
             shape.AddMethod("Area", MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.Abstract | MethodAttributes.NewSlot
                                     | MethodAttributes.HideBySig, corlib.Int32);
+            shape.AddMethod("Corners", MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.Abstract | MethodAttributes.NewSlot
+                                       | MethodAttributes.HideBySig, corlib.Int32);
             var handler = assembly.AddType("Game", "Handler", TypeAttributes.Public | TypeAttributes.Sealed, corlib.MulticastDelegate);
             handler.AddMethod(".ctor", MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName,
                 corlib.Void, [("object", corlib.Object), ("method", corlib.IntPtr)]).ImplAttributes = MethodImplAttributes.Runtime;
@@ -53,11 +56,16 @@ public class DeclarationTests
             square.AddMethod("Area", MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.Final | MethodAttributes.NewSlot
                                      | MethodAttributes.HideBySig, corlib.Int32, [],
                 a => { a.mov(eax, __dword_ptr[rcx + side.Offset]); a.imul(eax, eax); a.ret(); });
+            // int IShape.Corners() => 4;  an explicit implementation
+            square.AddMethod("Game.IShape.Corners", MethodAttributes.Private | MethodAttributes.Virtual | MethodAttributes.Final
+                                                    | MethodAttributes.NewSlot | MethodAttributes.HideBySig, corlib.Int32, [],
+                a => { a.mov(eax, 4); a.ret(); });
             square.AddEvent("Changed", handler,
                 square.AddMethod("add_Changed", Accessor, corlib.Void, [("value", handler)], a => a.ret()),
                 square.AddMethod("remove_Changed", Accessor, corlib.Void, [("value", handler)], a => a.ret()));
-            // static int Measure(string s) => s.Length;  (m_stringLength at 0x10)
-            square.AddMethod("Measure", MethodAttributes.Public | MethodAttributes.Static, corlib.Int32, [("s", corlib.String)],
+            // static int Measure(string s, int unit = 3) => s.Length;  (m_stringLength at 0x10)
+            square.AddMethod("Measure", MethodAttributes.Public | MethodAttributes.Static, corlib.Int32,
+                [("s", corlib.String), new GameParameter("unit", corlib.Int32) { DefaultValue = 3 }],
                 a => { a.mov(eax, __dword_ptr[rcx + 0x10]); a.ret(); });
             square.AddNestedType("Corner", TypeAttributes.NestedPublic | TypeAttributes.BeforeFieldInit, corlib.Object)
                 .AddMethod("Zero", MethodAttributes.Public | MethodAttributes.Static, corlib.Int32, [], a => { a.xor(eax, eax); a.ret(); });
@@ -107,6 +115,8 @@ public class DeclarationTests
             var written = types["Game.Square"];
             Assert.Equal("Game.IShape", Assert.Single(written.Interfaces).Interface!.FullName);
             Assert.Equal("Game.Square+Corner", Assert.Single(written.NestedTypes).FullName);
+            var implementation = Assert.Single(written.MethodImplementations);
+            Assert.Equal(("Corners", "Game.IShape.Corners"), (implementation.Declaration!.Name!.Value, implementation.Body!.Name!.Value));
             var property = Assert.Single(written.Properties);
             Assert.Equal(("Side", "get_Side", "set_Side"), (property.Name!.Value, property.GetMethod!.Name!.Value, property.SetMethod!.Name!.Value));
             var changed = Assert.Single(written.Events);
@@ -123,6 +133,9 @@ public class DeclarationTests
             var measure = written.Methods.Single(m => m.Name == "Measure").CilMethodBody!.Instructions.Where(i => i.OpCode.Code != CilCode.Nop)
                 .Select(i => i.OpCode.Code + (i.Operand is IMemberDescriptor member ? " " + member.FullName : ""));
             Assert.Equal(["Ldarg_0", "Callvirt System.Int32 System.String::get_Length()", "Ret"], measure);
+            var unit = written.Methods.Single(m => m.Name == "Measure").ParameterDefinitions.Single(p => p.Name == "unit");
+            Assert.Equal((ParameterAttributes.Optional | ParameterAttributes.HasDefault, 3),
+                (unit.Attributes, BitConverter.ToInt32(unit.Constant!.Value!.Data)));
             var beep = types["Game.Native"].Methods.Single(m => m.Name == "Beep");
             Assert.Null(beep.CilMethodBody);
             Assert.Equal(("user32.dll", "MessageBeep"), (beep.ImplementationMap!.Scope!.Name!.Value, beep.ImplementationMap.Name!.Value));
@@ -134,7 +147,7 @@ public class DeclarationTests
             var import = reader.GetMethodDefinition(reader.MethodDefinitions.Single(h => reader.GetString(reader.GetMethodDefinition(h).Name) == "Beep")).GetImport();
             Assert.Equal("MessageBeep", reader.GetString(import.Name));
             Assert.Equal("user32.dll", reader.GetString(reader.GetModuleReference(import.Module).Name));
-            Assert.Equal(4, reader.GetTableRowCount(TableIndex.Constant));
+            Assert.Equal(5, reader.GetTableRowCount(TableIndex.Constant));
             Assert.Equal(1, reader.GetTableRowCount(TableIndex.NestedClass));
             Assert.Equal(1, reader.GetTableRowCount(TableIndex.InterfaceImpl));
 
