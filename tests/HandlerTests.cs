@@ -48,9 +48,11 @@ public class HandlerTests
                 a.call(RuntimeThrowHelpers.CxxThrowException);
                 a.int3();
             }).AddTryCatch(cleanup);
-            // static int Guarded(int x) { try { return Twice(x); } catch (Exception) { return -1; } }  with the value model
-            // off (the default): the try's result is stored in the frame and returned after the protected range.
-            var guard = new GameTryCatch(exceptionSlot: 0x20, catchObjectSlot: 0x30);
+            // static int Guarded(int x) { try { return Twice(x); } catch (OopsError) { return -1; } }  with the value model
+            // off (the default): the try's result is stored in the frame and returned after the protected range; the
+            // funclet tests the caught class.
+            var oops = calc.Assembly.AddType("Game", "OopsError", TypeAttributes.Public, corlib.Exception);
+            var guard = new GameTryCatch(exceptionSlot: 0x20, catchObjectSlot: 0x30) { CaughtClass = oops };
             calc.AddMethod("Guarded", MethodAttributes.Public | MethodAttributes.Static, corlib.Int32, [("x", corlib.Int32)], a =>
             {
                 a.sub(rsp, 0x38);
@@ -68,6 +70,26 @@ public class HandlerTests
                 a.add(rsp, 0x38);
                 a.ret();
             }).AddTryCatch(guard);
+            // Refused with the model off: the catch stores -1 and rejoins the method's return (it falls out of its range).
+            var fallsOut = new GameTryCatch(exceptionSlot: 0x20, catchObjectSlot: 0x30);
+            calc.AddMethod("FallsOut", MethodAttributes.Public | MethodAttributes.Static, corlib.Int32, [("x", corlib.Int32)], a =>
+            {
+                var after = a.CreateLabel();
+                a.sub(rsp, 0x38);
+                a.mov(__qword_ptr[rsp + 0x20], 0);
+                fallsOut.BeginTry(a);
+                a.xor(edx, edx);
+                a.call(twice.Address);
+                a.mov(__dword_ptr[rsp + 0x28], eax);
+                fallsOut.EndTry(a);
+                a.jmp(after);
+                fallsOut.Continuation(a);
+                a.mov(__dword_ptr[rsp + 0x28], -1);
+                a.Label(ref after);
+                a.mov(eax, __dword_ptr[rsp + 0x28]);
+                a.add(rsp, 0x38);
+                a.ret();
+            }).AddTryCatch(fallsOut);
         });
 
         Assert.Equal(0, Program.Main([game.BinaryPath, game.MetadataPath, game.OutputFolder]));
@@ -86,8 +108,9 @@ public class HandlerTests
 
         var guarded = methods.Single(m => m.Name == "Guarded").CilMethodBody!;
         var caught = Assert.Single(guarded.ExceptionHandlers);
-        Assert.Equal("System.Exception", caught.ExceptionType?.FullName);
+        Assert.Equal("System.Exception", caught.ExceptionType?.FullName); // the type the handler emission gives every catch
         var tryEnd = guarded.Instructions.IndexOf(((CilInstructionLabel)caught.TryEnd!).Instruction!);
         Assert.Equal([CilCode.Stloc_0, CilCode.Leave_S, CilCode.Ldloc_0, CilCode.Ret], guarded.Instructions.Skip(tryEnd - 2).Take(4).Select(i => i.OpCode.Code));
+        Assert.Empty(methods.Single(m => m.Name == "FallsOut").CilMethodBody!.ExceptionHandlers);
     }
 }
