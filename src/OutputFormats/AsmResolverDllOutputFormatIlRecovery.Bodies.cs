@@ -254,6 +254,8 @@ public partial class AsmResolverDllOutputFormatIlRecovery
         AmbiguityProbe.Dump();
         AsyncKickoffProbe.Flush();
         AsyncRegionCensus.Write();
+        BoxProbe.Save();
+        ByRefSlotCensus.Save();
         CopyRefusalCensus.Dump();
         DroppedParameterCensus.Write();
         DuplicatedStoreCensus.Write();
@@ -264,6 +266,7 @@ public partial class AsmResolverDllOutputFormatIlRecovery
         FrameSlotAnchorCensus.Write();
         ImplicitRuntimeCheckRecovery.DumpRefusals();
         InterfaceScanCensus.Flush();
+        LayoutProbe.Save();
         NativeZeroCensus.Write();
         NullOriginCensus.Write();
         NullGuardedStoreFolding.Report();
