@@ -9,8 +9,10 @@
  * join block: Operands[0] is the new version and Operands[i + 1] the version arriving from
  * PhiPredecessors[i]. All phis of one block share one PhiPredecessors list, a copy of the block's
  * Predecessors. Phis are placed at the iterated dominance frontier of the writes, and only where
- * the register is live (pruned form). Registers whose address is taken (named by an address-of
- * operand) can change through the pointer, so they are left unversioned. Rows are renumbered in
+ * the register is live (pruned form). A frame slot whose address is taken is versioned like any
+ * other register: the address-of operand names the version that reaches it, and the reads after a
+ * call that writes through that address name the same version, so each version of a slot has one
+ * defining row, as the passes that map a local to its definition assume. Rows are renumbered in
  * block order afterwards.
  *
  * Leave takes the graph out of SSA form: every phi becomes copies on its incoming edges, placed at
@@ -63,14 +65,12 @@ public static class SsaForm
         var blocks = graph.Blocks.ToList();
 
         // The renamed variables: unversioned registers, keyed by register identity without version,
-        // in order of first appearance. Address-taken registers are left out.
+        // in order of first appearance.
         var variables = new List<Register>();
         var known = new HashSet<Register>();
-        var escaped = new HashSet<Register>();
         foreach (var row in graph.Instructions)
             foreach (var operand in row.Operands)
-                CollectRegisters(operand, variables, known, escaped, false);
-        variables.RemoveAll(escaped.Contains);
+                CollectRegisters(operand, variables, known);
         if (variables.Count == 0)
             return;
         var renamed = variables.ToHashSet();
@@ -173,6 +173,7 @@ public static class SsaForm
         {
             Register register when renamed.Contains(register) => current[register].Peek(),
             MemoryOperand memory => RenameMemory(memory),
+            AddressOfOperand { Value: Register addressed } when renamed.Contains(addressed) => new AddressOfOperand(current[addressed].Peek()),
             _ => operand,
         };
 
@@ -243,22 +244,20 @@ public static class SsaForm
         Renumber(graph);
     }
 
-    private static void CollectRegisters(object? operand, List<Register> variables, HashSet<Register> known, HashSet<Register> escaped, bool addressed)
+    private static void CollectRegisters(object? operand, List<Register> variables, HashSet<Register> known)
     {
         switch (operand)
         {
             case Register { Version: -1 } register:
                 if (known.Add(register))
                     variables.Add(register);
-                if (addressed)
-                    escaped.Add(register);
                 break;
             case MemoryOperand memory:
-                CollectRegisters(memory.Base, variables, known, escaped, false);
-                CollectRegisters(memory.Index, variables, known, escaped, false);
+                CollectRegisters(memory.Base, variables, known);
+                CollectRegisters(memory.Index, variables, known);
                 break;
             case AddressOfOperand address:
-                CollectRegisters(address.Value, variables, known, escaped, true);
+                CollectRegisters(address.Value, variables, known);
                 break;
         }
     }

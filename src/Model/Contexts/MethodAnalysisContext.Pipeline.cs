@@ -331,7 +331,9 @@ public partial class MethodAnalysisContext
         NativeAggregateLanePairRecovery.RunBeforeSparing(this, NativeAggregateLanePairRecovery.Take(this), frameRoots);
         var spared = new List<Instruction>();
         var keptForSpared = new List<Instruction>();
-        var frameStores = fills.SelectMany(fill => fill.Stores).Concat(ValueTypeStackBufferRecovery.SplitLaneStores(fills)).Distinct().ToList();
+        // The composed fills' tiles are frame stores too: a field store into a struct whose address alone is passed.
+        var frameStores = fills.SelectMany(fill => fill.Stores).Concat(ValueTypeStackBufferRecovery.SplitLaneStores(fills))
+            .Concat(composed.SelectMany(fill => fill.Tiles.Select(tile => tile.Move))).Distinct().ToList();
         DeadCodeEliminator.RunSparingFrameStores(this, frameStores, spared, keptForSpared);
         NativePhysicalReturnCopyRecovery.Survey(this, spared);
         NativePhysicalReturnCopyRecovery.Run(this);
