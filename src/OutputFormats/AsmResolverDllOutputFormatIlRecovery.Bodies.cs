@@ -36,11 +36,17 @@ public partial class AsmResolverDllOutputFormatIlRecovery
         MethodAttributionProbe.Dump(context);
         SharedEnumProbe.Survey(context);
 
+        // A generic definition has no pointer of its own: its body is the fully shared instance's.
+        foreach (var method in context.Assemblies.SelectMany(a => a.Types).SelectMany(t => t.Methods))
+            if (method.UnderlyingPointer == 0 && method.Definition is { } definition
+                && context.Binary.ConcreteGenericMethods.TryGetValue(definition, out var instances))
+                method.SharedBodyPointer = GenericMethodBodySelection.FullySharedBody(definition, instances);
+
         var methods = context.Assemblies.SelectMany(a => a.Types).SelectMany(t => t.Methods)
             .Where(m => m.UnderlyingPointer != 0 && m.GetExtraData<MethodDefinition>("AsmResolverMethod") is { CilMethodBody: not null })
             .ToList();
 
-        ObjectConstructionRecovery.PrepareProfiles(context);
+        ObjectConstructionRecovery.PrepareProfiles(context, methods.ToHashSet());
         using (FillStageProfile.StartPhase())
             MiscUtils.ExecuteParallel(methods, method => Recover(method.GetExtraData<MethodDefinition>("AsmResolverMethod")!, method));
         Logger.InfoNewline($"Recovered {_recovered} method bodies, {_failed} kept a throwing body, {RetriedWithoutExceptionHandlers} retried without exception handlers", Source);
@@ -103,6 +109,9 @@ public partial class AsmResolverDllOutputFormatIlRecovery
         }
         finally
         {
+            // What the analysis dropped or invented (AddWarning) reaches the user in the log, before the data goes.
+            foreach (var warning in method.AnalysisWarnings.Distinct())
+                Logger.WarnNewline($"{method.FullNameWithSignature}: {warning}", Source);
             method.ReleaseAnalysisData();
         }
     }

@@ -50,9 +50,17 @@ public sealed class CorlibTypes
         TypedReference.InstanceSize = 0x28;                // type, value, klass pointers
         String.AddField("m_stringLength", Int32, FieldAttributes.Private);
         String.AddField("m_firstChar", Char, FieldAttributes.Private);
+        String.AddProperty("Length", String.AddMethod("get_Length",
+            MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName, Int32), null);
         Array.InstanceSize = 0x20;                         // object header, bounds, max_length
+        Object.AddMethod(".ctor", MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName
+                                  | MethodAttributes.RTSpecialName, Void);
         RuntimeThrowHelpers.AddExceptionTypes(this);
         GameByRefs.AddInterlocked(this);
+        GameNumerics.AddNumericHelpers(this);
+        // The marker the output's auto-property pass puts on an auto-property's accessors and backing field.
+        Assembly.AddType("System.Runtime.CompilerServices", "CompilerGeneratedAttribute", Class | TypeAttributes.Sealed, Attribute)
+            .AddMethod(".ctor", MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName, Void);
     }
 
     public GameAssembly Assembly { get; }

@@ -52,7 +52,7 @@ internal sealed class GameLayout
                     ParameterStart[method] = method.Parameters.Count == 0 ? -1 : Parameters.Count;
                     foreach (var parameter in method.Parameters)
                         Parameters.Add(new ParameterEntry(parameter, 0x08000000u | ++parameterRid,
-                            GetTypeIndex(parameter.Type, (ushort)parameter.Attributes)));
+                            GetTypeIndex(parameter.Type, (ushort)parameter.RecordedAttributes)));
                     Methods.Add(method);
                 }
             }
@@ -90,7 +90,9 @@ internal sealed class GameLayout
         var byRef = type.ByRefElementType != null;
         type = type.ByRefElementType ?? type;
         // SZARRAY: the element's entry index here; the binary writer turns it into the entry's address.
-        var data = type.ArrayElementType is { } element ? (ulong)GetTypeIndex(element, 0) : (ulong)(uint)TypeDefinitionIndex[type];
+        // VAR/MVAR: the generic parameter's index; GENERICINST: its genericClasses index, linked like SZARRAY.
+        var data = type.ArrayElementType is { } element ? (ulong)GetTypeIndex(element, 0)
+            : GameGenerics.Of(this).TypeData(type) ?? (ulong)(uint)TypeDefinitionIndex[type];
         var key = (data,
             RegistrationLayout.Type.MakeBits(attributes, type.ElementType, byRef, valueType: type.IsValueType));
         if (!_typeIndices.TryGetValue(key, out var index))

@@ -1,6 +1,6 @@
 // Stand-in for the engine's IL2CPP player build: lays out and assembles the code section of GameAssembly.dll:
 // first the exported il2cpp_* runtime API functions (small bodies of their own), then every described
-// method's body, each 16-aligned and padded with int3 as MSVC does.
+// method's body, then the helper functions (GameFunction), each 16-aligned and padded with int3 as MSVC does.
 
 using Iced.Intel;
 
@@ -15,11 +15,12 @@ internal static class NativeCode
 
     /// <summary>
     /// The runtime API functions the program looks up by export name, sorted by name as the export name table
-    /// is. Each is a tiny body returning 0/null: the runtime itself is not part of the stand-in.
+    /// is. Each is a tiny body returning 0/null unless the raise helpers, write barriers or resolvers give it one: the runtime itself is not part of the stand-in.
     /// </summary>
     public static readonly IReadOnlyList<string> ExportNames = new[]
     {
         "il2cpp_array_new_specific",
+        "il2cpp_class_is_assignable_from",
         "il2cpp_class_from_name",
         "il2cpp_gc_wbarrier_set_field",
         "il2cpp_get_corlib",
@@ -52,10 +53,10 @@ internal static class NativeCode
     /// Assembles the code section. Methods may refer to each other's <see cref="GameMethod.Address"/>, so the
     /// layout is repeated until every address stays the same.
     /// </summary>
-    public static (byte[] Text, List<Function> Exports, List<(GameMethod Method, Function Function)> Methods) Build(GameLayout layout)
+    public static (byte[] Text, List<Function> Exports, List<(GameMethod Method, Function Function)> Methods, List<Function> Helpers) Build(GameLayout layout)
     {
-        var withCode = layout.Methods.Where(m => m.Code != null).ToList();
-        foreach (var method in layout.Methods)
+        var withCode = layout.Methods.Concat(GameGenerics.InstanceBodies(layout.Game)).Where(m => m.Code != null).ToList();
+        foreach (var method in layout.Methods.Concat(withCode))
             method.Address = method.Code != null ? GameBuilder.ImageBase + TextRva : 0;
 
         var usages = layout.Game.Usages;
@@ -67,13 +68,15 @@ internal static class NativeCode
             foreach (var name in ExportNames)
             {
                 var body = RuntimeThrowHelpers.ExportBody(name, GameBuilder.ImageBase + TextRva + (ulong)text.Length)
-                           ?? GameWriteBarrier.ExportBody(name, GameBuilder.ImageBase + TextRva + (ulong)text.Length) ?? ExportBody;
+                           ?? GameWriteBarrier.ExportBody(name, GameBuilder.ImageBase + TextRva + (ulong)text.Length)
+                           ?? RuntimeResolvers.ExportBody(name, GameBuilder.ImageBase + TextRva + (ulong)text.Length) ?? ExportBody;
                 exports.Add(new Function((int)text.Length, body.Length));
                 text.Write(body);
                 Pad(text);
             }
             RuntimeThrowHelpers.Write(text);
             GameWriteBarrier.Write(text);
+            RuntimeResolvers.Write(text);
 
             var methods = new List<(GameMethod, Function)>();
             var stable = true;
@@ -97,12 +100,28 @@ internal static class NativeCode
                 Pad(text);
             }
 
+            var helpers = new List<Function>();
+            foreach (var function in layout.Game.Functions)
+            {
+                var offset = (int)text.Length;
+                var address = GameBuilder.ImageBase + TextRva + (ulong)offset;
+                stable &= function.Address == address;
+                function.Address = address;
+                var assembler = new Assembler(64);
+                function.Code(assembler);
+                assembler.Assemble(new StreamCodeWriter(text), address);
+                if (text.Length == offset)
+                    throw new InvalidOperationException($"{function.Name}: the code writes no instruction");
+                helpers.Add(new Function(offset, (int)text.Length - offset));
+                Pad(text);
+            }
+
             GameExceptionData.WriteFunclets(layout, text);
             stable &= usages.PlaceAfter(TextRva + (uint)text.Length);
             if (stable)
             {
                 usages.LayingOut = false;
-                return (text.ToArray(), exports, methods);
+                return (text.ToArray(), exports, methods, helpers);
             }
             if (pass == 16)
                 throw new InvalidOperationException("method addresses do not settle");
