@@ -812,7 +812,7 @@ internal sealed partial class X86Lifter
 
     /// <summary>
     /// A pointer-sized rip-relative load of a metadata-usage slot into a register: the class or type the slot
-    /// holds (TypeInfo / Type usages) or its string literal; null otherwise (method slots stay memory operands).
+    /// holds (TypeInfo / Type usages), the method (MethodDef / MethodRef usages) or its string literal; null otherwise.
     /// </summary>
     private object? MetadataUsageLiteral()
     {
@@ -823,6 +823,7 @@ internal sealed partial class X86Lifter
         {
             { IsValid: true, Type: LibCpp2IL.MetadataUsageType.StringLiteral } usage => usage.AsLiteral(),
             { IsValid: true, Type: LibCpp2IL.MetadataUsageType.TypeInfo or LibCpp2IL.MetadataUsageType.Type } => MetadataResolver.ResolveTypeMetadataSlot(_context, slot),
+            { IsValid: true, Type: LibCpp2IL.MetadataUsageType.MethodDef or LibCpp2IL.MetadataUsageType.MethodRef } => MetadataResolver.ResolveMethodMetadataSlot(_context, slot),
             _ => null,
         };
     }

@@ -263,7 +263,11 @@ public partial class MethodAnalysisContext
 
         // Objects and types. The construction match needs the allocation's own local at the constructor call
         // (`mov rcx, rax` after the allocator is a register copy), so copies are propagated first.
+        // A delegate's target method (a MethodDef usage slot loaded into a register) is read among the constructor call's
+        // operands, so where a method was loaded, constants are propagated too.
         Simplifier.InlineLocals(graph);
+        if (graph.Instructions.Any(row => row is { OpCode: OpCode.Move, Operands: [LocalVariable, MethodAnalysisContext] }))
+            Simplifier.InlineConstants(graph, AppContext.MetadataVersion, AppContext.Binary.is32Bit);
         ObjectConstructionRecovery.Run(this);
         NativeConstructorFactoryRecovery.TryRecover(this);
         ObjectConstructionRecovery.Run(this, recoverBareAllocations: true);
