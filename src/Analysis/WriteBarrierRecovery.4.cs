@@ -38,7 +38,7 @@ public static partial class WriteBarrierRecovery
             }
             if (inner.Count == 0 || inner.Any(block => block == graph.EntryBlock || block == graph.ExitBlock) ||
                 graph.ExceptionalEntries.Any(entry => inner.Contains(entry.Handler)) ||
-                inner.Any(block => block.Instructions.Any(instruction => instruction.Address != 0 &&
+                inner.Append(gate).Any(block => block.Instructions.Any(instruction => instruction.Address != 0 &&
                                                                                        (instruction.Address < region.FillerStart || instruction.Address > region.FillerEnd))))
                 return Decline("external-edge");
             if (region.DuplicatedReturn && inner.Any(block => block == graph.ExitBlock || block.Instructions.Any(instruction =>

@@ -41,7 +41,12 @@ public static partial class WriteBarrierRecovery
 
             var code = Cpp2IL.Core.Utils.X86Utils.Disassemble(method.RawBytes.ToArray(), method.UnderlyingPointer).ToList();
             var entries = method.ControlFlowGraph?.ExceptionalEntries.Select(entry => entry.Edge.HandlerStart).ToArray() ?? [];
-            return FindBitmapRegions(code, proof, entries, returnsVoid: method.IsVoid).ToArray();
+            var regions = FindBitmapRegions(code, proof, entries, returnsVoid: method.IsVoid).ToArray();
+            // RemoveBitmapRegions asks the gate block (the flag test and its branch) to lie inside the filler, so a
+            // block starts at each region's first row.
+            foreach (var region in regions)
+                method.ControlFlowGraph?.StartBlockAt(region.FillerStart);
+            return regions;
         }
     }
 

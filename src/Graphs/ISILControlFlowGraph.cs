@@ -528,45 +528,68 @@ public class ISILControlFlowGraph : ControlFlowGraph
             if (split == 0)
                 continue;
 
-            var exceptional = block.Successors.Where(successor => handlers.Contains(successor) && IsExceptionalEdge(block, successor)).ToList();
-            var tail = CreateBlock(block.BlockType);
-            tail.Instructions = block.Instructions.GetRange(split, block.Instructions.Count - split);
-            block.Instructions.RemoveRange(split, block.Instructions.Count - split);
-            tail.Successors = block.Successors;
-            foreach (var successor in tail.Successors)
-            {
-                for (var i = 0; i < successor.Predecessors.Count; i++)
-                    if (successor.Predecessors[i] == block)
-                        successor.Predecessors[i] = tail;
-                foreach (var list in successor.Instructions.Where(row => row.OpCode == OpCode.Phi && row.PhiPredecessors != null).Select(row => row.PhiPredecessors!).Distinct())
-                    for (var i = 0; i < list.Count; i++)
-                        if (list[i] == block)
-                            list[i] = tail;
-            }
-
-            tail.Predecessors = [block];
-            block.Successors = [tail];
-            block.BlockType = BlockType.Fall;
-            tail.CalculateBlockType();
-
-            // Handler edges go with the part whose rows the range covers.
-            foreach (var handler in exceptional)
-            {
-                if (!IsExceptionalEdge(tail, handler))
-                {
-                    tail.Successors.Remove(handler);
-                    handler.Predecessors.Remove(tail);
-                }
-
-                if (IsExceptionalEdge(block, handler))
-                    Link(block, handler);
-            }
-
-            // Keep block order: the tail follows its head.
-            Blocks.Remove(tail);
-            Blocks.Insert(Blocks.IndexOf(block) + 1, tail);
-            work.Enqueue(tail);
+            work.Enqueue(SplitBefore(block, split, handlers));
         }
+    }
+
+    /// <summary>
+    /// Makes the row at <paramref name="address"/> the first of its block (a block of its own starts there),
+    /// when a block holds it after other rows. Returns whether a block was split.
+    /// </summary>
+    public bool StartBlockAt(ulong address)
+    {
+        var block = Blocks.FirstOrDefault(candidate => candidate != EntryBlock && candidate != ExitBlock
+            && candidate.Instructions.Any(row => row.Address == address));
+        var split = block?.Instructions.FindIndex(row => row.Address == address) ?? -1;
+        if (block == null || split <= 0 || block.Instructions.Take(split).All(row => row.Address == 0 || row.Address == address))
+            return false;
+        SplitBefore(block, split, ExceptionalEntries.Select(entry => entry.Item2).ToHashSet());
+        return true;
+    }
+
+    /// <summary>Moves the rows from <paramref name="split"/> on into a new block that follows <paramref name="block"/>.</summary>
+    private Block SplitBefore(Block block, int split, HashSet<Block> handlers)
+    {
+        var exceptional = block.Successors.Where(successor => handlers.Contains(successor) && IsExceptionalEdge(block, successor)).ToList();
+        var tail = CreateBlock(block.BlockType);
+        tail.Instructions = block.Instructions.GetRange(split, block.Instructions.Count - split);
+        block.Instructions.RemoveRange(split, block.Instructions.Count - split);
+        foreach (var row in tail.Instructions)
+            row.Block = tail;
+        tail.Successors = block.Successors;
+        foreach (var successor in tail.Successors)
+        {
+            for (var i = 0; i < successor.Predecessors.Count; i++)
+                if (successor.Predecessors[i] == block)
+                    successor.Predecessors[i] = tail;
+            foreach (var list in successor.Instructions.Where(row => row.OpCode == OpCode.Phi && row.PhiPredecessors != null).Select(row => row.PhiPredecessors!).Distinct())
+                for (var i = 0; i < list.Count; i++)
+                    if (list[i] == block)
+                        list[i] = tail;
+        }
+
+        tail.Predecessors = [block];
+        block.Successors = [tail];
+        block.BlockType = BlockType.Fall;
+        tail.CalculateBlockType();
+
+        // Handler edges go with the part whose rows the range covers.
+        foreach (var handler in exceptional)
+        {
+            if (!IsExceptionalEdge(tail, handler))
+            {
+                tail.Successors.Remove(handler);
+                handler.Predecessors.Remove(tail);
+            }
+
+            if (IsExceptionalEdge(block, handler))
+                Link(block, handler);
+        }
+
+        // Keep block order: the tail follows its head.
+        Blocks.Remove(tail);
+        Blocks.Insert(Blocks.IndexOf(block) + 1, tail);
+        return tail;
     }
 
     #endregion
