@@ -33,8 +33,8 @@ public class GenericTests(ITestOutputHelper output)
 
         var holder = asm.AddType("Game", "Holder`1", TypeAttributes.Public, c.Object);
         var ht = holder.AddGenericParameter("T");
-        holder.AddField("item", ht, FieldAttributes.Public | FieldAttributes.Static);
-        var peek = crate.AddMethod("Peek", MethodAttributes.Public | MethodAttributes.Static, t);
+        holder.AddField("count", c.Int32, FieldAttributes.Public | FieldAttributes.Static);
+        var peek = crate.AddMethod("Peek", MethodAttributes.Public | MethodAttributes.Static, c.Int32);
         crate.Rgctx.Add(new GameRgctxEntry(Il2CppRGCTXDataType.IL2CPP_RGCTX_DATA_CLASS, holder.MakeGenericType(t)));
 
         var util = asm.AddType("Game", "Util", TypeAttributes.Public, c.Object);
@@ -60,7 +60,7 @@ public class GenericTests(ITestOutputHelper output)
             a.mov(rax, __qword_ptr[rax + 0xC0]);   // klass->rgctx_data
             a.mov(rax, __qword_ptr[rax]);          // rgctx[0]: Holder<T>
             a.mov(rax, __qword_ptr[rax + 0xB8]);   // static_fields
-            a.mov(rax, __qword_ptr[rax]);          // item
+            a.mov(eax, __dword_ptr[rax]);          // count
             a.ret();
         });
         game.AddGenericInstance(peek, [shared], sharesCodeOf: peekObject);
@@ -137,6 +137,7 @@ public class GenericTests(ITestOutputHelper output)
             Assert.Equal(["Ldarg_0", "Call !!0 Game.Util::Id<!!0>(!!0)", "Ret"], Body("Game.Util", "Twice"));
             Assert.Equal(["Ldarg_0", "Callvirt !0 Game.Crate`1<System.Int32>::Get()", "Ret"], Body("Game.User", "UseInt"));
             Assert.Equal(["Ldarg_0", "Call !!0 Game.Util::First<System.Int32>(!!0[])", "Ret"], Body("Game.User", "FirstInt"));
+            Assert.Equal(["Ldsfld System.Int32 Game.Holder`1<!0>::count", "Ret"], Body("Game.Crate`1", "Peek"));
             Assert.DoesNotContain(Body("Game.Util", "Wrong"), i => i.StartsWith("Call"));
         }
         finally
