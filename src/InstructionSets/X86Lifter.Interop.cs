@@ -21,6 +21,9 @@ internal sealed partial class X86Lifter
 {
     private ulong? _setFieldBarrier;
     private NativeInlinedPInvoke.Sites? _imports;
+    private readonly Dictionary<ulong, ulong> _importGuards = [];
+    private readonly Dictionary<ulong, MethodAnalysisContext> _importCalls = [];
+    private readonly HashSet<ulong> _icallTargets = [];
     private int _index = -1;
     private readonly Dictionary<ulong, MemoryOperand> _keptLeas = [];
 
@@ -28,13 +31,13 @@ internal sealed partial class X86Lifter
     private bool LiftInterop(int index)
     {
         _index = index;
-        if (_imports != null && _imports.Guards.TryGetValue(_native.IP, out var join))
+        if (_importGuards.TryGetValue(_native.IP, out var join))
         {
             // The cache slot's test: the resolved pointer stands, the resolution is not the method's.
             Emit(OpCode.Jump, join);
             return true;
         }
-        if (_imports != null && _imports.Calls.TryGetValue(_native.IP, out var import) && LiftImportCall(import))
+        if (_importCalls.TryGetValue(_native.IP, out var import) && LiftImportCall(import))
             return true;
         return _native.Mnemonic switch
         {
@@ -46,21 +49,42 @@ internal sealed partial class X86Lifter
     }
 
     /// <summary>
-    /// The inlined P/Invoke sites (the wrapper's cached-pointer resolution copied into this body): each guard on the
-    /// cache slot, and each call through the resolved pointer with the import it calls.
+    /// The inlined P/Invoke and internal-call sites (the wrapper's cached-pointer resolution copied into this body):
+    /// each guard on the cache slot, and each call through the resolved pointer with the method it calls.
     /// </summary>
     private void FindInlinedImports()
     {
-        if (_context.AppContext.Binary is LibCpp2IL.PE.PE)
-            _imports = NativeInlinedPInvoke.Find(_context, _body, NativeInlinedPInvoke.BranchTargets(_body));
+        if (_context.AppContext.Binary is not LibCpp2IL.PE.PE)
+            return;
+        _imports = NativeInlinedPInvoke.Find(_context, _body, NativeInlinedPInvoke.BranchTargets(_body));
+        foreach (var (guard, join) in _imports?.Guards ?? [])
+            _importGuards[guard] = join;
+        foreach (var (call, target) in _imports?.Calls ?? [])
+            _importCalls[call] = target;
+
+        // Internal calls: a site binds where the argument replay allows its result; the input contracts and the
+        // receiver bounds are recorded for the passes that read them.
+        if (NativeInlinedIcall.Find(_context, _body) is not { } icalls)
+            return;
+        foreach (var (call, target) in icalls.Calls)
+        {
+            var guards = icalls.Guards.Where(pair => pair.Value <= call && !icalls.Calls.Keys.Any(other => other < call && other >= pair.Value)).ToList();
+            if (!NativeEmbeddedArgumentReplay.CanBind(_context, target.ReturnType))
+                continue;
+            foreach (var (guard, join) in guards)
+                _importGuards[guard] = join;
+            _importCalls[call] = target;
+            _icallTargets.Add(call);
+            NativeIcallReceiverBounds.Record(_context, target);
+            if (icalls.InputArguments?.TryGetValue(call, out var contract) == true)
+                NativeIcallInputArguments.Record(_context, call, contract, icalls.Guards);
+        }
     }
 
     /// <summary>A guard's fall-through (the resolution up to the join) is reached only from the guard, which now jumps.</summary>
     private void CloseImportGuards()
     {
-        if (_imports == null)
-            return;
-        foreach (var (guard, join) in _imports.Guards)
+        foreach (var (guard, join) in _importGuards)
         {
             var from = _body.FindIndex(row => row.IP == guard);
             for (var i = from + 1; from >= 0 && i < _body.Count && _body[i].IP < join; i++)
@@ -79,8 +103,10 @@ internal sealed partial class X86Lifter
         LiftDirectCall(import.UnderlyingPointer, tail);
         var call = _rows[first];
         call.InlinedImport = true;
-        if (_imports!.FrameArguments.TryGetValue(_native.IP, out var frames))
+        if (_imports != null && _imports.FrameArguments.TryGetValue(_native.IP, out var frames))
             call.ImportFrameArguments = frames;
+        if (_icallTargets.Contains(_native.IP))
+            NativeEmbeddedArgumentReplay.Bound(_context, call, import);
         if (!tail)
             _lanes.ForgetCallClobbered();
         return true;
