@@ -96,7 +96,7 @@ public class GenericTests(ITestOutputHelper output)
             a.sub(rsp, 0x28);
             a.mov(rax, __qword_ptr[rdx + 0x38]);
             a.mov(rdx, __qword_ptr[rax]);
-            a.call(idObject.Address);
+            a.call(__qword_ptr[rdx]);              // methodInfo->methodPointer
             a.add(rsp, 0x28);
             a.ret();
         });
@@ -125,6 +125,13 @@ public class GenericTests(ITestOutputHelper output)
             a.jmp(firstInt.Address);
         });
 
+        var firstString = game.MethodSpec(first, [], [c.String]);
+        user.AddMethod("FirstString", MethodAttributes.Public | MethodAttributes.Static, c.String, [("items", c.String.MakeArrayType())], a =>
+        {
+            a.LoadSlot(rdx, game.MethodRefSlot(firstString));
+            a.jmp(firstObject.Address);
+        });
+
         var (binary, metadata) = game.Write(folder);
         var outDir = Path.Combine(folder, "out");
         Assert.Equal(0, Program.Main([binary, metadata, outDir]));
@@ -137,6 +144,8 @@ public class GenericTests(ITestOutputHelper output)
             Assert.Equal(["Ldarg_0", "Call !!0 Game.Util::Id<!!0>(!!0)", "Ret"], Body("Game.Util", "Twice"));
             Assert.Equal(["Ldarg_0", "Callvirt !0 Game.Crate`1<System.Int32>::Get()", "Ret"], Body("Game.User", "UseInt"));
             Assert.Equal(["Ldarg_0", "Call !!0 Game.Util::First<System.Int32>(!!0[])", "Ret"], Body("Game.User", "FirstInt"));
+            Assert.Equal(["Ldarg_0", "Call !!0 Game.Util::First<System.String>(!!0[])", "Ret"], Body("Game.User", "FirstString"));
+            Assert.Equal(["Ldarg_0", "Callvirt !0 Game.Crate`1<System.Object>::Get()", "Ret"], Body("Game.User", "UseObject"));
             Assert.Equal(["Ldsfld System.Int32 Game.Holder`1<!0>::count", "Ret"], Body("Game.Crate`1", "Peek"));
             Assert.DoesNotContain(Body("Game.Util", "Wrong"), i => i.StartsWith("Call"));
         }

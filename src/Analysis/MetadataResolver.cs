@@ -662,7 +662,12 @@ public static class MetadataResolver
         var first = call.OpCode == OpCode.Call ? 2 : 1;
         var arguments = call.Operands.Skip(first).TakeWhile(operand => operand is not string marker || !marker.StartsWith('$')).ToList();
 
-        IEnumerable<MethodAnalysisContext> matching = candidates.Where(c => (c.IsStatic ? 0 : 1) + c.Parameters.Count == arguments.Count);
+        if (SharedInstance(candidates, arguments) is { } unified)
+            return unified;
+
+        // Generic instances' code takes the hidden MethodInfo* after the declared arguments.
+        IEnumerable<MethodAnalysisContext> matching = candidates.Where(c => (c.IsStatic ? 0 : 1) + c.Parameters.Count is var arity
+            && (arity == arguments.Count || c is ConcreteGenericMethodAnalysisContext && arity + 1 == arguments.Count));
 
         var allStatic = candidates.All(c => c.IsStatic);
         if (allStatic)
@@ -737,6 +742,29 @@ public static class MetadataResolver
         if (remaining.Count > 1)
             Count(counters, AmbiguityProbe.Counter.TooManyMatches);
         return null;
+    }
+
+    /// <summary>
+    /// Instances of one generic method registered at one shared body (System.Object for reference types, the fully
+    /// shared placeholder): the argument types name the instance the call means
+    /// (<see cref="SharedGenericUnification.Recover"/> on the canonical one). The call may pass the hidden MethodInfo*
+    /// after the declared arguments. Null when the candidates are not such a set or the arguments name no instance.
+    /// </summary>
+    private static MethodAnalysisContext? SharedInstance(List<MethodAnalysisContext> candidates, List<object> arguments)
+    {
+        if (candidates.Any(c => c is not ConcreteGenericMethodAnalysisContext))
+            return null;
+        var concretes = candidates.Cast<ConcreteGenericMethodAnalysisContext>().ToList();
+        var definition = concretes[0].BaseMethodContext;
+        var arity = (definition.IsStatic ? 0 : 1) + definition.Parameters.Count;
+        if (concretes.Any(c => !ReferenceEquals(c.BaseMethodContext, definition)) || arguments.Count != arity && arguments.Count != arity + 1)
+            return null;
+
+        var canonical = concretes.Where(c => c.MethodGenericParameters.Any(SharedGenericUnification.IsSharedCanonical)).ToList();
+        if (canonical.Count != 1)
+            return null;
+        var types = arguments.Skip(definition.IsStatic ? 0 : 1).Take(definition.Parameters.Count).Select(SharedGenericUnification.TypeOf).ToList();
+        return SharedGenericUnification.Recover(canonical[0], types, out _);
     }
 
     /// <summary>The instance candidates at <paramref name="target"/> declared on a type <paramref name="receiverType"/> is assignable to.</summary>
