@@ -1,5 +1,7 @@
 /*
- * The lifter's interop and memory-model rows: the locked compare-exchange, the store that the GC's
+ * The lifter's interop and memory-model rows: inlined P/Invoke and internal-call sites (the cached
+ * resolution skipped, the call through the pointer made a call of the method), the locked
+ * compare-exchange, the store that the GC's
  * field write barrier (il2cpp_gc_wbarrier_set_field) performs, and a reference store through an
  * element address that a lea computed just before (the address the card-marking barrier is then
  * called with), spelled as the element access it is.
@@ -24,6 +26,7 @@ internal sealed partial class X86Lifter
     private readonly Dictionary<ulong, ulong> _importGuards = [];
     private readonly Dictionary<ulong, MethodAnalysisContext> _importCalls = [];
     private readonly HashSet<ulong> _icallTargets = [];
+    private readonly Dictionary<ulong, NativeIcallOutRefReturns.Contract> _outRefCalls = [];
     private int _index = -1;
     private readonly Dictionary<ulong, MemoryOperand> _keptLeas = [];
 
@@ -37,8 +40,11 @@ internal sealed partial class X86Lifter
             Emit(OpCode.Jump, join);
             return true;
         }
-        if (_importCalls.TryGetValue(_native.IP, out var import) && LiftImportCall(import))
+        if (_importCalls.TryGetValue(_native.IP, out var import))
+        {
+            LiftImportCall(import);
             return true;
+        }
         return _native.Mnemonic switch
         {
             Mnemonic.Cmpxchg => LiftCompareExchange(index),
@@ -57,10 +63,17 @@ internal sealed partial class X86Lifter
         if (_context.AppContext.Binary is not LibCpp2IL.PE.PE)
             return;
         _imports = NativeInlinedPInvoke.Find(_context, _body, NativeInlinedPInvoke.BranchTargets(_body));
-        foreach (var (guard, join) in _imports?.Guards ?? [])
-            _importGuards[guard] = join;
+        // A site whose arrays the runtime marshals is left unbound: its copy-back (NativeArrayMarshalProof.Summary) is
+        // not lowered here.
         foreach (var (call, target) in _imports?.Calls ?? [])
+        {
+            var guards = _imports!.Guards.Where(pair => pair.Value <= call && !_imports.Calls.Keys.Any(other => other < call && other >= pair.Value)).ToList();
+            if (_imports.MarshalledArrays.ContainsKey(call) || !Callable(target))
+                continue;
+            foreach (var (guard, join) in guards)
+                _importGuards[guard] = join;
             _importCalls[call] = target;
+        }
 
         // Internal calls: a site binds where the argument replay allows its result; the input contracts and the
         // receiver bounds are recorded for the passes that read them.
@@ -69,12 +82,20 @@ internal sealed partial class X86Lifter
         foreach (var (call, target) in icalls.Calls)
         {
             var guards = icalls.Guards.Where(pair => pair.Value <= call && !icalls.Calls.Keys.Any(other => other < call && other >= pair.Value)).ToList();
-            if (!NativeEmbeddedArgumentReplay.CanBind(_context, target.ReturnType))
+            // A value in rax binds where the replay allows it; a void call or a getter filling a buffer returns none.
+            var outRef = icalls.OutRefReturns?.ContainsKey(call) == true;
+            if (!Callable(target) || !target.IsVoid && !outRef && !NativeEmbeddedArgumentReplay.CanBind(_context, target.ReturnType))
+                continue;
+            // A getter handing its own hidden return buffer to the icall's out-ref: no spelling of that argument yet.
+            if (!outRef && X64CallingConventionResolver.IsReturningAnOversizedStructure(_context)
+                && target.Parameters.Any(parameter => parameter.ParameterType is ByRefTypeAnalysisContext))
                 continue;
             foreach (var (guard, join) in guards)
                 _importGuards[guard] = join;
             _importCalls[call] = target;
             _icallTargets.Add(call);
+            if (outRef)
+                _outRefCalls[call] = icalls.OutRefReturns![call];
             NativeIcallReceiverBounds.Record(_context, target);
             if (icalls.InputArguments?.TryGetValue(call, out var contract) == true)
                 NativeIcallInputArguments.Record(_context, call, contract, icalls.Guards);
@@ -92,15 +113,28 @@ internal sealed partial class X86Lifter
         }
     }
 
+    /// <summary>A method whose body is its own: a call of its address names it.</summary>
+    private bool Callable(MethodAnalysisContext method)
+        => method.UnderlyingPointer != 0 && _context.AppContext.MethodsByAddress.TryGetValue(method.UnderlyingPointer, out var methods)
+           && methods is [var only] && ReferenceEquals(only, method);
+
     /// <summary>The call through the resolved pointer: a call of the import (the extern method) with its arguments.</summary>
-    private bool LiftImportCall(MethodAnalysisContext import)
+    private void LiftImportCall(MethodAnalysisContext import)
     {
-        if (import.UnderlyingPointer == 0 || !_context.AppContext.MethodsByAddress.TryGetValue(import.UnderlyingPointer, out var methods)
-            || methods is not [var only] || !ReferenceEquals(only, import))
-            return false;
         var tail = _native.FlowControl == FlowControl.IndirectBranch;
         var first = _rows.Count;
-        LiftDirectCall(import.UnderlyingPointer, tail);
+        if (_outRefCalls.TryGetValue(_native.IP, out var output))
+        {
+            // The icall's output pointer is the getter's hidden buffer, which comes first (then the receiver).
+            var arguments = output.NativeArguments.Select(argument => (object)Reg(argument.Register)).ToList();
+            arguments.Insert(0, Reg(output.NativeOutput));
+            Emit(OpCode.Call, [import, Reg("rax"), ..arguments]);
+            NativeIcallOutRefReturns.Normalize(_context, _rows[first]);
+            if (tail)
+                EmitReturn();
+        }
+        else
+            LiftDirectCall(import.UnderlyingPointer, tail);
         var call = _rows[first];
         call.InlinedImport = true;
         if (_imports != null && _imports.FrameArguments.TryGetValue(_native.IP, out var frames))
@@ -109,7 +143,6 @@ internal sealed partial class X86Lifter
             NativeEmbeddedArgumentReplay.Bound(_context, call, import);
         if (!tail)
             _lanes.ForgetCallClobbered();
-        return true;
     }
 
     /// <summary>

@@ -46,7 +46,7 @@ public partial class AsmResolverDllOutputFormatIlRecovery
             .Where(m => m.UnderlyingPointer != 0 && m.GetExtraData<MethodDefinition>("AsmResolverMethod") is { CilMethodBody: not null })
             .ToList();
 
-        ObjectConstructionRecovery.PrepareProfiles(context);
+        ObjectConstructionRecovery.PrepareProfiles(context, methods.ToHashSet());
         using (FillStageProfile.StartPhase())
             MiscUtils.ExecuteParallel(methods, method => Recover(method.GetExtraData<MethodDefinition>("AsmResolverMethod")!, method));
         Logger.InfoNewline($"Recovered {_recovered} method bodies, {_failed} kept a throwing body, {RetriedWithoutExceptionHandlers} retried without exception handlers", Source);
@@ -109,6 +109,9 @@ public partial class AsmResolverDllOutputFormatIlRecovery
         }
         finally
         {
+            // What the analysis dropped or invented (AddWarning) reaches the user in the log, before the data goes.
+            foreach (var warning in method.AnalysisWarnings.Distinct())
+                Logger.WarnNewline($"{method.FullNameWithSignature}: {warning}", Source);
             method.ReleaseAnalysisData();
         }
     }
