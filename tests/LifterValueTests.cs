@@ -23,7 +23,7 @@ public class LifterValueTests
     }
 
     [Fact]
-    public void WideningAndThirtyTwoBitWritesKeepTheirWidths()
+    public void WideningThirtyTwoBitWritesAndFloatMovesKeepTheirWidthsAndBits()
     {
         using var game = new TwoMethodGame((calc, c) =>
         {
@@ -39,6 +39,9 @@ public class LifterValueTests
             // static long Low(long a) => (uint)a;   static int Short(int a) => (short)a;
             calc.AddMethod("Low", Static, c.Int64, [("a", c.Int64)], a => { a.mov(eax, ecx); a.ret(); });
             calc.AddMethod("Short", Static, c.Int32, [("a", c.Int32)], a => { a.movsx(eax, cx); a.ret(); });
+            // static int Bits(float f) => BitConverter.SingleToInt32Bits(f);   static int Nearest(float f) => (int)Math.Round(f);
+            calc.AddMethod("Bits", Static, c.Int32, [("f", c.Single)], a => { a.movd(eax, xmm0); a.ret(); });
+            calc.AddMethod("Nearest", Static, c.Int32, [("f", c.Single)], a => { a.cvtss2si(eax, xmm0); a.ret(); });
         });
 
         var (written, run) = Start(game);
@@ -47,6 +50,8 @@ public class LifterValueTests
         Assert.Equal(3628800L, run("Factorial", [10]));
         Assert.Equal(0xFFFFFFFBL, run("Low", [-5L]));
         Assert.Equal(-32767, run("Short", [0x18001]));
+        Assert.Equal(0x3FC00000, run("Bits", [1.5f]));
+        Assert.Equal(4, run("Nearest", [3.5f]));
     }
 
     [Fact]
@@ -65,6 +70,12 @@ public class LifterValueTests
                 var below = a.CreateLabel();
                 a.ucomiss(xmm0, xmm1); a.jb(below); a.xor(eax, eax); a.ret(); a.Label(ref below); a.mov(eax, 1); a.ret();
             });
+            // static int AtLeast(double a, double b) => a >= b ? 1 : 0;   (ucomisd; jae: false on NaN)
+            calc.AddMethod("AtLeast", Static, c.Int32, [("a", c.Double), ("b", c.Double)], a =>
+            {
+                var atLeast = a.CreateLabel();
+                a.ucomisd(xmm0, xmm1); a.jae(atLeast); a.xor(eax, eax); a.ret(); a.Label(ref atLeast); a.mov(eax, 1); a.ret();
+            });
             // static bool Carries(uint a, uint b) => a + b < a;   static int Rotate(int x, int n) => rol(x, n);
             calc.AddMethod("Carries", Static, c.Boolean, [("a", c.UInt32), ("b", c.UInt32)], a => { a.add(ecx, edx); a.setb(al); a.ret(); });
             calc.AddMethod("Rotate", Static, c.Int32, [("x", c.Int32), ("n", c.Int32)], a => { a.mov(eax, ecx); a.mov(ecx, edx); a.rol(eax, cl); a.ret(); });
@@ -76,6 +87,8 @@ public class LifterValueTests
         Assert.Equal(-12345678, run("Tenth", [-123456789]));
         Assert.Equal(1, run("Below", [float.NaN, 1f]));
         Assert.Equal(0, run("Below", [2f, 1f]));
+        Assert.Equal(0, run("AtLeast", [double.NaN, 1.0]));
+        Assert.Equal(1, run("AtLeast", [1.0, 1.0]));
         Assert.Equal(true, run("Carries", [0xFFFFFFFFu, 1u]));
         Assert.Equal(false, run("Carries", [5u, 1u]));
         Assert.Equal(0x18, run("Rotate", [unchecked((int)0x80000001), 36]));

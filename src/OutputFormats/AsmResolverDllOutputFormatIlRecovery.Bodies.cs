@@ -109,6 +109,9 @@ public partial class AsmResolverDllOutputFormatIlRecovery
         }
         finally
         {
+            // What the analysis dropped or invented (AddWarning) reaches the user in the log, before the data goes.
+            foreach (var warning in method.AnalysisWarnings.Distinct())
+                Logger.WarnNewline($"{method.FullNameWithSignature}: {warning}", Source);
             method.ReleaseAnalysisData();
         }
     }
@@ -251,6 +254,8 @@ public partial class AsmResolverDllOutputFormatIlRecovery
         AmbiguityProbe.Dump();
         AsyncKickoffProbe.Flush();
         AsyncRegionCensus.Write();
+        BoxProbe.Save();
+        ByRefSlotCensus.Save();
         CopyRefusalCensus.Dump();
         DroppedParameterCensus.Write();
         DuplicatedStoreCensus.Write();
@@ -261,6 +266,7 @@ public partial class AsmResolverDllOutputFormatIlRecovery
         FrameSlotAnchorCensus.Write();
         ImplicitRuntimeCheckRecovery.DumpRefusals();
         InterfaceScanCensus.Flush();
+        LayoutProbe.Save();
         NativeZeroCensus.Write();
         NullOriginCensus.Write();
         NullGuardedStoreFolding.Report();
