@@ -1089,16 +1089,8 @@ internal static class NativeAggregateInitializationProof
                         var right = flags.Right;
                         if (left.IsConstant && right.IsConstant)
                         {
-                            var a = (ulong)(left.Offset & mask);
-                            var b = (ulong)(right.Offset & mask);
-                            var add = flags.Operation == Mnemonic.Add;
-                            var result = (add ? a + b : a - b) & (ulong)mask;
-                            zero = result == 0;
-                            sign = ((long)result & top) != 0;
-                            carry = add ? result < a : a < b;
-                            var sa = ((long)a & top) != 0;
-                            var sb = ((long)b & top) != 0;
-                            overflow = add ? sa == sb && sign != sa : sa != sb && sign != sa;
+                            (zero, sign, carry, overflow) = X86ConditionFlags.AddOrCompare(flags.Operation == Mnemonic.Add,
+                                (ulong)(left.Offset & mask), (ulong)(right.Offset & mask), mask, top);
                         }
                         else if (right.IsConstant && (right.Offset & mask) == 0)
                         {
@@ -1127,28 +1119,9 @@ internal static class NativeAggregateInitializationProof
                 }
             }
 
-            return code switch
-            {
-                ConditionCode.e => zero,
-                ConditionCode.ne => !zero,
-                ConditionCode.b => carry,
-                ConditionCode.ae => !carry,
-                ConditionCode.be => Or(carry, zero),
-                ConditionCode.a => !Or(carry, zero),
-                ConditionCode.s => sign,
-                ConditionCode.ns => !sign,
-                ConditionCode.l => sign == null || overflow == null ? null : sign != overflow,
-                ConditionCode.ge => sign == null || overflow == null ? null : sign == overflow,
-                ConditionCode.le => Or(zero, sign == null || overflow == null ? null : sign != overflow),
-                ConditionCode.g => !Or(zero, sign == null || overflow == null ? null : sign != overflow),
-                ConditionCode.o => overflow,
-                ConditionCode.no => !overflow,
-                _ => null,
-            };
+            return X86ConditionFlags.Evaluate(code, zero, sign, carry, overflow);
         }
     }
-
-    private static bool? Or(bool? a, bool? b) => a == true || b == true ? true : a == false && b == false ? false : null;
 
     private static bool? KnownZero(Value value, long mask)
     {

@@ -612,39 +612,12 @@ internal static class NativeSharedScalarInputProof
                         break;
                     case Mnemonic.Cmp:
                     case Mnemonic.Add:
-                    {
-                        var add = flags.Operation == Mnemonic.Add;
-                        var result = (add ? a + b : a - b) & (ulong)mask;
-                        zero = result == 0;
-                        sign = ((long)result & top) != 0;
-                        carry = add ? result < a : a < b;
-                        var sa = ((long)a & top) != 0;
-                        var sb = ((long)b & top) != 0;
-                        overflow = add ? sa == sb && sign != sa : sa != sb && sign != sa;
+                        (zero, sign, carry, overflow) = X86ConditionFlags.AddOrCompare(flags.Operation == Mnemonic.Add, a, b, mask, top);
                         break;
-                    }
                 }
             }
 
-            bool? less = sign == null || overflow == null ? null : sign != overflow;
-            return code switch
-            {
-                ConditionCode.e => zero,
-                ConditionCode.ne => !zero,
-                ConditionCode.b => carry,
-                ConditionCode.ae => !carry,
-                ConditionCode.be => carry == true || zero == true ? true : carry == false && zero == false ? false : null,
-                ConditionCode.a => carry == true || zero == true ? false : carry == false && zero == false ? true : null,
-                ConditionCode.s => sign,
-                ConditionCode.ns => !sign,
-                ConditionCode.l => less,
-                ConditionCode.ge => !less,
-                ConditionCode.le => zero == true || less == true ? true : zero == false && less == false ? false : null,
-                ConditionCode.g => zero == true || less == true ? false : zero == false && less == false ? true : null,
-                ConditionCode.o => overflow,
-                ConditionCode.no => !overflow,
-                _ => null,
-            };
+            return X86ConditionFlags.Evaluate(code, zero, sign, carry, overflow);
         }
     }
 
