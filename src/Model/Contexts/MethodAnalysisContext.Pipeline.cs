@@ -268,6 +268,7 @@ public partial class MethodAnalysisContext
         NativeConstructorFactoryRecovery.TryRecover(this);
         ObjectConstructionRecovery.Run(this, recoverBareAllocations: true);
         TypeHierarchyCheckRecovery.Run(this);
+        HierarchyDepthGuardFolding.Run(this);
         UnboxTypeRecovery.Run(this);
         RuntimeReflectionTypeRecovery.Run(this);
         RuntimeExceptionArgumentRecovery.Run(this);
