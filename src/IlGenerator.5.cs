@@ -342,6 +342,10 @@ public static partial class IlGenerator
         if (!context.IsVoid && getTaskMethod is null)
             return false;
 
+        //Every argument must reach a field of its own name, as TryFindOwnAsyncStartCall asks; else the native stores stand.
+        if (GetArgumentPassingParametersWithFields(machineType, context).Count() != context.Parameters.Count)
+            return false;
+
         AsyncKickoffProbe.Record(context, machineType);
         SynthesisedBodyCensus.Note(definition,
             IsOwnStateMachineType(context, machineType) ? "async-kickoff" : "async-kickoff-foreign");

@@ -61,7 +61,38 @@ public sealed class CorlibTypes
         // The marker the output's auto-property pass puts on an auto-property's accessors and backing field.
         Assembly.AddType("System.Runtime.CompilerServices", "CompilerGeneratedAttribute", Class | TypeAttributes.Sealed, Attribute)
             .AddMethod(".ctor", MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName, Void);
+
+        // The async and iterator state machines' corlib: their interfaces, Task and the task builder (members called only).
+        const MethodAttributes Abstract = MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.Abstract
+                                          | MethodAttributes.NewSlot | MethodAttributes.HideBySig;
+        const TypeAttributes Interface = TypeAttributes.Public | TypeAttributes.Interface | TypeAttributes.Abstract;
+        IAsyncStateMachine = corlib.AddType("System.Runtime.CompilerServices", "IAsyncStateMachine", Interface, null);
+        IAsyncStateMachine.AddMethod("MoveNext", Abstract, Void);
+        IAsyncStateMachine.AddMethod("SetStateMachine", Abstract, Void, [("stateMachine", IAsyncStateMachine)]);
+        IEnumerator = corlib.AddType("System.Collections", "IEnumerator", Interface, null);
+        IEnumerator.AddMethod("MoveNext", Abstract, Boolean);
+        IEnumerator.AddMethod("get_Current", Abstract | MethodAttributes.SpecialName, Object);
+        IDisposable = Add("IDisposable", Interface, null);
+        IDisposable.AddMethod("Dispose", Abstract, Void);
+        Task = corlib.AddType("System.Threading.Tasks", "Task", Class, Object);
+        AsyncTaskMethodBuilder = corlib.AddType("System.Runtime.CompilerServices", "AsyncTaskMethodBuilder", Struct, ValueType);
+        AsyncTaskMethodBuilder.AddField("m_task", Task, FieldAttributes.Private);
+        AsyncTaskMethodBuilder.AddMethod("Create", MethodAttributes.Public | MethodAttributes.Static | MethodAttributes.HideBySig, AsyncTaskMethodBuilder);
+        AsyncTaskMethodBuilderStart = AsyncTaskMethodBuilder.AddGenericMethod("Start", MethodAttributes.Public | MethodAttributes.HideBySig,
+            ["TStateMachine"], t => (Void, [("stateMachine", t[0].MakeByRefType())]));
+        AsyncTaskMethodBuilder.AddMethod("get_Task", MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName, Task);
+        foreach (var marker in new[] { "AsyncStateMachineAttribute", "IteratorStateMachineAttribute" })
+            Assembly.AddType("System.Runtime.CompilerServices", marker, Class | TypeAttributes.Sealed, Attribute)
+                .AddMethod(".ctor", MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName,
+                    Void, [("stateMachineType", Type)]);
     }
+
+    public GameType IAsyncStateMachine { get; }
+    public GameType IEnumerator { get; }
+    public GameType IDisposable { get; }
+    public GameType Task { get; }
+    public GameType AsyncTaskMethodBuilder { get; }
+    public GameMethod AsyncTaskMethodBuilderStart { get; }
 
     public GameAssembly Assembly { get; }
     public GameType Object { get; }
