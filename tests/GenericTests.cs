@@ -154,6 +154,56 @@ public class GenericTests(ITestOutputHelper output)
             try { Directory.Delete(folder, true); } catch (IOException) { }
         }
     }
+
+    /// <summary>
+    /// `v.Visit&lt;string&gt;(s)` as IL2CPP compiles a generic virtual call: the vtable slot's MethodInfo* and the
+    /// MethodRef slot of Visit&lt;string&gt; go to the runtime's lookup helper, whose MethodInfo* result is called
+    /// through its virtual method pointer (+8) with itself as the hidden last argument.
+    /// </summary>
+    [Fact]
+    public void GenericVirtualCallBecomesCallvirtOfTheInstance()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "security-tests-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var game = new GameBuilder();
+            var c = game.Corlib;
+            var asm = game.AddAssembly("Assembly-CSharp");
+            var visitor = asm.AddType("Game", "Visitor", TypeAttributes.Public, c.Object);
+            var visit = visitor.AddGenericMethod("Visit", MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.NewSlot | MethodAttributes.HideBySig,
+                ["T"], g => (g[0], [("item", g[0])]));
+            var visitObject = game.AddGenericInstance(visit, [], [c.Object], code: a => { a.mov(rax, rdx); a.ret(); });
+            game.AddGenericInstance(visit, [], [game.FullySharedGenericType()], sharesCodeOf: visitObject);
+            var visitString = game.MethodSpec(visit, [], [c.String]);
+            // The runtime's generic virtual lookup (unexported): here it hands back the MethodInfo* it was asked for.
+            var lookup = game.AddFunction("GetGenericVirtualMethod", a => { a.mov(rax, rdx); a.ret(); });
+
+            var user = asm.AddType("Game", "User", TypeAttributes.Public, c.Object);
+            user.AddMethod("Call", MethodAttributes.Public | MethodAttributes.Static, c.String, [("v", visitor), ("s", c.String)], a =>
+            {
+                a.push(rbx); a.push(rsi); a.sub(rsp, 0x28);
+                a.mov(rbx, rcx); a.mov(rsi, rdx);
+                a.mov(rax, __qword_ptr[rcx]);
+                a.mov(rcx, __qword_ptr[rax + visit.VTableMethodInfoOffset()]);
+                a.LoadSlot(rdx, game.MethodRefSlot(visitString));
+                a.call(lookup.Address);
+                a.mov(rcx, rbx); a.mov(rdx, rsi); a.mov(r8, rax);
+                a.call(__qword_ptr[rax + 8]);
+                a.add(rsp, 0x28); a.pop(rsi); a.pop(rbx); a.ret();
+            });
+
+            var (binary, metadata) = game.Write(folder);
+            var outDir = Path.Combine(folder, "out");
+            Assert.Equal(0, Program.Main([binary, metadata, outDir]));
+            var module = ModuleDefinition.FromFile(Path.Combine(outDir, "Assembly-CSharp.dll"));
+            Assert.Equal(["Ldarg_0", "Ldarg_1", "Callvirt !!0 Game.Visitor::Visit<System.String>(!!0)", "Ret"],
+                Bodies.Of(module, "Game.User", "Call", output));
+        }
+        finally
+        {
+            try { Directory.Delete(folder, true); } catch (IOException) { }
+        }
+    }
 }
 
 /// <summary>A written method's CIL as "OpCode operand" lines (nops left out), printed to the test output.</summary>
