@@ -10,9 +10,6 @@ internal static partial class RuntimeAllocationStoreProof
     private static readonly Register[] Volatile =
         [Register.RAX, Register.RCX, Register.RDX, Register.R8, Register.R9, Register.R10, Register.R11];
 
-    private static bool Writes(OpAccess access) =>
-        access is OpAccess.Write or OpAccess.CondWrite or OpAccess.ReadWrite or OpAccess.ReadCondWrite;
-
     /// <summary>
     /// Whether, from the call at <paramref name="call"/> whose allocation is held in <paramref name="source"/>, every path
     /// stores through the allocation with one of <paramref name="stores"/> (<paramref name="width"/> bytes at
@@ -92,58 +89,12 @@ internal static partial class RuntimeAllocationStoreProof
         return returned;
     }
 
-    /// <summary>Follows the allocation through one straight instruction.</summary>
+    /// <summary>Follows the allocation through one straight instruction, as the output-pointer proof follows its pointer.</summary>
     private static bool Track(Instruction row, State state, InstructionInfoFactory factory)
     {
-        switch (row.Mnemonic)
-        {
-            case Mnemonic.Push when row.Op0Kind == OpKind.Register && row.Op0Register.GetSize() == 8:
-                state.StackOffset -= 8;
-                if (state.Aliases.Contains(row.Op0Register)) state.Spills.Add(state.StackOffset);
-                else state.Spills.Remove(state.StackOffset);
-                return true;
-            case Mnemonic.Pop when row.Op0Kind == OpKind.Register && row.Op0Register.GetSize() == 8 && row.Op0Register != Register.RSP:
-                SetAlias(state, row.Op0Register, state.Spills.Contains(state.StackOffset));
-                state.StackOffset += 8;
-                return true;
-            case Mnemonic.Add or Mnemonic.Sub when row.Op0Kind == OpKind.Register && row.Op0Register == Register.RSP &&
-                                                 row.Op1Kind is OpKind.Immediate8to64 or OpKind.Immediate32to64:
-                state.StackOffset += (int)(row.Mnemonic == Mnemonic.Add ? (long)row.GetImmediate(1) : -(long)row.GetImmediate(1));
-                return true;
-            case Mnemonic.Mov when row.Op0Kind == OpKind.Register && row.Op0Register.GetSize() == 8 && row.Op0Register != Register.RSP:
-                if (row.Op1Kind == OpKind.Register)
-                    SetAlias(state, row.Op0Register, state.Aliases.Contains(row.Op1Register));
-                else if (row.Op1Kind == OpKind.Memory && row.MemoryBase == Register.RSP && row.MemoryIndex == Register.None &&
-                         row.MemorySize.GetSize() == 8)
-                    SetAlias(state, row.Op0Register, state.Spills.Contains(state.StackOffset + (long)row.MemoryDisplacement64));
-                else
-                    SetAlias(state, row.Op0Register, false);
-                return true;
-            case Mnemonic.Mov when row.Op0Kind == OpKind.Memory && row.MemoryBase == Register.RSP && row.MemoryIndex == Register.None &&
-                                   row.Op1Kind == OpKind.Register && row.Op1Register.GetSize() == 8:
-            {
-                var slot = state.StackOffset + (long)row.MemoryDisplacement64;
-                state.Spills.RemoveWhere(s => s > slot - 8 && s < slot + 8);
-                if (state.Aliases.Contains(row.Op1Register)) state.Spills.Add(slot);
-                return true;
-            }
-        }
-
-        var info = factory.GetInfo(row);
-        foreach (var used in info.GetUsedRegisters())
-            if (Writes(used.Access))
-            {
-                if (used.Register.GetFullRegister() == Register.RSP)
-                    return false;
-                SetAlias(state, used.Register, false);
-            }
-        foreach (var memory in info.GetUsedMemory())
-            if (Writes(memory.Access) && memory.Base == Register.RSP)
-            {
-                var slot = state.StackOffset + (long)memory.Displacement;
-                var size = Math.Max(1, memory.MemorySize.GetSize());
-                state.Spills.RemoveWhere(s => s > slot - 8 && s < slot + size);
-            }
-        return true;
+        var aliases = new Utils.NativeReturnedOutputPointerProof.Aliases(state.Aliases, state.Spills, state.StackOffset);
+        var tracked = Utils.NativeReturnedOutputPointerProof.Track(row, aliases, factory);
+        state.StackOffset = (int)aliases.Stack;
+        return tracked;
     }
 }

@@ -96,7 +96,7 @@ internal static partial class NativeReturnedOutputPointerProof
     }
 
     /// <summary>Registers and frame slots (keyed from the entry stack pointer) holding the output pointer on one path.</summary>
-    private sealed class Aliases(HashSet<Register> registers, HashSet<long> spills, long stack)
+    internal sealed class Aliases(HashSet<Register> registers, HashSet<long> spills, long stack)
     {
         internal readonly HashSet<Register> Registers = registers;
         internal readonly HashSet<long> Spills = spills;
@@ -117,7 +117,8 @@ internal static partial class NativeReturnedOutputPointerProof
             Spills.RemoveWhere(s => s < offset + Math.Max(1, width) && offset < s + 8);
     }
 
-    private static bool Track(Instruction row, Aliases state, InstructionInfoFactory factory)
+    /// <summary>Follows the pointer through one straight instruction; false when the stack pointer is lost.</summary>
+    internal static bool Track(Instruction row, Aliases state, InstructionInfoFactory factory)
     {
         switch (row.Mnemonic)
         {
