@@ -110,4 +110,63 @@ public class StateMachineTests(ITestOutputHelper output)
             Directory.Delete(folder, true);
         }
     }
+
+    [Fact]
+    public void IteratorStateArmsSeeTheStateTheyCompared()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "security-tests-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var game = new GameBuilder();
+            var c = game.Corlib;
+            var asm = game.AddAssembly("Assembly-CSharp");
+            var shop = asm.AddType("Game", "Shop", TypeAttributes.Public | TypeAttributes.BeforeFieldInit, c.Object);
+            // IEnumerable Count() { yield return 1; yield return 2; }: state 0 yields and moves to 1, state 1 to state + 1.
+            var machine = shop.AddNestedType("<Count>d__3", TypeAttributes.NestedPrivate | TypeAttributes.Sealed | TypeAttributes.BeforeFieldInit,
+                c.Object).AddInterface(c.IEnumerator).AddInterface(c.IDisposable);
+            var state = machine.AddField("<>1__state", c.Int32, FieldAttributes.Private);
+            var current = machine.AddField("<>2__current", c.Int32, FieldAttributes.Private);
+            machine.AddMethod("MoveNext", Implementation, c.Boolean, [], a =>
+            {
+                Iced.Intel.Label first = a.CreateLabel(), done = a.CreateLabel();
+                a.mov(eax, __dword_ptr[rcx + state.Offset]);
+                a.test(eax, eax);
+                a.je(first);
+                a.cmp(eax, 1);
+                a.jne(done);
+                a.cmp(eax, 1);          // the tail-merged test of the state, in the arm that compared it to 1
+                a.sete(dl);
+                a.movzx(edx, dl);
+                a.add(edx, 1);
+                a.mov(__dword_ptr[rcx + current.Offset], edx);
+                a.mov(__dword_ptr[rcx + state.Offset], edx);
+                a.mov(al, 1);
+                a.ret();
+                a.Label(ref first);
+                a.mov(__dword_ptr[rcx + current.Offset], 1);
+                a.mov(__dword_ptr[rcx + state.Offset], 1);
+                a.mov(al, 1);
+                a.ret();
+                a.Label(ref done);
+                a.xor(eax, eax);
+                a.ret();
+            });
+            machine.AddMethod("get_Current", Implementation | MethodAttributes.SpecialName, c.Object, [], a => { a.xor(eax, eax); a.ret(); });
+            machine.AddMethod("Dispose", Implementation, c.Void, [], a => a.ret());
+            shop.AddMethod("Count", Public, c.IEnumerator, [], a => { a.xor(eax, eax); a.ret(); });
+
+            var (binary, metadata) = game.Write(folder);
+            var outDir = Path.Combine(folder, "out");
+            Assert.Equal(0, Program.Main([binary, metadata, outDir]));
+            var module = ModuleDefinition.FromFile(Path.Combine(outDir, "Assembly-CSharp.dll"));
+            var body = Bodies.Of(module, "Game.Shop+<Count>d__3", "MoveNext", output);
+            // The state-1 arm's test of the state is 1 == 1, not a third read of the field.
+            Assert.Equal(2, body.Count(line => line == "Ldfld System.Int32 Game.Shop+<Count>d__3::<>1__state"));
+            Assert.Contains("Ret|Ldc_I4_1|Ldc_I4_1|Add|Stloc_0|", string.Join("|", body));
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
 }

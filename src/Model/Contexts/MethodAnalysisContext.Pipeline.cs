@@ -435,6 +435,8 @@ public partial class MethodAnalysisContext
         HandlerFramePointerEpochRecovery.Run(graph, FrameAccessWidths, PointerSize, provenNonClobber: unchangedMemory, retention: handlerPointers);
 
         // One simplification and liveness round while the retained rows are roots, then the retained recoveries apply.
+        // The iterator dispatch specialisation reads the state copies this round replaces.
+        IteratorDispatchValueSpecialization.Run(this);
         Simplifier.Simplify(this);
         DeadCodeEliminator.Run(this);
         frameHomes?.Apply();
@@ -485,7 +487,6 @@ public partial class MethodAnalysisContext
         NativeFieldGetterRecovery.RunLateDirectReferences(this);
         NativeReferenceMethodInfoProof.ApplyFinal(this);
         NativeZeroExtendedShiftRecovery.Run(this);
-        IteratorDispatchValueSpecialization.Run(this);
         UnproducedCopyElimination.Run(this);
         LocalAddressReadFolding.Run(graph, PointerSize);
         ArrayMemoryOperandRecovery.Run(graph);
