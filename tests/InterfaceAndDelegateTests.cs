@@ -67,4 +67,35 @@ public class InterfaceAndDelegateTests
         Assert.Equal(["Ldarg_0", "Ldftn Adder::Add", "Newobj Pair::.ctor", "Ret"], Body(game, "Bound"));
         Assert.Equal(["Ldnull", "Ldftn Adder::Mul", "Newobj Pair::.ctor", "Ret"], Body(game, "Open"));
     }
+
+    [Fact]
+    public void ADelegateInvokeWithAFloatArgumentAndResultKeepsBoth()
+    {
+        using var game = new TwoMethodGame((calc, corlib) =>
+        {
+            var mix = calc.Assembly.AddType("Game", "Mix", TypeAttributes.Public | TypeAttributes.Sealed, corlib.MulticastDelegate);
+            mix.AddMethod("Invoke", MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.HideBySig, corlib.Single,
+                [("f", corlib.Single), ("n", corlib.Int32)], a => a.ret());
+
+            // static float Blend(Mix m, float f, int n) => m(f, n) + 1f;
+            // invoke_impl(method_code, f, n, method), read from the delegate at 0x18, 0x40 and 0x28.
+            calc.AddMethod("Blend", MethodAttributes.Public | MethodAttributes.Static, corlib.Single, [("m", mix), ("f", corlib.Single), ("n", corlib.Int32)], a =>
+            {
+                a.sub(rsp, 0x28);
+                a.mov(rax, __qword_ptr[rcx + 0x18]);
+                a.mov(r9, __qword_ptr[rcx + 0x28]);
+                a.mov(rcx, __qword_ptr[rcx + 0x40]);
+                a.call(rax);
+                a.mov(eax, 0x3F800000);
+                a.movd(xmm1, eax);
+                a.addss(xmm0, xmm1);
+                a.add(rsp, 0x28);
+                a.ret();
+            });
+        });
+
+        Assert.Equal(0, Program.Main([game.BinaryPath, game.MetadataPath, game.OutputFolder]));
+
+        Assert.Equal(["Ldarg_0", "Ldarg_1", "Ldarg_2", "Callvirt Mix::Invoke", "Ldc_R4", "Add", "Ret"], Body(game, "Blend"));
+    }
 }

@@ -689,14 +689,18 @@ internal sealed partial class X86Lifter
     }
 
     /// <summary>
-    /// A call through a register or memory: IndirectCall [target, rax, rcx, rdx, r8, r9, target,
-    /// outgoing stack arguments...]. In tail position it is marked and followed by the return.
+    /// A call through a register or memory: IndirectCall [target, result, rcx|xmm0, rdx|xmm1, r8|xmm2, r9|xmm3,
+    /// target, outgoing stack arguments...]: each argument position in the register the straight line before the call
+    /// filled, the result in xmm0 where the code after the call reads it rather than rax. In tail position it is
+    /// marked and followed by the return.
     /// </summary>
     private void LiftIndirectCall(bool tail)
     {
         var target = _native.Op0Kind == OpKind.Memory ? Memory(8) : Operand(0);
-        var operands = new List<object> { target, Reg("rax") };
-        operands.AddRange(ArgumentRegisters.Select(name => (object)Reg(name)));
+        var operands = new List<object> { target, Reg(tail ? "rax" : ResultRegister()) };
+        var written = RegistersWrittenBeforeCall();
+        operands.AddRange(ArgumentRegisters.Select((name, position)
+            => (object)Reg(written.Contains("xmm" + position) && !written.Contains(name) ? "xmm" + position : name)));
         operands.Add(target);
 
         var stackArguments = tail ? new List<object>() : OutgoingStackArguments();
@@ -708,6 +712,52 @@ internal sealed partial class X86Lifter
         call.CapturedStackArguments = stackArguments.Count;
         if (tail)
             EmitReturn();
+    }
+
+    /// <summary>The registers written in the straight line before the current call, with the method's own argument
+    /// registers where that line starts at the entry.</summary>
+    private HashSet<string> RegistersWrittenBeforeCall()
+    {
+        var written = new HashSet<string>();
+        var i = _rows.Count - 1;
+        for (; i >= 0 && _addresses[i] != _native.IP; i--)
+        {
+            var row = _rows[i];
+            if (row.OpCode is OpCode.Call or OpCode.CallVoid or OpCode.IndirectCall || !IsStraightLine(row))
+                break;
+            if (row.Destination is IsilRegister register)
+                written.Add(register.Name);
+            if (_entries.ContainsKey(_addresses[i]))
+                break;
+        }
+
+        if (i < 0)
+            written.UnionWith(X64CallingConventionResolver.ResolveForManaged(_context).OfType<IsilRegister>().Select(register => register.Name));
+        return written;
+    }
+
+    /// <summary>The register the current call's result is read from: xmm0 where the straight line after the call reads
+    /// it before rax, else rax.</summary>
+    private string ResultRegister()
+    {
+        var overwritten = new HashSet<string>();
+        for (var i = _body.FindIndex(instruction => instruction.IP == _native.IP) + 1; i < _body.Count && !_entries.ContainsKey(_body[i].IP); i++)
+        {
+            foreach (var used in _information.GetInfo(_body[i]).GetUsedRegisters())
+            {
+                var name = used.Register == Register.XMM0 ? "xmm0" : used.Register.GetFullRegister() == Register.RAX ? "rax" : null;
+                if (name == null || overwritten.Contains(name))
+                    continue;
+                if (used.Access is OpAccess.Read or OpAccess.ReadWrite or OpAccess.CondRead or OpAccess.ReadCondWrite)
+                    return name;
+                overwritten.Add(name);
+            }
+
+            if (_body[i].FlowControl != FlowControl.Next)
+                break;
+        }
+
+        return "rax";
     }
 
     /// <summary>
