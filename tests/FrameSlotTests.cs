@@ -10,7 +10,7 @@ namespace Security.Tests;
 public class FrameSlotTests
 {
     [Fact]
-    public void FieldStoresIntoAStackStructPassedByAddressStayAndASlotWrittenTwiceIsRecovered()
+    public void StackStructFieldsAreStoredAndReadByFieldAndASlotWrittenTwiceIsRecovered()
     {
         using var game = new TwoMethodGame((calc, corlib) =>
         {
@@ -48,6 +48,27 @@ public class FrameSlotTests
                 a.add(rsp, 0x38);
                 a.ret();
             });
+            // static Span Make(long a) => new Span { from = a, to = a * 2 };   rcx = return buffer
+            var make = calc.AddMethod("Make", MethodAttributes.Public | MethodAttributes.Static, span, [("a", corlib.Int64)], a =>
+            {
+                a.mov(__qword_ptr[rcx], rdx);
+                a.lea(rax, __[rdx + rdx]);
+                a.mov(__qword_ptr[rcx + 8], rax);
+                a.mov(rax, rcx);
+                a.ret();
+            });
+            // static long Spread(long a) { var s = Make(a); return s.to - s.from; }
+            calc.AddMethod("Spread", MethodAttributes.Public | MethodAttributes.Static, corlib.Int64, [("a", corlib.Int64)], a =>
+            {
+                a.sub(rsp, 0x38);
+                a.mov(rdx, rcx);
+                a.lea(rcx, __[rsp + 0x20]);
+                a.call(make.Address);
+                a.mov(rax, __qword_ptr[rsp + 0x28]);
+                a.sub(rax, __qword_ptr[rsp + 0x20]);
+                a.add(rsp, 0x38);
+                a.ret();
+            });
         });
 
         Assert.Equal(0, Program.Main([game.BinaryPath, game.MetadataPath, game.OutputFolder]));
@@ -59,6 +80,8 @@ public class FrameSlotTests
             .Select(i => i.OpCode.Code + (i.Operand is IMemberDescriptor member ? " " + member.Name : ""))
             .ToArray();
         Assert.Equal(["Ldloca_S", "Ldarg_0", "Stfld from", "Ldloca_S", "Ldarg_1", "Stfld to", "Ldloc_0", "Call Length", "Ret"], Body("Width"));
+        // The field at offset 0 of the hidden return buffer is read as that field, not as the whole struct.
+        Assert.Equal(["Ldarg_0", "Call Make", "Stloc_0", "Ldloca_S", "Ldfld to", "Ldloca_S", "Ldfld from", "Sub", "Ret"], Body("Spread"));
         // The slot at [rsp+20h] is written twice (the zeroing and the field): the body is recovered, not a throwing one.
         Assert.DoesNotContain("Throw", Body("Again"));
     }

@@ -1064,7 +1064,16 @@ internal sealed partial class X86Lifter
                     _ => OpCode.Xor,
                 };
                 var destination = Operand(0);
-                var row = Emit(opCode, destination, destination, Operand(1));
+                var source = Operand(1);
+                if (source is StackOffset && IsRegister(0))
+                {
+                    // A frame slot read is its own move, as the frame passes read slots (a field of a struct in the frame).
+                    var loaded = Temporary("slot");
+                    Emit(OpCode.Move, loaded, source);
+                    source = loaded;
+                }
+
+                var row = Emit(opCode, destination, destination, source);
                 row.NarrowArithmeticBytes = NarrowBytes();
                 return true;
             }
