@@ -112,7 +112,7 @@ public class StateMachineTests(ITestOutputHelper output)
     }
 
     [Fact]
-    public void IteratorStateArmsSeeTheStateTheyCompared()
+    public void IteratorStateArmsSpecialiseAndDisposeCallsItsFinally()
     {
         var folder = Path.Combine(Path.GetTempPath(), "security-tests-" + Guid.NewGuid().ToString("N"));
         try
@@ -152,7 +152,23 @@ public class StateMachineTests(ITestOutputHelper output)
                 a.ret();
             });
             machine.AddMethod("get_Current", Implementation | MethodAttributes.SpecialName, c.Object, [], a => { a.xor(eax, eax); a.ret(); });
-            machine.AddMethod("Dispose", Implementation, c.Void, [], a => a.ret());
+            // void <>m__Finally1() { <>1__state = -1; <>2__current = 0; }, copied inline into Dispose when the state is 1.
+            void Finally(Iced.Intel.Assembler a)
+            {
+                a.mov(__dword_ptr[rcx + state.Offset], -1);
+                a.mov(__dword_ptr[rcx + current.Offset], 0);
+            }
+            machine.AddMethod("<>m__Finally1", MethodAttributes.Private | MethodAttributes.HideBySig, c.Void, [], a => { Finally(a); a.ret(); });
+            machine.AddMethod("Dispose", Implementation, c.Void, [], a =>
+            {
+                var end = a.CreateLabel();
+                a.cmp(__dword_ptr[rcx + state.Offset], 1);
+                a.jne(end);
+                Finally(a);
+                a.ret();
+                a.Label(ref end);
+                a.ret();
+            });
             shop.AddMethod("Count", Public, c.IEnumerator, [], a => { a.xor(eax, eax); a.ret(); });
 
             var (binary, metadata) = game.Write(folder);
@@ -160,6 +176,10 @@ public class StateMachineTests(ITestOutputHelper output)
             Assert.Equal(0, Program.Main([binary, metadata, outDir]));
             var module = ModuleDefinition.FromFile(Path.Combine(outDir, "Assembly-CSharp.dll"));
             var body = Bodies.Of(module, "Game.Shop+<Count>d__3", "MoveNext", output);
+            var dispose = Bodies.Of(module, "Game.Shop+<Count>d__3", "Dispose", output);
+            // Dispose's inline copy of the finally helper is its call.
+            Assert.Contains("Ldarg_0|Call System.Void Game.Shop+<Count>d__3::<>m__Finally1()|Ret", string.Join("|", dispose));
+            Assert.DoesNotContain(dispose, line => line.Contains("<>2__current"));
             // The state-1 arm's test of the state is 1 == 1, not a third read of the field.
             Assert.Equal(2, body.Count(line => line == "Ldfld System.Int32 Game.Shop+<Count>d__3::<>1__state"));
             Assert.Contains("Ret|Ldc_I4_1|Ldc_I4_1|Add|Stloc_0|", string.Join("|", body));
