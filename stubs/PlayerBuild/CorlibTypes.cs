@@ -77,10 +77,12 @@ public sealed class CorlibTypes
         Task = corlib.AddType("System.Threading.Tasks", "Task", Class, Object);
         AsyncTaskMethodBuilder = corlib.AddType("System.Runtime.CompilerServices", "AsyncTaskMethodBuilder", Struct, ValueType);
         AsyncTaskMethodBuilder.AddField("m_task", Task, FieldAttributes.Private);
-        AsyncTaskMethodBuilder.AddMethod("Create", MethodAttributes.Public | MethodAttributes.Static | MethodAttributes.HideBySig, AsyncTaskMethodBuilder);
+        AsyncTaskMethodBuilder.AddMethod("Create", MethodAttributes.Public | MethodAttributes.Static | MethodAttributes.HideBySig, AsyncTaskMethodBuilder,
+            [], a => { a.xor(Iced.Intel.AssemblerRegisters.eax, Iced.Intel.AssemblerRegisters.eax); a.ret(); }); // a builder with no task yet
         AsyncTaskMethodBuilderStart = AsyncTaskMethodBuilder.AddGenericMethod("Start", MethodAttributes.Public | MethodAttributes.HideBySig,
             ["TStateMachine"], t => (Void, [("stateMachine", t[0].MakeByRefType())]));
-        AsyncTaskMethodBuilder.AddMethod("get_Task", MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName, Task);
+        AsyncTaskMethodBuilder.AddMethod("get_Task", MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName, Task,
+            [], a => { a.mov(Iced.Intel.AssemblerRegisters.rax, Iced.Intel.AssemblerRegisters.__qword_ptr[Iced.Intel.AssemblerRegisters.rcx]); a.ret(); }); // m_task
         foreach (var marker in new[] { "AsyncStateMachineAttribute", "IteratorStateMachineAttribute" })
             Assembly.AddType("System.Runtime.CompilerServices", marker, Class | TypeAttributes.Sealed, Attribute)
                 .AddMethod(".ctor", MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName,
