@@ -1269,6 +1269,28 @@ internal sealed partial class X86Lifter
     /// Whether the general register of operand <paramref name="operand"/> holds a constant a mov or zeroing xor
     /// set in the straight line (the float constants spelled from their bits).
     /// </summary>
+    /// <summary>Whether the xmm register of operand <paramref name="operand"/> was zeroed by a self-xor in the straight line.</summary>
+    private bool ZeroedVector(int operand)
+    {
+        var register = _native.GetOpRegister(operand).GetFullRegister();
+        var index = _body.FindIndex(instruction => instruction.IP == _native.IP);
+        for (var i = index - 1; i >= 0 && _body[i].FlowControl == FlowControl.Next; i--)
+        {
+            var instruction = _body[i];
+            if (!_information.GetInfo(instruction).GetUsedRegisters().Any(used => used.Register.GetFullRegister() == register &&
+                    used.Access is OpAccess.Write or OpAccess.CondWrite or OpAccess.ReadWrite or OpAccess.ReadCondWrite))
+            {
+                if (_entries.ContainsKey(instruction.IP))
+                    return false;
+                continue;
+            }
+
+            return instruction.Mnemonic is Mnemonic.Xorps or Mnemonic.Xorpd or Mnemonic.Pxor && instruction.Op0Register == instruction.Op1Register;
+        }
+
+        return false;
+    }
+
     private bool ConstantInRegister(int operand)
     {
         var register = _native.GetOpRegister(operand).GetFullRegister();
@@ -1312,6 +1334,15 @@ internal sealed partial class X86Lifter
             {
                 if (_native.Mnemonic is Mnemonic.Movsd && !IsVector(0) && !IsVector(1))
                     return false;
+                if (_native.Op0Kind == OpKind.Memory && _native.MemorySize.GetSize() == 16 && Memory(16) is StackOffset { Offset: var zeroed }
+                    && IsVector(1) && ZeroedVector(1))
+                {
+                    // A zeroed xmm stored into the frame clears two 8-byte slots, the width of the field stores that follow.
+                    Emit(OpCode.Move, new StackOffset(zeroed, 8), 0UL);
+                    Emit(OpCode.Move, new StackOffset(zeroed + 8, 8), 0UL);
+                    return true;
+                }
+
                 var destination = _native.Op0Kind == OpKind.Memory ? Memory(_native.MemorySize.GetSize()) : Operand(0);
                 var source = _native.Op1Kind == OpKind.Memory ? Memory(_native.MemorySize.GetSize()) : Operand(1);
                 Emit(OpCode.Move, destination, source);
