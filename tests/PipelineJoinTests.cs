@@ -42,12 +42,33 @@ public class PipelineJoinTests
                 a.add(rsp, 0x28);
                 a.ret();
             });
+            // static float Maybe(Car car, bool twice) { float s = car.Speed(); return twice ? s + s : s; }, called through memory
+            calc.AddMethod("Maybe", MethodAttributes.Public | MethodAttributes.Static, corlib.Single, [("car", car), ("twice", corlib.Boolean)], a =>
+            {
+                var done = a.CreateLabel();
+                a.push(rbx);
+                a.sub(rsp, 0x20);
+                a.movzx(ebx, dl);
+                a.mov(rax, __qword_ptr[rcx]);
+                a.mov(rdx, __qword_ptr[rax + speed.VTableMethodInfoOffset()]);
+                a.call(__qword_ptr[rax + speed.VTableMethodPointerOffset()]);
+                a.test(bl, bl);
+                a.je(done);
+                a.addss(xmm0, xmm0);
+                a.Label(ref done);
+                a.add(rsp, 0x20);
+                a.pop(rbx);
+                a.ret();
+            });
         });
 
         Assert.Equal(0, Program.Main([game.BinaryPath, game.MetadataPath, game.OutputFolder]));
 
         Assert.Equal(["Ldarg_0", "Callvirt Game.Car::Speed", "Stloc_0", "Ldloc_0", "Ldloc_0", "Add", "Ret"],
             Body(Written(game.OutputFolder, "Game.Calc"), "Twice"));
+        var maybe = Body(Written(game.OutputFolder, "Game.Calc"), "Maybe");
+        Assert.Equal(["Ldarg_0", "Callvirt Game.Car::Speed", "Stloc_0"], maybe[..3]);
+        Assert.DoesNotContain("Pop", maybe);
     }
 
     [Fact]

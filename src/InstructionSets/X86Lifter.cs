@@ -736,25 +736,52 @@ internal sealed partial class X86Lifter
         return written;
     }
 
-    /// <summary>The register the current call's result is read from: xmm0 where the straight line after the call reads
-    /// it before rax, else rax.</summary>
+    /// <summary>The register the current call's result is read from: xmm0 where the code after the call reads it before
+    /// rax on some path (through branches inside the method, up to the next call; a return of a float reads xmm0),
+    /// else rax.</summary>
     private string ResultRegister()
     {
-        var overwritten = new HashSet<string>();
-        for (var i = _body.FindIndex(instruction => instruction.IP == _native.IP) + 1; i < _body.Count && !_entries.ContainsKey(_body[i].IP); i++)
+        var floatingReturn = X64CallingConventionResolver.IsFloatingPoint(_context.ReturnType);
+        var pending = new Stack<int>([_body.FindIndex(instruction => instruction.IP == _native.IP) + 1]);
+        var visited = new HashSet<int>();
+        while (pending.TryPop(out var i))
         {
-            foreach (var used in _information.GetInfo(_body[i]).GetUsedRegisters())
+            var overwritten = new HashSet<string>();
+            for (; i < _body.Count && visited.Add(i); i++)
             {
-                var name = used.Register == Register.XMM0 ? "xmm0" : used.Register.GetFullRegister() == Register.RAX ? "rax" : null;
-                if (name == null || overwritten.Contains(name))
-                    continue;
-                if (used.Access is OpAccess.Read or OpAccess.ReadWrite or OpAccess.CondRead or OpAccess.ReadCondWrite)
-                    return name;
-                overwritten.Add(name);
-            }
+                var instruction = _body[i];
+                foreach (var used in _information.GetInfo(instruction).GetUsedRegisters())
+                {
+                    var name = used.Register == Register.XMM0 ? "xmm0" : used.Register.GetFullRegister() == Register.RAX ? "rax" : null;
+                    if (name == null || overwritten.Contains(name))
+                        continue;
+                    if (used.Access is OpAccess.Read or OpAccess.ReadWrite or OpAccess.CondRead or OpAccess.ReadCondWrite)
+                        return name;
+                    overwritten.Add(name);
+                }
 
-            if (_body[i].FlowControl != FlowControl.Next)
-                break;
+                if (overwritten.Count == 2)
+                    break;
+                if (instruction.FlowControl == FlowControl.Return)
+                {
+                    if (floatingReturn && !overwritten.Contains("xmm0"))
+                        return "xmm0";
+                    break;
+                }
+
+                if (instruction.FlowControl is FlowControl.ConditionalBranch or FlowControl.UnconditionalBranch
+                    && instruction.NearBranchTarget is var target && target >= _start && target < _end
+                    && _body.FindIndex(candidate => candidate.IP == target) is >= 0 and var at)
+                {
+                    // A path that wrote neither register goes on to the branch target.
+                    if (overwritten.Count == 0)
+                        pending.Push(at);
+                    if (instruction.FlowControl == FlowControl.UnconditionalBranch)
+                        break;
+                }
+                else if (instruction.FlowControl != FlowControl.Next)
+                    break;
+            }
         }
 
         return "rax";
