@@ -44,6 +44,20 @@ public sealed class CorlibTypes
         Delegate = Add("Delegate", AbstractClass, Object);
         MulticastDelegate = Add("MulticastDelegate", AbstractClass, Delegate);
 
+        // The delegate's runtime fields at the offsets the engine's Il2CppDelegate has them (0x10, 0x18, 0x20, 0x28).
+        Delegate.AddField("method_ptr", IntPtr, FieldAttributes.Private);
+        Delegate.AddField("invoke_impl", IntPtr, FieldAttributes.Private);
+        Delegate.AddField("m_target", Object, FieldAttributes.Private);
+        Delegate.AddField("method", IntPtr, FieldAttributes.Private);
+        // Nullable<T>: the two fields and the constructor the struct passes fold `hasValue = true; value = x` into.
+        Nullable = Add("Nullable`1", Struct, ValueType);
+        var nullableValue = Nullable.AddGenericParameter("T", GenericParameterAttributes.NotNullableValueTypeConstraint
+                                                              | GenericParameterAttributes.DefaultConstructorConstraint);
+        Nullable.AddField("hasValue", Boolean, FieldAttributes.Private | FieldAttributes.InitOnly);
+        Nullable.AddField("value", nullableValue, FieldAttributes.Assembly);
+        Nullable.AddMethod(".ctor", MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName
+                                    | MethodAttributes.RTSpecialName, Void, [("value", nullableValue)]);
+
         foreach (var primitive in new[] { Boolean, Char, SByte, Byte, Int16, UInt16, Int32, UInt32, Int64, UInt64, Single, Double })
             primitive.AddField("m_value", primitive, FieldAttributes.Private);
         IntPtr.InstanceSize = UIntPtr.InstanceSize = 0x18; // a void* m_value the description does not model
@@ -83,6 +97,11 @@ public sealed class CorlibTypes
             ["TStateMachine"], t => (Void, [("stateMachine", t[0].MakeByRefType())]));
         AsyncTaskMethodBuilder.AddMethod("get_Task", MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName, Task,
             [], a => { a.mov(Iced.Intel.AssemblerRegisters.rax, Iced.Intel.AssemblerRegisters.__qword_ptr[Iced.Intel.AssemblerRegisters.rcx]); a.ret(); }); // m_task
+        AsyncVoidMethodBuilder = corlib.AddType("System.Runtime.CompilerServices", "AsyncVoidMethodBuilder", Struct, ValueType);
+        AsyncVoidMethodBuilder.AddMethod("Create", MethodAttributes.Public | MethodAttributes.Static | MethodAttributes.HideBySig, AsyncVoidMethodBuilder,
+            [], a => { a.xor(Iced.Intel.AssemblerRegisters.eax, Iced.Intel.AssemblerRegisters.eax); a.ret(); }); // an empty builder
+        AsyncVoidMethodBuilderStart = AsyncVoidMethodBuilder.AddGenericMethod("Start", MethodAttributes.Public | MethodAttributes.HideBySig,
+            ["TStateMachine"], t => (Void, [("stateMachine", t[0].MakeByRefType())]));
         foreach (var marker in new[] { "AsyncStateMachineAttribute", "IteratorStateMachineAttribute" })
             Assembly.AddType("System.Runtime.CompilerServices", marker, Class | TypeAttributes.Sealed, Attribute)
                 .AddMethod(".ctor", MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName,
@@ -95,6 +114,9 @@ public sealed class CorlibTypes
     public GameType Task { get; }
     public GameType AsyncTaskMethodBuilder { get; }
     public GameMethod AsyncTaskMethodBuilderStart { get; }
+    public GameType AsyncVoidMethodBuilder { get; }
+    public GameMethod AsyncVoidMethodBuilderStart { get; }
+    public GameType Nullable { get; }
 
     public GameAssembly Assembly { get; }
     public GameType Object { get; }
