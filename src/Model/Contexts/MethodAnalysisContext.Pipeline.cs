@@ -264,15 +264,18 @@ public partial class MethodAnalysisContext
         // Objects and types. The construction match needs the allocation's own local at the constructor call
         // (`mov rcx, rax` after the allocator is a register copy), so copies are propagated first.
         // A delegate's target method (a MethodDef usage slot loaded into a register) is read among the constructor call's
-        // operands, so where a method was loaded, constants are propagated too.
+        // operands, so where a method was loaded, constants are propagated too; so too before an unbox, whose guard reads
+        // the object's element_class where the compare names it.
         Simplifier.InlineLocals(graph);
-        if (graph.Instructions.Any(row => row is { OpCode: OpCode.Move, Operands: [LocalVariable, MethodAnalysisContext] }))
+        if (graph.Instructions.Any(row => row is { OpCode: OpCode.Move, Operands: [LocalVariable, MethodAnalysisContext] }
+                or { OpCode: OpCode.Call, Operands: ["il2cpp_object_unbox" or "il2cpp_vm_object_unbox", ..] }))
             Simplifier.InlineConstants(graph, AppContext.MetadataVersion, AppContext.Binary.is32Bit);
         ObjectConstructionRecovery.Run(this);
         NativeConstructorFactoryRecovery.TryRecover(this);
         ObjectConstructionRecovery.Run(this, recoverBareAllocations: true);
         TypeHierarchyCheckRecovery.Run(this);
         HierarchyDepthGuardFolding.Run(this);
+        ReadUnboxGuardClassesFromTheirType(graph);
         UnboxTypeRecovery.Run(this);
         RuntimeReflectionTypeRecovery.Run(this);
         RuntimeExceptionArgumentRecovery.Run(this);
@@ -502,6 +505,26 @@ public partial class MethodAnalysisContext
         DominatorInfo = new DominatorInfo(graph);
         LocalVariables.RemoveUnused(this);
         ScaffoldReadCensus.Record(this);
+    }
+
+    /// <summary>
+    /// An unbox guard compares the object's klass->element_class with the class's, read through the register its
+    /// usage slot was loaded into (`cmp r8, [rdx+40h]`); the guard recovery reads the class from the memory operand's
+    /// base. Where the class is a struct (no scalar payload, which the aliased-guard route takes), the base is the class.
+    /// </summary>
+    private void ReadUnboxGuardClassesFromTheirType(ISILControlFlowGraph graph)
+    {
+        if (!graph.Instructions.Any(row => row is { OpCode: OpCode.Call, Operands: ["il2cpp_object_unbox" or "il2cpp_vm_object_unbox", ..] }))
+            return;
+
+        var classLoads = graph.Instructions.Where(row => row.Destination is LocalVariable).GroupBy(row => (LocalVariable)row.Destination!)
+            .Where(rows => rows.Count() == 1 && rows.Single() is { OpCode: OpCode.Move, Operands: [_, TypeAnalysisContext { IsValueType: true }] })
+            .ToDictionary(rows => rows.Key, rows => (TypeAnalysisContext)rows.Single().Operands[1]);
+        foreach (var row in graph.Instructions.Where(row => row.OpCode is OpCode.CheckEqual or OpCode.CheckNotEqual))
+            for (var i = 1; i < row.Operands.Count; i++)
+                if (row.Operands[i] is MemoryOperand { Base: LocalVariable klass, Index: null } read && classLoads.TryGetValue(klass, out var type)
+                    && UnboxTypeRecovery.ScalarPayloadWidth(type, AppContext.Binary.is32Bit) == 0)
+                    row.Operands[i] = new MemoryOperand(type, null, read.Addend, 0, read.ValueSize);
     }
 
     #endregion
