@@ -1292,12 +1292,23 @@ internal sealed partial class X86Lifter
             : wide ? CorlibMethod("System.BitConverter", "DoubleToInt64Bits", DoubleType) : CorlibMethod("System.BitConverter", "SingleToInt32Bits", SingleType);
     }
 
+    /// <summary>Whether the xmm register of operand <paramref name="operand"/> was zeroed by a self-xor in the straight line.</summary>
+    private bool ZeroedVector(int operand) => LastWriteInLine(operand, instruction =>
+        instruction.Mnemonic is Mnemonic.Xorps or Mnemonic.Xorpd or Mnemonic.Pxor && instruction.Op0Register == instruction.Op1Register);
+
     /// <summary>
     /// Whether the general register of operand <paramref name="operand"/> holds a constant a mov or zeroing xor
     /// set in the straight line (the float constants spelled from their bits).
     /// </summary>
-    /// <summary>Whether the xmm register of operand <paramref name="operand"/> was zeroed by a self-xor in the straight line.</summary>
-    private bool ZeroedVector(int operand)
+    private bool ConstantInRegister(int operand) => LastWriteInLine(operand, instruction =>
+        instruction.Mnemonic == Mnemonic.Mov && IsImmediate(instruction.Op1Kind)
+        || instruction.Mnemonic == Mnemonic.Xor && instruction.Op1Kind == OpKind.Register && instruction.Op0Register == instruction.Op1Register);
+
+    /// <summary>
+    /// Whether the last write of the register of operand <paramref name="operand"/> in the straight line before this
+    /// instruction (not crossing a branch target) satisfies <paramref name="test"/>.
+    /// </summary>
+    private bool LastWriteInLine(int operand, Func<Iced.Intel.Instruction, bool> test)
     {
         var register = _native.GetOpRegister(operand).GetFullRegister();
         var index = _body.FindIndex(instruction => instruction.IP == _native.IP);
@@ -1312,29 +1323,7 @@ internal sealed partial class X86Lifter
                 continue;
             }
 
-            return instruction.Mnemonic is Mnemonic.Xorps or Mnemonic.Xorpd or Mnemonic.Pxor && instruction.Op0Register == instruction.Op1Register;
-        }
-
-        return false;
-    }
-
-    private bool ConstantInRegister(int operand)
-    {
-        var register = _native.GetOpRegister(operand).GetFullRegister();
-        var index = _body.FindIndex(instruction => instruction.IP == _native.IP);
-        for (var i = index - 1; i >= 0 && _body[i].FlowControl == FlowControl.Next; i--)
-        {
-            var instruction = _body[i];
-            if (!_information.GetInfo(instruction).GetUsedRegisters().Any(used => used.Register.GetFullRegister() == register &&
-                    used.Access is OpAccess.Write or OpAccess.CondWrite or OpAccess.ReadWrite or OpAccess.ReadCondWrite))
-            {
-                if (_entries.ContainsKey(instruction.IP))
-                    return false;
-                continue;
-            }
-
-            return instruction.Mnemonic == Mnemonic.Mov && IsImmediate(instruction.Op1Kind)
-                   || instruction.Mnemonic == Mnemonic.Xor && instruction.Op1Kind == OpKind.Register && instruction.Op0Register == instruction.Op1Register;
+            return test(instruction);
         }
 
         return false;
