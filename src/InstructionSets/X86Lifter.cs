@@ -1329,6 +1329,35 @@ internal sealed partial class X86Lifter
         return false;
     }
 
+    /// <summary>
+    /// Whether the 8 bytes at <paramref name="half"/> past this instruction's rsp-based store are stored again, whole,
+    /// in the straight line after it before any other memory access, branch target or change of rsp.
+    /// </summary>
+    private bool OverwrittenInLine(int half)
+    {
+        var displacement = (long)_native.MemoryDisplacement64 + half;
+        for (var i = _body.FindIndex(instruction => instruction.IP == _native.IP) + 1; i < _body.Count && !_entries.ContainsKey(_body[i].IP); i++)
+        {
+            var next = _body[i];
+            var info = _information.GetInfo(next);
+            if (next.FlowControl != FlowControl.Next || info.GetUsedRegisters().Any(used => used.Register == Register.RSP && used.Access != OpAccess.Read))
+                return false;
+            var memory = info.GetUsedMemory().ToList();
+            if (memory.Count == 0 && next.Mnemonic != Mnemonic.Lea)
+                continue;
+            if (next.Mnemonic != Mnemonic.Mov || memory is not [{ Access: OpAccess.Write, Base: Register.RSP, Index: Register.None } store]
+                || store.MemorySize.GetSize() is not (var width and > 0))
+                return false;
+            var start = (long)store.Displacement;
+            if (start == displacement && width == 8)
+                return true;
+            if (start < displacement + 8 && displacement < start + width)
+                return false;
+        }
+
+        return false;
+    }
+
     private bool LiftVector()
     {
         switch (_native.Mnemonic)
@@ -1353,9 +1382,12 @@ internal sealed partial class X86Lifter
                 if (_native.Op0Kind == OpKind.Memory && _native.MemorySize.GetSize() == 16 && Memory(16) is StackOffset { Offset: var zeroed }
                     && IsVector(1) && ZeroedVector(1))
                 {
-                    // A zeroed xmm stored into the frame clears two 8-byte slots, the width of the field stores that follow.
-                    Emit(OpCode.Move, new StackOffset(zeroed, 8), 0UL);
-                    Emit(OpCode.Move, new StackOffset(zeroed + 8, 8), 0UL);
+                    // A zeroed xmm stored into the frame clears two 8-byte slots, the width of the field stores that follow;
+                    // a half that a field store overwrites before anything reads it is not written.
+                    if (!OverwrittenInLine(0))
+                        Emit(OpCode.Move, new StackOffset(zeroed, 8), 0UL);
+                    if (!OverwrittenInLine(8))
+                        Emit(OpCode.Move, new StackOffset(zeroed + 8, 8), 0UL);
                     return true;
                 }
 

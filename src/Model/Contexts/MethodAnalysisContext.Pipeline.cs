@@ -355,6 +355,7 @@ public partial class MethodAnalysisContext
         // Protocol 3: the frame fills, spared from liveness until a recovery claims them.
         ValueTypeStackBufferRecovery.DiscoveredBuffers = null;
         var fills = ValueTypeStackBufferRecovery.SurveyFrameFills(this, out var composed);
+        ComposedFillConstants.Type(this, composed);
         var tiled = TiledSlotSurvey.Survey(this);
         EarlyCapturedReturnRecovery.Run(this, fills);
         var frameRoots = new List<Instruction>();

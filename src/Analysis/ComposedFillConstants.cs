@@ -1,0 +1,63 @@
+using System.Collections.Generic;
+using System.Linq;
+using Cpp2IL.Core.Extensions;
+using Cpp2IL.Core.ISIL;
+using Cpp2IL.Core.Model.Contexts;
+using Cpp2IL.Core.Utils;
+using LibCpp2IL.BinaryStructures;
+
+namespace Cpp2IL.Core.Analysis;
+
+/// <summary>
+/// A number stored into a field of a struct built in the frame (<c>mov qword [rsp+28h], 5</c>) carries no type, and the
+/// composed-fill claim (<c>ValueTypeStackBufferRecovery.ClaimComposedFills</c>) takes only a stored local or field of the
+/// field's type. The struct is the one the fill's call takes; each constant tile gets a local of the type of the field it
+/// lands in, defined by a move of the number just before the tile.
+/// </summary>
+public static class ComposedFillConstants
+{
+    public static void Type(MethodAnalysisContext method, IEnumerable<ValueTypeStackBufferRecovery.ComposedFill> fills)
+    {
+        foreach (var fill in fills)
+        {
+            if (TakenStruct(method, fill) is not { } type)
+                continue;
+
+            foreach (var (store, offset, width) in fill.Tiles)
+            {
+                if (store is not { OpCode: OpCode.Move, Operands: [LocalVariable, var constant] } || !constant.IsNumeric()
+                    || MetadataResolver.FindFieldAtOffset(type, offset, false) is not { } field || !IsIntegral(field.FieldType)
+                    || X64CallingConventionResolver.GetValueTypeSize(field.FieldType) != width
+                    || method.ControlFlowGraph!.Blocks.FirstOrDefault(block => block.Instructions.Contains(store)) is not { } block)
+                    continue;
+
+                var typed = new LocalVariable("constant", new Register(null, $"constant_{store.Address:X}_{offset}", -1), field.FieldType);
+                method.Locals.Add(typed);
+                block.Instructions.Insert(block.Instructions.IndexOf(store), new Instruction(store.Index, OpCode.Move, typed, constant) { Address = store.Address });
+                store.Operands[1] = typed;
+            }
+        }
+    }
+
+    /// <summary>The one value type of the fill's size that the call ending the fill takes (a parameter or its receiver).</summary>
+    private static TypeAnalysisContext? TakenStruct(MethodAnalysisContext method, ValueTypeStackBufferRecovery.ComposedFill fill)
+    {
+        List<MethodAnalysisContext>? callees = null;
+        if (fill.Terminator?.Operands is [MethodAnalysisContext single, ..])
+            callees = [single];
+        else if (fill.Terminator?.Operands is [ulong target, ..])
+            method.AppContext.MethodsByAddress.TryGetValue(target, out callees);
+        var types = (callees ?? [])
+            .SelectMany(callee => callee.Parameters.Select(parameter => parameter.ParameterType)
+                .Append(callee is { IsStatic: false, DeclaringType.IsValueType: true } ? callee.DeclaringType : null))
+            .OfType<TypeAnalysisContext>()
+            .Where(type => type.IsValueType && X64CallingConventionResolver.GetValueTypeSize(type) == fill.Size)
+            .DistinctBy(type => type.FullName).ToList();
+        return types is [var only] ? only : null;
+    }
+
+    private static bool IsIntegral(TypeAnalysisContext type)
+        => type.IsEnumType || type.Type is Il2CppTypeEnum.IL2CPP_TYPE_BOOLEAN or Il2CppTypeEnum.IL2CPP_TYPE_CHAR
+            or Il2CppTypeEnum.IL2CPP_TYPE_I1 or Il2CppTypeEnum.IL2CPP_TYPE_U1 or Il2CppTypeEnum.IL2CPP_TYPE_I2 or Il2CppTypeEnum.IL2CPP_TYPE_U2
+            or Il2CppTypeEnum.IL2CPP_TYPE_I4 or Il2CppTypeEnum.IL2CPP_TYPE_U4 or Il2CppTypeEnum.IL2CPP_TYPE_I8 or Il2CppTypeEnum.IL2CPP_TYPE_U8;
+}

@@ -1,0 +1,60 @@
+using System.Reflection;
+using System.Runtime.Loader;
+using AsmResolver.DotNet;
+using AsmResolver.PE.DotNet.Cil;
+using PlayerBuild;
+using Xunit;
+using static Iced.Intel.AssemblerRegisters;
+
+namespace Security.Tests;
+
+public class FrameStructTests
+{
+    private const MethodAttributes Static = MethodAttributes.Public | MethodAttributes.Static;
+
+    [Fact]
+    public void AConstantFieldAndAFieldStoredAfterAZeroingBuildTheStructPassedToACall()
+    {
+        using var game = new TwoMethodGame((calc, c) =>
+        {
+            var span = calc.Assembly.AddType("Game", "Span", TypeAttributes.Public | TypeAttributes.SequentialLayout | TypeAttributes.Sealed, c.ValueType);
+            span.AddField("from", c.Int64, FieldAttributes.Public);
+            span.AddField("to", c.Int64, FieldAttributes.Public);
+            // static long Length(Span s) => s.to - s.from;   rcx = the caller's copy
+            var length = calc.AddMethod("Length", Static, c.Int64, [("s", span)], a =>
+            {
+                a.mov(rax, __qword_ptr[rcx + 8]); a.sub(rax, __qword_ptr[rcx]); a.ret();
+            });
+            // static long Width5(long a) => Length(new Span { from = a, to = 5 });
+            calc.AddMethod("Width5", Static, c.Int64, [("a", c.Int64)], a =>
+            {
+                a.sub(rsp, 0x38);
+                a.mov(__qword_ptr[rsp + 0x20], rcx); a.mov(__qword_ptr[rsp + 0x28], 5);
+                a.lea(rcx, __[rsp + 0x20]); a.call(length.Address);
+                a.add(rsp, 0x38); a.ret();
+            });
+            // static long Upto(long b) { var s = new Span(); s.to = b; return Length(s); }   zeroed 16 bytes wide, then one field
+            calc.AddMethod("Upto", Static, c.Int64, [("b", c.Int64)], a =>
+            {
+                a.sub(rsp, 0x38);
+                a.xorps(xmm0, xmm0); a.movups(__xmmword_ptr[rsp + 0x20], xmm0); a.mov(__qword_ptr[rsp + 0x28], rcx);
+                a.lea(rcx, __[rsp + 0x20]); a.call(length.Address);
+                a.add(rsp, 0x38); a.ret();
+            });
+        });
+
+        Assert.Equal(0, Program.Main([game.BinaryPath, game.MetadataPath, game.OutputFolder]));
+        var path = Path.Combine(game.OutputFolder, "Assembly-CSharp.dll");
+        var written = ModuleDefinition.FromFile(path).TopLevelTypes.Single(t => t.FullName == "Game.Calc");
+        string[] Body(string name) => written.Methods.Single(m => m.Name == name).CilMethodBody!.Instructions
+            .Where(i => i.OpCode.Code != CilCode.Nop)
+            .Select(i => i.OpCode.Code + (i.Operand is IMemberDescriptor member ? " " + member.Name : i.Operand is long number ? " " + number : ""))
+            .ToArray();
+        Assert.Equal(["Ldloca_S", "Ldarg_0", "Stfld from", "Ldloca_S", "Ldc_I8 5", "Stfld to", "Ldloc_0", "Call Length", "Ret"], Body("Width5"));
+        Assert.Equal(["Ldloca_S", "Ldc_I8 0", "Stfld from", "Ldloca_S", "Ldarg_0", "Stfld to", "Ldloc_0", "Call Length", "Ret"], Body("Upto"));
+
+        var loaded = new AssemblyLoadContext(null, true).LoadFromStream(new MemoryStream(File.ReadAllBytes(path))).GetType("Game.Calc")!;
+        Assert.Equal(2L, loaded.GetMethod("Width5")!.Invoke(null, [3L]));
+        Assert.Equal(7L, loaded.GetMethod("Upto")!.Invoke(null, [7L]));
+    }
+}
