@@ -45,12 +45,13 @@ public class StateMachineTests(ITestOutputHelper output)
             }
 
             // The machine lives at [rsp+20h], zeroed first, then seeded: this, the arguments, state -1, the builder.
-            void Kickoff(GameType machine, string[] fields, Iced.Intel.AssemblerRegister32[] arguments)
+            // With constants for the arguments, a caller with the kickoff inlined.
+            GameMethodSpec Kickoff(GameType machine, string[] fields, object[] arguments, GameMethodSpec? inlined = null, string? caller = null)
             {
-                var start = game.AddGenericInstance(c.AsyncTaskMethodBuilderStart, [], [machine], code: a => a.ret());
+                var start = inlined ?? game.AddGenericInstance(c.AsyncTaskMethodBuilderStart, [], [machine], code: a => a.ret());
                 int At(string field) => 0x20 + machine.Fields.Single(f => f.Name == field).Offset - 0x10;
-                shop.AddMethod(machine.Name[1..machine.Name.IndexOf('>')], Public, c.Task,
-                    fields.Select((f, i) => (GameParameter)(f == "amount" ? "amt" : f, c.Int32)).ToArray(), a =>
+                shop.AddMethod(caller ?? machine.Name[1..machine.Name.IndexOf('>')], Public, c.Task,
+                    caller != null ? [] : fields.Select((f, i) => (GameParameter)(f == "amount" ? "amt" : f, c.Int32)).ToArray(), a =>
                     {
                         a.sub(rsp, 0x58);
                         a.xorps(xmm0, xmm0);
@@ -58,7 +59,10 @@ public class StateMachineTests(ITestOutputHelper output)
                         a.movups(__xmmword_ptr[rsp + 0x30], xmm0);
                         a.mov(__qword_ptr[rsp + At("<>4__this")], rcx);
                         for (var i = 0; i < fields.Length; i++)
-                            a.mov(__dword_ptr[rsp + At(fields[i])], arguments[i]);
+                            if (arguments[i] is int constant)
+                                a.mov(__dword_ptr[rsp + At(fields[i])], constant);
+                            else
+                                a.mov(__dword_ptr[rsp + At(fields[i])], (Iced.Intel.AssemblerRegister32)arguments[i]);
                         a.mov(__dword_ptr[rsp + At("<>1__state")], -1);
                         a.call(create.Address);
                         a.mov(__qword_ptr[rsp + At("<>t__builder")], rax);
@@ -70,10 +74,14 @@ public class StateMachineTests(ITestOutputHelper output)
                         a.add(rsp, 0x58);
                         a.ret();
                     });
+                return start;
             }
 
-            Kickoff(Machine("<Restock>d__1", "count", "price"), ["count", "price"], [edx, r8d]);
+            var restock = Machine("<Restock>d__1", "count", "price");
+            var startRestock = Kickoff(restock, ["count", "price"], [edx, r8d]);
             Kickoff(Machine("<Refill>d__2", "amount"), ["amount"], [edx]);
+            // Task Go() => Restock(3, 4), with Restock inlined.
+            Kickoff(restock, ["count", "price"], [3, 4], startRestock, "Go");
             // Refused: a lambda's closure class is no state machine, even beside a Scan method and implementing IEnumerator.
             shop.AddMethod("Scan", Public, c.Int32, [], a => { a.xor(eax, eax); a.ret(); });
             var closure = shop.AddNestedType("<Scan>b__7", TypeAttributes.NestedPrivate | TypeAttributes.Sealed, c.Object).AddInterface(c.IEnumerator);
@@ -102,8 +110,14 @@ public class StateMachineTests(ITestOutputHelper output)
                 "Ldloca_S V_0", "Ldflda System.Runtime.CompilerServices.AsyncTaskMethodBuilder Game.Shop+<Restock>d__1::<>t__builder",
                 "Call System.Threading.Tasks.Task System.Runtime.CompilerServices.AsyncTaskMethodBuilder::get_Task()", "Ret"
             ], Bodies.Of(module, "Game.Shop", "Restock", output));
-            // amt has no field of its name: not the wrapper (which would drop it).
-            Assert.DoesNotContain("Stfld System.Int32 Game.Shop+<Refill>d__2::<>1__state", Bodies.Of(module, "Game.Shop", "Refill", output));
+            // amt has no field of its name: not the wrapper (which would drop it), but the native stores, amt's among them.
+            var refill = string.Join("|", Bodies.Of(module, "Game.Shop", "Refill", output));
+            Assert.DoesNotContain("Ldflda", refill);
+            Assert.StartsWith("Ldloca_S V_0|Ldarg_0|Stfld Game.Shop Game.Shop+<Refill>d__2::<>4__this|Ldloca_S V_0|Ldarg_1|"
+                              + "Stfld System.Int32 Game.Shop+<Refill>d__2::amount|Ldloca_S V_0|Ldc_I4_M1|Stfld System.Int32 Game.Shop+<Refill>d__2::<>1__state|", refill);
+            // The inlined kickoff is the call of the async method.
+            Assert.Equal(["Ldarg_0", "Ldc_I4_3", "Ldc_I4_4", "Call System.Threading.Tasks.Task Game.Shop::Restock(System.Int32, System.Int32)", "Stloc_2",
+                "Ldloc_2", "Ret"], Bodies.Of(module, "Game.Shop", "Go", output));
         }
         finally
         {

@@ -184,6 +184,7 @@ public partial class MethodAnalysisContext
     private void RunTyping()
     {
         NativeReferenceSliceRecovery.Run(this);
+        PassFrameAddressesByReference(Graph);
         LocalVariables.ResolveTypesAndFields(this);
         LookupConsumerCensus.Record(this);
         LocalVariables.RetypePlaceholderLocals(this);
@@ -198,6 +199,31 @@ public partial class MethodAnalysisContext
         FrameSlotAddressTyping.Run(this);
         NarrowCounterRecovery.Run(this);
         NativeIcallReceiverBounds.Release(this);
+    }
+
+    /// <summary>
+    /// The typing gives a frame slot whose address is a by-ref argument (`Start(ref machine)`) the parameter's element
+    /// type, reading the argument as the slot's address; the lifter passes it through a register copy of that address
+    /// (`lea rdx, [rsp+20h]`). Where the copy has that one definition, the call takes the slot's address itself.
+    /// </summary>
+    private static void PassFrameAddressesByReference(ISILControlFlowGraph graph)
+    {
+        var addresses = graph.Instructions.Where(row => row.Destination is LocalVariable).GroupBy(row => (LocalVariable)row.Destination!)
+            .Where(rows => rows.Count() == 1 && rows.Single() is { OpCode: OpCode.Move, Operands: [_, AddressOfOperand { Value: LocalVariable slot }] }
+                && ValueTypeStackBufferRecovery.TryGetStackOffset(slot, out _))
+            .ToDictionary(rows => rows.Key, rows => (AddressOfOperand)rows.Single().Operands[1]);
+        if (addresses.Count == 0)
+            return;
+
+        foreach (var call in graph.Instructions.Where(row => row is { OpCode: OpCode.Call or OpCode.CallVoid, Operands: [MethodAnalysisContext, ..] }))
+        {
+            var callee = (MethodAnalysisContext)call.Operands[0];
+            var first = (callee.IsStatic ? 1 : 2) + (call.OpCode == OpCode.Call ? 1 : 0);
+            for (var i = first; i < call.Operands.Count && i - first < callee.Parameters.Count; i++)
+                if (call.Operands[i] is LocalVariable copy && addresses.TryGetValue(copy, out var address)
+                    && LocalVariables.GetCallParameterType(callee, call, i - first) is ByRefTypeAnalysisContext)
+                    call.Operands[i] = new AddressOfOperand(address.Value);
+        }
     }
 
     #endregion
@@ -287,6 +313,7 @@ public partial class MethodAnalysisContext
         WriteBarrierRecovery.RemoveUnobservableHelperCalls(this);
 
         // Async and iterator helpers.
+        DropOverwrittenMachineZeroing(graph);
         AsyncKickoffSeedRecovery.Run(this);
         AsyncReceiverFieldIdentity.Run(this);
         AsyncReceiverFieldAddresses.Run(this);
@@ -304,6 +331,71 @@ public partial class MethodAnalysisContext
         GuardedReferenceFieldRecovery.FoldCheckedViews(graph, Locals);
 
         NativeAliasReplay.Complete(this, aliasProof);
+    }
+
+    /// <summary>
+    /// A kickoff zeroes its machine before seeding it (`movups [rsp+20h], xmm0` where the machine has awaiter fields). A
+    /// zero store into the machine that later stores overwrite byte for byte before the <c>Start</c> call, read by nothing,
+    /// seeds nothing; AsyncKickoffSeedRecovery names a slot's only store, so these stores go first.
+    /// </summary>
+    private void DropOverwrittenMachineZeroing(ISILControlFlowGraph graph)
+    {
+        foreach (var block in graph.Blocks)
+            for (var at = 0; at < block.Instructions.Count; at++)
+            {
+                if (block.Instructions[at] is not { IsCall: true, Operands: [MethodAnalysisContext { Name: "Start" } start, ..] } call
+                    || start.DeclaringType?.Namespace != "System.Runtime.CompilerServices")
+                    continue;
+                foreach (var operand in call.Operands)
+                {
+                    if (operand is not AddressOfOperand { Value: LocalVariable { Type: { IsValueType: true } machine } buffer }
+                        || !ValueTypeStackBufferRecovery.TryGetStackOffset(buffer, out var from))
+                        continue;
+                    var size = MetadataResolver.EstimateStructSize(machine, PointerSize);
+                    var to = from + size;
+                    // Padding is no field's: nothing reads it.
+                    var padding = Enumerable.Repeat(true, size).ToArray();
+                    for (var offset = 0; offset < size; offset++)
+                        if (MetadataResolver.FindValueFieldAtExactOffset(machine, offset) is { IsStatic: false } field)
+                            for (var b = offset; b < Math.Min(size, offset + MetadataResolver.EstimateFieldSize(field, PointerSize)); b++)
+                                padding[b] = false;
+                    for (var i = 0; i < at; i++)
+                    {
+                        if (block.Instructions[i] is not { OpCode: OpCode.Move, Operands: [LocalVariable slot, 0UL or 0L or 0 or 0U] } zero
+                            || !StoreExtent(zero, out var start0, out var end0) || start0 < from || end0 > to || IsRead(graph, slot))
+                            continue;
+                        var covered = Enumerable.Range(start0 - from, end0 - start0).Select(b => padding[b]).ToArray();
+                        // A slot whose address is taken apart from the machine's (the builder's, for Start's receiver) is a local of its own.
+                        for (var j = i + 1; j < at; j++)
+                            if (block.Instructions[j] is { OpCode: OpCode.Move, Destination: LocalVariable later } store && !IsAddressed(graph, later)
+                                && StoreExtent(store, out var s, out var e))
+                                for (var b = Math.Max(s, start0); b < Math.Min(e, end0); b++)
+                                    covered[b - start0] = true;
+                        if (covered.All(b => b))
+                        {
+                            zero.OpCode = OpCode.Nop;
+                            zero.Operands = new();
+                        }
+                    }
+                }
+            }
+
+        bool StoreExtent(Instruction store, out int start, out int end)
+        {
+            end = start = 0;
+            if (store.Destination is not LocalVariable slot || !ValueTypeStackBufferRecovery.TryGetStackOffset(slot, out start)
+                || !FrameAccessWidths.TryGetValue((store, 0), out var width) || width <= 0)
+                return false;
+            end = start + width;
+            return true;
+        }
+
+        static bool IsAddressed(ISILControlFlowGraph graph, LocalVariable slot)
+            => graph.Instructions.Any(row => row.Operands.Any(operand => operand is AddressOfOperand { Value: var value } && value == slot));
+
+        static bool IsRead(ISILControlFlowGraph graph, LocalVariable slot) => graph.Instructions.Any(row => row.Operands.Skip(row.Destination == slot ? 1 : 0)
+            .Any(operand => operand == slot || operand is AddressOfOperand { Value: var value } && value == slot
+                || operand is MemoryOperand memory && (memory.Base == slot || memory.Index == slot) || operand is FieldReference { Local: var local } && local == slot));
     }
 
     /// <summary>
