@@ -393,6 +393,9 @@ public static partial class ExceptionHandlerEmission
                         SharesRegions(regions, i, i + 1) && !InsideCleanupHandler(regions, i);
                 }
 
+                // The leave (or null) that closes this branch's exit to a target outside the range.
+                CilInstruction? dye(CilInstruction exit, int to) => CloseExit(exit, to, body, regions, ref made, guarded, trampolines, end, i, closeable, beside);
+
                 if (instruction.Operand is IList<ICilLabel> labels)
                 {
                     for (var j = 0; j < labels.Count; j++)
@@ -400,7 +403,7 @@ public static partial class ExceptionHandlerEmission
                             index.TryGetValue(label, out var targetIndex) &&
                             (targetIndex < start || targetIndex > tryLastIndex))
                         {
-                            var trampoline = CloseExit(label, targetIndex, body, regions, ref made, guarded, trampolines, end, i, closeable, beside);
+                            var trampoline = dye(label, targetIndex);
                             if (trampoline == null)
                             {
                                 Interlocked.Increment(ref TryConditionalExitsLeftOpen);
@@ -415,7 +418,7 @@ public static partial class ExceptionHandlerEmission
                          index.TryGetValue(target, out var targetIndex) &&
                          (targetIndex < start || targetIndex > tryLastIndex))
                 {
-                    var trampoline = CloseExit(target, targetIndex, body, regions, ref made, guarded, trampolines, end, i, closeable, beside);
+                    var trampoline = dye(target, targetIndex);
                     if (trampoline == null)
                     {
                         Interlocked.Increment(ref TryConditionalExitsLeftOpen);

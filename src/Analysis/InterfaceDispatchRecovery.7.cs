@@ -14,12 +14,12 @@ public static partial class InterfaceDispatchRecovery
     {
         if (value is float) return true;
         if (value is FieldAnalysisContext field) return field.IsStatic && field.FieldType.Type == Il2CppTypeEnum.IL2CPP_TYPE_R4;
-        if (value is Cpp2IL.Core.ISIL.FieldReference reference) return reference.Field.FieldType.Type == Il2CppTypeEnum.IL2CPP_TYPE_R4 && reference.Access is { Item2: 4 } && DominatesFieldOwnerDefinition(reference, use, ref a);
+        if (value is Cpp2IL.Core.ISIL.FieldReference reference) return reference.Field.FieldType.Type == Il2CppTypeEnum.IL2CPP_TYPE_R4 && reference.Access is { Item2: 4 } && IsLegacyStaticSingleInitializer(reference, use, ref a);
         if (value is LocalVariable local && !local.TypeFromSiblingSlotVersion && (local.Type is null || local.Type.Type == Il2CppTypeEnum.IL2CPP_TYPE_R4) && a.singleType is { Type: Il2CppTypeEnum.IL2CPP_TYPE_R4 } && a.definitions.TryGetValue(local, out var zero) && zero is { OpCode: OpCode.Move, NumericConversion: null, WidthExtension: null, Operands: [_, 0] } && a.blocks.TryGetValue(zero, out var zeroBlock) && a.blocks.TryGetValue(use, out var zeroUse) &&
-            (ReferenceEquals(zeroBlock, zeroUse) ? zeroBlock.Instructions.IndexOf(zero) < zeroBlock.Instructions.IndexOf(use) : a.dominance.Dominates(zeroBlock, zeroUse)) && NoPossibleStaleOwnerWrite(local, zero, use, ref a) &&
+            (ReferenceEquals(zeroBlock, zeroUse) ? zeroBlock.Instructions.IndexOf(zero) < zeroBlock.Instructions.IndexOf(use) : a.dominance.Dominates(zeroBlock, zeroUse)) && zeroTypeFactProducesResult(local, zero, use, ref a) &&
             (a.zeroProducer?.Invoke(zero, local) ?? NativeSingleZeroProducer.Matches(a.method, zero, local)))
         { a.stackTypes[local] = a.singleType; return true; }
-        if (value is LocalVariable moved && moved.Type is null && !moved.TypeFromSiblingSlotVersion && a.singleType is { Type: Il2CppTypeEnum.IL2CPP_TYPE_R4 } && a.definitions.TryGetValue(moved, out var load) && load is { OpCode: OpCode.Move, NumericConversion: null, WidthExtension: null, Operands.Count: 2 } && load.Operands[1] is MemoryOperand loadedField && a.blocks.TryGetValue(load, out var loadBlock) && loadBlock.Instructions.IndexOf(use) > loadBlock.Instructions.IndexOf(load) && NoPossibleStaleOwnerWrite(moved, load, use, ref a) && (a.constantLoad?.Invoke(load, moved, loadedField) ?? NativeSingleConstantLoad.Matches(a.method, load, moved, loadedField)))
+        if (value is LocalVariable moved && moved.Type is null && !moved.TypeFromSiblingSlotVersion && a.singleType is { Type: Il2CppTypeEnum.IL2CPP_TYPE_R4 } && a.definitions.TryGetValue(moved, out var load) && load is { OpCode: OpCode.Move, NumericConversion: null, WidthExtension: null, Operands.Count: 2 } && load.Operands[1] is MemoryOperand loadedField && a.blocks.TryGetValue(load, out var loadBlock) && loadBlock.Instructions.IndexOf(use) > loadBlock.Instructions.IndexOf(load) && zeroTypeFactProducesResult(moved, load, use, ref a) && isMaterializedFieldAddress(load, moved, loadedField, ref a))
         { a.stackTypes[moved] = a.singleType; return true; }
         if (value is LocalVariable loadResult && loadResult.Type is null && !loadResult.TypeFromSiblingSlotVersion && ValueTypeStackBufferRecovery.TryGetStackOffset(loadResult, out _) && a.definitions.TryGetValue(loadResult, out var residentLoad) && residentLoad is { OpCode: OpCode.Move, NumericConversion: null, WidthExtension: null, Operands.Count: 2 } && residentLoad.Operands[1] is LocalVariable residentAddress && a.method.FrameAccessWidths.TryGetValue((residentLoad, 0), out var residentWidth) && residentWidth == 4 && a.blocks.TryGetValue(residentLoad, out var residentBlock) && residentBlock.Predecessors.Count <= 1)
         {
@@ -34,14 +34,14 @@ public static partial class InterfaceDispatchRecovery
         {
             if (!a.definitions.TryGetValue(local32, out var instruction))
             {
-                if (!(local32.ParameterIndex >= 0 && local32.ParameterIndex < a.method.Parameters.Count && a.method.Parameters[local32.ParameterIndex].ParameterType.Type == Il2CppTypeEnum.IL2CPP_TYPE_R4 && !a.rows.Any(row => row.Destination == local32) && NoPossibleStaleOwnerWrite(local32, null, use, ref a)))
+                if (!(local32.ParameterIndex >= 0 && local32.ParameterIndex < a.method.Parameters.Count && a.method.Parameters[local32.ParameterIndex].ParameterType.Type == Il2CppTypeEnum.IL2CPP_TYPE_R4 && !a.rows.Any(row => row.Destination == local32) && zeroTypeFactProducesResult(local32, null, use, ref a)))
                     return false;
                 return true;
             }
-            if (!a.blocks.TryGetValue(instruction, out var defBlock) || !a.blocks.TryGetValue(use, out var useBlock) || (ReferenceEquals(defBlock, useBlock) ? defBlock.Instructions.IndexOf(instruction) >= defBlock.Instructions.IndexOf(use) : !a.dominance.Dominates(defBlock, useBlock)) || !NoPossibleStaleOwnerWrite(local32, instruction, use, ref a)) return false;
+            if (!a.blocks.TryGetValue(instruction, out var defBlock) || !a.blocks.TryGetValue(use, out var useBlock) || (ReferenceEquals(defBlock, useBlock) ? defBlock.Instructions.IndexOf(instruction) >= defBlock.Instructions.IndexOf(use) : !a.dominance.Dominates(defBlock, useBlock)) || !zeroTypeFactProducesResult(local32, instruction, use, ref a)) return false;
             if (instruction is { OpCode: OpCode.Move, NumericConversion: null, Operands.Count: 2 })
             {
-                if (!instruction.WidthExtension.HasValue && instruction.Operands[1] is MemoryOperand memoryOperand) return (a.constantLoad?.Invoke(instruction, local32, memoryOperand) ?? NativeSingleConstantLoad.Matches(a.method, instruction, local32, memoryOperand));
+                if (!instruction.WidthExtension.HasValue && instruction.Operands[1] is MemoryOperand memoryOperand) return isMaterializedFieldAddress(instruction, local32, memoryOperand, ref a);
                 if (!IsSingleSource(instruction.Operands[1], instruction, ref a)) return false;
                 if (instruction.Operands[1] is Cpp2IL.Core.ISIL.FieldReference or FieldAnalysisContext) a.captures.Add(instruction);
                 return true;
@@ -64,11 +64,11 @@ public static partial class InterfaceDispatchRecovery
                 {
                     if (!a.definitions.TryGetValue(local, out var instruction))
                     {
-                        if (!(local.ParameterIndex >= 0 && local.ParameterIndex < a.method.Parameters.Count && a.method.Parameters[local.ParameterIndex].OverrideParameterType is null && a.method.Parameters[local.ParameterIndex].DefaultParameterType.Type == Il2CppTypeEnum.IL2CPP_TYPE_BOOLEAN && !a.rows.Any(row => row.Destination == local) && NoPossibleStaleOwnerWrite(local, null, use, ref a)))
+                        if (!(local.ParameterIndex >= 0 && local.ParameterIndex < a.method.Parameters.Count && a.method.Parameters[local.ParameterIndex].OverrideParameterType is null && a.method.Parameters[local.ParameterIndex].DefaultParameterType.Type == Il2CppTypeEnum.IL2CPP_TYPE_BOOLEAN && !a.rows.Any(row => row.Destination == local) && zeroTypeFactProducesResult(local, null, use, ref a)))
                             return false;
                         return true;
                     }
-                    if (!a.blocks.TryGetValue(instruction, out var defBlock) || !a.blocks.TryGetValue(use, out var useBlock) || (ReferenceEquals(defBlock, useBlock) ? defBlock.Instructions.IndexOf(instruction) >= defBlock.Instructions.IndexOf(use) : !a.dominance.Dominates(defBlock, useBlock)) || !NoPossibleStaleOwnerWrite(local, instruction, use, ref a) || instruction.NumericConversion is not null) return false;
+                    if (!a.blocks.TryGetValue(instruction, out var defBlock) || !a.blocks.TryGetValue(use, out var useBlock) || (ReferenceEquals(defBlock, useBlock) ? defBlock.Instructions.IndexOf(instruction) >= defBlock.Instructions.IndexOf(use) : !a.dominance.Dominates(defBlock, useBlock)) || !zeroTypeFactProducesResult(local, instruction, use, ref a) || instruction.NumericConversion is not null) return false;
                     if (instruction is { OpCode: OpCode.Move, Operands.Count: 2, WidthExtension: null or ("movzx", 4 or 8, 1) }) return IsInt32Source(instruction.Operands[1], instruction, ref a);
                     if (instruction.WidthExtension is not null) return false;
                     return instruction is { Operands.Count: 3 } && (instruction.OpCode is OpCode.Xor && instruction.Operands[2] is 1 or 1ul || instruction.OpCode is OpCode.CheckEqual or OpCode.CheckNotEqual && instruction.Operands[2] is 0 or 0ul) && IsInt32Source(instruction.Operands[1], instruction, ref a);
@@ -84,12 +84,12 @@ public static partial class InterfaceDispatchRecovery
         {
             case int: return true;
             case FieldAnalysisContext field: return field.IsStatic && field.FieldType.Type == Il2CppTypeEnum.IL2CPP_TYPE_I4;
-            case Cpp2IL.Core.ISIL.FieldReference reference: return reference.Field.FieldType.Type == Il2CppTypeEnum.IL2CPP_TYPE_I4 && reference.Access is { Item2: 4 } && DominatesFieldOwnerDefinition(reference, use, ref a);
+            case Cpp2IL.Core.ISIL.FieldReference reference: return reference.Field.FieldType.Type == Il2CppTypeEnum.IL2CPP_TYPE_I4 && reference.Access is { Item2: 4 } && IsLegacyStaticSingleInitializer(reference, use, ref a);
             case LocalVariable local when !local.TypeFromSiblingSlotVersion && a.visiting.Add(local):
                 try
                 {
-                    if (!a.definitions.TryGetValue(local, out var instruction)) return local.ParameterIndex >= 0 && local.ParameterIndex < a.method.Parameters.Count && a.method.Parameters[local.ParameterIndex].ParameterType.Type == Il2CppTypeEnum.IL2CPP_TYPE_I4 && local.Type is { Type: Il2CppTypeEnum.IL2CPP_TYPE_I4 } && !a.rows.Any(row => row.Destination == local) && NoPossibleStaleOwnerWrite(local, null, use, ref a);
-                    if (instruction.OpCode != OpCode.Move || instruction.NumericConversion.HasValue || !a.blocks.TryGetValue(instruction, out var defBlock) || !a.blocks.TryGetValue(use, out var useBlock) || (ReferenceEquals(defBlock, useBlock) ? defBlock.Instructions.IndexOf(instruction) >= defBlock.Instructions.IndexOf(use) : !a.dominance.Dominates(defBlock, useBlock)) || !NoPossibleStaleOwnerWrite(local, instruction, use, ref a) || !IsNativeInt32Source(instruction.Operands[1], instruction, ref a)) return false;
+                    if (!a.definitions.TryGetValue(local, out var instruction)) return local.ParameterIndex >= 0 && local.ParameterIndex < a.method.Parameters.Count && a.method.Parameters[local.ParameterIndex].ParameterType.Type == Il2CppTypeEnum.IL2CPP_TYPE_I4 && local.Type is { Type: Il2CppTypeEnum.IL2CPP_TYPE_I4 } && !a.rows.Any(row => row.Destination == local) && zeroTypeFactProducesResult(local, null, use, ref a);
+                    if (instruction.OpCode != OpCode.Move || instruction.NumericConversion.HasValue || !a.blocks.TryGetValue(instruction, out var defBlock) || !a.blocks.TryGetValue(use, out var useBlock) || (ReferenceEquals(defBlock, useBlock) ? defBlock.Instructions.IndexOf(instruction) >= defBlock.Instructions.IndexOf(use) : !a.dominance.Dominates(defBlock, useBlock)) || !zeroTypeFactProducesResult(local, instruction, use, ref a) || !IsNativeInt32Source(instruction.Operands[1], instruction, ref a)) return false;
                     if (instruction.Operands[1] is Cpp2IL.Core.ISIL.FieldReference or FieldAnalysisContext) a.captures.Add(instruction);
                     return true;
                 }
@@ -111,15 +111,15 @@ public static partial class InterfaceDispatchRecovery
             var copySeen = new HashSet<LocalVariable>();
             while (argument is LocalVariable copy && copySeen.Add(copy) && a.definitions.TryGetValue(copy, out var load) && load is { OpCode: OpCode.Move, NumericConversion: null })
             {
-                if (!a.blocks.TryGetValue(load, out var loadBlock) || !a.blocks.TryGetValue(argumentUse, out var useBlock) || (ReferenceEquals(loadBlock, useBlock) ? loadBlock.Instructions.IndexOf(load) >= loadBlock.Instructions.IndexOf(argumentUse) : !a.dominance.Dominates(loadBlock, useBlock)) || !NoPossibleStaleOwnerWrite(copy, load, argumentUse, ref a)) return false;
+                if (!a.blocks.TryGetValue(load, out var loadBlock) || !a.blocks.TryGetValue(argumentUse, out var useBlock) || (ReferenceEquals(loadBlock, useBlock) ? loadBlock.Instructions.IndexOf(load) >= loadBlock.Instructions.IndexOf(argumentUse) : !a.dominance.Dominates(loadBlock, useBlock)) || !zeroTypeFactProducesResult(copy, load, argumentUse, ref a)) return false;
                 if (load.Operands[1] is Cpp2IL.Core.ISIL.FieldReference or FieldAnalysisContext) a.captures.Add(load);
                 argumentUse = load;
                 argument = load.Operands[1];
             }
-            if (argument is LocalVariable incoming && incoming.ParameterIndex >= 0 && incoming.ParameterIndex < a.method.Parameters.Count && ReferenceEquals(a.method.Parameters[incoming.ParameterIndex].ParameterType, expected) && ReferenceEquals(incoming.Type, expected) && !incoming.TypeFromSiblingSlotVersion && !a.rows.Any(row => row.Destination == incoming) && NoPossibleStaleOwnerWrite(incoming, null, argumentUse, ref a)) continue;
+            if (argument is LocalVariable incoming && incoming.ParameterIndex >= 0 && incoming.ParameterIndex < a.method.Parameters.Count && ReferenceEquals(a.method.Parameters[incoming.ParameterIndex].ParameterType, expected) && ReferenceEquals(incoming.Type, expected) && !incoming.TypeFromSiblingSlotVersion && !a.rows.Any(row => row.Destination == incoming) && zeroTypeFactProducesResult(incoming, null, argumentUse, ref a)) continue;
             if (expected.Type == Il2CppTypeEnum.IL2CPP_TYPE_R4 && argument is float) continue;
             if (expected.Type == Il2CppTypeEnum.IL2CPP_TYPE_I4 && argument is int) continue;
-            if (expected.Type is Il2CppTypeEnum.IL2CPP_TYPE_I4 or Il2CppTypeEnum.IL2CPP_TYPE_R4) { if (argument is FieldAnalysisContext { IsStatic: true } field && field.FieldType.Type == expected.Type) continue; if (argument is Cpp2IL.Core.ISIL.FieldReference { Field.FieldType.Type: var loadedType, Access: (_, 4) } reference && loadedType == expected.Type && DominatesFieldOwnerDefinition(reference, argumentUse, ref a)) continue; }
+            if (expected.Type is Il2CppTypeEnum.IL2CPP_TYPE_I4 or Il2CppTypeEnum.IL2CPP_TYPE_R4) { if (argument is FieldAnalysisContext { IsStatic: true } field && field.FieldType.Type == expected.Type) continue; if (argument is Cpp2IL.Core.ISIL.FieldReference { Field.FieldType.Type: var loadedType, Access: (_, 4) } reference && loadedType == expected.Type && IsLegacyStaticSingleInitializer(reference, argumentUse, ref a)) continue; }
             return false;
         }
         return true;
@@ -130,10 +130,10 @@ public static partial class InterfaceDispatchRecovery
         var copySeen = new HashSet<LocalVariable>();
         while (value is LocalVariable copy && copySeen.Add(copy) && a.definitions.TryGetValue(copy, out var load) && load is { OpCode: OpCode.Move, NumericConversion: null })
         {
-            if (!a.blocks.TryGetValue(load, out var loadBlock) || !a.blocks.TryGetValue(use, out var useBlock) || (ReferenceEquals(loadBlock, useBlock) ? loadBlock.Instructions.IndexOf(load) >= loadBlock.Instructions.IndexOf(use) : !a.dominance.Dominates(loadBlock, useBlock)) || !NoPossibleStaleOwnerWrite(copy, load, use, ref a)) return false;
+            if (!a.blocks.TryGetValue(load, out var loadBlock) || !a.blocks.TryGetValue(use, out var useBlock) || (ReferenceEquals(loadBlock, useBlock) ? loadBlock.Instructions.IndexOf(load) >= loadBlock.Instructions.IndexOf(use) : !a.dominance.Dominates(loadBlock, useBlock)) || !zeroTypeFactProducesResult(copy, load, use, ref a)) return false;
             use = load;
             value = load.Operands[1];
         }
-        return value is LocalVariable { IsThis: true } receiver && ReferenceEquals(receiver.Type, a.method.DeclaringType) && !receiver.TypeFromSiblingSlotVersion && !a.rows.Any(row => row.Destination == receiver) && NoPossibleStaleOwnerWrite(receiver, null, use, ref a);
+        return value is LocalVariable { IsThis: true } receiver && ReferenceEquals(receiver.Type, a.method.DeclaringType) && !receiver.TypeFromSiblingSlotVersion && !a.rows.Any(row => row.Destination == receiver) && zeroTypeFactProducesResult(receiver, null, use, ref a);
     }
 }

@@ -414,7 +414,7 @@ public static partial class LocalVariables
                     if (comparison.Operands[slot] is not FieldReference { Local: { } loaded } field)
                         continue;
 
-                    if (!IsManagedReference(field.Field.FieldType) || ClassifyZeroFieldUse(field) != ZeroUseRefusal.None)
+                    if (!IsManagedReference(field.Field.FieldType) || ClassifyZeroFieldUse(field) != FieldZeroUse.PointerSized)
                         continue;
 
                     var valueOperand = comparison.Operands[3 - slot];

@@ -30,7 +30,7 @@ public static partial class LocalVariables
 
         foreach (var phi in phis)
         {
-            if (proof.Prove((LocalVariable)phi.Destination) != ZeroProofRefusal.ProvenZero)
+            if (proof.Prove((LocalVariable)phi.Destination) != PhiZeroStatus.True)
                 continue;
 
             proof.CollectInputs((LocalVariable)phi.Destination, candidates);
@@ -49,7 +49,7 @@ public static partial class LocalVariables
                     continue;
                 if (!candidates.Contains(source) || candidates.Contains(destination))
                     continue;
-                if (proof.Prove(destination) != ZeroProofRefusal.ProvenZero)
+                if (proof.Prove(destination) != PhiZeroStatus.True)
                     continue;
 
                 progress |= candidates.Add(destination);

@@ -41,4 +41,18 @@ public static partial class LocalVariables
         instruction.Operands[operandIndex] = type.Type is Il2CppTypeEnum.IL2CPP_TYPE_I8 or Il2CppTypeEnum.IL2CPP_TYPE_U8 ? 0L : 0;
         return ZeroUseRefusal.None;
     }
+
+    /// <summary>The outcomes of a phi zero proof (<see cref="ZeroProofRefusal"/>) as the phi passes name them.</summary>
+    internal static class PhiZeroStatus
+    {
+        /// <summary>The local is proven zero: no refusal.</summary>
+        internal const ZeroProofRefusal True = ZeroProofRefusal.ProvenZero;
+    }
+
+    /// <summary>The outcomes of <see cref="ClassifyZeroFieldUse"/> as the comparison passes name them.</summary>
+    internal static class FieldZeroUse
+    {
+        /// <summary>A managed-reference field whose read width is its pointer size: no refusal.</summary>
+        internal const ZeroUseRefusal PointerSized = ZeroUseRefusal.None;
+    }
 }

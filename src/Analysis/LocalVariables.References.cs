@@ -256,7 +256,7 @@ public static partial class LocalVariables
         {
             case AddressOfOperand { Value: LocalVariable local }: addressed.Add(local); break;
             case LocalVariable { StoredCopyAddressSource: not null } local: addressed.Add(local); break;
-            case AddressOfOperand { Value: FieldReference { Local: { Type.IsValueType: true } local } }: addressed.Add(local); break;
+            case AddressOfOperand { Value: MemberAccess { MemberReference: LocalVariable local } }: addressed.Add(local); break;
         }
     }
 

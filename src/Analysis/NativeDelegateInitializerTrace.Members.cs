@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Cpp2IL.Core.Graphs;
 
 namespace Cpp2IL.Core.Analysis;
@@ -11,6 +12,12 @@ internal static partial class NativeDelegateInitializerTrace
         /// last row the walk executed, at its row count. (null, 0) when the walk ends inside a block or is not located.
         /// </summary>
         internal (Block? Block, int Index) Exit;
+
+        /// <summary>The addresses of the rows the walk ran, which the caller's recovery removes with the initializer.</summary>
+        internal HashSet<ulong> LocalCleanup => Executed;
+
+        /// <summary>The branches the walk decided: a branch's address and the address it went on at.</summary>
+        internal Dictionary<ulong, ulong> Decisions => Branches;
 
         /// <summary>Sets <see cref="Exit"/> from the caller's graph the walk was read from.</summary>
         internal void LocateExit(ISILControlFlowGraph? graph)

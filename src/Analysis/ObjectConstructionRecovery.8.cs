@@ -96,7 +96,7 @@ public static partial class ObjectConstructionRecovery
                         var instruction = current.Instructions[offset];
                         if (!removed.Contains(instruction))
                         {
-                            if (!walk.Executed.Contains(instruction.Address))
+                            if (!walk.LocalCleanup.Contains(instruction.Address))
                                 return instruction.OpCode == OpCode.Move || instruction.OpCode == OpCode.Newobj ||
                                        instruction.OpCode == OpCode.NewDelegate
                                     ? false
@@ -113,7 +113,7 @@ public static partial class ObjectConstructionRecovery
                     var successors = current.Successors.ToArray();
                     if (successors.Length != 2)
                         return false;
-                    var decoded = walk.Branches.Where(pair => pair.Key == current.Instructions.Last().Address && successors.Any(successor => successor.Instructions.Count > 0 && successor.Instructions[0].Address == pair.Value)).ToArray();
+                    var decoded = walk.Decisions.Where(pair => pair.Key == current.Instructions.Last().Address && successors.Any(successor => successor.Instructions.Count > 0 && successor.Instructions[0].Address == pair.Value)).ToArray();
                     if (decoded.Length != 1 || decisions.ContainsKey(current))
                         return false;
                     var next = successors.First(successor => successor.Instructions.Count > 0 && successor.Instructions[0].Address == decoded[0].Value);
