@@ -72,7 +72,15 @@ public enum OpCode
     SignedLessThan,
     SignedGreaterEqual,
 
-    // Operations with no core counterpart. Nothing produces them yet.
+    // Operations with no core counterpart. Nothing produces them: the lifter writes each of these
+    // operations with a core member (a memory write, load or address as Move with a memory, frame or
+    // address operand; a widening or conversion as Move with NumericConversion/WidthExtension; an
+    // allocation, box, unbox or delegate invoke as Call of the runtime helper or of Invoke), and the
+    // first-commit readers that name them match that core form beside them, only filter on them, or
+    // stay unreached (AggregateReferenceTransport needs an Unbox/ContainerProduction row).
+    // Store is a width-explicit write, [memory, value, width]: the constructor tracer skips the ABI
+    // write of a stack allocation's address (its Move form is the identity move it also skips), the
+    // delegate proof counts it as faulting (as it does Move to memory).
     LoadAddress,
     LoadAddressExtern,
     Load,
