@@ -146,8 +146,7 @@ public static partial class IlGenerator
                     reason = "boxed-storage-return-buffer";
                     return false;
                 }
-                if (row.instruction.Operands.Any(operand => operand is MemoryOperand { Base: { } memoryBase } && identities.Contains(memoryBase)) &&
-                    row.instruction is not { OpCode: OpCode.Move, Operands: [LocalVariable { Type: RuntimeClassTypeAnalysisContext }, MemoryOperand { Index: null, Addend: 0 }] })
+                if (row.instruction.Operands.Any(operand => operand is MemoryOperand { Base: { } memoryBase } && identities.Contains(memoryBase)))
                     return false;
                 if (row.instruction.OpCode is OpCode.Call or OpCode.Tail && row.instruction.Operands[0] is MethodAnalysisContext target)
                 {

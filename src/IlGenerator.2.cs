@@ -108,10 +108,12 @@ namespace Cpp2IL.Core
                     localMap[alias] = anchorCil;
             }
 
+            var unboxGuards = UnboxGuardElision.Detach(graph, candidateAliasedUnboxesForRetype);
             foreach (var (unboxIl, typeCtx) in candidateAliasedUnboxesForRetype)
             {
                 TryAdmitAliasedUnbox(unboxIl, typeCtx, context, definition, localMap, out _);
             }
+            unboxGuards.Restore();
 
             var instructionMap = new Dictionary<Instruction, List<CilInstruction>>();
             var blockMap = new Dictionary<Block, CilInstruction>();
