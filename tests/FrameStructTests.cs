@@ -57,4 +57,43 @@ public class FrameStructTests
         Assert.Equal(2L, loaded.GetMethod("Width5")!.Invoke(null, [3L]));
         Assert.Equal(7L, loaded.GetMethod("Upto")!.Invoke(null, [7L]));
     }
+
+    [Fact]
+    public void AStructWhoseFieldsAreStoredIntoTheFrameIsBuiltAndBoxedAndAPartlyWrittenOneIsNot()
+    {
+        using var game = new TwoMethodGame((calc, c) =>
+        {
+            var point = calc.Assembly.AddType("Game", "Point", TypeAttributes.Public | TypeAttributes.SequentialLayout | TypeAttributes.Sealed, c.ValueType);
+            point.AddField("x", c.Int32, FieldAttributes.Public);
+            point.AddField("y", c.Int32, FieldAttributes.Public);
+            // static object BoxPoint(int x, int y) => new Point { x = x, y = y };   static object BoxHalf(int x): y is never written
+            foreach (var (name, parameters) in new[] { ("BoxPoint", 2), ("BoxHalf", 1) })
+                calc.AddMethod(name, Static, c.Object, parameters == 2 ? [("x", c.Int32), ("y", c.Int32)] : [("x", c.Int32)], a =>
+                {
+                    a.sub(rsp, 0x38);
+                    a.mov(__dword_ptr[rsp + 0x20], ecx);
+                    if (parameters == 2)
+                        a.mov(__dword_ptr[rsp + 0x24], edx);
+                    a.LoadSlot(rcx, calc.Assembly.Game.TypeInfoSlot(point));
+                    a.lea(rdx, __[rsp + 0x20]);
+                    a.call(GameBuilder.ExportAddress("il2cpp_value_box"));
+                    a.add(rsp, 0x38); a.ret();
+                });
+        });
+
+        Assert.Equal(0, Program.Main([game.BinaryPath, game.MetadataPath, game.OutputFolder]));
+        var path = Path.Combine(game.OutputFolder, "Assembly-CSharp.dll");
+        var written = ModuleDefinition.FromFile(path).TopLevelTypes.Single(t => t.FullName == "Game.Calc");
+        string[] Body(string name) => written.Methods.Single(m => m.Name == name).CilMethodBody!.Instructions
+            .Where(i => i.OpCode.Code != CilCode.Nop)
+            .Select(i => i.OpCode.Code + (i.Operand is IMemberDescriptor member ? " " + member.Name : ""))
+            .ToArray();
+        Assert.Equal(["Ldloca_S", "Ldarg_0", "Stfld x", "Ldloca_S", "Ldarg_1", "Stfld y", "Ldloc_0", "Box Point", "Ret"], Body("BoxPoint"));
+        // Half the struct is whatever the frame held: the box's pinned store (x alone) is not a Point, and no Point is invented.
+        Assert.DoesNotContain("Box Point", Body("BoxHalf"));
+
+        var loaded = new AssemblyLoadContext(null, true).LoadFromStream(new MemoryStream(File.ReadAllBytes(path))).GetType("Game.Calc")!;
+        var boxed = loaded.GetMethod("BoxPoint")!.Invoke(null, [3, 4])!;
+        Assert.Equal((3, 4), ((int)boxed.GetType().GetField("x")!.GetValue(boxed)!, (int)boxed.GetType().GetField("y")!.GetValue(boxed)!));
+    }
 }

@@ -448,6 +448,7 @@ public partial class MethodAnalysisContext
         ValueTypeStackBufferRecovery.DiscoveredBuffers = null;
         var fills = ValueTypeStackBufferRecovery.SurveyFrameFills(this, out var composed);
         ComposedFillConstants.Type(this, composed);
+        FrameStructBoxes.Run(this);
         var tiled = TiledSlotSurvey.Survey(this);
         EarlyCapturedReturnRecovery.Run(this, fills);
         var frameRoots = new List<Instruction>();
