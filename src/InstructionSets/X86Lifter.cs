@@ -1126,7 +1126,7 @@ internal sealed partial class X86Lifter
                 Emit(OpCode.Multiply, destination, destination, Operand(1)).NarrowArithmeticBytes = NarrowBytes();
                 return true;
             }
-            case Mnemonic.Imul or Mnemonic.Mul when _native.OpCount == 1 && Size(0) is 4 or 8:
+            case Mnemonic.Imul or Mnemonic.Mul when _native.OpCount == 1 && Size(0) is 1 or 2 or 4 or 8:
                 LiftWideMultiply();
                 return true;
             case Mnemonic.Popcnt when Size(0) is 4 or 8:
@@ -1183,14 +1183,43 @@ internal sealed partial class X86Lifter
     }
 
     /// <summary>
-    /// One-operand mul/imul: rdx:rax (edx:eax) = rax * operand, the high half in rdx. At 32 bits the product
-    /// is taken at 64; at 64 bits the high half is built from the 32-bit halves, and for imul corrected by
-    /// the operands' signs.
+    /// One-operand mul/imul: rdx:rax (edx:eax) = rax * operand, the high half in rdx. At 8 bits ax = al * operand;
+    /// at 8 and 16 bits the product is taken at 32, at 32 bits at 64; at 64 bits the high half is built from the
+    /// 32-bit halves, and for imul corrected by the operands' signs.
     /// </summary>
     private void LiftWideMultiply()
     {
         var signed = _native.Mnemonic == Mnemonic.Imul;
         var types = _context.AppContext.SystemTypes;
+        if (Size(0) is 1 or 2)
+        {
+            var wide = signed ? types.SystemInt32Type : types.SystemUInt32Type;
+            var (narrow, half) = Size(0) == 1
+                ? (signed ? types.SystemSByteType : types.SystemByteType, signed ? types.SystemInt16Type : types.SystemUInt16Type)
+                : (signed ? types.SystemInt16Type : types.SystemUInt16Type, signed ? types.SystemInt16Type : types.SystemUInt16Type);
+            var product = Temporary("product");
+            var factor = Temporary("factor");
+            Emit(OpCode.Move, product, Reg("rax")).NumericConversion = (wide, narrow);
+            Emit(OpCode.Move, factor, Operand(0)).NumericConversion = (wide, narrow);
+            if (Size(0) == 1)
+            {
+                // al * operand fits ax.
+                Emit(OpCode.Multiply, product, product, factor);
+                Emit(OpCode.Move, Reg("rax"), product).NumericConversion = (half, wide);
+                return;
+            }
+
+            // ax is the product cut to 16 bits (a narrow multiply into a word-typed local), dx its high half, which fits.
+            var word = Temporary("word");
+            var high = Temporary("high");
+            Emit(OpCode.Multiply, word, product, factor).NarrowArithmeticBytes = 2;
+            Emit(OpCode.Multiply, product, product, factor);
+            Emit(OpCode.ShiftRight, high, product, 16UL).Unsigned = !signed;
+            Emit(OpCode.Move, Reg("rdx"), high).NumericConversion = (half, wide);
+            Emit(OpCode.Move, Reg("rax"), word).NumericConversion = (half, half);
+            return;
+        }
+
         if (Size(0) == 4)
         {
             var wide = signed ? types.SystemInt64Type : types.SystemUInt64Type;
@@ -1588,6 +1617,36 @@ internal sealed partial class X86Lifter
                     var flag = FlagRegister(consumer);
                     Emit(ConsumerCondition(consumer) == ConditionCode.b ? OpCode.CheckLess : OpCode.CheckGreaterOrEqual, flag, Operand(0), addend)
                         .Unsigned = true;
+                    _conditions[consumer] = new Condition(flag, null);
+                }
+
+                return true;
+            }
+            case Mnemonic.Adc when _conditions.TryGetValue(index, out var incoming)
+                                   && consumers.All(consumer => ConsumerCondition(consumer) is ConditionCode.b or ConditionCode.ae):
+            {
+                // The carry out of an add with carry (a chained adc reads it): the sum wrapped below the first operand
+                // it replaced, or, with the carry in, came round to it again.
+                var augend = Temporary("augend");
+                Emit(OpCode.Move, augend, Operand(0));
+                LiftFlagConsumer(index);
+                var carry = Temporary("carried");
+                Emit(incoming.Constant == true ? OpCode.CheckLessOrEqual : OpCode.CheckLess, carry, Operand(0), augend).Unsigned = true;
+                if (incoming.Flag is { } carryIn)
+                {
+                    var again = Temporary("again");
+                    Emit(OpCode.CheckEqual, again, Operand(0), augend);
+                    Emit(OpCode.And, again, again, carryIn);
+                    Emit(OpCode.Or, carry, carry, again);
+                }
+
+                foreach (var consumer in consumers)
+                {
+                    var flag = FlagRegister(consumer);
+                    if (ConsumerCondition(consumer) == ConditionCode.b)
+                        Emit(OpCode.Move, flag, carry);
+                    else
+                        Emit(OpCode.CheckEqual, flag, carry, 0UL);
                     _conditions[consumer] = new Condition(flag, null);
                 }
 
