@@ -691,7 +691,7 @@ internal sealed partial class X86Lifter
     /// <summary>
     /// A call through a register or memory: IndirectCall [target, result, rcx|xmm0, rdx|xmm1, r8|xmm2, r9|xmm3,
     /// target, outgoing stack arguments...]: each argument position in the register the straight line before the call
-    /// filled, the result in xmm0 where the code after the call reads it rather than rax. In tail position it is
+    /// filled, <see cref="UnsetArgument"/> where an earlier call left neither register set, the result in xmm0 where the code after the call reads it rather than rax. In tail position it is
     /// marked and followed by the return.
     /// </summary>
     private void LiftIndirectCall(bool tail)
@@ -699,8 +699,14 @@ internal sealed partial class X86Lifter
         var target = _native.Op0Kind == OpKind.Memory ? Memory(8) : Operand(0);
         var operands = new List<object> { target, Reg(tail ? "rax" : ResultRegister()) };
         var written = RegistersWrittenBeforeCall();
-        operands.AddRange(ArgumentRegisters.Select((name, position)
-            => (object)Reg(written.Contains("xmm" + position) && !written.Contains(name) ? "xmm" + position : name)));
+        operands.AddRange(ArgumentRegisters.Select((name, position) =>
+        {
+            var vector = "xmm" + position;
+            var (chosen, other) = written.Contains(vector) && !written.Contains(name) ? (vector, name) : (name, vector);
+            if (!ClobberedBeforeCall(chosen))
+                return (object)Reg(chosen);
+            return ClobberedBeforeCall(other) ? UnsetArgument : Reg(other);
+        }));
         operands.Add(target);
 
         var stackArguments = tail ? new List<object>() : OutgoingStackArguments();
@@ -712,6 +718,40 @@ internal sealed partial class X86Lifter
         call.CapturedStackArguments = stackArguments.Count;
         if (tail)
             EmitReturn();
+    }
+
+    /// <summary>The operand of an argument position no callee can take (see <see cref="ClobberedBeforeCall"/>).</summary>
+    internal const string UnsetArgument = "$unset-argument";
+
+    /// <summary>Whether some path into the current call passes an earlier call after its last write of
+    /// <paramref name="register"/>: that call clobbered the volatile register, so the register holds no argument
+    /// here (as after an interface lookup's slow-path call, which joins the scan before the dispatch).</summary>
+    private bool ClobberedBeforeCall(string register)
+    {
+        var index = _body.FindIndex(instruction => instruction.IP == _native.IP);
+        var pending = new Stack<int>([index]);
+        var visited = new HashSet<int>();
+        while (pending.TryPop(out var at))
+        {
+            var predecessors = new List<int>();
+            if (at > 0 && _body[at - 1].FlowControl is FlowControl.Next or FlowControl.ConditionalBranch or FlowControl.Call or FlowControl.IndirectCall)
+                predecessors.Add(at - 1);
+            if (_entries.TryGetValue(_body[at].IP, out var sources))
+                predecessors.AddRange(sources.Select(source => _body.FindIndex(instruction => instruction.IP == source)).Where(source => source >= 0));
+            foreach (var predecessor in predecessors)
+            {
+                if (!visited.Add(predecessor) || !_reachable.Contains(predecessor))
+                    continue;
+                var instruction = _body[predecessor];
+                if (instruction.FlowControl is FlowControl.Call or FlowControl.IndirectCall)
+                    return true;
+                if (!_information.GetInfo(instruction).GetUsedRegisters().Any(used => X86Utils.GetRegisterName(used.Register) == register &&
+                        used.Access is OpAccess.Write or OpAccess.ReadWrite))
+                    pending.Push(predecessor);
+            }
+        }
+
+        return false;
     }
 
     /// <summary>The registers written in the straight line before the current call, with the method's own argument

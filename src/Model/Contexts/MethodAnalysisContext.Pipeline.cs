@@ -111,6 +111,8 @@ public partial class MethodAnalysisContext
     {
         ControlFlowGraph = new ISILControlFlowGraph(ConvertedIsil!, SuppressExceptionalEdges ? [] : ExceptionalEdges());
         CallTargetProbe.Record(this);
+        // It reads the outgoing [rsp+20h..] stores by their rsp offsets, which the stack analysis renames.
+        InterfaceDispatchRecovery.CaptureStackArguments(this);
         StackAnalyzer.Analyze(this);
         DominatorInfo = new DominatorInfo(Graph);
         if (NativeAffineStackRecovery.Run(this))
@@ -149,7 +151,6 @@ public partial class MethodAnalysisContext
     {
         NoReturnCallRecovery.Run(this);
         InterfaceDispatchRecovery.MarkCandidates(this);
-        InterfaceDispatchRecovery.CaptureStackArguments(this);
         EarlyInterfaceIntegerArityRecovery.Run(this);
         EarlyInterfaceScalarReturnRecovery.Run(this);
         EarlyVirtualScalarReturnRecovery.Run(this);
@@ -227,7 +228,6 @@ public partial class MethodAnalysisContext
         BooleanRegisterRecovery.NormalizeProvenBooleanPhiInputs(graph, AppContext.SystemTypes.SystemBooleanType);
 
         // Runtime metadata and generics.
-        RuntimeClassMetadataFolding.Run(this);
         FieldAddressHelperRecovery.Run(this);
         if (DeclaringType is { } declaringType)
             StaticFieldAddressRecovery.Run(graph, declaringType, StaticFieldsOwner);
@@ -245,6 +245,7 @@ public partial class MethodAnalysisContext
         InterfaceDispatchRecovery.Run(this);
         GenericStaticPropertyRecovery.Run(this);
         VirtualDispatchRecovery.Run(this);
+        RuntimeClassMetadataFolding.Run(this);
         GenericVirtualDispatchRecovery.Run(this);
         DelegateInvokeRecovery.Run(this);
         SharedValueCallRecovery.Run(this);

@@ -1,0 +1,135 @@
+using System.Reflection;
+using AsmResolver.DotNet;
+using AsmResolver.PE.DotNet.Cil;
+using Cpp2IL.Core;
+using Iced.Intel;
+using PlayerBuild;
+using Xunit;
+using static Iced.Intel.AssemblerRegisters;
+
+namespace Security.Tests;
+
+public class InterfaceCallTests
+{
+    private static string[] Body(TwoMethodGame game, string name)
+        => ModuleDefinition.FromFile(Path.Combine(game.OutputFolder, "Assembly-CSharp.dll"))
+            .TopLevelTypes.Single(t => t.FullName == "Game.Calc")
+            .Methods.Single(m => m.Name == name).CilMethodBody!.Instructions
+            .Where(i => i.OpCode.Code != CilCode.Nop)
+            .Select(i => i.OpCode.Code + (i.Operand is IMemberDescriptor member ? " " + member.DeclaringType?.Name + "::" + member.Name : ""))
+            .ToArray();
+
+    /// <summary>
+    /// IL2CPP's inlined interface lookup on the object in rbx: the klass's interfaceOffsets scanned for the interface's
+    /// class; found: rax = &amp;klass->vtable[offset + slot]; not found: rax = the runtime's slow path (obj, itf, slot).
+    /// Ends at the join, where the caller loads the arguments and calls [rax] with [rax+8] as the method.
+    /// </summary>
+    private static void LookUp(Assembler a, GameType target, int slot, GameFunction slowPath)
+    {
+        var count = Il2CppClassUsefulOffsets.GetInterfaceOffsetsCountOffset(31f)!.Value;
+        var offsets = Il2CppClassUsefulOffsets.GetInterfaceOffsetsOffset(31f)!.Value;
+        var scan = a.CreateLabel();
+        var next = a.CreateLabel();
+        var found = a.CreateLabel();
+        var slow = a.CreateLabel();
+        var join = a.CreateLabel();
+        a.mov(rax, __qword_ptr[rbx]);
+        a.LoadSlot(rdx, target.Assembly.Game.TypeInfoSlot(target));
+        a.movzx(r8d, __word_ptr[rax + (int)count]);
+        a.xor(r9d, r9d);
+        a.test(r8, r8);
+        a.je(slow);
+        a.mov(r10, __qword_ptr[rax + (int)offsets]);
+        a.Label(ref scan);
+        a.mov(r11, r9);
+        a.shl(r11, 4);
+        a.cmp(__qword_ptr[r10 + r11], rdx);
+        a.je(found);
+        a.Label(ref next);
+        a.inc(r9);
+        a.cmp(r9, r8);
+        a.jb(scan);
+        a.Label(ref slow);
+        a.mov(rcx, rbx);
+        a.mov(r8d, slot);
+        a.call(slowPath.Address);
+        a.jmp(join);
+        a.Label(ref found);
+        a.movsxd(rcx, __dword_ptr[r10 + r11 + 8]);
+        a.add(rcx, slot);
+        a.shl(rcx, 4);
+        a.lea(rax, __[rax + rcx + GameVirtuals.ClassVTableOffset]);
+        a.Label(ref join);
+    }
+
+    [Fact]
+    public void InterfaceCallsThroughTheOffsetScanBecomeCallvirtAndAClassTargetStaysRefused()
+    {
+        using var game = new TwoMethodGame((calc, corlib) =>
+        {
+            const MethodAttributes Slot = MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.Abstract | MethodAttributes.HideBySig | MethodAttributes.NewSlot;
+            var area = calc.Assembly.AddType("Game", "IArea", TypeAttributes.Public | TypeAttributes.Interface | TypeAttributes.Abstract, null);
+            area.AddMethod("Area", Slot, corlib.Int32);
+            area.AddMethod("Ratio", Slot, corlib.Single, [("k", corlib.Single)]);
+            area.AddMethod("Sum", Slot, corlib.Int64, [("a", corlib.Int64), ("b", corlib.Int64), ("c", corlib.Int64), ("d", corlib.Int64)]);
+            var shape = calc.Assembly.AddType("Game", "Shape", TypeAttributes.Public, corlib.Object);
+            shape.AddMethod("Area", MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot, corlib.Int32, [], a => { a.xor(eax, eax); a.ret(); });
+            var square = calc.Assembly.AddType("Game", "Square", TypeAttributes.Public, corlib.Object).AddInterface(area);
+            const MethodAttributes Implementation = MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.Final | MethodAttributes.HideBySig | MethodAttributes.NewSlot;
+            square.AddMethod("Area", Implementation, corlib.Int32, [], a => { a.mov(eax, 4); a.ret(); });
+            square.AddMethod("Ratio", Implementation, corlib.Single, [("k", corlib.Single)], a => a.ret());
+            square.AddMethod("Sum", Implementation, corlib.Int64, [("a", corlib.Int64), ("b", corlib.Int64), ("c", corlib.Int64), ("d", corlib.Int64)], a => { a.mov(rax, rdx); a.ret(); });
+            // The runtime's GetInterfaceInvokeDataFromVTableSlowPath(obj, itf, slot): here it finds nothing.
+            var slowPath = calc.Assembly.Game.AddFunction("GetInterfaceInvokeDataFromVTableSlowPath", a => { a.xor(eax, eax); a.ret(); });
+
+            void Call(string name, GameType returnType, GameParameter[] parameters, GameType target, int slot, Action<Assembler> arguments, Action<Assembler> after) =>
+                calc.AddMethod(name, MethodAttributes.Public | MethodAttributes.Static, returnType, parameters, a =>
+                {
+                    a.push(rbx);
+                    a.push(rsi);
+                    a.sub(rsp, 0x38);
+                    a.mov(rbx, rcx);
+                    a.mov(rsi, rdx);
+                    LookUp(a, target, slot, slowPath);
+                    arguments(a);
+                    a.call(__qword_ptr[rax]);
+                    after(a);
+                    a.add(rsp, 0x38);
+                    a.pop(rsi);
+                    a.pop(rbx);
+                    a.ret();
+                });
+
+            // int AreaOf(IArea s) => s.Area();
+            Call("AreaOf", corlib.Int32, [("s", area)], area, 0, a => { a.mov(rdx, __qword_ptr[rax + 8]); a.mov(rcx, rbx); }, _ => { });
+            // float Half(IArea s) => s.Ratio(0.5f);
+            Call("Half", corlib.Single, [("s", area)], area, 1, a =>
+            {
+                a.mov(r8, __qword_ptr[rax + 8]);
+                a.mov(ecx, 0x3F000000);
+                a.movd(xmm1, ecx);
+                a.mov(rcx, rbx);
+            }, _ => { });
+            // long Total(IArea s, long x) => s.Sum(x, 1, 2, x);
+            Call("Total", corlib.Int64, [("s", area), ("x", corlib.Int64)], area, 2, a =>
+            {
+                a.mov(rcx, __qword_ptr[rax + 8]);
+                a.mov(__qword_ptr[rsp + 0x28], rcx);
+                a.mov(__qword_ptr[rsp + 0x20], rsi);
+                a.mov(r9d, 2);
+                a.mov(r8d, 1);
+                a.mov(rdx, rsi);
+                a.mov(rcx, rbx);
+            }, _ => { });
+            // The refused input: the same scan for a class, Shape.
+            Call("NotAnInterface", corlib.Int32, [("s", shape)], shape, 0, a => { a.mov(rdx, __qword_ptr[rax + 8]); a.mov(rcx, rbx); }, _ => { });
+        });
+
+        Assert.Equal(0, Program.Main([game.BinaryPath, game.MetadataPath, game.OutputFolder]));
+
+        Assert.Equal(["Ldarg_0", "Callvirt IArea::Area", "Ret"], Body(game, "AreaOf"));
+        Assert.Equal(["Ldarg_0", "Ldc_R4", "Callvirt IArea::Ratio", "Ret"], Body(game, "Half"));
+        Assert.Equal(["Ldarg_0", "Ldarg_1", "Ldc_I8", "Ldc_I8", "Ldarg_1", "Callvirt IArea::Sum", "Ret"], Body(game, "Total"));
+        Assert.DoesNotContain(Body(game, "NotAnInterface"), row => row.Contains("Callvirt"));
+    }
+}
