@@ -149,7 +149,60 @@ public static partial class ObjectConstructionRecovery
         var state = new ControlNodeScope(graph, budget);
         var node = BuildControlNode(block, reader, visited, ref state);
         budget = state.budget;
-        return node;
+        if (node is null) return null;
+        // The graph's empty entry leads to the constructor's first block, where a call site's inlined copy goes on
+        // after its allocation.
+        while (block.Instructions.Count == 0 && block.Successors is [var first])
+            block = first;
+        return ShapeControlNode(node, block, 0, new HashSet<Block>());
+    }
+
+    /// <summary>
+    /// The tracer's form of a node <see cref="BuildControlNode"/> read from <paramref name="block"/>, entered by predecessor
+    /// edge <paramref name="incoming"/>. A branch becomes a decision whose successors are its taken target and fallthrough,
+    /// each with the subtree read from it, or none where that block only returns (it is then the exit itself). A block run
+    /// straight on becomes a sequence into its one successor; it reaches the constructor's end when that successor only
+    /// returns, or when it returns itself (left into the graph's exit block). The builder carries the effects of a
+    /// straight run in the node the run ends in, so the same node is walked on until its branch or return. Null for the
+    /// end itself: a block of nothing but its return.
+    /// </summary>
+    private static ConstructorControlNode? ShapeControlNode(ConstructorControlNode node, Block block, int incoming, HashSet<Block> path)
+    {
+        if (OnlyReturns(block) || !path.Add(block)) return null;
+        var noTarget = new ConstructorStackTarget(null, 0);
+        if (block.Instructions.Any(row => row.OpCode == OpCode.Return))
+        {
+            if (node.Branch is not null || block.Successors is not [var exit]) return null;
+            var end = new ConstructorControlNode([]) { Block = exit, IncomingEdgeIndex = exit.Predecessors.IndexOf(block) };
+            return new ConstructorControlSequence(node.Effects, noTarget, end.IncomingEdgeIndex, end, true) { Block = block, IncomingEdgeIndex = incoming };
+        }
+
+        if (block.Instructions.LastOrDefault() is { OpCode: OpCode.ConditionalJump, Operands: [Block target, _] })
+        {
+            if (node is not { Branch: { } condition, Taken: { } taken, NotTaken: { } notTaken } || block.Successors.Count != 2)
+                return null;
+            var successors = new List<ConstructorControlSuccessor>();
+            foreach (var (next, subtree) in new[] { (target, taken), (block.Successors.Single(other => !ReferenceEquals(other, target)), notTaken) })
+            {
+                var root = ShapeControlNode(subtree, next, next.Predecessors.IndexOf(block), [.. path]);
+                if (root is null && !OnlyReturns(next)) return null;
+                successors.Add(new(next, root));
+            }
+
+            return new ConstructorControlDecision(node.Effects, condition, successors) { Block = block, IncomingEdgeIndex = incoming };
+        }
+
+        if (block.Successors is not [var successor]) return null;
+        var edge = successor.Predecessors.IndexOf(block);
+        if (OnlyReturns(successor))
+            return new ConstructorControlSequence(node.Effects, noTarget, edge, new ConstructorControlNode([]) { Block = successor, IncomingEdgeIndex = edge }, true)
+                { Block = block, IncomingEdgeIndex = incoming };
+        return ShapeControlNode(node, successor, edge, path) is { } following
+            ? new ConstructorControlSequence([], noTarget, edge, following) { Block = block, IncomingEdgeIndex = incoming }
+            : null;
+
+        static bool OnlyReturns(Block candidate) =>
+            candidate.Instructions.Count != 0 && candidate.Instructions.All(row => row.OpCode is OpCode.Nop or OpCode.Return);
     }
 
     private static bool EvaluationOrderProof(int offset, Block block, HashSet<Block> visited, Instruction call, LocalVariable? capturedOwner, MetadataDelegateBinding binding,
