@@ -183,12 +183,47 @@ public class StateMachineTests(ITestOutputHelper output)
                 a.Label(ref end);
                 a.ret();
             });
-            shop.AddMethod("Count", Public, c.IEnumerator, [], a => { a.xor(eax, eax); a.ret(); });
+            // The kickoff IEnumerator Count(int n) => new <Count>d__3(-2) { <>4__this = this, n = n }, and Go() => Count(5) with it inlined.
+            var self = machine.AddField("<>4__this", shop, FieldAttributes.Public);
+            var n = machine.AddField("n", c.Int32, FieldAttributes.Public);
+            var ctor = machine.AddMethod(".ctor", MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName
+                | MethodAttributes.RTSpecialName, c.Void, [("state", c.Int32)], a => { a.mov(__dword_ptr[rcx + state.Offset], edx); a.ret(); });
+            void Kickoff(Iced.Intel.Assembler a, bool inlined)
+            {
+                a.push(rbx);
+                a.push(rsi);
+                a.push(rdi);
+                a.sub(rsp, 0x20);
+                a.mov(rsi, rcx);
+                if (inlined)
+                    a.mov(edi, 5);
+                else
+                    a.mov(edi, edx);
+                a.LoadSlot(rcx, asm.Game.TypeInfoSlot(machine));
+                a.call(GameBuilder.ExportAddress("il2cpp_object_new"));
+                a.mov(rbx, rax);
+                a.mov(rcx, rax);
+                a.mov(edx, -2);
+                a.call(ctor.Address);
+                a.mov(__qword_ptr[rbx + self.Offset], rsi);
+                a.mov(__dword_ptr[rbx + n.Offset], edi);
+                a.mov(rax, rbx);
+                a.add(rsp, 0x20);
+                a.pop(rdi);
+                a.pop(rsi);
+                a.pop(rbx);
+                a.ret();
+            }
+            shop.AddMethod("Count", Public, c.IEnumerator, [("n", c.Int32)], a => Kickoff(a, false));
+            shop.AddMethod("Go", Public, c.IEnumerator, [], a => Kickoff(a, true));
 
             var (binary, metadata) = game.Write(folder);
             var outDir = Path.Combine(folder, "out");
             Assert.Equal(0, Program.Main([binary, metadata, outDir]));
             var module = ModuleDefinition.FromFile(Path.Combine(outDir, "Assembly-CSharp.dll"));
+            // The inlined kickoff is the call of Count.
+            Assert.Equal(["Ldarg_0", "Ldc_I4_5", "Call System.Collections.IEnumerator Game.Shop::Count(System.Int32)", "Ret"],
+                Bodies.Of(module, "Game.Shop", "Go", output));
             var body = Bodies.Of(module, "Game.Shop+<Count>d__3", "MoveNext", output);
             var dispose = Bodies.Of(module, "Game.Shop+<Count>d__3", "Dispose", output);
             // Dispose's inline copy of the finally helper is its call.
