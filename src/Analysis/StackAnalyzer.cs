@@ -17,6 +17,8 @@ namespace Cpp2IL.Core.Analysis;
 /// Handler entries that no normal edge reaches are seeded either with the stack height of their protected range
 /// (handlers that run on the method's own frame) or with the entry height (funclets, which set up a frame of their
 /// own); <see cref="HandlersSeededFromRange"/> and <see cref="HandlersSeededFromEntry"/> count both across the run.
+/// A catch's <see cref="ExceptionalEdge.CaughtExceptionSlot"/> is named as the frame slot register it is at the handler
+/// (<see cref="ExceptionalEdge.CaughtException"/>).
 /// </summary>
 public static class StackAnalyzer
 {
@@ -98,6 +100,12 @@ public static class StackAnalyzer
 
             Drain();
         }
+
+        // The catch funclet stores the exception at an offset from the establisher frame, the method's stack pointer
+        // after its prologue: the height the continuation runs at, when no frame pointer is set.
+        foreach (var (edge, handler) in graph.ExceptionalEntries)
+            if (edge.CaughtExceptionSlot is { } slot && states.TryGetValue(handler, out var state) && state.Frame is null)
+                edge.CaughtException = Slot(state.Height + (int)slot);
 
         return states;
     }

@@ -3,8 +3,12 @@
  * range [ProtectedStart, ProtectedEnd) and HandlerStart are native addresses, compared against
  * Instruction.Address. Cleanup marks a finally/fault handler (emitted as finally), otherwise the
  * handler catches. SynchronousCppExceptions records that the range only expects exceptions thrown
- * by calls.
+ * by calls. A catch whose funclet (CatchFunclet) stores the caught exception into the method's frame names
+ * that slot: CaughtExceptionSlot as an offset from the establisher frame (read from the funclet), CaughtException
+ * as the frame slot register the stack analysis gives it at the handler.
  */
+using Cpp2IL.Core.ISIL;
+
 namespace Cpp2IL.Core.Graphs;
 
 public class ExceptionalEdge(ulong protectedStart, ulong protectedEnd, ulong handlerStart, bool cleanup, bool synchronousCppExceptions = false)
@@ -14,6 +18,9 @@ public class ExceptionalEdge(ulong protectedStart, ulong protectedEnd, ulong han
     public ulong HandlerStart = handlerStart;
     public bool Cleanup = cleanup;
     public bool SynchronousCppExceptions = synchronousCppExceptions;
+    public long? CaughtExceptionSlot;
+    public Register? CaughtException;
+    public ulong CatchFunclet;
 
     /// <summary>
     /// Whether a native address lies in the protected range. Address 0 (synthetic rows) never does.

@@ -112,6 +112,7 @@ public partial class MethodAnalysisContext
         ControlFlowGraph = new ISILControlFlowGraph(ConvertedIsil!, SuppressExceptionalEdges ? [] : ExceptionalEdges());
         CallTargetProbe.Record(this);
         StackAnalyzer.Analyze(this);
+        DeliverCaughtExceptions();
         DominatorInfo = new DominatorInfo(Graph);
         if (NativeAffineStackRecovery.Run(this))
             DominatorInfo = new DominatorInfo(Graph);
@@ -122,7 +123,8 @@ public partial class MethodAnalysisContext
     /// <summary>
     /// The method's protected ranges from the binary's exception data, each with the lifted row its handler starts at:
     /// the catch funclet when it lies in the body, otherwise the continuation the funclet returns to. A catch-all
-    /// region (no caught type) is a cleanup.
+    /// region (no caught type) is a cleanup. A catch continued in the body keeps the frame slot its funclet stores the
+    /// caught exception in.
     /// </summary>
     private List<ExceptionalEdge> ExceptionalEdges()
     {
@@ -135,10 +137,27 @@ public partial class MethodAnalysisContext
             var handler = lifted.Contains(region.Handler) ? region.Handler : region.Continuation;
             if (!lifted.Contains(handler))
                 continue;
-            edges.Add(new ExceptionalEdge(region.ProtectedStart, region.ProtectedEnd, handler, region.TypeName is null));
+            edges.Add(new ExceptionalEdge(region.ProtectedStart, region.ProtectedEnd, handler, region.TypeName is null)
+            {
+                CaughtExceptionSlot = region.TypeName is null || handler != region.Continuation ? null : CatchFuncletExceptionSlot.Find(pe, region.Handler),
+                CatchFunclet = region.Handler,
+            });
         }
 
         return edges;
+    }
+
+    /// <summary>
+    /// Before a catch's handler runs, the runtime calls its funclet, which stores the caught exception into the
+    /// method's frame: each handler entry starts with that call, whose result is the frame slot. The method never
+    /// writes the slot's value itself, so the handler emission names it as the caught exception.
+    /// </summary>
+    private void DeliverCaughtExceptions()
+    {
+        var delivered = new HashSet<Block>();
+        foreach (var (edge, handler) in Graph.ExceptionalEntries)
+            if (edge.CaughtException is { } slot && handler.Instructions.FirstOrDefault() is { } first && delivered.Add(handler))
+                handler.Instructions.Insert(0, new Instruction(-1, OpCode.Call, edge.CatchFunclet, slot) { Address = first.Address });
     }
 
     #endregion
@@ -195,6 +214,11 @@ public partial class MethodAnalysisContext
             .Select(row => (LocalVariable)row.Operands[1]).ToList();
         LocalVariables.PropagateMethodInfoDerivedPointerTypes(this);
         untypedUnboxes.ForEach(result => result.Type = null);
+        // A catch funclet delivers the wrapper's managed exception, whatever type the handler's uses give its slot.
+        foreach (var (edge, handler) in Graph.ExceptionalEntries)
+            if (edge.CaughtException is not null && handler.Instructions.FirstOrDefault() is { OpCode: OpCode.Call, Operands: [ulong funclet, LocalVariable caught] } &&
+                funclet == edge.CatchFunclet)
+                caught.Type = AppContext.SystemTypes.SystemExceptionType;
         FrameSlotAddressTyping.Run(this);
         NarrowCounterRecovery.Run(this);
         NativeIcallReceiverBounds.Release(this);
