@@ -266,7 +266,7 @@ public static class SsaForm
     /// The registers a row reads: operands other than a register destination, and the base and
     /// index of memory operands anywhere in the row.
     /// </summary>
-    private static IEnumerable<Register> ReadRegisters(Instruction row)
+    internal static IEnumerable<Register> ReadRegisters(Instruction row)
     {
         var destination = row.DestinationIndex;
         for (var i = 0; i < row.Operands.Count; i++)
@@ -289,7 +289,7 @@ public static class SsaForm
         }
     }
 
-    private static Register? WrittenRegister(Instruction row)
+    internal static Register? WrittenRegister(Instruction row)
         => row.DestinationIndex is var destination and >= 0 && row.Operands[destination] is Register register ? register : null;
 
     #endregion

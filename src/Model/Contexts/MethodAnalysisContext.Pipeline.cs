@@ -149,15 +149,42 @@ public partial class MethodAnalysisContext
 
     /// <summary>
     /// Before a catch's handler runs, the runtime calls its funclet, which stores the caught exception into the
-    /// method's frame: each handler entry starts with that call, whose result is the frame slot. The method never
-    /// writes the slot's value itself, so the handler emission names it as the caught exception.
+    /// method's frame: a handler that reads that slot starts with the funclet's call, whose result is the slot. The
+    /// method never writes the slot's value itself, so the handler emission names it as the caught exception.
     /// </summary>
     private void DeliverCaughtExceptions()
     {
         var delivered = new HashSet<Block>();
         foreach (var (edge, handler) in Graph.ExceptionalEntries)
-            if (edge.CaughtException is { } slot && handler.Instructions.FirstOrDefault() is { } first && delivered.Add(handler))
+            if (edge.CaughtException is { } slot && handler.Instructions.FirstOrDefault() is { } first && ReadsBeforeWriting(handler, slot) &&
+                delivered.Add(handler))
                 handler.Instructions.Insert(0, new Instruction(-1, OpCode.Call, edge.CatchFunclet, slot) { Address = first.Address });
+    }
+
+    /// <summary>Whether a path from the start of <paramref name="from"/> (along normal edges) reads the slot before writing it.</summary>
+    private bool ReadsBeforeWriting(Block from, Register slot)
+    {
+        var seen = new HashSet<Block> { from };
+        var pending = new Stack<Block>([from]);
+        while (pending.Count > 0)
+        {
+            var block = pending.Pop();
+            var written = false;
+            foreach (var row in block.Instructions)
+            {
+                if (SsaForm.ReadRegisters(row).Contains(slot))
+                    return true;
+                if (written = SsaForm.WrittenRegister(row) == slot)
+                    break;
+            }
+
+            if (!written)
+                foreach (var successor in block.Successors)
+                    if (!Graph.IsExceptionalEdge(block, successor) && seen.Add(successor))
+                        pending.Push(successor);
+        }
+
+        return false;
     }
 
     #endregion
