@@ -114,6 +114,7 @@ public partial class MethodAnalysisContext
         // It reads the outgoing [rsp+20h..] stores by their rsp offsets, which the stack analysis renames.
         InterfaceDispatchRecovery.CaptureStackArguments(this);
         StackAnalyzer.Analyze(this);
+        DeliverCaughtExceptions();
         DominatorInfo = new DominatorInfo(Graph);
         if (NativeAffineStackRecovery.Run(this))
             DominatorInfo = new DominatorInfo(Graph);
@@ -124,7 +125,8 @@ public partial class MethodAnalysisContext
     /// <summary>
     /// The method's protected ranges from the binary's exception data, each with the lifted row its handler starts at:
     /// the catch funclet when it lies in the body, otherwise the continuation the funclet returns to. A catch-all
-    /// region (no caught type) is a cleanup.
+    /// region (no caught type) is a cleanup. A catch continued in the body keeps the frame slot its funclet stores the
+    /// caught exception in.
     /// </summary>
     private List<ExceptionalEdge> ExceptionalEdges()
     {
@@ -137,10 +139,54 @@ public partial class MethodAnalysisContext
             var handler = lifted.Contains(region.Handler) ? region.Handler : region.Continuation;
             if (!lifted.Contains(handler))
                 continue;
-            edges.Add(new ExceptionalEdge(region.ProtectedStart, region.ProtectedEnd, handler, region.TypeName is null));
+            edges.Add(new ExceptionalEdge(region.ProtectedStart, region.ProtectedEnd, handler, region.TypeName is null)
+            {
+                CaughtExceptionSlot = region.TypeName is null || handler != region.Continuation ? null : CatchFuncletExceptionSlot.Find(pe, region.Handler),
+                CatchFunclet = region.Handler,
+            });
         }
 
         return edges;
+    }
+
+    /// <summary>
+    /// Before a catch's handler runs, the runtime calls its funclet, which stores the caught exception into the
+    /// method's frame: a handler that reads that slot starts with the funclet's call, whose result is the slot. The
+    /// method never writes the slot's value itself, so the handler emission names it as the caught exception.
+    /// </summary>
+    private void DeliverCaughtExceptions()
+    {
+        var delivered = new HashSet<Block>();
+        foreach (var (edge, handler) in Graph.ExceptionalEntries)
+            if (edge.CaughtException is { } slot && handler.Instructions.FirstOrDefault() is { } first && ReadsBeforeWriting(handler, slot) &&
+                delivered.Add(handler))
+                handler.Instructions.Insert(0, new Instruction(-1, OpCode.Call, edge.CatchFunclet, slot) { Address = first.Address });
+    }
+
+    /// <summary>Whether a path from the start of <paramref name="from"/> (along normal edges) reads the slot before writing it.</summary>
+    private bool ReadsBeforeWriting(Block from, Register slot)
+    {
+        var seen = new HashSet<Block> { from };
+        var pending = new Stack<Block>([from]);
+        while (pending.Count > 0)
+        {
+            var block = pending.Pop();
+            var written = false;
+            foreach (var row in block.Instructions)
+            {
+                if (SsaForm.ReadRegisters(row).Contains(slot))
+                    return true;
+                if (written = SsaForm.WrittenRegister(row) == slot)
+                    break;
+            }
+
+            if (!written)
+                foreach (var successor in block.Successors)
+                    if (!Graph.IsExceptionalEdge(block, successor) && seen.Add(successor))
+                        pending.Push(successor);
+        }
+
+        return false;
     }
 
     #endregion
@@ -185,6 +231,7 @@ public partial class MethodAnalysisContext
     private void RunTyping()
     {
         NativeReferenceSliceRecovery.Run(this);
+        PassFrameAddressesByReference(Graph);
         LocalVariables.ResolveTypesAndFields(this);
         LookupConsumerCensus.Record(this);
         LocalVariables.RetypePlaceholderLocals(this);
@@ -196,9 +243,39 @@ public partial class MethodAnalysisContext
             .Select(row => (LocalVariable)row.Operands[1]).ToList();
         LocalVariables.PropagateMethodInfoDerivedPointerTypes(this);
         untypedUnboxes.ForEach(result => result.Type = null);
+        // A catch funclet delivers the wrapper's managed exception, whatever type the handler's uses give its slot.
+        foreach (var (edge, handler) in Graph.ExceptionalEntries)
+            if (edge.CaughtException is not null && handler.Instructions.FirstOrDefault() is { OpCode: OpCode.Call, Operands: [ulong funclet, LocalVariable caught] } &&
+                funclet == edge.CatchFunclet)
+                caught.Type = AppContext.SystemTypes.SystemExceptionType;
         FrameSlotAddressTyping.Run(this);
         NarrowCounterRecovery.Run(this);
         NativeIcallReceiverBounds.Release(this);
+    }
+
+    /// <summary>
+    /// The typing gives a frame slot whose address is a by-ref argument (`Start(ref machine)`) the parameter's element
+    /// type, reading the argument as the slot's address; the lifter passes it through a register copy of that address
+    /// (`lea rdx, [rsp+20h]`). Where the copy has that one definition, the call takes the slot's address itself.
+    /// </summary>
+    private static void PassFrameAddressesByReference(ISILControlFlowGraph graph)
+    {
+        var addresses = graph.Instructions.Where(row => row.Destination is LocalVariable).GroupBy(row => (LocalVariable)row.Destination!)
+            .Where(rows => rows.Count() == 1 && rows.Single() is { OpCode: OpCode.Move, Operands: [_, AddressOfOperand { Value: LocalVariable slot }] }
+                && ValueTypeStackBufferRecovery.TryGetStackOffset(slot, out _))
+            .ToDictionary(rows => rows.Key, rows => (AddressOfOperand)rows.Single().Operands[1]);
+        if (addresses.Count == 0)
+            return;
+
+        foreach (var call in graph.Instructions.Where(row => row is { OpCode: OpCode.Call or OpCode.CallVoid, Operands: [MethodAnalysisContext, ..] }))
+        {
+            var callee = (MethodAnalysisContext)call.Operands[0];
+            var first = (callee.IsStatic ? 1 : 2) + (call.OpCode == OpCode.Call ? 1 : 0);
+            for (var i = first; i < call.Operands.Count && i - first < callee.Parameters.Count; i++)
+                if (call.Operands[i] is LocalVariable copy && addresses.TryGetValue(copy, out var address)
+                    && LocalVariables.GetCallParameterType(callee, call, i - first) is ByRefTypeAnalysisContext)
+                    call.Operands[i] = new AddressOfOperand(address.Value);
+        }
     }
 
     #endregion
@@ -288,6 +365,7 @@ public partial class MethodAnalysisContext
         WriteBarrierRecovery.RemoveUnobservableHelperCalls(this);
 
         // Async and iterator helpers.
+        DropOverwrittenMachineZeroing(graph);
         AsyncKickoffSeedRecovery.Run(this);
         AsyncReceiverFieldIdentity.Run(this);
         AsyncReceiverFieldAddresses.Run(this);
@@ -305,6 +383,71 @@ public partial class MethodAnalysisContext
         GuardedReferenceFieldRecovery.FoldCheckedViews(graph, Locals);
 
         NativeAliasReplay.Complete(this, aliasProof);
+    }
+
+    /// <summary>
+    /// A kickoff zeroes its machine before seeding it (`movups [rsp+20h], xmm0` where the machine has awaiter fields). A
+    /// zero store into the machine that later stores overwrite byte for byte before the <c>Start</c> call, read by nothing,
+    /// seeds nothing; AsyncKickoffSeedRecovery names a slot's only store, so these stores go first.
+    /// </summary>
+    private void DropOverwrittenMachineZeroing(ISILControlFlowGraph graph)
+    {
+        foreach (var block in graph.Blocks)
+            for (var at = 0; at < block.Instructions.Count; at++)
+            {
+                if (block.Instructions[at] is not { IsCall: true, Operands: [MethodAnalysisContext { Name: "Start" } start, ..] } call
+                    || start.DeclaringType?.Namespace != "System.Runtime.CompilerServices")
+                    continue;
+                foreach (var operand in call.Operands)
+                {
+                    if (operand is not AddressOfOperand { Value: LocalVariable { Type: { IsValueType: true } machine } buffer }
+                        || !ValueTypeStackBufferRecovery.TryGetStackOffset(buffer, out var from))
+                        continue;
+                    var size = MetadataResolver.EstimateStructSize(machine, PointerSize);
+                    var to = from + size;
+                    // Padding is no field's: nothing reads it.
+                    var padding = Enumerable.Repeat(true, size).ToArray();
+                    for (var offset = 0; offset < size; offset++)
+                        if (MetadataResolver.FindValueFieldAtExactOffset(machine, offset) is { IsStatic: false } field)
+                            for (var b = offset; b < Math.Min(size, offset + MetadataResolver.EstimateFieldSize(field, PointerSize)); b++)
+                                padding[b] = false;
+                    for (var i = 0; i < at; i++)
+                    {
+                        if (block.Instructions[i] is not { OpCode: OpCode.Move, Operands: [LocalVariable slot, 0UL or 0L or 0 or 0U] } zero
+                            || !StoreExtent(zero, out var start0, out var end0) || start0 < from || end0 > to || IsRead(graph, slot))
+                            continue;
+                        var covered = Enumerable.Range(start0 - from, end0 - start0).Select(b => padding[b]).ToArray();
+                        // A slot whose address is taken apart from the machine's (the builder's, for Start's receiver) is a local of its own.
+                        for (var j = i + 1; j < at; j++)
+                            if (block.Instructions[j] is { OpCode: OpCode.Move, Destination: LocalVariable later } store && !IsAddressed(graph, later)
+                                && StoreExtent(store, out var s, out var e))
+                                for (var b = Math.Max(s, start0); b < Math.Min(e, end0); b++)
+                                    covered[b - start0] = true;
+                        if (covered.All(b => b))
+                        {
+                            zero.OpCode = OpCode.Nop;
+                            zero.Operands = new();
+                        }
+                    }
+                }
+            }
+
+        bool StoreExtent(Instruction store, out int start, out int end)
+        {
+            end = start = 0;
+            if (store.Destination is not LocalVariable slot || !ValueTypeStackBufferRecovery.TryGetStackOffset(slot, out start)
+                || !FrameAccessWidths.TryGetValue((store, 0), out var width) || width <= 0)
+                return false;
+            end = start + width;
+            return true;
+        }
+
+        static bool IsAddressed(ISILControlFlowGraph graph, LocalVariable slot)
+            => graph.Instructions.Any(row => row.Operands.Any(operand => operand is AddressOfOperand { Value: var value } && value == slot));
+
+        static bool IsRead(ISILControlFlowGraph graph, LocalVariable slot) => graph.Instructions.Any(row => row.Operands.Skip(row.Destination == slot ? 1 : 0)
+            .Any(operand => operand == slot || operand is AddressOfOperand { Value: var value } && value == slot
+                || operand is MemoryOperand memory && (memory.Base == slot || memory.Index == slot) || operand is FieldReference { Local: var local } && local == slot));
     }
 
     /// <summary>
@@ -356,6 +499,8 @@ public partial class MethodAnalysisContext
         // Protocol 3: the frame fills, spared from liveness until a recovery claims them.
         ValueTypeStackBufferRecovery.DiscoveredBuffers = null;
         var fills = ValueTypeStackBufferRecovery.SurveyFrameFills(this, out var composed);
+        ComposedFillConstants.Type(this, composed);
+        FrameStructBoxes.Run(this);
         var tiled = TiledSlotSurvey.Survey(this);
         EarlyCapturedReturnRecovery.Run(this, fills);
         var frameRoots = new List<Instruction>();
