@@ -121,6 +121,124 @@ public class InterfaceCallTests
                 a.mov(rdx, rsi);
                 a.mov(rcx, rbx);
             }, _ => { });
+            // An outlined invoker, as IL2CPP emits for an interface getter: the scan on rcx, the slow path, `jmp [rax]`.
+            var invoker = calc.Assembly.Game.AddFunction("InterfaceFuncInvoker0_Invoke_Area", a =>
+            {
+                var count = (int)Il2CppClassUsefulOffsets.GetInterfaceOffsetsCountOffset(31f)!.Value;
+                var offsets = (int)Il2CppClassUsefulOffsets.GetInterfaceOffsetsOffset(31f)!.Value;
+                var scan = a.CreateLabel();
+                var found = a.CreateLabel();
+                var slow = a.CreateLabel();
+                var join = a.CreateLabel();
+                a.push(rbx);
+                a.sub(rsp, 0x20);
+                a.mov(rbx, rcx);
+                a.mov(rax, __qword_ptr[rcx]);
+                a.movzx(r8d, __word_ptr[rax + count]);
+                a.test(r8d, r8d);
+                a.je(slow);
+                a.mov(r9, __qword_ptr[rax + offsets]);
+                a.LoadSlot(rdx, calc.Assembly.Game.TypeInfoSlot(area));
+                a.xor(r10d, r10d);
+                a.Label(ref scan);
+                a.mov(r11, r10);
+                a.shl(r11, 4);
+                a.cmp(__qword_ptr[r9 + r11], rdx);
+                a.je(found);
+                a.inc(r10w);
+                a.cmp(r10w, r8w);
+                a.jb(scan);
+                a.Label(ref slow);
+                a.mov(rcx, rbx);
+                a.LoadSlot(rdx, calc.Assembly.Game.TypeInfoSlot(area));
+                a.xor(r8d, r8d);
+                a.call(slowPath.Address);
+                a.jmp(join);
+                a.Label(ref found);
+                a.mov(ecx, __dword_ptr[r9 + r11 + 8]);
+                a.shl(rcx, 4);
+                a.lea(rax, __[rax + rcx + GameVirtuals.ClassVTableOffset]);
+                a.Label(ref join);
+                a.mov(rdx, __qword_ptr[rax + 8]);
+                a.mov(rcx, rbx);
+                a.add(rsp, 0x20);
+                a.pop(rbx);
+                a.jmp(__qword_ptr[rax]);
+            });
+            // int AreaVia(IArea s) => s.Area();
+            calc.AddMethod("AreaVia", MethodAttributes.Public | MethodAttributes.Static, corlib.Int32, [("s", area)], a =>
+            {
+                a.sub(rsp, 0x28);
+                a.call(invoker.Address);
+                a.inc(eax);
+                a.add(rsp, 0x28);
+                a.ret();
+            });
+            // IL2CPP's outlined InterfaceFuncInvoker0<R>::Invoke(slot, itf, obj): the scan on obj's class, the slow path's
+            // call, then `jmp r8` to vtable[offset + slot].methodPtr with (obj, method).
+            var generic = calc.Assembly.Game.AddFunction("InterfaceFuncInvoker0_Invoke", a =>
+            {
+                var count = (int)Il2CppClassUsefulOffsets.GetInterfaceOffsetsCountOffset(31f)!.Value;
+                var offsets = (int)Il2CppClassUsefulOffsets.GetInterfaceOffsetsOffset(31f)!.Value;
+                var scan = a.CreateLabel();
+                var slow = a.CreateLabel();
+                var dispatch = a.CreateLabel();
+                var found = a.CreateLabel();
+                a.mov(__qword_ptr[rsp + 8], rbx);
+                a.push(rdi);
+                a.sub(rsp, 0x20);
+                a.mov(rbx, __qword_ptr[r8]);
+                a.xor(r9d, r9d);
+                a.mov(rdi, r8);
+                a.movzx(r10d, __word_ptr[rbx + count]);
+                a.cmp(r9w, r10w);
+                a.jae(slow);
+                a.mov(r11, __qword_ptr[rbx + offsets]);
+                a.nop();
+                a.Label(ref scan);
+                a.movzx(eax, r9w);
+                a.add(rax, rax);
+                a.cmp(__qword_ptr[r11 + rax * 8], rdx);
+                a.je(found);
+                a.inc(r9w);
+                a.cmp(r9w, r10w);
+                a.jb(scan);
+                a.Label(ref slow);
+                a.movzx(r8d, cx);
+                a.mov(rcx, rdi);
+                a.call(slowPath.Address);
+                a.Label(ref dispatch);
+                a.mov(r8, __qword_ptr[rax]);
+                a.mov(rcx, rdi);
+                a.mov(rdx, __qword_ptr[rax + 8]);
+                a.mov(rbx, __qword_ptr[rsp + 0x30]);
+                a.add(rsp, 0x20);
+                a.pop(rdi);
+                a.jmp(r8);
+                a.Label(ref found);
+                a.movzx(edx, r9w);
+                a.add(rdx, rdx);
+                a.movzx(ecx, cx);
+                a.mov(eax, __dword_ptr[r11 + rdx * 8 + 8]);
+                a.add(eax, ecx);
+                a.cdqe();
+                a.shl(rax, 4);
+                a.add(rax, GameVirtuals.ClassVTableOffset);
+                a.add(rax, rbx);
+                a.jmp(dispatch);
+            });
+            // int AreaOutlined(IArea s) => s.Area() + 2;
+            calc.AddMethod("AreaOutlined", MethodAttributes.Public | MethodAttributes.Static, corlib.Int32, [("s", area)], a =>
+            {
+                a.sub(rsp, 0x28);
+                a.mov(r8, rcx);
+                a.LoadSlot(rdx, calc.Assembly.Game.TypeInfoSlot(area));
+                a.xor(ecx, ecx);
+                a.call(generic.Address);
+                a.add(eax, 2);
+                a.add(rsp, 0x28);
+                a.ret();
+            });
             // The refused input: the same scan for a class, Shape.
             Call("NotAnInterface", corlib.Int32, [("s", shape)], shape, 0, a => { a.mov(rdx, __qword_ptr[rax + 8]); a.mov(rcx, rbx); }, _ => { });
         });
@@ -130,6 +248,8 @@ public class InterfaceCallTests
         Assert.Equal(["Ldarg_0", "Callvirt IArea::Area", "Ret"], Body(game, "AreaOf"));
         Assert.Equal(["Ldarg_0", "Ldc_R4", "Callvirt IArea::Ratio", "Ret"], Body(game, "Half"));
         Assert.Equal(["Ldarg_0", "Ldarg_1", "Ldc_I8", "Ldc_I8", "Ldarg_1", "Callvirt IArea::Sum", "Ret"], Body(game, "Total"));
+        Assert.Equal(["Ldarg_0", "Callvirt IArea::Area", "Ldc_I4_1", "Add", "Ret"], Body(game, "AreaVia"));
+        Assert.Equal(["Ldarg_0", "Callvirt IArea::Area", "Ldc_I4_2", "Add", "Ret"], Body(game, "AreaOutlined"));
         Assert.DoesNotContain(Body(game, "NotAnInterface"), row => row.Contains("Callvirt"));
     }
 }

@@ -320,6 +320,8 @@ public partial class MethodAnalysisContext
         GuardedReferenceFieldRecovery.PreserveDispatchFieldReceivers(this);
         FloatArgumentSurvey = VirtualDispatchRecovery.SurveyFloatArguments(graph, FloatingCallArgumentSurvey.ProducerProof(this));
         InterfaceDispatchRecovery.Run(this);
+        // Calls of outlined interface invokers (slot, interface, receiver, arguments...), which Run reaches only after an inline dispatch.
+        InterfaceDispatchRecovery.RunStandaloneHelperCalls(this);
         GenericStaticPropertyRecovery.Run(this);
         VirtualDispatchRecovery.Run(this);
         RuntimeClassMetadataFolding.Run(this);
