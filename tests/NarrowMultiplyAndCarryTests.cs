@@ -1,5 +1,7 @@
 using System.Reflection;
 using System.Runtime.Loader;
+using AsmResolver.DotNet;
+using AsmResolver.PE.DotNet.Cil;
 using PlayerBuild;
 using Xunit;
 using static Iced.Intel.AssemblerRegisters;
@@ -30,6 +32,9 @@ public class NarrowMultiplyAndCarryTests
 
         Assert.Equal(0, Program.Main([game.BinaryPath, game.MetadataPath, game.OutputFolder]));
         var path = Path.Combine(game.OutputFolder, "Assembly-CSharp.dll");
+        // Each carry (a 0 or 1) is widened to the 64-bit sum it is added to: int64 + int32 is not valid IL.
+        var carry = ModuleDefinition.FromFile(path).TopLevelTypes.Single(t => t.FullName == "Game.Calc").Methods.Single(m => m.Name == "Carry");
+        Assert.Equal(2, carry.CilMethodBody!.Instructions.Count(i => i.OpCode.Code is CilCode.Conv_I8 or CilCode.Conv_U8));
         var loaded = new AssemblyLoadContext(null, true).LoadFromStream(new MemoryStream(File.ReadAllBytes(path))).GetType("Game.Calc")!;
         object? Run(string name, params object[] arguments) => loaded.GetMethod(name)!.Invoke(null, arguments);
 

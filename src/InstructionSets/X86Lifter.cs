@@ -1864,7 +1864,9 @@ internal sealed partial class X86Lifter
             if (condition.Flag is { } carried)
             {
                 var carry = Temporary("carry");
-                Emit(OpCode.Move, carry, carried).NumericConversion = Widening(Size(0), 1, false);
+                // The carry is a 0 or 1 of the sum's width; a carried sum is unsigned (the typing gives the add's operands that).
+                var types = _context.AppContext.SystemTypes;
+                Emit(OpCode.Move, carry, carried).NumericConversion = (Size(0) == 8 ? types.SystemUInt64Type : types.SystemUInt32Type, types.SystemByteType);
                 Emit(OpCode.Add, sum, sum, carry);
             }
             else if (condition.Constant == true)
