@@ -71,6 +71,7 @@ public class InterfaceCallTests
             var area = calc.Assembly.AddType("Game", "IArea", TypeAttributes.Public | TypeAttributes.Interface | TypeAttributes.Abstract, null);
             area.AddMethod("Area", Slot, corlib.Int32);
             area.AddMethod("Ratio", Slot, corlib.Single, [("k", corlib.Single)]);
+            area.AddMethod("Size", Slot, corlib.Single);
             area.AddMethod("Sum", Slot, corlib.Int64, [("a", corlib.Int64), ("b", corlib.Int64), ("c", corlib.Int64), ("d", corlib.Int64)]);
             var shape = calc.Assembly.AddType("Game", "Shape", TypeAttributes.Public, corlib.Object);
             shape.AddMethod("Area", MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot, corlib.Int32, [], a => { a.xor(eax, eax); a.ret(); });
@@ -78,6 +79,7 @@ public class InterfaceCallTests
             const MethodAttributes Implementation = MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.Final | MethodAttributes.HideBySig | MethodAttributes.NewSlot;
             square.AddMethod("Area", Implementation, corlib.Int32, [], a => { a.mov(eax, 4); a.ret(); });
             square.AddMethod("Ratio", Implementation, corlib.Single, [("k", corlib.Single)], a => a.ret());
+            square.AddMethod("Size", Implementation, corlib.Single, [], a => a.ret());
             square.AddMethod("Sum", Implementation, corlib.Int64, [("a", corlib.Int64), ("b", corlib.Int64), ("c", corlib.Int64), ("d", corlib.Int64)], a => { a.mov(rax, rdx); a.ret(); });
             // The runtime's GetInterfaceInvokeDataFromVTableSlowPath(obj, itf, slot): here it finds nothing.
             var slowPath = calc.Assembly.Game.AddFunction("GetInterfaceInvokeDataFromVTableSlowPath", a => { a.xor(eax, eax); a.ret(); });
@@ -111,7 +113,7 @@ public class InterfaceCallTests
                 a.mov(rcx, rbx);
             }, _ => { });
             // long Total(IArea s, long x) => s.Sum(x, 1, 2, x);
-            Call("Total", corlib.Int64, [("s", area), ("x", corlib.Int64)], area, 2, a =>
+            Call("Total", corlib.Int64, [("s", area), ("x", corlib.Int64)], area, 3, a =>
             {
                 a.mov(rcx, __qword_ptr[rax + 8]);
                 a.mov(__qword_ptr[rsp + 0x28], rcx);
@@ -239,6 +241,18 @@ public class InterfaceCallTests
                 a.add(rsp, 0x28);
                 a.ret();
             });
+            // float SizeOutlined(IArea s) => s.Size() * 2f;
+            calc.AddMethod("SizeOutlined", MethodAttributes.Public | MethodAttributes.Static, corlib.Single, [("s", area)], a =>
+            {
+                a.sub(rsp, 0x28);
+                a.mov(r8, rcx);
+                a.LoadSlot(rdx, calc.Assembly.Game.TypeInfoSlot(area));
+                a.mov(ecx, 2);
+                a.call(generic.Address);
+                a.addss(xmm0, xmm0);
+                a.add(rsp, 0x28);
+                a.ret();
+            });
             // The refused input: the same scan for a class, Shape.
             Call("NotAnInterface", corlib.Int32, [("s", shape)], shape, 0, a => { a.mov(rdx, __qword_ptr[rax + 8]); a.mov(rcx, rbx); }, _ => { });
         });
@@ -250,6 +264,7 @@ public class InterfaceCallTests
         Assert.Equal(["Ldarg_0", "Ldarg_1", "Ldc_I8", "Ldc_I8", "Ldarg_1", "Callvirt IArea::Sum", "Ret"], Body(game, "Total"));
         Assert.Equal(["Ldarg_0", "Callvirt IArea::Area", "Ldc_I4_1", "Add", "Ret"], Body(game, "AreaVia"));
         Assert.Equal(["Ldarg_0", "Callvirt IArea::Area", "Ldc_I4_2", "Add", "Ret"], Body(game, "AreaOutlined"));
+        Assert.Equal(["Ldarg_0", "Callvirt IArea::Size", "Stloc_0", "Ldloc_0", "Ldloc_0", "Add", "Ret"], Body(game, "SizeOutlined"));
         Assert.DoesNotContain(Body(game, "NotAnInterface"), row => row.Contains("Callvirt"));
     }
 }

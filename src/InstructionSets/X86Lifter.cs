@@ -897,7 +897,9 @@ internal sealed partial class X86Lifter
         }
         else
         {
+            // Native code that is not a method (an outlined invoker, say): its result is where the code after it reads it.
             returns = true;
+            floatingReturn = !tail && ResultRegister() == "xmm0";
             arguments = ArgumentRegisters.Select(name => (object)Reg(name)).ToList();
         }
 
