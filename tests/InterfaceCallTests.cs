@@ -72,6 +72,7 @@ public class InterfaceCallTests
             area.AddMethod("Area", Slot, corlib.Int32);
             area.AddMethod("Ratio", Slot, corlib.Single, [("k", corlib.Single)]);
             area.AddMethod("Size", Slot, corlib.Single);
+            area.AddMethod("Name", Slot, corlib.Object);
             area.AddMethod("Sum", Slot, corlib.Int64, [("a", corlib.Int64), ("b", corlib.Int64), ("c", corlib.Int64), ("d", corlib.Int64)]);
             var shape = calc.Assembly.AddType("Game", "Shape", TypeAttributes.Public, corlib.Object);
             shape.AddMethod("Area", MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot, corlib.Int32, [], a => { a.xor(eax, eax); a.ret(); });
@@ -80,9 +81,10 @@ public class InterfaceCallTests
             square.AddMethod("Area", Implementation, corlib.Int32, [], a => { a.mov(eax, 4); a.ret(); });
             square.AddMethod("Ratio", Implementation, corlib.Single, [("k", corlib.Single)], a => a.ret());
             square.AddMethod("Size", Implementation, corlib.Single, [], a => a.ret());
+            square.AddMethod("Name", Implementation, corlib.Object, [], a => { a.mov(rax, rcx); a.ret(); });
             square.AddMethod("Sum", Implementation, corlib.Int64, [("a", corlib.Int64), ("b", corlib.Int64), ("c", corlib.Int64), ("d", corlib.Int64)], a => { a.mov(rax, rdx); a.ret(); });
             // The runtime's GetInterfaceInvokeDataFromVTableSlowPath(obj, itf, slot): here it finds nothing.
-            var slowPath = calc.Assembly.Game.AddFunction("GetInterfaceInvokeDataFromVTableSlowPath", a => { a.xor(eax, eax); a.ret(); });
+            var slowPath = calc.Assembly.Game.AddFunction("GetInterfaceInvokeDataFromVTableSlowPath", a => { a.movzx(r8d, r8w); a.xor(eax, eax); a.ret(); });
 
             void Call(string name, GameType returnType, GameParameter[] parameters, GameType target, int slot, Action<Assembler> arguments, Action<Assembler> after) =>
                 calc.AddMethod(name, MethodAttributes.Public | MethodAttributes.Static, returnType, parameters, a =>
@@ -113,7 +115,7 @@ public class InterfaceCallTests
                 a.mov(rcx, rbx);
             }, _ => { });
             // long Total(IArea s, long x) => s.Sum(x, 1, 2, x);
-            Call("Total", corlib.Int64, [("s", area), ("x", corlib.Int64)], area, 3, a =>
+            Call("Total", corlib.Int64, [("s", area), ("x", corlib.Int64)], area, 4, a =>
             {
                 a.mov(rcx, __qword_ptr[rax + 8]);
                 a.mov(__qword_ptr[rsp + 0x28], rcx);
@@ -253,6 +255,59 @@ public class InterfaceCallTests
                 a.add(rsp, 0x28);
                 a.ret();
             });
+            // object NameOf(IArea s) => s.Name();  the scan inlined in tail position, both paths ending in `jmp r8`.
+            calc.AddMethod("NameOf", MethodAttributes.Public | MethodAttributes.Static, corlib.Object, [("s", area)], a =>
+            {
+                var count = (int)Il2CppClassUsefulOffsets.GetInterfaceOffsetsCountOffset(31f)!.Value;
+                var offsets = (int)Il2CppClassUsefulOffsets.GetInterfaceOffsetsOffset(31f)!.Value;
+                var scan = a.CreateLabel();
+                var slow = a.CreateLabel();
+                var found = a.CreateLabel();
+                a.push(rbx);
+                a.sub(rsp, 0x20);
+                a.mov(rbx, rcx);
+                a.mov(r10, __qword_ptr[rbx]);
+                a.xor(ecx, ecx);
+                a.LoadSlot(r9, calc.Assembly.Game.TypeInfoSlot(area));
+                a.movzx(edx, __word_ptr[r10 + count]);
+                a.cmp(cx, dx);
+                a.jae(slow);
+                a.mov(r8, __qword_ptr[r10 + offsets]);
+                a.Label(ref scan);
+                a.movzx(eax, cx);
+                a.add(rax, rax);
+                a.cmp(__qword_ptr[r8 + rax * 8], r9);
+                a.je(found);
+                a.inc(cx);
+                a.cmp(cx, dx);
+                a.jb(scan);
+                a.Label(ref slow);
+                a.mov(r8d, 3);
+                a.mov(rdx, r9);
+                a.mov(rcx, rbx);
+                a.call(slowPath.Address);
+                a.mov(rcx, rbx);
+                a.mov(r8, __qword_ptr[rax]);
+                a.mov(rdx, __qword_ptr[rax + 8]);
+                a.add(rsp, 0x20);
+                a.pop(rbx);
+                a.jmp(r8);
+                a.Label(ref found);
+                a.movzx(ecx, cx);
+                a.add(rcx, rcx);
+                a.mov(eax, __dword_ptr[r8 + rcx * 8 + 8]);
+                a.mov(rcx, rbx);
+                a.add(eax, 3);
+                a.cdqe();
+                a.shl(rax, 4);
+                a.add(rax, GameVirtuals.ClassVTableOffset);
+                a.add(rax, r10);
+                a.mov(r8, __qword_ptr[rax]);
+                a.mov(rdx, __qword_ptr[rax + 8]);
+                a.add(rsp, 0x20);
+                a.pop(rbx);
+                a.jmp(r8);
+            });
             // The refused input: the same scan for a class, Shape.
             Call("NotAnInterface", corlib.Int32, [("s", shape)], shape, 0, a => { a.mov(rdx, __qword_ptr[rax + 8]); a.mov(rcx, rbx); }, _ => { });
         });
@@ -265,6 +320,7 @@ public class InterfaceCallTests
         Assert.Equal(["Ldarg_0", "Callvirt IArea::Area", "Ldc_I4_1", "Add", "Ret"], Body(game, "AreaVia"));
         Assert.Equal(["Ldarg_0", "Callvirt IArea::Area", "Ldc_I4_2", "Add", "Ret"], Body(game, "AreaOutlined"));
         Assert.Equal(["Ldarg_0", "Callvirt IArea::Size", "Stloc_0", "Ldloc_0", "Ldloc_0", "Add", "Ret"], Body(game, "SizeOutlined"));
+        Assert.Equal(["Ldarg_0", "Callvirt IArea::Name", "Ret"], Body(game, "NameOf"));
         Assert.DoesNotContain(Body(game, "NotAnInterface"), row => row.Contains("Callvirt"));
     }
 }
