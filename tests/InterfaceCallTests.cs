@@ -73,6 +73,7 @@ public class InterfaceCallTests
             area.AddMethod("Ratio", Slot, corlib.Single, [("k", corlib.Single)]);
             area.AddMethod("Size", Slot, corlib.Single);
             area.AddMethod("Name", Slot, corlib.Object);
+            area.AddMethod("Nudge", Slot, corlib.Void, [("n", corlib.Int32), ("f", corlib.Single)]);
             area.AddMethod("Sum", Slot, corlib.Int64, [("a", corlib.Int64), ("b", corlib.Int64), ("c", corlib.Int64), ("d", corlib.Int64)]);
             var shape = calc.Assembly.AddType("Game", "Shape", TypeAttributes.Public, corlib.Object);
             shape.AddMethod("Area", MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot, corlib.Int32, [], a => { a.xor(eax, eax); a.ret(); });
@@ -82,6 +83,7 @@ public class InterfaceCallTests
             square.AddMethod("Ratio", Implementation, corlib.Single, [("k", corlib.Single)], a => a.ret());
             square.AddMethod("Size", Implementation, corlib.Single, [], a => a.ret());
             square.AddMethod("Name", Implementation, corlib.Object, [], a => { a.mov(rax, rcx); a.ret(); });
+            square.AddMethod("Nudge", Implementation, corlib.Void, [("n", corlib.Int32), ("f", corlib.Single)], a => a.ret());
             square.AddMethod("Sum", Implementation, corlib.Int64, [("a", corlib.Int64), ("b", corlib.Int64), ("c", corlib.Int64), ("d", corlib.Int64)], a => { a.mov(rax, rdx); a.ret(); });
             // The runtime's GetInterfaceInvokeDataFromVTableSlowPath(obj, itf, slot): here it finds nothing.
             var slowPath = calc.Assembly.Game.AddFunction("GetInterfaceInvokeDataFromVTableSlowPath", a => { a.movzx(r8d, r8w); a.xor(eax, eax); a.ret(); });
@@ -115,7 +117,7 @@ public class InterfaceCallTests
                 a.mov(rcx, rbx);
             }, _ => { });
             // long Total(IArea s, long x) => s.Sum(x, 1, 2, x);
-            Call("Total", corlib.Int64, [("s", area), ("x", corlib.Int64)], area, 4, a =>
+            Call("Total", corlib.Int64, [("s", area), ("x", corlib.Int64)], area, 5, a =>
             {
                 a.mov(rcx, __qword_ptr[rax + 8]);
                 a.mov(__qword_ptr[rsp + 0x28], rcx);
@@ -308,6 +310,75 @@ public class InterfaceCallTests
                 a.pop(rbx);
                 a.jmp(r8);
             });
+            // IL2CPP's outlined InterfaceActionInvoker2<int, float>::Invoke(slot, itf, obj, n, f), f on the stack.
+            var floatInvoker = calc.Assembly.Game.AddFunction("InterfaceActionInvoker2_Invoke", a =>
+            {
+                var count = (int)Il2CppClassUsefulOffsets.GetInterfaceOffsetsCountOffset(31f)!.Value;
+                var offsets = (int)Il2CppClassUsefulOffsets.GetInterfaceOffsetsOffset(31f)!.Value;
+                var scan = a.CreateLabel();
+                var slow = a.CreateLabel();
+                var dispatch = a.CreateLabel();
+                var found = a.CreateLabel();
+                a.mov(__qword_ptr[rsp + 8], rbx);
+                a.mov(__qword_ptr[rsp + 16], rsi);
+                a.push(rdi);
+                a.sub(rsp, 32);
+                a.mov(rbx, __qword_ptr[r8]);
+                a.xor(r10d, r10d);
+                a.mov(esi, r9d);
+                a.mov(rdi, r8);
+                a.movzx(r11d, __word_ptr[rbx + count]);
+                a.cmp(r10w, r11w);
+                a.jae(slow);
+                a.mov(r9, __qword_ptr[rbx + offsets]);
+                a.Label(ref scan);
+                a.movzx(eax, r10w);
+                a.add(rax, rax);
+                a.cmp(__qword_ptr[r9 + rax * 8], rdx);
+                a.je(found);
+                a.inc(r10w);
+                a.cmp(r10w, r11w);
+                a.jb(scan);
+                a.Label(ref slow);
+                a.movzx(r8d, cx);
+                a.mov(rcx, rdi);
+                a.call(slowPath.Address);
+                a.Label(ref dispatch);
+                a.mov(r8, __qword_ptr[rax]);
+                a.mov(edx, esi);
+                a.mov(r9, __qword_ptr[rax + 8]);
+                a.mov(rcx, rdi);
+                a.movss(xmm2, __dword_ptr[rsp + 80]);
+                a.mov(rbx, __qword_ptr[rsp + 48]);
+                a.mov(rsi, __qword_ptr[rsp + 56]);
+                a.add(rsp, 32);
+                a.pop(rdi);
+                a.jmp(r8);
+                a.Label(ref found);
+                a.movzx(edx, r10w);
+                a.add(rdx, rdx);
+                a.movzx(ecx, cx);
+                a.mov(eax, __dword_ptr[r9 + rdx * 8 + 8]);
+                a.add(eax, ecx);
+                a.cdqe();
+                a.shl(rax, 4);
+                a.add(rax, GameVirtuals.ClassVTableOffset);
+                a.add(rax, rbx);
+                a.jmp(dispatch);
+            });
+            // void NudgeOf(IArea s, int n, float f) => s.Nudge(n, f);
+            calc.AddMethod("NudgeOf", MethodAttributes.Public | MethodAttributes.Static, corlib.Void, [("s", area), ("n", corlib.Int32), ("f", corlib.Single)], a =>
+            {
+                a.sub(rsp, 0x38);
+                a.movss(__dword_ptr[rsp + 0x20], xmm2);
+                a.mov(r9d, edx);
+                a.mov(r8, rcx);
+                a.LoadSlot(rdx, calc.Assembly.Game.TypeInfoSlot(area));
+                a.mov(ecx, 4);
+                a.call(floatInvoker.Address);
+                a.add(rsp, 0x38);
+                a.ret();
+            });
             // The refused input: the same scan for a class, Shape.
             Call("NotAnInterface", corlib.Int32, [("s", shape)], shape, 0, a => { a.mov(rdx, __qword_ptr[rax + 8]); a.mov(rcx, rbx); }, _ => { });
         });
@@ -321,6 +392,7 @@ public class InterfaceCallTests
         Assert.Equal(["Ldarg_0", "Callvirt IArea::Area", "Ldc_I4_2", "Add", "Ret"], Body(game, "AreaOutlined"));
         Assert.Equal(["Ldarg_0", "Callvirt IArea::Size", "Stloc_0", "Ldloc_0", "Ldloc_0", "Add", "Ret"], Body(game, "SizeOutlined"));
         Assert.Equal(["Ldarg_0", "Callvirt IArea::Name", "Ret"], Body(game, "NameOf"));
+        Assert.Equal(["Ldarg_0", "Ldarg_1", "Ldarg_2", "Callvirt IArea::Nudge", "Ret"], Body(game, "NudgeOf"));
         Assert.DoesNotContain(Body(game, "NotAnInterface"), row => row.Contains("Callvirt"));
     }
 }

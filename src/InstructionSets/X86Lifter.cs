@@ -897,10 +897,13 @@ internal sealed partial class X86Lifter
         }
         else
         {
-            // Native code that is not a method (an outlined invoker, say): its result is where the code after it reads it.
+            // Native code that is not a method (an outlined invoker, say): its result is where the code after it reads it,
+            // its arguments the four registers and the outgoing stack slots.
             returns = true;
             floatingReturn = !tail && ResultRegister() == "xmm0";
             arguments = ArgumentRegisters.Select(name => (object)Reg(name)).ToList();
+            if (!tail)
+                arguments.AddRange(OutgoingStackArguments());
         }
 
         if (tail)
