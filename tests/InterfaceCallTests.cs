@@ -88,7 +88,7 @@ public class InterfaceCallTests
             // The runtime's GetInterfaceInvokeDataFromVTableSlowPath(obj, itf, slot): here it finds nothing.
             var slowPath = calc.Assembly.Game.AddFunction("GetInterfaceInvokeDataFromVTableSlowPath", a => { a.movzx(r8d, r8w); a.xor(eax, eax); a.ret(); });
 
-            void Call(string name, GameType returnType, GameParameter[] parameters, GameType target, int slot, Action<Assembler> arguments, Action<Assembler> after) =>
+            void Call(string name, GameType returnType, GameParameter[] parameters, GameType target, int slot, Action<Assembler> arguments) =>
                 calc.AddMethod(name, MethodAttributes.Public | MethodAttributes.Static, returnType, parameters, a =>
                 {
                     a.push(rbx);
@@ -99,7 +99,6 @@ public class InterfaceCallTests
                     LookUp(a, target, slot, slowPath);
                     arguments(a);
                     a.call(__qword_ptr[rax]);
-                    after(a);
                     a.add(rsp, 0x38);
                     a.pop(rsi);
                     a.pop(rbx);
@@ -107,7 +106,7 @@ public class InterfaceCallTests
                 });
 
             // int AreaOf(IArea s) => s.Area();
-            Call("AreaOf", corlib.Int32, [("s", area)], area, 0, a => { a.mov(rdx, __qword_ptr[rax + 8]); a.mov(rcx, rbx); }, _ => { });
+            Call("AreaOf", corlib.Int32, [("s", area)], area, 0, a => { a.mov(rdx, __qword_ptr[rax + 8]); a.mov(rcx, rbx); });
             // float Half(IArea s) => s.Ratio(0.5f);
             Call("Half", corlib.Single, [("s", area)], area, 1, a =>
             {
@@ -115,7 +114,7 @@ public class InterfaceCallTests
                 a.mov(ecx, 0x3F000000);
                 a.movd(xmm1, ecx);
                 a.mov(rcx, rbx);
-            }, _ => { });
+            });
             // long Total(IArea s, long x) => s.Sum(x, 1, 2, x);
             Call("Total", corlib.Int64, [("s", area), ("x", corlib.Int64)], area, 5, a =>
             {
@@ -126,7 +125,7 @@ public class InterfaceCallTests
                 a.mov(r8d, 1);
                 a.mov(rdx, rsi);
                 a.mov(rcx, rbx);
-            }, _ => { });
+            });
             // An outlined invoker, as IL2CPP emits for an interface getter: the scan on rcx, the slow path, `jmp [rax]`.
             var invoker = calc.Assembly.Game.AddFunction("InterfaceFuncInvoker0_Invoke_Area", a =>
             {
@@ -380,7 +379,7 @@ public class InterfaceCallTests
                 a.ret();
             });
             // The refused input: the same scan for a class, Shape.
-            Call("NotAnInterface", corlib.Int32, [("s", shape)], shape, 0, a => { a.mov(rdx, __qword_ptr[rax + 8]); a.mov(rcx, rbx); }, _ => { });
+            Call("NotAnInterface", corlib.Int32, [("s", shape)], shape, 0, a => { a.mov(rdx, __qword_ptr[rax + 8]); a.mov(rcx, rbx); });
         });
 
         Assert.Equal(0, Program.Main([game.BinaryPath, game.MetadataPath, game.OutputFolder]));
