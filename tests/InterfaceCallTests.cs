@@ -71,6 +71,9 @@ public class InterfaceCallTests
             var area = calc.Assembly.AddType("Game", "IArea", TypeAttributes.Public | TypeAttributes.Interface | TypeAttributes.Abstract, null);
             area.AddMethod("Area", Slot, corlib.Int32);
             area.AddMethod("Ratio", Slot, corlib.Single, [("k", corlib.Single)]);
+            area.AddMethod("Size", Slot, corlib.Single);
+            area.AddMethod("Name", Slot, corlib.Object);
+            area.AddMethod("Nudge", Slot, corlib.Void, [("n", corlib.Int32), ("f", corlib.Single)]);
             area.AddMethod("Sum", Slot, corlib.Int64, [("a", corlib.Int64), ("b", corlib.Int64), ("c", corlib.Int64), ("d", corlib.Int64)]);
             var shape = calc.Assembly.AddType("Game", "Shape", TypeAttributes.Public, corlib.Object);
             shape.AddMethod("Area", MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot, corlib.Int32, [], a => { a.xor(eax, eax); a.ret(); });
@@ -78,11 +81,14 @@ public class InterfaceCallTests
             const MethodAttributes Implementation = MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.Final | MethodAttributes.HideBySig | MethodAttributes.NewSlot;
             square.AddMethod("Area", Implementation, corlib.Int32, [], a => { a.mov(eax, 4); a.ret(); });
             square.AddMethod("Ratio", Implementation, corlib.Single, [("k", corlib.Single)], a => a.ret());
+            square.AddMethod("Size", Implementation, corlib.Single, [], a => a.ret());
+            square.AddMethod("Name", Implementation, corlib.Object, [], a => { a.mov(rax, rcx); a.ret(); });
+            square.AddMethod("Nudge", Implementation, corlib.Void, [("n", corlib.Int32), ("f", corlib.Single)], a => a.ret());
             square.AddMethod("Sum", Implementation, corlib.Int64, [("a", corlib.Int64), ("b", corlib.Int64), ("c", corlib.Int64), ("d", corlib.Int64)], a => { a.mov(rax, rdx); a.ret(); });
             // The runtime's GetInterfaceInvokeDataFromVTableSlowPath(obj, itf, slot): here it finds nothing.
-            var slowPath = calc.Assembly.Game.AddFunction("GetInterfaceInvokeDataFromVTableSlowPath", a => { a.xor(eax, eax); a.ret(); });
+            var slowPath = calc.Assembly.Game.AddFunction("GetInterfaceInvokeDataFromVTableSlowPath", a => { a.movzx(r8d, r8w); a.xor(eax, eax); a.ret(); });
 
-            void Call(string name, GameType returnType, GameParameter[] parameters, GameType target, int slot, Action<Assembler> arguments, Action<Assembler> after) =>
+            void Call(string name, GameType returnType, GameParameter[] parameters, GameType target, int slot, Action<Assembler> arguments) =>
                 calc.AddMethod(name, MethodAttributes.Public | MethodAttributes.Static, returnType, parameters, a =>
                 {
                     a.push(rbx);
@@ -93,7 +99,6 @@ public class InterfaceCallTests
                     LookUp(a, target, slot, slowPath);
                     arguments(a);
                     a.call(__qword_ptr[rax]);
-                    after(a);
                     a.add(rsp, 0x38);
                     a.pop(rsi);
                     a.pop(rbx);
@@ -101,7 +106,7 @@ public class InterfaceCallTests
                 });
 
             // int AreaOf(IArea s) => s.Area();
-            Call("AreaOf", corlib.Int32, [("s", area)], area, 0, a => { a.mov(rdx, __qword_ptr[rax + 8]); a.mov(rcx, rbx); }, _ => { });
+            Call("AreaOf", corlib.Int32, [("s", area)], area, 0, a => { a.mov(rdx, __qword_ptr[rax + 8]); a.mov(rcx, rbx); });
             // float Half(IArea s) => s.Ratio(0.5f);
             Call("Half", corlib.Single, [("s", area)], area, 1, a =>
             {
@@ -109,9 +114,9 @@ public class InterfaceCallTests
                 a.mov(ecx, 0x3F000000);
                 a.movd(xmm1, ecx);
                 a.mov(rcx, rbx);
-            }, _ => { });
+            });
             // long Total(IArea s, long x) => s.Sum(x, 1, 2, x);
-            Call("Total", corlib.Int64, [("s", area), ("x", corlib.Int64)], area, 2, a =>
+            Call("Total", corlib.Int64, [("s", area), ("x", corlib.Int64)], area, 5, a =>
             {
                 a.mov(rcx, __qword_ptr[rax + 8]);
                 a.mov(__qword_ptr[rsp + 0x28], rcx);
@@ -120,7 +125,7 @@ public class InterfaceCallTests
                 a.mov(r8d, 1);
                 a.mov(rdx, rsi);
                 a.mov(rcx, rbx);
-            }, _ => { });
+            });
             // An outlined invoker, as IL2CPP emits for an interface getter: the scan on rcx, the slow path, `jmp [rax]`.
             var invoker = calc.Assembly.Game.AddFunction("InterfaceFuncInvoker0_Invoke_Area", a =>
             {
@@ -239,8 +244,142 @@ public class InterfaceCallTests
                 a.add(rsp, 0x28);
                 a.ret();
             });
+            // float SizeOutlined(IArea s) => s.Size() * 2f;
+            calc.AddMethod("SizeOutlined", MethodAttributes.Public | MethodAttributes.Static, corlib.Single, [("s", area)], a =>
+            {
+                a.sub(rsp, 0x28);
+                a.mov(r8, rcx);
+                a.LoadSlot(rdx, calc.Assembly.Game.TypeInfoSlot(area));
+                a.mov(ecx, 2);
+                a.call(generic.Address);
+                a.addss(xmm0, xmm0);
+                a.add(rsp, 0x28);
+                a.ret();
+            });
+            // object NameOf(IArea s) => s.Name();  the scan inlined in tail position, both paths ending in `jmp r8`.
+            calc.AddMethod("NameOf", MethodAttributes.Public | MethodAttributes.Static, corlib.Object, [("s", area)], a =>
+            {
+                var count = (int)Il2CppClassUsefulOffsets.GetInterfaceOffsetsCountOffset(31f)!.Value;
+                var offsets = (int)Il2CppClassUsefulOffsets.GetInterfaceOffsetsOffset(31f)!.Value;
+                var scan = a.CreateLabel();
+                var slow = a.CreateLabel();
+                var found = a.CreateLabel();
+                a.push(rbx);
+                a.sub(rsp, 0x20);
+                a.mov(rbx, rcx);
+                a.mov(r10, __qword_ptr[rbx]);
+                a.xor(ecx, ecx);
+                a.LoadSlot(r9, calc.Assembly.Game.TypeInfoSlot(area));
+                a.movzx(edx, __word_ptr[r10 + count]);
+                a.cmp(cx, dx);
+                a.jae(slow);
+                a.mov(r8, __qword_ptr[r10 + offsets]);
+                a.Label(ref scan);
+                a.movzx(eax, cx);
+                a.add(rax, rax);
+                a.cmp(__qword_ptr[r8 + rax * 8], r9);
+                a.je(found);
+                a.inc(cx);
+                a.cmp(cx, dx);
+                a.jb(scan);
+                a.Label(ref slow);
+                a.mov(r8d, 3);
+                a.mov(rdx, r9);
+                a.mov(rcx, rbx);
+                a.call(slowPath.Address);
+                a.mov(rcx, rbx);
+                a.mov(r8, __qword_ptr[rax]);
+                a.mov(rdx, __qword_ptr[rax + 8]);
+                a.add(rsp, 0x20);
+                a.pop(rbx);
+                a.jmp(r8);
+                a.Label(ref found);
+                a.movzx(ecx, cx);
+                a.add(rcx, rcx);
+                a.mov(eax, __dword_ptr[r8 + rcx * 8 + 8]);
+                a.mov(rcx, rbx);
+                a.add(eax, 3);
+                a.cdqe();
+                a.shl(rax, 4);
+                a.add(rax, GameVirtuals.ClassVTableOffset);
+                a.add(rax, r10);
+                a.mov(r8, __qword_ptr[rax]);
+                a.mov(rdx, __qword_ptr[rax + 8]);
+                a.add(rsp, 0x20);
+                a.pop(rbx);
+                a.jmp(r8);
+            });
+            // IL2CPP's outlined InterfaceActionInvoker2<int, float>::Invoke(slot, itf, obj, n, f), f on the stack.
+            var floatInvoker = calc.Assembly.Game.AddFunction("InterfaceActionInvoker2_Invoke", a =>
+            {
+                var count = (int)Il2CppClassUsefulOffsets.GetInterfaceOffsetsCountOffset(31f)!.Value;
+                var offsets = (int)Il2CppClassUsefulOffsets.GetInterfaceOffsetsOffset(31f)!.Value;
+                var scan = a.CreateLabel();
+                var slow = a.CreateLabel();
+                var dispatch = a.CreateLabel();
+                var found = a.CreateLabel();
+                a.mov(__qword_ptr[rsp + 8], rbx);
+                a.mov(__qword_ptr[rsp + 16], rsi);
+                a.push(rdi);
+                a.sub(rsp, 32);
+                a.mov(rbx, __qword_ptr[r8]);
+                a.xor(r10d, r10d);
+                a.mov(esi, r9d);
+                a.mov(rdi, r8);
+                a.movzx(r11d, __word_ptr[rbx + count]);
+                a.cmp(r10w, r11w);
+                a.jae(slow);
+                a.mov(r9, __qword_ptr[rbx + offsets]);
+                a.Label(ref scan);
+                a.movzx(eax, r10w);
+                a.add(rax, rax);
+                a.cmp(__qword_ptr[r9 + rax * 8], rdx);
+                a.je(found);
+                a.inc(r10w);
+                a.cmp(r10w, r11w);
+                a.jb(scan);
+                a.Label(ref slow);
+                a.movzx(r8d, cx);
+                a.mov(rcx, rdi);
+                a.call(slowPath.Address);
+                a.Label(ref dispatch);
+                a.mov(r8, __qword_ptr[rax]);
+                a.mov(edx, esi);
+                a.mov(r9, __qword_ptr[rax + 8]);
+                a.mov(rcx, rdi);
+                a.movss(xmm2, __dword_ptr[rsp + 80]);
+                a.mov(rbx, __qword_ptr[rsp + 48]);
+                a.mov(rsi, __qword_ptr[rsp + 56]);
+                a.add(rsp, 32);
+                a.pop(rdi);
+                a.jmp(r8);
+                a.Label(ref found);
+                a.movzx(edx, r10w);
+                a.add(rdx, rdx);
+                a.movzx(ecx, cx);
+                a.mov(eax, __dword_ptr[r9 + rdx * 8 + 8]);
+                a.add(eax, ecx);
+                a.cdqe();
+                a.shl(rax, 4);
+                a.add(rax, GameVirtuals.ClassVTableOffset);
+                a.add(rax, rbx);
+                a.jmp(dispatch);
+            });
+            // void NudgeOf(IArea s, int n, float f) => s.Nudge(n, f);
+            calc.AddMethod("NudgeOf", MethodAttributes.Public | MethodAttributes.Static, corlib.Void, [("s", area), ("n", corlib.Int32), ("f", corlib.Single)], a =>
+            {
+                a.sub(rsp, 0x38);
+                a.movss(__dword_ptr[rsp + 0x20], xmm2);
+                a.mov(r9d, edx);
+                a.mov(r8, rcx);
+                a.LoadSlot(rdx, calc.Assembly.Game.TypeInfoSlot(area));
+                a.mov(ecx, 4);
+                a.call(floatInvoker.Address);
+                a.add(rsp, 0x38);
+                a.ret();
+            });
             // The refused input: the same scan for a class, Shape.
-            Call("NotAnInterface", corlib.Int32, [("s", shape)], shape, 0, a => { a.mov(rdx, __qword_ptr[rax + 8]); a.mov(rcx, rbx); }, _ => { });
+            Call("NotAnInterface", corlib.Int32, [("s", shape)], shape, 0, a => { a.mov(rdx, __qword_ptr[rax + 8]); a.mov(rcx, rbx); });
         });
 
         Assert.Equal(0, Program.Main([game.BinaryPath, game.MetadataPath, game.OutputFolder]));
@@ -250,6 +389,9 @@ public class InterfaceCallTests
         Assert.Equal(["Ldarg_0", "Ldarg_1", "Ldc_I8", "Ldc_I8", "Ldarg_1", "Callvirt IArea::Sum", "Ret"], Body(game, "Total"));
         Assert.Equal(["Ldarg_0", "Callvirt IArea::Area", "Ldc_I4_1", "Add", "Ret"], Body(game, "AreaVia"));
         Assert.Equal(["Ldarg_0", "Callvirt IArea::Area", "Ldc_I4_2", "Add", "Ret"], Body(game, "AreaOutlined"));
+        Assert.Equal(["Ldarg_0", "Callvirt IArea::Size", "Stloc_0", "Ldloc_0", "Ldloc_0", "Add", "Ret"], Body(game, "SizeOutlined"));
+        Assert.Equal(["Ldarg_0", "Callvirt IArea::Name", "Ret"], Body(game, "NameOf"));
+        Assert.Equal(["Ldarg_0", "Ldarg_1", "Ldarg_2", "Callvirt IArea::Nudge", "Ret"], Body(game, "NudgeOf"));
         Assert.DoesNotContain(Body(game, "NotAnInterface"), row => row.Contains("Callvirt"));
     }
 }
