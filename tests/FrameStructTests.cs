@@ -59,6 +59,36 @@ public class FrameStructTests
     }
 
     [Fact]
+    public void AFieldReadFromAStructCopiedIntoTheFrameIsTheField()
+    {
+        using var game = new TwoMethodGame((calc, c) =>
+        {
+            var span = calc.Assembly.AddType("Game", "Span", TypeAttributes.Public | TypeAttributes.SequentialLayout | TypeAttributes.Sealed, c.ValueType);
+            span.AddField("from", c.Int64, FieldAttributes.Public);
+            span.AddField("to", c.Int64, FieldAttributes.Public);
+            // static long To(Span s) { var copy = s; return copy.to; }   rcx = the caller's copy, copied 16 bytes wide
+            calc.AddMethod("To", Static, c.Int64, [("s", span)], a =>
+            {
+                a.sub(rsp, 0x18);
+                a.movups(xmm0, __xmmword_ptr[rcx]); a.movups(__xmmword_ptr[rsp], xmm0); a.mov(rax, __qword_ptr[rsp + 8]);
+                a.add(rsp, 0x18); a.ret();
+            });
+        });
+
+        Assert.Equal(0, Program.Main([game.BinaryPath, game.MetadataPath, game.OutputFolder]));
+        var path = Path.Combine(game.OutputFolder, "Assembly-CSharp.dll");
+        var body = ModuleDefinition.FromFile(path).TopLevelTypes.Single(t => t.FullName == "Game.Calc").Methods.Single(m => m.Name == "To").CilMethodBody!;
+        Assert.Equal(["Ldarga_S", "Ldfld to", "Ret"], body.Instructions.Where(i => i.OpCode.Code != CilCode.Nop)
+            .Select(i => i.OpCode.Code + (i.Operand is IMemberDescriptor member ? " " + member.Name : "")));
+
+        var loaded = new AssemblyLoadContext(null, true).LoadFromStream(new MemoryStream(File.ReadAllBytes(path))).GetType("Game.Calc")!;
+        var s = Activator.CreateInstance(loaded.Assembly.GetType("Game.Span")!)!;
+        s.GetType().GetField("from")!.SetValue(s, 3L);
+        s.GetType().GetField("to")!.SetValue(s, 9L);
+        Assert.Equal(9L, loaded.GetMethod("To")!.Invoke(null, [s]));
+    }
+
+    [Fact]
     public void AStructWhoseFieldsAreStoredIntoTheFrameIsBuiltAndBoxedAndAPartlyWrittenOneIsNot()
     {
         using var game = new TwoMethodGame((calc, c) =>

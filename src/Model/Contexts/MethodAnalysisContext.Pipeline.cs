@@ -505,13 +505,14 @@ public partial class MethodAnalysisContext
         FrameStructBoxes.Run(this);
         var tiled = TiledSlotSurvey.Survey(this);
         EarlyCapturedReturnRecovery.Run(this, fills);
-        var frameRoots = new List<Instruction>();
+        var structCopies = FrameStructCopies.Run(this);
+        var frameRoots = new List<Instruction>(structCopies);
         NativeAggregateLanePairRecovery.RunBeforeSparing(this, NativeAggregateLanePairRecovery.Take(this), frameRoots);
         var spared = new List<Instruction>();
         var keptForSpared = new List<Instruction>();
         // The composed fills' tiles are frame stores too: a field store into a struct whose address alone is passed.
         var frameStores = fills.SelectMany(fill => fill.Stores).Concat(ValueTypeStackBufferRecovery.SplitLaneStores(fills))
-            .Concat(composed.SelectMany(fill => fill.Tiles.Select(tile => tile.Move))).Distinct().ToList();
+            .Concat(composed.SelectMany(fill => fill.Tiles.Select(tile => tile.Move))).Concat(structCopies).Distinct().ToList();
         DeadCodeEliminator.RunSparingFrameStores(this, frameStores, spared, keptForSpared);
         NativePhysicalReturnCopyRecovery.Survey(this, spared);
         NativePhysicalReturnCopyRecovery.Run(this);
