@@ -59,13 +59,17 @@ public class FrameStructTests
     }
 
     [Fact]
-    public void AFieldReadFromAStructCopiedIntoTheFrameIsTheField()
+    public void AFieldReadBackFromAFrameStructIsTheFieldOfItsCopyOrOfTheStructTheCallTook()
     {
         using var game = new TwoMethodGame((calc, c) =>
         {
             var span = calc.Assembly.AddType("Game", "Span", TypeAttributes.Public | TypeAttributes.SequentialLayout | TypeAttributes.Sealed, c.ValueType);
             span.AddField("from", c.Int64, FieldAttributes.Public);
             span.AddField("to", c.Int64, FieldAttributes.Public);
+            var length = calc.AddMethod("Length", Static, c.Int64, [("s", span)], a =>
+            {
+                a.mov(rax, __qword_ptr[rcx + 8]); a.sub(rax, __qword_ptr[rcx]); a.ret();
+            });
             // static long To(Span s) { var copy = s; return copy.to; }   rcx = the caller's copy, copied 16 bytes wide
             calc.AddMethod("To", Static, c.Int64, [("s", span)], a =>
             {
@@ -73,19 +77,31 @@ public class FrameStructTests
                 a.movups(xmm0, __xmmword_ptr[rcx]); a.movups(__xmmword_ptr[rsp], xmm0); a.mov(rax, __qword_ptr[rsp + 8]);
                 a.add(rsp, 0x18); a.ret();
             });
+            // static long Back(long b) { var s = new Span(); s.from = b; return Length(s) - s.from; }   the slot read again after the call
+            calc.AddMethod("Back", Static, c.Int64, [("b", c.Int64)], a =>
+            {
+                a.sub(rsp, 0x38);
+                a.xorps(xmm0, xmm0); a.movups(__xmmword_ptr[rsp + 0x20], xmm0); a.mov(__qword_ptr[rsp + 0x20], rcx);
+                a.lea(rcx, __[rsp + 0x20]); a.call(length.Address); a.sub(rax, __qword_ptr[rsp + 0x20]);
+                a.add(rsp, 0x38); a.ret();
+            });
         });
 
         Assert.Equal(0, Program.Main([game.BinaryPath, game.MetadataPath, game.OutputFolder]));
         var path = Path.Combine(game.OutputFolder, "Assembly-CSharp.dll");
-        var body = ModuleDefinition.FromFile(path).TopLevelTypes.Single(t => t.FullName == "Game.Calc").Methods.Single(m => m.Name == "To").CilMethodBody!;
-        Assert.Equal(["Ldarga_S", "Ldfld to", "Ret"], body.Instructions.Where(i => i.OpCode.Code != CilCode.Nop)
-            .Select(i => i.OpCode.Code + (i.Operand is IMemberDescriptor member ? " " + member.Name : "")));
+        var written = ModuleDefinition.FromFile(path).TopLevelTypes.Single(t => t.FullName == "Game.Calc");
+        string[] Body(string name) => written.Methods.Single(m => m.Name == name).CilMethodBody!.Instructions
+            .Where(i => i.OpCode.Code != CilCode.Nop)
+            .Select(i => i.OpCode.Code + (i.Operand is IMemberDescriptor member ? " " + member.Name : "")).ToArray();
+        Assert.Equal(["Ldarga_S", "Ldfld to", "Ret"], Body("To"));
+        Assert.Equal(["Ldloca_S", "Ldc_I8", "Stfld to", "Ldloca_S", "Ldarg_0", "Stfld from", "Ldloc_0", "Call Length", "Ldloca_S", "Ldfld from", "Sub", "Ret"], Body("Back"));
 
         var loaded = new AssemblyLoadContext(null, true).LoadFromStream(new MemoryStream(File.ReadAllBytes(path))).GetType("Game.Calc")!;
         var s = Activator.CreateInstance(loaded.Assembly.GetType("Game.Span")!)!;
         s.GetType().GetField("from")!.SetValue(s, 3L);
         s.GetType().GetField("to")!.SetValue(s, 9L);
         Assert.Equal(9L, loaded.GetMethod("To")!.Invoke(null, [s]));
+        Assert.Equal(-14L, loaded.GetMethod("Back")!.Invoke(null, [7L]));
     }
 
     [Fact]

@@ -500,6 +500,7 @@ public partial class MethodAnalysisContext
 
         // Protocol 3: the frame fills, spared from liveness until a recovery claims them.
         ValueTypeStackBufferRecovery.DiscoveredBuffers = null;
+        FrameStructRereads.Run(this);
         var fills = ValueTypeStackBufferRecovery.SurveyFrameFills(this, out var composed);
         ComposedFillConstants.Type(this, composed);
         FrameStructBoxes.Run(this);

@@ -1,0 +1,70 @@
+using System.Linq;
+using Cpp2IL.Core.ISIL;
+using Cpp2IL.Core.Model.Contexts;
+using Cpp2IL.Core.Utils;
+
+namespace Cpp2IL.Core.Analysis;
+
+/// <summary>
+/// A struct built in the frame whose address a call takes (<c>lea rcx, [rsp+20h]; call Length</c>), one of its fields read
+/// back after the call (<c>add rax, [rsp+20h]</c>). The read is of the struct the call may have changed, not of the value
+/// stored before it; read as that value, the store counts as value-read and the composed-fill survey takes no tile there.
+/// Here the read becomes the field of the frame struct's local (the buffer local the fill claim names after the slot and
+/// type), so the stores stay tiles and the claim builds the struct the read then reads.
+/// </summary>
+public static class FrameStructRereads
+{
+    public static void Run(MethodAnalysisContext method)
+    {
+        var graph = method.ControlFlowGraph!;
+        var widths = method.FrameAccessWidths;
+        var definitions = graph.Instructions.Where(row => row.Destination is LocalVariable).GroupBy(row => (LocalVariable)row.Destination!)
+            .Where(rows => rows.Count() == 1).ToDictionary(rows => rows.Key, rows => rows.Single());
+        foreach (var block in graph.Blocks)
+            for (var at = 0; at < block.Instructions.Count; at++)
+            {
+                var call = block.Instructions[at];
+                if (call.OpCode is not (OpCode.Call or OpCode.CallVoid))
+                    continue;
+                foreach (var argument in call.Operands.OfType<LocalVariable>().ToList())
+                {
+                    if (!definitions.TryGetValue(argument, out var address)
+                        || address is not { OpCode: OpCode.Move, Operands: [_, AddressOfOperand { Value: LocalVariable slot }] }
+                        || !ValueTypeStackBufferRecovery.TryGetStackOffset(slot, out var start)
+                        || argument.Type is not { IsValueType: true, IsEnumType: false } type
+                        || X64CallingConventionResolver.GetValueTypeSize(type) is var size && size <= 8)
+                        continue;
+
+                    LocalVariable? buffer = null;
+                    // The straight line after the call, up to the next call or write into the struct.
+                    for (var next = at + 1; next < block.Instructions.Count; next++)
+                    {
+                        var row = block.Instructions[next];
+                        if (row.IsCall || row.Destination is LocalVariable written && ValueTypeStackBufferRecovery.TryGetStackOffset(written, out var wrote)
+                            && wrote >= start && wrote < start + size)
+                            break;
+                        for (var index = 0; index < row.Operands.Count; index++)
+                        {
+                            if (index == row.DestinationIndex || row.Operands[index] is not LocalVariable read
+                                || !ValueTypeStackBufferRecovery.TryGetStackOffset(read, out var offset) || offset < start || offset >= start + size
+                                || !definitions.TryGetValue(read, out var store) || block.Instructions.IndexOf(store) is var stored && (stored < 0 || stored > at)
+                                || MetadataResolver.FindFieldAtOffset(type, offset - start, false) is not { } field
+                                || X64CallingConventionResolver.GetValueTypeSize(field.FieldType) != widths.GetValueOrDefault((row, index)))
+                                continue;
+
+                            var name = $"stack_{(start < 0 ? "-" : "")}{System.Math.Abs(start):X}_{new string(type.Name.Select(c => char.IsLetterOrDigit(c) ? c : '_').ToArray())}";
+                            buffer ??= method.Locals.Find(local => local.Register.Name == name) ?? AddLocal(method, name, type);
+                            row.Operands[index] = new FieldReference(field, buffer, offset - start, null) { ResolvedAgainst = type };
+                        }
+                    }
+                }
+            }
+    }
+
+    private static LocalVariable AddLocal(MethodAnalysisContext method, string name, TypeAnalysisContext type)
+    {
+        var local = new LocalVariable(name, new Register(null, name), type);
+        method.Locals.Add(local);
+        return local;
+    }
+}
