@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Cpp2IL.Core.ISIL;
 using Cpp2IL.Core.Model.Contexts;
@@ -10,12 +11,14 @@ namespace Cpp2IL.Core.Analysis;
 /// back after the call (<c>add rax, [rsp+20h]</c>). The read is of the struct the call may have changed, not of the value
 /// stored before it; read as that value, the store counts as value-read and the composed-fill survey takes no tile there.
 /// Here the read becomes the field of the frame struct's local (the buffer local the fill claim names after the slot and
-/// type), so the stores stay tiles and the claim builds the struct the read then reads.
+/// type), so the stores stay tiles and the claim builds the struct the read then reads. Where the survey then finds no
+/// fill of the struct, <see cref="KeepSurveyed"/> puts the reads back.
 /// </summary>
 public static class FrameStructRereads
 {
-    public static void Run(MethodAnalysisContext method)
+    public static List<(Instruction Row, int Index, object Read, int Start, int Size)> Run(MethodAnalysisContext method)
     {
+        var rewritten = new List<(Instruction, int, object, int, int)>();
         var graph = method.ControlFlowGraph!;
         var widths = method.FrameAccessWidths;
         var definitions = graph.Instructions.Where(row => row.Destination is LocalVariable).GroupBy(row => (LocalVariable)row.Destination!)
@@ -54,11 +57,23 @@ public static class FrameStructRereads
 
                             var name = $"stack_{(start < 0 ? "-" : "")}{System.Math.Abs(start):X}_{new string(type.Name.Select(c => char.IsLetterOrDigit(c) ? c : '_').ToArray())}";
                             buffer ??= method.Locals.Find(local => local.Register.Name == name) ?? AddLocal(method, name, type);
+                            rewritten.Add((row, index, read, start, size));
                             row.Operands[index] = new FieldReference(field, buffer, offset - start, null) { ResolvedAgainst = type };
                         }
                     }
                 }
             }
+        return rewritten;
+    }
+
+    /// <summary>Puts back the reads of a struct that no surveyed fill (plain or composed) builds.</summary>
+    public static void KeepSurveyed(List<(Instruction Row, int Index, object Read, int Start, int Size)> rewritten,
+        IEnumerable<ValueTypeStackBufferRecovery.FrameFill> fills, IEnumerable<ValueTypeStackBufferRecovery.ComposedFill> composed)
+    {
+        var built = fills.Select(fill => (fill.Offset, fill.Size)).Concat(composed.Select(fill => (fill.Offset, fill.Size))).ToHashSet();
+        foreach (var (row, index, read, start, size) in rewritten)
+            if (!built.Contains((start, size)))
+                row.Operands[index] = read;
     }
 
     private static LocalVariable AddLocal(MethodAnalysisContext method, string name, TypeAnalysisContext type)

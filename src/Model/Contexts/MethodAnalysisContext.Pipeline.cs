@@ -500,8 +500,9 @@ public partial class MethodAnalysisContext
 
         // Protocol 3: the frame fills, spared from liveness until a recovery claims them.
         ValueTypeStackBufferRecovery.DiscoveredBuffers = null;
-        FrameStructRereads.Run(this);
+        var rereads = FrameStructRereads.Run(this);
         var fills = ValueTypeStackBufferRecovery.SurveyFrameFills(this, out var composed);
+        FrameStructRereads.KeepSurveyed(rereads, fills, composed);
         ComposedFillConstants.Type(this, composed);
         FrameStructBoxes.Run(this);
         var tiled = TiledSlotSurvey.Survey(this);
