@@ -312,7 +312,6 @@ public partial class MethodAnalysisContext
         GenericContextMethodRecovery.RunClassEntries(this);
         RgctxEntryCensus.Record(this);
         GenericInitializerClassAliases.Run(this);
-        OwnGenericStaticInitializerRecovery.Run(this);
         OwnGenericStaticReferenceAccessRecovery.Run(this);
         NamedMethodClassOrigins.Record(graph, DeclaringType);
 
@@ -353,6 +352,9 @@ public partial class MethodAnalysisContext
         ObjectConstructionRecovery.Run(this);
         NativeConstructorFactoryRecovery.TryRecover(this);
         ObjectConstructionRecovery.Run(this, recoverBareAllocations: true);
+        // A generic type's .cctor storing a new object into its own static: the store is matched by the constructor
+        // call the construction recovery has just marked.
+        OwnGenericStaticInitializerRecovery.Run(this);
         TypeHierarchyCheckRecovery.Run(this);
         HierarchyDepthGuardFolding.Run(this);
         ReadUnboxGuardClassesFromTheirType(graph);
