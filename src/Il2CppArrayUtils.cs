@@ -20,11 +20,12 @@ public static class Il2CppArrayUtils
 
     /// <summary>
     /// Bytes one element of an array of <paramref name="elementType"/> occupies: a pointer for reference types, the
-    /// inline size for value types, or 0 when the value type's size is not known.
+    /// inline size for value types, or 0 when the value type's size is not known. A generic parameter (only a shared
+    /// body reads an array of one) is a pointer, as in the open layouts.
     /// </summary>
     public static int GetArrayElementSize(TypeAnalysisContext elementType, ApplicationAnalysisContext appContext)
     {
         var pointerSize = appContext.Binary.PointerSizeBytes;
-        return GenericFieldLayout.TryGetInlineSizeAndAlignment(elementType, pointerSize, 0, false, out var size, out _) ? size : 0;
+        return GenericFieldLayout.TryGetInlineSizeAndAlignment(elementType, pointerSize, 0, true, out var size, out _) ? size : 0;
     }
 }

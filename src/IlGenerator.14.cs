@@ -415,7 +415,8 @@ public static partial class IlGenerator
 
     /// <summary>
     /// Loads a default value for a read of a generic-parameter-typed value through a memory slot whose base
-    /// has a known type, and counts it as a fabricated value.
+    /// has a known type, and counts it as a fabricated value. An element of an array of that parameter is resolved:
+    /// the array element load reads it.
     /// </summary>
     private static bool TryLoadUnresolvedGenericArgumentMemory(
         MemoryOperand memory,
@@ -424,7 +425,7 @@ public static partial class IlGenerator
     {
         if (expectedType is not GenericParameterTypeAnalysisContext ||
             memory.Index != null || memory.Scale != 0 || memory.Base == null ||
-            GetOperandType(memory.Base) == null)
+            GetOperandType(memory.Base) == null || SameType(ResolveArrayElementType(memory.Base), expectedType))
         {
             return false;
         }

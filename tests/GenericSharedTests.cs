@@ -1,0 +1,56 @@
+using System.Reflection;
+using AsmResolver.DotNet;
+using PlayerBuild;
+using Xunit;
+using Xunit.Abstractions;
+using static Iced.Intel.AssemblerRegisters;
+
+namespace Security.Tests;
+
+public class GenericSharedTests(ITestOutputHelper output)
+{
+    /// <summary>
+    /// `U First&lt;U&gt;(U[] items) => items[0]`: the definition is analysed with the fully shared body, whose
+    /// element read (null check, bounds check, [rcx+20h]) is the read of a `!!0[]`.
+    /// </summary>
+    [Fact]
+    public void FirstOfASharedArrayReadsTheElement()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "security-tests-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var game = new GameBuilder();
+            var c = game.Corlib;
+            var asm = game.AddAssembly("Assembly-CSharp");
+            var util = asm.AddType("Game", "Util", TypeAttributes.Public, c.Object);
+            var first = util.AddGenericMethod("First", MethodAttributes.Public | MethodAttributes.Static, ["U"],
+                g => (g[0], [("items", g[0].MakeArrayType())]));
+            void FirstCode(Iced.Intel.Assembler a, bool wide)
+            {
+                var nullThrow = a.CreateLabel();
+                var rangeThrow = a.CreateLabel();
+                a.sub(rsp, 0x28); a.test(rcx, rcx); a.je(nullThrow);
+                a.cmp(__dword_ptr[rcx + 0x18], 0); a.jbe(rangeThrow);
+                if (wide) a.mov(rax, __qword_ptr[rcx + 0x20]); else a.mov(eax, __dword_ptr[rcx + 0x20]);
+                a.add(rsp, 0x28); a.ret();
+                a.Label(ref nullThrow); a.call(RuntimeThrowHelpers.RaiseNullReferenceException);
+                a.Label(ref rangeThrow); a.call(RuntimeThrowHelpers.RaiseIndexOutOfRangeException);
+            }
+            var firstObject = game.AddGenericInstance(first, [], [c.Object], code: a => FirstCode(a, true));
+            game.AddGenericInstance(first, [], [game.FullySharedGenericType()], sharesCodeOf: firstObject);
+            util.AddMethod("Head", MethodAttributes.Public | MethodAttributes.Static, c.Int32, [("a", c.Int32.MakeArrayType())],
+                a => FirstCode(a, false));
+
+            var (binary, metadata) = game.Write(folder);
+            var outDir = Path.Combine(folder, "out");
+            Assert.Equal(0, Program.Main([binary, metadata, outDir]));
+            var module = ModuleDefinition.FromFile(Path.Combine(outDir, "Assembly-CSharp.dll"));
+            Assert.Equal(["Ldarg_0", "Ldc_I4_0", "Ldelem_I4", "Ret"], Bodies.Of(module, "Game.Util", "Head", output));
+            Assert.Equal(["Ldarg_0", "Ldc_I4_0", "Ldelem !!0", "Ret"], Bodies.Of(module, "Game.Util", "First", output));
+        }
+        finally
+        {
+            try { Directory.Delete(folder, true); } catch (IOException) { }
+        }
+    }
+}
