@@ -309,9 +309,11 @@ public partial class MethodAnalysisContext
         if (DeclaringType is { } declaringType)
             StaticFieldAddressRecovery.Run(graph, declaringType, StaticFieldsOwner);
         GenericContextMethodRecovery.Run(this);
+        // The join of a class with a helper's result that returns it (InitializedTypeInfo(method->klass)) is folded
+        // before the class entries are read through it.
+        GenericInitializerClassAliases.Run(this);
         GenericContextMethodRecovery.RunClassEntries(this);
         RgctxEntryCensus.Record(this);
-        GenericInitializerClassAliases.Run(this);
         OwnGenericStaticReferenceAccessRecovery.Run(this);
         NamedMethodClassOrigins.Record(graph, DeclaringType);
 
