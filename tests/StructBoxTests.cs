@@ -40,7 +40,7 @@ public class StructBoxTests
         var body = ModuleDefinition.FromFile(Path.Combine(game.OutputFolder, "Assembly-CSharp.dll"))
             .TopLevelTypes.Single(t => t.FullName == "Game.Calc").Methods.Single(m => m.Name == "UnboxPointX").CilMethodBody!;
         Assert.Equal(["Ldarg_0", "Unbox_Any Point", "Stloc_0", "Ldloca_S", "Ldfld x", "Ret"], body.Instructions
-            .Where(i => i.OpCode.Code != CilCode.Nop).TakeLast(6)
+            .Where(i => i.OpCode.Code != CilCode.Nop)
             .Select(i => i.OpCode.Code + (i.Operand is IMemberDescriptor member ? " " + member.Name : "")));
     }
 }

@@ -12,7 +12,8 @@ namespace Cpp2IL.Core.Analysis;
 /// is the check the CIL unbox makes itself. <see cref="Detach"/> takes each such guard out of the graph (its compare,
 /// the branch to the raise and the reads only the compare used, among them the box's klass read), so the admission's
 /// box-producer proof sees the box read by the unbox alone; <see cref="Restore"/> puts back the guards of the unboxes
-/// that were not admitted (whose result is still untyped) and drops the raise blocks the others left unreached.
+/// that were not admitted (whose result is still untyped) and drops the raise blocks the others left unreached. A struct's
+/// unbox, typed from the same guard before the generator runs, has its guard taken out as well.
 /// </summary>
 internal sealed class UnboxGuardElision
 {
@@ -30,6 +31,10 @@ internal sealed class UnboxGuardElision
         foreach (var (unbox, _) in candidates)
             if (unbox.Operands is [_, LocalVariable { Type: null } result, ..] && graph.FindBlockByInstruction(unbox) is { } block)
                 elision.DetachGuardOf(result, block);
+        // A struct's unbox typed earlier from its guard (UnboxTypeRecovery.Run) becomes unbox.any, which checks the class too.
+        foreach (var unbox in graph.Instructions.Where(row => row is { OpCode: OpCode.Call, Operands: ["il2cpp_object_unbox" or "il2cpp_vm_object_unbox", LocalVariable { Type.IsValueType: true }, ..] }).ToList())
+            if (graph.FindBlockByInstruction(unbox) is { } block)
+                elision.DetachGuardOf((LocalVariable)unbox.Operands[1], block);
         return elision;
     }
 
@@ -60,6 +65,8 @@ internal sealed class UnboxGuardElision
                 cursor = block;
                 continue;
             }
+            if (result.Type is { } typed && !block.Instructions.Any(row => (row == jump || removed.Contains(row)) && row.Operands.Any(operand => operand is MemoryOperand { Base: var read } && read == typed)))
+                return;
             if (block.Successors.Count != 2 || !block.Successors.Contains(cursor))
                 return;
 
