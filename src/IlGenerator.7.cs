@@ -137,21 +137,25 @@ public static partial class IlGenerator
 
             var owningType = UnwrapPointer(owner.Type!);
             var target = MetadataResolver.FindFieldAtOffset(owningType, ownerOffset + offset, false);
+            var nested = target == null ? NestedFieldPath(owningType, ownerOffset + offset, wrapper.Type, context) : [];
 
-            if (target == null
+            if (nested.Count == 0 && (target == null
                 || target.IsStatic
                 || !IsFieldVisibleFrom(target, context)
                 || (!SameType(target.FieldType, wrapper.Type)
-                    && !SameType(wrapper.Type, UnwrapPointer(owner.Type!))))
+                    && !SameType(wrapper.Type, UnwrapPointer(owner.Type!)))))
                 continue;
 
             foreach (var (consumer, operandIndex) in consumers)
             {
-                var fieldReference = new FieldReference(target, owner, (int)(ownerOffset + offset));
+                var fieldReference = nested.Count == 0 ? new FieldReference(target!, owner, (int)(ownerOffset + offset)) : null;
+                foreach (var link in nested)
+                    fieldReference = new FieldReference(link, owner, (int)(ownerOffset + offset), fieldReference);
 
                 consumer.Operands[operandIndex] = consumer.Operands[operandIndex] is AddressOfOperand
-                    ? new AddressOfOperand(fieldReference)
-                    : fieldReference;
+                                                  || (nested.Count != 0 && wrapper.Type is ByRefTypeAnalysisContext or PointerTypeAnalysisContext)
+                    ? new AddressOfOperand(fieldReference!)
+                    : fieldReference!;
             }
 
             definition.OpCode = OpCode.Nop;

@@ -4,6 +4,7 @@ using AsmResolver.DotNet;
 using AsmResolver.DotNet.Signatures;
 using AsmResolver.PE.DotNet.Cil;
 using AsmResolver.PE.DotNet.Metadata.Tables;
+using Cpp2IL.Core.Analysis;
 using Cpp2IL.Core.Graphs;
 using Cpp2IL.Core.ISIL;
 using Cpp2IL.Core.Model.Contexts;
@@ -13,6 +14,28 @@ namespace Cpp2IL.Core;
 
 public static partial class IlGenerator
 {
+    /// <summary>
+    /// The fields from <paramref name="owningType"/> down to the field of an embedded struct that starts at
+    /// <paramref name="offset"/> and is of the type <paramref name="addressType"/> addresses (a by-ref argument
+    /// <c>ref this.b.y</c>, <c>lea rdx, [rcx+10h]</c>); where several start there, the outermost of that type. Empty
+    /// when there is none, a field on the way is not visible from <paramref name="context"/>, or the field is the
+    /// owner's own (one step).
+    /// </summary>
+    private static IReadOnlyList<FieldAnalysisContext> NestedFieldPath(TypeAnalysisContext owningType, long offset, TypeAnalysisContext? addressType,
+        MethodAnalysisContext context)
+    {
+        if (addressType == null || !MetadataResolver.TryFindLeafFieldPath(owningType, offset, 0, context, out var found))
+            return [];
+
+        var element = UnwrapPointer(addressType);
+        var path = found.ToList();
+        while (path.Count is > 0 and < 16 && !SameType(path[^1].FieldType, element) && path[^1].FieldType is { IsValueType: true, IsEnumType: false } embedded
+               && MetadataResolver.FindValueFieldAtExactOffset(embedded, 0) is { IsStatic: false } first)
+            path.Add(first);
+
+        return path.Count > 1 && SameType(path[^1].FieldType, element) && path.All(field => !field.IsStatic && IsFieldVisibleFrom(field, context)) ? path : [];
+    }
+
     /// <summary>The block a block's closing branch targets, whether the branch names a block, a row or an address.</summary>
     private static Block? ResolveTargetBlock(Block block, ISILControlFlowGraph graph)
     {

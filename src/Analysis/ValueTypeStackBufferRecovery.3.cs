@@ -191,7 +191,8 @@ public static partial class ValueTypeStackBufferRecovery
 
     /// <summary>
     /// Arithmetic and comparisons over a struct-typed operand really work on the struct's leading scalar member, the
-    /// compiler having held a native value in the struct's storage.  Such operands are replaced by that member.  On
+    /// compiler having held a native value in the struct's storage.  Such operands are replaced by that member; a value
+    /// type's <c>this</c>, which holds the struct's address and not its value, is not.  On
     /// 64-bit x86 PE binaries with the aggregate value model, the result is then typed from the native instruction.
     /// </summary>
     private static bool ResolveStructOperandsOfArithmetic(MethodAnalysisContext method, ISILControlFlowGraph graph)
@@ -217,7 +218,7 @@ public static partial class ValueTypeStackBufferRecovery
 
                 switch (current.Operands[index])
                 {
-                    case LocalVariable { Type: { } type } local:
+                    case LocalVariable { Type: { } type, IsThis: false } local:
                         replacement = FindLeadingScalarField(type, local, null);
                         break;
                     case FieldReference existing:
