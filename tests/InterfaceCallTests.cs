@@ -62,6 +62,76 @@ public class InterfaceCallTests
         a.Label(ref join);
     }
 
+    /// <summary>
+    /// IL2CPP's outlined interface invoker Invoke(slot, itf, obj, ...): the scan on obj's class, the slow path's call,
+    /// then `jmp r8` to vtable[offset + slot].methodPtr with (obj, method), or with (obj, n, method, f) where
+    /// <paramref name="floatOnStack"/> (InterfaceActionInvoker2&lt;int, float&gt;: n in r9, f on the stack).
+    /// </summary>
+    private static void OutlinedInvoker(Assembler a, GameFunction slowPath, bool floatOnStack)
+    {
+        var count = (int)Il2CppClassUsefulOffsets.GetInterfaceOffsetsCountOffset(31f)!.Value;
+        var offsets = (int)Il2CppClassUsefulOffsets.GetInterfaceOffsetsOffset(31f)!.Value;
+        var scan = a.CreateLabel();
+        var slow = a.CreateLabel();
+        var dispatch = a.CreateLabel();
+        var found = a.CreateLabel();
+        a.mov(__qword_ptr[rsp + 8], rbx);
+        if (floatOnStack)
+            a.mov(__qword_ptr[rsp + 16], rsi);
+        a.push(rdi);
+        a.sub(rsp, 32);
+        a.mov(rbx, __qword_ptr[r8]);
+        a.xor(r10d, r10d);
+        if (floatOnStack)
+            a.mov(esi, r9d);
+        a.mov(rdi, r8);
+        a.movzx(r11d, __word_ptr[rbx + count]);
+        a.cmp(r10w, r11w);
+        a.jae(slow);
+        a.mov(r9, __qword_ptr[rbx + offsets]);
+        a.Label(ref scan);
+        a.movzx(eax, r10w);
+        a.add(rax, rax);
+        a.cmp(__qword_ptr[r9 + rax * 8], rdx);
+        a.je(found);
+        a.inc(r10w);
+        a.cmp(r10w, r11w);
+        a.jb(scan);
+        a.Label(ref slow);
+        a.movzx(r8d, cx);
+        a.mov(rcx, rdi);
+        a.call(slowPath.Address);
+        a.Label(ref dispatch);
+        a.mov(r8, __qword_ptr[rax]);
+        if (floatOnStack)
+        {
+            a.mov(edx, esi);
+            a.mov(r9, __qword_ptr[rax + 8]);
+        }
+        else
+            a.mov(rdx, __qword_ptr[rax + 8]);
+        a.mov(rcx, rdi);
+        if (floatOnStack)
+            a.movss(xmm2, __dword_ptr[rsp + 80]);
+        a.mov(rbx, __qword_ptr[rsp + 48]);
+        if (floatOnStack)
+            a.mov(rsi, __qword_ptr[rsp + 56]);
+        a.add(rsp, 32);
+        a.pop(rdi);
+        a.jmp(r8);
+        a.Label(ref found);
+        a.movzx(edx, r10w);
+        a.add(rdx, rdx);
+        a.movzx(ecx, cx);
+        a.mov(eax, __dword_ptr[r9 + rdx * 8 + 8]);
+        a.add(eax, ecx);
+        a.cdqe();
+        a.shl(rax, 4);
+        a.add(rax, GameVirtuals.ClassVTableOffset);
+        a.add(rax, rbx);
+        a.jmp(dispatch);
+    }
+
     [Fact]
     public void InterfaceCallsThroughTheOffsetScanBecomeCallvirtAndAClassTargetStaysRefused()
     {
@@ -179,59 +249,8 @@ public class InterfaceCallTests
                 a.add(rsp, 0x28);
                 a.ret();
             });
-            // IL2CPP's outlined InterfaceFuncInvoker0<R>::Invoke(slot, itf, obj): the scan on obj's class, the slow path's
-            // call, then `jmp r8` to vtable[offset + slot].methodPtr with (obj, method).
-            var generic = calc.Assembly.Game.AddFunction("InterfaceFuncInvoker0_Invoke", a =>
-            {
-                var count = (int)Il2CppClassUsefulOffsets.GetInterfaceOffsetsCountOffset(31f)!.Value;
-                var offsets = (int)Il2CppClassUsefulOffsets.GetInterfaceOffsetsOffset(31f)!.Value;
-                var scan = a.CreateLabel();
-                var slow = a.CreateLabel();
-                var dispatch = a.CreateLabel();
-                var found = a.CreateLabel();
-                a.mov(__qword_ptr[rsp + 8], rbx);
-                a.push(rdi);
-                a.sub(rsp, 0x20);
-                a.mov(rbx, __qword_ptr[r8]);
-                a.xor(r9d, r9d);
-                a.mov(rdi, r8);
-                a.movzx(r10d, __word_ptr[rbx + count]);
-                a.cmp(r9w, r10w);
-                a.jae(slow);
-                a.mov(r11, __qword_ptr[rbx + offsets]);
-                a.nop();
-                a.Label(ref scan);
-                a.movzx(eax, r9w);
-                a.add(rax, rax);
-                a.cmp(__qword_ptr[r11 + rax * 8], rdx);
-                a.je(found);
-                a.inc(r9w);
-                a.cmp(r9w, r10w);
-                a.jb(scan);
-                a.Label(ref slow);
-                a.movzx(r8d, cx);
-                a.mov(rcx, rdi);
-                a.call(slowPath.Address);
-                a.Label(ref dispatch);
-                a.mov(r8, __qword_ptr[rax]);
-                a.mov(rcx, rdi);
-                a.mov(rdx, __qword_ptr[rax + 8]);
-                a.mov(rbx, __qword_ptr[rsp + 0x30]);
-                a.add(rsp, 0x20);
-                a.pop(rdi);
-                a.jmp(r8);
-                a.Label(ref found);
-                a.movzx(edx, r9w);
-                a.add(rdx, rdx);
-                a.movzx(ecx, cx);
-                a.mov(eax, __dword_ptr[r11 + rdx * 8 + 8]);
-                a.add(eax, ecx);
-                a.cdqe();
-                a.shl(rax, 4);
-                a.add(rax, GameVirtuals.ClassVTableOffset);
-                a.add(rax, rbx);
-                a.jmp(dispatch);
-            });
+            // IL2CPP's outlined InterfaceFuncInvoker0<R>::Invoke(slot, itf, obj).
+            var generic = calc.Assembly.Game.AddFunction("InterfaceFuncInvoker0_Invoke", a => OutlinedInvoker(a, slowPath, floatOnStack: false));
             // int AreaOutlined(IArea s) => s.Area() + 2;
             calc.AddMethod("AreaOutlined", MethodAttributes.Public | MethodAttributes.Static, corlib.Int32, [("s", area)], a =>
             {
@@ -310,61 +329,7 @@ public class InterfaceCallTests
                 a.jmp(r8);
             });
             // IL2CPP's outlined InterfaceActionInvoker2<int, float>::Invoke(slot, itf, obj, n, f), f on the stack.
-            var floatInvoker = calc.Assembly.Game.AddFunction("InterfaceActionInvoker2_Invoke", a =>
-            {
-                var count = (int)Il2CppClassUsefulOffsets.GetInterfaceOffsetsCountOffset(31f)!.Value;
-                var offsets = (int)Il2CppClassUsefulOffsets.GetInterfaceOffsetsOffset(31f)!.Value;
-                var scan = a.CreateLabel();
-                var slow = a.CreateLabel();
-                var dispatch = a.CreateLabel();
-                var found = a.CreateLabel();
-                a.mov(__qword_ptr[rsp + 8], rbx);
-                a.mov(__qword_ptr[rsp + 16], rsi);
-                a.push(rdi);
-                a.sub(rsp, 32);
-                a.mov(rbx, __qword_ptr[r8]);
-                a.xor(r10d, r10d);
-                a.mov(esi, r9d);
-                a.mov(rdi, r8);
-                a.movzx(r11d, __word_ptr[rbx + count]);
-                a.cmp(r10w, r11w);
-                a.jae(slow);
-                a.mov(r9, __qword_ptr[rbx + offsets]);
-                a.Label(ref scan);
-                a.movzx(eax, r10w);
-                a.add(rax, rax);
-                a.cmp(__qword_ptr[r9 + rax * 8], rdx);
-                a.je(found);
-                a.inc(r10w);
-                a.cmp(r10w, r11w);
-                a.jb(scan);
-                a.Label(ref slow);
-                a.movzx(r8d, cx);
-                a.mov(rcx, rdi);
-                a.call(slowPath.Address);
-                a.Label(ref dispatch);
-                a.mov(r8, __qword_ptr[rax]);
-                a.mov(edx, esi);
-                a.mov(r9, __qword_ptr[rax + 8]);
-                a.mov(rcx, rdi);
-                a.movss(xmm2, __dword_ptr[rsp + 80]);
-                a.mov(rbx, __qword_ptr[rsp + 48]);
-                a.mov(rsi, __qword_ptr[rsp + 56]);
-                a.add(rsp, 32);
-                a.pop(rdi);
-                a.jmp(r8);
-                a.Label(ref found);
-                a.movzx(edx, r10w);
-                a.add(rdx, rdx);
-                a.movzx(ecx, cx);
-                a.mov(eax, __dword_ptr[r9 + rdx * 8 + 8]);
-                a.add(eax, ecx);
-                a.cdqe();
-                a.shl(rax, 4);
-                a.add(rax, GameVirtuals.ClassVTableOffset);
-                a.add(rax, rbx);
-                a.jmp(dispatch);
-            });
+            var floatInvoker = calc.Assembly.Game.AddFunction("InterfaceActionInvoker2_Invoke", a => OutlinedInvoker(a, slowPath, floatOnStack: true));
             // void NudgeOf(IArea s, int n, float f) => s.Nudge(n, f);
             calc.AddMethod("NudgeOf", MethodAttributes.Public | MethodAttributes.Static, corlib.Void, [("s", area), ("n", corlib.Int32), ("f", corlib.Single)], a =>
             {
