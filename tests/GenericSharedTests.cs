@@ -53,4 +53,61 @@ public class GenericSharedTests(ITestOutputHelper output)
             try { Directory.Delete(folder, true); } catch (IOException) { }
         }
     }
+    /// <summary>
+    /// `string Take(Box&lt;string&gt; b) => b.Get()` where Box&lt;T&gt;.Get runs as its fully shared body: the caller passes
+    /// the address of a frame cell for the result (rdx) and Get&lt;string&gt;'s method info (r8), and reloads the cell after
+    /// the call. With the value model's call stage the reload is the call's result.
+    /// </summary>
+    [Fact]
+    public void ACallIntoAFullySharedBodyReturnsItsReferenceThroughTheOutputCell()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "security-tests-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var game = new GameBuilder();
+            var c = game.Corlib;
+            var asm = game.AddAssembly("Assembly-CSharp");
+            var box = asm.AddType("Game", "Box`1", TypeAttributes.Public, c.Object);
+            var t = box.AddGenericParameter("T");
+            box.AddField("value", t, FieldAttributes.Private);
+            var get = box.AddMethod("Get", MethodAttributes.Public, t);
+            var getShared = game.AddGenericInstance(get, [game.FullySharedGenericType()], code: a =>
+            {
+                a.mov(rax, __qword_ptr[rcx + 0x10]);
+                a.mov(__qword_ptr[rdx], rax);
+                a.ret();
+            });
+            var getString = game.MethodSpec(get, [c.String]);
+            var user = asm.AddType("Game", "User", TypeAttributes.Public, c.Object);
+            user.AddMethod("Take", MethodAttributes.Public | MethodAttributes.Static, c.String, [("b", box.MakeGenericType(c.String))], a =>
+            {
+                a.sub(rsp, 0x38);
+                a.lea(rdx, __qword_ptr[rsp + 0x20]);
+                a.LoadSlot(r8, game.MethodRefSlot(getString));
+                a.call(getShared.Address);
+                a.mov(rax, __qword_ptr[rsp + 0x20]);
+                a.add(rsp, 0x38);
+                a.ret();
+            });
+
+            var (binary, metadata) = game.Write(folder);
+            var outDir = Path.Combine(folder, "out");
+            Environment.SetEnvironmentVariable("CPP2IL_VALUE_MODEL", "calls");
+            try
+            {
+                Assert.Equal(0, Program.Main([binary, metadata, outDir]));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("CPP2IL_VALUE_MODEL", null);
+            }
+
+            var module = ModuleDefinition.FromFile(Path.Combine(outDir, "Assembly-CSharp.dll"));
+            Assert.Equal(["Ldarg_0", "Callvirt !0 Game.Box`1<System.String>::Get()", "Ret"], Bodies.Of(module, "Game.User", "Take", output));
+        }
+        finally
+        {
+            try { Directory.Delete(folder, true); } catch (IOException) { }
+        }
+    }
 }

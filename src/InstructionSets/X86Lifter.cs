@@ -889,8 +889,9 @@ internal sealed partial class X86Lifter
             if (methods.Count == 1)
             {
                 callTarget = candidate;
-                // A resolved managed target takes its arguments without the trailing method info.
-                arguments = native.Take(native.Length - 1).ToList();
+                // A resolved managed target takes its arguments without the trailing method info; one that returns through
+                // a generic return buffer (a fully shared body) keeps it: the method info names the instance it runs as.
+                arguments = native.Take(native.Length - (X64CallingConventionResolver.UsesGenericReturnBuffer(candidate) ? 0 : 1)).ToList();
             }
             else
                 arguments = native.ToList();

@@ -90,11 +90,13 @@ public static class X64CallingConventionResolver
     }
 
     /// <summary>
-    /// Whether the method's return type is a generic parameter, which shared code returns through a
-    /// buffer the caller passes since its size is not known when the code is compiled.
+    /// Whether the method's return type is a generic parameter (or the fully shared placeholder of a fully
+    /// shared instance), which shared code returns through a buffer the caller passes since its size is not
+    /// known when the code is compiled.
     /// </summary>
     public static bool UsesGenericReturnBuffer(MethodAnalysisContext method)
-        => !method.IsVoid && method.ReturnType?.Type is Il2CppTypeEnum.IL2CPP_TYPE_VAR or Il2CppTypeEnum.IL2CPP_TYPE_MVAR;
+        => !method.IsVoid && (method.ReturnType?.Type is Il2CppTypeEnum.IL2CPP_TYPE_VAR or Il2CppTypeEnum.IL2CPP_TYPE_MVAR
+            || method.ReturnType is { Namespace: "Unity.IL2CPP.Metadata", Name: "__Il2CppFullySharedGenericType" });
 
     /// <summary>
     /// The size of a value of <paramref name="type"/> stored inline: the primitive's width, a

@@ -80,6 +80,8 @@ public partial class MethodAnalysisContext
 
     private ISILControlFlowGraph Graph => ControlFlowGraph!;
 
+    private SharedReferenceCallRecovery.Survey? _sharedReferences;
+
     private int PointerSize => AppContext.Binary.PointerSizeBytes;
 
     private void Stage(string stage)
@@ -341,6 +343,10 @@ public partial class MethodAnalysisContext
         NativeArrayReceiverContracts.RestoreForRecoveredCalls(this);
         EarlyValueReceiverArity.Run(this);
 
+        // A call into a fully shared body (SharedReferenceCallRecovery) is surveyed while its output-cell and method-info
+        // setup rows are still its own: the survey retains them, the copy and constant inlining below would fold them.
+        _sharedReferences = SharedReferenceCallRecovery.Capture(this);
+
         // Objects and types. The construction match needs the allocation's own local at the constructor call
         // (`mov rcx, rax` after the allocator is a register copy), so copies are propagated first.
         // A delegate's target method (a MethodDef usage slot loaded into a register) is read among the constructor call's
@@ -485,7 +491,7 @@ public partial class MethodAnalysisContext
         using var composedArguments = MemoryComposedArgumentRecovery.Prepare(this);
         using var scalarMemory = MemoryScalarRecovery.Prepare(this);
         using var nullableUnboxes = NullableUnboxRecovery.Retain(this);
-        using var sharedReferences = SharedReferenceCallRecovery.Capture(this);
+        using var sharedReferences = _sharedReferences!;
         using var handlerFrames = HandlerMutableFrameRecovery.Survey(this);
         handlerFrames.RecordNativeMethodInfoProof(this);
         handlerFrames.RecordNativeMemoryProof(unchangedMemory);
