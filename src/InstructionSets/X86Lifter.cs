@@ -886,14 +886,11 @@ internal sealed partial class X86Lifter
                 if (native[position] is StackOffset)
                     native[position] = X64CallingConventionResolver.ArgumentOperand(position, false, false);
 
+            // A resolved managed target keeps the trailing method info among its arguments, as the native call
+            // passes it; the finish (ManagedCallOperandRecovery) trims it.
             if (methods.Count == 1)
-            {
                 callTarget = candidate;
-                // A resolved managed target takes its arguments without the trailing method info.
-                arguments = native.Take(native.Length - 1).ToList();
-            }
-            else
-                arguments = native.ToList();
+            arguments = native.ToList();
         }
         else
         {

@@ -231,8 +231,12 @@ public partial class MethodAnalysisContext
     private void RunTyping()
     {
         NativeReferenceSliceRecovery.Run(this);
-        PassFrameAddressesByReference(Graph);
+        var outputCopies = PassFrameAddressesByReference(Graph);
         LocalVariables.ResolveTypesAndFields(this);
+        // The typing has given each out slot its type; the call takes back the register copy of the slot's address, the
+        // form the frame passes read (CallFrameOutputRecovery follows it to the slot and claims the output).
+        foreach (var (call, index, copy) in outputCopies)
+            call.Operands[index] = copy;
         LookupConsumerCensus.Record(this);
         LocalVariables.RetypePlaceholderLocals(this);
         LocalVariables.NarrowSlotsToProducedTypes(this);
@@ -257,15 +261,17 @@ public partial class MethodAnalysisContext
     /// The typing gives a frame slot whose address is a by-ref argument (`Start(ref machine)`) the parameter's element
     /// type, reading the argument as the slot's address; the lifter passes it through a register copy of that address
     /// (`lea rdx, [rsp+20h]`). Where the copy has that one definition, the call takes the slot's address itself.
+    /// The copies passed for `out` parameters are returned, for the call to take back once the typing is done.
     /// </summary>
-    private static void PassFrameAddressesByReference(ISILControlFlowGraph graph)
+    private static List<(Instruction Call, int Index, LocalVariable Copy)> PassFrameAddressesByReference(ISILControlFlowGraph graph)
     {
+        var outputCopies = new List<(Instruction Call, int Index, LocalVariable Copy)>();
         var addresses = graph.Instructions.Where(row => row.Destination is LocalVariable).GroupBy(row => (LocalVariable)row.Destination!)
             .Where(rows => rows.Count() == 1 && rows.Single() is { OpCode: OpCode.Move, Operands: [_, AddressOfOperand { Value: LocalVariable slot }] }
                 && ValueTypeStackBufferRecovery.TryGetStackOffset(slot, out _))
             .ToDictionary(rows => rows.Key, rows => (AddressOfOperand)rows.Single().Operands[1]);
         if (addresses.Count == 0)
-            return;
+            return outputCopies;
 
         foreach (var call in graph.Instructions.Where(row => row is { OpCode: OpCode.Call or OpCode.CallVoid, Operands: [MethodAnalysisContext, ..] }))
         {
@@ -274,8 +280,14 @@ public partial class MethodAnalysisContext
             for (var i = first; i < call.Operands.Count && i - first < callee.Parameters.Count; i++)
                 if (call.Operands[i] is LocalVariable copy && addresses.TryGetValue(copy, out var address)
                     && LocalVariables.GetCallParameterType(callee, call, i - first) is ByRefTypeAnalysisContext)
+                {
+                    if ((callee.Parameters[i - first].Attributes & System.Reflection.ParameterAttributes.Out) != 0)
+                        outputCopies.Add((call, i, copy));
                     call.Operands[i] = new AddressOfOperand(address.Value);
+                }
         }
+
+        return outputCopies;
     }
 
     #endregion
@@ -519,6 +531,8 @@ public partial class MethodAnalysisContext
         NativePhysicalReturnCopyRecovery.Survey(this, spared);
         NativePhysicalReturnCopyRecovery.Run(this);
         var claimed = ClaimedReturnCopyStores;
+        // An out struct copied into a by-value argument's slot: claimed before the argument fills take that slot's pointer.
+        CallFrameOutputRecovery.Run(this);
         ValueTypeStackBufferRecovery.Run(this, fills, tiled, composed, claimed);
         ValueTypeStackBufferRecovery.RunLateArgumentFills(this, fills, claimed);
         ValueTypeStackBufferRecovery.RunLateComposedFills(this, composed, claimed);
@@ -530,7 +544,6 @@ public partial class MethodAnalysisContext
         var frameWrites = HiddenReturnBufferRecovery.CaptureFrameWrites(this);
         HiddenReturnBufferRecovery.Run(this);
         HiddenReturnBufferRecovery.RecordDeletedFrameWrites(this, frameWrites);
-        CallFrameOutputRecovery.Run(this);
         IndexedFrameCopyRecovery.Run(this);
         HeapReturnCopyRecovery.Run(this);
         NominalFrameReadRecovery.Run(this);
