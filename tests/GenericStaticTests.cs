@@ -150,7 +150,9 @@ public class GenericStaticTests(ITestOutputHelper output)
             var module = ModuleDefinition.FromFile(Path.Combine(outDir, "Assembly-CSharp.dll"));
             string[] Body(string type, string name) => Bodies.Of(module, type, name, output);
             Assert.Equal(["Ldsfld !0 Game.Holder`1<!0>::value", "Ret"], Body("Game.Crate`1", "PeekValue"));
-            Assert.Equal(["Ldsfld System.Int32 Game.Holder`1<!0>::count", "Ret"], Body("Game.Crate`1", "PeekCount")[^3..^1]);
+            var peekCount = Body("Game.Crate`1", "PeekCount");
+            Assert.Equal(["Ldsfld System.Int32 Game.Holder`1<!0>::count", "Ret"], peekCount[^3..^1]);
+            Assert.DoesNotContain("Conv_I", peekCount);   // the cctor_finished guard is not a fabricated class value
             Assert.Contains("Stsfld Game.Box Game.Pool`1<!0>::shared", Body("Game.Pool`1", ".cctor"));
             Assert.Equal(["Ldsfld !0 Game.Cache`1<!0>::first", "Stloc_0", "Ldloc_0", "Stsfld !0 Game.Cache`1<!0>::last", "Ldloc_0", "Ret"],
                 Body("Game.Cache`1", "Mirror"));

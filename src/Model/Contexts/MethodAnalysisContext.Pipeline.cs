@@ -329,6 +329,9 @@ public partial class MethodAnalysisContext
         GenericContextMethodRecovery.RunClassEntries(this);
         RgctxEntryCensus.Record(this);
         OwnGenericStaticReferenceAccessRecovery.Run(this);
+        // Locals the class entries now define as a class are runtime classes, whose class-init state reads the
+        // generator folds (a cctor_finished guard before a static read).
+        LocalVariables.SeedRuntimeClassTypes(this, graph.Instructions);
         NamedMethodClassOrigins.Record(graph, DeclaringType);
 
         // Calls: the float-argument survey first, then dispatch; the interface markers of stage C are consumed here.
