@@ -15,7 +15,7 @@ namespace PlayerBuild;
 
 public static class GameWriteBarrier
 {
-    private const int FunctionAlignment = 16;
+    private const int FunctionAlignment = NativeRegion.FunctionAlignment;
 
     /// <summary>The card a written address belongs to: address >> CardShift (4 KiB cards).</summary>
     private const int CardShift = 12;
@@ -55,7 +55,7 @@ public static class GameWriteBarrier
             return null;
         var assembler = new Assembler(64);
         assembler.jmp(SetField);
-        return Assemble(assembler, address);
+        return NativeRegion.Assemble(assembler, address);
     }
 
     internal static void Write(MemoryStream text)
@@ -98,20 +98,9 @@ public static class GameWriteBarrier
 
     private static (byte[], ulong[]) Build()
     {
-        var region = new MemoryStream();
-        region.Write(new byte[2 * FunctionAlignment]); // card table pointer, flag, bitmap cell
-        var entries = new List<ulong>();
-
-        void Function(Action<Assembler> code)
-        {
-            var at = Start + (ulong)region.Length;
-            var assembler = new Assembler(64);
-            code(assembler);
-            entries.Add(at);
-            region.Write(Assemble(assembler, at));
-            while (region.Length % FunctionAlignment != 0)
-                region.WriteByte(0xCC);
-        }
+        var region = new NativeRegion(Start);
+        region.Code.Write(new byte[2 * FunctionAlignment]); // card table pointer, flag, bitmap cell
+        void Function(Action<Assembler> code) => region.Function(code);
 
         Function(a =>
         {
@@ -144,13 +133,6 @@ public static class GameWriteBarrier
             a.Label(ref exit);
             a.ret();
         });
-        return (region.ToArray(), entries.ToArray());
-    }
-
-    private static byte[] Assemble(Assembler assembler, ulong address)
-    {
-        var output = new MemoryStream();
-        assembler.Assemble(new StreamCodeWriter(output), address);
-        return output.ToArray();
+        return (region.Code.ToArray(), region.Entries.ToArray());
     }
 }

@@ -14,8 +14,6 @@ namespace PlayerBuild;
 
 public static class RuntimeResolvers
 {
-    private const int FunctionAlignment = 16;
-
     private static readonly Lazy<(byte[] Code, ulong[] Entries)> Region = new(Build);
 
     /// <summary>Entry of InternalCalls::Resolve(name) (il2cpp_resolve_icall jumps here).</summary>
@@ -40,7 +38,7 @@ public static class RuntimeResolvers
             return null;
         var assembler = new Assembler(64);
         assembler.jmp(ResolveInternalCall);
-        return Assemble(assembler, address);
+        return NativeRegion.Assemble(assembler, address);
     }
 
     internal static void Write(MemoryStream text)
@@ -52,20 +50,10 @@ public static class RuntimeResolvers
 
     private static (byte[], ulong[]) Build()
     {
-        var region = new MemoryStream();
-        region.Write(new byte[FunctionAlignment]); // the list heads
-        var entries = new List<ulong>();
-
-        void Function(Action<Assembler> code)
-        {
-            var at = Start + (ulong)region.Length;
-            var assembler = new Assembler(64);
-            code(assembler);
-            entries.Add(at);
-            region.Write(Assemble(assembler, at));
-            while (region.Length % FunctionAlignment != 0)
-                region.WriteByte(0xCC);
-        }
+        var region = new NativeRegion(Start);
+        region.Code.Write(new byte[NativeRegion.FunctionAlignment]); // the list heads
+        var entries = region.Entries;
+        void Function(Action<Assembler> code) => region.Function(code);
 
         // Lookup(first entry, name): the function of the entry whose name equals name, or null.
         Function(a =>
@@ -134,13 +122,6 @@ public static class RuntimeResolvers
             a.xor(eax, eax);
             a.ret();
         });
-        return (region.ToArray(), entries.ToArray());
-    }
-
-    private static byte[] Assemble(Assembler assembler, ulong address)
-    {
-        var output = new MemoryStream();
-        assembler.Assemble(new StreamCodeWriter(output), address);
-        return output.ToArray();
+        return (region.Code.ToArray(), entries.ToArray());
     }
 }

@@ -18,7 +18,7 @@ namespace PlayerBuild;
 
 public static class RuntimeThrowHelpers
 {
-    private const int FunctionAlignment = 16;
+    private const int FunctionAlignment = NativeRegion.FunctionAlignment;
 
     private static readonly Lazy<(byte[] Code, List<NativeCode.Function> Functions, ulong[] Entries)> Region = new(Build);
 
@@ -63,7 +63,7 @@ public static class RuntimeThrowHelpers
             default:
                 return null;
         }
-        return Assemble(assembler, address);
+        return NativeRegion.Assemble(assembler, address);
     }
 
     /// <summary>Writes the region; <paramref name="text"/> must end at <see cref="Offset"/>.</summary>
@@ -88,15 +88,14 @@ public static class RuntimeThrowHelpers
 
     private static (byte[], List<NativeCode.Function>, ulong[]) Build()
     {
-        var region = new MemoryStream();
+        var region = new NativeRegion(Start);
         var functions = new List<NativeCode.Function>();
-        var entries = new List<ulong>();
-        ulong Here() => Start + (ulong)region.Length;
+        var entries = region.Entries;
 
         ulong String(string value)
         {
-            var at = Here();
-            region.Write(Encoding.ASCII.GetBytes(value + "\0"));
+            var at = region.Here;
+            region.Code.Write(Encoding.ASCII.GetBytes(value + "\0"));
             return at;
         }
 
@@ -104,18 +103,12 @@ public static class RuntimeThrowHelpers
         var nullReference = String("NullReferenceException");
         var indexOutOfRange = String("IndexOutOfRangeException");
         var invalidCast = String("InvalidCastException");
-        Pad(region);
+        region.Pad();
 
         void Function(Action<Assembler> code)
         {
-            var at = Here();
-            var assembler = new Assembler(64);
-            code(assembler);
-            var bytes = Assemble(assembler, at);
-            functions.Add(new NativeCode.Function(Offset + (int)region.Length, bytes.Length));
-            entries.Add(at);
-            region.Write(bytes);
-            Pad(region);
+            var offset = Offset + (int)region.Code.Length;
+            functions.Add(new NativeCode.Function(offset, region.Function(code)));
         }
 
         // Class::FromName(image, namespace, name): no classes at run time in the stand-in.
@@ -163,19 +156,6 @@ public static class RuntimeThrowHelpers
             a.int3();
         });
 
-        return (region.ToArray(), functions, entries.ToArray());
-    }
-
-    private static byte[] Assemble(Assembler assembler, ulong address)
-    {
-        var output = new MemoryStream();
-        assembler.Assemble(new StreamCodeWriter(output), address);
-        return output.ToArray();
-    }
-
-    private static void Pad(MemoryStream stream)
-    {
-        while (stream.Length % FunctionAlignment != 0)
-            stream.WriteByte(0xCC);
+        return (region.Code.ToArray(), functions, entries.ToArray());
     }
 }
