@@ -17,7 +17,8 @@ public class GenericStaticTests(ITestOutputHelper output)
     /// stores a new Box into its own static; Cache`1.Mirror stores one own static T into another. Reg`1&lt;string&gt;
     /// .get_Shared (class rgctx entry 2) and Util.Get&lt;string&gt; (method rgctx) are inlined into User's callers or
     /// outlined into a stub. The T are class-constrained: a shared body stores such a T as a reference, the one width
-    /// the first commit's static layouts give an open parameter. Refused: Loose`1's unconstrained static T.
+    /// the first commit's static layouts give an open parameter. User.ClosedCount reads Loose`1&lt;int&gt;.count through a
+    /// TypeInfo slot, at its instance's computed static layout. Refused: Loose`1's unconstrained static T in shared code.
     /// </summary>
     [Fact]
     public void StaticsOfGenericTypesReadThroughTheClassRgctx()
@@ -58,6 +59,7 @@ public class GenericStaticTests(ITestOutputHelper output)
             holder.AddField("count", c.Int32, FieldAttributes.Public | FieldAttributes.Static);
             var loose = asm.AddType("Game", "Loose`1", TypeAttributes.Public, c.Object);
             loose.AddField("value", loose.AddGenericParameter("T"), FieldAttributes.Public | FieldAttributes.Static);
+            loose.AddField("count", c.Int32, FieldAttributes.Public | FieldAttributes.Static);
             var crate = asm.AddType("Game", "Crate`1", TypeAttributes.Public, c.Object);
             var t = crate.AddGenericParameter("T", Class);
             crate.Rgctx.Add(new GameRgctxEntry(Il2CppRGCTXDataType.IL2CPP_RGCTX_DATA_CLASS, holder.MakeGenericType(t)));
@@ -144,6 +146,14 @@ public class GenericStaticTests(ITestOutputHelper output)
                 a.ret();
             });
 
+            user.AddMethod("ClosedCount", Static, c.Int32, [], a =>
+            {
+                a.LoadSlot(rax, asm.Game.TypeInfoSlot(loose.MakeGenericType(c.Int32)));
+                a.mov(rax, __qword_ptr[rax + 0xB8]);
+                a.mov(eax, __dword_ptr[rax + 4]);   // Loose<int>'s statics: int value, int count
+                a.ret();
+            });
+
             var (binary, metadata) = game.Write(folder);
             var outDir = Path.Combine(folder, "out");
             Assert.Equal(0, Program.Main([binary, metadata, outDir]));
@@ -159,6 +169,7 @@ public class GenericStaticTests(ITestOutputHelper output)
             Assert.Equal(["Call Game.Box Game.Reg`1<System.String>::get_Shared()", "Ret"], Body("Game.User", "Outlined"));
             Assert.Equal(["Call Game.Box Game.Reg`1<System.String>::get_Shared()", "Ret"], Body("Game.User", "InlineClass"));
             Assert.Equal(["Call Game.Box Game.Util::Get<System.String>()", "Ret"], Body("Game.User", "InlineMethod"));
+            Assert.Equal(["Ldsfld System.Int32 Game.Loose`1<System.Int32>::count", "Ret"], Body("Game.User", "ClosedCount"));
             Assert.DoesNotContain(Body("Game.Crate`1", "PeekLoose"), i => i.StartsWith("Ldsfld"));
         }
         finally
