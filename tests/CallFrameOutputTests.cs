@@ -12,7 +12,7 @@ namespace Security.Tests;
 public class CallFrameOutputTests
 {
     [Fact]
-    public void AnOutStructAStaticCallFillsAndTheCallerCopiesIsTheCallsOutputLocalUnderTheCallsModel()
+    public void AnOutStructAStaticCallFillsIsReadFieldByFieldOrCopiedAsTheCallsOutputLocalUnderTheCallsModel()
     {
         const MethodAttributes Static = MethodAttributes.Public | MethodAttributes.Static;
         using var game = new TwoMethodGame((calc, c) =>
@@ -28,6 +28,15 @@ public class CallFrameOutputTests
             var mul = calc.AddMethod("Mul", Static, c.Int32, [("s", size)], a =>
             {
                 a.mov(eax, __dword_ptr[rcx]); a.imul(eax, __dword_ptr[rcx + 4]); a.ret();
+            });
+            // static int Area() { Make(out var s); return s.w * s.h; }   h is read from [rsp+24h], which nothing in Area writes
+            calc.AddMethod("Area", Static, c.Int32, [], a =>
+            {
+                a.sub(rsp, 0x38);
+                a.mov(__qword_ptr[rsp + 0x20], 0);
+                a.lea(rcx, __[rsp + 0x20]); a.xor(edx, edx); a.call(make.Address);
+                a.mov(eax, __dword_ptr[rsp + 0x20]); a.imul(eax, __dword_ptr[rsp + 0x24]);
+                a.add(rsp, 0x38); a.ret();
             });
             // static int Twice() { Make(out var t); var s = t; return Mul(s); }   the zeroed output copied into the argument's slot
             calc.AddMethod("Twice", Static, c.Int32, [], a =>
@@ -57,11 +66,13 @@ public class CallFrameOutputTests
         }
 
         var path = Path.Combine(game.OutputFolder, "Assembly-CSharp.dll");
-        var body = ModuleDefinition.FromFile(path).TopLevelTypes.Single(t => t.FullName == "Game.Calc").Methods.Single(m => m.Name == "Twice")
-            .CilMethodBody!.Instructions.Where(i => i.OpCode.Code != CilCode.Nop)
+        var written = ModuleDefinition.FromFile(path).TopLevelTypes.Single(t => t.FullName == "Game.Calc");
+        string[] Body(string name) => written.Methods.Single(m => m.Name == name).CilMethodBody!.Instructions.Where(i => i.OpCode.Code != CilCode.Nop)
             .Select(i => i.OpCode.Code + (i.Operand is IMemberDescriptor member ? " " + member.Name : "")).ToArray();
-        Assert.Equal(["Ldloca_S", "Call Make", "Ldloc_0", "Call Mul", "Ret"], body);
+        Assert.Equal(["Ldloca_S", "Call Make", "Ldloc_0", "Call Mul", "Ret"], Body("Twice"));
+        Assert.Equal(["Ldloca_S", "Initobj Size", "Ldloca_S", "Call Make", "Ldloca_S", "Ldfld w", "Ldloca_S", "Ldfld h", "Mul", "Ret"], Body("Area"));
         var loaded = new AssemblyLoadContext(null, true).LoadFromStream(new MemoryStream(File.ReadAllBytes(path))).GetType("Game.Calc")!;
         Assert.Equal(12, loaded.GetMethod("Twice")!.Invoke(null, []));
+        Assert.Equal(12, loaded.GetMethod("Area")!.Invoke(null, []));
     }
 }

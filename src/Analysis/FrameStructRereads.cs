@@ -29,6 +29,7 @@ public static class FrameStructRereads
                 var call = block.Instructions[at];
                 if (call.OpCode is not (OpCode.Call or OpCode.CallVoid))
                     continue;
+                OutputRereads(method, block, at, definitions);
                 foreach (var argument in call.Operands.OfType<LocalVariable>().ToList())
                 {
                     if (!definitions.TryGetValue(argument, out var address)
@@ -64,6 +65,51 @@ public static class FrameStructRereads
                 }
             }
         return rewritten;
+    }
+
+    /// <summary>
+    /// A struct in the frame whose address a call takes for a by-ref parameter (<c>Make(out Size s)</c>: <c>lea rcx,
+    /// [rsp+20h]; call Make</c>) is that slot's local (the typing gives it the parameter's element type); a field read back
+    /// after the call from a slot inside it that nothing writes (<c>imul eax, [rsp+24h]</c>: the caller zeroed the struct in
+    /// one wider store) is that field of the slot's local, not a local never assigned.
+    /// </summary>
+    private static void OutputRereads(MethodAnalysisContext method, Graphs.Block block, int at, Dictionary<LocalVariable, Instruction> definitions)
+    {
+        var call = block.Instructions[at];
+        if (call.Operands.FirstOrDefault() is not MethodAnalysisContext target)
+            return;
+        var graph = method.ControlFlowGraph!;
+        var first = ManagedCallOperandRecovery.FirstArgumentIndex(call, target);
+        for (var i = first; i < call.Operands.Count && i - first < target.Parameters.Count; i++)
+        {
+            var pointer = call.Operands[i] is LocalVariable copy && definitions.TryGetValue(copy, out var address)
+                ? address is { OpCode: OpCode.Move, Operands: [_, AddressOfOperand { Value: LocalVariable copied }] } ? copied : null
+                : (call.Operands[i] as AddressOfOperand)?.Value as LocalVariable;
+            if (pointer is null || !ValueTypeStackBufferRecovery.TryGetStackOffset(pointer, out var start)
+                || target.Parameters[i - first].ParameterType is not ByRefTypeAnalysisContext { ElementType: { IsValueType: true, IsEnumType: false } type }
+                || !ValueTypeStackBufferRecovery.SameSnapshotType(pointer.Type, type))
+                continue;
+
+            var size = X64CallingConventionResolver.GetValueTypeSize(type);
+            for (var next = at + 1; next < block.Instructions.Count; next++)
+            {
+                var row = block.Instructions[next];
+                if (row.IsCall || row.Destination is LocalVariable written && ValueTypeStackBufferRecovery.TryGetStackOffset(written, out var wrote)
+                    && wrote >= start && wrote < start + size)
+                    break;
+                for (var index = 0; index < row.Operands.Count; index++)
+                {
+                    if (index == row.DestinationIndex || row.Operands[index] is not LocalVariable read
+                        || !ValueTypeStackBufferRecovery.TryGetStackOffset(read, out var offset) || offset <= start || offset >= start + size
+                        || graph.Instructions.Any(r => ReferenceEquals(r.Destination, read))
+                        || MetadataResolver.FindFieldAtOffset(type, offset - start, false) is not { } field
+                        || X64CallingConventionResolver.GetValueTypeSize(field.FieldType) != method.FrameAccessWidths.GetValueOrDefault((row, index)))
+                        continue;
+
+                    row.Operands[index] = new FieldReference(field, pointer, offset - start, null) { ResolvedAgainst = type };
+                }
+            }
+        }
     }
 
     /// <summary>Puts back the reads of a struct that no surveyed fill (plain or composed) builds.</summary>
