@@ -1,5 +1,6 @@
 using System.Reflection;
 using AsmResolver.DotNet;
+using LibCpp2IL.BinaryStructures;
 using PlayerBuild;
 using Xunit;
 using Xunit.Abstractions;
@@ -104,6 +105,92 @@ public class GenericSharedTests(ITestOutputHelper output)
 
             var module = ModuleDefinition.FromFile(Path.Combine(outDir, "Assembly-CSharp.dll"));
             Assert.Equal(["Ldarg_0", "Callvirt !0 Game.Box`1<System.String>::Get()", "Ret"], Bodies.Of(module, "Game.User", "Take", output));
+        }
+        finally
+        {
+            try { Directory.Delete(folder, true); } catch (IOException) { }
+        }
+    }
+    /// <summary>
+    /// `long Fetch(Lookup&lt;int, Big&gt; l, int k) { var v = l.Get(k); return v.a + v.b; }` where Lookup&lt;TKey, TValue&gt;.Get
+    /// runs as its fully shared body: the key goes by the address of a frame cell (rdx), the 16-byte result comes back in
+    /// another (r8, filled by memcpy), the method info of Get on &lt;int, Big&gt; goes in r9. The call takes the key and its
+    /// result is the struct the caller reads. Refused: Half reads only the first half of the result.
+    /// </summary>
+    [Fact]
+    public void ACallIntoAFullySharedBodyTakesItsKeyAndReturnsItsStruct()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "security-tests-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var game = new GameBuilder();
+            var c = game.Corlib;
+            var asm = game.AddAssembly("Assembly-CSharp");
+            var big = asm.AddType("Game", "Big", TypeAttributes.Public | TypeAttributes.SequentialLayout | TypeAttributes.Sealed, c.ValueType);
+            big.AddField("a", c.Int64, FieldAttributes.Public);
+            big.AddField("b", c.Int64, FieldAttributes.Public);
+            var lookup = asm.AddType("Game", "Lookup`2", TypeAttributes.Public, c.Object);
+            var key = lookup.AddGenericParameter("TKey");
+            var value = lookup.AddGenericParameter("TValue");
+            lookup.AddField("value", value, FieldAttributes.Private);
+            var get = lookup.AddMethod("Get", MethodAttributes.Public, value, [("key", key)]);
+            lookup.Rgctx.Add(new GameRgctxEntry(Il2CppRGCTXDataType.IL2CPP_RGCTX_DATA_CLASS, key));
+            lookup.Rgctx.Add(new GameRgctxEntry(Il2CppRGCTXDataType.IL2CPP_RGCTX_DATA_CLASS, value));
+            // The C runtime's memcpy as the block-copy helpers are recognised: dispatch on the length through a register.
+            var memcpy = game.AddFunction("memcpy", a =>
+            {
+                var loop = a.CreateLabel();
+                var done = a.CreateLabel();
+                a.mov(rax, rcx); a.cmp(r8, 0x10); a.lea(r10, __[loop]); a.jmp(r10);
+                a.Label(ref loop);
+                a.test(r8, r8); a.je(done);
+                a.mov(r9b, __byte_ptr[rdx]); a.mov(__byte_ptr[rcx], r9b);
+                a.inc(rcx); a.inc(rdx); a.dec(r8); a.jmp(loop);
+                a.Label(ref done);
+                a.ret();
+            });
+            var shared = game.FullySharedGenericType();
+            var getShared = game.AddGenericInstance(get, [shared, shared], code: a =>
+            {
+                a.sub(rsp, 0x28);
+                a.lea(rdx, __[rcx + 0x10]); a.mov(rcx, r8); a.mov(r8d, 16);
+                a.call(memcpy.Address);
+                a.add(rsp, 0x28);
+                a.ret();
+            });
+            var getBig = game.MethodSpec(get, [c.Int32, big]);
+            var user = asm.AddType("Game", "User", TypeAttributes.Public, c.Object);
+            foreach (var whole in new[] { true, false })
+                user.AddMethod(whole ? "Fetch" : "Half", MethodAttributes.Public | MethodAttributes.Static, c.Int64,
+                    [("l", lookup.MakeGenericType(c.Int32, big)), ("k", c.Int32)], a =>
+                {
+                    a.sub(rsp, 0x48);
+                    a.mov(eax, edx);
+                    a.LoadSlot(r9, game.MethodRefSlot(getBig));
+                    a.lea(r8, __[rsp + 0x30]);
+                    a.lea(rdx, __[rsp + 0x28]);
+                    a.mov(__dword_ptr[rsp + 0x28], eax);
+                    a.call(getShared.Address);
+                    a.mov(rax, __qword_ptr[rsp + 0x30]);
+                    if (whole)
+                    {
+                        a.mov(rdx, __qword_ptr[rsp + 0x38]);
+                        a.add(rax, rdx);
+                    }
+                    a.add(rsp, 0x48);
+                    a.ret();
+                });
+
+            var (binary, metadata) = game.Write(folder);
+            var outDir = Path.Combine(folder, "out");
+            Assert.Equal(0, Program.Main([binary, metadata, outDir]));
+            var module = ModuleDefinition.FromFile(Path.Combine(outDir, "Assembly-CSharp.dll"));
+            const string Get = "Callvirt !1 Game.Lookup`2<System.Int32, Game.Big>::Get(!0)";
+            var fetch = Bodies.Of(module, "Game.User", "Fetch", output);
+            Assert.Equal(["Ldarg_0", "Ldarg_1", Get, "Stloc_2", "Ldloca_S V_2", "Ldfld System.Int64 Game.Big::a", "Stloc_0",
+                "Ldloca_S V_2", "Ldfld System.Int64 Game.Big::b", "Stloc_1", "Ldloc_0", "Ldloc_1", "Add", "Ret"], fetch);
+            // The refused call keeps its binding (not an unresolved native call).
+            Assert.Contains(Get, Bodies.Of(module, "Game.User", "Half", output));
         }
         finally
         {

@@ -340,7 +340,7 @@ public partial class MethodAnalysisContext
         RuntimeClassMetadataFolding.Run(this);
         GenericVirtualDispatchRecovery.Run(this);
         DelegateInvokeRecovery.Run(this);
-        SharedValueCallRecovery.Run(this);
+        RunSharedValueCalls();
         NativeSharedAggregateCallProof.ValidateReceivers(this);
         NativeSharedAggregateCallProof.Run(this);
         NativeHelperArityRecovery.Run(this);
@@ -405,6 +405,38 @@ public partial class MethodAnalysisContext
         GuardedReferenceFieldRecovery.FoldCheckedViews(graph, Locals);
 
         NativeAliasReplay.Complete(this, aliasProof);
+    }
+
+    /// <summary>
+    /// <see cref="SharedValueCallRecovery"/> reads a call into a fully shared body as the native call: the body's address
+    /// as the target and the method info as the read of its usage slot (<c>mov r9, [rip+slot]</c>), where the lifter binds
+    /// the call to the placeholder instance and lifts the slot to the method it names. It is handed that form; a call it
+    /// leaves gets its binding and method back.
+    /// </summary>
+    private void RunSharedValueCalls()
+    {
+        var native = new Lazy<List<Iced.Intel.Instruction>>(() => X86Utils.Iterate(this).ToList());
+        var handed = new List<(Instruction Call, object Target, Instruction Load, object Method)>();
+        foreach (var call in Graph.Instructions.Where(row => row is { OpCode: OpCode.Call, Operands: [ConcreteGenericMethodAnalysisContext { UnderlyingPointer: not 0 }, _, _, _, _, LocalVariable] }))
+        {
+            var shared = (ConcreteGenericMethodAnalysisContext)call.Operands[0];
+            if (!shared.TypeGenericParameters.Concat(shared.MethodGenericParameters).All(type => type is { Namespace: "Unity.IL2CPP.Metadata", Name: "__Il2CppFullySharedGenericType" })
+                || Graph.Instructions.Where(row => ReferenceEquals(row.Destination, call.Operands[5])).ToList() is not [{ OpCode: OpCode.Move, Operands: [_, MethodAnalysisContext method] } load]
+                || native.Value.FirstOrDefault(row => row.IP == load.Address) is not { IsIPRelativeMemoryOperand: true } read)
+                continue;
+            handed.Add((call, shared, load, method));
+            call.Operands[0] = shared.UnderlyingPointer;
+            load.Operands[1] = new MemoryOperand(null, null, (long)read.IPRelativeMemoryAddress, 0, 8);
+        }
+
+        SharedValueCallRecovery.Run(this);
+        foreach (var (call, target, load, method) in handed)
+        {
+            if (load.Operands is [_, MemoryOperand])
+                load.Operands[1] = method;
+            if (call.Operands[0] is ulong)
+                call.Operands[0] = target;
+        }
     }
 
     /// <summary>
