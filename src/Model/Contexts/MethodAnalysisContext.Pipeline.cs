@@ -323,10 +323,15 @@ public partial class MethodAnalysisContext
         if (DeclaringType is { } declaringType)
             StaticFieldAddressRecovery.Run(graph, declaringType, StaticFieldsOwner);
         GenericContextMethodRecovery.Run(this);
+        // The join of a class with a helper's result that returns it (InitializedTypeInfo(method->klass)) is folded
+        // before the class entries are read through it.
+        GenericInitializerClassAliases.Run(this);
         GenericContextMethodRecovery.RunClassEntries(this);
         RgctxEntryCensus.Record(this);
-        GenericInitializerClassAliases.Run(this);
         OwnGenericStaticReferenceAccessRecovery.Run(this);
+        // Locals the class entries now define as a class are runtime classes, whose class-init state reads the
+        // generator folds (a cctor_finished guard before a static read).
+        LocalVariables.SeedRuntimeClassTypes(this, graph.Instructions);
         NamedMethodClassOrigins.Record(graph, DeclaringType);
 
         // Calls: the float-argument survey first, then dispatch; the interface markers of stage C are consumed here.
