@@ -177,4 +177,65 @@ public class GenericStaticTests(ITestOutputHelper output)
             try { Directory.Delete(folder, true); } catch (IOException) { }
         }
     }
+
+    /// <summary>
+    /// A closed generic's static read through the runtime's field-address helper (FieldInfo* in rcx: its parent's
+    /// static data plus its offset), handed `klass->fields + n*32` of the class from its TypeInfo slot. Refused: the
+    /// same call into a helper whose body is another (it reads the instance data, +0x10 past the object header).
+    /// </summary>
+    [Fact]
+    public void ClosedStaticReadThroughTheFieldAddressHelper()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "security-tests-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var game = new GameBuilder();
+            var c = game.Corlib;
+            var asm = game.AddAssembly("Assembly-CSharp");
+            var address = game.AddFunction("StaticFieldAddress", a =>
+            {
+                a.mov(rdx, __qword_ptr[rcx + 0x10]);     // field->parent
+                a.movsxd(rax, __dword_ptr[rcx + 0x18]);  // field->offset
+                a.add(rax, __qword_ptr[rdx + 0xB8]);     // parent->static_fields
+                a.ret();
+            });
+            var other = game.AddFunction("OtherAddress", a =>
+            {
+                a.mov(rdx, __qword_ptr[rcx + 0x10]);
+                a.movsxd(rax, __dword_ptr[rcx + 0x18]);
+                a.add(rax, __qword_ptr[rdx + 0x10]);
+                a.ret();
+            });
+            var holder = asm.AddType("Game", "Holder`1", TypeAttributes.Public, c.Object);
+            holder.AddGenericParameter("T");
+            holder.AddField("value", c.Int64, FieldAttributes.Public | FieldAttributes.Static);
+            holder.AddField("count", c.Int32, FieldAttributes.Public | FieldAttributes.Static);
+            var user = asm.AddType("Game", "User", TypeAttributes.Public, c.Object);
+            void Count(Iced.Intel.Assembler a, ulong helper)
+            {
+                a.sub(rsp, 0x28);
+                a.LoadSlot(rax, asm.Game.TypeInfoSlot(holder.MakeGenericType(c.String)));
+                a.mov(rcx, __qword_ptr[rax + 0x80]);     // klass->fields
+                a.add(rcx, 0x20);                        // fields[1]: count
+                a.call(helper);
+                a.mov(eax, __dword_ptr[rax]);
+                a.add(rsp, 0x28);
+                a.ret();
+            }
+            const MethodAttributes Static = MethodAttributes.Public | MethodAttributes.Static;
+            user.AddMethod("Count", Static, c.Int32, [], a => Count(a, address.Address));
+            user.AddMethod("Other", Static, c.Int32, [], a => Count(a, other.Address));
+
+            var (binary, metadata) = game.Write(folder);
+            var outDir = Path.Combine(folder, "out");
+            Assert.Equal(0, Program.Main([binary, metadata, outDir]));
+            var module = ModuleDefinition.FromFile(Path.Combine(outDir, "Assembly-CSharp.dll"));
+            Assert.Equal(["Ldsfld System.Int32 Game.Holder`1<System.String>::count", "Ret"], Bodies.Of(module, "Game.User", "Count", output));
+            Assert.DoesNotContain(Bodies.Of(module, "Game.User", "Other", output), i => i.StartsWith("Ldsfld"));
+        }
+        finally
+        {
+            try { Directory.Delete(folder, true); } catch (IOException) { }
+        }
+    }
 }

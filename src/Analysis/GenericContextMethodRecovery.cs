@@ -262,8 +262,7 @@ public static partial class GenericContextMethodRecovery
         if ((version == 31f || version == 31.1f) && !method.AppContext.Binary.is32Bit)
         {
             changed |= GenericInitializerClassAliases.RunResolvedClassEntries(method);
-            changed |= RecoverStaticFieldAddressReads(method.ControlFlowGraph,
-                address => method.AppContext.MethodsByAddress.TryGetValue(address, out var methods) && methods.Any());
+            changed |= RecoverStaticFieldAddressReads(method.ControlFlowGraph, address => IsStaticFieldAddressHelper(method, address));
             changed |= RecoverFixedStaticReads(method.ControlFlowGraph,
                 address => method.AppContext.MethodsByAddress.TryGetValue(address, out var methods) && methods.Any(),
                 0xb8, GenericInitializerClassAliases.ResolvedClassOwners(method));

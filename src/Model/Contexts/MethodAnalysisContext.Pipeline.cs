@@ -326,6 +326,7 @@ public partial class MethodAnalysisContext
         // The join of a class with a helper's result that returns it (InitializedTypeInfo(method->klass)) is folded
         // before the class entries are read through it.
         GenericInitializerClassAliases.Run(this);
+        FoldFieldTableLoadsIntoTheirEntries(graph);
         GenericContextMethodRecovery.RunClassEntries(this);
         RgctxEntryCensus.Record(this);
         OwnGenericStaticReferenceAccessRecovery.Run(this);
@@ -714,6 +715,26 @@ public partial class MethodAnalysisContext
         DominatorInfo = new DominatorInfo(graph);
         LocalVariables.RemoveUnused(this);
         ScaffoldReadCensus.Record(this);
+    }
+
+    /// <summary>
+    /// The runtime's static-field-address helper is handed a class's field-table entry, klass->fields + n*sizeof(FieldInfo)
+    /// (`mov rcx,[rax+80h]; add rcx,20h`); the class entries read that addition with the table's load folded into it
+    /// (`Add v, [klass+80h], 20h`), as the constant inlining leaves it. Where a class loaded as a constant has its table read
+    /// into a local, the additions to that local take the load.
+    /// </summary>
+    private void FoldFieldTableLoadsIntoTheirEntries(ISILControlFlowGraph graph)
+    {
+        if (Il2CppClassUsefulOffsets.GetFieldsOffset(AppContext.MetadataVersion, AppContext.Binary.is32Bit) is not { } fields)
+            return;
+
+        var single = graph.Instructions.Where(row => row.Destination is LocalVariable).GroupBy(row => (LocalVariable)row.Destination!)
+            .Where(rows => rows.Count() == 1).ToDictionary(rows => rows.Key, rows => rows.Single());
+        foreach (var entry in graph.Instructions.Where(row => row is { OpCode: OpCode.Add, Operands: [LocalVariable, LocalVariable, ulong] }))
+            if (single.GetValueOrDefault((LocalVariable)entry.Operands[1]) is { OpCode: OpCode.Move, CarriesASpellableConversion: false,
+                    Operands: [_, MemoryOperand { Base: LocalVariable klass, Index: null } table] } && table.Addend == fields
+                && single.GetValueOrDefault(klass) is { OpCode: OpCode.Move, Operands: [_, TypeAnalysisContext] })
+                entry.Operands[1] = table;
     }
 
     /// <summary>
