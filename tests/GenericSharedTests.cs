@@ -104,6 +104,8 @@ public class GenericSharedTests(ITestOutputHelper output)
             }
 
             var module = ModuleDefinition.FromFile(Path.Combine(outDir, "Assembly-CSharp.dll"));
+            // The definition is the shared body: its store into the cell is its result.
+            Assert.Equal(["Ldarg_0", "Ldfld !0 Game.Box`1<!0>::value", "Ret"], Bodies.Of(module, "Game.Box`1", "Get", output));
             Assert.Equal(["Ldarg_0", "Callvirt !0 Game.Box`1<System.String>::Get()", "Ret"], Bodies.Of(module, "Game.User", "Take", output));
         }
         finally
@@ -185,6 +187,8 @@ public class GenericSharedTests(ITestOutputHelper output)
             var outDir = Path.Combine(folder, "out");
             Assert.Equal(0, Program.Main([binary, metadata, outDir]));
             var module = ModuleDefinition.FromFile(Path.Combine(outDir, "Assembly-CSharp.dll"));
+            // The definition is the shared body: the field its memcpy copies into the cell is its result.
+            Assert.Equal(["Ldarg_0", "Ldfld !1 Game.Lookup`2<!0, !1>::value", "Ret"], Bodies.Of(module, "Game.Lookup`2", "Get", output));
             const string Get = "Callvirt !1 Game.Lookup`2<System.Int32, Game.Big>::Get(!0)";
             var fetch = Bodies.Of(module, "Game.User", "Fetch", output);
             Assert.Equal(["Ldarg_0", "Ldarg_1", Get, "Stloc_2", "Ldloca_S V_2", "Ldfld System.Int64 Game.Big::a", "Stloc_0",

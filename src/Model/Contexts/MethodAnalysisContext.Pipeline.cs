@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Cpp2IL.Core.Analysis;
+using Cpp2IL.Core.Extensions;
 using Cpp2IL.Core.Graphs;
 using Cpp2IL.Core.InstructionSets;
 using Cpp2IL.Core.ISIL;
@@ -218,12 +219,66 @@ public partial class MethodAnalysisContext
 
         LocalVariables.CreateAll(this);
         AutoPropertyRecovery.Run(this);
+        ReturnThroughSharedOutputCell();
 
         InitialMemorySsa = MemoryValueModel.CaptureInitial(this, AppContext.ValueModel);
         ZeroFilledFrame = FrameZeroFillSurvey.Survey(this);
         ProbeEntryVersionReads = EntryVersionReadProbe.Classify(this);
         FrameReturnCopyRecovery.SurveyNativeWrites(this);
         FrameSlotAnchorCensus.Record(this);
+    }
+
+    /// <summary>
+    /// A generic definition analysed with its fully shared body (<see cref="SharedBodyPointer"/>) returns its T through
+    /// the caller's output cell, the native argument after the declared ones (the method info follows it): before each
+    /// return the body fills the cell whole, with a store or a block copy (memcpy) from a field's address, and what rax
+    /// holds there is no result. The value filling the cell becomes the return's operand and the fill goes; a body that
+    /// reads the cell, hands it on or fills it otherwise is left as it is.
+    /// </summary>
+    private void ReturnThroughSharedOutputCell()
+    {
+        if (SharedBodyPointer == 0 || UnderlyingPointer != SharedBodyPointer || !X64CallingConventionResolver.UsesGenericReturnBuffer(this)
+            || ParameterOperands.ElementAtOrDefault((IsStatic ? 0 : 1) + Parameters.Count) is not Register register
+            || Locals.FirstOrDefault(local => local.Register.Number == register.Number && local.Register.Version == -1) is not { } cell)
+            return;
+        var rows = Graph.Instructions.ToList();
+        LocalVariable? SingleDefinitionOf(object operand, out Instruction? definition)
+        {
+            definition = operand is LocalVariable local && rows.Count(row => ReferenceEquals(row.Destination, local)) == 1
+                ? rows.First(row => ReferenceEquals(row.Destination, local)) : null;
+            return definition is null ? null : (LocalVariable)operand;
+        }
+        var cells = new HashSet<object> { cell };
+        var copies = rows.Where(row => row is { OpCode: OpCode.Move, Operands: [LocalVariable copy, LocalVariable from] }
+            && cells.Contains(from) && SingleDefinitionOf(copy, out _) is not null && cells.Add(copy)).ToList();
+        bool Names(object operand) => cells.Contains(operand) || operand is MemoryOperand memory && (cells.Contains(memory.Base!) || cells.Contains(memory.Index!));
+        var fills = new List<(Instruction Fill, Instruction Return, object Value)>();
+        foreach (var block in Graph.Blocks)
+            if (block.Instructions.LastOrDefault() is { OpCode: OpCode.Return, Operands.Count: 1 } ret
+                && block.Instructions.LastOrDefault(row => row != ret && row.Operands.Any(Names)) is { } fill)
+            {
+                object? value = fill switch
+                {
+                    { OpCode: OpCode.Move, Operands: [MemoryOperand { Index: null, Addend: 0 } to, var stored] } when cells.Contains(to.Base!) && !Names(stored) => stored,
+                    { OpCode: OpCode.Call, Operands: [ulong copy, _, var to, var from, _, ..] } when cells.Contains(to) && !Names(from)
+                        && NativeCallUtils.IsBlockCopyHelper(this, copy) => SingleDefinitionOf(from, out var address) is not null
+                            && address is { OpCode: OpCode.Add, Operands: [_, LocalVariable owner, var offset] } && offset.IsNumeric()
+                            ? new MemoryOperand(owner, null, Convert.ToInt64(offset), 0, PointerSize) : new MemoryOperand(from, null, 0, 0, PointerSize),
+                    _ => null,
+                };
+                if (value is null)
+                    return;
+                fills.Add((fill, ret, value));
+            }
+        if (fills.Count == 0 || rows.Any(row => row.Operands.Any(Names) && !copies.Contains(row) && fills.All(fill => fill.Fill != row))
+            || rows.Any(row => row is { OpCode: OpCode.Return } && fills.All(fill => fill.Return != row)))
+            return;
+        foreach (var (fill, ret, value) in fills)
+        {
+            fill.OpCode = OpCode.Nop;
+            fill.Operands = [];
+            ret.Operands[0] = value;
+        }
     }
 
     #endregion
