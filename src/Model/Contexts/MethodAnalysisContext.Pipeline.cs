@@ -199,10 +199,35 @@ public partial class MethodAnalysisContext
     {
         NoReturnCallRecovery.Run(this);
         InterfaceDispatchRecovery.MarkCandidates(this);
+        var classLoads = ReadClassLoadsRaw();
         EarlyInterfaceIntegerArityRecovery.Run(this);
         EarlyInterfaceScalarReturnRecovery.Run(this);
+        foreach (var (row, type) in classLoads)
+            row.Operands[1] = type;
         EarlyVirtualScalarReturnRecovery.Run(this);
         InterfaceScanCensus.Record(this);
+    }
+
+    /// <summary>
+    /// The interface invoker passes read the class handed to an invoker (`mov rdx,[rip+slot]`) as the constant memory
+    /// read it is, where the lifter gives the load the slot's class, which the later passes read. In a method that
+    /// calls an invoker each such load gets its read back; returned with its class, to be put back after them.
+    /// </summary>
+    private List<(Instruction Row, TypeAnalysisContext Type)> ReadClassLoadsRaw()
+    {
+        var loads = new List<(Instruction, TypeAnalysisContext)>();
+        if (AppContext.InstructionSet is not X86InstructionSet ||
+            !Graph.Instructions.Any(row => row is { OpCode: OpCode.Call, Operands: [ulong target, ..] } && NativeInterfaceScalarReturnInvoker.Matches(AppContext, target)))
+            return loads;
+        var native = X86Utils.Iterate(this).Where(load => load is { Mnemonic: Iced.Intel.Mnemonic.Mov, Op0Kind: Iced.Intel.OpKind.Register, IsIPRelativeMemoryOperand: true, MemorySize: Iced.Intel.MemorySize.UInt64 })
+            .ToDictionary(load => load.IP);
+        foreach (var row in Graph.Instructions)
+            if (row is { OpCode: OpCode.Move, Operands: [Register, TypeAnalysisContext type] } && native.TryGetValue(row.Address, out var load))
+            {
+                loads.Add((row, type));
+                row.Operands[1] = new MemoryOperand(null, null, (long)load.IPRelativeMemoryAddress, 0, 8);
+            }
+        return loads;
     }
 
     #endregion
