@@ -137,7 +137,9 @@ public static partial class IlGenerator
 
             var owningType = UnwrapPointer(owner.Type!);
             var target = MetadataResolver.FindFieldAtOffset(owningType, ownerOffset + offset, false);
-            var nested = target == null ? NestedFieldPath(owningType, ownerOffset + offset, wrapper.Type, context) : [];
+            var nested = target == null || !SameType(target.FieldType, UnwrapPointer(wrapper.Type))
+                ? NestedFieldPath(owningType, ownerOffset + offset, wrapper.Type, context)
+                : [];
 
             if (nested.Count == 0 && (target == null
                 || target.IsStatic

@@ -19,7 +19,7 @@ public static partial class IlGenerator
     /// <paramref name="offset"/> and is of the type <paramref name="addressType"/> addresses (a by-ref argument
     /// <c>ref this.b.y</c>, <c>lea rdx, [rcx+10h]</c>); where several start there, the outermost of that type. Empty
     /// when there is none, a field on the way is not visible from <paramref name="context"/>, or the field is the
-    /// owner's own (one step).
+    /// owner's own (one step). A struct taken as itself (a call's receiver) may be a field no code of the owner's can name.
     /// </summary>
     private static IReadOnlyList<FieldAnalysisContext> NestedFieldPath(TypeAnalysisContext owningType, long offset, TypeAnalysisContext? addressType,
         MethodAnalysisContext context)
@@ -33,7 +33,11 @@ public static partial class IlGenerator
                && MetadataResolver.FindValueFieldAtExactOffset(embedded, 0) is { IsStatic: false } first)
             path.Add(first);
 
-        return path.Count > 1 && SameType(path[^1].FieldType, element) && path.All(field => !field.IsStatic && IsFieldVisibleFrom(field, context)) ? path : [];
+        // The last may be an inner struct the code reaches only as its own type (an outer struct's inlined forwarder to it,
+        // such as a builder's to its inner builder, which AsyncBuilderForwarding folds back), visible or not.
+        return path.Count > 1 && SameType(path[^1].FieldType, element) && path.All(field => !field.IsStatic)
+               && path.SkipLast(addressType is not (ByRefTypeAnalysisContext or PointerTypeAnalysisContext) && IsWholeStructure(element) ? 1 : 0)
+                   .All(field => IsFieldVisibleFrom(field, context)) ? path : [];
     }
 
     /// <summary>The block a block's closing branch targets, whether the branch names a block, a row or an address.</summary>

@@ -89,8 +89,22 @@ public sealed class CorlibTypes
         IDisposable = Add("IDisposable", Interface, null);
         IDisposable.AddMethod("Dispose", Abstract, Void);
         Task = corlib.AddType("System.Threading.Tasks", "Task", Class, Object);
+        // AsyncTaskMethodBuilder keeps its task in an inner AsyncTaskMethodBuilder<VoidTaskResult> (m_builder, at 0), whose
+        // AwaitUnsafeOnCompleted its own forwards to (declared here; the instances' code is registered by the game).
+        VoidTaskResult = corlib.AddType("System.Threading.Tasks", "VoidTaskResult", TypeAttributes.Sealed | TypeAttributes.SequentialLayout, ValueType);
+        var builderOfT = corlib.AddType("System.Runtime.CompilerServices", "AsyncTaskMethodBuilder`1", Struct, ValueType);
+        builderOfT.AddGenericParameter("TResult");
+        builderOfT.AddField("m_task", Task, FieldAttributes.Private);
         AsyncTaskMethodBuilder = corlib.AddType("System.Runtime.CompilerServices", "AsyncTaskMethodBuilder", Struct, ValueType);
-        AsyncTaskMethodBuilder.AddField("m_task", Task, FieldAttributes.Private);
+        AsyncTaskMethodBuilder.AddField("m_builder", builderOfT.MakeGenericType(VoidTaskResult), FieldAttributes.Private);
+        (string, GameType)[] AwaitParameters(GameType[] t) => [("awaiter", t[0].MakeByRefType()), ("stateMachine", t[1].MakeByRefType())];
+        AsyncTaskMethodBuilderOfTAwaitUnsafeOnCompleted = builderOfT.AddGenericMethod("AwaitUnsafeOnCompleted", MethodAttributes.Public | MethodAttributes.HideBySig,
+            ["TAwaiter", "TStateMachine"], t => (Void, AwaitParameters(t)));
+        AsyncTaskMethodBuilderAwaitUnsafeOnCompleted = AsyncTaskMethodBuilder.AddGenericMethod("AwaitUnsafeOnCompleted",
+            MethodAttributes.Public | MethodAttributes.HideBySig, ["TAwaiter", "TStateMachine"], t => (Void, AwaitParameters(t)));
+        AsyncTaskMethodBuilderAwaitUnsafeOnCompleted.Rgctx.Add(new GameRgctxEntry(LibCpp2IL.BinaryStructures.Il2CppRGCTXDataType.IL2CPP_RGCTX_DATA_METHOD,
+            Method: corlib.Game.MethodSpec(AsyncTaskMethodBuilderOfTAwaitUnsafeOnCompleted, [VoidTaskResult],
+                [.. AsyncTaskMethodBuilderAwaitUnsafeOnCompleted.GenericParameters])));
         AsyncTaskMethodBuilder.AddMethod("Create", MethodAttributes.Public | MethodAttributes.Static | MethodAttributes.HideBySig, AsyncTaskMethodBuilder,
             [], a => { a.xor(Iced.Intel.AssemblerRegisters.eax, Iced.Intel.AssemblerRegisters.eax); a.ret(); }); // a builder with no task yet
         AsyncTaskMethodBuilderStart = AsyncTaskMethodBuilder.AddGenericMethod("Start", MethodAttributes.Public | MethodAttributes.HideBySig,
@@ -114,6 +128,11 @@ public sealed class CorlibTypes
     public GameType Task { get; }
     public GameType AsyncTaskMethodBuilder { get; }
     public GameMethod AsyncTaskMethodBuilderStart { get; }
+    /// <summary>AsyncTaskMethodBuilder.AwaitUnsafeOnCompleted&lt;TAwaiter, TStateMachine&gt;, the forwarder (its rgctx: the inner method).</summary>
+    public GameMethod AsyncTaskMethodBuilderAwaitUnsafeOnCompleted { get; }
+    /// <summary>AsyncTaskMethodBuilder`1.AwaitUnsafeOnCompleted&lt;TAwaiter, TStateMachine&gt;.</summary>
+    public GameMethod AsyncTaskMethodBuilderOfTAwaitUnsafeOnCompleted { get; }
+    public GameType VoidTaskResult { get; }
     public GameType AsyncVoidMethodBuilder { get; }
     public GameMethod AsyncVoidMethodBuilderStart { get; }
     public GameType Nullable { get; }

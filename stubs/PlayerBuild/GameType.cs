@@ -109,6 +109,19 @@ public sealed partial class GameType
 
         if (!IsValueType)
             return (8, 8);
+        if (GenericTypeDefinition is { } definition)
+        {
+            // A generic struct instance: its definition's instance fields, each type parameter its argument.
+            var (cursor, alignment) = (0, 1);
+            foreach (var field in definition._fields.Where(f => !f.IsStatic && (f.Attributes & FieldAttributes.Literal) == 0))
+            {
+                var type = field.FieldType.GenericParameterOwner == definition ? GenericArguments[field.FieldType.GenericParameterPosition] : field.FieldType;
+                var (size, fieldAlignment) = type.SlotSize();
+                cursor = Align(cursor, fieldAlignment) + size;
+                alignment = Math.Max(alignment, fieldAlignment);
+            }
+            return (Math.Max(1, Align(cursor, alignment)), alignment);
+        }
         EnsureLayout();
         return ((int)InstanceSize - ObjectHeaderSize, _alignment);
     }
