@@ -80,6 +80,8 @@ public partial class MethodAnalysisContext
 
     private ISILControlFlowGraph Graph => ControlFlowGraph!;
 
+    private SharedReferenceCallRecovery.Survey? _sharedReferences;
+
     private int PointerSize => AppContext.Binary.PointerSizeBytes;
 
     private void Stage(string stage)
@@ -231,8 +233,12 @@ public partial class MethodAnalysisContext
     private void RunTyping()
     {
         NativeReferenceSliceRecovery.Run(this);
-        PassFrameAddressesByReference(Graph);
+        var outputCopies = PassFrameAddressesByReference(Graph);
         LocalVariables.ResolveTypesAndFields(this);
+        // The typing has given each out slot its type; the call takes back the register copy of the slot's address, the
+        // form the frame passes read (CallFrameOutputRecovery follows it to the slot and claims the output).
+        foreach (var (call, index, copy) in outputCopies)
+            call.Operands[index] = copy;
         LookupConsumerCensus.Record(this);
         LocalVariables.RetypePlaceholderLocals(this);
         LocalVariables.NarrowSlotsToProducedTypes(this);
@@ -257,15 +263,17 @@ public partial class MethodAnalysisContext
     /// The typing gives a frame slot whose address is a by-ref argument (`Start(ref machine)`) the parameter's element
     /// type, reading the argument as the slot's address; the lifter passes it through a register copy of that address
     /// (`lea rdx, [rsp+20h]`). Where the copy has that one definition, the call takes the slot's address itself.
+    /// The copies passed for `out` parameters are returned, for the call to take back once the typing is done.
     /// </summary>
-    private static void PassFrameAddressesByReference(ISILControlFlowGraph graph)
+    private static List<(Instruction Call, int Index, LocalVariable Copy)> PassFrameAddressesByReference(ISILControlFlowGraph graph)
     {
+        var outputCopies = new List<(Instruction Call, int Index, LocalVariable Copy)>();
         var addresses = graph.Instructions.Where(row => row.Destination is LocalVariable).GroupBy(row => (LocalVariable)row.Destination!)
             .Where(rows => rows.Count() == 1 && rows.Single() is { OpCode: OpCode.Move, Operands: [_, AddressOfOperand { Value: LocalVariable slot }] }
                 && ValueTypeStackBufferRecovery.TryGetStackOffset(slot, out _))
             .ToDictionary(rows => rows.Key, rows => (AddressOfOperand)rows.Single().Operands[1]);
         if (addresses.Count == 0)
-            return;
+            return outputCopies;
 
         foreach (var call in graph.Instructions.Where(row => row is { OpCode: OpCode.Call or OpCode.CallVoid, Operands: [MethodAnalysisContext, ..] }))
         {
@@ -274,8 +282,14 @@ public partial class MethodAnalysisContext
             for (var i = first; i < call.Operands.Count && i - first < callee.Parameters.Count; i++)
                 if (call.Operands[i] is LocalVariable copy && addresses.TryGetValue(copy, out var address)
                     && LocalVariables.GetCallParameterType(callee, call, i - first) is ByRefTypeAnalysisContext)
+                {
+                    if ((callee.Parameters[i - first].Attributes & System.Reflection.ParameterAttributes.Out) != 0)
+                        outputCopies.Add((call, i, copy));
                     call.Operands[i] = new AddressOfOperand(address.Value);
+                }
         }
+
+        return outputCopies;
     }
 
     #endregion
@@ -309,10 +323,15 @@ public partial class MethodAnalysisContext
         if (DeclaringType is { } declaringType)
             StaticFieldAddressRecovery.Run(graph, declaringType, StaticFieldsOwner);
         GenericContextMethodRecovery.Run(this);
+        // The join of a class with a helper's result that returns it (InitializedTypeInfo(method->klass)) is folded
+        // before the class entries are read through it.
+        GenericInitializerClassAliases.Run(this);
         GenericContextMethodRecovery.RunClassEntries(this);
         RgctxEntryCensus.Record(this);
-        GenericInitializerClassAliases.Run(this);
         OwnGenericStaticReferenceAccessRecovery.Run(this);
+        // Locals the class entries now define as a class are runtime classes, whose class-init state reads the
+        // generator folds (a cctor_finished guard before a static read).
+        LocalVariables.SeedRuntimeClassTypes(this, graph.Instructions);
         NamedMethodClassOrigins.Record(graph, DeclaringType);
 
         // Calls: the float-argument survey first, then dispatch; the interface markers of stage C are consumed here.
@@ -326,7 +345,7 @@ public partial class MethodAnalysisContext
         RuntimeClassMetadataFolding.Run(this);
         GenericVirtualDispatchRecovery.Run(this);
         DelegateInvokeRecovery.Run(this);
-        SharedValueCallRecovery.Run(this);
+        RunSharedValueCalls();
         NativeSharedAggregateCallProof.ValidateReceivers(this);
         NativeSharedAggregateCallProof.Run(this);
         NativeHelperArityRecovery.Run(this);
@@ -339,6 +358,10 @@ public partial class MethodAnalysisContext
         NativeCompareExchangeRecovery.Run(this);
         NativeArrayReceiverContracts.RestoreForRecoveredCalls(this);
         EarlyValueReceiverArity.Run(this);
+
+        // A call into a fully shared body (SharedReferenceCallRecovery) is surveyed while its output-cell and method-info
+        // setup rows are still its own: the survey retains them, the copy and constant inlining below would fold them.
+        _sharedReferences = SharedReferenceCallRecovery.Capture(this);
 
         // Objects and types. The construction match needs the allocation's own local at the constructor call
         // (`mov rcx, rax` after the allocator is a register copy), so copies are propagated first.
@@ -387,6 +410,38 @@ public partial class MethodAnalysisContext
         GuardedReferenceFieldRecovery.FoldCheckedViews(graph, Locals);
 
         NativeAliasReplay.Complete(this, aliasProof);
+    }
+
+    /// <summary>
+    /// <see cref="SharedValueCallRecovery"/> reads a call into a fully shared body as the native call: the body's address
+    /// as the target and the method info as the read of its usage slot (<c>mov r9, [rip+slot]</c>), where the lifter binds
+    /// the call to the placeholder instance and lifts the slot to the method it names. It is handed that form; a call it
+    /// leaves gets its binding and method back.
+    /// </summary>
+    private void RunSharedValueCalls()
+    {
+        var native = new Lazy<List<Iced.Intel.Instruction>>(() => X86Utils.Iterate(this).ToList());
+        var handed = new List<(Instruction Call, object Target, Instruction Load, object Method)>();
+        foreach (var call in Graph.Instructions.Where(row => row is { OpCode: OpCode.Call, Operands: [ConcreteGenericMethodAnalysisContext { UnderlyingPointer: not 0 }, _, _, _, _, LocalVariable] }))
+        {
+            var shared = (ConcreteGenericMethodAnalysisContext)call.Operands[0];
+            if (!shared.TypeGenericParameters.Concat(shared.MethodGenericParameters).All(type => type is { Namespace: "Unity.IL2CPP.Metadata", Name: "__Il2CppFullySharedGenericType" })
+                || Graph.Instructions.Where(row => ReferenceEquals(row.Destination, call.Operands[5])).ToList() is not [{ OpCode: OpCode.Move, Operands: [_, MethodAnalysisContext method] } load]
+                || native.Value.FirstOrDefault(row => row.IP == load.Address) is not { IsIPRelativeMemoryOperand: true } read)
+                continue;
+            handed.Add((call, shared, load, method));
+            call.Operands[0] = shared.UnderlyingPointer;
+            load.Operands[1] = new MemoryOperand(null, null, (long)read.IPRelativeMemoryAddress, 0, 8);
+        }
+
+        SharedValueCallRecovery.Run(this);
+        foreach (var (call, target, load, method) in handed)
+        {
+            if (load.Operands is [_, MemoryOperand])
+                load.Operands[1] = method;
+            if (call.Operands[0] is ulong)
+                call.Operands[0] = target;
+        }
     }
 
     /// <summary>
@@ -487,7 +542,7 @@ public partial class MethodAnalysisContext
         using var composedArguments = MemoryComposedArgumentRecovery.Prepare(this);
         using var scalarMemory = MemoryScalarRecovery.Prepare(this);
         using var nullableUnboxes = NullableUnboxRecovery.Retain(this);
-        using var sharedReferences = SharedReferenceCallRecovery.Capture(this);
+        using var sharedReferences = _sharedReferences!;
         using var handlerFrames = HandlerMutableFrameRecovery.Survey(this);
         handlerFrames.RecordNativeMethodInfoProof(this);
         handlerFrames.RecordNativeMemoryProof(unchangedMemory);
@@ -521,6 +576,8 @@ public partial class MethodAnalysisContext
         NativePhysicalReturnCopyRecovery.Survey(this, spared);
         NativePhysicalReturnCopyRecovery.Run(this);
         var claimed = ClaimedReturnCopyStores;
+        // An out struct copied into a by-value argument's slot: claimed before the argument fills take that slot's pointer.
+        CallFrameOutputRecovery.Run(this);
         ValueTypeStackBufferRecovery.Run(this, fills, tiled, composed, claimed);
         ValueTypeStackBufferRecovery.RunLateArgumentFills(this, fills, claimed);
         ValueTypeStackBufferRecovery.RunLateComposedFills(this, composed, claimed);
@@ -532,7 +589,6 @@ public partial class MethodAnalysisContext
         var frameWrites = HiddenReturnBufferRecovery.CaptureFrameWrites(this);
         HiddenReturnBufferRecovery.Run(this);
         HiddenReturnBufferRecovery.RecordDeletedFrameWrites(this, frameWrites);
-        CallFrameOutputRecovery.Run(this);
         IndexedFrameCopyRecovery.Run(this);
         HeapReturnCopyRecovery.Run(this);
         NominalFrameReadRecovery.Run(this);
