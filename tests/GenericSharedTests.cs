@@ -117,7 +117,8 @@ public class GenericSharedTests(ITestOutputHelper output)
     /// `long Fetch(Lookup&lt;int, Big&gt; l, int k) { var v = l.Get(k); return v.a + v.b; }` where Lookup&lt;TKey, TValue&gt;.Get
     /// runs as its fully shared body: the key goes by the address of a frame cell (rdx), the 16-byte result comes back in
     /// another (r8, filled by memcpy), the method info of Get on &lt;int, Big&gt; goes in r9. The call takes the key and its
-    /// result is the struct the caller reads. Refused: Half reads only the first half of the result.
+    /// result is the struct the caller reads. Refused: Half reads only the first half of the result. The definitions are
+    /// the shared bodies: Get returns the field its memcpy copies into the cell, Put stores the item it copies by address.
     /// </summary>
     [Fact]
     public void ACallIntoAFullySharedBodyTakesItsKeyAndReturnsItsStruct()
@@ -160,6 +161,18 @@ public class GenericSharedTests(ITestOutputHelper output)
                 a.add(rsp, 0x28);
                 a.ret();
             });
+            // Put(TValue item): the item comes by address (rdx) and is copied into the field, its size read from the class
+            // of TValue (methodInfo->klass->rgctx_data[1]->actualSize).
+            var put = lookup.AddMethod("Put", MethodAttributes.Public, c.Void, [("item", value)]);
+            game.AddGenericInstance(put, [shared, shared], code: a =>
+            {
+                a.sub(rsp, 0x28);
+                a.mov(rax, __qword_ptr[r8 + 0x20]); a.mov(rax, __qword_ptr[rax + 0xC0]); a.mov(rax, __qword_ptr[rax + 8]);
+                a.lea(rcx, __[rcx + 0x10]); a.mov(r8d, __dword_ptr[rax + 0x100]);
+                a.call(memcpy.Address);
+                a.add(rsp, 0x28);
+                a.ret();
+            });
             var getBig = game.MethodSpec(get, [c.Int32, big]);
             var user = asm.AddType("Game", "User", TypeAttributes.Public, c.Object);
             foreach (var whole in new[] { true, false })
@@ -189,6 +202,7 @@ public class GenericSharedTests(ITestOutputHelper output)
             var module = ModuleDefinition.FromFile(Path.Combine(outDir, "Assembly-CSharp.dll"));
             // The definition is the shared body: the field its memcpy copies into the cell is its result.
             Assert.Equal(["Ldarg_0", "Ldfld !1 Game.Lookup`2<!0, !1>::value", "Ret"], Bodies.Of(module, "Game.Lookup`2", "Get", output));
+            Assert.Equal(["Ldarg_0", "Ldarg_1", "Stfld !1 Game.Lookup`2<!0, !1>::value", "Ret"], Bodies.Of(module, "Game.Lookup`2", "Put", output));
             const string Get = "Callvirt !1 Game.Lookup`2<System.Int32, Game.Big>::Get(!0)";
             var fetch = Bodies.Of(module, "Game.User", "Fetch", output);
             Assert.Equal(["Ldarg_0", "Ldarg_1", Get, "Stloc_2", "Ldloca_S V_2", "Ldfld System.Int64 Game.Big::a", "Stloc_0",

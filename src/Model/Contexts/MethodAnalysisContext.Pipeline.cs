@@ -7,6 +7,7 @@ using Cpp2IL.Core.Graphs;
 using Cpp2IL.Core.InstructionSets;
 using Cpp2IL.Core.ISIL;
 using Cpp2IL.Core.Utils;
+using LibCpp2IL.BinaryStructures;
 using LibCpp2IL.PE;
 
 namespace Cpp2IL.Core.Model.Contexts;
@@ -244,7 +245,7 @@ public partial class MethodAnalysisContext
 
         LocalVariables.CreateAll(this);
         AutoPropertyRecovery.Run(this);
-        ReturnThroughSharedOutputCell();
+        ReadFullySharedValueMoves();
 
         InitialMemorySsa = MemoryValueModel.CaptureInitial(this, AppContext.ValueModel);
         ZeroFilledFrame = FrameZeroFillSurvey.Survey(this);
@@ -254,28 +255,42 @@ public partial class MethodAnalysisContext
     }
 
     /// <summary>
-    /// A generic definition analysed with its fully shared body (<see cref="SharedBodyPointer"/>) returns its T through
-    /// the caller's output cell, the native argument after the declared ones (the method info follows it): before each
-    /// return the body fills the cell whole, with a store or a block copy (memcpy) from a field's address, and what rax
-    /// holds there is no result. The value filling the cell becomes the return's operand and the fill goes; a body that
-    /// reads the cell, hands it on or fills it otherwise is left as it is.
+    /// A generic definition analysed with its fully shared body (<see cref="SharedBodyPointer"/>) moves its T values by
+    /// address. A T parameter comes as the address of the caller's copy: a block copy (memcpy) from it into the address
+    /// of a field of this or of a parameter stores the parameter. A T result goes through the caller's output cell, the native argument after the
+    /// declared ones (the method info follows it): before each return the body fills the cell whole, with a store or a
+    /// block copy from a field's address, and what rax holds there is no result. The value filling the cell becomes the
+    /// return's operand and the fill goes; a body that reads the cell, hands it on or fills it otherwise keeps its rows.
     /// </summary>
-    private void ReturnThroughSharedOutputCell()
+    private void ReadFullySharedValueMoves()
     {
-        if (SharedBodyPointer == 0 || UnderlyingPointer != SharedBodyPointer || !X64CallingConventionResolver.UsesGenericReturnBuffer(this)
+        if (SharedBodyPointer == 0 || UnderlyingPointer != SharedBodyPointer)
+            return;
+        var rows = Graph.Instructions.ToList();
+        Instruction? SingleDefinitionOf(object operand)
+            => operand is LocalVariable local && rows.Count(row => ReferenceEquals(row.Destination, local)) == 1
+                ? rows.First(row => ReferenceEquals(row.Destination, local)) : null;
+        // What the address points at: a field of the object when it is the object's address plus an offset.
+        MemoryOperand At(object address) => SingleDefinitionOf(address) is { OpCode: OpCode.Add, Operands: [_, LocalVariable owner, var offset] } && offset.IsNumeric()
+            ? new MemoryOperand(owner, null, Convert.ToInt64(offset), 0, PointerSize) : new MemoryOperand(address, null, 0, 0, PointerSize);
+        bool IsCopy(object target) => target is ulong address && NativeCallUtils.IsBlockCopyHelper(this, address);
+
+        foreach (var row in rows)
+            if (row is { OpCode: OpCode.Call, Operands: [var copy, var result, var to, LocalVariable { ParameterIndex: >= 0 } from, _, ..] } && IsCopy(copy)
+                && Parameters[from.ParameterIndex].ParameterType.Type is Il2CppTypeEnum.IL2CPP_TYPE_VAR or Il2CppTypeEnum.IL2CPP_TYPE_MVAR
+                && At(to) is { Base: LocalVariable { IsThis: true } or LocalVariable { ParameterIndex: >= 0 }, Addend: not 0 } field && !rows.Any(other => other.Sources.Contains(result)))
+            {
+                row.OpCode = OpCode.Move;
+                row.Operands = [field, from];
+            }
+
+        if (!X64CallingConventionResolver.UsesGenericReturnBuffer(this)
             || ParameterOperands.ElementAtOrDefault((IsStatic ? 0 : 1) + Parameters.Count) is not Register register
             || Locals.FirstOrDefault(local => local.Register.Number == register.Number && local.Register.Version == -1) is not { } cell)
             return;
-        var rows = Graph.Instructions.ToList();
-        LocalVariable? SingleDefinitionOf(object operand, out Instruction? definition)
-        {
-            definition = operand is LocalVariable local && rows.Count(row => ReferenceEquals(row.Destination, local)) == 1
-                ? rows.First(row => ReferenceEquals(row.Destination, local)) : null;
-            return definition is null ? null : (LocalVariable)operand;
-        }
         var cells = new HashSet<object> { cell };
         var copies = rows.Where(row => row is { OpCode: OpCode.Move, Operands: [LocalVariable copy, LocalVariable from] }
-            && cells.Contains(from) && SingleDefinitionOf(copy, out _) is not null && cells.Add(copy)).ToList();
+            && cells.Contains(from) && SingleDefinitionOf(copy) is not null && cells.Add(copy)).ToList();
         bool Names(object operand) => cells.Contains(operand) || operand is MemoryOperand memory && (cells.Contains(memory.Base!) || cells.Contains(memory.Index!));
         var fills = new List<(Instruction Fill, Instruction Return, object Value)>();
         foreach (var block in Graph.Blocks)
@@ -285,10 +300,7 @@ public partial class MethodAnalysisContext
                 object? value = fill switch
                 {
                     { OpCode: OpCode.Move, Operands: [MemoryOperand { Index: null, Addend: 0 } to, var stored] } when cells.Contains(to.Base!) && !Names(stored) => stored,
-                    { OpCode: OpCode.Call, Operands: [ulong copy, _, var to, var from, _, ..] } when cells.Contains(to) && !Names(from)
-                        && NativeCallUtils.IsBlockCopyHelper(this, copy) => SingleDefinitionOf(from, out var address) is not null
-                            && address is { OpCode: OpCode.Add, Operands: [_, LocalVariable owner, var offset] } && offset.IsNumeric()
-                            ? new MemoryOperand(owner, null, Convert.ToInt64(offset), 0, PointerSize) : new MemoryOperand(from, null, 0, 0, PointerSize),
+                    { OpCode: OpCode.Call, Operands: [var copy, _, var to, var from, _, ..] } when cells.Contains(to) && !Names(from) && IsCopy(copy) => At(from),
                     _ => null,
                 };
                 if (value is null)
