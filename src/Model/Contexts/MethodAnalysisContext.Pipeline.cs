@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Cpp2IL.Core.Analysis;
+using Cpp2IL.Core.Extensions;
 using Cpp2IL.Core.Graphs;
 using Cpp2IL.Core.InstructionSets;
 using Cpp2IL.Core.ISIL;
 using Cpp2IL.Core.Utils;
+using LibCpp2IL.BinaryStructures;
 using LibCpp2IL.PE;
 
 namespace Cpp2IL.Core.Model.Contexts;
@@ -199,10 +201,35 @@ public partial class MethodAnalysisContext
     {
         NoReturnCallRecovery.Run(this);
         InterfaceDispatchRecovery.MarkCandidates(this);
+        var classLoads = ReadClassLoadsRaw();
         EarlyInterfaceIntegerArityRecovery.Run(this);
         EarlyInterfaceScalarReturnRecovery.Run(this);
+        foreach (var (row, type) in classLoads)
+            row.Operands[1] = type;
         EarlyVirtualScalarReturnRecovery.Run(this);
         InterfaceScanCensus.Record(this);
+    }
+
+    /// <summary>
+    /// The interface invoker passes read the class handed to an invoker (`mov rdx,[rip+slot]`) as the constant memory
+    /// read it is, where the lifter gives the load the slot's class, which the later passes read. In a method that
+    /// calls an invoker each such load gets its read back; returned with its class, to be put back after them.
+    /// </summary>
+    private List<(Instruction Row, TypeAnalysisContext Type)> ReadClassLoadsRaw()
+    {
+        var loads = new List<(Instruction, TypeAnalysisContext)>();
+        if (AppContext.InstructionSet is not X86InstructionSet ||
+            !Graph.Instructions.Any(row => row is { OpCode: OpCode.Call, Operands: [ulong target, ..] } && NativeInterfaceScalarReturnInvoker.Matches(AppContext, target)))
+            return loads;
+        var native = X86Utils.Iterate(this).Where(load => load is { Mnemonic: Iced.Intel.Mnemonic.Mov, Op0Kind: Iced.Intel.OpKind.Register, IsIPRelativeMemoryOperand: true, MemorySize: Iced.Intel.MemorySize.UInt64 })
+            .ToDictionary(load => load.IP);
+        foreach (var row in Graph.Instructions)
+            if (row is { OpCode: OpCode.Move, Operands: [Register, TypeAnalysisContext type] } && native.TryGetValue(row.Address, out var load))
+            {
+                loads.Add((row, type));
+                row.Operands[1] = new MemoryOperand(null, null, (long)load.IPRelativeMemoryAddress, 0, 8);
+            }
+        return loads;
     }
 
     #endregion
@@ -218,12 +245,77 @@ public partial class MethodAnalysisContext
 
         LocalVariables.CreateAll(this);
         AutoPropertyRecovery.Run(this);
+        ReadFullySharedValueMoves();
 
         InitialMemorySsa = MemoryValueModel.CaptureInitial(this, AppContext.ValueModel);
         ZeroFilledFrame = FrameZeroFillSurvey.Survey(this);
         ProbeEntryVersionReads = EntryVersionReadProbe.Classify(this);
         FrameReturnCopyRecovery.SurveyNativeWrites(this);
         FrameSlotAnchorCensus.Record(this);
+    }
+
+    /// <summary>
+    /// A generic definition analysed with its fully shared body (<see cref="SharedBodyPointer"/>) moves its T values by
+    /// address. A T parameter comes as the address of the caller's copy: a block copy (memcpy) from it into the address
+    /// of a field of this or of a parameter stores the parameter. A T result goes through the caller's output cell, the native argument after the
+    /// declared ones (the method info follows it): before each return the body fills the cell whole, with a store or a
+    /// block copy from a field's address, and what rax holds there is no result. The value filling the cell becomes the
+    /// return's operand and the fill goes; a body that reads the cell, hands it on or fills it otherwise keeps its rows.
+    /// </summary>
+    private void ReadFullySharedValueMoves()
+    {
+        if (SharedBodyPointer == 0 || UnderlyingPointer != SharedBodyPointer)
+            return;
+        var rows = Graph.Instructions.ToList();
+        Instruction? SingleDefinitionOf(object operand)
+            => operand is LocalVariable local && rows.Count(row => ReferenceEquals(row.Destination, local)) == 1
+                ? rows.First(row => ReferenceEquals(row.Destination, local)) : null;
+        // What the address points at: a field of the object when it is the object's address plus an offset.
+        MemoryOperand At(object address) => SingleDefinitionOf(address) is { OpCode: OpCode.Add, Operands: [_, LocalVariable owner, var offset] } && offset.IsNumeric()
+            ? new MemoryOperand(owner, null, Convert.ToInt64(offset), 0, PointerSize) : new MemoryOperand(address, null, 0, 0, PointerSize);
+        bool IsCopy(object target) => target is ulong address && NativeCallUtils.IsBlockCopyHelper(this, address);
+
+        foreach (var row in rows)
+            if (row is { OpCode: OpCode.Call, Operands: [var copy, var result, var to, LocalVariable { ParameterIndex: >= 0 } from, _, ..] } && IsCopy(copy)
+                && Parameters[from.ParameterIndex].ParameterType.Type is Il2CppTypeEnum.IL2CPP_TYPE_VAR or Il2CppTypeEnum.IL2CPP_TYPE_MVAR
+                && At(to) is { Base: LocalVariable { IsThis: true } or LocalVariable { ParameterIndex: >= 0 }, Addend: not 0 } field && !rows.Any(other => other.Sources.Contains(result)))
+            {
+                row.OpCode = OpCode.Move;
+                row.Operands = [field, from];
+            }
+
+        if (!X64CallingConventionResolver.UsesGenericReturnBuffer(this)
+            || ParameterOperands.ElementAtOrDefault((IsStatic ? 0 : 1) + Parameters.Count) is not Register register
+            || Locals.FirstOrDefault(local => local.Register.Number == register.Number && local.Register.Version == -1) is not { } cell)
+            return;
+        var cells = new HashSet<object> { cell };
+        var copies = rows.Where(row => row is { OpCode: OpCode.Move, Operands: [LocalVariable copy, LocalVariable from] }
+            && cells.Contains(from) && SingleDefinitionOf(copy) is not null && cells.Add(copy)).ToList();
+        bool Names(object operand) => cells.Contains(operand) || operand is MemoryOperand memory && (cells.Contains(memory.Base!) || cells.Contains(memory.Index!));
+        var fills = new List<(Instruction Fill, Instruction Return, object Value)>();
+        foreach (var block in Graph.Blocks)
+            if (block.Instructions.LastOrDefault() is { OpCode: OpCode.Return, Operands.Count: 1 } ret
+                && block.Instructions.LastOrDefault(row => row != ret && row.Operands.Any(Names)) is { } fill)
+            {
+                object? value = fill switch
+                {
+                    { OpCode: OpCode.Move, Operands: [MemoryOperand { Index: null, Addend: 0 } to, var stored] } when cells.Contains(to.Base!) && !Names(stored) => stored,
+                    { OpCode: OpCode.Call, Operands: [var copy, _, var to, var from, _, ..] } when cells.Contains(to) && !Names(from) && IsCopy(copy) => At(from),
+                    _ => null,
+                };
+                if (value is null)
+                    return;
+                fills.Add((fill, ret, value));
+            }
+        if (fills.Count == 0 || rows.Any(row => row.Operands.Any(Names) && !copies.Contains(row) && fills.All(fill => fill.Fill != row))
+            || rows.Any(row => row is { OpCode: OpCode.Return } && fills.All(fill => fill.Return != row)))
+            return;
+        foreach (var (fill, ret, value) in fills)
+        {
+            fill.OpCode = OpCode.Nop;
+            fill.Operands = [];
+            ret.Operands[0] = value;
+        }
     }
 
     #endregion
