@@ -117,7 +117,8 @@ public class GenericSharedTests(ITestOutputHelper output)
     /// `long Fetch(Lookup&lt;int, Big&gt; l, int k) { var v = l.Get(k); return v.a + v.b; }` where Lookup&lt;TKey, TValue&gt;.Get
     /// runs as its fully shared body: the key goes by the address of a frame cell (rdx), the 16-byte result comes back in
     /// another (r8, filled by memcpy), the method info of Get on &lt;int, Big&gt; goes in r9. The call takes the key and its
-    /// result is the struct the caller reads. Refused: Half reads only the first half of the result. The definitions are
+    /// result is the struct the caller reads. Half reads only the first half of the result, which the shared value call
+    /// recovery refuses; the frame passes read the call as one returning through a leading buffer. The definitions are
     /// the shared bodies: Get returns the field its memcpy copies into the cell, Put stores the item it copies by address.
     /// </summary>
     [Fact]
@@ -207,8 +208,10 @@ public class GenericSharedTests(ITestOutputHelper output)
             var fetch = Bodies.Of(module, "Game.User", "Fetch", output);
             Assert.Equal(["Ldarg_0", "Ldarg_1", Get, "Stloc_2", "Ldloca_S V_2", "Ldfld System.Int64 Game.Big::a", "Stloc_0",
                 "Ldloca_S V_2", "Ldfld System.Int64 Game.Big::b", "Stloc_1", "Ldloc_0", "Ldloc_1", "Add", "Ret"], fetch);
-            // The refused call keeps its binding (not an unresolved native call).
-            Assert.Contains(Get, Bodies.Of(module, "Game.User", "Half", output));
+            // Refused by the caller proof, the call is read by the frame passes: the key stored after its cell's address
+            // was taken, the result cell as the return buffer whose first field is read.
+            Assert.Equal(["Ldarg_0", "Ldarg_1", Get, "Stloc_0", "Ldloca_S V_0", "Ldfld System.Int64 Game.Big::a", "Ret"],
+                Bodies.Of(module, "Game.User", "Half", output));
         }
         finally
         {

@@ -12,8 +12,9 @@
  * the register is live (pruned form). A frame slot whose address is taken is versioned like any
  * other register: the address-of operand names the version that reaches it, and the reads after a
  * call that writes through that address name the same version, so each version of a slot has one
- * defining row, as the passes that map a local to its definition assume. Rows are renumbered in
- * block order afterwards.
+ * defining row, as the passes that map a local to its definition assume; an address taken before a
+ * store into its slot is taken just before the row that reads it, so it names the stored version. Rows
+ * are renumbered in block order afterwards.
  *
  * Leave takes the graph out of SSA form: every phi becomes copies on its incoming edges, placed at
  * the end of the predecessor (before its closing transfer) or, where the predecessor has other
@@ -63,6 +64,18 @@ public static class SsaForm
     {
         var dominators = new DominatorInfo(graph);
         var blocks = graph.Blocks.ToList();
+
+        // An address a row takes of a slot that is stored into before the address is read (`lea rdx,[rsp+28h];
+        // mov [rsp+28h],eax; call`) names the slot as its reader sees it: it is taken just before its reader instead.
+        foreach (var block in blocks)
+            for (var at = block.Instructions.Count - 1; at >= 0; at--)
+                if (block.Instructions[at] is { OpCode: OpCode.Move, Operands: [Register copy, AddressOfOperand { Value: Register slot }] } take
+                    && block.Instructions.FindIndex(at + 1, row => ReadRegisters(row).Contains(copy) || WrittenRegister(row) == copy) is var reader and > 0
+                    && ReadRegisters(block.Instructions[reader]).Contains(copy) && block.Instructions.Skip(at + 1).Take(reader - at - 1).Any(row => WrittenRegister(row) == slot))
+                {
+                    block.Instructions.RemoveAt(at);
+                    block.Instructions.Insert(reader - 1, take);
+                }
 
         // The renamed variables: unversioned registers, keyed by register identity without version,
         // in order of first appearance.

@@ -509,12 +509,13 @@ public partial class MethodAnalysisContext
     /// <see cref="SharedValueCallRecovery"/> reads a call into a fully shared body as the native call: the body's address
     /// as the target and the method info as the read of its usage slot (<c>mov r9, [rip+slot]</c>), where the lifter binds
     /// the call to the placeholder instance and lifts the slot to the method it names. It is handed that form; a call it
-    /// leaves gets its binding and method back.
+    /// leaves gets its binding and method back, or, where the method info's instance returns a struct, is bound to that
+    /// instance with the result cell as its leading return buffer.
     /// </summary>
     private void RunSharedValueCalls()
     {
         var native = new Lazy<List<Iced.Intel.Instruction>>(() => X86Utils.Iterate(this).ToList());
-        var handed = new List<(Instruction Call, object Target, Instruction Load, object Method)>();
+        var handed = new List<(Instruction Call, object Target, Instruction Load, MethodAnalysisContext Method)>();
         foreach (var call in Graph.Instructions.Where(row => row is { OpCode: OpCode.Call, Operands: [ConcreteGenericMethodAnalysisContext { UnderlyingPointer: not 0 }, _, _, _, _, LocalVariable] }))
         {
             var shared = (ConcreteGenericMethodAnalysisContext)call.Operands[0];
@@ -532,8 +533,18 @@ public partial class MethodAnalysisContext
         {
             if (load.Operands is [_, MemoryOperand])
                 load.Operands[1] = method;
-            if (call.Operands[0] is ulong)
-                call.Operands[0] = target;
+            if (call.Operands[0] is not ulong)
+                continue;
+            call.Operands[0] = target;
+            // A struct the instance returns comes back through the cell after the arguments: the call takes the form of
+            // the instance returning it through a leading buffer, which the frame passes read (its by-address arguments too).
+            var cell = (method.IsStatic ? 2 : 3) + method.Parameters.Count;
+            if (X64CallingConventionResolver.IsReturningAnOversizedStructure(method) && call.Operands.Count == cell + 2)
+            {
+                call.Operands.Insert(2, call.Operands[cell]);
+                call.Operands.RemoveAt(cell + 1);
+                call.Operands[0] = method;
+            }
         }
     }
 
