@@ -160,10 +160,10 @@ public class GenericStaticTests(ITestOutputHelper output)
             var module = ModuleDefinition.FromFile(Path.Combine(outDir, "Assembly-CSharp.dll"));
             string[] Body(string type, string name) => Bodies.Of(module, type, name, output);
             Assert.Equal(["Ldsfld !0 Game.Holder`1<!0>::value", "Ret"], Body("Game.Crate`1", "PeekValue"));
-            var peekCount = Body("Game.Crate`1", "PeekCount");
-            Assert.Equal(["Ldsfld System.Int32 Game.Holder`1<!0>::count", "Ret"], peekCount[^3..^1]);
-            Assert.DoesNotContain("Conv_I", peekCount);   // the cctor_finished guard is not a fabricated class value
-            Assert.Contains("Stsfld Game.Box Game.Pool`1<!0>::shared", Body("Game.Pool`1", ".cctor"));
+            // The cctor_finished guards on the class (an entry's, or method->klass's) fold away with their helper calls.
+            Assert.Equal(["Ldsfld System.Int32 Game.Holder`1<!0>::count", "Ret"], Body("Game.Crate`1", "PeekCount"));
+            Assert.Equal(["Newobj System.Void Game.Box::.ctor()", "Stsfld Game.Box Game.Pool`1<!0>::shared", "Ret"],
+                Body("Game.Pool`1", ".cctor"));
             Assert.Equal(["Ldsfld !0 Game.Cache`1<!0>::first", "Stloc_0", "Ldloc_0", "Stsfld !0 Game.Cache`1<!0>::last", "Ldloc_0", "Ret"],
                 Body("Game.Cache`1", "Mirror"));
             Assert.Equal(["Call Game.Box Game.Reg`1<System.String>::get_Shared()", "Ret"], Body("Game.User", "Outlined"));

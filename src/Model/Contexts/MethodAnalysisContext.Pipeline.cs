@@ -422,6 +422,15 @@ public partial class MethodAnalysisContext
         GenericContextMethodRecovery.RunClassEntries(this);
         RgctxEntryCensus.Record(this);
         OwnGenericStaticReferenceAccessRecovery.Run(this);
+        // A generic type's .cctor reads its own class from method->klass (the class entries read through it): the
+        // type on its own parameters, a class literal like the entries'.
+        if (IsStatic && Name == ".cctor" && DeclaringType is { GenericParameters.Count: > 0 } owner)
+        {
+            var definitions = ClassPointerProvenance.BuildUniqueDefinitionMap(graph.Instructions);
+            foreach (var row in definitions.Values.Where(row => row is { OpCode: OpCode.Move, Operands: [_, MemoryOperand] }
+                         && ClassPointerProvenance.Describe(definitions, row.Operands[0], PointerSize, AppContext.MetadataVersion, AppContext.Binary.is32Bit) == "methodinfo-klass"))
+                row.Operands[1] = AppContext.GetOrCreateGenericInstance(owner, owner.GenericParameters);
+        }
         // Locals the class entries now define as a class are runtime classes, whose class-init state reads the
         // generator folds (a cctor_finished guard before a static read).
         LocalVariables.SeedRuntimeClassTypes(this, graph.Instructions);
@@ -790,6 +799,8 @@ public partial class MethodAnalysisContext
         var graph = Graph;
 
         Simplifier.Simplify(this);
+        // Class-init guards that the runtime class metadata folding of F made constant (on classes the generic passes named).
+        ConstantBranchFolder.Run(this);
         StructOperationRecovery.Run(this);
         BoxedValueRecovery.PinBoxedValues(this);
         DeadCodeEliminator.Run(this);
