@@ -112,7 +112,9 @@ public class StateMachineTests(ITestOutputHelper output)
             ], Bodies.Of(module, "Game.Shop", "Restock", output));
             // amt has no field of its name: not the wrapper (which would drop it), but the native stores, amt's among them.
             var refill = string.Join("|", Bodies.Of(module, "Game.Shop", "Refill", output));
-            Assert.DoesNotContain("Ldflda", refill);
+            // The builder Start and get_Task take is the machine's own (lea rcx,[rsp+28h] inside it), not a local of its own.
+            Assert.EndsWith("Ldloca_S V_0|Ldflda System.Runtime.CompilerServices.AsyncTaskMethodBuilder Game.Shop+<Refill>d__2::<>t__builder|"
+                            + "Call System.Threading.Tasks.Task System.Runtime.CompilerServices.AsyncTaskMethodBuilder::get_Task()|Ret", refill);
             Assert.StartsWith("Ldloca_S V_0|Ldarg_0|Stfld Game.Shop Game.Shop+<Refill>d__2::<>4__this|Ldloca_S V_0|Ldarg_1|"
                               + "Stfld System.Int32 Game.Shop+<Refill>d__2::amount|Ldloca_S V_0|Ldc_I4_M1|Stfld System.Int32 Game.Shop+<Refill>d__2::<>1__state|", refill);
             // The inlined kickoff is the call of the async method.

@@ -603,6 +603,31 @@ public partial class MethodAnalysisContext
     }
 
     /// <summary>
+    /// In a kickoff that starts its own machine on the frame, the builder Start is called on (`lea rcx,[rsp+28h]`, inside
+    /// the machine at [rsp+20h]) is the machine's builder field, not a local of its own: else the task the kickoff returns
+    /// is another builder's than the one MoveNext completes. Its store and every use of its address become that field's.
+    /// </summary>
+    private void FoldOwnMachineBuilder(ISILControlFlowGraph graph)
+    {
+        foreach (var call in graph.Instructions)
+        {
+            if (call is not { IsCall: true, Operands: [MethodAnalysisContext { Name: "Start" } start, .., AddressOfOperand { Value: LocalVariable { Type: { } machine } buffer }] }
+                || start.DeclaringType?.Namespace != "System.Runtime.CompilerServices" || !IlGenerator.IsOwnStateMachineType(this, machine)
+                || !ValueTypeStackBufferRecovery.TryGetStackOffset(buffer, out var from)
+                || call.Operands.OfType<AddressOfOperand>().FirstOrDefault()?.Value is not LocalVariable { Type: { } builderType } builder || builder == buffer
+                || !ValueTypeStackBufferRecovery.TryGetStackOffset(builder, out var at)
+                || MetadataResolver.FindValueFieldAtExactOffset(machine, at - from) is not { IsStatic: false } field || field.FieldType.FullName != builderType.FullName)
+                continue;
+            foreach (var row in graph.Instructions)
+                for (var i = 0; i < row.Operands.Count; i++)
+                    if (row.Operands[i] == builder)
+                        row.Operands[i] = new FieldReference(field, buffer, at - from) { ResolvedAgainst = machine };
+                    else if (row.Operands[i] is AddressOfOperand { Value: var value } && value == builder)
+                        row.Operands[i] = new AddressOfOperand(new FieldReference(field, buffer, at - from) { ResolvedAgainst = machine });
+        }
+    }
+
+    /// <summary>
     /// The class whose static fields <paramref name="receiver"/> points at: its one definition loads
     /// <c>klass->static_fields</c> from a class that its copies name (what the metadata folding made of a class slot).
     /// </summary>
@@ -805,6 +830,7 @@ public partial class MethodAnalysisContext
         ConditionalCopyPlacement.Run(graph, ParameterLocals);
         TailDuplication.Run(this);
         DominatorInfo = new DominatorInfo(graph);
+        FoldOwnMachineBuilder(graph);
         LocalVariables.RemoveUnused(this);
         ScaffoldReadCensus.Record(this);
     }
