@@ -1,4 +1,6 @@
 using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Runtime.Loader;
 using AsmResolver.DotNet;
 using LibCpp2IL.BinaryStructures;
 using PlayerBuild;
@@ -118,7 +120,8 @@ public class GenericSharedTests(ITestOutputHelper output)
     /// runs as its fully shared body: the key goes by the address of a frame cell (rdx), the 16-byte result comes back in
     /// another (r8, filled by memcpy), the method info of Get on &lt;int, Big&gt; goes in r9. The call takes the key and its
     /// result is the struct the caller reads. Half reads only the first half of the result, which the shared value call
-    /// recovery refuses; the frame passes read the call as one returning through a leading buffer. The definitions are
+    /// recovery refuses; the frame passes read the call as one returning through a leading buffer. A result of 8 bytes or
+    /// fewer (Peek on &lt;int, int&gt;, Name on &lt;string, string&gt;), which it refuses too, is the call's value. The definitions are
     /// the shared bodies: Get returns the field its memcpy copies into the cell, Put stores the item it copies by address.
     /// </summary>
     [Fact]
@@ -197,6 +200,21 @@ public class GenericSharedTests(ITestOutputHelper output)
                     a.ret();
                 });
 
+            // `int Peek(Lookup<int, int> l, int k) => l.Get(k)` and Name on <string, string>: results too small for the recovery.
+            foreach (var (name, arg) in new[] { ("Peek", c.Int32), ("Name", c.String) })
+                user.AddMethod(name, MethodAttributes.Public | MethodAttributes.Static, arg, [("l", lookup.MakeGenericType(arg, arg)), ("k", arg)], a =>
+                {
+                    var wide = arg == c.String;
+                    a.sub(rsp, 0x48);
+                    a.LoadSlot(r9, game.MethodRefSlot(game.MethodSpec(get, [arg, arg])));
+                    a.mov(rax, rdx); a.lea(r8, __[rsp + 0x30]); a.lea(rdx, __[rsp + 0x28]);
+                    if (wide) a.mov(__qword_ptr[rsp + 0x28], rax); else a.mov(__dword_ptr[rsp + 0x28], eax);
+                    a.call(getShared.Address);
+                    if (wide) a.mov(rax, __qword_ptr[rsp + 0x30]); else a.mov(eax, __dword_ptr[rsp + 0x30]);
+                    a.add(rsp, 0x48);
+                    a.ret();
+                });
+
             var (binary, metadata) = game.Write(folder);
             var outDir = Path.Combine(folder, "out");
             Assert.Equal(0, Program.Main([binary, metadata, outDir]));
@@ -212,6 +230,15 @@ public class GenericSharedTests(ITestOutputHelper output)
             // was taken, the result cell as the return buffer whose first field is read.
             Assert.Equal(["Ldarg_0", "Ldarg_1", Get, "Stloc_0", "Ldloca_S V_0", "Ldfld System.Int64 Game.Big::a", "Ret"],
                 Bodies.Of(module, "Game.User", "Half", output));
+            // A result of 8 bytes or fewer read from its cell is the call's value; a string key goes by address as an int does.
+            var loaded = new AssemblyLoadContext(null, true).LoadFromStream(new MemoryStream(File.ReadAllBytes(Path.Combine(outDir, "Assembly-CSharp.dll"))));
+            foreach (var (name, type, item) in new[] { ("Peek", "System.Int32", (object)7), ("Name", "System.String", "seven") })
+            {
+                Assert.Equal(["Ldarg_0", "Ldarg_1", $"Callvirt !1 Game.Lookup`2<{type}, {type}>::Get(!0)", "Ret"], Bodies.Of(module, "Game.User", name, output));
+                var l = RuntimeHelpers.GetUninitializedObject(loaded.GetType("Game.Lookup`2")!.MakeGenericType(item.GetType(), item.GetType()));
+                l.GetType().GetField("value", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(l, item);
+                Assert.Equal(item, loaded.GetType("Game.User")!.GetMethod(name)!.Invoke(null, [l, item]));
+            }
         }
         finally
         {

@@ -519,7 +519,7 @@ public partial class MethodAnalysisContext
     /// as the target and the method info as the read of its usage slot (<c>mov r9, [rip+slot]</c>), where the lifter binds
     /// the call to the placeholder instance and lifts the slot to the method it names. It is handed that form; a call it
     /// leaves gets its binding and method back, or, where the method info's instance returns a struct, is bound to that
-    /// instance with the result cell as its leading return buffer.
+    /// instance with the result cell as its leading return buffer, or, where it returns a smaller value, as its destination.
     /// </summary>
     private void RunSharedValueCalls()
     {
@@ -552,6 +552,14 @@ public partial class MethodAnalysisContext
             {
                 call.Operands.Insert(2, call.Operands[cell]);
                 call.Operands.RemoveAt(cell + 1);
+                call.Operands[0] = method;
+            }
+            // A smaller value is the call's result: the cell it is written into is the call's destination.
+            else if (!method.IsVoid && call.Operands.Count == cell + 2 && Graph.Instructions.SingleOrDefault(row => ReferenceEquals(row.Destination, call.Operands[cell]))
+                         is { OpCode: OpCode.Move, Operands: [_, AddressOfOperand { Value: LocalVariable slot }] })
+            {
+                call.Operands[1] = slot;
+                call.Operands.RemoveAt(cell);
                 call.Operands[0] = method;
             }
         }
