@@ -69,6 +69,15 @@ public sealed class CorlibTypes
         Array.InstanceSize = 0x20;                         // object header, bounds, max_length
         Object.AddMethod(".ctor", MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName
                                   | MethodAttributes.RTSpecialName, Void);
+        // The output's own calls: its injected attributes' base constructor, its unrecovered bodies' `new Exception(message)`,
+        // and a class value loaded as `ldtoken T; call Type::GetTypeFromHandle(RuntimeTypeHandle)`.
+        Attribute.AddMethod(".ctor", MethodAttributes.Family | MethodAttributes.HideBySig | MethodAttributes.SpecialName
+                                     | MethodAttributes.RTSpecialName, Void);
+        Exception.AddMethod(".ctor", MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName
+                                     | MethodAttributes.RTSpecialName, Void, [("message", String)]);
+        var runtimeTypeHandle = Add("RuntimeTypeHandle", Struct, ValueType);
+        Type.AddMethod("GetTypeFromHandle", MethodAttributes.Public | MethodAttributes.Static | MethodAttributes.HideBySig, Type,
+            [("handle", runtimeTypeHandle)]);
         RuntimeThrowHelpers.AddExceptionTypes(this);
         GameByRefs.AddInterlocked(this);
         GameNumerics.AddNumericHelpers(this);
