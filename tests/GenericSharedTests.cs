@@ -14,7 +14,8 @@ public class GenericSharedTests(ITestOutputHelper output)
 {
     /// <summary>
     /// `U First&lt;U&gt;(U[] items) => items[0]`: the definition is analysed with the fully shared body, whose
-    /// element read (null check, bounds check, [rcx+20h]) is the read of a `!!0[]`.
+    /// element read (null check, bounds check, [rcx+20h]) is the read of a `!!0[]`. A call of `U Id&lt;U&gt;(U)`'s fully
+    /// shared body on a string, with the model off, takes the argument from its cell and returns the value read from its own.
     /// </summary>
     [Fact]
     public void FirstOfASharedArrayReadsTheElement()
@@ -41,6 +42,15 @@ public class GenericSharedTests(ITestOutputHelper output)
             }
             var firstObject = game.AddGenericInstance(first, [], [c.Object], code: a => FirstCode(a, true));
             game.AddGenericInstance(first, [], [game.FullySharedGenericType()], sharesCodeOf: firstObject);
+            var id = util.AddGenericMethod("Id", MethodAttributes.Public | MethodAttributes.Static, ["U"], g => (g[0], [("x", g[0])]));
+            var idShared = game.AddGenericInstance(id, [], [game.FullySharedGenericType()], code: a => { a.mov(rax, __qword_ptr[rcx]); a.mov(__qword_ptr[rdx], rax); a.ret(); });
+            // `string Echo(string s) => Id(s)`: the argument by the address of a cell (rcx), the result through another (rdx).
+            util.AddMethod("Echo", MethodAttributes.Public | MethodAttributes.Static, c.String, [("s", c.String)], a =>
+            {
+                a.sub(rsp, 0x38); a.mov(__qword_ptr[rsp + 0x28], rcx); a.lea(rcx, __[rsp + 0x28]); a.lea(rdx, __[rsp + 0x30]);
+                a.LoadSlot(r8, game.MethodRefSlot(game.MethodSpec(id, [], [c.String])));
+                a.call(idShared.Address); a.mov(rax, __qword_ptr[rsp + 0x30]); a.add(rsp, 0x38); a.ret();
+            });
             util.AddMethod("Head", MethodAttributes.Public | MethodAttributes.Static, c.Int32, [("a", c.Int32.MakeArrayType())],
                 a => FirstCode(a, false));
 
@@ -48,6 +58,9 @@ public class GenericSharedTests(ITestOutputHelper output)
             var outDir = Path.Combine(folder, "out");
             Assert.Equal(0, Program.Main([binary, metadata, outDir]));
             var module = ModuleDefinition.FromFile(Path.Combine(outDir, "Assembly-CSharp.dll"));
+            Assert.Equal(["Ldarg_0", "Call !!0 Game.Util::Id<System.String>(!!0)", "Ret"], Bodies.Of(module, "Game.Util", "Echo", output));
+            var loaded = new AssemblyLoadContext(null, true).LoadFromStream(new MemoryStream(File.ReadAllBytes(Path.Combine(outDir, "Assembly-CSharp.dll"))));
+            Assert.Equal("seven", loaded.GetType("Game.Util")!.GetMethod("Echo")!.Invoke(null, ["seven"]));
             Assert.Equal(["Ldarg_0", "Ldc_I4_0", "Ldelem_I4", "Ret"], Bodies.Of(module, "Game.Util", "Head", output));
             Assert.Equal(["Ldarg_0", "Ldc_I4_0", "Ldelem !!0", "Ret"], Bodies.Of(module, "Game.Util", "First", output));
         }

@@ -500,6 +500,8 @@ internal static class SharedReferenceCallRecovery
         private readonly IDisposable _retained;
         private readonly Dictionary<Instruction, bool> _timing = [];
 
+        internal bool Takes(Instruction call) => _candidates.Any(candidate => candidate.Plan.Call == call);
+
         internal Survey(
             ISILControlFlowGraph graph,
             List<(Plan Plan, NativeReferenceReturnCaller.Certificate Proof)> candidates

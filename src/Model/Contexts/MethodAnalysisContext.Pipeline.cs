@@ -84,6 +84,8 @@ public partial class MethodAnalysisContext
 
     private SharedReferenceCallRecovery.Survey? _sharedReferences;
 
+    private readonly List<(Instruction Call, MethodAnalysisContext Method, int Cell)> _sharedResults = [];
+
     private int PointerSize => AppContext.Binary.PointerSizeBytes;
 
     private void Stage(string stage)
@@ -464,6 +466,7 @@ public partial class MethodAnalysisContext
         // A call into a fully shared body (SharedReferenceCallRecovery) is surveyed while its output-cell and method-info
         // setup rows are still its own: the survey retains them, the copy and constant inlining below would fold them.
         _sharedReferences = SharedReferenceCallRecovery.Capture(this);
+        BindSharedResults();
 
         // Objects and types. The construction match needs the allocation's own local at the constructor call
         // (`mov rcx, rax` after the allocator is a register copy), so copies are propagated first.
@@ -519,17 +522,19 @@ public partial class MethodAnalysisContext
     /// as the target and the method info as the read of its usage slot (<c>mov r9, [rip+slot]</c>), where the lifter binds
     /// the call to the placeholder instance and lifts the slot to the method it names. It is handed that form; a call it
     /// leaves gets its binding and method back, or, where the method info's instance returns a struct, is bound to that
-    /// instance with the result cell as its leading return buffer, or, where it returns a smaller value, as its destination.
+    /// instance with the result cell as its leading return buffer, or, where it returns a smaller value, kept for
+    /// <see cref="BindSharedResults"/>.
     /// </summary>
     private void RunSharedValueCalls()
     {
         var native = new Lazy<List<Iced.Intel.Instruction>>(() => X86Utils.Iterate(this).ToList());
         var handed = new List<(Instruction Call, object Target, Instruction Load, MethodAnalysisContext Method)>();
-        foreach (var call in Graph.Instructions.Where(row => row is { OpCode: OpCode.Call, Operands: [ConcreteGenericMethodAnalysisContext { UnderlyingPointer: not 0 }, _, _, _, _, LocalVariable] }))
+        _sharedResults.Clear();
+        foreach (var call in Graph.Instructions.Where(row => row is { OpCode: OpCode.Call, Operands: [ConcreteGenericMethodAnalysisContext { UnderlyingPointer: not 0 }, _, _, .., LocalVariable] }))
         {
             var shared = (ConcreteGenericMethodAnalysisContext)call.Operands[0];
             if (!shared.TypeGenericParameters.Concat(shared.MethodGenericParameters).All(type => type is { Namespace: "Unity.IL2CPP.Metadata", Name: "__Il2CppFullySharedGenericType" })
-                || Graph.Instructions.Where(row => ReferenceEquals(row.Destination, call.Operands[5])).ToList() is not [{ OpCode: OpCode.Move, Operands: [_, MethodAnalysisContext method] } load]
+                || Graph.Instructions.Where(row => ReferenceEquals(row.Destination, call.Operands[^1])).ToList() is not [{ OpCode: OpCode.Move, Operands: [_, MethodAnalysisContext method] } load]
                 || native.Value.FirstOrDefault(row => row.IP == load.Address) is not { IsIPRelativeMemoryOperand: true } read)
                 continue;
             handed.Add((call, shared, load, method));
@@ -554,15 +559,25 @@ public partial class MethodAnalysisContext
                 call.Operands.RemoveAt(cell + 1);
                 call.Operands[0] = method;
             }
-            // A smaller value is the call's result: the cell it is written into is the call's destination.
-            else if (!method.IsVoid && call.Operands.Count == cell + 2 && Graph.Instructions.SingleOrDefault(row => ReferenceEquals(row.Destination, call.Operands[cell]))
-                         is { OpCode: OpCode.Move, Operands: [_, AddressOfOperand { Value: LocalVariable slot }] })
+            else if (!method.IsVoid && call.Operands.Count == cell + 2)
+                _sharedResults.Add((call, method, cell));
+        }
+    }
+
+    /// <summary>
+    /// A smaller value a shared call returns through its cell is the call's result where <see cref="SharedReferenceCallRecovery"/>
+    /// has not taken the call: the cell it is written into is the call's destination.
+    /// </summary>
+    private void BindSharedResults()
+    {
+        foreach (var (call, method, cell) in _sharedResults.Where(item => !_sharedReferences!.Takes(item.Call)))
+            if (Graph.Instructions.SingleOrDefault(row => ReferenceEquals(row.Destination, call.Operands[cell])) is { OpCode: OpCode.Move, Operands: [_, AddressOfOperand { Value: LocalVariable slot }] })
             {
                 call.Operands[1] = slot;
                 call.Operands.RemoveAt(cell);
                 call.Operands[0] = method;
             }
-        }
+        _sharedResults.Clear();
     }
 
     /// <summary>
