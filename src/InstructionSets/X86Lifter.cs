@@ -777,8 +777,8 @@ internal sealed partial class X86Lifter
     }
 
     /// <summary>The register the current call's result is read from: xmm0 where the code after the call reads it before
-    /// rax on some path (through branches inside the method, up to the next call; a return of a float reads xmm0),
-    /// else rax.</summary>
+    /// rax on some path (through branches inside the method, up to the next call; a return of a float reads xmm0, and
+    /// so does a next call to a managed method taking xmm0 first), else rax.</summary>
     private string ResultRegister()
     {
         var floatingReturn = X64CallingConventionResolver.IsFloatingPoint(_context.ReturnType);
@@ -802,6 +802,11 @@ internal sealed partial class X86Lifter
 
                 if (overwritten.Count == 2)
                     break;
+                // The next call passing it on: a managed callee taking xmm0 as its first argument reads the result.
+                if (instruction is { FlowControl: FlowControl.Call, Op0Kind: OpKind.NearBranch64 } && !overwritten.Contains("xmm0") &&
+                    _context.AppContext.MethodsByAddress.TryGetValue(instruction.NearBranchTarget, out var callees) && callees.Count > 0 &&
+                    X64CallingConventionResolver.ResolveForManaged(callees[0]) is [IsilRegister { Name: "xmm0" }, ..])
+                    return "xmm0";
                 if (instruction.FlowControl == FlowControl.Return)
                 {
                     if (floatingReturn && !overwritten.Contains("xmm0"))
