@@ -136,5 +136,11 @@ public class PipelineJoinTests
         }
 
         Assert.Contains("Game.Calc::Lost(System.Int32): Emitting placeholder for unresolved native call", log.ToString());
+        // The DLL marks the invented value with an injected attribute whose base constructor the written corlib holds.
+        var mark = (MethodDefinition)Written(game.OutputFolder, "Game.Calc").Methods.Single(m => m.Name == "Lost").CustomAttributes.Single().Constructor!;
+        var runtime = new RuntimeContext(DotNetRuntimeInfo.NetFramework(4, 0), (IAssemblyResolver?)null, null, null);
+        runtime.LoadAssembly(Path.Combine(game.OutputFolder, "mscorlib.dll"));
+        Assert.Equal("System.Void System.Attribute::.ctor()",
+            ((MemberReference)mark.CilMethodBody!.Instructions.Single(i => i.OpCode.Code == CilCode.Call).Operand!).Resolve(runtime).FullName);
     }
 }
