@@ -1,6 +1,4 @@
 using System.Reflection;
-using AsmResolver.DotNet;
-using AsmResolver.PE.DotNet.Cil;
 using Cpp2IL.Core;
 using PlayerBuild;
 using Xunit;
@@ -10,14 +8,6 @@ namespace Security.Tests;
 
 public class EarlyInterfaceTests
 {
-    private static string[] Body(TwoMethodGame game, string name)
-        => ModuleDefinition.FromFile(Path.Combine(game.OutputFolder, "Assembly-CSharp.dll"))
-            .TopLevelTypes.Single(t => t.FullName == "Game.Calc")
-            .Methods.Single(m => m.Name == name).CilMethodBody!.Instructions
-            .Where(i => i.OpCode.Code != CilCode.Nop)
-            .Select(i => i.OpCode.Code + (i.Operand is IMemberDescriptor member ? " " + member.DeclaringType?.Name + "::" + member.Name : ""))
-            .ToArray();
-
     /// <summary>
     /// EarlyInterfaceScalarReturnRecovery through the start: the float result of IL2CPP's outlined interface invoker
     /// (`mov r8,obj; mov rdx,[rip+IArea]; mov ecx,slot; call Invoke`) that the next call takes in xmm0 as it stands.
@@ -103,6 +93,6 @@ public class EarlyInterfaceTests
         Assert.Equal(0, Program.Main([game.BinaryPath, game.MetadataPath, game.OutputFolder]));
 
         // It was `callvirt IArea::Size; pop; ldloc.0; call Calc::Show`: the result dropped and a local nothing set read.
-        Assert.Equal(["Ldarg_0", "Callvirt IArea::Size", "Call Calc::Show", "Ret"], Body(game, "Pass"));
+        Assert.Equal(["Ldarg_0", "Callvirt IArea::Size", "Call Calc::Show", "Ret"], game.Body("Pass"));
     }
 }

@@ -1,4 +1,6 @@
 using System.Reflection;
+using AsmResolver.DotNet;
+using AsmResolver.PE.DotNet.Cil;
 using Cpp2IL.Core;
 using Cpp2IL.Core.Model.Contexts;
 using PlayerBuild;
@@ -36,6 +38,15 @@ internal sealed class TwoMethodGame : IDisposable
 
     /// <summary>The game's model, as the start builds it.</summary>
     public ApplicationAnalysisContext Load() => Cpp2IlApi.InitializeLibCpp2Il(BinaryPath, MetadataPath);
+
+    /// <summary>Game.Calc's written method <paramref name="name"/>: each instruction but nop, with the member it names.</summary>
+    public string[] Body(string name)
+        => ModuleDefinition.FromFile(Path.Combine(OutputFolder, "Assembly-CSharp.dll"))
+            .TopLevelTypes.Single(t => t.FullName == "Game.Calc")
+            .Methods.Single(m => m.Name == name).CilMethodBody!.Instructions
+            .Where(i => i.OpCode.Code != CilCode.Nop)
+            .Select(i => i.OpCode.Code + (i.Operand is IMemberDescriptor member ? " " + member.DeclaringType?.Name + "::" + member.Name : ""))
+            .ToArray();
 
     public void Dispose()
     {

@@ -1,6 +1,4 @@
 using System.Reflection;
-using AsmResolver.DotNet;
-using AsmResolver.PE.DotNet.Cil;
 using PlayerBuild;
 using Xunit;
 using static Iced.Intel.AssemblerRegisters;
@@ -9,14 +7,6 @@ namespace Security.Tests;
 
 public class InterfaceAndDelegateTests
 {
-    private static string[] Body(TwoMethodGame game, string name)
-        => ModuleDefinition.FromFile(Path.Combine(game.OutputFolder, "Assembly-CSharp.dll"))
-            .TopLevelTypes.Single(t => t.FullName == "Game.Calc")
-            .Methods.Single(m => m.Name == name).CilMethodBody!.Instructions
-            .Where(i => i.OpCode.Code != CilCode.Nop)
-            .Select(i => i.OpCode.Code + (i.Operand is IMemberDescriptor member ? " " + member.DeclaringType?.Name + "::" + member.Name : ""))
-            .ToArray();
-
     [Fact]
     public void ADelegateBuiltFromAMethodDefSlotIsLdftnAndNewobj()
     {
@@ -64,8 +54,8 @@ public class InterfaceAndDelegateTests
 
         Assert.Equal(0, Program.Main([game.BinaryPath, game.MetadataPath, game.OutputFolder]));
 
-        Assert.Equal(["Ldarg_0", "Ldftn Adder::Add", "Newobj Pair::.ctor", "Ret"], Body(game, "Bound"));
-        Assert.Equal(["Ldnull", "Ldftn Adder::Mul", "Newobj Pair::.ctor", "Ret"], Body(game, "Open"));
+        Assert.Equal(["Ldarg_0", "Ldftn Adder::Add", "Newobj Pair::.ctor", "Ret"], game.Body("Bound"));
+        Assert.Equal(["Ldnull", "Ldftn Adder::Mul", "Newobj Pair::.ctor", "Ret"], game.Body("Open"));
     }
 
     [Fact]
@@ -96,6 +86,6 @@ public class InterfaceAndDelegateTests
 
         Assert.Equal(0, Program.Main([game.BinaryPath, game.MetadataPath, game.OutputFolder]));
 
-        Assert.Equal(["Ldarg_0", "Ldarg_1", "Ldarg_2", "Callvirt Mix::Invoke", "Ldc_R4", "Add", "Ret"], Body(game, "Blend"));
+        Assert.Equal(["Ldarg_0", "Ldarg_1", "Ldarg_2", "Callvirt Mix::Invoke", "Ldc_R4", "Add", "Ret"], game.Body("Blend"));
     }
 }

@@ -1,6 +1,4 @@
 using System.Reflection;
-using AsmResolver.DotNet;
-using AsmResolver.PE.DotNet.Cil;
 using Cpp2IL.Core;
 using Iced.Intel;
 using PlayerBuild;
@@ -11,14 +9,6 @@ namespace Security.Tests;
 
 public class InterfaceCallTests
 {
-    private static string[] Body(TwoMethodGame game, string name)
-        => ModuleDefinition.FromFile(Path.Combine(game.OutputFolder, "Assembly-CSharp.dll"))
-            .TopLevelTypes.Single(t => t.FullName == "Game.Calc")
-            .Methods.Single(m => m.Name == name).CilMethodBody!.Instructions
-            .Where(i => i.OpCode.Code != CilCode.Nop)
-            .Select(i => i.OpCode.Code + (i.Operand is IMemberDescriptor member ? " " + member.DeclaringType?.Name + "::" + member.Name : ""))
-            .ToArray();
-
     /// <summary>
     /// IL2CPP's inlined interface lookup on the object in rbx: the klass's interfaceOffsets scanned for the interface's
     /// class; found: rax = &amp;klass->vtable[offset + slot]; not found: rax = the runtime's slow path (obj, itf, slot).
@@ -349,14 +339,14 @@ public class InterfaceCallTests
 
         Assert.Equal(0, Program.Main([game.BinaryPath, game.MetadataPath, game.OutputFolder]));
 
-        Assert.Equal(["Ldarg_0", "Callvirt IArea::Area", "Ret"], Body(game, "AreaOf"));
-        Assert.Equal(["Ldarg_0", "Ldc_R4", "Callvirt IArea::Ratio", "Ret"], Body(game, "Half"));
-        Assert.Equal(["Ldarg_0", "Ldarg_1", "Ldc_I8", "Ldc_I8", "Ldarg_1", "Callvirt IArea::Sum", "Ret"], Body(game, "Total"));
-        Assert.Equal(["Ldarg_0", "Callvirt IArea::Area", "Ldc_I4_1", "Add", "Ret"], Body(game, "AreaVia"));
-        Assert.Equal(["Ldarg_0", "Callvirt IArea::Area", "Ldc_I4_2", "Add", "Ret"], Body(game, "AreaOutlined"));
-        Assert.Equal(["Ldarg_0", "Callvirt IArea::Size", "Stloc_0", "Ldloc_0", "Ldloc_0", "Add", "Ret"], Body(game, "SizeOutlined"));
-        Assert.Equal(["Ldarg_0", "Callvirt IArea::Name", "Ret"], Body(game, "NameOf"));
-        Assert.Equal(["Ldarg_0", "Ldarg_1", "Ldarg_2", "Callvirt IArea::Nudge", "Ret"], Body(game, "NudgeOf"));
-        Assert.DoesNotContain(Body(game, "NotAnInterface"), row => row.Contains("Callvirt"));
+        Assert.Equal(["Ldarg_0", "Callvirt IArea::Area", "Ret"], game.Body("AreaOf"));
+        Assert.Equal(["Ldarg_0", "Ldc_R4", "Callvirt IArea::Ratio", "Ret"], game.Body("Half"));
+        Assert.Equal(["Ldarg_0", "Ldarg_1", "Ldc_I8", "Ldc_I8", "Ldarg_1", "Callvirt IArea::Sum", "Ret"], game.Body("Total"));
+        Assert.Equal(["Ldarg_0", "Callvirt IArea::Area", "Ldc_I4_1", "Add", "Ret"], game.Body("AreaVia"));
+        Assert.Equal(["Ldarg_0", "Callvirt IArea::Area", "Ldc_I4_2", "Add", "Ret"], game.Body("AreaOutlined"));
+        Assert.Equal(["Ldarg_0", "Callvirt IArea::Size", "Stloc_0", "Ldloc_0", "Ldloc_0", "Add", "Ret"], game.Body("SizeOutlined"));
+        Assert.Equal(["Ldarg_0", "Callvirt IArea::Name", "Ret"], game.Body("NameOf"));
+        Assert.Equal(["Ldarg_0", "Ldarg_1", "Ldarg_2", "Callvirt IArea::Nudge", "Ret"], game.Body("NudgeOf"));
+        Assert.DoesNotContain(game.Body("NotAnInterface"), row => row.Contains("Callvirt"));
     }
 }

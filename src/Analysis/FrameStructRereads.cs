@@ -40,27 +40,17 @@ public static class FrameStructRereads
                         continue;
 
                     LocalVariable? buffer = null;
-                    // The straight line after the call, up to the next call or write into the struct.
-                    for (var next = at + 1; next < block.Instructions.Count; next++)
+                    foreach (var (row, index, read, offset) in ReadsAfter(block, at, start, size))
                     {
-                        var row = block.Instructions[next];
-                        if (row.IsCall || row.Destination is LocalVariable written && ValueTypeStackBufferRecovery.TryGetStackOffset(written, out var wrote)
-                            && wrote >= start && wrote < start + size)
-                            break;
-                        for (var index = 0; index < row.Operands.Count; index++)
-                        {
-                            if (index == row.DestinationIndex || row.Operands[index] is not LocalVariable read
-                                || !ValueTypeStackBufferRecovery.TryGetStackOffset(read, out var offset) || offset < start || offset >= start + size
-                                || !definitions.TryGetValue(read, out var store) || block.Instructions.IndexOf(store) is var stored && (stored < 0 || stored > at)
-                                || MetadataResolver.FindFieldAtOffset(type, offset - start, false) is not { } field
-                                || X64CallingConventionResolver.GetValueTypeSize(field.FieldType) != widths.GetValueOrDefault((row, index)))
-                                continue;
+                        if (!definitions.TryGetValue(read, out var store) || block.Instructions.IndexOf(store) is var stored && (stored < 0 || stored > at)
+                            || MetadataResolver.FindFieldAtOffset(type, offset - start, false) is not { } field
+                            || X64CallingConventionResolver.GetValueTypeSize(field.FieldType) != widths.GetValueOrDefault((row, index)))
+                            continue;
 
-                            var name = $"stack_{(start < 0 ? "-" : "")}{System.Math.Abs(start):X}_{new string(type.Name.Select(c => char.IsLetterOrDigit(c) ? c : '_').ToArray())}";
-                            buffer ??= method.Locals.Find(local => local.Register.Name == name) ?? AddLocal(method, name, type);
-                            rewritten.Add((row, index, read, start, size));
-                            row.Operands[index] = new FieldReference(field, buffer, offset - start, null) { ResolvedAgainst = type };
-                        }
+                        var name = $"stack_{(start < 0 ? "-" : "")}{System.Math.Abs(start):X}_{new string(type.Name.Select(c => char.IsLetterOrDigit(c) ? c : '_').ToArray())}";
+                        buffer ??= method.Locals.Find(local => local.Register.Name == name) ?? AddLocal(method, name, type);
+                        rewritten.Add((row, index, read, start, size));
+                        row.Operands[index] = new FieldReference(field, buffer, offset - start, null) { ResolvedAgainst = type };
                     }
                 }
             }
@@ -91,24 +81,34 @@ public static class FrameStructRereads
                 continue;
 
             var size = X64CallingConventionResolver.GetValueTypeSize(type);
-            for (var next = at + 1; next < block.Instructions.Count; next++)
+            foreach (var (row, index, read, offset) in ReadsAfter(block, at, start, size))
             {
-                var row = block.Instructions[next];
-                if (row.IsCall || row.Destination is LocalVariable written && ValueTypeStackBufferRecovery.TryGetStackOffset(written, out var wrote)
-                    && wrote >= start && wrote < start + size)
-                    break;
-                for (var index = 0; index < row.Operands.Count; index++)
-                {
-                    if (index == row.DestinationIndex || row.Operands[index] is not LocalVariable read
-                        || !ValueTypeStackBufferRecovery.TryGetStackOffset(read, out var offset) || offset <= start || offset >= start + size
-                        || graph.Instructions.Any(r => ReferenceEquals(r.Destination, read))
-                        || MetadataResolver.FindFieldAtOffset(type, offset - start, false) is not { } field
-                        || X64CallingConventionResolver.GetValueTypeSize(field.FieldType) != method.FrameAccessWidths.GetValueOrDefault((row, index)))
-                        continue;
+                if (offset == start || graph.Instructions.Any(r => ReferenceEquals(r.Destination, read))
+                    || MetadataResolver.FindFieldAtOffset(type, offset - start, false) is not { } field
+                    || X64CallingConventionResolver.GetValueTypeSize(field.FieldType) != method.FrameAccessWidths.GetValueOrDefault((row, index)))
+                    continue;
 
-                    row.Operands[index] = new FieldReference(field, pointer, offset - start, null) { ResolvedAgainst = type };
-                }
+                row.Operands[index] = new FieldReference(field, pointer, offset - start, null) { ResolvedAgainst = type };
             }
+        }
+    }
+
+    /// <summary>
+    /// The reads of frame slots inside [start, start + size) on the straight line after the call at <paramref name="at"/>,
+    /// up to the next call or write into that range.
+    /// </summary>
+    private static IEnumerable<(Instruction Row, int Index, LocalVariable Read, int Offset)> ReadsAfter(Graphs.Block block, int at, int start, int size)
+    {
+        for (var next = at + 1; next < block.Instructions.Count; next++)
+        {
+            var row = block.Instructions[next];
+            if (row.IsCall || row.Destination is LocalVariable written && ValueTypeStackBufferRecovery.TryGetStackOffset(written, out var wrote)
+                && wrote >= start && wrote < start + size)
+                yield break;
+            for (var index = 0; index < row.Operands.Count; index++)
+                if (index != row.DestinationIndex && row.Operands[index] is LocalVariable read
+                    && ValueTypeStackBufferRecovery.TryGetStackOffset(read, out var offset) && offset >= start && offset < start + size)
+                    yield return (row, index, read, offset);
         }
     }
 
