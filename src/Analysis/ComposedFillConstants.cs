@@ -12,7 +12,9 @@ namespace Cpp2IL.Core.Analysis;
 /// A number stored into a field of a struct built in the frame (<c>mov qword [rsp+28h], 5</c>) carries no type, and the
 /// composed-fill claim (<c>ValueTypeStackBufferRecovery.ClaimComposedFills</c>) takes only a stored local or field of the
 /// field's type. The struct is the one the fill's call takes; each constant tile gets a local of the type of the field it
-/// lands in, defined by a move of the number just before the tile.
+/// lands in, defined by a move of the number just before the tile. A zero over several fields (the 8-byte half of a
+/// zeroed xmm over two int fields) is first split into one zero store per field, and a register stored by its low bytes
+/// (<c>mov [rsp+20h], ecx</c> with a long in rcx) gets a local of the field's type converted from it.
 /// </summary>
 public static class ComposedFillConstants
 {
@@ -23,8 +25,22 @@ public static class ComposedFillConstants
             if (TakenStruct(method, fill) is not { } type)
                 continue;
 
+            SplitZeros(method, fill, type);
             foreach (var (store, offset, width) in fill.Tiles)
             {
+                if (store is { OpCode: OpCode.Move, Operands: [LocalVariable, LocalVariable { Type: { } wide } value] }
+                    && MetadataResolver.FindFieldAtOffset(type, offset, false) is { } narrow && IsIntegral(narrow.FieldType) && IsIntegral(wide)
+                    && X64CallingConventionResolver.GetValueTypeSize(narrow.FieldType) == width && X64CallingConventionResolver.GetValueTypeSize(wide) > width
+                    && method.ControlFlowGraph!.Blocks.FirstOrDefault(block => block.Instructions.Contains(store)) is { } owner)
+                {
+                    var narrowed = new LocalVariable("narrowed", new Register(null, $"narrowed_{store.Address:X}_{offset}", -1), narrow.FieldType);
+                    method.Locals.Add(narrowed);
+                    owner.Instructions.Insert(owner.Instructions.IndexOf(store), new Instruction(store.Index, OpCode.Move, narrowed, value)
+                        { Address = store.Address, NumericConversion = (narrow.FieldType, wide) });
+                    store.Operands[1] = narrowed;
+                    continue;
+                }
+
                 if (store is not { OpCode: OpCode.Move, Operands: [LocalVariable, var constant] } || !constant.IsNumeric()
                     || MetadataResolver.FindFieldAtOffset(type, offset, false) is not { } field || !IsIntegral(field.FieldType)
                     || X64CallingConventionResolver.GetValueTypeSize(field.FieldType) != width
@@ -37,6 +53,46 @@ public static class ComposedFillConstants
                 store.Operands[1] = typed;
             }
         }
+    }
+
+    /// <summary>Each zero tile over several fields of <paramref name="type"/> becomes one zero store per field, into the frame slot the field is at.</summary>
+    private static void SplitZeros(MethodAnalysisContext method, ValueTypeStackBufferRecovery.ComposedFill fill, TypeAnalysisContext type)
+    {
+        var tiles = new List<(Instruction Move, int Offset, int Width)>();
+        foreach (var (store, offset, width) in fill.Tiles)
+        {
+            if (store is not { OpCode: OpCode.Move, Operands: [LocalVariable, 0UL] } || MetadataResolver.FindFieldAtOffset(type, offset, false) is not { } first
+                || X64CallingConventionResolver.GetValueTypeSize(first.FieldType) is var firstWidth && firstWidth >= width
+                || !FrameStructFills.OnFields(type, offset, width, 0UL)
+                || method.ControlFlowGraph!.Blocks.FirstOrDefault(block => block.Instructions.Contains(store)) is not { } block)
+            {
+                tiles.Add((store, offset, width));
+                continue;
+            }
+
+            method.FrameAccessWidths[(store, 0)] = firstWidth;
+            tiles.Add((store, offset, firstWidth));
+            var at = block.Instructions.IndexOf(store);
+            var ordered = fill.OriginalOrder?.IndexOf(store) ?? -1;
+            for (var next = offset + firstWidth; next < offset + width;)
+            {
+                var nextWidth = X64CallingConventionResolver.GetValueTypeSize(MetadataResolver.FindFieldAtOffset(type, next, false)!.FieldType);
+                var frame = fill.Offset + next;
+                var name = $"stack_{(frame < 0 ? "-" : "")}{System.Math.Abs(frame):X}";
+                var slot = new LocalVariable(name, new Register(null, name, 100_000 + method.Locals.Count));
+                method.Locals.Add(slot);
+                var zero = new Instruction(store.Index, OpCode.Move, slot, 0UL) { Address = store.Address };
+                block.Instructions.Insert(++at, zero);
+                method.FrameAccessWidths[(zero, 0)] = nextWidth;
+                tiles.Add((zero, next, nextWidth));
+                if (ordered >= 0)
+                    fill.OriginalOrder!.Insert(++ordered, zero);
+                next += nextWidth;
+            }
+        }
+
+        fill.Tiles.Clear();
+        fill.Tiles.AddRange(tiles);
     }
 
     /// <summary>The one value type of the fill's size that the call ending the fill takes (a parameter or its receiver).</summary>

@@ -55,7 +55,7 @@ public static class FrameStructBoxes
     /// The stores into the frame range [start, start + size) in the straight line before the call, by offset; null where
     /// the range is read or written otherwise in between, or a store overlaps another.
     /// </summary>
-    private static Dictionary<int, Instruction>? Stores(MethodAnalysisContext method, List<Instruction> rows, int call, int start, int size)
+    internal static Dictionary<int, Instruction>? Stores(MethodAnalysisContext method, List<Instruction> rows, int call, int start, int size)
     {
         var stores = new Dictionary<int, Instruction>();
         for (var i = call - 1; i >= 0; i--)

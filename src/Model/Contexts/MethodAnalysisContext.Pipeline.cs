@@ -720,6 +720,7 @@ public partial class MethodAnalysisContext
         ValueTypeStackBufferRecovery.DiscoveredBuffers = null;
         var rereads = FrameStructRereads.Run(this);
         var fills = ValueTypeStackBufferRecovery.SurveyFrameFills(this, out var composed);
+        FrameStructFills.Survey(this, composed);
         FrameStructRereads.KeepSurveyed(rereads, fills, composed);
         ComposedFillConstants.Type(this, composed);
         FrameStructBoxes.Run(this);

@@ -1,0 +1,73 @@
+using System.Collections.Generic;
+using System.Linq;
+using Cpp2IL.Core.ISIL;
+using Cpp2IL.Core.Model.Contexts;
+using Cpp2IL.Core.Utils;
+
+namespace Cpp2IL.Core.Analysis;
+
+/// <summary>
+/// A struct filled field by field in the frame just before the call that takes it (<c>mov [rsp+20h],ecx;
+/// mov dword [rsp+24h],2; mov qword [rsp+28h],3; lea rcx,[rsp+20h]; call Sum</c>). The composed-fill survey takes only
+/// tiles of one width (the lanes of a record), so it refuses fields of different widths and the stores were lost.
+/// Here the stores become a composed fill of the struct the call takes where each one lands on a field of that
+/// struct (or zeroes whole fields), which the composed-fill claim then checks tile by tile against its field.
+/// </summary>
+public static class FrameStructFills
+{
+    public static void Survey(MethodAnalysisContext method, List<ValueTypeStackBufferRecovery.ComposedFill> composed)
+    {
+        var graph = method.ControlFlowGraph!;
+        var definitions = graph.Instructions.Where(row => row.Destination is LocalVariable).GroupBy(row => (LocalVariable)row.Destination!)
+            .Where(rows => rows.Count() == 1).ToDictionary(rows => rows.Key, rows => rows.Single());
+        foreach (var block in graph.Blocks)
+            for (var at = 0; at < block.Instructions.Count; at++)
+            {
+                var call = block.Instructions[at];
+                if (!call.IsCall)
+                    continue;
+                for (var i = 1; i < call.Operands.Count; i++)
+                {
+                    var address = call.Operands[i] is LocalVariable pointer && definitions.TryGetValue(pointer, out var definition)
+                        ? definition is { OpCode: OpCode.Move, Operands: [_, AddressOfOperand copied] } ? copied : null
+                        : call.Operands[i] as AddressOfOperand;
+                    if (address?.Value is not LocalVariable slot || !ValueTypeStackBufferRecovery.TryGetStackOffset(slot, out var start)
+                        || !ValueTypeStackBufferRecovery.TryGetExpectedValueType(call, i, out var type) || type.IsEnumType
+                        || X64CallingConventionResolver.GetValueTypeSize(type) is var size && size <= 8
+                        || composed.Any(fill => fill.Offset < start + size && start < fill.Offset + fill.Size)
+                        || FrameStructBoxes.Stores(method, block.Instructions, at, start, size) is not { Count: >= 2 } stores)
+                        continue;
+
+                    // The stores cover the struct exactly, each on a field at its width or zeroing whole fields.
+                    var tiles = new List<(Instruction Move, int Offset, int Width)>();
+                    foreach (var (offset, store) in stores.OrderBy(pair => pair.Key))
+                    {
+                        var width = method.FrameAccessWidths.GetValueOrDefault((store, 0));
+                        if (offset - start != tiles.Sum(tile => tile.Width) || !OnFields(type, offset - start, width, store.Operands[1]))
+                            break;
+                        tiles.Add((store, offset - start, width));
+                    }
+                    if (tiles.Sum(tile => tile.Width) != size || tiles.Count != stores.Count)
+                        continue;
+
+                    var order = tiles.Select(tile => tile.Move).OrderBy(block.Instructions.IndexOf).ToList();
+                    composed.Add(new ValueTypeStackBufferRecovery.ComposedFill(start, size, tiles, !order.SequenceEqual(tiles.Select(tile => tile.Move)))
+                    {
+                        Index = composed.Count,
+                        Terminator = call,
+                        OriginalBlock = block,
+                        OriginalOrder = order
+                    });
+                }
+            }
+    }
+
+    /// <summary>Whether the <paramref name="width"/> bytes at <paramref name="offset"/> are one field of that width, or whole fields a zero is stored into.</summary>
+    internal static bool OnFields(TypeAnalysisContext type, int offset, int width, object? stored)
+    {
+        if (MetadataResolver.FindFieldAtOffset(type, offset, false) is not { } field)
+            return false;
+        var fieldWidth = X64CallingConventionResolver.GetValueTypeSize(field.FieldType);
+        return fieldWidth == width || fieldWidth < width && stored is 0UL && OnFields(type, offset + fieldWidth, width - fieldWidth, stored);
+    }
+}
