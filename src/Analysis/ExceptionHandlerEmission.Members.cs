@@ -97,11 +97,17 @@ public static partial class ExceptionHandlerEmission
     /// <summary>
     /// The index just past an exact copy of <paramref name="cleanup"/> starting at <paramref name="start"/>,
     /// or null. The copy must come from other native rows than the handler, and nothing but the copy's
-    /// first row may be a branch target.
+    /// first row may be a branch target. Its own temporaries may stand for the handler's, one for one, where
+    /// nothing outside the copy uses them.
     /// </summary>
     private static int? CopyEnd(CilMethodBody body, int start, List<CilInstruction> cleanup, Dictionary<CilInstruction, ulong> address)
     {
         var targets = FindBranchTargets(body);
+        var locals = new Dictionary<CilLocalVariable, CilLocalVariable>();
+        bool SameLocal(CilInstruction row, CilInstruction expected) =>
+            (row.IsLdloc() && expected.IsLdloc() || row.IsStloc() && expected.IsStloc())
+            && row.GetLocalVariable(body.LocalVariables) is { } copied && expected.GetLocalVariable(body.LocalVariables) is { } own
+            && (locals.TryGetValue(copied, out var mapped) ? mapped == own : !locals.ContainsValue(own) && locals.TryAdd(copied, own));
         var at = start;
         foreach (var expected in cleanup)
         {
@@ -111,13 +117,17 @@ public static partial class ExceptionHandlerEmission
                 return null;
 
             var row = body.Instructions[at];
-            if (row.OpCode.Code != expected.OpCode.Code || !Equals(row.Operand, expected.Operand)
+            if ((row.OpCode.Code != expected.OpCode.Code || !Equals(row.Operand, expected.Operand)) && !SameLocal(row, expected)
                 || at != start && targets.Contains(row)
                 || address.TryGetValue(row, out var native) && address.TryGetValue(expected, out var original) && native == original)
                 return null;
             at++;
         }
 
+        var end = at;
+        if (body.Instructions.Where((row, i) => (i < start || i >= end) && (row.IsLdloc() || row.IsStloc() || row.OpCode.Code is CilCode.Ldloca or CilCode.Ldloca_S)
+                && row.GetLocalVariable(body.LocalVariables) is { } local && locals.TryGetValue(local, out var own) && own != local).Any())
+            return null;
         return at < body.Instructions.Count ? at : null;
     }
 }
