@@ -108,7 +108,7 @@ public class HandlerTests
 
         var guarded = methods.Single(m => m.Name == "Guarded").CilMethodBody!;
         var caught = Assert.Single(guarded.ExceptionHandlers);
-        Assert.Equal("System.Exception", caught.ExceptionType?.FullName); // the type the handler emission gives every catch
+        Assert.Equal("Game.OopsError", caught.ExceptionType?.FullName); // the class the funclet tests
         var tryEnd = guarded.Instructions.IndexOf(((CilInstructionLabel)caught.TryEnd!).Instruction!);
         Assert.Equal([CilCode.Stloc_0, CilCode.Leave_S, CilCode.Ldloc_0, CilCode.Ret], guarded.Instructions.Skip(tryEnd - 2).Take(4).Select(i => i.OpCode.Code));
         Assert.Empty(methods.Single(m => m.Name == "FallsOut").CilMethodBody!.ExceptionHandlers);

@@ -21,13 +21,33 @@ public static class CatchFuncletExceptionSlot
     /// The offset from the establisher frame of the parent's slot that the catch funclet at <paramref name="funclet"/>
     /// stores the exception in, or null when the funclet can't be read or stores no value loaded through the frame.
     /// </summary>
-    public static long? Find(PE pe, ulong funclet)
+    public static long? Find(PE pe, ulong funclet) => Read(pe, funclet) is { } code ? Find(code) : null;
+
+    /// <summary>
+    /// The metadata slot of the class a typed catch's funclet tests the exception against: the rip-relative load into
+    /// rcx (the class argument) ahead of the funclet's first call. Null when the funclet calls nothing first.
+    /// </summary>
+    public static ulong? FindCaughtClassSlot(PE pe, ulong funclet)
+    {
+        ulong? slot = null;
+        foreach (var instruction in Read(pe, funclet) ?? [])
+        {
+            if (instruction.FlowControl is FlowControl.Call or FlowControl.IndirectCall or FlowControl.Return)
+                return instruction.FlowControl == FlowControl.Return ? null : slot;
+            if (instruction.Op0Kind == OpKind.Register && instruction.Op0Register == Register.RCX)
+                slot = instruction.Mnemonic == Mnemonic.Mov && instruction.IsIPRelativeMemoryOperand ? instruction.IPRelativeMemoryAddress : null;
+        }
+
+        return null;
+    }
+
+    private static IEnumerable<Instruction>? Read(PE pe, ulong funclet)
     {
         if (!pe.TryGetFunctionEnd(funclet, out var end) || end <= funclet || end - funclet > 256 ||
             !pe.TryMapVirtualAddressToRaw(funclet, out var raw) || raw < 0 || raw + (long)(end - funclet) > pe.RawLength)
             return null;
         var code = pe.GetRawBinaryContent().Slice((int)raw, (int)(end - funclet)).ToArray();
-        return Find(X86Utils.Disassemble(code, funclet, false));
+        return X86Utils.Disassemble(code, funclet, false);
     }
 
     /// <summary>The first store into the parent frame (rdx on entry) of a value loaded through it.</summary>

@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using AsmResolver.DotNet.Code.Cil;
 using AsmResolver.PE.DotNet.Cil;
+using Cpp2IL.Core.Model.Contexts;
 
 namespace Cpp2IL.Core.Analysis;
 
@@ -32,9 +33,11 @@ public static partial class ExceptionHandlerEmission
         public readonly int HandlerHigh;
         public readonly bool Cleanup;
         public readonly bool Fault;
+        public readonly TypeAnalysisContext? Caught;
 
-        public Candidate(int tryLow, int tryHigh, int handlerLow, int handlerHigh, bool cleanup, bool fault = false)
+        public Candidate(int tryLow, int tryHigh, int handlerLow, int handlerHigh, bool cleanup, bool fault = false, TypeAnalysisContext? caught = null)
         {
+            Caught = caught;
             TryLow = tryLow;
             TryHigh = tryHigh;
             HandlerLow = handlerLow;

@@ -270,7 +270,8 @@ public static partial class ExceptionHandlerEmission
                         continue;
                     }
                 }
-                candidates.Add(new Candidate(tryRange.Low, tryHigh, handlerRange.Low, handlerRange.High, cleanup, cleanupHasNormalSuccessor));
+                candidates.Add(new Candidate(tryRange.Low, tryHigh, handlerRange.Low, handlerRange.High, cleanup, cleanupHasNormalSuccessor,
+                    group.Select(entry => entry.Entry.CaughtClass).Distinct().ToList() is [var caught] ? caught : null));
                 }
             }
         }

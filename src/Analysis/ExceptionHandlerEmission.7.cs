@@ -220,6 +220,8 @@ public static partial class ExceptionHandlerEmission
         var exceptionType = module.CorLibTypeFactory.CorLibScope
             .CreateTypeReference("System", "Exception")
             .ImportWith(importer);
+        // A typed catch catches the class its funclet tests; any other exception passes on.
+        var caughtTypes = accepted.Select(candidate => candidate.Caught?.ToTypeSignature(module).ToTypeDefOrRef().ImportWith(importer) ?? exceptionType).ToList();
 
         // Read the protected and handler positions before the insertions below.
         var tryStarts = new CilInstruction[accepted.Count];
@@ -258,7 +260,7 @@ public static partial class ExceptionHandlerEmission
             handlers.Add(new CilExceptionHandler
             {
                 HandlerType = cleanup ? CilExceptionHandlerType.Finally : CilExceptionHandlerType.Exception,
-                ExceptionType = cleanup ? null : exceptionType,
+                ExceptionType = cleanup ? null : caughtTypes[i],
                 TryStart = Label(body, tryStarts[i]),
                 TryEnd = Label(body,
                     Boundary(protectedSealPositions[i], entries)),

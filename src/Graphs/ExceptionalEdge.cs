@@ -5,9 +5,11 @@
  * handler catches. SynchronousCppExceptions records that the range only expects exceptions thrown
  * by calls. A catch whose funclet (CatchFunclet) stores the caught exception into the method's frame names
  * that slot: CaughtExceptionSlot as an offset from the establisher frame (read from the funclet), CaughtException
- * as the frame slot register the stack analysis gives it at the handler.
+ * as the frame slot register the stack analysis gives it at the handler. A typed catch's funclet tests the class it
+ * catches (CaughtClass) and passes every other exception on.
  */
 using Cpp2IL.Core.ISIL;
+using Cpp2IL.Core.Model.Contexts;
 
 namespace Cpp2IL.Core.Graphs;
 
@@ -21,6 +23,7 @@ public class ExceptionalEdge(ulong protectedStart, ulong protectedEnd, ulong han
     public long? CaughtExceptionSlot;
     public Register? CaughtException;
     public ulong CatchFunclet;
+    public TypeAnalysisContext? CaughtClass;
 
     /// <summary>
     /// Whether a native address lies in the protected range. Address 0 (synthetic rows) never does.

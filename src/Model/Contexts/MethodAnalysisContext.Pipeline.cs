@@ -149,6 +149,8 @@ public partial class MethodAnalysisContext
             {
                 CaughtExceptionSlot = region.TypeName is null || handler != region.Continuation ? null : CatchFuncletExceptionSlot.Find(pe, region.Handler),
                 CatchFunclet = region.Handler,
+                CaughtClass = region.TypeName is not null && CatchFuncletExceptionSlot.FindCaughtClassSlot(pe, region.Handler) is { } caught
+                    ? MetadataResolver.ResolveTypeMetadataSlot(this, caught) : null,
             });
         }
 
