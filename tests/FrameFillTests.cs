@@ -9,7 +9,7 @@ namespace Security.Tests;
 public class FrameFillTests
 {
     [Fact]
-    public void AStructOfFieldsOfDifferentWidthsFilledOrZeroedInTheFrameIsBuiltForTheCallThatTakesIt()
+    public void AStructOfFieldsOfDifferentWidthsFilledPackedOrZeroedInTheFrameIsBuiltForTheCallThatTakesItByValueOrByRef()
     {
         const MethodAttributes Static = MethodAttributes.Public | MethodAttributes.Static;
         using var game = new TwoMethodGame((calc, c) =>
@@ -32,6 +32,18 @@ public class FrameFillTests
             Frame("GoB", [("x", c.Int64), ("y", c.Int64)], a => { a.mov(__dword_ptr[rsp + 0x20], ecx); a.mov(__dword_ptr[rsp + 0x24], edx); a.mov(__qword_ptr[rsp + 0x28], rdx); });
             // Zeroed(long a) { var p = new Pair(); p.w = a; return Sum(p); }   the zero's low 8 bytes cover lo and hi
             Frame("Zeroed", [("a", c.Int64)], a => { a.xorps(xmm0, xmm0); a.movups(__xmmword_ptr[rsp + 0x20], xmm0); a.mov(__qword_ptr[rsp + 0x28], rcx); });
+            // Pack(int x) => Sum(new Pair { lo = x, hi = x, w = 0 });   lo and hi packed into one 8-byte store
+            Frame("Pack", [("x", c.Int32)], a => { a.mov(eax, ecx); a.shl(rcx, 32); a.or(rax, rcx); a.mov(__qword_ptr[rsp + 0x20], rax); a.mov(__qword_ptr[rsp + 0x28], 0); });
+            // static void Shift(ref Pair p, int d) { p.hi += d; }   Lift(long v) { var p = new Pair(); p.lo = (int)v; Shift(ref p, 2); return p.hi + p.lo; }
+            var shift = calc.AddMethod("Shift", Static, c.Void, [("p", pair.MakeByRefType()), ("d", c.Int32)], a => { a.add(__dword_ptr[rcx + 4], edx); a.ret(); });
+            calc.AddMethod("Lift", Static, c.Int32, [("v", c.Int64)], a =>
+            {
+                a.sub(rsp, 0x48);
+                a.xorps(xmm0, xmm0); a.movups(__xmmword_ptr[rsp + 0x20], xmm0); a.mov(__dword_ptr[rsp + 0x20], ecx);
+                a.lea(rcx, __[rsp + 0x20]); a.mov(edx, 2); a.call(shift.Address);
+                a.mov(eax, __dword_ptr[rsp + 0x24]); a.add(eax, __dword_ptr[rsp + 0x20]);
+                a.add(rsp, 0x48); a.ret();
+            });
         });
 
         Assert.Equal(0, Program.Main([game.BinaryPath, game.MetadataPath, game.OutputFolder]));
@@ -41,5 +53,7 @@ public class FrameFillTests
         Assert.Equal(15L, loaded.GetMethod("GoA")!.Invoke(null, [10]));
         Assert.Equal(50L, loaded.GetMethod("GoB")!.Invoke(null, [10L, 20L]));
         Assert.Equal(9L, loaded.GetMethod("Zeroed")!.Invoke(null, [9L]));
+        Assert.Equal(20L, loaded.GetMethod("Pack")!.Invoke(null, [10]));
+        Assert.Equal(7, loaded.GetMethod("Lift")!.Invoke(null, [5L]));
     }
 }

@@ -30,6 +30,7 @@ public static class FrameStructRereads
                 if (call.OpCode is not (OpCode.Call or OpCode.CallVoid))
                     continue;
                 OutputRereads(method, block, at, definitions);
+                at = block.Instructions.IndexOf(call);
                 foreach (var argument in call.Operands.OfType<LocalVariable>().ToList())
                 {
                     if (!definitions.TryGetValue(argument, out var address)
@@ -61,7 +62,8 @@ public static class FrameStructRereads
     /// A struct in the frame whose address a call takes for a by-ref parameter (<c>Make(out Size s)</c>: <c>lea rcx,
     /// [rsp+20h]; call Make</c>) is that slot's local (the typing gives it the parameter's element type); a field read back
     /// after the call from a slot inside it that nothing writes (<c>imul eax, [rsp+24h]</c>: the caller zeroed the struct in
-    /// one wider store) is that field of the slot's local, not a local never assigned.
+    /// one wider store) is that field of the slot's local, not a local never assigned, and so is a field stored before the
+    /// call (<c>mov [rsp+20h], ecx</c> after the struct was zeroed: <see cref="InputStores"/>), not the whole local.
     /// </summary>
     private static void OutputRereads(MethodAnalysisContext method, Graphs.Block block, int at, Dictionary<LocalVariable, Instruction> definitions)
     {
@@ -81,17 +83,62 @@ public static class FrameStructRereads
                 continue;
 
             var size = X64CallingConventionResolver.GetValueTypeSize(type);
-            foreach (var (row, index, read, offset) in ReadsAfter(block, at, start, size))
+            if (!ValueTypeStackBufferRecovery.IsStateMachineType(type))
+                InputStores(method, block, at, pointer, start, size, type);
+            at = block.Instructions.IndexOf(call);
+            foreach (var (row, index, read, offset, width) in ReadsAfter(block, at, start, size).Select(read => (read.Row, read.Index, read.Read, read.Offset, ReadWidth(method, read.Row, read.Index, read.Read))).ToList())
             {
                 if (offset == start || graph.Instructions.Any(r => ReferenceEquals(r.Destination, read))
                     || MetadataResolver.FindFieldAtOffset(type, offset - start, false) is not { } field
-                    || X64CallingConventionResolver.GetValueTypeSize(field.FieldType) != method.FrameAccessWidths.GetValueOrDefault((row, index)))
+                    || X64CallingConventionResolver.GetValueTypeSize(field.FieldType) != width)
                     continue;
 
                 row.Operands[index] = new FieldReference(field, pointer, offset - start, null) { ResolvedAgainst = type };
             }
         }
     }
+
+    /// <summary>
+    /// The stores narrower than the struct into its frame range on the straight line before the call at <paramref name="at"/>
+    /// become stores of the fields of <paramref name="pointer"/>, the struct's local: each lands on a field at its width
+    /// or zeroes whole fields (one zero store per field). Where one does neither, or a store's own slot is read, none is changed;
+    /// an async state machine's stores before its builder's Start are left to the kickoff passes, which read them.
+    /// </summary>
+    private static void InputStores(MethodAnalysisContext method, Graphs.Block block, int at, LocalVariable pointer, int start, int size, TypeAnalysisContext type)
+    {
+        var stores = new List<(Instruction Row, List<(FieldAnalysisContext Field, int Offset)> Fields)>();
+        for (var i = at - 1; i >= 0 && !block.Instructions[i].IsCall; i--)
+        {
+            if (block.Instructions[i] is not { OpCode: OpCode.Move, Operands: [LocalVariable slot, var value] } row
+                || !ValueTypeStackBufferRecovery.TryGetStackOffset(slot, out var offset) || offset < start || offset >= start + size)
+                continue;
+            var width = method.FrameAccessWidths.GetValueOrDefault((row, 0));
+            if (width == size && offset == start)
+                continue;
+            if (width <= 0 || offset + width > start + size || !FrameStructFills.OnFields(type, offset - start, width, value)
+                || slot != pointer && method.ControlFlowGraph!.Instructions.Any(other => other.Operands.Where((_, index) => index != other.DestinationIndex)
+                    .Any(operand => operand == slot || operand is AddressOfOperand { Value: var addressed } && addressed == slot)))
+                return;
+            var fields = new List<(FieldAnalysisContext, int)>();
+            for (var next = offset - start; next < offset - start + width; next += X64CallingConventionResolver.GetValueTypeSize(fields[^1].Item1.FieldType))
+                fields.Add((MetadataResolver.FindFieldAtOffset(type, next, false)!, next));
+            stores.Add((row, fields));
+        }
+
+        foreach (var (row, fields) in stores)
+        {
+            var rows = fields.Select(field => new Instruction(row.Index, OpCode.Move,
+                new FieldReference(field.Field, pointer, field.Offset, null) { ResolvedAgainst = type }, row.Operands[1]) { Address = row.Address });
+            block.Instructions.InsertRange(block.Instructions.IndexOf(row), rows);
+            block.Instructions.Remove(row);
+        }
+    }
+
+    /// <summary>The width a frame read is recorded with, or else the one width its slot is read with elsewhere (a read the propagation moved).</summary>
+    private static int ReadWidth(MethodAnalysisContext method, Instruction row, int index, LocalVariable read)
+        => method.FrameAccessWidths.GetValueOrDefault((row, index)) is > 0 and var width ? width
+            : method.FrameAccessWidths.Where(pair => pair.Value > 0 && pair.Key.Slot < pair.Key.Instruction.Operands.Count && pair.Key.Slot != pair.Key.Instruction.DestinationIndex
+                && ReferenceEquals(pair.Key.Instruction.Operands[pair.Key.Slot], read)).Select(pair => pair.Value).Distinct().ToList() is [var only] ? only : 0;
 
     /// <summary>
     /// The reads of frame slots inside [start, start + size) on the straight line after the call at <paramref name="at"/>,

@@ -305,7 +305,7 @@ public static partial class ValueTypeStackBufferRecovery
         }
     }
 
-    private static bool IsStateMachineType(TypeAnalysisContext? type)
+    internal static bool IsStateMachineType(TypeAnalysisContext? type)
     {
         foreach (var item in type.InterfaceContexts)
             if (item != null && item.Namespace == "System.Runtime.CompilerServices" && item.Name == "IAsyncStateMachine")
