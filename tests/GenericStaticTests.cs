@@ -14,7 +14,8 @@ public class GenericStaticTests(ITestOutputHelper output)
     /// Statics of generic types in shared bodies, each reached through a class rgctx entry. Crate`1.PeekValue reads
     /// Holder`1&lt;T&gt;'s static T; PeekCount reads its int behind a join of the class with a helper's result that
     /// returns it; Pool`1's .cctor takes its class from method->klass through such a join (InitializedTypeInfo) and
-    /// stores a new Box into its own static; Cache`1.Mirror stores one own static T into another. Reg`1&lt;string&gt;
+    /// stores a new Box into its own static; Cache`1.Mirror stores one own static T into another;
+    /// Crate`1.Hit increments Holder`1&lt;T&gt;'s int and Plus adds an argument to it. Reg`1&lt;string&gt;
     /// .get_Shared (class rgctx entry 2) and Util.Get&lt;string&gt; (method rgctx) are inlined into User's callers or
     /// outlined into a stub. The T are class-constrained: a shared body stores such a T as a reference, the one width
     /// the first commit's static layouts give an open parameter. User.ClosedCount reads Loose`1&lt;int&gt;.count through a
@@ -33,9 +34,9 @@ public class GenericStaticTests(ITestOutputHelper output)
             var returnsClass = game.AddFunction("InitializedTypeInfo", a => { a.mov(rax, rcx); a.ret(); });
             const MethodAttributes Static = MethodAttributes.Public | MethodAttributes.Static;
             const GenericParameterAttributes Class = GenericParameterAttributes.ReferenceTypeConstraint;
-            void Shared(GameType type, string name, GameType result, Action<Iced.Intel.Assembler> code)
+            void Shared(GameType type, string name, GameType result, Action<Iced.Intel.Assembler> code, GameParameter[]? parameters = null)
             {
-                var method = type.AddMethod(name, name == ".cctor" ? Static | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName : Static, result);
+                var method = type.AddMethod(name, name == ".cctor" ? Static | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName : Static, result, parameters);
                 game.AddGenericInstance(method, [shared], sharesCodeOf: game.AddGenericInstance(method, [c.Object], code: code));
             }
             void ClassEntry(Iced.Intel.Assembler a, int entry)
@@ -76,6 +77,17 @@ public class GenericStaticTests(ITestOutputHelper output)
                 a.add(rsp, 0x28);
                 a.ret();
             });
+            Shared(crate, "Hit", c.Void, a => { ClassEntry(a, 0); a.mov(rax, __qword_ptr[rax + 0xB8]); a.inc(__dword_ptr[rax + 8]); a.ret(); });
+            Shared(crate, "Plus", c.Int32, a =>
+            {
+                a.mov(rax, __qword_ptr[rdx + 0x20]);   // methodInfo follows the int argument
+                a.mov(rax, __qword_ptr[rax + 0xC0]);
+                a.mov(rax, __qword_ptr[rax]);
+                a.mov(rax, __qword_ptr[rax + 0xB8]);
+                a.mov(eax, __dword_ptr[rax + 8]);
+                a.add(eax, ecx);
+                a.ret();
+            }, [("n", c.Int32)]);
 
             var box = asm.AddType("Game", "Box", TypeAttributes.Public, c.Object);
             var boxConstructor = box.AddMethod(".ctor", MethodAttributes.Public | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName, c.Void, [], a => a.ret());
@@ -162,6 +174,10 @@ public class GenericStaticTests(ITestOutputHelper output)
             Assert.Equal(["Ldsfld !0 Game.Holder`1<!0>::value", "Ret"], Body("Game.Crate`1", "PeekValue"));
             // The cctor_finished guards on the class (an entry's, or method->klass's) fold away with their helper calls.
             Assert.Equal(["Ldsfld System.Int32 Game.Holder`1<!0>::count", "Ret"], Body("Game.Crate`1", "PeekCount"));
+            // A store, and a read inside an expression, through the same class entry.
+            Assert.Equal(["Ldsfld System.Int32 Game.Holder`1<!0>::count", "Ldc_I4_1", "Add", "Stsfld System.Int32 Game.Holder`1<!0>::count", "Ret"],
+                Body("Game.Crate`1", "Hit"));
+            Assert.Equal(["Ldsfld System.Int32 Game.Holder`1<!0>::count", "Ldarg_0", "Add", "Ret"], Body("Game.Crate`1", "Plus"));
             Assert.Equal(["Newobj System.Void Game.Box::.ctor()", "Stsfld Game.Box Game.Pool`1<!0>::shared", "Ret"],
                 Body("Game.Pool`1", ".cctor"));
             Assert.Equal(["Ldsfld !0 Game.Cache`1<!0>::first", "Stloc_0", "Ldloc_0", "Stsfld !0 Game.Cache`1<!0>::last", "Ldloc_0", "Ret"],

@@ -179,7 +179,8 @@ public static class MetadataResolver
 
         if (type is GenericInstanceTypeAnalysisContext instance)
         {
-            var layout = GenericFieldLayout.StaticLayoutOf(type);
+            var layout = GenericFieldLayout.StaticLayoutOf(type) ?? OwnGenericStaticInitializerRecovery.ReferenceFields(instance, false)
+                ?? InvariantGenericStaticLayout.ReferenceParameterStorage(instance);
             var placement = layout?.FirstOrDefault(p => p.Offset == offset);
             return placement is { DefinitionField: { } definitionField } ? ToInstanceField(instance, definitionField) : null;
         }

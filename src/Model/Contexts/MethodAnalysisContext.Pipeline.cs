@@ -434,8 +434,10 @@ public partial class MethodAnalysisContext
                 row.Operands[1] = AppContext.GetOrCreateGenericInstance(owner, owner.GenericParameters);
         }
         // Locals the class entries now define as a class are runtime classes, whose class-init state reads the
-        // generator folds (a cctor_finished guard before a static read).
+        // generator folds (a cctor_finished guard before a static read) and whose static data the field resolution
+        // names (typing ran before these classes were known: a store, or a read inside an expression).
         LocalVariables.SeedRuntimeClassTypes(this, graph.Instructions);
+        MetadataResolver.ResolveFieldOffsets(this, graph.Instructions);
         NamedMethodClassOrigins.Record(graph, DeclaringType);
 
         // Calls: the float-argument survey first, then dispatch; the interface markers of stage C are consumed here.
