@@ -486,8 +486,8 @@ public static partial class IlGenerator
 
         var operand = GetStoreDestinationType(instruction.Operands[0], context);
         var source = GetOperandType(instruction.Operands[1]);
-        var treated = IsInt64StackType(operand) ? 8 : IsInt32StackType(operand) ? 4 : 0;
-        var carried = IsInt64StackType(source) ? 8 : IsInt32StackType(source) ? 4 : 0;
+        var treated = RecoveredWidth(operand);
+        var carried = RecoveredWidth(source);
         var outcome = fromBytes < 8 ? "narrowing-to-int32" : treated == 0 || carried == 0 ? "unjudgeable" : treated switch
         {
             4 => "lost",
