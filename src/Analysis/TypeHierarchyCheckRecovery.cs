@@ -38,7 +38,64 @@ public static partial class TypeHierarchyCheckRecovery
                | RecoverOutOfLineCastExpansions(method.ControlFlowGraph, method.RaisesInvalidCastException)
                | RecoverDirectCastChecks(method.ControlFlowGraph, method.RaisesInvalidCastException,
                    method.RaisesNullReferenceException, method.ParameterLocals,
-                   (type, operand) => operand.Type?.Value.TryResolveManaged(type, out _) == true);
+                   (type, operand) => operand.Type?.Value.TryResolveManaged(type, out _) == true)
+               | RecoverReturnedTypeTests(method.ControlFlowGraph, method.RaisesInvalidCastException);
+    }
+
+    /// <summary>
+    /// Recovers <c>return value as T</c> and <c>return (T)value</c> from a null test of a value followed by a type test
+    /// of it whose hit returns the value: a miss returning null (with null going to either arm) is the <c>as</c>, a miss
+    /// raising the invalid-cast exception (with null going to the hit) the cast. The type test becomes the
+    /// <see cref="OpCode.AsInstance"/> or <see cref="OpCode.CastClass"/> that the hit returns, and both branches go.
+    /// </summary>
+    internal static bool RecoverReturnedTypeTests(ISILControlFlowGraph graph, Func<ulong, bool> raisesInvalidCast)
+    {
+        var changed = false;
+        var definitions = BuildUniqueDefinitionMap(graph);
+        foreach (var test in graph.Blocks.ToList())
+        {
+            if (test.Instructions.LastOrDefault() is not { OpCode: OpCode.ConditionalJump, Operands: [Block taken, LocalVariable condition] } branch
+                || test.Successors.FirstOrDefault(successor => successor != taken) is not { } other
+                || !TryGetTypeTest(condition, definitions, out var typeTest, out var branchOnHit)
+                || typeTest!.Operands is not [LocalVariable result, LocalVariable instance, TypeAnalysisContext target] || !IsCastTargetType(target)
+                || !test.Instructions.Contains(typeTest) || definitions[condition] is not { } predicate
+                || CollectValueReads(graph, result, typeTest) is not [var read] || read != (predicate == typeTest ? branch : predicate)
+                || predicate != typeTest && CollectValueReads(graph, condition, predicate) is not [_]
+                || test.Predecessors is not [var guard] || guard.Successors.Count != 2
+                || guard.Instructions.LastOrDefault() is not { OpCode: OpCode.ConditionalJump, Operands: [Block guardTaken, LocalVariable guardCondition] } guardBranch
+                || definitions.GetValueOrDefault(guardCondition) is not { OpCode: OpCode.CheckEqual or OpCode.CheckNotEqual } nullTest
+                || NullTestedValue(nullTest) is not { } tested || !Equals(ResolveAlias(tested, definitions), ResolveAlias(instance, definitions)))
+                continue;
+
+            var hit = branchOnHit ? taken : other;
+            var miss = branchOnHit ? other : taken;
+            var onNull = nullTest.OpCode == OpCode.CheckEqual ? guardTaken : guard.Successors.First(successor => successor != guardTaken);
+            // An arm that only copies into locals and returns one value.
+            bool Returns(Block arm, out Instruction? row) => (row = arm.Instructions.LastOrDefault()) is { OpCode: OpCode.Return, Operands: [_] }
+                && arm.Instructions.SkipLast(1).All(instruction => instruction.OpCode is OpCode.Nop || instruction is { OpCode: OpCode.Move, Operands: [LocalVariable, _] });
+            var returnsNull = Returns(miss, out var missRow) && IsZeroConstant(ResolveAlias(missRow!.Operands[0], definitions));
+            if (!Returns(hit, out var returnRow) || !Equals(ResolveAlias(returnRow!.Operands[0], definitions), ResolveAlias(instance, definitions))
+                || (returnsNull ? onNull != hit && onNull != miss : onNull != hit || !IsInvalidCastThrow(miss, raisesInvalidCast))
+                || onNull == test || hit.Predecessors.Any(predecessor => predecessor != test && predecessor != guard) || test.Instructions.Skip(test.Instructions.IndexOf(typeTest) + 1).Any(IsPossibleRuntimeFault))
+                continue;
+
+            var view = new LocalVariable($"returned_cast_{typeTest.Index}", new Register(null, $"returned_cast_{typeTest.Index}", -1), null) { Type = target };
+            typeTest.OpCode = returnsNull ? OpCode.AsInstance : OpCode.CastClass;
+            typeTest.Operands = [view, instance, target];
+            if (predicate != typeTest)
+            {
+                predicate.OpCode = OpCode.Nop;
+                predicate.Operands = [];
+            }
+            returnRow.Operands = [view];
+            RedirectSoleSuccessor(test, branch, miss, hit);
+            RedirectSoleSuccessor(guard, guardBranch, onNull, test);
+            changed = true;
+        }
+
+        if (changed)
+            graph.RemoveUnreachableBlocks();
+        return changed;
     }
 
     /// <summary>

@@ -446,6 +446,9 @@ public partial class MethodAnalysisContext
         InterfaceDispatchRecovery.RunStandaloneHelperCalls(this);
         GenericStaticPropertyRecovery.Run(this);
         VirtualDispatchRecovery.Run(this);
+        // A hierarchy test that branches (`as`, a cast) is matched with its guard on the target's depth while that is still
+        // read from the class (the folding below makes it a constant); its boolean forms are matched further down.
+        TypeHierarchyCheckRecovery.Run(graph, AppContext.MetadataVersion, AppContext.Binary.is32Bit);
         RuntimeClassMetadataFolding.Run(this);
         GenericVirtualDispatchRecovery.Run(this);
         DelegateInvokeRecovery.Run(this);
