@@ -646,16 +646,16 @@ public partial class MethodAnalysisContext
     }
 
     /// <summary>
-    /// In a kickoff that starts its own machine on the frame, the builder Start is called on (`lea rcx,[rsp+28h]`, inside
-    /// the machine at [rsp+20h]) is the machine's builder field, not a local of its own: else the task the kickoff returns
-    /// is another builder's than the one MoveNext completes. Its store and every use of its address become that field's.
+    /// In a kickoff that starts a machine on the frame (its own, or another's inlined), the builder Start is called on
+    /// (`lea rcx,[rsp+28h]`, inside the machine at [rsp+20h]) is the machine's builder field, not a local of its own: else
+    /// the task the kickoff returns is another builder's than the one MoveNext completes. Its store and every use of its address become that field's.
     /// </summary>
     private void FoldOwnMachineBuilder(ISILControlFlowGraph graph)
     {
         foreach (var call in graph.Instructions)
         {
             if (call is not { IsCall: true, Operands: [MethodAnalysisContext { Name: "Start" } start, .., AddressOfOperand { Value: LocalVariable { Type: { } machine } buffer }] }
-                || start.DeclaringType?.Namespace != "System.Runtime.CompilerServices" || !IlGenerator.IsOwnStateMachineType(this, machine)
+                || start.DeclaringType?.Namespace != "System.Runtime.CompilerServices"
                 || !ValueTypeStackBufferRecovery.TryGetStackOffset(buffer, out var from)
                 || call.Operands.OfType<AddressOfOperand>().FirstOrDefault()?.Value is not LocalVariable { Type: { } builderType } builder || builder == buffer
                 || !ValueTypeStackBufferRecovery.TryGetStackOffset(builder, out var at)

@@ -137,11 +137,11 @@ public static class AsyncKickoffRefolding
             if (multiPush && !inOrder)
                 continue;
 
-            if (!OnlyUsedInside(instructions, head, i, machineLocal, builderLocals, out var taskAt))
+            if (!OnlyUsedInside(instructions, head, i, machineLocal, builderLocals, out var taskAt, out var fetchAt))
                 continue;
 
             // A branch into the window past its head would skip the arguments the new call evaluates.
-            if (!EnteredOnlyAtHead(body, head, i, taskAt))
+            if (!EnteredOnlyAtHead(body, head, i, fetchAt, taskAt))
                 continue;
 
             var returnType = plan.Kickoff.Signature!.ReturnType;
@@ -163,8 +163,11 @@ public static class AsyncKickoffRefolding
             if (taskAt >= 0)
             {
                 // The later fetch of the builder's task reads the kickoff's returned task instead.
-                instructions[taskAt - 1].OpCode = CilOpCodes.Nop;
-                instructions[taskAt - 1].Operand = null;
+                for (var n = fetchAt; n < taskAt; n++)
+                {
+                    instructions[n].OpCode = CilOpCodes.Nop;
+                    instructions[n].Operand = null;
+                }
                 instructions[taskAt].OpCode = CilOpCodes.Ldloc;
                 instructions[taskAt].Operand = savedTask;
             }
@@ -215,15 +218,30 @@ public static class AsyncKickoffRefolding
         builderLocals = [];
         seeds = new Dictionary<string, SeedRun>(StringComparer.Ordinal);
 
-        if (startAt < 2 || !IsAddressOf(target[startAt - 1], out var machineTaken) || machineTaken is null || machineTaken.VariableType?.Name?.ToString() != machine.Name?.ToString()
-            || !IsAddressOf(target[startAt - 2], out var builderTaken) || builderTaken is null)
+        if (startAt < 2 || !IsAddressOf(target[startAt - 1], out var machineTaken) || machineTaken is null || machineTaken.VariableType?.Name?.ToString() != machine.Name?.ToString())
             return false;
 
         machineLocal = machineTaken;
-        builderLocals.Add(builderTaken);
         var cursor = startAt - 2;
+        // Start is called on a builder local of its own, or on the machine's builder field.
+        if (IsAddressOf(target[cursor], out var builderTaken) && builderTaken is not null)
+            builderLocals.Add(builderTaken);
+        else if (cursor >= 1 && IsBuilderField(target[cursor], CilCode.Ldflda, machine) && IsAddressOf(target[cursor - 1], out var owner) && owner == machineLocal)
+            cursor--;
+        else
+            return false;
         while (true)
         {
+            // The builder field seeded from Create(), straight or through a local Create() set.
+            if (cursor >= 3 && IsBuilderField(target[cursor - 1], CilCode.Stfld, machine) && IsAddressOf(target[cursor - 3], out var seeded) && seeded == machineLocal
+                && (IsBuilderCreate(target[cursor - 2]) || target[cursor - 2].IsLdloc() && target[cursor - 2].Operand is CilLocalVariable))
+            {
+                if (target[cursor - 2].Operand is CilLocalVariable created)
+                    builderLocals.Add(created);
+                cursor -= 3;
+                continue;
+            }
+
             if (MatchSeed(target, cursor, machineLocal, machine, seeds, out var consumed))
             {
                 cursor -= consumed;
@@ -291,14 +309,24 @@ public static class AsyncKickoffRefolding
     /// of the builder's task or a fresh setup of the builder local, and no machine field is touched outside it.
     /// </summary>
     /// <param name="taskAt">The index of the builder's <c>get_Task</c> call, or -1 if there is none.</param>
-    private static bool OnlyUsedInside(CilInstructionCollection target, int head, int startAt, CilLocalVariable machineLocal, List<CilLocalVariable> builderLocals, out int taskAt)
+    /// <param name="fetchAt">The index of the fetch's first instruction (the builder's address).</param>
+    private static bool OnlyUsedInside(CilInstructionCollection target, int head, int startAt, CilLocalVariable machineLocal, List<CilLocalVariable> builderLocals, out int taskAt, out int fetchAt)
     {
-        taskAt = -1;
+        taskAt = fetchAt = -1;
         var taskCrossesMultiPush = false;
         for (var i = 0; i < target.Count; i++)
         {
             if (i >= head && i <= startAt)
                 continue;
+
+            // Or fetching the task of the machine's builder field.
+            if (i + 2 < target.Count && i > startAt && taskAt < 0 && !taskCrossesMultiPush && IsAddressOf(target[i], out var owner) && owner == machineLocal
+                && IsBuilderField(target[i + 1], CilCode.Ldflda, machineLocal.VariableType) && IsBuilderGetTask(target[i + 2]))
+            {
+                fetchAt = i;
+                taskAt = i += 2;
+                continue;
+            }
 
             if (target[i].Operand is IFieldDescriptor field && field.DeclaringType?.Name?.ToString() == machineLocal.VariableType?.Name?.ToString())
                 return false;
@@ -312,6 +340,7 @@ public static class AsyncKickoffRefolding
             // The one use allowed after the window: fetching the builder's task.
             if (i + 1 < target.Count && IsBuilderGetTask(target[i + 1]) && taskAt < 0 && !taskCrossesMultiPush && i > startAt)
             {
+                fetchAt = i;
                 taskAt = i + 1;
                 continue;
             }
@@ -350,6 +379,10 @@ public static class AsyncKickoffRefolding
         return target[at].IsStloc() && at >= 1 && IsBuilderCreate(target[at - 1]);
     }
 
+    /// <summary>Whether <paramref name="instruction"/> is <paramref name="code"/> on the machine's async method builder field.</summary>
+    private static bool IsBuilderField(CilInstruction instruction, CilCode code, ITypeDescriptor machine) => instruction.OpCode.Code == code
+        && instruction.Operand is IFieldDescriptor field && field.Signature?.FieldType.Namespace?.ToString() == CompilerServices && field.DeclaringType?.Name?.ToString() == machine.Name?.ToString();
+
     private static bool IsBuilderCreate(CilInstruction instruction) => instruction.OpCode.Code == CilCode.Call && instruction.Operand is IMethodDescriptor { Name.Value: "Create" } method && method.DeclaringType?.Namespace?.ToString() == CompilerServices;
 
     private static bool IsBuilderGetTask(CilInstruction instruction) => instruction.OpCode.Code == CilCode.Call && instruction.Operand is IMethodDescriptor { Name.Value: "get_Task" } method && method.DeclaringType?.Namespace?.ToString() == CompilerServices;
@@ -385,14 +418,14 @@ public static class AsyncKickoffRefolding
     /// Whether no branch or exception handler boundary lands inside the window past its head, or on the task fetch
     /// that follows it.
     /// </summary>
-    private static bool EnteredOnlyAtHead(CilMethodBody body, int head, int startAt, int taskAt)
+    private static bool EnteredOnlyAtHead(CilMethodBody body, int head, int startAt, int fetchAt, int taskAt)
     {
         var instructions = body.Instructions;
         instructions.CalculateOffsets();
 
         var start = instructions[head].Offset;
         var end = instructions[startAt].Offset;
-        var tailStart = taskAt >= 0 ? instructions[taskAt - 1].Offset : -1;
+        var tailStart = taskAt >= 0 ? instructions[fetchAt].Offset : -1;
         var tailEnd = taskAt >= 0 ? instructions[taskAt].Offset : -1;
 
         foreach (var handler in body.ExceptionHandlers)
