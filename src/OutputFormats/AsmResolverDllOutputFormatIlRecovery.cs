@@ -351,31 +351,46 @@ public partial class AsmResolverDllOutputFormatIlRecovery
 
     /// <summary>
     /// The interface method an explicit implementation overrides: the method is named after the interface
-    /// ("Namespace.IName.Method") and the type implements that interface with a method of that name and arity.
+    /// ("Namespace.IName.Method") and the type implements that interface with a method of that name and arity; else, for
+    /// a method that is not public (which the runtime never matches to an interface by name), the interface slot the
+    /// metadata's vtable puts it in (an entry past one of the type's interface offsets).
     /// </summary>
     private static IMethodDefOrRef? ExplicitOverride(MethodAnalysisContext method, ModuleDefinition module)
     {
         var dot = method.Name.LastIndexOf('.');
-        if (dot <= 0 || !method.IsVirtual || method.DeclaringType is not { } type)
+        if (!method.IsVirtual || method.DeclaringType is not { } type)
             return null;
-        var interfaceName = method.Name[..dot];
+        var interfaceName = dot > 0 ? method.Name[..dot] : null;
         var shortName = method.Name[(dot + 1)..];
-        foreach (var implemented in type.InterfaceContexts)
+        foreach (var implemented in dot > 0 ? type.InterfaceContexts : [])
         {
             var open = implemented is GenericInstanceTypeAnalysisContext instance ? instance.GenericType : implemented;
             if (SpelledName(implemented) != interfaceName && open.FullName != interfaceName)
                 continue;
-            var target = open.Methods.FirstOrDefault(m => m.Name == shortName && m.Parameters.Count == method.Parameters.Count);
-            if (target is null)
+            if (open.Methods.FirstOrDefault(m => m.Name == shortName && m.Parameters.Count == method.Parameters.Count) is { } target)
+                return InterfaceMethod(implemented, target, module);
+        }
+
+        if ((method.Attributes & System.Reflection.MethodAttributes.MemberAccessMask) == System.Reflection.MethodAttributes.Public || type.Definition is not { } definition)
+            return null;
+        for (var slot = 0; slot < definition.VTable.Length; slot++)
+        {
+            if (method.AppContext.ResolveContextForMethod(definition.VTable[slot])?.Definition != method.Definition)
                 continue;
-            var resolved = implemented is GenericInstanceTypeAnalysisContext generic
-                ? new ConcreteGenericMethodAnalysisContext(target, generic.GenericArguments, [])
-                : target;
-            return resolved.ToMethodDescriptor(module) as IMethodDefOrRef;
+            foreach (var (implemented, offset) in definition.InterfaceOffsets)
+                if (Il2CppTypeToContext.ResolveIl2CppType(method.AppContext, implemented) is { } face
+                    && (face is GenericInstanceTypeAnalysisContext instance ? instance.GenericType : face).Methods
+                        .FirstOrDefault(m => m.VTableSlot == slot - offset && m.Parameters.Count == method.Parameters.Count) is { } target)
+                    return InterfaceMethod(face, target, module);
         }
 
         return null;
     }
+
+    private static IMethodDefOrRef? InterfaceMethod(TypeAnalysisContext implemented, MethodAnalysisContext target, ModuleDefinition module)
+        => (implemented is GenericInstanceTypeAnalysisContext generic
+            ? new ConcreteGenericMethodAnalysisContext(target, generic.GenericArguments, [])
+            : target).ToMethodDescriptor(module) as IMethodDefOrRef;
 
     /// <summary>An interface as C# names it in an explicit implementation (generic arguments in angle brackets).</summary>
     private static string SpelledName(TypeAnalysisContext type)
