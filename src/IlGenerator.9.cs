@@ -734,6 +734,9 @@ public static partial class IlGenerator
                         }
                         break;
                     case OpCode.Negate:
+                        // Negated at its destination's width (neg rax of a 32-bit value into a long).
+                        if (GetOperandType(instruction.Operands[1]) is { } negated && GetStoreDestinationType(instruction.Operands[0], context) is { } negation)
+                            EmitIntegerWidthConversion(negated, negation, method.CilMethodBody.Instructions);
                         method.CilMethodBody.Instructions.Add(CilOpCodes.Neg);
                         break;
                 }
