@@ -282,6 +282,10 @@ public static partial class IlGenerator
                 var boundType = Cpp2IL.Core.Analysis.GenericContextMethodRecovery.CallerReferenceClassBound(localType, context) ?? localType;
                 var candidate = MetadataResolver.FindObservedGenericFieldAtOffset(context, boundType, memory.Addend) ??
                                 MetadataResolver.FindFieldAtOffset(boundType, memory.Addend, false);
+                // The whole of a value-type local, read from its start, is the local, not its first field.
+                if (candidate != null && memory.Addend == 0 && localType.IsValueType && memory.ValueSize > 0 && !MetadataResolver.AccessFitsField(candidate, memory.ValueSize, context)
+                    && memory.ValueSize == Cpp2IL.Core.Utils.X64CallingConventionResolver.GetValueTypeSize(localType))
+                    return null;
                 return candidate != null && MetadataResolver.CanNameGenericBoundField(candidate, receiver, context, isStore)
                     ? new FieldReference(candidate, receiver, (int)memory.Addend)
                     : null;
