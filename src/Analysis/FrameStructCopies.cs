@@ -7,11 +7,12 @@ using Cpp2IL.Core.Utils;
 namespace Cpp2IL.Core.Analysis;
 
 /// <summary>
-/// A struct parameter (passed by address) copied whole into the frame (<c>movups xmm0, [rcx]; movups [rsp], xmm0</c>) and a
-/// field then read back from the copy (<c>mov rax, [rsp+8]</c>). <see cref="FrameRegionMemberAliasing"/> reads such a read
-/// as the field of the copy's local where the wide store has the struct's type and the read its width; here the load of
-/// the whole value becomes the parameter itself (so the copy has its type), a read that the propagation moved off its
-/// recorded width gets it back, and the store is returned to be spared from liveness until the aliasing claims it.
+/// A struct parameter (passed by address) or an object's struct field copied whole into the frame (<c>movups xmm0, [rcx];
+/// movups [rsp], xmm0</c>) and a field then read back from the copy (<c>mov rax, [rsp+8]</c>). <see cref="FrameRegionMemberAliasing"/>
+/// reads such a read as the field of the copy's local where the wide store has the struct's type and the read its width;
+/// here the load of the whole value becomes the parameter itself (so the copy has its type), a read that the propagation
+/// moved off its recorded width gets it back, a narrower read at the copy's start becomes its leading field, and the store
+/// is returned to be spared from liveness until the aliasing claims it.
 /// </summary>
 public static class FrameStructCopies
 {
@@ -29,9 +30,13 @@ public static class FrameStructCopies
                 || !ValueTypeStackBufferRecovery.TryGetStackOffset(copy, out var start)
                 || widths.GetValueOrDefault((store, 0)) is var size && size <= 8
                 || !definitions.TryGetValue(loaded, out var load)
-                || load is not { OpCode: OpCode.Move, Operands: [_, MemoryOperand { Base: LocalVariable { ParameterIndex: >= 0 } parameter, Index: null, Addend: 0 } memory] }
-                || memory.ValueSize != size || parameter.ParameterIndex >= method.Parameters.Count
-                || method.Parameters[parameter.ParameterIndex].ParameterType is not { IsValueType: true } type
+                || load switch
+                {
+                    { OpCode: OpCode.Move, Operands: [_, MemoryOperand { Base: LocalVariable { ParameterIndex: >= 0 } parameter, Index: null, Addend: 0 } memory] }
+                        when memory.ValueSize == size && parameter.ParameterIndex < method.Parameters.Count => method.Parameters[parameter.ParameterIndex].ParameterType,
+                    { OpCode: OpCode.Move, Operands: [_, FieldReference { Field.FieldType: var fieldType }] } => fieldType,
+                    _ => null,
+                } is not { IsValueType: true } type
                 || X64CallingConventionResolver.GetValueTypeSize(type) != size)
                 continue;
 
@@ -52,9 +57,25 @@ public static class FrameStructCopies
                 restored = true;
             }
 
-            if (!restored)
+            // A read at the copy's start narrower than it (which the propagation moved onto the loaded value) is its leading field.
+            var leading = rows.SelectMany(row => row.Operands.Select((operand, index) => (row, index, operand)))
+                .Where(read => read.index != read.row.DestinationIndex && read.row.OpCode != OpCode.Phi && (read.operand == copy || read.operand == loaded)
+                    && widths.GetValueOrDefault((read.row, read.index)) is > 0 and var width && width < size)
+                .Select(read => (read.row, read.index, path: EscapedFrameSlotAliasing.MemberPathAt(type, 0, widths[(read.row, read.index)], method)))
+                .Where(read => read.path is { Count: > 0 } path && EscapedFrameSlotAliasing.Spellable(path, method))
+                .ToList();
+            if (!restored && leading.Count == 0)
                 continue;
-            load.Operands[1] = parameter;
+            foreach (var (row, index, path) in leading)
+            {
+                FieldReference? field = null;
+                foreach (var step in path!)
+                    field = new FieldReference(step, copy, 0, field);
+                field!.ResolvedAgainst = type;
+                row.Operands[index] = field;
+            }
+            if (load.Operands[1] is MemoryOperand { Base: LocalVariable byAddress })
+                load.Operands[1] = byAddress;
             loaded.Type = copy.Type = type;
             stores.Add(store);
         }
