@@ -131,12 +131,14 @@ public class InteropTests
             var module = game.AddGlobal("native_name", System.Text.Encoding.Unicode.GetBytes("native.dll\0"));
             var entry = game.AddGlobal("Square_name", System.Text.Encoding.ASCII.GetBytes("Square\0"));
             // The wrapper's lazy resolution (load the cached pointer; when null build the runtime's PInvokeArguments on
-            // the stack, resolve and cache), then the call.
-            void Inline(Iced.Intel.Assembler a, bool twice, bool rewrite)
+            // the stack, resolve and cache), then the call; or the slot compared with 0 and called through.
+            void Inline(Iced.Intel.Assembler a, bool twice, bool rewrite, bool cached = false)
             {
                 var join = a.CreateLabel();
                 a.push(rbx); a.sub(rsp, 0x50); a.mov(ebx, ecx);
-                a.LoadSlot(rax, slot.Address); a.test(rax, rax); a.jne(join);
+                if (cached) a.AddInstruction(Iced.Intel.Instruction.Create(Iced.Intel.Code.Cmp_rm64_imm8, GameUsages.RipRelative(slot.Address), 0));
+                else { a.LoadSlot(rax, slot.Address); a.test(rax, rax); }
+                a.jne(join);
                 a.AddInstruction(Iced.Intel.Instruction.Create(Iced.Intel.Code.Lea_r64_m, Iced.Intel.Register.RAX, GameUsages.RipRelative(module.Address)));
                 a.mov(__qword_ptr[rsp + 0x20], rax); a.mov(__qword_ptr[rsp + 0x28], 10);
                 a.AddInstruction(Iced.Intel.Instruction.Create(Iced.Intel.Code.Lea_r64_m, Iced.Intel.Register.RAX, GameUsages.RipRelative(entry.Address)));
@@ -145,7 +147,9 @@ public class InteropTests
                 a.lea(rcx, __[rsp + 0x20]);
                 a.call(RuntimeResolvers.ResolvePInvoke); a.StoreSlot(slot.Address, rax);
                 a.Label(ref join);
-                a.mov(ecx, ebx); a.call(rax);
+                a.mov(ecx, ebx);
+                if (cached) a.AddInstruction(Iced.Intel.Instruction.Create(Iced.Intel.Code.Call_rm64, GameUsages.RipRelative(slot.Address)));
+                else a.call(rax);
                 if (rewrite) a.StoreSlot(slot.Address, rbx);
                 if (twice) a.add(eax, eax);
                 a.add(rsp, 0x50); a.pop(rbx); a.ret();
@@ -153,6 +157,7 @@ public class InteropTests
             calc.AddMethod("Square", Static | MethodAttributes.PinvokeImpl | MethodAttributes.HideBySig, corlib.Int32, [("x", corlib.Int32)], a => Inline(a, false, false));
             calc.AddMethod("Twice", Static, corlib.Int32, [("v", corlib.Int32)], a => Inline(a, true, false));
             calc.AddMethod("Rewritten", Static, corlib.Int32, [("v", corlib.Int32)], a => Inline(a, true, true));
+            calc.AddMethod("Cached", Static, corlib.Int32, [("v", corlib.Int32)], a => Inline(a, true, false, true));
 
             // An internal call resolved by name through il2cpp_resolve_icall and cached: in its own wrapper (a tail
             // jump) and inlined into a caller. The name is a C string in .data.
@@ -166,15 +171,19 @@ public class InteropTests
             }
             var titleCache = game.AddGlobal("Title_icall_cache");
             var title = Name("Game.Calc::Title()");
-            void Icall(Iced.Intel.Assembler a, bool tail)
+            var countCache = game.AddGlobal("Count_icall_cache");
+            var count = Name("Game.Calc::Count()");
+            void Icall(Iced.Intel.Assembler a, bool tail, bool number = false)
             {
                 var join = a.CreateLabel();
-                a.sub(rsp, 0x28); Resolve(a, titleCache, title, ref join);
+                a.sub(rsp, 0x28); Resolve(a, number ? countCache : titleCache, number ? count : title, ref join);
                 if (tail) { a.add(rsp, 0x28); a.jmp(rax); return; }
                 a.call(rax); a.add(rsp, 0x28); a.ret();
             }
             calc.AddMethod("Title", Static | MethodAttributes.HideBySig, corlib.String, [], a => Icall(a, true)).ImplAttributes = MethodImplAttributes.InternalCall;
             calc.AddMethod("Heading", Static, corlib.Object, [], a => Icall(a, false));
+            calc.AddMethod("Count", Static | MethodAttributes.HideBySig, corlib.Int32, [], a => Icall(a, true, true)).ImplAttributes = MethodImplAttributes.InternalCall;
+            calc.AddMethod("Counted", Static, corlib.Int32, [], a => Icall(a, false, true));
 
             // An out-ref icall (private `GetSize_Injected(out Size)`), its public getter `Size GetSize()` that passes its
             // hidden return buffer, and a caller in another type with the icall inlined on a frame home.
@@ -206,7 +215,10 @@ public class InteropTests
         Assert.Equal(["Ldarg_0", "Call System.Int32 Game.Calc::Square(System.Int32)", "Dup", "Add", "Ret"], body("Twice"));
         Assert.Equal(("native.dll", "Square"), (method("Square").ImplementationMap!.Scope!.Name!.Value, method("Square").ImplementationMap!.Name!.Value));
         Assert.DoesNotContain(body("Rewritten"), i => i.StartsWith("Call"));
+        Assert.Equal(body("Twice"), body("Cached"));
         Assert.Equal(["Call System.String Game.Calc::Title()", "Ret"], body("Heading"));
+        Assert.Equal(["Call System.Int32 Game.Calc::Count()", "Ret"], body("Counted"));
+        Assert.Equal(["Ldloca_S", "Call System.Void Game.Calc::GetSize_Injected(Game.Size&)", "Ldloc_0", "Ret"], body("GetSize"));
         Assert.Equal(["Call Game.Size Game.Calc::GetSize()", "Stloc_0", "Ldloca_S", "Ldfld System.Int32 Game.Size::h", "Ret"], body("Height"));
     }
 }

@@ -317,6 +317,11 @@ namespace Cpp2IL.Core.Analysis
             if (!method.IsStatic && method.ParameterLocals.FirstOrDefault(p => p.IsThis) is { } thisLocal)
                 thisLocal.Type = method.DeclaringType;
 
+            // The hidden buffer a method returning an oversized structure receives first is the structure it returns.
+            if (X64CallingConventionResolver.IsReturningAnOversizedStructure(method) && method.ParameterOperands is [Register buffer, ..]
+                && method.Locals.FirstOrDefault(l => l.Register.Number == buffer.Number && l.Register.Version == -1) is { Type: null } incoming)
+                incoming.Type = method.ReturnType;
+
             if (method.Parameters.Count == 0)
                 return;
             

@@ -82,13 +82,11 @@ internal sealed partial class X86Lifter
         foreach (var (call, target) in icalls.Calls)
         {
             var guards = icalls.Guards.Where(pair => pair.Value <= call && !icalls.Calls.Keys.Any(other => other < call && other >= pair.Value)).ToList();
-            // A value in rax binds where the replay allows it; a void call or a getter filling a buffer returns none.
+            // A primitive in rax or xmm0 binds as a reference does; another value type where the replay allows it; a void
+            // call or a getter filling a buffer returns none.
             var outRef = icalls.OutRefReturns?.ContainsKey(call) == true;
-            if (!Callable(target) || !target.IsVoid && !outRef && !NativeEmbeddedArgumentReplay.CanBind(_context, target.ReturnType))
-                continue;
-            // A getter handing its own hidden return buffer to the icall's out-ref: no spelling of that argument yet.
-            if (!outRef && X64CallingConventionResolver.IsReturningAnOversizedStructure(_context)
-                && target.Parameters.Any(parameter => parameter.ParameterType is ByRefTypeAnalysisContext))
+            if (!Callable(target) || !target.IsVoid && !outRef && !NativeInlinedIcall.IsScalar(target.ReturnType.Type)
+                && !NativeEmbeddedArgumentReplay.CanBind(_context, target.ReturnType))
                 continue;
             foreach (var (guard, join) in guards)
                 _importGuards[guard] = join;

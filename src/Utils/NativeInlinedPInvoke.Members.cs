@@ -16,5 +16,5 @@ internal static partial class NativeInlinedPInvoke
     private static bool WritesMemory(Instruction row, ulong slot)
         => new InstructionInfoFactory().GetInfo(row).GetUsedMemory().Any(memory =>
             memory.Access is OpAccess.Write or OpAccess.CondWrite or OpAccess.ReadWrite or OpAccess.ReadCondWrite
-            && (row.IsIPRelativeMemoryOperand ? row.IPRelativeMemoryAddress == slot : memory.Base is not (Register.RSP or Register.RBP) || memory.Index != Register.None));
+            && (row.IsIPRelativeMemoryOperand && memory.Base == Register.None ? row.IPRelativeMemoryAddress == slot : memory.Base is not (Register.RSP or Register.RBP) || memory.Index != Register.None));
 }

@@ -285,7 +285,10 @@ internal static partial class NativeInlinedPInvoke
             && flagless.GetImmediate(1) == 0)
         {
             for (var i = previous + 1; i < guard; i++)
+            {
+                Track(body[i], holders, slot);
                 if (WritesMemory(body[i], slot)) return false;
+            }
             return true;
         }
 
