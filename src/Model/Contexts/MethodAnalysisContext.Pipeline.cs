@@ -149,6 +149,8 @@ public partial class MethodAnalysisContext
             {
                 CaughtExceptionSlot = region.TypeName is null || handler != region.Continuation ? null : CatchFuncletExceptionSlot.Find(pe, region.Handler),
                 CatchFunclet = region.Handler,
+                CaughtClass = region.TypeName is not null && CatchFuncletExceptionSlot.FindCaughtClassSlot(pe, region.Handler) is { } caught
+                    ? MetadataResolver.ResolveTypeMetadataSlot(this, caught) : null,
             });
         }
 
@@ -720,6 +722,7 @@ public partial class MethodAnalysisContext
         ValueTypeStackBufferRecovery.DiscoveredBuffers = null;
         var rereads = FrameStructRereads.Run(this);
         var fills = ValueTypeStackBufferRecovery.SurveyFrameFills(this, out var composed);
+        FrameStructFills.Survey(this, composed);
         FrameStructRereads.KeepSurveyed(rereads, fills, composed);
         ComposedFillConstants.Type(this, composed);
         FrameStructBoxes.Run(this);
