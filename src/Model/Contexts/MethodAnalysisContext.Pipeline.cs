@@ -149,6 +149,8 @@ public partial class MethodAnalysisContext
             {
                 CaughtExceptionSlot = region.TypeName is null || handler != region.Continuation ? null : CatchFuncletExceptionSlot.Find(pe, region.Handler),
                 CatchFunclet = region.Handler,
+                CaughtClass = region.TypeName is not null && CatchFuncletExceptionSlot.FindCaughtClassSlot(pe, region.Handler) is { } caught
+                    ? MetadataResolver.ResolveTypeMetadataSlot(this, caught) : null,
             });
         }
 
@@ -649,16 +651,16 @@ public partial class MethodAnalysisContext
     }
 
     /// <summary>
-    /// In a kickoff that starts its own machine on the frame, the builder Start is called on (`lea rcx,[rsp+28h]`, inside
-    /// the machine at [rsp+20h]) is the machine's builder field, not a local of its own: else the task the kickoff returns
-    /// is another builder's than the one MoveNext completes. Its store and every use of its address become that field's.
+    /// In a kickoff that starts a machine on the frame (its own, or another's inlined), the builder Start is called on
+    /// (`lea rcx,[rsp+28h]`, inside the machine at [rsp+20h]) is the machine's builder field, not a local of its own: else
+    /// the task the kickoff returns is another builder's than the one MoveNext completes. Its store and every use of its address become that field's.
     /// </summary>
     private void FoldOwnMachineBuilder(ISILControlFlowGraph graph)
     {
         foreach (var call in graph.Instructions)
         {
             if (call is not { IsCall: true, Operands: [MethodAnalysisContext { Name: "Start" } start, .., AddressOfOperand { Value: LocalVariable { Type: { } machine } buffer }] }
-                || start.DeclaringType?.Namespace != "System.Runtime.CompilerServices" || !IlGenerator.IsOwnStateMachineType(this, machine)
+                || start.DeclaringType?.Namespace != "System.Runtime.CompilerServices"
                 || !ValueTypeStackBufferRecovery.TryGetStackOffset(buffer, out var from)
                 || call.Operands.OfType<AddressOfOperand>().FirstOrDefault()?.Value is not LocalVariable { Type: { } builderType } builder || builder == buffer
                 || !ValueTypeStackBufferRecovery.TryGetStackOffset(builder, out var at)
@@ -723,6 +725,7 @@ public partial class MethodAnalysisContext
         ValueTypeStackBufferRecovery.DiscoveredBuffers = null;
         var rereads = FrameStructRereads.Run(this);
         var fills = ValueTypeStackBufferRecovery.SurveyFrameFills(this, out var composed);
+        FrameStructFills.Survey(this, composed);
         FrameStructRereads.KeepSurveyed(rereads, fills, composed);
         ComposedFillConstants.Type(this, composed);
         FrameStructBoxes.Run(this);
