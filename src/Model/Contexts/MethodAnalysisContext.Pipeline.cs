@@ -436,8 +436,10 @@ public partial class MethodAnalysisContext
                 row.Operands[1] = AppContext.GetOrCreateGenericInstance(owner, owner.GenericParameters);
         }
         // Locals the class entries now define as a class are runtime classes, whose class-init state reads the
-        // generator folds (a cctor_finished guard before a static read).
+        // generator folds (a cctor_finished guard before a static read) and whose static data the field resolution
+        // names (typing ran before these classes were known: a store, or a read inside an expression).
         LocalVariables.SeedRuntimeClassTypes(this, graph.Instructions);
+        MetadataResolver.ResolveFieldOffsets(this, graph.Instructions);
         NamedMethodClassOrigins.Record(graph, DeclaringType);
 
         // Calls: the float-argument survey first, then dispatch; the interface markers of stage C are consumed here.
@@ -448,6 +450,9 @@ public partial class MethodAnalysisContext
         InterfaceDispatchRecovery.RunStandaloneHelperCalls(this);
         GenericStaticPropertyRecovery.Run(this);
         VirtualDispatchRecovery.Run(this);
+        // A hierarchy test that branches (`as`, a cast) is matched with its guard on the target's depth while that is still
+        // read from the class (the folding below makes it a constant); its boolean forms are matched further down.
+        TypeHierarchyCheckRecovery.Run(graph, AppContext.MetadataVersion, AppContext.Binary.is32Bit);
         RuntimeClassMetadataFolding.Run(this);
         GenericVirtualDispatchRecovery.Run(this);
         DelegateInvokeRecovery.Run(this);
@@ -648,16 +653,16 @@ public partial class MethodAnalysisContext
     }
 
     /// <summary>
-    /// In a kickoff that starts its own machine on the frame, the builder Start is called on (`lea rcx,[rsp+28h]`, inside
-    /// the machine at [rsp+20h]) is the machine's builder field, not a local of its own: else the task the kickoff returns
-    /// is another builder's than the one MoveNext completes. Its store and every use of its address become that field's.
+    /// In a kickoff that starts a machine on the frame (its own, or another's inlined), the builder Start is called on
+    /// (`lea rcx,[rsp+28h]`, inside the machine at [rsp+20h]) is the machine's builder field, not a local of its own: else
+    /// the task the kickoff returns is another builder's than the one MoveNext completes. Its store and every use of its address become that field's.
     /// </summary>
     private void FoldOwnMachineBuilder(ISILControlFlowGraph graph)
     {
         foreach (var call in graph.Instructions)
         {
             if (call is not { IsCall: true, Operands: [MethodAnalysisContext { Name: "Start" } start, .., AddressOfOperand { Value: LocalVariable { Type: { } machine } buffer }] }
-                || start.DeclaringType?.Namespace != "System.Runtime.CompilerServices" || !IlGenerator.IsOwnStateMachineType(this, machine)
+                || start.DeclaringType?.Namespace != "System.Runtime.CompilerServices"
                 || !ValueTypeStackBufferRecovery.TryGetStackOffset(buffer, out var from)
                 || call.Operands.OfType<AddressOfOperand>().FirstOrDefault()?.Value is not LocalVariable { Type: { } builderType } builder || builder == buffer
                 || !ValueTypeStackBufferRecovery.TryGetStackOffset(builder, out var at)
