@@ -726,6 +726,7 @@ public partial class MethodAnalysisContext
         // Protocol 3: the frame fills, spared from liveness until a recovery claims them.
         ValueTypeStackBufferRecovery.DiscoveredBuffers = null;
         var rereads = FrameStructRereads.Run(this);
+        FrameStructZeroes.Run(this);
         var fills = ValueTypeStackBufferRecovery.SurveyFrameFills(this, out var composed);
         FrameStructFills.Survey(this, composed);
         FrameStructRereads.KeepSurveyed(rereads, fills, composed);
