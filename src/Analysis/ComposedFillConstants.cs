@@ -58,7 +58,8 @@ public static class ComposedFillConstants
 
     /// <summary>
     /// Each tile over several fields of <paramref name="type"/> becomes one store per field, into the frame slot the field
-    /// is at: a zero, or two ints packed into one long (<c>mov eax,ecx; shl rdx,32; or rax,rdx; mov [rsp+30h],rax</c>).
+    /// is at: a zero, or two ints packed into one long (<c>mov eax,ecx; shl rdx,32; or rax,rdx; mov [rsp+30h],rax</c>,
+    /// or a number, <c>mov rax,200000001h; mov [rsp+20h],rax</c>).
     /// </summary>
     private static void Split(MethodAnalysisContext method, ValueTypeStackBufferRecovery.ComposedFill fill, TypeAnalysisContext type)
     {
@@ -115,8 +116,12 @@ public static class ComposedFillConstants
 
             // low | high << 32 over two int fields: the low half is low (or the int it was widened from), the high half is high.
             if (width != 8 || firstWidth != 4 || MetadataResolver.FindFieldAtOffset(type, offset + 4, false) is not { } second
-                || !IsInt(first.FieldType) || !IsInt(second.FieldType)
-                || stored is not LocalVariable packed || !definitions.TryGetValue(packed, out var or) || or is not { OpCode: OpCode.Or, Operands: [_, LocalVariable left, LocalVariable right] })
+                || !IsInt(first.FieldType) || !IsInt(second.FieldType) || stored is not LocalVariable packed || !definitions.TryGetValue(packed, out var or))
+                return null;
+            // A number moved in whole (mov rax,200000001h): its low 32 bits are the first int, its high 32 bits the second.
+            if (or is { OpCode: OpCode.Move, Operands: [_, ulong number] })
+                return [(number & 0xFFFFFFFFUL, 4), (number >> 32, 4)];
+            if (or is not { OpCode: OpCode.Or, Operands: [_, LocalVariable left, LocalVariable right] })
                 return null;
             foreach (var (shifted, other) in new[] { (left, right), (right, left) })
                 if (definitions.TryGetValue(shifted, out var shift) && shift is { OpCode: OpCode.ShiftLeft, Operands: [_, LocalVariable { Type: { } highType } high, var amount] }
