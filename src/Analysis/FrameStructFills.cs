@@ -9,7 +9,8 @@ namespace Cpp2IL.Core.Analysis;
 /// <summary>
 /// A struct filled field by field in the frame just before the call that takes it (<c>mov [rsp+20h],ecx;
 /// mov dword [rsp+24h],2; mov qword [rsp+28h],3; lea rcx,[rsp+20h]; call Sum</c>). The composed-fill survey takes only
-/// tiles of one width (the lanes of a record), so it refuses fields of different widths and the stores were lost.
+/// tiles of one width (the lanes of a record), so it refuses fields of different widths and the stores were lost; a
+/// byte field before an int leaves padding the stores skip (<c>mov [rsp+20h],cl; mov dword [rsp+24h],-1</c>).
 /// Here the stores become a composed fill of the struct the call takes where each one lands on a field of that
 /// struct (or zeroes whole fields), which the composed-fill claim then checks tile by tile against its field.
 /// </summary>
@@ -38,16 +39,18 @@ public static class FrameStructFills
                         || FrameStructBoxes.Stores(method, block.Instructions, at, start, size) is not { Count: >= 2 } stores)
                         continue;
 
-                    // The stores cover the struct exactly, each on a field at its width or zeroing whole fields.
+                    // The stores cover the struct's fields exactly (the padding between them left), each on a field at its width or zeroing whole fields.
                     var tiles = new List<(Instruction Move, int Offset, int Width)>();
+                    var end = 0;
                     foreach (var (offset, store) in stores.OrderBy(pair => pair.Key))
                     {
                         var width = method.FrameAccessWidths.GetValueOrDefault((store, 0));
-                        if (offset - start != tiles.Sum(tile => tile.Width) || !OnFields(type, offset - start, width, store.Operands[1]))
+                        if (!Padding(type, end, offset - start) || !OnFields(type, offset - start, width, store.Operands[1]))
                             break;
                         tiles.Add((store, offset - start, width));
+                        end = offset - start + width;
                     }
-                    if (tiles.Sum(tile => tile.Width) != size || tiles.Count != stores.Count)
+                    if (!Padding(type, end, size) || tiles.Count != stores.Count)
                         continue;
 
                     var order = tiles.Select(tile => tile.Move).OrderBy(block.Instructions.IndexOf).ToList();
@@ -61,6 +64,10 @@ public static class FrameStructFills
                 }
             }
     }
+
+    /// <summary>Whether the bytes from <paramref name="from"/> up to <paramref name="to"/> are padding: no field starts there.</summary>
+    private static bool Padding(TypeAnalysisContext type, int from, int to)
+        => from <= to && Enumerable.Range(from, to - from).All(offset => MetadataResolver.FindFieldAtOffset(type, offset, false) == null);
 
     /// <summary>Whether the <paramref name="width"/> bytes at <paramref name="offset"/> are one field of that width, or whole fields a zero is stored into.</summary>
     internal static bool OnFields(TypeAnalysisContext type, int offset, int width, object? stored)
