@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Cpp2IL.Core.Graphs;
 using Cpp2IL.Core.ISIL;
 using Cpp2IL.Core.Model.Contexts;
 using Cpp2IL.Core.Utils;
@@ -18,6 +19,44 @@ public static class FrameStructFills
 {
     public static void Survey(MethodAnalysisContext method, List<ValueTypeStackBufferRecovery.ComposedFill> composed)
     {
+        foreach (var (block, call, at, start, type, size) in TakenStructs(method))
+        {
+            if (composed.Any(fill => fill.Offset < start + size && start < fill.Offset + fill.Size)
+                || FrameStructBoxes.Stores(method, block.Instructions, at, start, size) is not { Count: >= 2 } stores)
+                continue;
+
+            // The stores cover the struct's fields exactly (the padding between them left), each on a field at its width or zeroing whole fields.
+            var tiles = new List<(Instruction Move, int Offset, int Width)>();
+            var end = 0;
+            foreach (var (offset, store) in stores.OrderBy(pair => pair.Key))
+            {
+                var width = method.FrameAccessWidths.GetValueOrDefault((store, 0));
+                if (!Padding(type, end, offset - start) || !OnFields(type, offset - start, width, store.Operands[1]))
+                    break;
+                tiles.Add((store, offset - start, width));
+                end = offset - start + width;
+            }
+            if (!Padding(type, end, size) || tiles.Count != stores.Count)
+                continue;
+
+            var order = tiles.Select(tile => tile.Move).OrderBy(block.Instructions.IndexOf).ToList();
+            composed.Add(new ValueTypeStackBufferRecovery.ComposedFill(start, size, tiles, !order.SequenceEqual(tiles.Select(tile => tile.Move)))
+            {
+                Index = composed.Count,
+                Terminator = call,
+                OriginalBlock = block,
+                OriginalOrder = order
+            });
+        }
+    }
+
+    /// <summary>
+    /// Each struct of more than 8 bytes a call takes by value from the frame (its address, or a copy of it, the call's
+    /// operand): the block, the call, the call's index, the struct's frame offset, type and size. The call's index is found
+    /// again after each one, so the rows before it may change.
+    /// </summary>
+    internal static IEnumerable<(Block Block, Instruction Call, int At, int Start, TypeAnalysisContext Type, int Size)> TakenStructs(MethodAnalysisContext method)
+    {
         var graph = method.ControlFlowGraph!;
         var definitions = graph.Instructions.Where(row => row.Destination is LocalVariable).GroupBy(row => (LocalVariable)row.Destination!)
             .Where(rows => rows.Count() == 1).ToDictionary(rows => rows.Key, rows => rows.Single());
@@ -32,35 +71,11 @@ public static class FrameStructFills
                     var address = call.Operands[i] is LocalVariable pointer && definitions.TryGetValue(pointer, out var definition)
                         ? definition is { OpCode: OpCode.Move, Operands: [_, AddressOfOperand copied] } ? copied : null
                         : call.Operands[i] as AddressOfOperand;
-                    if (address?.Value is not LocalVariable slot || !ValueTypeStackBufferRecovery.TryGetStackOffset(slot, out var start)
-                        || !ValueTypeStackBufferRecovery.TryGetExpectedValueType(call, i, out var type) || type.IsEnumType
-                        || X64CallingConventionResolver.GetValueTypeSize(type) is var size && size <= 8
-                        || composed.Any(fill => fill.Offset < start + size && start < fill.Offset + fill.Size)
-                        || FrameStructBoxes.Stores(method, block.Instructions, at, start, size) is not { Count: >= 2 } stores)
-                        continue;
-
-                    // The stores cover the struct's fields exactly (the padding between them left), each on a field at its width or zeroing whole fields.
-                    var tiles = new List<(Instruction Move, int Offset, int Width)>();
-                    var end = 0;
-                    foreach (var (offset, store) in stores.OrderBy(pair => pair.Key))
-                    {
-                        var width = method.FrameAccessWidths.GetValueOrDefault((store, 0));
-                        if (!Padding(type, end, offset - start) || !OnFields(type, offset - start, width, store.Operands[1]))
-                            break;
-                        tiles.Add((store, offset - start, width));
-                        end = offset - start + width;
-                    }
-                    if (!Padding(type, end, size) || tiles.Count != stores.Count)
-                        continue;
-
-                    var order = tiles.Select(tile => tile.Move).OrderBy(block.Instructions.IndexOf).ToList();
-                    composed.Add(new ValueTypeStackBufferRecovery.ComposedFill(start, size, tiles, !order.SequenceEqual(tiles.Select(tile => tile.Move)))
-                    {
-                        Index = composed.Count,
-                        Terminator = call,
-                        OriginalBlock = block,
-                        OriginalOrder = order
-                    });
+                    if (address?.Value is LocalVariable slot && ValueTypeStackBufferRecovery.TryGetStackOffset(slot, out var start)
+                        && ValueTypeStackBufferRecovery.TryGetExpectedValueType(call, i, out var type) && !type.IsEnumType
+                        && X64CallingConventionResolver.GetValueTypeSize(type) is var size and > 8)
+                        yield return (block, call, at, start, type, size);
+                    at = block.Instructions.IndexOf(call);
                 }
             }
     }

@@ -21,24 +21,8 @@ public static class FrameStructZeroes
         var graph = method.ControlFlowGraph!;
         var definitions = graph.Instructions.Where(row => row.Destination is LocalVariable).GroupBy(row => (LocalVariable)row.Destination!)
             .Where(rows => rows.Count() == 1).ToDictionary(rows => rows.Key, rows => rows.Single());
-        foreach (var block in graph.Blocks)
-            for (var at = 0; at < block.Instructions.Count; at++)
-            {
-                var call = block.Instructions[at];
-                if (!call.IsCall)
-                    continue;
-                for (var i = 1; i < call.Operands.Count; i++)
-                {
-                    var address = call.Operands[i] is LocalVariable pointer && definitions.TryGetValue(pointer, out var definition)
-                        ? definition is { OpCode: OpCode.Move, Operands: [_, AddressOfOperand copied] } ? copied : null
-                        : call.Operands[i] as AddressOfOperand;
-                    if (address?.Value is LocalVariable slot && ValueTypeStackBufferRecovery.TryGetStackOffset(slot, out var start)
-                        && ValueTypeStackBufferRecovery.TryGetExpectedValueType(call, i, out var type) && !type.IsEnumType
-                        && X64CallingConventionResolver.GetValueTypeSize(type) is var size and > 8)
-                        Split(method, block.Instructions, at, start, size, type, definitions);
-                    at = block.Instructions.IndexOf(call);
-                }
-            }
+        foreach (var (block, _, at, start, type, size) in FrameStructFills.TakenStructs(method))
+            Split(method, block.Instructions, at, start, size, type, definitions);
     }
 
     private static void Split(MethodAnalysisContext method, List<Instruction> rows, int at, int start, int size, TypeAnalysisContext type,
