@@ -303,7 +303,7 @@ internal sealed class AggregateCallOutputs
         NativePrivateFrameCalls.Contract? NativeTarget(Instruction n)
         {
             if (CarrierContract(method, n.NearBranchTarget) is not { } target ||
-                rows.GetValueOrDefault(n.IP)?.SingleOrDefault(r => r.IsCall) is not { } call)
+                rows.GetValueOrDefault(n.IP)?.FirstOrDefault(r => r.IsCall) is not { } call)
                 return null;
             var firstStack = X64CallingConventionResolver.IsReturningAnOversizedStructure(target) ? 1 : 0;
             var operandShift = call.OpCode == OpCode.Call ? 2 : 1;
