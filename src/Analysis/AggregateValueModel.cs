@@ -119,7 +119,7 @@ internal static class AggregateValueModel
                 // as a call carries the callee's managed parameter contract.
                 if (n.Code != Iced.Intel.Code.Jmp_rel32_64 &&
                     !AggregateRegisterReturns.IsTail(graph, n, row) ||
-                    row.OpCode is not (OpCode.VirtualCall or OpCode.DelegateInvoke))
+                    row.OpCode is not (OpCode.Call or OpCode.VirtualCall or OpCode.DelegateInvoke))
                     return;
                 if (!method.AppContext.MethodsByAddress.TryGetValue(n.NearBranchTarget, out var candidates))
                     return;
