@@ -61,7 +61,7 @@ public static class AsyncKickoffSeedRecovery
                     if (valueReads.Contains(slot) || !IsPlainStackSlot(slot.Register.Name) || !TryGetStackOffset(slot.Register.Name, out var offset))
                         continue;
 
-                    if (offset <= region.Offset || offset >= region.Offset + region.Length)
+                    if (offset < region.Offset || offset >= region.Offset + region.Length)
                         continue;
 
                     if (!location.TryGetValue(instruction, out var at))
