@@ -159,7 +159,7 @@ internal static class BooleanFieldAddressRecovery
                 owner = selected;
             }
             
-            block.Instructions.Add(new Instruction(instruction.Index, OpCode.ConditionalJump, lowBlock, condition)
+            block.Instructions.Add(new Instruction(instruction.Index, OpCode.ConditionalJump, highBlock, condition)
                 { Address = instruction.Address });
             block.BlockType = BlockType.TwoWay;
             join.Successors = block.Successors;
