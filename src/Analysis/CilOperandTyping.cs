@@ -105,7 +105,10 @@ public static class CilOperandTyping
 
     private static TypeSignature? Substitute(TypeSignature? type, object? member)
     {
-        if (type is not GenericParameterSignature { ParameterType: GenericParameterType.Method } parameter
+        if (type is GenericParameterSignature { ParameterType: GenericParameterType.Method } methodParameter && member is MethodSpecification { Signature: { } methodContext })
+            return methodParameter.Index >= 0 && methodParameter.Index < methodContext.TypeArguments.Count ? methodContext.TypeArguments[methodParameter.Index] : null;
+
+        if (type is not GenericParameterSignature { ParameterType: GenericParameterType.Type } parameter
             || member is not IMemberDescriptor { DeclaringType: TypeSpecification { Signature: GenericInstanceTypeSignature genericContext } })
             return type;
 
