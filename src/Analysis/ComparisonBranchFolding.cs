@@ -29,7 +29,7 @@ public static class ComparisonBranchFolding
             // A direct managed jump into the comparison expects the outcome to be on the stack.
             // Fusing the pair here would therefore change control flow into a stack-empty state.
             branchTargets ??= CollectBranchTargets(body);
-            if (branchTargets.Contains(instructions[i]))
+            if (branchTargets.Contains(instructions[i]) || branchTargets.Contains(instructions[i + 1]))
                 continue;
 
             // A preceding `ldnull` marks a comparison against null.
