@@ -64,6 +64,6 @@ public static class DroppedParameterCensus
             return;
 
         lock (Rows)
-            System.IO.File.WriteAllLines(OutputPath, ["method\taddress\toffset\ttype\tsize\tfill\twritten\tsource\tsourcekind\tstores\tzerostores\tcovering", .. Rows]);
+            System.IO.File.WriteAllLines(OutputPath, ["method\taddress\toffset\ttype\tsize\tfill\twritten\tsource\tsourcekind\tstores\tzerostores\tcovering\trefused", .. Rows]);
     }
 }
