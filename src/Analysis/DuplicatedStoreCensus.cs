@@ -79,8 +79,10 @@ public static class DuplicatedStoreCensus
             ? (a, b, storeB.Operands[1])
             : (b, a, storeA.Operands[1]);
         if (zeroArm.Predecessors is not [var predecessor]
-            || predecessor.Instructions.LastOrDefault() is not { OpCode: OpCode.ConditionalJump, Operands: [_, LocalVariable selector] }
-            || SoleDefinition(cfg, selector) is not { OpCode: OpCode.CheckEqual or OpCode.CheckNotEqual, Operands.Count: >= 3 } comparison)
+            || predecessor.Instructions.LastOrDefault() is not { OpCode: OpCode.ConditionalJump, Operands: [Block jumpTarget, LocalVariable selector] }
+            || SoleDefinition(cfg, selector) is not { OpCode: OpCode.CheckEqual or OpCode.CheckNotEqual, Operands.Count: >= 3 } comparison
+            || ReferenceEquals(zeroArm, jumpTarget) == ReferenceEquals(valueArm, jumpTarget)
+            || ReferenceEquals(zeroArm, jumpTarget) != (comparison.OpCode == OpCode.CheckEqual))
             return "unproven";
         if ((IsZero(comparison.Operands[2]) ? comparison.Operands[1] : IsZero(comparison.Operands[1]) ? comparison.Operands[2] : null) is not LocalVariable dispatched || valueArm.Predecessors.Count != 1)
             return "unproven";
