@@ -27,6 +27,13 @@ public static class EmptyDiscardElimination
         instructions.CalculateOffsets();
 
         var pinned = CollectPinnedInstructions(body);
+        var lastPinnedOffset = -1;
+        foreach (var pinnedInstruction in pinned)
+        {
+            if (pinnedInstruction.Offset > lastPinnedOffset)
+                lastPinnedOffset = pinnedInstruction.Offset;
+        }
+
         var branchTargets = CollectBranchTargets(body);
         Dictionary<CilInstruction, CilInstruction> removed = null;
 
@@ -37,6 +44,10 @@ public static class EmptyDiscardElimination
 
             var length = EmptyRunLength(body, index, branchTargets, pinned, guardsExceptions);
             if (length is 0)
+                continue;
+
+            // A run in front of an instruction named by offset would move that offset away from it.
+            if (instructions[index - length].Offset < lastPinnedOffset)
                 continue;
 
             var nextInstruction = instructions[index + 1];
