@@ -362,9 +362,10 @@ public static class EscapedFrameSlotAliasing
         }
 
         // An escape overlapping another one that starts at a different offset is dropped.
+        var all = escapes.ToArray();
         for (var i = escapes.Count - 1; i >= 0; i--)
         {
-            foreach (var other in escapes)
+            foreach (var other in all)
             {
                 if (ReferenceEquals(other, escapes[i]) || other.Offset == escapes[i].Offset)
                     continue;
