@@ -130,7 +130,7 @@ public static partial class ExceptionHandlerEmission
             return false;
         bool RangeHasEntry(ulong at) => parts.Any(part => part.Low == at);
         // Snapshot `this.field` into a local just ahead of the branch that tests it.
-        var anchor = Enumerable.First(Enumerable.DefaultIfEmpty(Enumerable.Where(Enumerable.Range(0, body.Instructions.Count), index => body.Instructions[index].OpCode == CilOpCodes.Bne_Un_S), -1));
+        var anchor = Enumerable.First(Enumerable.DefaultIfEmpty(Enumerable.Where(Enumerable.Range(0, body.Instructions.Count), index => body.Instructions[index].OpCode.Code is CilCode.Brfalse_S or CilCode.Brtrue_S or CilCode.Brfalse or CilCode.Brtrue), -1));
         if (anchor < 2)
             return false;
         var load = body.Instructions[anchor - 1];
