@@ -63,6 +63,12 @@ public static class FieldAddressHelperRecovery
                 Probe(method, "no-table-field", fieldType.Name + "[" + logicalIndex + "]", graph);
                 continue;
             }
+
+            if (SafeOffset(field) < 0)
+            {
+                Probe(method, "no-field-offset", fieldType.Name + "[" + logicalIndex + "]", graph);
+                continue;
+            }
             
             if (!TryCollectDereferences(graph, call, result, out var dereferences))
             {
@@ -95,8 +101,18 @@ public static class FieldAddressHelperRecovery
                 continue;
             }
 
+            var interior = CopyClosure(graph, result);
             foreach (var (instruction, operandIndex, replacement) in replacements)
                 instruction.Operands[operandIndex] = replacement;
+
+            foreach (var copy in graph.Instructions)
+            {
+                if (copy is { OpCode: OpCode.Move, Operands.Count: 2 } && copy.Operands[0] is LocalVariable copyDestination && copy.Operands[1] is LocalVariable copySource && interior.Contains(copyDestination) && interior.Contains(copySource))
+                {
+                    copy.OpCode = OpCode.Nop;
+                    copy.Operands = [];
+                }
+            }
 
             call.OpCode = OpCode.Nop;
             call.Operands = [];
@@ -163,11 +179,6 @@ public static class FieldAddressHelperRecovery
         if (dereferences.Count == 0)
             return false;
 
-        foreach (var copy in copies)
-        {
-            copy.OpCode = OpCode.Nop;
-            copy.Operands = [];
-        }
         return true;
     }
 
@@ -288,7 +299,7 @@ public static class FieldAddressHelperRecovery
         }
         catch
         {
-            return 0;
+            return -1;
         }
     }
 }
