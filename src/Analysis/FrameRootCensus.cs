@@ -236,6 +236,6 @@ public static class FrameRootCensus
             System.IO.File.WriteAllLines(OutputPath, new[] { "method\toffset\tpointsat\tself\twrites\totherwrites\treads\thandlerreads\tregions" }.Concat(Rows));
         lock (EmittedRows)
             System.IO.File.WriteAllLines(OutputPath + ".emitted",
-                new[] { "method\taddress\tdestination\tsource" }.Concat(EmittedRows));
+                new[] { "method\taddress\tdestination\tsource\tdefs\tuses" }.Concat(EmittedRows));
     }
 }
