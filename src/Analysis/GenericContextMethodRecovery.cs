@@ -120,7 +120,7 @@ public static partial class GenericContextMethodRecovery
 
         foreach (var instruction in graph.Instructions)
         {
-            if (instruction.OpCode is not (OpCode.CallResult or OpCode.Call) || instruction.Operands[0] is not ulong
+            if (instruction.OpCode is not (OpCode.CallVoid or OpCode.Call) || instruction.Operands[0] is not ulong
                 || instruction.NumericConversion is not null || instruction.WidthExtension is not null)
                 continue;
             var start = instruction.OpCode == OpCode.Call ? 2 : 1;
