@@ -410,7 +410,7 @@ internal static class HandlerFramePointerEpochRecovery
                                                                && reloaded == offset
                                                                && widths.GetValueOrDefault((instruction, 1)) == pointerSize)
                     {
-                        proposed.Add((instruction, spilledSlot, handler));
+                        proposed.Add((instruction, StoredThrough(handlerEpoch!.Operands![1])!, handler));
                     }
                 }
             }
@@ -418,7 +418,7 @@ internal static class HandlerFramePointerEpochRecovery
             edits.AddRange(proposed.Where(p => !unresolvedHandlers.Contains(p.Handler)).Select(p => (p.Load, p.Source)));
         }
 
-        // A reload claimed by more than one spill is left alone.
+        // A reload claimed by spills of more than one address is left alone.
         var changed = false;
         foreach (var group in edits.GroupBy(edit => edit.Load))
         {
@@ -426,8 +426,7 @@ internal static class HandlerFramePointerEpochRecovery
             if (sources.Count != 1)
                 continue;
 
-            var publish = definitions[sources[0]];
-            var reference = StoredThrough(publish.Operands![1]);
+            var reference = sources[0];
             if (reference == null)
                 continue;
             group.Key.Operands![1] = new AddressOfOperand(reference);
