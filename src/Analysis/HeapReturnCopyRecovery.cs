@@ -270,7 +270,7 @@ internal static partial class HeapReturnCopyRecovery
         target = 0;
         if (c.Count < 5 || c.Take(5).Where((n, i) => !Ordinary(n) ||
                 i > 0 && c[i - 1].NextIP != n.IP).Any() ||
-            c[0].Mnemonic != Mnemonic.Push || c[0].OpCount != 0 ||
+            c[0].Mnemonic != Mnemonic.Push || c[0].OpCount != 1 ||
             c[2].Mnemonic != Mnemonic.Xor || c[2].Op0Register != Register.EDX ||
             c[2].Op1Register != Register.EDX ||
             c[4].Mnemonic != Mnemonic.Jmp || c[4].Op0Kind != OpKind.NearBranch64)
