@@ -125,7 +125,7 @@ internal static class IndexedFrameCopyRecovery
         if (extent != size || tiles.Count < 2)
             return false;
 
-        var firstIndex = block.Instructions.IndexOf(firstLoad!);
+        var firstIndex = tiles.Min(t => block.Instructions.IndexOf(t.Load));
         var lastIndex = block.Instructions.IndexOf(tiles[^1].Store);
         reason = "capture-interference";
         if (firstIndex < 0 || firstIndex >= lastIndex ||
