@@ -19,7 +19,7 @@ internal static class InitialValueDispatchSpelling
         if (rows.Length < 9 ||
             rows[0].OpCode.Code is not (CilCode.Ldarga or CilCode.Ldarga_S) ||
             rows[1].OpCode.Code != CilCode.Call || rows[1].Operand is not IMethodDescriptor { Signature: { HasThis: true, ParameterTypes.Count: 0 } enumerationSignature } enumeration ||
-            enumerationSignature.ReturnType.ElementType == ElementType.Boolean ||
+            enumerationSignature.ReturnType.ElementType != ElementType.Boolean ||
             (rows[2].OpCode.Code is not (CilCode.Brtrue or CilCode.Brtrue_S or CilCode.Brfalse or CilCode.Brfalse_S) ||
              rows[2].Operand is not CilInstructionLabel { Instruction: { } target }))
             return false;
