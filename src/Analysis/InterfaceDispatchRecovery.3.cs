@@ -396,6 +396,8 @@ public static partial class InterfaceDispatchRecovery
 
         TypeAnalysisContext? Follow(object? value)
         {
+            if (value is TypeAnalysisContext type)
+                return type;
             if (value is not LocalVariable local || !visiting.Add(local))
                 return null;
             if (!definitions.TryGetValue(local, out Instruction? definition))
@@ -403,7 +405,7 @@ public static partial class InterfaceDispatchRecovery
             switch (definition.OpCode)
             {
                 case OpCode.Move:
-                    return Follow(definition.Operands[0]);
+                    return Follow(definition.Operands[1]);
                 case OpCode.Phi:
                 {
                     // Several constructor edges reach one argument join: the provable type is
