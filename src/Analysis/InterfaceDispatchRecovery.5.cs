@@ -63,7 +63,7 @@ public static partial class InterfaceDispatchRecovery
             return 0;
 
         var instruction = X86Utils.Iterate(method).FirstOrDefault(instruction => instruction.IP == row.Address);
-        return instruction.Mnemonic is Iced.Intel.Mnemonic.Movzx or Iced.Intel.Mnemonic.Movsx or Iced.Intel.Mnemonic.Movsxd ? Iced.Intel.RegisterExtensions.GetSize(instruction.Op1Register) : 0;
+        return instruction.Mnemonic is Iced.Intel.Mnemonic.Movzx or Iced.Intel.Mnemonic.Movsx or Iced.Intel.Mnemonic.Movsxd ? (instruction.Op1Kind == Iced.Intel.OpKind.Memory ? Iced.Intel.MemorySizeExtensions.GetSize(instruction.MemorySize) : Iced.Intel.RegisterExtensions.GetSize(instruction.Op1Register)) : 0;
     }
 
     static bool HasStaleFrameAlias(object argument, Graphs.ISILControlFlowGraph graph, IReadOnlyDictionary<LocalVariable, Instruction> definitions)
@@ -184,7 +184,7 @@ public static partial class InterfaceDispatchRecovery
                 continue;
             }
 
-            if (row.Operands.Any(value => Matches(value, local, carriers, false)))
+            if (row.Operands.Any(value => value is AddressOfOperand { Value: LocalVariable taken } && taken == local))
                 return true;
         }
 
@@ -215,7 +215,7 @@ public static partial class InterfaceDispatchRecovery
     {
         LocalVariable { OwnedStorage: { } owner } operand => carriers.Contains(operand) || carriers.Contains(owner) || Equals(operand, local),
         LocalVariable operand => carriers.Contains(operand) || Equals(operand, local),
-        MemoryOperand operand when includeMemory => (operand.Base is LocalVariable { OwnedStorage: { } owner } baseLocal && (carriers.Contains(baseLocal) || carriers.Contains(owner) || Equals(baseLocal, local))) || (operand.Index is LocalVariable { OwnedStorage: { } indexOwner } index && (carriers.Contains(index) || carriers.Contains(indexOwner) || Equals(index, local))),
+        MemoryOperand operand when includeMemory => (operand.Base is LocalVariable baseLocal && (carriers.Contains(baseLocal) || baseLocal.OwnedStorage is { } owner && carriers.Contains(owner) || Equals(baseLocal, local))) || (operand.Index is LocalVariable index && (carriers.Contains(index) || index.OwnedStorage is { } indexOwner && carriers.Contains(indexOwner) || Equals(index, local))),
         _ => false
     };
 
