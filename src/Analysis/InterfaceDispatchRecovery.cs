@@ -51,7 +51,7 @@ public static partial class InterfaceDispatchRecovery
                     stackCaptures.TryAdd(stackCapture.Offset, stackCapture);
             }
 
-            if (!stackCaptures.ContainsKey(StackArgumentOffset(5)))
+            if (!stackCaptures.ContainsKey(StackArgumentOffset(4)))
                 continue;
             for (var position = 4; stackCaptures.TryGetValue(StackArgumentOffset(position), out var stackCapture); position++)
             {
