@@ -215,11 +215,15 @@ internal static class InterfaceOffsetScan
     public static IEnumerable<LocalVariable> ReadLocals(Instruction instruction)
     {
         object? destination = instruction.Destination;
+        var destinationSkipped = false;
 
         foreach (var operand in instruction.Operands)
         {
-            if (operand == destination && operand is LocalVariable)
+            if (!destinationSkipped && operand == destination && operand is LocalVariable)
+            {
+                destinationSkipped = true;
                 continue;
+            }
 
             switch (operand)
             {
