@@ -19,7 +19,7 @@ public static partial class LocalVariables
                 var index = parameter.Index;
                 if (index < 0 || index >= inferred.Length)
                     return true;
-                if (!IsSharedGenericArgument(inferred[index]))
+                if (inferred[index] != null && !IsSharedGenericArgument(inferred[index]))
                     return SameTypeName(inferred[index], actual) || IsSharedGenericArgument(actual);
                 if (IsSharedGenericArgument(actual) || actual.IsValueType || actual is GenericParameterTypeAnalysisContext)
                     return true;
