@@ -229,7 +229,7 @@ namespace Cpp2IL.Core.Analysis
             // An identified type replaces an unidentified slot type, and a value type
             // replaces a reference type.
             if (IsUnidentifiedSlotType(type)
-                || !IsUnidentifiedSlotType(local.Type) && (!local.Type.IsValueType || type.IsValueType))
+                || !IsUnidentifiedSlotType(local.Type) && (local.Type.IsValueType || !type.IsValueType))
                 return false;
 
             local.Type = type;
