@@ -75,7 +75,9 @@ public static class ManagedCallOperandRecovery
                 expectedOperands += 1;
             }
 
-            if (instruction.Operands.Count <= expectedOperands)
+            var markerOperands = (isConstructedFromSlot ? 1 : 0) + (isRecoveredDispatch ? 1 : 0)
+                                 + (isVirtualDelegateTarget ? 1 : 0);
+            if (instruction.Operands.Count <= expectedOperands + markerOperands)
                 continue;
 
             instruction.Operands.RemoveRange(expectedOperands, instruction.Operands.Count - expectedOperands);
