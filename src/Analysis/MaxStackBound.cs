@@ -36,7 +36,7 @@ internal static class MaxStackBound
             var popCount = instruction.GetStackPopCount(body);
             var afterPops = popCount < 0 ? 0 : Math.Max(0, entryDepth - popCount);
             var afterPushes = afterPops + instruction.GetStackPushCount();
-            maximum = Math.Max(maximum, afterPushes);
+            maximum = Math.Max(maximum, Math.Max(entryDepth, afterPushes));
 
             if (instruction.OpCode.Code == CilCode.Ret)
                 continue;
@@ -44,7 +44,8 @@ internal static class MaxStackBound
             switch (instruction.OpCode.FlowControl)
             {
                 case CilFlowControl.Branch:
-                    Enter(instruction.Operand as ICilLabel, afterPushes);
+                    Enter(instruction.Operand as ICilLabel,
+                        instruction.OpCode.Code is CilCode.Leave or CilCode.Leave_S ? 0 : afterPushes);
                     break;
                 case CilFlowControl.ConditionalBranch:
                     if (instruction.Operand is IList<ICilLabel> cases)
