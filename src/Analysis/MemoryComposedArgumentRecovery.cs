@@ -102,7 +102,7 @@ internal sealed partial class MemoryComposedArgumentRecovery : IDisposable
         foreach (var call in graph.Instructions)
         {
             var first = call.OpCode == OpCode.Call ? 2 : 1;
-            if (call.OpCode is OpCode.Load or OpCode.LoadMemory && call.Operands.Count > first
+            if (call.IsCall && call.Operands.Count > first
                 && AddressSource(call.Operands[first]) is { } address
                 && address.Operands[1] is AddressOfOperand { Value: LocalVariable inputVariable }
                 && MemoryValueModel.TryGetFrameOffset(inputVariable, out var inputOffset))
