@@ -250,8 +250,10 @@ internal sealed class MemoryScalarRecovery : IDisposable
 
         if(new[]{lea,store,call}.Any(n=>n.HasLockPrefix||n.HasRepPrefix||n.HasRepnePrefix||n.SegmentPrefix!=Register.None))return false;
         var info=new InstructionInfoFactory();
-        return!native.Values.Any(m=>m.IP!=store.IP&&info.GetInfo(m).GetUsedMemory().Any(u=>u.Access is
-            OpAccess.Write or OpAccess.CondWrite or OpAccess.ReadWrite or OpAccess.ReadCondWrite));
+        return!native.Values.Any(m=>m.IP>store.IP&&m.IP<call.IP&&info.GetInfo(m).GetUsedMemory().Any(u=>(u.Access is
+            OpAccess.Write or OpAccess.CondWrite or OpAccess.ReadWrite or OpAccess.ReadCondWrite)&&
+            (u.Base!=store.MemoryBase||u.Index!=Register.None||(long)u.Displacement<(long)store.MemoryDisplacement64+width&&
+                (long)store.MemoryDisplacement64<(long)u.Displacement+u.MemorySize.GetSize())));
     }
 
     internal sealed record Binding(Instruction Call,int NativePosition,Instruction Store,Instruction Capture,
