@@ -246,13 +246,13 @@ internal static class NamedMethodClassEntries
             if (source is MethodAnalysisContext current)
             {
                 root = current;
-                return true;
+                return eligibleRoot?.Invoke(current) != false;
             }
             if (source is MemoryOperand { IsConstant: true, ValueSize: 8 } constant &&
                 metadataAt?.Invoke((ulong)constant.Addend) is { } constantRoot)
             {
                 root = constantRoot;
-                return true;
+                return eligibleRoot?.Invoke(constantRoot) != false;
             }
 
             // A slot load reads a pointer-aligned entry from the context table reached by an outer path.
