@@ -16,8 +16,8 @@ internal static class NamedMethodClassOrigins
 
     internal static TypeAnalysisContext? Record(ISILControlFlowGraph? graph, TypeAnalysisContext? type)
     {
-        if (type is not null)
-            Recovered.GetOrCreateValue(graph!).Add(type);
+        if (graph is not null && type is not null)
+            Recovered.GetOrCreateValue(graph).Add(type);
 
         return type;
     }
