@@ -147,6 +147,16 @@ internal static class NativeAggregateFactoryContract
                     // Cycles, ABI mismatches and unreduced callees must fail this attempt
                     // without poisoning a later retry; successful callee effects are cached.
                     calleeCache[(slot, address)] = null;
+                    var proven = proveLeaf(slot, address);
+                    if (proven == null)
+                        calleeCache.Remove((slot, address));
+                    else
+                        calleeCache[(slot, address)] = proven;
+                    return proven;
+                }
+                IReadOnlyList<NativeAggregateInitializationProof.Effect>?
+                proveLeaf(int slot, ulong address)
+                {
                     if (GenericContextMethodRecovery.ResolveRGCTXDataMethod(factory, slot, false) is not
                             ConcreteGenericMethodAnalysisContext helperBase)
                         return null;
