@@ -36,9 +36,9 @@ internal static class NativeDelegateAccess
         )
             return false;
 
-        // Walk the types enclosing the caller's type.
+        // Walk the caller's type and the types enclosing it.
         var enclosing = new HashSet<TypeAnalysisContext>();
-        for (var context = useSite.DeclaringType; context is not null && enclosing.Add(context); context = context.DeclaringType)
+        for (var context = useSite; context is not null && enclosing.Add(context); context = context.DeclaringType)
         {
             if (owner.IsAccessibleTo(context))
                 return true;
