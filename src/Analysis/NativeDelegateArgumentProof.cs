@@ -196,7 +196,7 @@ internal static class NativeDelegateArgumentProof
         // Slot 2 carries the address of a stack buffer.
         var (secondSerialization, secondPhysical) = copies[2];
         if (
-            secondPhysical.Code != Code.Mov_Sreg_r64m16 || secondPhysical.MemoryBase != Register.RSP || secondPhysical.MemoryIndex != Register.None ||
+            secondPhysical.Code != Code.Lea_r64_m || secondPhysical.MemoryBase != Register.RSP || secondPhysical.MemoryIndex != Register.None ||
             secondSerialization.Operands[1] is not AddressOfOperand { Value: LocalVariable address } ||
             !ValueTypeStackBufferRecovery.TryGetStackOffset(address, out _)
         )
