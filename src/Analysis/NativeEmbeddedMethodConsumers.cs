@@ -120,7 +120,8 @@ internal static class NativeEmbeddedMethodConsumers
             {
                 System.Reflection.MethodAttributes.Public => true,
                 System.Reflection.MethodAttributes.Assembly => ReferenceEquals(method.DeclaringType?.DeclaringAssembly, current.DeclaringAssembly),
-                System.Reflection.MethodAttributes.Family or System.Reflection.MethodAttributes.FamORAssem => method.DeclaringType != null && current.IsAssignableTo(method.DeclaringType),
+                System.Reflection.MethodAttributes.Family => method.DeclaringType != null && current.IsAssignableTo(method.DeclaringType),
+                System.Reflection.MethodAttributes.FamORAssem => ReferenceEquals(method.DeclaringType?.DeclaringAssembly, current.DeclaringAssembly) || (method.DeclaringType != null && current.IsAssignableTo(method.DeclaringType)),
                 System.Reflection.MethodAttributes.FamANDAssem => method.DeclaringType != null && ReferenceEquals(method.DeclaringType.DeclaringAssembly, current.DeclaringAssembly) && current.IsAssignableTo(method.DeclaringType),
                 _ => false,
             };
