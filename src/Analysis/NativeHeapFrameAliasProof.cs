@@ -71,7 +71,7 @@ internal sealed partial class NativeHeapFrameAliasProof
             method, body, entries);
         InstructionInfoFactory info = new();
         HashSet<ulong> staticImageStores = body
-            .Where(n => n is { Code: Code.Mov_rm64_r64, Op1Kind: OpKind.Memory } &&
+            .Where(n => n is { Code: Code.Mov_rm64_r64, Op0Kind: OpKind.Memory, IsIPRelativeMemoryOperand: true } &&
                 binary.IsFileBackedData(n.IPRelativeMemoryAddress, 8))
             .Select(n => n.IP).ToHashSet();
         Dictionary<TypeAnalysisContext, Allocation> bounds = new();
