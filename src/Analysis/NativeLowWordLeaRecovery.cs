@@ -18,7 +18,7 @@ internal static partial class NativeLowWordLeaRecovery
             return null;
         var fields = type.Fields.Where(f => !f.IsStatic).ToArray();
         if (fields.Length != 2 || fields.Any(f => f.DeclaringType != type || f.BackingData is null || f.OverrideOffset.HasValue || f.OverrideFieldType is not null || f.OverrideAttributes.HasValue ||
-                !f.Attributes.HasFlag(System.Reflection.FieldAttributes.Public) || f.DefaultFieldType.Type == LibCpp2IL.BinaryStructures.Il2CppTypeEnum.IL2CPP_TYPE_I4) ||
+                !f.Attributes.HasFlag(System.Reflection.FieldAttributes.Public) || f.DefaultFieldType.Type != LibCpp2IL.BinaryStructures.Il2CppTypeEnum.IL2CPP_TYPE_I4) ||
             fields.Count(f => f.DefaultOffset == 0) != 1 || fields.Count(f => f.DefaultOffset == 4) != 1)
             return null;
         return fields.Single(f => f.DefaultOffset == 0);
