@@ -220,7 +220,7 @@ internal static class NativeOutFrameCopyRecovery
                 || stackAtCopy + (long)tiles[0].Store.MemoryDisplacement64 != consumer.Region.Offset
                 || tiles[^1].Store.NextIP != consumer.Row.Address
                 || native.Where(n => n.IP > producer.Row.Address && n.IP < consumer.Row.Address
-                    && n.FlowControl != FlowControl.Call).Any(n =>
+                    && n.FlowControl != FlowControl.Call && !tiles.Any(t => t.Load.IP == n.IP || t.Store.IP == n.IP)).Any(n =>
                     info.GetInfo(n).GetUsedMemory().Any(m => m.Base == Register.RSP
                         && m.Access != OpAccess.NoMemAccess
                         && new[] { home, consumer.Region.Offset }.Any(start =>
