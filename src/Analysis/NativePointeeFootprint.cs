@@ -141,7 +141,7 @@ internal static class NativePointeeFootprint
                 if (row.Op0Register == Register.RSP)
                     return null;
                 values.Remove(row.Op0Register);
-                rootOffsets[row.Op0Register] = checked(currentOffset + (long)row.MemoryDisplacement64);
+                rootOffsets[row.Op0Register] = checked(currentOffset + unchecked((long)row.MemoryDisplacement64));
                 continue;
             }
             InstructionInfo info = infoFactory.GetInfo(ref row);
