@@ -61,7 +61,9 @@ internal static class NativeReferenceIdentityRecovery
         var aliases = new HashSet<LocalVariable> { result };
         bool ReadsAlias(object operand) => operand is MemoryOperand
             { Base: LocalVariable { } local, Addend: 0, ValueSize: 8 } && aliases.Contains(local)
-            || operand is MemoryOperand { } memory && (ReadsAlias(memory.Base) || ReadsAlias(memory.Index));
+            || operand is MemoryOperand { } memory
+                && (memory.Base is LocalVariable { } baseLocal && aliases.Contains(baseLocal)
+                    || memory.Index is LocalVariable { } indexLocal && aliases.Contains(indexLocal));
         bool changed;
         do
         {
