@@ -90,7 +90,7 @@ internal static class NativeReferenceMethodInfoAliases
         target = null!;
         if (call.OpCode != OpCode.Call || call.Operands[0] is not ulong direct || call.NumericConversion != null ||
             call.WidthExtension != null || call.ReturnBufferRecovered ||
-            !native.TryGetValue(call.Address, out var invoke) || invoke.Code != Iced.Intel.Code.Call_rm64 ||
+            !native.TryGetValue(call.Address, out var invoke) || invoke.Code != Iced.Intel.Code.Call_rel32_64 ||
             invoke.NearBranchTarget != direct || graph.FindBlockByInstruction(call) is not { } block)
             return false;
         definitions ??= graph.Instructions.Where(i => i.Destination is LocalVariable)
