@@ -29,6 +29,7 @@ internal static class NativeReferencePayloadFlow
             [Register.RDX] = one,
             [Register.R8] = two,
             [Register.R9] = three,
+            [Register.RSP] = new Value(-1, 0, ulong.MaxValue, FramePointer: true),
         }, []);
         states[0] = entry;
         work.Enqueue(0);
@@ -161,10 +162,11 @@ internal static class NativeReferencePayloadFlow
                         return changed;
                         void Intersect<TKey>(Dictionary<TKey, Value> a, Dictionary<TKey, Value> b)
                         {
-                            foreach (var key in a.Keys.ToArray())
+                            foreach (var key in a.Keys.Union(b.Keys).ToArray())
                             {
-                                var combined = Join(a[key], b.GetValueOrDefault(key));
-                                if (combined != a[key])
+                                var current = a.GetValueOrDefault(key);
+                                var combined = Join(current, b.GetValueOrDefault(key));
+                                if (combined != current)
                                 {
                                     changed = true;
                                     if (combined == null)
