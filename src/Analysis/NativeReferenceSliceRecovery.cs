@@ -90,9 +90,9 @@ internal static partial class NativeReferenceSliceRecovery
     {
         var factory = new InstructionInfoFactory();
         return load < call && native.Where(n => n.IP > load && n.IP < call).All(n =>
-            n.IP == load || NativeTransformProof.DirectJumpTargets(n, null).TryGetValue(n.IP, out var targets) && targets.Any(t => t > load && t <= call) || factory.GetInfo(n).GetUsedRegisters().All(u => Iced.Intel.RegisterExtensions.GetFullRegister(u.Register) != Register.RSP || (u.Access == OpAccess.Read && (n.Mnemonic is Mnemonic.Push or Mnemonic.Pop or Mnemonic.Call or Mnemonic.Ret || n.Op0Register != Register.RSP && n.Op1Register != Register.RSP)) ||
-            factory.GetInfo(n).GetUsedMemory().All(m => m.Access is OpAccess.Read or OpAccess.Write or OpAccess.ReadWrite or OpAccess.ReadCondWrite)
-              && (n.IsStackInstruction || n.Op0Register == Register.RSP || n.Op1Register == Register.RSP)));
+            n.IP == load || NativeTransformProof.DirectJumpTargets(n, null).TryGetValue(n.IP, out var targets) && targets.Any(t => t > load && t <= call) || factory.GetInfo(n).GetUsedRegisters().All(u => Iced.Intel.RegisterExtensions.GetFullRegister(u.Register) != Register.RSP || (u.Access == OpAccess.Read && (n.Mnemonic is Mnemonic.Push or Mnemonic.Pop or Mnemonic.Call or Mnemonic.Ret || n.Op0Register != Register.RSP && n.Op1Register != Register.RSP))) &&
+            factory.GetInfo(n).GetUsedMemory().All(m => m.Access is OpAccess.Read or OpAccess.CondRead or OpAccess.NoMemAccess)
+              && !n.IsStackInstruction);
     }
 
     /// <summary>Admits only a non-overloaded registration carrying the exact concrete metadata and calling convention.</summary>
