@@ -193,7 +193,7 @@ internal static class NativeScalarByRefSlotRecovery
                     : StackFree(n, Register.RSP) || i > setup && (n.FlowControl != FlowControl.Next || StackFree(n, parameterRegister))))
                 return false;
         }
-        if (body.Any(n => n.FlowControl is FlowControl.UnconditionalBranch or FlowControl.ConditionalBranch && n.NearBranchTarget > setupAddress && n.NearBranchTarget <= callAddress))
+        if (body.Any(n => n.FlowControl is FlowControl.UnconditionalBranch or FlowControl.ConditionalBranch && n.NearBranchTarget > initAddress && n.NearBranchTarget <= callAddress))
             return false;
 
         Register pointer = local.Op1Register.GetFullRegister();
