@@ -27,8 +27,7 @@ public static class NullCheckRemover
     /// <param name="cfg">The control flow graph to transform.</param>
     public static void Run(ISILControlFlowGraph cfg)
     {
-        // Built once up front, so a variable assigned more than once maps to its last assignment
-        // in graph order.
+        // Built once up front; a variable assigned more than once is left out of the map.
         var defMap = BuildDefMap(cfg);
 
         var modified = false;
@@ -141,11 +140,15 @@ public static class NullCheckRemover
     private static Dictionary<LocalVariable, Instruction> BuildDefMap(ISILControlFlowGraph cfg)
     {
         var map = new Dictionary<LocalVariable, Instruction>();
+        var multiDefs = new HashSet<LocalVariable>();
         foreach (var instr in cfg.Instructions)
         {
-            if (instr.Destination is LocalVariable lv)
-                map[lv] = instr;
+            if (instr.Destination is LocalVariable lv && !map.TryAdd(lv, instr))
+                multiDefs.Add(lv);
         }
+
+        foreach (var v in multiDefs)
+            map.Remove(v);
 
         return map;
     }
