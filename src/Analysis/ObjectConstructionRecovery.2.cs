@@ -276,6 +276,7 @@ public static partial class ObjectConstructionRecovery
         var continuation = endpoints[0];
         // Nothing before the continuation point in its block may throw.
         if (continuation.Block == start ||
+            endpoints.Any(p => p.Block != continuation.Block || p.Index != continuation.Index) ||
             continuation.Block.Instructions.Take(continuation.Index).Any(row => row.OpCode == OpCode.Throw))
             return false;
         var bindings = outcomes[0];
@@ -306,11 +307,12 @@ public static partial class ObjectConstructionRecovery
         foreach (var proofRow in traversed.Where(row => row.Destination is LocalVariable))
         {
             // Every local written during the trace must die inside it. It must not be the
-            // allocated local and must have no reader at a later instruction index, or the whole
+            // allocated local and must have no reader outside the consumed rows at a later instruction index, or the whole
             // recovery fails. Those written by a Move are deleted.
             var proofLocal = (LocalVariable)proofRow.Destination!;
             if (proofLocal == destination || all.Any(
                     user => user.InstructionIndex > proofRow.InstructionIndex &&
+                        !consumed.Contains(user) &&
                         RowReads(user, proofLocal)))
                 return false;
             if (proofRow.OpCode == OpCode.Move)
