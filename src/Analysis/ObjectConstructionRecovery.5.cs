@@ -230,7 +230,8 @@ public static partial class ObjectConstructionRecovery
                                           constructor.DeclaringType?.IsAssignableTo(GetDefinition(chainedMethod.DeclaringType)) == true:
                 {
                     chained = chainedProfiles(GetDefinition(chainedMethod.DeclaringType)!)
-                              .FirstOrDefault(profile => profile.Constructor.Equals(chainedMethod));
+                              .FirstOrDefault(profile => profile.Constructor.Equals(chainedMethod) ||
+                                                         profile.Constructor.Parameters.Count == 0);
                     if (chained is null)
                         return Reject(constructor, "chained-ctor-unprofilable");
                     // The base's effects must run before the derived constructor's own,
