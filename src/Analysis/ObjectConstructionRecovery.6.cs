@@ -223,7 +223,7 @@ public static partial class ObjectConstructionRecovery
             return true;
         if (operand is LocalVariable { IsMethodInfo: true })
             return true;
-        return operand.IsNumeric() && Convert.ToUInt64(operand) == 0;
+        return operand.IsNumeric() && Equals(operand, Convert.ChangeType(0, operand.GetType()));
     }
 
     private static TypeAnalysisContext? GetRuntimeClassType(object operand) => operand switch
@@ -329,7 +329,7 @@ public static partial class ObjectConstructionRecovery
                 continue;
             }
 
-            var block = graph.Blocks.FirstOrDefault(b => b.Instructions.Contains(call));
+            var block = graph.Blocks.FirstOrDefault(b => b.Instructions.Contains(allocation));
             if (block == null || !PureDelegateCorridor(graph, block, allocation, call, definitions, ambiguous, owner)
                 || !certified(call))
             {
@@ -353,7 +353,7 @@ public static partial class ObjectConstructionRecovery
         var arguments = type is GenericInstanceTypeAnalysisContext generic ? generic.GenericArguments.ToArray() : [];
         return invoke != null && invoke.Parameters.Count == target.Parameters.Count
             && ValueTypeStackBufferRecovery.SameSnapshotType(SubstituteGenericArguments(invoke.ReturnType, arguments), target.ReturnType)
-            && !invoke.Parameters.Where((parameter, index) => !ValueTypeStackBufferRecovery.SameSnapshotType(parameter.ParameterType, target.Parameters[index].ParameterType)).Any();
+            && !invoke.Parameters.Where((parameter, index) => !ValueTypeStackBufferRecovery.SameSnapshotType(SubstituteGenericArguments(parameter.ParameterType, arguments), target.Parameters[index].ParameterType)).Any();
     }
 
     private static bool PureDelegateCorridor(ISILControlFlowGraph graph, Block block, Instruction allocation, Instruction call, IReadOnlyDictionary<LocalVariable, Instruction> definitions, HashSet<LocalVariable> ambiguous, object owner)
