@@ -223,7 +223,7 @@ public static partial class ObjectConstructionRecovery
             }
 
             removed.ExceptWith(receiverCopies);
-            var outside = reachable.SelectMany(block => block.Instructions).Where(instruction => instruction.Destination is LocalVariable outputOwner && aliases.Contains(outputOwner) &&
+            var outside = reachable.SelectMany(block => block.Instructions).Where(instruction => !receiverCopies.Contains(instruction) && instruction.Destination is LocalVariable outputOwner && aliases.Contains(outputOwner) &&
                 (instruction.OpCode != OpCode.Call || instruction.NumericConversion != null || instruction.Operands is { Count: 1 } argument && argument[0] is "GC.WriteBarrier")).ToArray();
             if (outside.Length != 0)
             {
