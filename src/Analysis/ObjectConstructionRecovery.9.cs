@@ -25,13 +25,6 @@ public static partial class ObjectConstructionRecovery
             if (graph.Instructions.Where(instruction => instruction != use && instruction.Reads(owner)).ToArray().Length > 1)
                 return false;
             definitions.TryGetValue(owner, out var row);
-            if (owner.Type is { IsValueType: false } type
-                && type.Type is LibCpp2IL.BinaryStructures.Il2CppTypeEnum.IL2CPP_TYPE_CLASS or LibCpp2IL.BinaryStructures.Il2CppTypeEnum.IL2CPP_TYPE_GENERICINST or LibCpp2IL.BinaryStructures.Il2CppTypeEnum.IL2CPP_TYPE_OBJECT
-                && graph.Instructions.Any(instruction => instruction.OpCode == OpCode.Newarr && instruction != row && instruction.Writes(owner)))
-            {
-                return true;
-            }
-
             if (row == null)
                 return false;
             var ownerBlock = graph.FindBlockByInstruction(row);
@@ -42,6 +35,13 @@ public static partial class ObjectConstructionRecovery
                 || ReferenceEquals(ownerBlock, useBlock) && ownerBlock.Instructions.IndexOf(row) >= ownerBlock.Instructions.IndexOf(use))
             {
                 return false;
+            }
+
+            if (owner.Type is { IsValueType: false } type
+                && type.Type is LibCpp2IL.BinaryStructures.Il2CppTypeEnum.IL2CPP_TYPE_CLASS or LibCpp2IL.BinaryStructures.Il2CppTypeEnum.IL2CPP_TYPE_GENERICINST or LibCpp2IL.BinaryStructures.Il2CppTypeEnum.IL2CPP_TYPE_OBJECT
+                && graph.Instructions.Any(instruction => instruction.OpCode == OpCode.Newarr && instruction == row && instruction.Writes(owner)))
+            {
+                return true;
             }
 
             if (row is { OpCode: OpCode.Newobj, NumericConversion: null, Operands: [LocalVariable, TypeAnalysisContext definitionType] }
