@@ -42,13 +42,14 @@ internal static class ObjectSlotRetyping
                 if (Slot(body, instruction) != local)
                     continue;
 
-                if (instruction.OpCode.Code == CilCode.Ldloc)
+                if (instruction.OpCode.Code is CilCode.Ldloc_0 or CilCode.Ldloc_1 or CilCode.Ldloc_2 or CilCode.Ldloc_3 or CilCode.Ldloc_S or CilCode.Ldloc)
                 {
                     stores.Add(i);
                     continue;
                 }
 
-                if (instruction.OpCode.Code != CilCode.Stloc || i == 0 || targets.Contains(instruction))
+                if (instruction.OpCode.Code is not (CilCode.Stloc_0 or CilCode.Stloc_1 or CilCode.Stloc_2 or CilCode.Stloc_3 or CilCode.Stloc_S or CilCode.Stloc)
+                    || i == 0 || targets.Contains(instruction))
                 {
                     clean = true;
                     break;
@@ -58,8 +59,8 @@ internal static class ObjectSlotRetyping
                 if (previous.OpCode.Code == CilCode.Ldnull)
                     continue;
 
-                if (previous.OpCode.Code != CilCode.Ldloc
-                    || previous.Operand is not CilLocalVariable source
+                if (previous.OpCode.Code is not (CilCode.Ldloc_0 or CilCode.Ldloc_1 or CilCode.Ldloc_2 or CilCode.Ldloc_3 or CilCode.Ldloc_S or CilCode.Ldloc)
+                    || Slot(body, previous) is not { } source
                     || !ClosedReference(source.VariableType)
                     || reference is not null && !SignatureComparer.Default.Equals(reference, source.VariableType))
                 {
@@ -200,7 +201,9 @@ internal static class ObjectSlotRetyping
             {
                 foreach (var boxUse in boxUses)
                 {
-                    if (boxUse + 1 >= instructions.Count || !AcceptsNonReference(instructions[boxUse + 1], candidate, body))
+                    if (boxUse + 1 >= instructions.Count || !AcceptsNonReference(instructions[boxUse + 1], candidate, body)
+                        && !(boxUse + 2 < instructions.Count && IsNumericShaped(candidate) && PushesConstant(instructions[boxUse + 1])
+                             && instructions[boxUse + 2].OpCode.StackBehaviourPop == CilStackBehaviour.Pop1_Pop1 && AcceptsNumeric(instructions[boxUse + 2])))
                     {
                         clean = false;
                         break;
@@ -320,13 +323,16 @@ internal static class ObjectSlotRetyping
         return IsNumericShaped(candidate) && AcceptsNumeric(instruction);
     }
 
+    // A constant pushed after the slot leaves the slot's value to the two-operand instruction after it.
+    private static bool PushesConstant(CilInstruction instruction) => instruction.OpCode.Code is
+        CilCode.Ldc_I4_M1 or CilCode.Ldc_I4_0 or CilCode.Ldc_I4_1 or CilCode.Ldc_I4_2 or CilCode.Ldc_I4_3 or
+        CilCode.Ldc_I4_4 or CilCode.Ldc_I4_5 or CilCode.Ldc_I4_6 or CilCode.Ldc_I4_7 or CilCode.Ldc_I4_8 or
+        CilCode.Ldc_I4_S or CilCode.Ldc_I4 or CilCode.Ldc_I8 or CilCode.Ldc_R4 or CilCode.Ldc_R8;
+
     private static bool AcceptsNumeric(CilInstruction instruction)
     {
         return instruction.OpCode.Code switch
         {
-            CilCode.Ldc_I4_M1 or CilCode.Ldc_I4_0 or CilCode.Ldc_I4_1 or CilCode.Ldc_I4_2 or CilCode.Ldc_I4_3 or
-            CilCode.Ldc_I4_4 or CilCode.Ldc_I4_5 or CilCode.Ldc_I4_6 or CilCode.Ldc_I4_7 or CilCode.Ldc_I4_8 or
-            CilCode.Ldc_I4_S or CilCode.Ldc_I4 or CilCode.Ldc_I8 or CilCode.Ldc_R4 or CilCode.Ldc_R8 or
             CilCode.Add or CilCode.Sub or CilCode.Mul or CilCode.Div or CilCode.Div_Un or CilCode.Rem or CilCode.Rem_Un or CilCode.Neg or
             CilCode.And or CilCode.Or or CilCode.Xor or CilCode.Not or CilCode.Shl or CilCode.Shr or CilCode.Shr_Un or
             CilCode.Conv_I1 or CilCode.Conv_I2 or CilCode.Conv_I4 or CilCode.Conv_I8 or CilCode.Conv_R4 or CilCode.Conv_R8 or
