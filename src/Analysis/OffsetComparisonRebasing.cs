@@ -93,6 +93,9 @@ public static class OffsetComparisonRebasing
         var stores = 0;
         for (var i = 0; i < instructions.Count; i++)
         {
+            if (instructions[i].OpCode.Code is CilCode.Ldloca or CilCode.Ldloca_S
+                && instructions[i].GetLocalVariable(body.LocalVariables) == slot)
+                return false;
             if (!instructions[i].IsStloc())
                 continue;
             if (instructions[i].GetLocalVariable(body.LocalVariables) == slot)
