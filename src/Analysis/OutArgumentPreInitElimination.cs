@@ -71,8 +71,9 @@ public static class OutArgumentPreInitElimination
             return false;
         if (instructions[index].GetLocalVariable(locals) is not { } slot)
             return false;
-        // With several stores, give up when another definition of the slot can reach this one.
-        if (stores[slot] != 1 && AnyOtherDefinitionReaches(definitions[slot], successors, index))
+        // With several definitions (stores or address loads), give up when another definition of the slot can reach this one.
+        if ((stores[slot] != 1 || definitions[slot].Count != 1) &&
+            AnyOtherDefinitionReaches(definitions[slot], successors, index))
             return false;
         if (!RedundantLocalPreInitElimination.WritesDefault(instructions[index - 1], slot.VariableType) &&
             !TypedDefault(instructions, locals, slot, index, out start))
