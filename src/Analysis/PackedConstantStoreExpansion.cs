@@ -29,8 +29,9 @@ public static class PackedConstantStoreExpansion
 
     internal static void Run(ISILControlFlowGraph graph, MethodAnalysisContext method)
     {
-        foreach (var block in graph.Blocks)
-            SplitZeroRuns(block, method);
+        if (!CensusOnly)
+            foreach (var block in graph.Blocks)
+                SplitZeroRuns(block, method);
 
         foreach (var block in graph.Blocks)
             for (var index = 0; index < block.Instructions.Count; index++)
@@ -89,10 +90,11 @@ public static class PackedConstantStoreExpansion
                 break;
             }
 
+            var before = rows.Count;
             if (covered.Count > 1)
                 SplitZeroRun(rows, covered, local, method);
 
-            start = covered[^1];
+            start = covered[^1] + rows.Count - before;
         }
     }
 
