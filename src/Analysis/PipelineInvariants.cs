@@ -134,7 +134,7 @@ public static class PipelineInvariants
     private static void Record(string kind, MethodAnalysisContext method, string detail)
     {
         var count = Sink.Counts.GetOrAdd(kind, _ => new int[1]);
-        if (Interlocked.Increment(ref count[0]) <= 600)
+        if (Interlocked.Increment(ref count[0]) <= MaxSamplesPerKind)
             Sink.Samples.TryAdd(kind + "\t" + method.FullName + "\t" + detail, 0);
     }
 
