@@ -272,7 +272,7 @@ internal static class ProtectedRegionLayout
                 // The protected partition of a conditional splits as cleanly as an unconditional edge. The join must
                 // still be the exit.
                 var protectedConditional = allCovered.Length == 2 &&
-                    block.Instructions.LastOrDefault()?.OpCode is OpCode.BranchIfTrue or OpCode.BranchIfFalse &&
+                    block.Instructions.LastOrDefault()?.OpCode is OpCode.ConditionalJump or OpCode.CompareAndJump &&
                     allCovered.Any(covered.Contains) &&
                     allCovered.Where(s => !covered.Contains(s)).All(s => ReferenceEquals(s, graph.ExitBlock));
                 if (allCovered.Length == 0 || (!protectedConditional && !allCovered.All(covered.Contains))) continue;
