@@ -79,7 +79,7 @@ public static class ReceiverProbe
         {
             File.WriteAllLines(OutputPath, new[]
             {
-                "method\taddress\toffset\tshape\tpointsat\tslotwrites\tkind\ttarget",
+                "method\taddress\toffset\tkind\tdefinition\tpointsat\tregion\theldaddress\tslotwrites\tshape\ttarget",
             }.Concat(Rows));
         }
     }
