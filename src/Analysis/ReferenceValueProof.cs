@@ -97,7 +97,8 @@ namespace Cpp2IL.Core.Analysis
         internal static bool SameClosedType(TypeAnalysisContext left, TypeAnalysisContext right)
         {
             return ReferenceEquals(left, right)
-                || left is GenericInstanceTypeAnalysisContext a && right is GenericInstanceTypeAnalysisContext b && ReferenceEquals(a.GenericType, b.GenericType) && a.GenericArguments.SequenceEqual(b.GenericArguments);
+                || left is GenericInstanceTypeAnalysisContext a && right is GenericInstanceTypeAnalysisContext b && ReferenceEquals(a.GenericType, b.GenericType)
+                && a.GenericArguments.Count() == b.GenericArguments.Count() && a.GenericArguments.Zip(b.GenericArguments, (x, y) => SameClosedType(x, y)).All(same => same);
         }
 
         /// <summary>
