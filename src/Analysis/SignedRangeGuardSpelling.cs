@@ -90,8 +90,10 @@ internal static class SignedRangeGuardSpelling
             new CilInstruction(CilOpCodes.Blt, rows[7].CreateLabel()),
             new CilInstruction(rows[0].OpCode, rows[0].Operand),
             new CilInstruction(rows[1].OpCode, rows[1].Operand),
-            new CilInstruction(CilOpCodes.Ble, rows[3].CreateLabel())
-        }.Concat(rows.Skip(7)).Concat(rows.Skip(3).Take(4)).ToArray();
+            new CilInstruction(CilOpCodes.Blt, rows[3].CreateLabel())
+        }.Concat(rows.Skip(7)).Concat(rows.Skip(3).Take(4))
+            .Append(new CilInstruction(CilOpCodes.Br, rows[7].CreateLabel()))
+            .ToArray();
         body.Instructions.Clear();
         foreach (var row in rewritten) body.Instructions.Add(row);
         return true;
