@@ -102,7 +102,12 @@ public static class Simplifier
                     if (instruction.Unsigned && (left < 0 || right < 0))
                         return false;
 
-                    var comparison = left.CompareTo(right);
+                    var comparison = instruction.Operands[1] is not ulong && instruction.Operands[2] is not ulong
+                                     && TryGetIntegerConstant(instruction.Operands[1], out var leftExact) && TryGetIntegerConstant(instruction.Operands[2], out var rightExact)
+                        ? leftExact.CompareTo(rightExact)
+                        : instruction.Operands[1] is ulong leftUnsigned && instruction.Operands[2] is ulong rightUnsigned
+                            ? leftUnsigned.CompareTo(rightUnsigned)
+                            : left.CompareTo(right);
                     value = instruction.OpCode switch
                     {
                         OpCode.CheckEqual => comparison == 0,
@@ -118,7 +123,7 @@ public static class Simplifier
                 }
             case OpCode.Not:
                 {
-                    if (instruction.Operands.Count < 2 || !TryGetBooleanConstant(instruction.Operands[1], out var input))
+                    if (instruction.Operands.Count < 2 || instruction.Operands[1] is not bool input)
                         return false;
 
                     value = !input;
