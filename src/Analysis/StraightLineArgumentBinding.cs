@@ -146,7 +146,11 @@ internal sealed class StraightLineArgumentBinding
                 continue;
             }
 
-            tiledReads[frameRead] = (LocalVariable)frameRead.Operands[1];
+            if (frameRead.Operands[1] is LocalVariable tiledSource)
+            {
+                tiledReads[frameRead] = tiledSource;
+            }
+
             frameRead.PreservesReadTiming = true;
         }
 
