@@ -292,7 +292,8 @@ public static class StructOperationRecovery {
         var operands = new List<object> { null!, destination.Operand };
         MethodAnalysisContext? method;
         if (right != null) {
-            if (!SameType(right.Type, destination.Type) || (method = FindOperatorMethod(owner, destination.Type, opCode)) == null)
+            if (!IsWholeStructLoadable(left) || !IsWholeStructLoadable(right)
+                || !SameType(right.Type, destination.Type) || (method = FindOperatorMethod(owner, destination.Type, opCode)) == null)
                 return false;
 
             operands.Add(left.Operand);
