@@ -337,6 +337,12 @@ public static partial class TypeHierarchyCheckRecovery
                         case LocalVariable local:
                             unread.Remove(local);
                             break;
+                        case FieldReference { Local: LocalVariable fieldLocal }:
+                            unread.Remove(fieldLocal);
+                            break;
+                        case AddressOfOperand { Value: LocalVariable referenced }:
+                            unread.Remove(referenced);
+                            break;
                         case MemoryOperand memory:
                             if (memory.Base is LocalVariable baseLocal)
                                 unread.Remove(baseLocal);
