@@ -176,7 +176,7 @@ internal static class UnresolvedIndirectCallCensus
             if (skipped || dropped || unnamed)
                 rows.Add(Row("warning-method", method, 0, "-", "-", dropped ? "dropped-call-result" : "-", unnamed ? "unnamed-slot" : "-", skipped ? "skipped-indirect" : "-"));
         }
-        rows.Add("complete\t-\t0x0\t0x0\t-\t-\t-\t-\t-");
+        rows.Add("complete\t-\t0x0\t0x0\t-\t-\t-\t-\t-\t-\t-");
         WriteRows(rows);
     }
 
