@@ -60,7 +60,7 @@ public static partial class ValueTypeStackBufferRecovery
                     if (seenTracked.Add(local))
                         foreach (var use in graph.Instructions)
                         {
-                            if (use.OpCode != OpCode.Nop && use != store &&
+                            if (use.OpCode != OpCode.Nop && use != store && use != load &&
                                 !(fill.CaptureTransport?.Contains(use) ?? false) &&
                                 use.Operands.Skip(use.OpCode is OpCode.MemoryLoad or OpCode.MemoryStore ? 1 : 0)
                                     .Any(operand => OperandReadsLocal(operand, local)))
