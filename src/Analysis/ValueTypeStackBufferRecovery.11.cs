@@ -43,7 +43,7 @@ public static partial class ValueTypeStackBufferRecovery
                     if (write.Index < state.End)
                     {
                         int from = Math.Max(write.Offset, fill.Offset) - fill.Offset, to = Math.Min(write.Offset + write.Width, fill.Offset + fill.Size) - fill.Offset;
-                        if (!spared.Contains(write.Instruction) && !CopiesSameBytes(write, stores) && Enumerable.Range(from, to - from).Any(b => open[b]))
+                        if (!spared.Contains(write.Instruction) && !CopiesSameBytes(write, stores) && Enumerable.Range(from, Math.Max(0, to - from)).Any(b => open[b]))
                             return true;
                         for (int position = from; position < to; position++)
                             open[position] = false;
