@@ -300,7 +300,7 @@ public static partial class ValueTypeStackBufferRecovery
                     : "ref";
                 var local = instruction.Operands[operandIndex] as LocalVariable ?? (instruction.Operands[operandIndex] as AddressOfOperand)?.Value as LocalVariable;
                 ByRefSlotCensus.Record(method, callee, parameterIndex, byRef, offset,
-                    local?.Type?.FullName ?? "-", IsStateMachineType(element), kind);
+                    local?.Type?.FullName ?? "-", element != null && IsStateMachineType(element), kind);
             }
         }
     }
