@@ -183,11 +183,12 @@ public static partial class ValueTypeStackBufferRecovery
             {
                 return false;
             }
-            // Only blocks that dominate the reload's block are scanned, because every path to the
-            // reload passes through them.
+            // Blocks that dominate the reload's block are scanned, because every path to the
+            // reload passes through them, and so are blocks on any path from the spill to it.
+            var between = BlocksBetween(spillBlock, blockReload);
             foreach (var b in graph.Blocks)
             {
-                if (!dominators.Dominates(b, blockReload))
+                if (!dominators.Dominates(b, blockReload) && !between.Contains(b))
                 {
                     continue;
                 }
@@ -240,6 +241,41 @@ public static partial class ValueTypeStackBufferRecovery
                 }
             }
             return true;
+        }
+
+        /// Blocks reachable from the first block that can also reach the second.
+        private static HashSet<Block> BlocksBetween(Block from, Block to)
+        {
+            var reaching = new HashSet<Block> { to };
+            var work = new Stack<Block>();
+            work.Push(to);
+            while (work.Count > 0)
+            {
+                foreach (var p in work.Pop().Predecessors)
+                {
+                    if (reaching.Add(p))
+                    {
+                        work.Push(p);
+                    }
+                }
+            }
+            var between = new HashSet<Block>();
+            if (reaching.Contains(from))
+            {
+                between.Add(from);
+                work.Push(from);
+            }
+            while (work.Count > 0)
+            {
+                foreach (var s in work.Pop().Successors)
+                {
+                    if (reaching.Contains(s) && between.Add(s))
+                    {
+                        work.Push(s);
+                    }
+                }
+            }
+            return between;
         }
 
         /// Which spill produced this value. Null means no single definition
