@@ -841,7 +841,7 @@ public static class VirtualDispatchRecovery
         var position = 0;
         var totalSlots = target.Parameters.Count + (!target.IsStatic ? 1 : 0);
         var hiddenReturnBuffer = usesHiddenReturnBuffer(target);
-        if (hiddenReturnBuffer && totalSlots > CapturedArgumentRegisters)
+        if (hiddenReturnBuffer && totalSlots >= CapturedArgumentRegisters)
             return false;
         // Stack arguments always require proof of their values.
         var proveRawArguments = requireArgumentProof || totalSlots > CapturedArgumentRegisters;
