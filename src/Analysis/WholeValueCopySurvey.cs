@@ -79,7 +79,7 @@ public static class WholeValueCopySurvey
     private static bool KeepsWholeValue(object destination, int stagedWidth, int pointerSize, Dictionary<string, int> slotWidths)
         => destination switch
         {
-            LocalVariable { Register.Name: { } name } when name.StartsWith("stack_") => stagedWidth > pointerSize || !slotWidths.TryGetValue(name, out var width) || width >= stagedWidth,
+            LocalVariable { Register.Name: { } name } when name.StartsWith("stack_") => !slotWidths.TryGetValue(name, out var width) || width >= stagedWidth,
             MemoryOperand memory => stagedWidth > 0 && memory.ValueSize >= stagedWidth,
             _ => false,
         };
