@@ -83,7 +83,7 @@ public static class WideFieldCopyExpansion
             var match = readLeaves.SingleOrDefault(candidate => candidate.At == start + coveredBytes);
             if (leaf.At != coveredBytes || match == null || match.Width != leaf.Width
                 || !ValueTypeStackBufferRecovery.SameSnapshotType(leaf.Path[^1].FieldType, match.Path[^1].FieldType)
-                || !CanBeNamed(leaf.Path, method) || !CanBeAssigned(leaf.Path, method))
+                || !CanBeNamed(leaf.Path, method) || !CanBeNamed(match.Path, method) || !CanBeAssigned(leaf.Path, method))
                 return false;
 
             pairs.Add((leaf.Path, match.Path, coveredBytes, leaf.Width));
