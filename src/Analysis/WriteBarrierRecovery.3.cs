@@ -105,12 +105,22 @@ public static partial class WriteBarrierRecovery
                 return false;
             }
 
-            if (instruction.Mnemonic == Mnemonic.Nop ||
-                instruction.Mnemonic == Mnemonic.Xor &&
-                instruction.Op0Kind == OpKind.Register && instruction.Op1Kind == OpKind.Register &&
-                instruction.Op0Register.GetSize() is 1 or 2 or 8 &&
-                instruction.Op0Register == instruction.Op1Register)
+            if (instruction.Mnemonic == Mnemonic.Nop)
                 continue;
+
+            if (instruction.Mnemonic == Mnemonic.Xor &&
+                instruction.Op0Kind == OpKind.Register && instruction.Op1Kind == OpKind.Register &&
+                instruction.Op0Register.GetSize() is 1 or 2 or 4 or 8 &&
+                instruction.Op0Register == instruction.Op1Register)
+            {
+                // A full or 32-bit self-xor zeroes the register; a narrow one only lowers its value.
+                var clearedRegister = instruction.Op0Register.GetFullRegister();
+                var previous = EmptyRegister(clearedRegister, ref state);
+                state[clearedRegister] = instruction.Op0Register.GetSize() is 4 or 8
+                    ? new(0, 0, null, ulong.MaxValue)
+                    : new(null, previous.Maximum, null, ulong.MaxValue);
+                continue;
+            }
 
             if (instruction.Mnemonic == Mnemonic.Prefetchw)
             {
