@@ -41,7 +41,7 @@ public static partial class WriteBarrierRecovery
 		DeferBitmapRegions(method.ControlFlowGraph!, regions);
 		cfgChanged |= PruneBitmapHelperCaptures(method.ControlFlowGraph!, regions,
 			(call, helper) => helper == bitmap.Helper && method.BaselineRecoveredCallMatchesNative(call, bitmap.Helper)
-			                  && IncomingArgumentIsUnused(method, bitmap.Helper, 2));
+			                  && IncomingArgumentIsUnused(method, bitmap.Helper, 3));
 		// Unused inputs can become constants only after the schedule has been certified.
 		cfgChanged |= NeutralizeUnusedBitmapCaptures(method.ControlFlowGraph!, regions,
 			(call, helper, argument) => argument != 1 && method.BaselineRecoveredCallMatchesNative(call, helper)
