@@ -58,6 +58,8 @@ public static class ZeroComparisonFolding
 
             // otherwise the next instruction must be an equality branch against the zero
             CilInstruction afterConstant = instructions[i + 1];
+            if (branchTargets.Contains(afterConstant))
+                continue;
 
             if (afterConstant.OpCode.Code == CilCode.Beq || afterConstant.OpCode.Code == CilCode.Beq_S)
                 afterConstant.OpCode = CilOpCodes.Brfalse;
