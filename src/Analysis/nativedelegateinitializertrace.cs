@@ -120,7 +120,11 @@ internal static partial class NativeDelegateInitializerTrace
                     lhs = OperandValue(row, 0);
                     rhs = OperandValue(row, 1);
                     if (lhs is { Kind: Kind.Constant } b && rhs is { Kind: Kind.Constant } a)
-                        flags = row.Mnemonic is Mnemonic.Cmp ? b.Data == a.Data : (b.Data & a.Data) == 0;
+                    {
+                        var width = row.Op0Kind is OpKind.Register ? row.Op0Register.GetSize() : row.MemorySize.GetSize();
+                        var mask = width < 8 ? (1L << 8 * width) - 1 : -1L;
+                        flags = row.Mnemonic is Mnemonic.Cmp ? (b.Data & mask) == (a.Data & mask) : (b.Data & a.Data & mask) == 0;
+                    }
                     else if (lhs is { Kind: Kind.Owner } && rhs is { Kind: Kind.Owner }
                         && row.Mnemonic == Mnemonic.Test)
                         flags = false;
