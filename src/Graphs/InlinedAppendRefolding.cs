@@ -47,7 +47,7 @@ public static class InlinedAppendRefolding
         var lengthOffset = Il2CppArrayUtils.GetLengthOffset(context.AppContext.Binary);
         var firstItemOffset = Il2CppArrayUtils.GetFirstItemOffset(context.AppContext.Binary);
         return Run(graph, lengthOffset, firstItemOffset,
-            (collection, helper) => ResolveFoldTarget(collection, helper, lengthOffset, firstItemOffset));
+            (collection, helper) => ResolveFoldTarget(collection, helper, lengthOffset, firstItemOffset) is { } target && Definition(target) != Definition(context) ? target : null);
     }
 
     internal static bool Run(ISILControlFlowGraph graph, long lengthOffset, long firstItemOffset,
