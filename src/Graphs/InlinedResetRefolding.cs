@@ -376,6 +376,8 @@ public static class InlinedResetRefolding
             site.Join.Predecessors.Add(site.Head);
 
         site.Arm.Predecessors.Clear();
+        foreach (var successor in site.Arm.Successors)
+            successor.Predecessors.Remove(site.Arm);
         site.Arm.Successors.Clear();
         graph.Blocks.Remove(site.Arm);
 
@@ -426,7 +428,7 @@ public static class InlinedResetRefolding
         if (resolved is null) return null;
 
         // The site's blanking call must be the one the target's own reset makes.
-        if (siteTail is not null && (!FoldTails.TryGetValue(owner, out var tail) || Definition(siteTail) != tail))
+        if (siteTail is not null && (!FoldTails.TryGetValue(owner, out var tail) || tail is null || Definition(siteTail) != Definition(tail)))
             return null;
 
         return generic is not null
