@@ -46,12 +46,12 @@ internal static class RuntimeHelperReachability
             {
                 if (call.Op0Kind != OpKind.NearBranch64)
                     continue;
-                // An unconditional jump into the body is a fallthrough window boundary, not a
+                // A jump into the body is a fallthrough window boundary or local branch, not a
                 // callee. A jump with a target outside the body is an edge, and not enqueuing it
                 // is an under-report.
-                if (call.FlowControl == FlowControl.UnconditionalBranch && instructionIps.Contains(call.NearBranchTarget))
+                if ((call.FlowControl is FlowControl.UnconditionalBranch or FlowControl.ConditionalBranch) && instructionIps.Contains(call.NearBranchTarget))
                     continue;
-                if (call.FlowControl is FlowControl.Call or FlowControl.UnconditionalBranch)
+                if (call.FlowControl is FlowControl.Call or FlowControl.UnconditionalBranch or FlowControl.ConditionalBranch)
                     queue.Enqueue(call.NearBranchTarget);
             }
         }
