@@ -124,19 +124,22 @@ namespace Cpp2IL.Core.Il2CppApiFunctions
                         else if (result.Right.Origin == "imported" && !call && guidCall) guidAcceptedReturn = true;
                     }
 
-                    if (result.Left.Origin == "call@" + (nullReturn ? body.First(r => r.Mnemonic == Mnemonic.Call && r.NearBranchTarget == assignable).IP.ToString() : string.Empty))
+                    if (result.Left.Origin == "call@" + (nullReturn && body.Any(r => r.Mnemonic == Mnemonic.Call && r.NearBranchTarget == assignable) ? body.First(r => r.Mnemonic == Mnemonic.Call && r.NearBranchTarget == assignable).IP.ToString() : string.Empty))
                     {
                         var call = body.First(r => r.Mnemonic == Mnemonic.Call && r.NearBranchTarget == assignable);
-                        if (call.IP + (ulong)call.Length <= body[0].IP + (ulong)body.Count &&
+                        if (call.IP + (ulong)call.Length <= body[body.Count - 1].IP &&
                             factory.GetInfo(body.First(r => r.IP == call.IP + (ulong)call.Length)).GetUsedRegisters().Any(r => r.Register == Register.RSI && r.Access == OpAccess.Write) &&
                             state.Guards.Any(AssignableGuard))
+                        {
+                            var fallbackReturnsOne = true;
                             objectFallback = RuntimeHelperFlow.Walk(body, (inner, values) =>
                             {
                                 if (inner.FlowControl == FlowControl.Return &&
                                     values.Controls.Contains("call@" + call.IP + ":bool@" + (result.ExitOnTrue ? "false" : "true")))
-                                    objectFallback &= values.Read(Register.AL).IsConstant(1);
+                                    fallbackReturnsOne &= values.Read(Register.AL).IsConstant(1);
                             },
-                            null, 20000, null, null, null, null, false, null, null, false);
+                            null, 20000, null, null, null, null, false, null, null, false) && fallbackReturnsOne;
+                        }
                     }
                 }
                 if (row.FlowControl == FlowControl.Return && state.Read(Register.AL).Origin == "call@" + body.LastOrDefault(r => r.Op0Kind == OpKind.NearBranch64).IP)
