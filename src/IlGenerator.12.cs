@@ -335,9 +335,10 @@ namespace Cpp2IL.Core
                 return false;
 
             if (derived is SzArrayTypeAnalysisContext array)
-                return target is SzArrayTypeAnalysisContext targetArray
+                return (target is SzArrayTypeAnalysisContext targetArray
                        && !array.ElementType.IsValueType && !targetArray.ElementType.IsValueType
-                       && DerivesFrom(array.ElementType, targetArray.ElementType, depth + 1);
+                       && DerivesFrom(array.ElementType, targetArray.ElementType, depth + 1))
+                       || target.FullName == "System.Object";
 
             var (definition, genericArguments) = derived is GenericInstanceTypeAnalysisContext instance
                 ? (instance.GenericType ?? derived, instance.GenericArguments)
