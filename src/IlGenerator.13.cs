@@ -484,7 +484,7 @@ public static partial class IlGenerator
     {
         domain = null;
         refusal = WideShiftCountRefusal.NotAShift;
-        if (instruction.OpCode is not (OpCode.ShiftRight or OpCode.UnsignedShiftRight))
+        if (instruction.OpCode is not (OpCode.ShiftLeft or OpCode.ShiftRight or OpCode.UnsignedShiftRight))
         {
             return false;
         }
