@@ -465,7 +465,7 @@ public static partial class IlGenerator
             case long signedLong when signedLong is >= int.MinValue and <= uint.MaxValue:
                 value = unchecked((int)signedLong);
                 return true;
-            case ulong unsignedLong when unsignedLong <= uint.MaxValue || unsignedLong is >= 0xFFFFFFFF00000000UL and <= ulong.MaxValue:
+            case ulong unsignedLong when unsignedLong <= uint.MaxValue || unsignedLong is >= 0xFFFFFFFF80000000UL and <= ulong.MaxValue:
                 value = unchecked((int)unsignedLong);
                 return true;
             case bool booleanValue:
