@@ -332,7 +332,7 @@ public static partial class IlGenerator
             return false;
 
         var invokeMethod = FindMethodOnType(delegateType, "Invoke", false);
-        if (invokeMethod is null)
+        if (invokeMethod is null || !invokeMethod.IsVoid && instruction.Operands[1] is not LocalVariable)
             return false;
 
         var providedArguments = BuildDelegateInvokeArguments(
