@@ -171,7 +171,7 @@ public static partial class IlGenerator
         }
 
         instructions.Add(CilOpCodes.Ldc_I4, (int)value);
-        instructions.Add(type == Il2CppTypeEnum.IL2CPP_TYPE_I ? CilOpCodes.Conv_I : CilOpCodes.Conv_U);
+        instructions.Add(type == Il2CppTypeEnum.IL2CPP_TYPE_I || value < 0 ? CilOpCodes.Conv_I : CilOpCodes.Conv_U);
         return true;
     }
 
@@ -391,7 +391,7 @@ public static partial class IlGenerator
 
             for (var i = 0; i < other.Operands.Count; i++)
             {
-                if (other.OpCode == OpCode.Move && i == 0)
+                if (other.OpCode == OpCode.Move && i == 0 && other.Operands[i] is LocalVariable)
                     continue;
 
                 if (MentionsLocal(other.Operands[i], result))
