@@ -265,7 +265,7 @@ public static partial class IlGenerator
             case { Parent: not null }:
             {
                 if (field.Parent.Field.IsStatic)
-                    method.CilMethodBody!.Instructions.Add(CilOpCodes.Ldsflda, field.Parent.Field.ToFieldDescriptor(method.DeclaringModule!));
+                    method.CilMethodBody!.Instructions.Add(field.Parent.Field.FieldType.IsValueType ? CilOpCodes.Ldsflda : CilOpCodes.Ldsfld, field.Parent.Field.ToFieldDescriptor(method.DeclaringModule!));
                 else
                 {
                     LoadFieldOwner(field.Parent, method, locals);
