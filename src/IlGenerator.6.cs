@@ -67,7 +67,7 @@ namespace Cpp2IL.Core
                 return false;
             }
 
-            var expectedNamePrefix = "<" + context.Name + ">d";
+            var expectedNamePrefix = "<" + KickoffName(context) + ">d";
             var stateMachineTypeDefinition = context.DeclaringType.NestedTypes.FirstOrDefault(t =>
                 t.Name == expectedNamePrefix || t.Name.StartsWith(expectedNamePrefix, StringComparison.Ordinal));
 
