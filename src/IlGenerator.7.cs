@@ -240,7 +240,9 @@ public static partial class IlGenerator
         return field.Visibility switch
         {
             FieldAttributes.Public => true,
-            FieldAttributes.Family or FieldAttributes.FamORAssem => AccessibilityExtensions.IsAssignableTo(container, field.DeclaringType),
+            FieldAttributes.Family => AccessibilityExtensions.IsAssignableTo(container, field.DeclaringType),
+            FieldAttributes.FamORAssem => field.DeclaringType.DeclaringAssembly == container.DeclaringAssembly
+                || AccessibilityExtensions.IsAssignableTo(container, field.DeclaringType),
             FieldAttributes.Assembly => field.DeclaringType.DeclaringAssembly == container.DeclaringAssembly,
             FieldAttributes.FamANDAssem => field.DeclaringType.DeclaringAssembly == container.DeclaringAssembly
                 && AccessibilityExtensions.IsAssignableTo(container, field.DeclaringType),
@@ -370,11 +372,19 @@ public static partial class IlGenerator
             {
                 var consumer = instructions[consumerIndex];
 
-                if (consumer.Destination == returnLocal)
-                    break;
+                var redefines = consumer.Destination == returnLocal;
+                var destinationIndex = redefines ? DestinationOperandIndex(consumer) : -1;
 
                 for (var operandIndex = 0; operandIndex < consumer.Operands.Count; operandIndex++)
+                {
+                    if (operandIndex == destinationIndex)
+                        continue;
+
                     consumer.Operands[operandIndex] = ReplaceLocal(consumer.Operands[operandIndex], returnLocal, splitLocal);
+                }
+
+                if (redefines)
+                    break;
             }
         }
     }
@@ -384,6 +394,7 @@ public static partial class IlGenerator
         => operand switch
         {
             LocalVariable value => value == local,
+            AddressOfOperand address => ReferencesLocal(address.Value, local),
             MemoryOperand memory => ReferencesLocal(memory.Base, local) || ReferencesLocal(memory.Index, local),
             FieldReference value => value.Local == local,
             ElementReference value => ReferencesLocal(value.Array, local),
@@ -395,6 +406,7 @@ public static partial class IlGenerator
         => operand switch
         {
             LocalVariable value when value == oldLocal => newLocal,
+            AddressOfOperand address when ReferencesLocal(address.Value, oldLocal) => new AddressOfOperand(ReplaceLocal(address.Value, oldLocal, newLocal)),
             MemoryOperand memory => new MemoryOperand(
                 memory.Base == null ? null : ReplaceLocal(memory.Base, oldLocal, newLocal),
                 memory.Index == null ? null : ReplaceLocal(memory.Index, oldLocal, newLocal),
