@@ -104,7 +104,7 @@ public static partial class IlGenerator
         //Belt-and-braces for blocks reachable by neither normal nor exceptional edges.
         if (visited.Count < graph.Blocks.Count)
         {
-            foreach (var block in Reachable(graph))
+            foreach (var block in graph.Blocks)
                 if (!visited.Contains(block))
                     Visit(block);
         }
