@@ -953,7 +953,10 @@ public static class AutoPropertyAccess
         if (field.IsFamily || field.IsFamilyAndAssembly)
             return !Derives(siteType, declaringType);
 
-        if (field.IsAssembly || field.IsFamilyOrAssembly)
+        if (field.IsAssembly)
+            return declaringType.DeclaringModule != siteType.DeclaringModule;
+
+        if (field.IsFamilyOrAssembly)
             return declaringType.DeclaringModule != siteType.DeclaringModule && !Derives(siteType, declaringType);
 
         for (var type = siteType; type is not null; type = type.DeclaringType)
