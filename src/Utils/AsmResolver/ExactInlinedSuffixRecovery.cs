@@ -334,6 +334,7 @@ public static class ExactInlinedSuffixRecovery
             IMethodDescriptor ma when b is IMethodDescriptor mb => SignatureComparer.Default.Equals(ma, mb),
             ITypeDefOrRef ta when b is ITypeDefOrRef tb => SignatureComparer.Default.Equals(ta, tb),
             int ia when b is int ib => ia == ib,
+            sbyte ba when b is sbyte bb => ba == bb,
             long la when b is long lb => la == lb,
             float fa when b is float fb => BitConverter.SingleToInt32Bits(fa) == BitConverter.SingleToInt32Bits(fb),
             double da when b is double db => BitConverter.DoubleToInt64Bits(da) == BitConverter.DoubleToInt64Bits(db),
