@@ -481,7 +481,7 @@ public static class InlinedKickoffRefolding
             return kickoff;
 
         var parameters = type.GenericParameters
-            .Select((_, index) => (TypeSignature)new GenericParameterSignature(GenericParameterType.Method, index))
+            .Select((_, index) => (TypeSignature)new GenericParameterSignature(GenericParameterType.Type, index))
             .ToArray();
 
         return new MemberReference(
