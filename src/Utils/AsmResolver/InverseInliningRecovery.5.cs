@@ -38,7 +38,7 @@ internal static partial class InverseInliningRecovery {
                 if (r.Operand is ICilLabel) {
                     if (r.Operand is not CilInstructionLabel { Instruction: { } target })
                         return false;
-                    work.Push(Array.FindIndex(rows, x => ReferenceEquals(x, target)));
+                    work.Push(TargetIndex(body, rows, target));
                 }
                 if (r.OpCode.Code is not (CilCode.Br_S or CilCode.Br))
                     work.Push(i + 1);
@@ -185,7 +185,7 @@ internal static partial class InverseInliningRecovery {
             if (row.Operand is ICilLabel) {
                 if (row.Operand is not CilInstructionLabel { Instruction: { } target })
                     return false;
-                work.Enqueue((Array.FindIndex(rows, r => ReferenceEquals(r, target)), after));
+                work.Enqueue((TargetIndex(body, rows, target), after));
             }
             if (row.OpCode.Code is not (CilCode.Br or CilCode.Br_S))
                 work.Enqueue((i + 1, after));
@@ -194,6 +194,16 @@ internal static partial class InverseInliningRecovery {
     }
 
     private static CilInstruction[] Rows(CilMethodBody body) => [.. body.Instructions.Where(r => r.OpCode.Code != CilCode.Nop)];
+
+    private static int TargetIndex(CilMethodBody body, CilInstruction[] rows, CilInstruction target) {
+        int k = body.Instructions.IndexOf(target);
+        while (k >= 0 && k < body.Instructions.Count && body.Instructions[k].OpCode.Code == CilCode.Nop)
+            k++;
+        if (k < 0 || k >= body.Instructions.Count)
+            return -1;
+        var resolved = body.Instructions[k];
+        return Array.FindIndex(rows, x => ReferenceEquals(x, resolved));
+    }
     
     private static bool SameRead(CilMethodBody body, CilInstruction a, CilInstruction b)
         => a.IsLdarg() && b.IsLdarg() ? a.GetParameter(body.Owner.Parameters) == b.GetParameter(body.Owner.Parameters)
