@@ -131,6 +131,7 @@ internal static class InverseInliningTerminalView
         internal bool RestoreOutside()
         {
             var retained = hvd.Instructions.ToHashSet(InlineThrowOrigin.Identity);
+            var moved = moves.SelectMany(m => m.Source).ToHashSet(InlineThrowOrigin.Identity);
             foreach (var (guard, source) in moves)
                 if (source.Any(retained.Contains) != source.All(retained.Contains) || retained.Contains(guard) != source.All(retained.Contains))
                     return false;
@@ -143,8 +144,9 @@ internal static class InverseInliningTerminalView
                 guard.Operand = state.Operand;
                 foreach (var row in source)
                     hvd.Instructions.Remove(row);
+                moved.ExceptWith(source);
                 var anchor = Array.IndexOf(original, source[^1]) + 1;
-                while (anchor < original.Length && !hvd.Instructions.Contains(original[anchor]))
+                while (anchor < original.Length && (!hvd.Instructions.Contains(original[anchor]) || moved.Contains(original[anchor])))
                     anchor++;
                 var at = anchor == original.Length ? hvd.Instructions.Count : hvd.Instructions.IndexOf(original[anchor]);
                 foreach (var add in source)
