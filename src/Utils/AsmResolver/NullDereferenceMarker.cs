@@ -16,7 +16,7 @@ namespace Cpp2IL.Core.Utils.AsmResolver;
 ///
 /// A null receiver is one of:
 ///   <c>ldnull</c>,
-///   <c>castclass</c>/<c>isinst</c>/<c>unbox.any</c> over a null source (these yield null, they do not throw), and
+///   <c>castclass</c>/<c>isinst</c>, or <c>unbox.any</c> to a reference type, over a null source (these yield null, they do not throw), and
 ///   a local whose every store takes null from the instruction right before it and whose address is never taken.
 /// </summary>
 public static class NullDereferenceMarker
@@ -113,16 +113,20 @@ public static class NullDereferenceMarker
         return sites;
     }
 
-    /// <summary>castclass, isinst and unbox.any are no-ops on a null reference.</summary>
+    /// <summary>castclass, isinst and unbox.any to a reference type are no-ops on a null reference.</summary>
     private static bool IsTransparent(CilInstruction instruction)
     {
         var code = instruction.OpCode.Code;
-        return code is CilCode.Castclass or CilCode.Isinst or CilCode.Unbox_Any;
+        return code is CilCode.Castclass or CilCode.Isinst
+            || (code == CilCode.Unbox_Any && !IsValueTypeOperand(instruction));
     }
 
+    private static bool IsValueTypeOperand(CilInstruction instruction) =>
+        instruction.Operand is ITypeDescriptor type && type.TryGetIsValueType(type.ContextModule?.RuntimeContext) == true;
+
     /// <summary>
-    /// How many stack entries an instruction removes, or 0 when the answer is not knowable from the
-    /// body alone.
+    /// How many stack entries an instruction removes, or int.MaxValue when the answer is not knowable
+    /// from the body alone, so that the whole modelled stack is dropped.
     /// </summary>
     private static int PopCount(CilInstruction instruction, CilMethodBody body)
     {
@@ -132,7 +136,7 @@ public static class NullDereferenceMarker
         }
         catch
         {
-            return 0; // assume nothing unproven was consumed
+            return int.MaxValue; // keep no entry whose position is no longer known
         }
     }
 
@@ -149,6 +153,10 @@ public static class NullDereferenceMarker
             case CilCode.Ldflda:
             case CilCode.Ldlen:
                 return 0; // the object reference on top of the stack
+
+            case CilCode.Unbox_Any:
+                // Unboxing null to a value type throws; to a reference type it yields null.
+                return IsValueTypeOperand(instruction) ? 0 : -1;
 
             case CilCode.Stfld:
                 return 1; // the object under the stored value
@@ -205,8 +213,9 @@ public static class NullDereferenceMarker
 
         // Iterated, so that a copy from another local is judged against stores and address-taking
         // that appear later in the body.
-        for (int pass = 0; pass < 3; pass++)
+        for (int pass = 0, previous = -1; pass < 2 || nonNull.Count != previous; pass++)
         {
+            previous = nonNull.Count;
             for (int i = 0; i < instructions.Count; i++)
             {
                 int index = LocalIndex(instructions[i], out bool isStore, out bool isAddress);
