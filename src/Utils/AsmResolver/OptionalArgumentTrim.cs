@@ -93,7 +93,7 @@ public static class OptionalArgumentTrim
         {
             var push = instructions[index];
 
-            if (argument.IsValueType)
+            if (argument.IsValueType || argument is GenericParameterSignature)
             {
                 var slot = new CilLocalVariable(argument);
                 body.LocalVariables.Add(slot);
@@ -274,8 +274,10 @@ public static class OptionalArgumentTrim
                 when push.IsLdcI4() =>
                 push.GetLdcI4Constant() == declared.Type switch
                 {
-                    ElementType.Boolean or ElementType.I1 or ElementType.U1 => data.Length == 0 ? 0 : data[0],
-                    ElementType.Char or ElementType.I2 or ElementType.U2 => data.Length > 1 ? BitConverter.ToInt16(data, 0) : 0,
+                    ElementType.Boolean or ElementType.U1 => data.Length == 0 ? 0 : data[0],
+                    ElementType.I1 => data.Length == 0 ? 0 : (sbyte)data[0],
+                    ElementType.Char or ElementType.U2 => data.Length > 1 ? BitConverter.ToUInt16(data, 0) : 0,
+                    ElementType.I2 => data.Length > 1 ? BitConverter.ToInt16(data, 0) : 0,
                     _ => data.Length > 3 ? BitConverter.ToInt32(data, 0) : 0
                 },
 
