@@ -37,6 +37,7 @@ public static class ConstructedTypeFromStore
         // This is set before the parallel loop starts, because every worker thread's Resolve reads
         // it; a later call replaces it for all later resolutions.
         _runtimeContext = runtimeContext;
+        Resolutions.Clear();
 
         Parallel.ForEach(
             modules.SelectMany(module => module.GetAllTypes())
@@ -188,7 +189,7 @@ public static class ConstructedTypeFromStore
             // within its own module.
             if (current.DeclaringType is null)
                 return current.IsPublic || current.DeclaringModule == site.DeclaringModule;
-            if (current.IsNestedPrivate && !Nested(site, current.DeclaringType))
+            if (current.IsNestedPrivate && site != current.DeclaringType && !Nested(site, current.DeclaringType))
                 return false;
             if ((current.IsNestedAssembly || current.IsNestedFamilyAndAssembly) && current.DeclaringModule != site.DeclaringModule)
                 return false;
