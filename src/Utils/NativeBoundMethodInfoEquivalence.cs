@@ -51,7 +51,7 @@ internal static class NativeBoundMethodInfoEquivalence
         {
             var flow = instruction.FlowControl;
             if ((flow == FlowControl.ConditionalBranch || flow == FlowControl.UnconditionalBranch) &&
-                instruction.Op0Kind == OpKind.NearBranch64 && instruction.NearBranchTarget <= load.IP &&
+                instruction.Op0Kind == OpKind.NearBranch64 && instruction.NearBranchTarget <= load.NextIP &&
                 instruction.NearBranchTarget >= specialized[0].IP)
             {
                 return false;
