@@ -30,7 +30,7 @@ internal static class NativeByRefExceptionObservationProof
                     || !R(n[2], Mnemonic.Mov, Register.RBX, Register.RCX) || !Rip(n[3], Register.RDX)
                     || !M(n[4], Register.RCX, Register.RCX, 8, false) || !Call(n[5], retOnly) || n[6].Mnemonic != Mnemonic.Cmp
                     || !Mem(n[6], Register.RBX, 0) || n[6].Op0Kind != OpKind.Memory || n[6].Op1Kind != OpKind.Immediate8to64 || n[6].Immediate8to64 != 0
-                    || !Branch(n[7], Mnemonic.Jmp, n[11].IP)
+                    || !Branch(n[7], Mnemonic.Jne, n[11].IP)
                     || !I(n[8], Mnemonic.Add, Register.RSP, 32) || !R(n[9], Mnemonic.Pop, Register.RBX)
                     || n[10].Code != Code.Retnq || !M(n[11], Register.RCX, Register.RBX, 0, false) || !Call(n[12], noReturn)) return false;
                 continue;
