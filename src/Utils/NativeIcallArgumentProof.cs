@@ -219,7 +219,7 @@ internal static class NativeIcallArgumentProof
                         Array.Copy(value, widened, value.Length);
                         if (it.Mnemonic != Mnemonic.Movzx)
                             for (var i = value.Length; i < widened.Length; i++)
-                                widened[i] = ++serial;
+                                widened[i] = serial++;
                         value = widened;
                     }
                     if (Assign(it.Op0Register, value, vector && it.Op1Kind == OpKind.Memory))
