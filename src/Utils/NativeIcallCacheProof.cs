@@ -37,7 +37,7 @@ internal static class NativeIcallCacheProof
                 var row = body[i];
                 if (entries.Contains(row.IP)) { bounded = false; break; }
                 if (row.Mnemonic == Mnemonic.Nop) continue;
-                if (row.Mnemonic == Mnemonic.Lea && row.Op0Kind == OpKind.Register && row.Op0Register == Register.RCX && row.IsIPRelativeMemoryOperand)
+                if (row.Mnemonic == Mnemonic.Lea && row.Op0Kind == OpKind.Register && row.IsIPRelativeMemoryOperand)
                     addresses[row.Op0Register] = row.IPRelativeMemoryAddress;
                 else if (row.Mnemonic == Mnemonic.Mov && row.Op0Kind == OpKind.Register && row.Op0Register == Register.RCX && row.Op1Kind == OpKind.Register &&
                          addresses.TryGetValue(row.Op1Register, out var address)) addresses[row.Op0Register] = address;
