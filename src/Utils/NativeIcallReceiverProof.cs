@@ -37,7 +37,7 @@ internal static class NativeIcallReceiverProof
             }
             if (instruction.IP == site.Call)
             {
-                return instruction.Mnemonic == Mnemonic.Call
+                return instruction.Mnemonic == Mnemonic.Jmp
                     && instruction.Op0Kind == OpKind.Register
                     && values.TryGetValue(instruction.Op0Register, out var resolver)
                     && resolver == "cache"
