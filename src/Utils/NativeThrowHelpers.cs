@@ -206,10 +206,10 @@ public static class NativeThrowHelpers
 
     /// <summary>
     /// The full-width register that <paramref name="instruction"/> writes through a register first
-    /// operand, or <see cref="Register.None"/> when its first operand is not a register.
+    /// operand, or <see cref="Register.None"/> when its first operand is not a register or it only reads it.
     /// </summary>
     private static Register WrittenRegister(in Instruction instruction)
-        => instruction.OpCount > 0 && instruction.Op0Kind == OpKind.Register ? instruction.Op0Register.GetFullRegister() : Register.None;
+        => instruction.OpCount > 0 && instruction.Op0Kind == OpKind.Register && instruction.Mnemonic is not (Mnemonic.Cmp or Mnemonic.Test or Mnemonic.Push) ? instruction.Op0Register.GetFullRegister() : Register.None;
 
     /// <summary>
     /// True when <paramref name="address"/>'s body reaches <paramref name="raise"/> through a direct
