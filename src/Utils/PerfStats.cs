@@ -75,7 +75,8 @@ public static class PerfStats
             TimeSpan cpu;
             try
             {
-                cpu = Process.GetCurrentProcess().TotalProcessorTime;
+                using var process = Process.GetCurrentProcess();
+                cpu = process.TotalProcessorTime;
             }
             catch
             {
