@@ -48,4 +48,32 @@ public class NestedFieldAddressTests(ITestOutputHelper output)
         outer.GetType().GetMethod("Bump")!.Invoke(outer, null);
         Assert.Equal(42L, inner.GetType().GetField("y")!.GetValue(outer.GetType().GetField("b")!.GetValue(outer)));
     }
+
+    [Fact]
+    public void AReferenceFieldPickedByABooleanIndexIsTheOneTheIndexNames()
+    {
+        using var game = new TwoMethodGame((calc, c) =>
+        {
+            var first = calc.AddField("first", c.Object, FieldAttributes.Public);
+            calc.AddField("second", c.Object, FieldAttributes.Public);
+            // object Pick(int k) => k == 0 ? second : first;   second lies one pointer after first
+            calc.AddMethod("Pick", MethodAttributes.Public | MethodAttributes.HideBySig, c.Object, [("k", c.Int32)], a =>
+            {
+                a.xor(eax, eax); a.test(edx, edx); a.sete(al);
+                a.mov(rax, __qword_ptr[rcx + rax * 8 + first.Offset]); a.ret();
+            });
+        });
+
+        Assert.Equal(0, Program.Main([game.BinaryPath, game.MetadataPath, game.OutputFolder]));
+        var path = Path.Combine(game.OutputFolder, "Assembly-CSharp.dll");
+        output.WriteLine(string.Join("\n", game.Body("Pick")));
+
+        var type = new AssemblyLoadContext(null, true).LoadFromStream(new MemoryStream(File.ReadAllBytes(path))).GetType("Game.Calc")!;
+        var calc = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
+        object one = "first", two = "second";
+        type.GetField("first")!.SetValue(calc, one);
+        type.GetField("second")!.SetValue(calc, two);
+        Assert.Same(two, type.GetMethod("Pick")!.Invoke(calc, [0]));
+        Assert.Same(one, type.GetMethod("Pick")!.Invoke(calc, [5]));
+    }
 }
