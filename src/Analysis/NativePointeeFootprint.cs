@@ -156,10 +156,10 @@ internal static class NativePointeeFootprint
                     if (operand.Index != Register.None || width <= 0)
                         return null;
                     if (operand.Base == Register.RSP
-                        && AggregateCallOutputs.Owned(checked(currentOffset + (long)operand.Displacement), width, currentOffset))
+                        && AggregateCallOutputs.Owned(checked(currentOffset + unchecked((long)operand.Displacement)), width, currentOffset))
                         continue;
                     if (rootOffsets.TryGetValue(operand.Base, out long rootOffset)
-                        && AggregateCallOutputs.Owned(checked(rootOffset + (long)operand.Displacement), width, currentOffset))
+                        && AggregateCallOutputs.Owned(checked(rootOffset + unchecked((long)operand.Displacement)), width, currentOffset))
                     {
                         rootReads.Add(operand.Base);
                         continue;
