@@ -1,5 +1,7 @@
 using System.Reflection;
 using AsmResolver.DotNet;
+using AsmResolver.DotNet.Code.Cil;
+using AsmResolver.DotNet.Signatures;
 using AsmResolver.PE.DotNet.Cil;
 using Xunit;
 using static Iced.Intel.AssemblerRegisters;
@@ -31,5 +33,34 @@ public class IlTests
             .ToArray();
         Assert.Equal(["Ldarg_0", "Ldarg_1", "Stfld Game.Calc::count", "Ret"], Body("SetCount"));
         Assert.Equal(["Ldarg_0", "Call Game.Calc::Twice", "Ret"], Body("CallTwice"));
+    }
+
+    [Fact]
+    public void TheStackBoundCountsTheExceptionACatchStartsWith()
+    {
+        // static void Swallow() { try { } catch (object) { } }  The catch pops the exception object it starts with.
+        var module = new ModuleDefinition("Bound");
+        var method = new MethodDefinition("Swallow",
+            AsmResolver.PE.DotNet.Metadata.Tables.MethodAttributes.Public | AsmResolver.PE.DotNet.Metadata.Tables.MethodAttributes.Static,
+            MethodSignature.CreateStatic(module.CorLibTypeFactory.Void));
+        var body = method.CilMethodBody = new CilMethodBody();
+        var i = body.Instructions;
+        var end = new CilInstruction(CilOpCodes.Ret);
+        i.Add(CilOpCodes.Leave, new CilInstructionLabel(end));
+        i.Add(CilOpCodes.Pop);
+        i.Add(CilOpCodes.Leave, new CilInstructionLabel(end));
+        i.Add(end);
+        i.CalculateOffsets();
+        body.ExceptionHandlers.Add(new CilExceptionHandler
+        {
+            HandlerType = CilExceptionHandlerType.Exception,
+            TryStart = i[0].CreateLabel(), TryEnd = i[1].CreateLabel(),
+            HandlerStart = i[1].CreateLabel(), HandlerEnd = i[3].CreateLabel(),
+            ExceptionType = module.CorLibTypeFactory.Object.Type,
+        });
+
+        var compute = typeof(Cpp2IL.Core.Analysis.ValueModelMode).Assembly.GetType("Cpp2IL.Core.Analysis.MaxStackBound")!
+            .GetMethod("Compute", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)!;
+        Assert.Equal(1, (int)compute.Invoke(null, [body])!);
     }
 }
