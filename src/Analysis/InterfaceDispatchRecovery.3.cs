@@ -424,13 +424,13 @@ public static partial class InterfaceDispatchRecovery
                 case OpCode.Call or OpCode.CallVoid
                     when definition.Operands.Count == 3 && returnsClass(Convert.ToUInt64(definition.Operands[0])):
                 {
-                    TypeAnalysisContext? built = Follow(definition.Operands[1]);
+                    TypeAnalysisContext? built = Follow(definition.Operands[2]);
                     return built is { IsInterface: false, IsValueType: false } &&
                            ConstructorCells.TryInitialize(built) ? built : null;
                 }
                 case OpCode.IndirectCall when definition.Operands.Count == 5 &&
                                               returnsClass(Convert.ToUInt64(definition.Operands[0])):
-                    return Follow(definition.Operands[1]);
+                    return Follow(definition.Operands[2]);
                 default:
                     TypeAnalysisContext? copied = OwningTypeDataRecovery.IsCopyOfOwningTypeData(definition)
                         ? Follow(definition.Operands[0])
