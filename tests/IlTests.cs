@@ -3,6 +3,7 @@ using AsmResolver.DotNet;
 using AsmResolver.DotNet.Code.Cil;
 using AsmResolver.DotNet.Signatures;
 using AsmResolver.PE.DotNet.Cil;
+using Cpp2IL.Core.Analysis;
 using Xunit;
 using static Iced.Intel.AssemblerRegisters;
 
@@ -62,5 +63,51 @@ public class IlTests
         var compute = typeof(Cpp2IL.Core.Analysis.ValueModelMode).Assembly.GetType("Cpp2IL.Core.Analysis.MaxStackBound")!
             .GetMethod("Compute", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)!;
         Assert.Equal(1, (int)compute.Invoke(null, [body])!);
+    }
+
+    [Fact]
+    public void ADefaultStoreInsideALoopBeforeAConditionalOutCallIsKept()
+    {
+        // for (var i = 0; i < 3; i++) { var x = 0; if (flag) Fill(out x); Use(x); }
+        var module = new ModuleDefinition("Loop");
+        var corlib = module.CorLibTypeFactory;
+        const AsmResolver.PE.DotNet.Metadata.Tables.MethodAttributes PublicStatic = AsmResolver.PE.DotNet.Metadata.Tables.MethodAttributes.Public | AsmResolver.PE.DotNet.Metadata.Tables.MethodAttributes.Static;
+        var type = new TypeDefinition("Game", "Loop", AsmResolver.PE.DotNet.Metadata.Tables.TypeAttributes.Public, corlib.Object.Type);
+        module.TopLevelTypes.Add(type);
+        var fill = new MethodDefinition("Fill", PublicStatic,
+            MethodSignature.CreateStatic(corlib.Void, [corlib.Int32.MakeByReferenceType()]));
+        var use = new MethodDefinition("Use", PublicStatic,
+            MethodSignature.CreateStatic(corlib.Void, [corlib.Int32]));
+        var run = new MethodDefinition("Run", PublicStatic,
+            MethodSignature.CreateStatic(corlib.Void, [corlib.Boolean]));
+        type.Methods.Add(fill);
+        type.Methods.Add(use);
+        type.Methods.Add(run);
+        var body = new CilMethodBody { InitializeLocals = true };
+        run.CilMethodBody = body;
+        var x = new CilLocalVariable(corlib.Int32);
+        var i = new CilLocalVariable(corlib.Int32);
+        body.LocalVariables.Add(x);
+        body.LocalVariables.Add(i);
+        var rows = body.Instructions;
+        var top = new CilInstruction(CilOpCodes.Nop);
+        var skip = new CilInstruction(CilOpCodes.Ldloc, x);
+        var address = new CilInstruction(CilOpCodes.Ldloca, x);
+        rows.Add(CilOpCodes.Ldc_I4_0); rows.Add(CilOpCodes.Stloc, i);
+        rows.Add(top);
+        rows.Add(CilOpCodes.Ldc_I4_0); rows.Add(CilOpCodes.Stloc, x);
+        rows.Add(CilOpCodes.Ldarg_0); rows.Add(CilOpCodes.Brfalse, new CilInstructionLabel(skip));
+        rows.Add(address); rows.Add(CilOpCodes.Call, fill);
+        rows.Add(skip); rows.Add(CilOpCodes.Call, use);
+        rows.Add(CilOpCodes.Ldloc, i); rows.Add(CilOpCodes.Ldc_I4_1); rows.Add(CilOpCodes.Add); rows.Add(CilOpCodes.Stloc, i);
+        rows.Add(CilOpCodes.Ldloc, i); rows.Add(CilOpCodes.Ldc_I4_3); rows.Add(CilOpCodes.Blt, new CilInstructionLabel(top));
+        rows.Add(CilOpCodes.Ret);
+        var outLoads = OutArgumentPreInitElimination.NewAddressLoadSet();
+        outLoads.Add(address);
+
+        OutArgumentPreInitElimination.Run(body, outLoads);
+
+        // A later pass that skips the out call must still read 0, not the value the previous pass left.
+        Assert.Contains(rows, row => row.OpCode.Code == CilCode.Stloc && row.Operand == x);
     }
 }
