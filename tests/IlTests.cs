@@ -110,4 +110,34 @@ public class IlTests
         // A later pass that skips the out call must still read 0, not the value the previous pass left.
         Assert.Contains(rows, row => row.OpCode.Code == CilCode.Stloc && row.Operand == x);
     }
+
+    [Fact]
+    public void AnOffsetLocalPassedByReferenceKeepsItsSubtraction()
+    {
+        // var d = v - 5; if (d != 0) Read(ref d);
+        var module = new ModuleDefinition("Offset");
+        var corlib = module.CorLibTypeFactory;
+        const AsmResolver.PE.DotNet.Metadata.Tables.MethodAttributes PublicStatic = AsmResolver.PE.DotNet.Metadata.Tables.MethodAttributes.Public | AsmResolver.PE.DotNet.Metadata.Tables.MethodAttributes.Static;
+        var type = new TypeDefinition("Game", "Offset", AsmResolver.PE.DotNet.Metadata.Tables.TypeAttributes.Public, corlib.Object.Type);
+        module.TopLevelTypes.Add(type);
+        var read = new MethodDefinition("Read", PublicStatic, MethodSignature.CreateStatic(corlib.Void, [corlib.Int32.MakeByReferenceType()]));
+        var run = new MethodDefinition("Run", PublicStatic, MethodSignature.CreateStatic(corlib.Void, [corlib.Int32]));
+        type.Methods.Add(read);
+        type.Methods.Add(run);
+        var body = new CilMethodBody { InitializeLocals = true };
+        run.CilMethodBody = body;
+        var d = new CilLocalVariable(corlib.Int32);
+        body.LocalVariables.Add(d);
+        var rows = body.Instructions;
+        var done = new CilInstruction(CilOpCodes.Ret);
+        rows.Add(CilOpCodes.Ldarg_0); rows.Add(CilOpCodes.Ldc_I4_5); rows.Add(CilOpCodes.Sub); rows.Add(CilOpCodes.Stloc, d);
+        rows.Add(CilOpCodes.Ldloc, d); rows.Add(CilOpCodes.Brfalse, new CilInstructionLabel(done));
+        rows.Add(CilOpCodes.Ldloca, d); rows.Add(CilOpCodes.Call, read);
+        rows.Add(done);
+
+        OffsetComparisonRebasing.Run(body);
+
+        // Read sees d itself, so d must still hold v - 5.
+        Assert.Contains(rows, row => row.OpCode.Code == CilCode.Sub);
+    }
 }
