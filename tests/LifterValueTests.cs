@@ -94,4 +94,24 @@ public class LifterValueTests
         Assert.Equal(0x18, run("Rotate", [unchecked((int)0x80000001), 36]));
         Assert.Equal(32, run("Bits", [-1]));
     }
+
+    [Fact]
+    public void ConstantsFoldToWhatTheNativeCodeComputes()
+    {
+        using var game = new TwoMethodGame((calc, c) =>
+        {
+            // static int Complement() => ~0;   (a bitwise not of an integer, not a logical one)
+            calc.AddMethod("Complement", Static, c.Int32, [], a => { a.xor(eax, eax); a.not(eax); a.ret(); });
+            // static bool Same() => long.MaxValue == long.MaxValue - 1;   (equal as doubles, unequal as longs)
+            calc.AddMethod("Same", Static, c.Boolean, [], a =>
+            {
+                a.mov(rax, 0x7FFFFFFFFFFFFFFF); a.mov(rcx, 0x7FFFFFFFFFFFFFFE); a.cmp(rax, rcx); a.sete(al); a.ret();
+            });
+        });
+
+        var (_, run) = Start(game);
+
+        Assert.Equal(-1, run("Complement", []));
+        Assert.Equal(false, run("Same", []));
+    }
 }
