@@ -86,7 +86,7 @@ public static partial class GenericContextMethodRecovery
             if (field is not { IsStatic: true } ||
                 field.DeclaringType is not GenericInstanceTypeAnalysisContext declaringType ||
                 staticReceiver.GenericType != declaringType.GenericType ||
-                !staticReceiver.GenericArguments.SequenceEqual(declaringType.GenericArguments))
+                !ReferenceValueProof.SameClosedType(staticReceiver, declaringType))
                 continue;
 
             // A hidden source attribute/offset means TypeBuilder will not emit the owning
