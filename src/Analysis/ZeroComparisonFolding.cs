@@ -39,7 +39,8 @@ public static class ZeroComparisonFolding
             // zero ; ceq ; brtrue/brfalse collapses into the inverse single-operand branch
             if (!guardsExceptions && i + 2 < instructions.Count
                 && instructions[i + 1].OpCode.Code == CilCode.Ceq
-                && !branchTargets.Contains(instructions[i + 1]))
+                && !branchTargets.Contains(instructions[i + 1])
+                && !branchTargets.Contains(instructions[i + 2]))
             {
                 CilInstruction branch = instructions[i + 2];
 
