@@ -43,7 +43,7 @@ public static class InlinedResetRefolding
         if (_recovering || context.ControlFlowGraph is not { } graph) return false;
         if (Probe) _probeMethod = context.FullName;
 
-        return Run(graph, ResolveFoldTarget,
+        return Run(graph, (collection, tail) => ResolveFoldTarget(collection, tail) is { } target && Definition(target) != Definition(context) ? target : null,
             Probe ? delegate(string reason) { Logger.InfoNewline($"reject {reason} @{_probeMethod}", "ResetRefold"); } : null);
     }
 
