@@ -951,7 +951,7 @@ public static class AutoPropertyAccess
             return false;
 
         if (field.IsFamily || field.IsFamilyAndAssembly)
-            return !Derives(siteType, declaringType);
+            return !Derives(siteType, declaringType) || field.IsFamilyAndAssembly && declaringType.DeclaringModule != siteType.DeclaringModule;
 
         if (field.IsAssembly)
             return declaringType.DeclaringModule != siteType.DeclaringModule;
