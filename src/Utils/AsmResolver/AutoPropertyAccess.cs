@@ -230,6 +230,7 @@ public static class AutoPropertyAccess
     public static void RunWithDerivedAccessors(IEnumerable<ModuleDefinition> modules, RuntimeContext runtimeContext)
     {
         _runtimeContext = runtimeContext;
+        Resolutions.Clear();
 
         var moduleList = modules.ToList();
 
