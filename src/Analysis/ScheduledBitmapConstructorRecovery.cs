@@ -195,6 +195,7 @@ internal static class ScheduledBitmapConstructorRecovery
 		: a is IMemberDescriptor ma && b is IMemberDescriptor mb ? SignatureComparer.Default.Equals(ma, mb)
 		: a is string sa && b is string sb ? sa == sb
 		: a is int ia && b is int ib ? ia == ib
+		: a is sbyte ba && b is sbyte bb ? ba == bb
 		: a is long la && b is long lb ? la == lb
 		: false;
 }
