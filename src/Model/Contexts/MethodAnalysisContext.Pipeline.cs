@@ -97,7 +97,7 @@ public partial class MethodAnalysisContext
             DuplicatedStoreCensus.Record(graph, this, stage);
     }
 
-    #region A: lift
+    #region lift
 
     private void Lift()
     {
@@ -111,7 +111,7 @@ public partial class MethodAnalysisContext
 
     #endregion
 
-    #region B: graph
+    #region graph
 
     private void BuildGraph()
     {
@@ -199,7 +199,7 @@ public partial class MethodAnalysisContext
 
     #endregion
 
-    #region C: passes over raw registers
+    #region passes over raw registers
 
     private void RunRawRegisterPasses()
     {
@@ -238,7 +238,7 @@ public partial class MethodAnalysisContext
 
     #endregion
 
-    #region D: SSA and locals
+    #region SSA and locals
 
     private void BuildLocals()
     {
@@ -324,7 +324,7 @@ public partial class MethodAnalysisContext
 
     #endregion
 
-    #region E: typing
+    #region typing
 
     private void RunTyping()
     {
@@ -390,7 +390,7 @@ public partial class MethodAnalysisContext
 
     #endregion
 
-    #region F: calls, dispatch, runtime structures, objects
+    #region calls, dispatch, runtime structures, objects
 
     private void RunCallAndObjectRecovery()
     {
@@ -442,7 +442,7 @@ public partial class MethodAnalysisContext
         MetadataResolver.ResolveFieldOffsets(this, graph.Instructions);
         NamedMethodClassOrigins.Record(graph, DeclaringType);
 
-        // Calls: the float-argument survey first, then dispatch; the interface markers of stage C are consumed here.
+        // Calls: the float-argument survey first, then dispatch; the interface markers captured with the graph are consumed here.
         GuardedReferenceFieldRecovery.PreserveDispatchFieldReceivers(this);
         FloatArgumentSurvey = VirtualDispatchRecovery.SurveyFloatArguments(graph, FloatingCallArgumentSurvey.ProducerProof(this));
         InterfaceDispatchRecovery.Run(this);
@@ -696,7 +696,7 @@ public partial class MethodAnalysisContext
 
     #endregion
 
-    #region G: frame and value-type memory
+    #region frame and value-type memory
 
     private void RunFrameRecovery()
     {
@@ -849,7 +849,7 @@ public partial class MethodAnalysisContext
 
     #endregion
 
-    #region H: simplify, leave SSA, clean up
+    #region simplify, leave SSA, clean up
 
     private void Finish()
     {
