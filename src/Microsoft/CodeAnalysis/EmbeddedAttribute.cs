@@ -8,6 +8,9 @@ using System.Diagnostics.CodeAnalysis;
 // ReSharper disable once CheckNamespace
 namespace Microsoft.CodeAnalysis
 {
+    /// <summary>
+    /// Applies to every target kind; this file declares no members.
+    /// </summary>
     [ExcludeFromCodeCoverage]
     [AttributeUsage(AttributeTargets.All)]
     internal sealed class EmbeddedAttribute : Attribute;
