@@ -10,7 +10,7 @@ namespace Cpp2IL.Core.Analysis;
 
 /// <summary>
 /// Re-roots the async state machine's field accesses when the compiler spilled the `this` argument into a local first
-/// and only ever reached the fields through that spill (#1293).
+/// and only ever reached the fields through that spill.
 /// </summary>
 internal static class AsyncReceiverFieldIdentity
 {
@@ -64,7 +64,7 @@ internal static class AsyncReceiverFieldIdentity
         var changed = false;
         foreach (var alias in aliases.Where(a => a != receiver))
         {
-            //Blocks Il2CppToCSharp already split out of a terminal dispatcher (#1269) leave the compiled block empty
+            //Blocks Il2CppToCSharp already split out of a terminal dispatcher leave the compiled block empty
             //with the work behind a fall-through to a clone. Only dominance may be trusted across that seam: a scan in
             //source order would stop at the fall-through and misjudge whether a store reaches a later access
             var downstream = new HashSet<Block>();

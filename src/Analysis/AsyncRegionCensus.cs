@@ -9,7 +9,7 @@ using Cpp2IL.Core.Model.Contexts;
 namespace Cpp2IL.Core.Analysis;
 
 /// <summary>
-/// A measurement for the step before the async state machine is routed through the general property rule (#1293).
+/// A measurement for the step before the async state machine is routed through the general property rule.
 ///
 /// For every call that takes a machine by reference, it records the slot the argument resolves to, the machine's extent,
 /// the stores into that extent that reach the call and the fields they land on.
