@@ -153,9 +153,9 @@ internal sealed class AggregateCallOutputs
                 return null;
             List<NativeFrameCallFootprints.Access> nested = [];
             var returned = Register.None;
-            foreach (var air in passed)
+            foreach (var register in passed)
             {
-                var result = ProveTargetContract(n.NearBranchTarget, air);
+                var result = ProveTargetContract(n.NearBranchTarget, register);
                 if (result is null) return null;
                 nested.AddRange(result.Accesses);
                 if (result.ReturnedAddress != Register.None)
