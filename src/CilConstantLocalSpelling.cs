@@ -121,15 +121,15 @@ public static class CilConstantLocalSpelling
         //
         // A block starts at entry, at every branch target, and after every branch, return
         // or throw.
-        var chiefs = new SortedSet<int> { 0 };
+        var starts = new SortedSet<int> { 0 };
         foreach (var target in inTargets)
-            chiefs.Add(index[target]);
+            starts.Add(index[target]);
 
         for (var i = 0; i + 1 < rows.Count; i++)
             if (rows[i].OpCode.FlowControl is CilFlowControl.Branch or CilFlowControl.ConditionalBranch or CilFlowControl.Return or CilFlowControl.Throw)
-                chiefs.Add(i + 1);
+                starts.Add(i + 1);
 
-        var blocks = chiefs.ToArray();
+        var blocks = starts.ToArray();
         var blockOf = new int[rows.Count];
         for (var n = 0; n < blocks.Length; n++)
         for (var i = blocks[n]; i < (n + 1 < blocks.Length ? blocks[n + 1] : rows.Count); i++)
