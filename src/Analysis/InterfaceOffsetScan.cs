@@ -87,11 +87,11 @@ internal static class InterfaceOffsetScan
             if (mem.Addend != tableOffset)
                 continue;
 
-            if (!byCount.TryGetValue(Root(pc, aliases), out var country))
+            if (!byCount.TryGetValue(Root(pc, aliases), out var group))
                 continue;
 
-            country.All.Add(instruction);
-            byTable[Root(loaded, aliases)] = country;
+            group.All.Add(instruction);
+            byTable[Root(loaded, aliases)] = group;
         }
 
         // the entry loads through the table pointer
