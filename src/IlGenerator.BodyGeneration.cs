@@ -37,7 +37,7 @@ namespace Cpp2IL.Core
                 ComputeMaxStackOnBuild = false
             };
             definition.CilMethodBody = body;
-            void dpr(string stage) { if (LayoutProbe.Enabled) LayoutProbe.RecordNote("il-stage", definition.FullName, stage, body.Instructions.Count); }
+            void noteStage(string stage) { if (LayoutProbe.Enabled) LayoutProbe.RecordNote("il-stage", definition.FullName, stage, body.Instructions.Count); }
             NullOriginCensus.Reset();
             NativeZeroCensus.Reset();
             FabricationCensus.Reset();
@@ -132,7 +132,7 @@ namespace Cpp2IL.Core
                     blockMap[block] = body.Instructions[firstEmittedInstruction];
             }
 
-            dpr("emitted");
+            noteStage("emitted");
 
             foreach (var (key, value) in instructionMap)
             {
@@ -189,7 +189,7 @@ namespace Cpp2IL.Core
                 ExceptionRegionProbe.Record(context, body, instructionMap);
 
             FallThroughBranchElimination.Run(body);
-            dpr("after-fallthrough");
+            noteStage("after-fallthrough");
 
             ReplaceIntegerZeroStoredAsReference(body);
             RetypeFloatConstantSpelledAsAnInteger(body);
@@ -202,7 +202,7 @@ namespace Cpp2IL.Core
                 ExpressionInliner.ProbeMethod = (context.DeclaringType?.Name ?? "-") + "::" + context.Name;
             ExpressionInliner.Run(body, graph.ExceptionalEntries.Count > 0);
             ExpressionInliner.ProbeMethod = null;
-            dpr("after-inliner");
+            noteStage("after-inliner");
             AutoPropertyAccess.RunDuringEmission(body);
 
             RedundantTemporaryElimination.Run(body, _erasedCallArguments, graph.ExceptionalEntries.Count > 0);
@@ -255,7 +255,7 @@ namespace Cpp2IL.Core
 
             SpellCachedDelegateLikeRoslyn(body);
 
-            dpr("final");
+            noteStage("final");
 
             WriteStructDefaultsInPlace(body, true);
             DropUnreadManagedPointerStores(body);
