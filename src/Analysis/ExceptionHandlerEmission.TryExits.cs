@@ -394,7 +394,7 @@ public static partial class ExceptionHandlerEmission
                 }
 
                 // The leave (or null) that closes this branch's exit to a target outside the range.
-                CilInstruction? dye(CilInstruction exit, int to) => CloseExit(exit, to, body, regions, ref made, guarded, trampolines, end, i, closeable, beside);
+                CilInstruction? closeExit(CilInstruction exit, int to) => CloseExit(exit, to, body, regions, ref made, guarded, trampolines, end, i, closeable, beside);
 
                 if (instruction.Operand is IList<ICilLabel> labels)
                 {
@@ -403,7 +403,7 @@ public static partial class ExceptionHandlerEmission
                             index.TryGetValue(label, out var targetIndex) &&
                             (targetIndex < start || targetIndex > tryLastIndex))
                         {
-                            var trampoline = dye(label, targetIndex);
+                            var trampoline = closeExit(label, targetIndex);
                             if (trampoline == null)
                             {
                                 Interlocked.Increment(ref TryConditionalExitsLeftOpen);
@@ -418,7 +418,7 @@ public static partial class ExceptionHandlerEmission
                          index.TryGetValue(target, out var targetIndex) &&
                          (targetIndex < start || targetIndex > tryLastIndex))
                 {
-                    var trampoline = dye(target, targetIndex);
+                    var trampoline = closeExit(target, targetIndex);
                     if (trampoline == null)
                     {
                         Interlocked.Increment(ref TryConditionalExitsLeftOpen);
