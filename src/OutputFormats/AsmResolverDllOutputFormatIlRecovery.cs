@@ -378,10 +378,10 @@ public partial class AsmResolverDllOutputFormatIlRecovery
             if (method.AppContext.ResolveContextForMethod(definition.VTable[slot])?.Definition != method.Definition)
                 continue;
             foreach (var (implemented, offset) in definition.InterfaceOffsets)
-                if (Il2CppTypeToContext.ResolveIl2CppType(method.AppContext, implemented) is { } face
-                    && (face is GenericInstanceTypeAnalysisContext instance ? instance.GenericType : face).Methods
+                if (Il2CppTypeToContext.ResolveIl2CppType(method.AppContext, implemented) is { } interfaceType
+                    && (interfaceType is GenericInstanceTypeAnalysisContext instance ? instance.GenericType : interfaceType).Methods
                         .FirstOrDefault(m => m.VTableSlot == slot - offset && m.Parameters.Count == method.Parameters.Count) is { } target)
-                    return InterfaceMethod(face, target, module);
+                    return InterfaceMethod(interfaceType, target, module);
         }
 
         return null;
