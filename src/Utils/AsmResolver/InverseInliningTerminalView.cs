@@ -38,7 +38,7 @@ internal static class InverseInliningTerminalView
     /// <summary>The mutation plan for one flipped body.</summary>
     private sealed class View
     {
-        private readonly CilMethodBody hvd;
+        private readonly CilMethodBody body;
         private readonly CilInstruction[] original;
         private readonly (CilInstruction Row, CilOpCode Code, object? Operand)[] states;
         private readonly CilLocalVariable[] locals;
@@ -46,15 +46,15 @@ internal static class InverseInliningTerminalView
 
         public View(CilMethodBody body)
         {
-            hvd = body;
-            original = hvd.Instructions.ToArray();
-            states = hvd.Instructions.Select(row => (row, row.OpCode, row.Operand)).ToArray();
-            locals = hvd.LocalVariables.ToArray();
+            this.body = body;
+            original = body.Instructions.ToArray();
+            states = body.Instructions.Select(row => (row, row.OpCode, row.Operand)).ToArray();
+            locals = body.LocalVariables.ToArray();
         }
 
         internal bool Apply()
         {
-            if (hvd.ExceptionHandlers.Count != 0 || original.Any(row => row.OpCode.OpCodeType == CilOpCodeType.Prefix))
+            if (body.ExceptionHandlers.Count != 0 || original.Any(row => row.OpCode.OpCodeType == CilOpCodeType.Prefix))
                 return false;
             var index = original.Select((row, i) => (row, i)).ToDictionary(p => p.row, p => p.i, InlineThrowOrigin.Identity);
             var referrerIndex = new Dictionary<CilInstruction, List<CilInstruction>>(InlineThrowOrigin.Identity);
@@ -98,8 +98,8 @@ internal static class InverseInliningTerminalView
                     continue;
                 if (next[guardIndex + 1] < armStartIndex && original[next[guardIndex + 1]].OpCode.Code == CilCode.Throw)
                     continue;
-                if (!TerminalArmSpelling.Condition(hvd, guardIndex, guard.GetStackPopCount(hvd), out var condition)
-                    || !TerminalReturnGuardSpelling.TryComplement(hvd, condition, guard.OpCode.Code, out var opposite))
+                if (!TerminalArmSpelling.Condition(body, guardIndex, guard.GetStackPopCount(body), out var condition)
+                    || !TerminalReturnGuardSpelling.TryComplement(body, condition, guard.OpCode.Code, out var opposite))
                     continue;
 
                 var source = original[armStartIndex..(joinIndex + 1)];
@@ -116,13 +116,13 @@ internal static class InverseInliningTerminalView
 
             if (moves.Count != 0)
             {
-                hvd.Instructions.Clear();
+                body.Instructions.Clear();
                 foreach (var row in original)
                     if (!deadArms.Contains(row))
                     {
-                        hvd.Instructions.Add(row);
+                        body.Instructions.Add(row);
                         if (restoredGuards.TryGetValue(row, out var source))
-                            foreach (var add in source) hvd.Instructions.Add(add);
+                            foreach (var add in source) body.Instructions.Add(add);
                     }
             }
             return moves.Count != 0;
@@ -130,7 +130,7 @@ internal static class InverseInliningTerminalView
 
         internal bool RestoreOutside()
         {
-            var retained = hvd.Instructions.ToHashSet(InlineThrowOrigin.Identity);
+            var retained = body.Instructions.ToHashSet(InlineThrowOrigin.Identity);
             var moved = moves.SelectMany(m => m.Source).ToHashSet(InlineThrowOrigin.Identity);
             foreach (var (guard, source) in moves)
                 if (source.Any(retained.Contains) != source.All(retained.Contains) || retained.Contains(guard) != source.All(retained.Contains))
@@ -143,14 +143,14 @@ internal static class InverseInliningTerminalView
                 guard.OpCode = state.Code;
                 guard.Operand = state.Operand;
                 foreach (var row in source)
-                    hvd.Instructions.Remove(row);
+                    body.Instructions.Remove(row);
                 moved.ExceptWith(source);
                 var anchor = Array.IndexOf(original, source[^1]) + 1;
-                while (anchor < original.Length && (!hvd.Instructions.Contains(original[anchor]) || moved.Contains(original[anchor])))
+                while (anchor < original.Length && (!body.Instructions.Contains(original[anchor]) || moved.Contains(original[anchor])))
                     anchor++;
-                var at = anchor == original.Length ? hvd.Instructions.Count : hvd.Instructions.IndexOf(original[anchor]);
+                var at = anchor == original.Length ? body.Instructions.Count : body.Instructions.IndexOf(original[anchor]);
                 foreach (var add in source)
-                    hvd.Instructions.Insert(at++, add);
+                    body.Instructions.Insert(at++, add);
             }
             return true;
         }
@@ -162,10 +162,10 @@ internal static class InverseInliningTerminalView
                 row.OpCode = opCode;
                 row.Operand = operand;
             }
-            hvd.Instructions.Clear();
-            foreach (var row in original) hvd.Instructions.Add(row);
-            hvd.LocalVariables.Clear();
-            foreach (var variable in locals) hvd.LocalVariables.Add(variable);
+            body.Instructions.Clear();
+            foreach (var row in original) body.Instructions.Add(row);
+            body.LocalVariables.Clear();
+            foreach (var variable in locals) body.LocalVariables.Add(variable);
         }
     }
 }
