@@ -126,7 +126,7 @@ public static partial class LocalVariables
         {
             case MemoryOperand m:
                 var mIndexed = m.Index != null || m.Scale != 0 ? "+idx" : "";
-                var mBore = m.Base switch
+                var mBase = m.Base switch
                 {
                     null => "const",
                     LocalVariable l when l.Type != null => DescribeBaseType(l.Type, method),
@@ -139,7 +139,7 @@ public static partial class LocalVariables
                 var mOffset = m.Index != null || m.Scale != 0
                     ? "indexed"
                     : m.Addend < 0 ? "negative" : m.Addend == 0 ? "zero" : "offset";
-                return $"[{mBore}{mIndexed}/{mOffset}]";
+                return $"[{mBase}{mIndexed}/{mOffset}]";
             case LocalVariable l when l.Type != null:
                 return $"typedLocal:{DescribeBaseType(l.Type, method)}";
             case LocalVariable l when l.IsMethodInfo:
