@@ -41,7 +41,7 @@ internal static class CapturedReferenceFieldOwner
 			block = captureBlock;
 		}
 		TypeAnalysisContext? type = null;
-		if (capture.OpCode == OpCode.Move && capture.Operands is [_, FieldReference { Parent: null, Local: { } eksik } field] && field.Access is { Item2: 8 } range && FromThis(method, eksik, capture))
+		if (capture.OpCode == OpCode.Move && capture.Operands is [_, FieldReference { Parent: null, Local: { } receiver } field] && field.Access is { Item2: 8 } range && FromThis(method, receiver, capture))
 		{
 			// This only resolves; the resolved field must be the same field object and a closed reference.
 			var resolved = GuardedReferenceFieldRecovery.ResolveReferenceField(method, method.DeclaringType, new MemoryOperand(field.Local!, null, range.Item1, 0, 8));

@@ -31,7 +31,7 @@ internal static class CapturedScalarGetterRecovery
 				continue;
 			for (var index = 1; index < read.Operands.Count; index++)
 			{
-				if (read.Operands[index] is not FieldReference { Parent: null, Access: { Item2: 4 } range, Local: { } eksik } field || !ReferenceEquals(eksik, owner) || field.Field.Visibility != FieldAttributes.Private || range.Item1 != field.Field.Offset)
+				if (read.Operands[index] is not FieldReference { Parent: null, Access: { Item2: 4 } range, Local: { } receiver } field || !ReferenceEquals(receiver, owner) || field.Field.Visibility != FieldAttributes.Private || range.Item1 != field.Field.Offset)
 					continue;
 				var getter = resolve(field);
 				if (getter is null)
