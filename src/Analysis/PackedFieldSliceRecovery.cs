@@ -81,7 +81,7 @@ namespace Cpp2IL.Core.Analysis
                 if (shift.OpCode != OpCode.ShiftRight || shift.Operands.Count != 3)
                     continue;
 
-                if (shift.Destination is not LocalVariable destination || shift.Operands[1] is not LocalVariable video)
+                if (shift.Destination is not LocalVariable destination || shift.Operands[1] is not LocalVariable shifted)
                     continue;
                 if (!Equals(shift.Operands[2], 32L) && !Equals(shift.Operands[2], 32) && !Equals(shift.Operands[2], 32UL))
                     continue;
@@ -90,7 +90,7 @@ namespace Cpp2IL.Core.Analysis
                     continue;
 
                 var movesFromBufferedCallResult = new List<Instruction>();
-                var upperHalf = video;
+                var upperHalf = shifted;
                 var confirmationInstruction = shift;
                 var movedValues = new HashSet<LocalVariable>();
                 while (movedValues.Add(upperHalf) &&
