@@ -292,7 +292,7 @@ public static class PackedConstantStoreExpansion
         var built = new List<(FieldReference Field, object Constant)>(expanded.Count);
 
         // The leaves keep their own widths only when together they cover the store exactly.
-        var widthly = expanded.Sum((leaf) => MetadataResolver.EstimateFieldSize(leaf.Path[^1], pointerSize)) == origin.ValueSize;
+        var coversExactly = expanded.Sum((leaf) => MetadataResolver.EstimateFieldSize(leaf.Path[^1], pointerSize)) == origin.ValueSize;
 
         foreach (var (leaf, path) in expanded)
         {
@@ -313,7 +313,7 @@ public static class PackedConstantStoreExpansion
 
             var path_leaf = Build(path, covered.Local!, origin.Addend + leaf);
 
-            if (widthly)
+            if (coversExactly)
                 path_leaf.NativeWidth = tailSize;
 
             built.Add((path_leaf, Slice(bytes!, leaf, tailSize)));
