@@ -45,11 +45,11 @@ internal static class NativeFrameLifetimeProof
         }
 
         var before = new HashSet<ulong>();
-        var psw = new Stack<ulong>();
-        psw.Push(mutator);
-        while (psw.TryPop(out var cur))
+        var pending = new Stack<ulong>();
+        pending.Push(mutator);
+        while (pending.TryPop(out var cur))
             if (before.Add(cur) && pred.TryGetValue(cur, out var ps))
-                foreach (var p in ps) psw.Push(p);
+                foreach (var p in ps) pending.Push(p);
         if (entries.Any(before.Contains)) { reason = "lifetime-exception-entry"; return false; }
         var entry = native.Keys.Min();
         if (!before.Contains(entry)) return false;
@@ -174,19 +174,19 @@ internal static class NativeFrameLifetimeProof
                     else if (m.Base == Register.RSP && m.Index == Register.None) offset = state.Stack + (long)m.Displacement;
                     else continue;
                     if (width <= 0) return false;
-                    var pwd = m.Access is OpAccess.Write or OpAccess.CondWrite or OpAccess.ReadWrite or OpAccess.ReadCondWrite;
-                    if (pwd && offset < frameBase + size && frameBase < offset + width)
+                    var writes = m.Access is OpAccess.Write or OpAccess.CondWrite or OpAccess.ReadWrite or OpAccess.ReadCondWrite;
+                    if (writes && offset < frameBase + size && frameBase < offset + width)
                     {
                         if (n.IP < firstCopy || n.IP > lastCopy) { reason = "lifetime-frame-write"; return false; }
                     }
 
                     var overlapping = state.Slots.Keys.Where(slot => slot < offset + width && offset < slot + 8).ToArray();
-                    if (!pwd && overlapping.Length != 0)
+                    if (!writes && overlapping.Length != 0)
                     {
                         if (overlapping.Length != 1 || offset != overlapping[0] || width != 8 || n.Code != Code.Mov_r64_rm64) return false;
                         loaded = state.Slots[offset];
                     }
-                    if (pwd)
+                    if (writes)
                     {
                         foreach (var slot in overlapping) state.Slots.Remove(slot);
                         if (n.Code == Code.Mov_rm64_r64 && state.Registers.TryGetValue(n.Op1Register, out var reg))
