@@ -43,13 +43,13 @@ internal static partial class NativeReturnedOutputPointerProof
 
         bool ThunkEntry(ulong address) => NonTrivialThunkEntry(address) || EmptyMethodEntry(address);
 
-        bool NundRange(ulong address) => address != 0
+        bool UnwindRangeStart(ulong address) => address != 0
             && NativeUnwindFunctionOwnership.TryGetRange(binary, address, out var candidateStart,
                 out _, false) && candidateStart == address;
 
         bool NonTrivialThunkEntry(ulong address)
         {
-            if (NundRange(address))
+            if (UnwindRangeStart(address))
                 return true;
             if (address == 0 || !binary.IsFileBackedData(address, 5)
                 || !binary.TryMapVirtualAddressToRaw(address, out var rawStart)
@@ -58,7 +58,7 @@ internal static partial class NativeReturnedOutputPointerProof
                 return false;
             var candidate = new byte[5];
             Array.Copy(binary.GetRawBinaryArray(), rawStart, candidate, 0, 5);
-            return IsStatelessEntryThunk(candidate, address, NundRange);
+            return IsStatelessEntryThunk(candidate, address, UnwindRangeStart);
         }
 
         bool NoReturnStub(ulong address) => NativeCallUtils.IsNoReturnCallInt3Stub(app, address);
