@@ -149,12 +149,12 @@ internal static partial class InverseInliningRecovery
 
         var arguments = new Dictionary<Parameter, CilInstruction>();
         for (var i = 0; i < calleeBranch; i++) {
-            if (!Hub(body, callee, arguments, calleeRows[i], actualRows[start + i]))
+            if (!MatchGuardRow(body, callee, arguments, calleeRows[i], actualRows[start + i]))
                 return false;
         }
 
         for (var i = 0; i < throwCount; i++) {
-            if (!Hub(body, callee, arguments, calleeRows[calleeThrow + i], actualRows[guarded + i]))
+            if (!MatchGuardRow(body, callee, arguments, calleeRows[calleeThrow + i], actualRows[guarded + i]))
                 return false;
         }
 

@@ -56,7 +56,7 @@ internal static partial class InverseInliningRecovery
     /// parameter to a stable caller value (the same value at every use), every other row must be the same
     /// instruction with the same operand.
     /// </summary>
-    private static bool Hub(CilMethodBody body, MethodDefinition callee, Dictionary<Parameter, CilInstruction> arguments,
+    private static bool MatchGuardRow(CilMethodBody body, MethodDefinition callee, Dictionary<Parameter, CilInstruction> arguments,
         CilInstruction left, CilInstruction right)
     {
         if (left.IsLdarg())
