@@ -1,5 +1,0 @@
-namespace Cpp2IL.Core.Analysis;
-
-public static partial class WriteBarrierRecovery
-{
-}
