@@ -311,7 +311,7 @@ internal sealed class AggregateCallOutputs
                 call.ReturnBufferRecovered ||
                 call.Operands.Count != operandShift + target.Parameters.Count + firstStack + 1 ||
                 (call.Operands[0] is not ulong targetAddress || targetAddress != n.NearBranchTarget) &&
-                call.Operands[0] != (object)target)
+                call.Operands[0] != target)
                 return null;
             Dictionary<int, NativePrivateFrameCalls.Pointee> pointees = new();
             if (firstStack > 0)
