@@ -84,10 +84,10 @@ internal static class AggregateValueModel
         {
             var value = other.Operands[operand];
             if ((value is FieldReference { Local: { } local } && ReferenceEquals(local, destination)) ||
-                (value is MemoryOperand { Base: { } slotBase } && slotBase == (object)destination) ||
-                (value is AddressOfOperand { Value: { } address } && address == (object)destination))
+                (value is MemoryOperand { Base: { } slotBase } && slotBase == destination) ||
+                (value is AddressOfOperand { Value: { } address } && address == destination))
                 return false;
-            if (value == (object)destination &&
+            if (value == destination &&
                 (!ReferenceEquals(other, row) || operand != 0) &&
                 (operand == 0 || other.OpCode is not (OpCode.Move or OpCode.LoadField or OpCode.StoreField)))
                 return false;
@@ -416,7 +416,7 @@ internal static class AggregateValueModel
                 row.Destination is not LocalVariable pointer) return false;
             if (graph.Instructions.Any(use => use.Sources.Any(source => LocalsIn(source).Contains(pointer)) &&
                     !Enumerable.Range(0, use.Operands.Count).Any(i =>
-                        use.Operands[i] == (object)pointer && Owned(use, i))))
+                        use.Operands[i] == pointer && Owned(use, i))))
                 return false;
             retired.Add(row);
         }
