@@ -116,7 +116,7 @@ internal static class BooleanRegisterRecovery
                 {
                     if (!ContainsValue(row.Operands[operandIndex], local) ||
                         (ReferenceEquals(row, merge) && operandIndex == 0)) continue;
-                    if (row.Operands[operandIndex] == (object)local && operandIndex is 1 or 2 &&
+                    if (row.Operands[operandIndex] == local && operandIndex is 1 or 2 &&
                         row.OpCode is OpCode.CheckEqual or OpCode.CheckNotEqual &&
                         row.Operands.Count == 3 && Zero(row.Operands[3 - operandIndex]) &&
                         !row.NumericConversion.HasValue && !row.WidthExtension.HasValue &&
@@ -141,7 +141,7 @@ internal static class BooleanRegisterRecovery
             var accepted = new HashSet<Instruction>(plans.Select(plan => plan.Merge));
             plans.RemoveAll(plan => plan.Family.Any(one => rows.Any(row => row.Operands.Select((operand, index) => (Operand: operand, Index: index)).Any(use =>
                 ContainsValue(use.Operand, one) && (!ReferenceEquals(row, definitions[one][0]) || use.Index != 0) &&
-                !(accepted.Contains(row) && use.Index > 0 && use.Operand == (object)one)))));
+                !(accepted.Contains(row) && use.Index > 0 && use.Operand == one)))));
         } while (plans.Count != roundPlans);
 
         foreach (var plan in plans)
@@ -205,7 +205,7 @@ internal static class BooleanRegisterRecovery
                 for (var operandIndex = 0; operandIndex < row.Operands.Count; operandIndex++)
                 {
                     if (!References(row.Operands[operandIndex])) continue;
-                    if (row.Operands[operandIndex] != (object)local)
+                    if (row.Operands[operandIndex] != local)
                     {
                         literalsOnly = false;
                         continue;
