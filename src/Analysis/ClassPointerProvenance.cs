@@ -128,7 +128,7 @@ namespace Cpp2IL.Core.Analysis
             // Walk back from the base's unique defining instruction, chasing `Move(Y)` copies to the origin first.
             var definition = UnwrapCopies(definitions, baseLocal);
 
-            if ((object)definition.Type is RuntimeClassTypeAnalysisContext)
+            if (definition.Type is RuntimeClassTypeAnalysisContext)
                 return "runtimeclass-typed";
             if (!definitions.TryGetValue(definition, out var defining))
                 return definition.ParameterIndex >= 0 ? "parameter" : definition.IsMethodInfo ? "methodinfo" : "no-unique-def";
