@@ -64,7 +64,7 @@ internal static class ConstructedFrameCopyRecovery
                         if (!fieldLoads.TryGetValue(payload, out var load)
                             || exportAccess.Item2 != load.Width
                             || exportAccess.Item1 - exportOffset != load.Start - start
-                            || (source is not null && ((object)fieldSource.Field != source.Field || (object)fieldSource.Local != source.Local)))
+                            || (source is not null && (fieldSource.Field != source.Field || fieldSource.Local != source.Local)))
                             break;
                         source ??= fieldSource;
                         sourceOffset = exportOffset;
