@@ -174,7 +174,7 @@ public static class CopyCoalescing
             {
                 if (winnerDefs[i].Instruction is
                     { OpCode: OpCode.Move, Operands: [LocalVariable renamed, ..] } move
-                    && move.Operands[1] == (object)renamed)
+                    && move.Operands[1] == renamed)
                 {
                     move.OpCode = OpCode.Nop;
                     move.Operands = [];
@@ -267,7 +267,7 @@ public static class CopyCoalescing
     }
 
     private static bool IsCopyBetween(Instruction instruction, LocalVariable to, LocalVariable from)
-        => instruction.OpCode == OpCode.Move && instruction.Operands[0] == (object)to && instruction.Operands[1] == (object)from;
+        => instruction.OpCode == OpCode.Move && instruction.Operands[0] == to && instruction.Operands[1] == from;
 
     /// <summary>
     /// Replaces every use of <paramref name="from"/> with <paramref name="to"/>.
@@ -296,8 +296,8 @@ public static class CopyCoalescing
                         break;
                     case MemoryOperand memory:
                         var changed = false;
-                        if (memory.Base == (object)from) { memory.Base = to; changed = true; }
-                        if (memory.Index == (object)from) { memory.Index = to; changed = true; }
+                        if (memory.Base == from) { memory.Base = to; changed = true; }
+                        if (memory.Index == from) { memory.Index = to; changed = true; }
                         // MemoryOperand is a value type
                         if (changed) instruction.Operands[i] = memory;
                         break;
