@@ -13,7 +13,7 @@ public static class DelegateInvokeRecovery
 {
     public static bool Run(MethodAnalysisContext method)
     {
-        return method.ControlFlowGraph != null && Run(method.ControlFlowGraph, ((ClassReadingBinaryReader)method.AppContext.Binary).is32Bit, method);
+        return method.ControlFlowGraph != null && Run(method.ControlFlowGraph, method.AppContext.Binary.is32Bit, method);
     }
 
     internal static bool Run(ISILControlFlowGraph graph, bool is32Bit, MethodAnalysisContext? currentMethod = null)
