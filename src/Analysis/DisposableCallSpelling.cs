@@ -135,7 +135,7 @@ public static class DisposableCallSpelling
 
             // A value type implementing IDisposable through one public virtual Dispose, without an explicit override.
             if (definition is not { IsValueType: true }
-                || !definition.Interfaces.Any(implementation => SignatureComparer.Default.Equals(implementation.Interface, (ITypeDefOrRef) contract))
+                || !definition.Interfaces.Any(implementation => SignatureComparer.Default.Equals(implementation.Interface, contract))
                 || definition.Methods
                     .Where(candidate => candidate.Name == method.Name && SignatureComparer.Default.Equals(candidate.Signature, method.Signature))
                     .ToArray() is not [{ IsPublic: true, IsVirtual: true, IsAbstract: false, IsStatic: false }]
