@@ -347,7 +347,7 @@ internal static class HandlerCapturedFrameRecovery
                     continue;
                 }
                 var phis = graph.Instructions
-                    .Where(i => i.Destination == (object)storedSource)
+                    .Where(i => i.Destination == storedSource)
                     .ToArray();
                 if (phis is [{ OpCode: OpCode.Move, Operands.Count: 2 } phi] &&
                     phi.Operands[1] is MemoryOperand or FieldReference)
