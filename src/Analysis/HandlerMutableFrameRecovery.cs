@@ -48,7 +48,7 @@ internal sealed class HandlerMutableFrameRecovery : IDisposable
                 i => i,
                 i => i.Operands
                     .Select(o => o is AddressOfOperand a
-                        ? (object)new AddressOfOperand(a.Value!)
+                        ? new AddressOfOperand(a.Value!)
                         : o)
                     .ToArray());
         _originalOpcodes = _originalOperands.Keys.ToDictionary(i => i, i => i.OpCode);
