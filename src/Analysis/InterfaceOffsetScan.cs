@@ -164,7 +164,7 @@ internal static class InterfaceOffsetScan
             if (instruction.OpCode != OpCode.Add || instruction.Operands.Count != 3)
                 continue;
 
-            if (instruction.Operands[1] == (object)value && instruction.Operands[2] is int v)
+            if (instruction.Operands[1] == value && instruction.Operands[2] is int v)
                 return v;
         }
 
@@ -202,7 +202,7 @@ internal static class InterfaceOffsetScan
         HashSet<LocalVariable> walked = [];
         object current = local;
 
-        while (current is LocalVariable next && walked.Add(next) && aliases.TryGetValue(next, out var value) && value != (object)next)
+        while (current is LocalVariable next && walked.Add(next) && aliases.TryGetValue(next, out var value) && value != next)
             current = value;
 
         return current;
