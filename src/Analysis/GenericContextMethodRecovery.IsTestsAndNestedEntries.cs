@@ -247,12 +247,12 @@ public static partial class GenericContextMethodRecovery
 
             var descriptor = descriptors[index];
             if (descriptor.type == Il2CppRGCTXDataType.IL2CPP_RGCTX_DATA_METHOD)
-                return (descriptor.type, (TypeAnalysisContext?)null, (MethodAnalysisContext?)method.AppContext.ResolveContextForMethod(new Cpp2IlMethodRef(descriptor.MethodSpec)));
+                return (descriptor.type, (TypeAnalysisContext?)null, method.AppContext.ResolveContextForMethod(new Cpp2IlMethodRef(descriptor.MethodSpec)));
 
             if (descriptor.type is not (Il2CppRGCTXDataType.IL2CPP_RGCTX_DATA_TYPE or Il2CppRGCTXDataType.IL2CPP_RGCTX_DATA_CLASS or Il2CppRGCTXDataType.IL2CPP_RGCTX_DATA_ARRAY))
                 return null;
 
-            return (descriptor.type, (TypeAnalysisContext?)Il2CppTypeToContext.ResolveIl2CppType(method.AppContext, descriptor.Type), (MethodAnalysisContext?)null);
+            return (descriptor.type, Il2CppTypeToContext.ResolveIl2CppType(method.AppContext, descriptor.Type), (MethodAnalysisContext?)null);
         });
     }
 }

@@ -90,7 +90,7 @@ public static partial class GenericContextMethodRecovery
                         return null;
 
                     var callerArguments = (current as ConcreteGenericMethodAnalysisContext)?.TypeGenericParameters
-                        ?? (IReadOnlyList<TypeAnalysisContext>)current.DeclaringType!.GenericParameters;
+                        ?? current.DeclaringType!.GenericParameters;
                     var callerMethodArguments = (current as ConcreteGenericMethodAnalysisContext)?.MethodGenericParameters
                         ?? current.GenericParameters;
 
