@@ -25,7 +25,7 @@ public static partial class InterfaceDispatchRecovery
         {
             var start = residentBlock.Instructions.IndexOf(residentLoad);
             var end = residentBlock.Instructions.IndexOf(use);
-            if (start >= end || residentBlock.Instructions.Skip(start + 1).Take(end - start - 1).Any((Func<Cpp2IL.Core.ISIL.Instruction, bool>)(row => row.OpCode is OpCode.Call or OpCode.IndirectCall or OpCode.FunctionCall || (row.Destination is LocalVariable slot && ValueTypeStackBufferRecovery.TryGetStackOffset(slot, out _)))) || !IsSingleSource(residentAddress, residentLoad, ref a)) return false;
+            if (start >= end || residentBlock.Instructions.Skip(start + 1).Take(end - start - 1).Any(row => row.OpCode is OpCode.Call or OpCode.IndirectCall or OpCode.FunctionCall || (row.Destination is LocalVariable slot && ValueTypeStackBufferRecovery.TryGetStackOffset(slot, out _))) || !IsSingleSource(residentAddress, residentLoad, ref a)) return false;
             a.stackTypes[loadResult] = residentAddress.Type ?? a.stackTypes[residentAddress];
             return true;
         }
