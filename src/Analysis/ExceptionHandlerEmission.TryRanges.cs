@@ -259,8 +259,7 @@ public static partial class ExceptionHandlerEmission
         if (EmptyStackTryStart(body, low, true) != low)
             return false;
         var index = BuildIndexMap(body);
-        var branches = BuildBranchTargets(body, index);
-        return branches.Any(e => e.To == low && (e.From < low || e.From > high));
+        return BuildBranchTargets(body, index).Any(e => e.To == low && (e.From < low || e.From > high));
     }
 
     private static bool FallsInto(CilMethodBody body, int low)
