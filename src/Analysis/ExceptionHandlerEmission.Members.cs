@@ -47,8 +47,7 @@ public static partial class ExceptionHandlerEmission
             if (!entered || start == low)
                 continue;
 
-            var close = new CilInstruction(CilOpCodes.Endfinally);
-            body.Instructions.Insert(start, close);
+            body.Instructions.Insert(start, new CilInstruction(CilOpCodes.Endfinally));
             handler.HandlerEnd = body.Instructions[start + 1].CreateLabel();
         }
     }
