@@ -77,8 +77,7 @@ internal static partial class HeapReturnCopyRecovery
 
                 var bytes = new byte[(int)(entryEnd - entryStart)];
                 Array.Copy(binary.GetRawBinaryArray(), rawOffset, bytes, 0, bytes.Length);
-                var bodyDecoded = Utils.X86Utils.Disassemble(bytes, entryStart);
-                Iced.Intel.Instruction[] bodyRows = [.. bodyDecoded];
+                Iced.Intel.Instruction[] bodyRows = [.. Utils.X86Utils.Disassemble(bytes, entryStart)];
                 if (bodyRows.Length == 0 || bodyRows[^1].NextIP != entryEnd ||
                     bodyRows.Where((n, i) => n.IsInvalid || i > 0 && bodyRows[i - 1].NextIP != n.IP).Any()) continue;
                 native = bodyRows.ToDictionary(n => n.IP);
