@@ -21,8 +21,7 @@ internal static class HelperShapeCensus
 
     static HelperShapeCensus()
     {
-        var env = Environment.GetEnvironmentVariable("CPP2IL_HELPERSHAPE_CENSUS");
-        Enabled = env is "1" or "true";
+        Enabled = Environment.GetEnvironmentVariable("CPP2IL_HELPERSHAPE_CENSUS") is "1" or "true";
     }
 
     internal static void Record(MethodAnalysisContext method, Instruction call, MethodAnalysisContext target)
