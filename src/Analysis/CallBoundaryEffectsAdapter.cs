@@ -54,8 +54,7 @@ public static class CallBoundaryAdapter
             var preserved = effects.GetValueOrDefault(instruction, Array.Empty<MemoryEffect>())
                 .Where(effect => !native.DirectTailJump && effect.Kind == MemoryEffectKind.Read && !inputs.Any(input => input.Location == effect.Location))
                 .ToArray();
-            var effectList = new ReadOnlyCollection<MemoryEffect>(preserved.Concat(CallMemoryEffects.Compose(instruction, inputs.Select(input => input.Location), mayWrites, outputs, returnsNormally)).ToArray());
-            effects[instruction] = effectList;
+            effects[instruction] = new ReadOnlyCollection<MemoryEffect>(preserved.Concat(CallMemoryEffects.Compose(instruction, inputs.Select(input => input.Location), mayWrites, outputs, returnsNormally)).ToArray());
             for (var index = 0; index < inputs.Count; index++)
                 bindings.Add((instruction, preserved.Length + index), new CallReadBinding(preserved.Length + index, inputs[index].Operand, inputs[index].Role));
         }
