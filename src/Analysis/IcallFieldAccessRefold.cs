@@ -146,8 +146,7 @@ internal static class IcallFieldAccessRefold
 	private static bool IsFailureStub(CilMethodBody body)
 	{
 		if (body == null || body.ExceptionHandlers.Count != 0) return false;
-		var instructions = body.Instructions.Where(r => r.OpCode.Code != CilCode.Nop).ToArray();
-		return instructions is [{ OpCode.Code: CilCode.Ldstr }, { OpCode.Code: CilCode.Newobj }, { OpCode.Code: CilCode.Throw }];
+		return body.Instructions.Where(r => r.OpCode.Code != CilCode.Nop).ToArray() is [{ OpCode.Code: CilCode.Ldstr }, { OpCode.Code: CilCode.Newobj }, { OpCode.Code: CilCode.Throw }];
 	}
 
 	/// <summary>
