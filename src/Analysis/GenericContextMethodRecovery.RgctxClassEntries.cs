@@ -26,8 +26,7 @@ public static partial class GenericContextMethodRecovery
             || !IsCallerReferenceReturn(hidden, context))
             return null;
 
-        var bounds = hidden.ConstraintTypes.Where(IsOrdinaryReferenceClassBound).Take(2).ToArray();
-        return bounds is [{ GenericParameters.Count: 0 } bound] ? bound : null;
+        return hidden.ConstraintTypes.Where(IsOrdinaryReferenceClassBound).Take(2).ToArray() is [{ GenericParameters.Count: 0 } bound] ? bound : null;
     }
 
     /// <summary>
