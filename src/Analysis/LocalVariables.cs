@@ -65,14 +65,12 @@ public static partial class LocalVariables
                     {
                         // Any non-null base or index is cast to Register, so they are expected to
                         // still be registers at this point.
-                        var baseRegister = (Register)memOp.Base;
-                        memOp.Base = lookup[baseRegister];
+                        memOp.Base = lookup[(Register)memOp.Base];
                     }
 
                     if (memOp.Index != null)
                     {
-                        var indexRegister = (Register)memOp.Index;
-                        memOp.Index = lookup[indexRegister];
+                        memOp.Index = lookup[(Register)memOp.Index];
                     }
 
                     // The operand is stored back so the list holds the memory operand with its
