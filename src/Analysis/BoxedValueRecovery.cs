@@ -190,7 +190,7 @@ public static class BoxedValueRecovery
                     BoxProbe.Record(method.Name, instruction.Address, "wrapper-entry", instruction.ToString());
 
                 if (!IsBoxHelperCall(instruction) || instruction.Operands.Count != 5
-                    || instruction.Operands[4] is not LocalVariable wrapperResult)
+                    || instruction.Operands[PinnedValueOperandIndex] is not LocalVariable wrapperResult)
                     continue;
 
                 var type = GetRuntimeClassType(instruction.Operands[RuntimeClassOperandIndex]);
@@ -459,10 +459,10 @@ public static class BoxedValueRecovery
         if (instruction.Operands.Count != 5) { BoxProbe.Record(probeName, instruction.Address, "run-unpinned" + suffix, instruction.Operands.Count.ToString()); return; }
         // A recovered call is already marked as boxed - never a refusal.
         if (IsRecoveredBoxCall(instruction)) return;
-        var runtimeClass = GetRuntimeClassType(instruction.Operands[2]);
-        if (runtimeClass is null) { BoxProbe.Record(probeName, instruction.Address, "run-no-class" + suffix, Describe(instruction.Operands[2])); return; }
+        var runtimeClass = GetRuntimeClassType(instruction.Operands[RuntimeClassOperandIndex]);
+        if (runtimeClass is null) { BoxProbe.Record(probeName, instruction.Address, "run-no-class" + suffix, Describe(instruction.Operands[RuntimeClassOperandIndex])); return; }
         if (!runtimeClass.IsValueType) { BoxProbe.Record(probeName, instruction.Address, "run-class-not-value" + suffix, runtimeClass.FullName ?? "-"); return; }
-        var pinned = instruction.Operands[4];
+        var pinned = instruction.Operands[PinnedValueOperandIndex];
         var pinnedType = pinned is LocalVariable localPinned ? localPinned.Type?.FullName
                          : pinned is FieldReference fieldPinned ? fieldPinned.Field.FieldType?.ToString() : null;
         var def = "";
