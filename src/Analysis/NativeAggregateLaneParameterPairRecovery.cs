@@ -61,7 +61,7 @@ internal static class NativeAggregateLaneParameterPairRecovery
             if(index < 0 || index >= method.Parameters.Count) return null;
             var parameter = method.Parameters[index];
             if(parameter.Definition is null || parameter.OverrideParameterType is not null || !ReferenceEquals(parameter.ParameterType, type) || parameter.OverrideAttributes is not null) return null;
-            if(method.ParameterLocals.Where(l => l.ParameterIndex == index && l.Register.Name == X86Utils.GetRegisterName(register)).ToArray() is not [{ } local] || rows.Any(r => r.Destination == (object)local)) return null;
+            if(method.ParameterLocals.Where(l => l.ParameterIndex == index && l.Register.Name == X86Utils.GetRegisterName(register)).ToArray() is not [{ } local] || rows.Any(r => r.Destination == local)) return null;
             return local;
         }
     }
