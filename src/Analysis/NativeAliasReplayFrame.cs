@@ -34,7 +34,7 @@ internal sealed class NativeAliasReplayFrame : IDisposable
     {
         frame = null;
         reason = "replay-call";
-        var calls = graph.Instructions.Where(i => i.Address == certificate.CallAddress && i.OpCode == OpCode.Call && i.Operands.Count >= 3 && i.Operands[0] == (object)certificate.CandidateMethod).ToList();
+        var calls = graph.Instructions.Where(i => i.Address == certificate.CallAddress && i.OpCode == OpCode.Call && i.Operands.Count >= 3 && i.Operands[0] == certificate.CandidateMethod).ToList();
         if (calls.Count != 1)
             return false;
         var call = calls[0];
@@ -65,7 +65,7 @@ internal sealed class NativeAliasReplayFrame : IDisposable
     {
         reason = "replay-receiver";
         var definitions = NativeAliasReceiverProof.Definitions(_graph);
-        if (_call.OpCode != OpCode.Call || _call.Operands.Count < 3 || _call.Operands[0] != (object)_certificate.CandidateMethod || NativeAliasReceiverProof.ResolveMoves(_call.Operands[2], definitions) is not AddressOfOperand { Value: LocalVariable receiver } || receiver.Type != _certificate.ReceiverType || !ValueTypeStackBufferRecovery.TryGetStackOffset(receiver, out var receiverOffset) || receiverOffset != _certificate.FrameOffset)
+        if (_call.OpCode != OpCode.Call || _call.Operands.Count < 3 || _call.Operands[0] != _certificate.CandidateMethod || NativeAliasReceiverProof.ResolveMoves(_call.Operands[2], definitions) is not AddressOfOperand { Value: LocalVariable receiver } || receiver.Type != _certificate.ReceiverType || !ValueTypeStackBufferRecovery.TryGetStackOffset(receiver, out var receiverOffset) || receiverOffset != _certificate.FrameOffset)
             return false;
         var block = _graph.Blocks.SingleOrDefault(b => b.Instructions.Contains(_call));
         if (block is null)
