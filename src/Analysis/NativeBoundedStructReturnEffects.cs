@@ -73,7 +73,7 @@ internal static class NativeBoundedStructReturnEffects
                 if (memory.Base != Register.RCX || memory.Index != Register.None || memory.Access != OpAccess.Write)
                     return false;
 
-                var size = (int)memory.MemorySize.GetSize();
+                var size = memory.MemorySize.GetSize();
                 if (size is not (4 or 8) || memory.Displacement > (ulong)(extent - size))
                     return false;
                 bufferStored = true;
