@@ -223,7 +223,7 @@ internal static partial class NativeByRefMethodInfoProof
                     r.Operands[0] is ConcreteGenericMethodAnalysisContext target &&
                     target.Parameters.Count is 1 or 2 &&
                     r.Operands.Count == target.Parameters.Count + 4 &&
-                    r.Operands[target.Parameters.Count + 2] == (object)pointer).ToArray();
+                    r.Operands[target.Parameters.Count + 2] == pointer).ToArray();
                 if (consumers.Length != 1)
                     return false;
                 Instruction consumer = consumers[0];
@@ -249,7 +249,7 @@ internal static partial class NativeByRefMethodInfoProof
             if (ReferenceEquals(operation, zero) || ReferenceEquals(operation, output) ||
                 consumed.Contains(operation) || !FrameReturnCopyRecovery.ReadsValue(operation, slot))
                 continue;
-            if (Plain(operation) && operation.Operands[1] == (object)slot &&
+            if (Plain(operation) && operation.Operands[1] == slot &&
                 operation.Destination is LocalVariable &&
                 OperationDominates(graph, dominators, nominalFrameType ? zero : call, operation) &&
                 widths.GetValueOrDefault((operation, 1)) == 8 &&
@@ -312,7 +312,7 @@ internal static partial class NativeByRefMethodInfoProof
                     continue;
                 if (use.Destination is LocalVariable duplicate &&
                     use.NumericConversion is null && use.WidthExtension is null &&
-                    ((Plain(use) && use.Operands[1] == (object)value) ||
+                    ((Plain(use) && use.Operands[1] == value) ||
                      (use.OpCode == OpCode.Phi &&
                       use.Operands.Skip(1).All(o => o is LocalVariable))))
                 {
@@ -324,7 +324,7 @@ internal static partial class NativeByRefMethodInfoProof
                     !use.ReturnBufferRecovered &&
                     use.Operands.Count > argument &&
                     use.Operands[0] is ulong target &&
-                    use.Operands[argument] == (object)value &&
+                    use.Operands[argument] == value &&
                     Names(value, Utils.X86Utils.GetRegisterName(register)) &&
                     !use.Operands.Where((_, index) => index != argument).Any(
                         o => ContainsValue(o, value)) &&
