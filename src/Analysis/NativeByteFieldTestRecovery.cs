@@ -104,7 +104,7 @@ internal static class NativeByteFieldTestRecovery
             if (loadUses is not [{ } onlyShift] || !ReferenceEquals(onlyShift, shift)
                 || bitUses is not [{ } test]
                 || test.OpCode != OpCode.CheckEqual || test.Operands.Count != 3
-                || test.Operands[1] != (object)bit || !Zero(test.Operands[2]))
+                || test.Operands[1] != bit || !Zero(test.Operands[2]))
                 continue;
 
             // The native code must be a 32-bit load, a shift by a whole byte and a test of the low byte
