@@ -88,7 +88,7 @@ namespace Cpp2IL.Core.Analysis
                 {
                     case Mnemonic.Movaps or Mnemonic.Movsd or Mnemonic.Movups:
                         {
-                            var width = (int)row.MemorySize.GetSize();
+                            var width = row.MemorySize.GetSize();
                             var qwordLoad = row.Op0Kind == OpKind.Register && row.Op1Kind == OpKind.Memory &&
                                 row.MemoryBase == Register.RAX && row.MemoryIndex == Register.None &&
                                 width is 8 or 16;
