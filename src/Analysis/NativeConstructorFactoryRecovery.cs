@@ -28,7 +28,7 @@ internal static class NativeConstructorFactoryRecovery
             constructor => constructor.UnderlyingPointer == 0 || constructor.RawBytes.Length is <= 0 or > 128 ? null :
                 NativeBaseConstructorThunk.Match(X86Utils.Iterate(constructor).ToList(), metadataInitializer),
             (target, closed) => app.MethodsByAddress.TryGetValue(target, out var shared) && shared.Any(candidate =>
-                (object)candidate == closed || SharedGenericInstantiation.IsInstantiationOf(candidate, closed)));
+                candidate == closed || SharedGenericInstantiation.IsInstantiationOf(candidate, closed)));
     }
 
     internal static bool IsMetadataInitializer(ulong address, ulong knownRuntimeInitializer, Func<ulong, bool> nativeProof)
