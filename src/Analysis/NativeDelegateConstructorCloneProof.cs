@@ -51,7 +51,7 @@ internal static class NativeDelegateConstructorCloneProof
     {
         if (bytes.Length == 0 || address > ulong.MaxValue - (ulong)bytes.Length) return null;
         var rows = X86Utils.Disassemble(bytes, address, false).ToArray();
-        if (rows.Length == 0 || rows[0].IP != address || (ulong)rows[^1].NextIP != address + (uint)bytes.Length ||
+        if (rows.Length == 0 || rows[0].IP != address || rows[^1].NextIP != address + (uint)bytes.Length ||
             rows.Where((row, i) => row.IsInvalid || (i > 0 && rows[i - 1].NextIP != row.IP)).Any())
             return null;
         var index = rows.Select((row, i) => (row.IP, i)).ToDictionary(pair => pair.IP, pair => pair.i);
