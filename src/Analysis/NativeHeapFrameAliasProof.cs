@@ -83,7 +83,7 @@ internal sealed partial class NativeHeapFrameAliasProof
                 type.InstanceSize is not ( > 0 and <= int.MaxValue and var size))
                 return null;
             return bounds.TryGetValue(type, out var allocation) ? allocation :
-                bounds[type] = new Allocation(type, (int)size!);
+                bounds[type] = new Allocation(type, size!);
         }
 
         Dictionary<Register, Allocation> inputs = new();
