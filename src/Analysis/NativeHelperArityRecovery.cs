@@ -123,7 +123,7 @@ public static class NativeHelperArityRecovery
     private static Dictionary<ulong, int> GetArityByAddress(BaseKeyFunctionAddresses keyFunctions)
     {
         var current = cache;
-        if (current != null && (object)current.KeyFunctions == keyFunctions)
+        if (current != null && current.KeyFunctions == keyFunctions)
             return current.ArityByAddress;
 
         var result = new Dictionary<ulong, int>();
