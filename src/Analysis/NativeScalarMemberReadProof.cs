@@ -29,7 +29,7 @@ internal static partial class NativeScalarMemberReadProof
         var value = Bodies.GetValue(method, static m =>
         {
             var bytes = m.RawBytes.ToArray();
-            return new(m.UnderlyingPointer, bytes, X86Utils.Disassemble(bytes, m.UnderlyingPointer, ((ClassReadingBinaryReader)m.AppContext.Binary).is32Bit).ToDictionary(n => n.IP));
+            return new(m.UnderlyingPointer, bytes, X86Utils.Disassemble(bytes, m.UnderlyingPointer, m.AppContext.Binary.is32Bit).ToDictionary(n => n.IP));
         });
         return value.Entry == method.UnderlyingPointer
             && value.Bytes.AsSpan().SequenceEqual(method.RawBytes.Span)
