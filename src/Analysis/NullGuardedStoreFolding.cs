@@ -87,7 +87,7 @@ public static class NullGuardedStoreFolding
         else
         {
             jump.OpCode = OpCode.Jump;
-            jump.Operands = [ (object)keepArm ];
+            jump.Operands = [ keepArm ];
         }
 
         guard.Successors.Remove(nullArm);
