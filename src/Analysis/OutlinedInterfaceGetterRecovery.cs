@@ -147,7 +147,7 @@ internal static class OutlinedInterfaceGetterRecovery
     private static bool TailReturnsResult(ISILControlFlowGraph graph, Instruction call, LocalVariable result)
     {
         var block = graph.FindBlockByInstruction(call);
-        return block.Instructions.Skip(block.Instructions.IndexOf(call) + 1).Where(row => row.OpCode != OpCode.Nop).ToArray() is [{ OpCode: OpCode.Return, Operands.Count: 1 } ret] && ret.Operands[0] == (object)result;
+        return block.Instructions.Skip(block.Instructions.IndexOf(call) + 1).Where(row => row.OpCode != OpCode.Nop).ToArray() is [{ OpCode: OpCode.Return, Operands.Count: 1 } ret] && ret.Operands[0] == result;
     }
 
     private static bool CapturedReference(object value) => value switch
