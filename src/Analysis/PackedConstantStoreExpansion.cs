@@ -202,7 +202,7 @@ public static class PackedConstantStoreExpansion
             case MemoryOperand { Base: LocalVariable from, Index: null } spelled when spelled.ValueSize > 0:
                 (local, at, width) = (from, spelled.Addend, spelled.ValueSize);
                 return true;
-            case FieldReference { Parent: null, Local: { } store, Origin: { } resolvedBy } resolved when resolvedBy.ValueSize > 0 && resolvedBy.Base == (object)store:
+            case FieldReference { Parent: null, Local: { } store, Origin: { } resolvedBy } resolved when resolvedBy.ValueSize > 0 && resolvedBy.Base == store:
                 (local, at, width) = (store, resolved.Offset, resolvedBy.ValueSize);
                 return true;
             default:
