@@ -211,7 +211,7 @@ namespace Cpp2IL.Core.Analysis
                         default:
                             return false;
                     }
-                case { OpCode: OpCode.Call, Operands.Count: >= 2 } call when call.Operands[1] == (object)local && call.Operands[0] is MethodAnalysisContext constructor:
+                case { OpCode: OpCode.Call, Operands.Count: >= 2 } call when call.Operands[1] == local && call.Operands[0] is MethodAnalysisContext constructor:
                 {
                     // Only a call binding THE slot this proof named can grant it: an ambiguous or typeless construction proves nothing
                     var objectConstruction = call.Operands is [.., var tail] && tail is "$object-construction";
@@ -223,7 +223,7 @@ namespace Cpp2IL.Core.Analysis
                         ? constructor.Name == ".ctor" && !constructor.IsStatic && ReferenceEquals(constructor.DeclaringType, local.Type)
                         : Compatible(constructor.ReturnType, local.Type);
                 }
-                case { OpCode: OpCode.Call, Operands.Count: 3 } whole when whole.Operands[1] == (object)local && whole.Operands[0] is string helper && ObjectConstructionRecovery.IsObjectNewHelper(helper):
+                case { OpCode: OpCode.Call, Operands.Count: 3 } whole when whole.Operands[1] == local && whole.Operands[0] is string helper && ObjectConstructionRecovery.IsObjectNewHelper(helper):
                 {
                     // The class argument may reach the helper through plain copies, which are followed back to the runtime class or type
                     var classArgument = whole.Operands[2];
