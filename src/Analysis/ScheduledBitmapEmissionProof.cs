@@ -322,7 +322,7 @@ internal static class ScheduledBitmapEmissionProof
             (a.Kind is Kind.I4 or Kind.I8 or Kind.Native or Kind.Float or Kind.Null || SignatureComparer.Default.Equals(a.Type, b.Type));
 
         private TypeDefinition? Resolve(ITypeDefOrRef type) => type as TypeDefinition ??
-            (((ITypeDescriptor)type).Resolve(_method.DeclaringModule?.RuntimeContext, out var resolved) == ResolutionStatus.Success ? resolved : null);
+            (type.Resolve(_method.DeclaringModule?.RuntimeContext, out var resolved) == ResolutionStatus.Success ? resolved : null);
 
         private TypeSignature Signature(ITypeDescriptor? type) => type == null
             ? throw new InvalidOperationException("Missing signature owner.")
@@ -433,7 +433,7 @@ internal static class ScheduledBitmapEmissionProof
                 if (!Pop(out var value)) return false;
                 receiver = value;
                 if (value.Kind == Kind.UninitializedThis && (!store || definition.DeclaringType != _owner)) return Fail("uninitialized-field-owner");
-                if (value.Kind != Kind.UninitializedThis && !Receiver(value, Signature(((IMemberDescriptor)field).DeclaringType), !store && row.OpCode.Code == CilCode.Ldfld)) return false;
+                if (value.Kind != Kind.UninitializedThis && !Receiver(value, Signature(field.DeclaringType), !store && row.OpCode.Code == CilCode.Ldfld)) return false;
             }
             if (!Access(definition.DeclaringType!, (int)definition.Attributes & 7, receiver)) return Fail("field-access");
             if (definition.IsInitOnly && (store || row.OpCode.Code is CilCode.Ldflda or CilCode.Ldsflda) &&
@@ -534,19 +534,19 @@ internal static class ScheduledBitmapEmissionProof
                 if (value.Kind == Kind.UninitializedThis)
                 {
                     if (!definition.IsConstructor || row.OpCode.Code != CilCode.Call ||
-                        (owner != _owner && !SignatureComparer.Default.Equals(_owner!.BaseType, ((IMemberDescriptor)method).DeclaringType)))
+                        (owner != _owner && !SignatureComparer.Default.Equals(_owner!.BaseType, method.DeclaringType)))
                         return Fail("constructor-chain");
                     _initialized = true;
                 }
                 else if ((definition.IsConstructor && !owner.IsValueType) ||
-                         !Receiver(value, Signature(((IMemberDescriptor)method).DeclaringType)))
+                         !Receiver(value, Signature(method.DeclaringType)))
                     return Fail("call-receiver");
             }
             if (definition.IsStatic == signature.HasThis || !Access(owner, (int)definition.Attributes & 7, receiver))
                 return Fail("method-access");
             if (construction)
             {
-                if (!Push(Signature(((IMemberDescriptor)method).DeclaringType))) return false;
+                if (!Push(Signature(method.DeclaringType))) return false;
                 _stack[^1] = _stack[^1] with { FromConstruction = true };
                 return true;
             }
