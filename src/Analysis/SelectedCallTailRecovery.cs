@@ -106,7 +106,7 @@ internal static class SelectedCallTailRecovery
         var prefix = length is 3 or 5 && rows[start].IsLdloc() && selected == rows[start].GetLocalVariable(body.LocalVariables) && rows[start + 1].OpCode.Code is CilCode.Call or CilCode.Callvirt;
         if (!prefix || rows[start + 1].Operand is not AsmResolver.DotNet.IMethodDescriptor { Signature: { GenericParameterCount: 0 } signature } || !SignatureComparer.Default.Equals(signature.ReturnType, body.Owner!.Signature!.ReturnType) || rows[end - 1].OpCode.Code != CilCode.Ret)
             return false;
-        if (((CallingConventionSignature)signature).HasThis)
+        if (signature.HasThis)
         {
             if (signature.ParameterTypes.Count != 0 || rows[start + 1].Operand is not AsmResolver.DotNet.IMethodDescriptor { DeclaringType: { } declaring } || !SignatureComparer.Default.Equals(declaring, selected.VariableType.ToTypeDefOrRef()))
                 return false;
