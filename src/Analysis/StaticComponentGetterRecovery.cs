@@ -38,7 +38,7 @@ internal static class StaticComponentGetterRecovery
             if (store.OpCode != OpCode.Move || store.Operands is not { Count: 2 } || store.Operands[0] is not LocalVariable || store.Operands[1] is not ISIL.FieldReference { Parent: { Parent: null, Local: null, Field.IsStatic: true }, Access: (_, 4) } committed)
                 continue;
             var slot = committed.Parent!;
-            if (!((FieldAttributes)slot.Field.Attributes).HasFlag(FieldAttributes.InitOnly) || committed.Field.IsStatic || committed.Field.FieldType.Type != Il2CppTypeEnum.IL2CPP_TYPE_R4 || !ReferenceEquals(committed.Field.DeclaringType, slot.Field.FieldType) || committed.Offset != slot.Field.Offset + committed.Field.Offset || !IlGenerator.IsFieldVisibleFrom(committed.Field, method) || IlGenerator.IsFieldVisibleFrom(slot.Field, method))
+            if (!slot.Field.Attributes.HasFlag(FieldAttributes.InitOnly) || committed.Field.IsStatic || committed.Field.FieldType.Type != Il2CppTypeEnum.IL2CPP_TYPE_R4 || !ReferenceEquals(committed.Field.DeclaringType, slot.Field.FieldType) || committed.Offset != slot.Field.Offset + committed.Field.Offset || !IlGenerator.IsFieldVisibleFrom(committed.Field, method) || IlGenerator.IsFieldVisibleFrom(slot.Field, method))
                 continue;
             if (!proofs.TryGetValue(slot.Field, out var proof))
                 proofs.Add(slot.Field, proof = prove != null ? prove(slot.Field) : NativeStaticAggregateGetterProof.TryFind(method, slot.Field, out var native) ? native : null);
