@@ -30,7 +30,7 @@ internal sealed class StraightLineArgumentBinding
         this.method = method;
         var joinDefinitions = method.ControlFlowGraph!.Instructions
             .Where(i => i.OpCode == OpCode.Phi)
-            .Select(i => (object?)i.Destination)
+            .Select(i => i.Destination)
             .ToHashSet();
         if (joinDefinitions.Count == 0)
         {
