@@ -156,11 +156,11 @@ internal static partial class TerminalReturnGuardSpelling
 			if (value != null)
 			{
 				TypeDefinition? def = value as TypeDefinition;
-				if ((object?)def == null)
+				if (def == null)
 				{
-					((ITypeDescriptor)value).Resolve(body.Owner.DeclaringModule.RuntimeContext, out def);
+					value.Resolve(body.Owner.DeclaringModule.RuntimeContext, out def);
 				}
-				if ((object?)def != null && def.IsEnum)
+				if (def != null && def.IsEnum)
 				{
 					element = def.GetEnumUnderlyingType()?.ElementType ?? ElementType.None;
 				}
