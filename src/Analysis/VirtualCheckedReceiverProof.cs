@@ -98,7 +98,7 @@ internal static class VirtualCheckedReceiverProof
             || !predecessor.Successors.Contains(branchTaken) || !definitions.TryGetValue(branch, out var condition)
             || condition.OpCode is not (OpCode.CheckEqual or OpCode.CheckNotEqual)
             || condition.Operands is not [_, var left, var right]
-            || (left != (object)input || right is not (0 or null)) && (right != (object)input || left is not (0 or null))
+            || (left != input || right is not (0 or null)) && (right != input || left is not (0 or null))
             || graph.FindBlockByInstruction(condition) is not { } conditionBlock
             || !dominance.Dominates(conditionBlock, predecessor)
             || conditionBlock == predecessor && predecessor.Instructions.IndexOf(condition) >= predecessor.Instructions.Count - 1)
