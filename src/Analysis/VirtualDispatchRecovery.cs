@@ -46,7 +46,7 @@ public static class VirtualDispatchRecovery
                 operand,
                 definitions,
                 method.ParameterLocals,
-                (long)Il2CppArrayUtils.GetFirstItemOffset(method.AppContext.Binary),
+                Il2CppArrayUtils.GetFirstItemOffset(method.AppContext.Binary),
                 type => GenericContextMethodRecovery.CallerReferenceClassBound(type, method) is not null));
     }
 
