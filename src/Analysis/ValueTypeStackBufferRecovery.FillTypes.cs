@@ -94,7 +94,7 @@ public static partial class ValueTypeStackBufferRecovery
         }
 
         private static object[] Snapshot(Instruction row) => row.Operands
-            .Select(static value => value is MemoryOperand memory ? (object)memory : value).ToArray();
+            .Select(static value => value is MemoryOperand memory ? memory : value).ToArray();
 
         internal bool IsIntact =>
             Store.OpCode == OpCode.Move && load.OpCode == OpCode.Move &&

@@ -39,7 +39,7 @@ public static partial class ValueTypeStackBufferRecovery
                     {
                         var storage = graph.Instructions.Where(row => row.OpCode == OpCode.Move
                             && row.Operands.Count == 2 && row.Operands[1] is AddressOfOperand address
-                            && address.Value is LocalVariable value && (object)value == homeValue).ToArray();
+                            && address.Value is LocalVariable value && value == homeValue).ToArray();
                         if (storage.Length != 1) continue;
                         pendingStore = storage[0];
                     }
@@ -72,7 +72,7 @@ public static partial class ValueTypeStackBufferRecovery
                     var source = instruction.Operands[1];
                     if (TryResolveFieldReference(method, destination, source, definitions, buffers, out var field))
                     {
-                        if (destination != (object)field)
+                        if (destination != field)
                         {
                             instruction.Operands[0] = field;
                             changed = true;
@@ -90,7 +90,7 @@ public static partial class ValueTypeStackBufferRecovery
                     }
                     if (TryResolveWholeBufferReference(source, definitions, buffers, out var whole))
                     {
-                        if (source != (object)whole)
+                        if (source != whole)
                         {
                             instruction.Operands[1] = whole;
                             changed = true;
@@ -98,7 +98,7 @@ public static partial class ValueTypeStackBufferRecovery
                         }
                     }
                     else if (TryResolveFieldReference(method, source, destination, definitions, buffers, out var member)
-                        && source != (object)member)
+                        && source != member)
                     {
                         instruction.Operands[1] = member;
                         changed = true;
@@ -250,7 +250,7 @@ public static partial class ValueTypeStackBufferRecovery
             DiscoveredBuffers = buffers.Values.Select(buffer => (buffer.Offset, buffer.Type.FullName!,
                 buffer.Type.GetValueTypeSize("/_/Cpp2IL.Core/Analysis/ValueTypeStackBufferRecovery.cs", 564), graph.Instructions.Any(instruction =>
                     instruction.OpCode == OpCode.Move && instruction.Operands.Count == 2
-                    && instruction.Operands[0] == (object)buffer.Local))).ToList();
+                    && instruction.Operands[0] == buffer.Local))).ToList();
         changed |= NativeOutFrameCopyRecovery.Run(method);
         return changed;
     }

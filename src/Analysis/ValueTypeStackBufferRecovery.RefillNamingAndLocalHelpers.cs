@@ -193,7 +193,7 @@ public static partial class ValueTypeStackBufferRecovery
             case Cpp2IL.Core.ISIL.MemoryOperand { Base: not null, Index: null } memory
                  when TryGetStackLocation(memory.Base, definitions, visited, out var baseOffset):
             {
-                var address = baseOffset + (long)memory.Addend;
+                var address = baseOffset + memory.Addend;
                 if (address is < int.MinValue or > int.MaxValue) break;
                 offset = (int)address;
                 return true;
