@@ -494,7 +494,7 @@ public static partial class ObjectConstructionRecovery
                     // A snapshot of the reader before branching is kept. The first successor is
                     // traced under the condition and the second under its inverse, and && skips
                     // the second once the first fails.
-                    var condition = (ConstructorPathCondition)decision.NormalCondition!;
+                    var condition = decision.NormalCondition!;
                     readers.Add(reader.Clone());
                     return TraceSuccessor(decision.Successors[0], reader.CreateEdge(condition)) &&
                         TraceSuccessor(decision.Successors[1], reader.CreateEdge(condition.Invert()));

@@ -172,7 +172,7 @@ public static partial class ObjectConstructionRecovery
         if (recoverBareAllocations && !Probing)
             ObjectFieldZeroRecovery.Run(method.ControlFlowGraph, method);
         return Run(method.ControlFlowGraph, method.AppContext.MetadataVersion,
-                   ((ClassReadingBinaryReader)method.AppContext.Binary).is32Bit,
+                   method.AppContext.Binary.is32Bit,
                    (type, slot) => VirtualDispatchRecovery.ResolveVTableMethod(method, type, slot, null),
                    recoverBareAllocations && !Probing ? new BareAllocations(method) : null)
                || helperReturnTyped || clonedDelegateRecovered || inlineDelegateRecovered
