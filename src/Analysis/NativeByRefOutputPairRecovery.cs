@@ -54,8 +54,7 @@ internal static partial class NativeByRefOutputPairRecovery
                 return null;
 
             helperStates[pointer] = new(pointer + (uint)bytes.Length, entryStacks);
-            var instructions = X86Utils.Disassemble(bytes, pointer);
-            return instructions;
+            return X86Utils.Disassemble(bytes, pointer);
         }
 
         bool Trace(string stage, bool result)
