@@ -923,8 +923,8 @@ public static class VirtualDispatchRecovery
         bool requireFloatEvidence = false)
     {
         argument = null!;
-        if (position >= 4)
-            return TryGetStackArgument(call, position - 4, floatingPoint, definitions, out argument);
+        if (position >= CapturedArgumentRegisters)
+            return TryGetStackArgument(call, position - CapturedArgumentRegisters, floatingPoint, definitions, out argument);
         if (floatingPoint && floatArguments is not null
             && floatArguments.TryGetValue(call, out var reached) && reached[position] is { } surveyed
             && StableSurveyValue(surveyed, definitions))
