@@ -11,7 +11,6 @@ using Cpp2IL.Core.ISIL;
 using Cpp2IL.Core.Model.Contexts;
 using Cpp2IL.Core.Utils;
 using Cpp2IL.Core.Utils.AsmResolver;
-using LibCpp2IL;
 using LibCpp2IL.BinaryStructures;
 
 namespace Cpp2IL.Core;
@@ -272,7 +271,7 @@ public static partial class IlGenerator
             || !IsFieldVisibleFrom(field, context))
             return false;
 
-        var pointerSize = ((ClassReadingBinaryReader)context.AppContext.Binary).is32Bit ? 4 : 8;
+        var pointerSize = context.AppContext.Binary.is32Bit ? 4 : 8;
         var slot = MetadataResolver.EstimateInstanceFieldSize(StackWidthType(field.FieldType), pointerSize);
 
         if (slot < 1 || slot > pointerSize || !FitsInBytes(constant, slot))

@@ -9,7 +9,6 @@ using Cpp2IL.Core.Utils;
 using Cpp2IL.Core.Utils.AsmResolver;
 using AsmResolver.DotNet.Code.Cil;
 using AsmResolver.DotNet.Signatures;
-using LibCpp2IL;
 using LibCpp2IL.BinaryStructures;
 using LibCpp2IL.Metadata;
 
@@ -95,7 +94,7 @@ namespace Cpp2IL.Core
                 return false;
 
             var version = context.AppContext.MetadataVersion;
-            var is32Bit = ((ClassReadingBinaryReader)context.AppContext.Binary).is32Bit;
+            var is32Bit = context.AppContext.Binary.is32Bit;
             if (!Il2CppClassUsefulOffsets.IdentifiesClassPointer((uint)memory.Addend, version, is32Bit)
                 && !Il2CppClassUsefulOffsets.IsPointerIntoVtable((uint)memory.Addend, version, is32Bit))
             {

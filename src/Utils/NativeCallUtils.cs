@@ -96,7 +96,7 @@ public static class NativeCallUtils
     public static bool IsNoReturnCallInt3Stub(ApplicationAnalysisContext appContext, ulong address)
     {
         RawByteReader read = (ulong virtualAddress, out byte value) => TryGetRawByte(appContext, virtualAddress, out value);
-        return appContext.InstructionSet is X86InstructionSet && IsNoReturnCallInt3Stub(read, ((ClassReadingBinaryReader)appContext.Binary).is32Bit, address);
+        return appContext.InstructionSet is X86InstructionSet && IsNoReturnCallInt3Stub(read, appContext.Binary.is32Bit, address);
     }
 
     internal static bool IsNoReturnCallInt3Stub(RawByteReader read, bool is32Bit, ulong address)
@@ -105,7 +105,7 @@ public static class NativeCallUtils
     /// <summary>
     /// Determines whether <paramref name="address"/> simply returns its first argument unchanged.
     /// </summary>
-    public static bool ReturnsFirstArgumentUnchanged(MethodAnalysisContext context, ulong address) => Classify(context, ArgumentReturners, address, static (context, address) => TryDecodeHelperBody(context, FollowThunks(context, address), out var body) && ReturnsFirstArgumentUnchanged(body, ((ClassReadingBinaryReader)context.AppContext.Binary).is32Bit));
+    public static bool ReturnsFirstArgumentUnchanged(MethodAnalysisContext context, ulong address) => Classify(context, ArgumentReturners, address, static (context, address) => TryDecodeHelperBody(context, FollowThunks(context, address), out var body) && ReturnsFirstArgumentUnchanged(body, context.AppContext.Binary.is32Bit));
 
     internal static bool ReturnsFirstArgumentUnchanged(InstructionList instructions, bool is32Bit)
     {
@@ -245,7 +245,7 @@ public static class NativeCallUtils
     /// Determines whether <paramref name="address"/> is a native body that returns without calling anything and without
     /// touching the return register.
     /// </summary>
-    public static bool IsVoidHelper(MethodAnalysisContext context, ulong address) => Classify(context, VoidHelpers, address, static (context, address) => !IsManagedMethod(context, address) && !IsRetStub(context, address) && TryDecodeHelperBody(context, address, out var body) && IsVoidHelper(body, ((ClassReadingBinaryReader)context.AppContext.Binary).is32Bit));
+    public static bool IsVoidHelper(MethodAnalysisContext context, ulong address) => Classify(context, VoidHelpers, address, static (context, address) => !IsManagedMethod(context, address) && !IsRetStub(context, address) && TryDecodeHelperBody(context, address, out var body) && IsVoidHelper(body, context.AppContext.Binary.is32Bit));
 
     internal static bool IsVoidHelper(InstructionList instructions, bool is32Bit)
     {
@@ -365,14 +365,14 @@ public static class NativeCallUtils
     /// <summary>
     /// Determines whether <paramref name="address"/> stores zeroed registers through its first argument and returns that argument.
     /// </summary>
-    public static bool IsBufferZeroFillHelper(MethodAnalysisContext context, ulong address) => Classify(context, BufferZeroFillHelpers, address, static (context, address) => TryDecodeHelperBody(context, FollowThunks(context, address), out var body) && IsBufferZeroFillHelper(body, ((ClassReadingBinaryReader)context.AppContext.Binary).is32Bit));
+    public static bool IsBufferZeroFillHelper(MethodAnalysisContext context, ulong address) => Classify(context, BufferZeroFillHelpers, address, static (context, address) => TryDecodeHelperBody(context, FollowThunks(context, address), out var body) && IsBufferZeroFillHelper(body, context.AppContext.Binary.is32Bit));
 
     internal static int? ExactZeroReturnExtent(MethodAnalysisContext context, ulong address)
     {
         if (!TryDecodeHelperBody(context, address, out var body))
             return null;
 
-        return ExactZeroReturnExtent(body, ((ClassReadingBinaryReader)context.AppContext.Binary).is32Bit);
+        return ExactZeroReturnExtent(body, context.AppContext.Binary.is32Bit);
     }
 
     /// <summary>
@@ -533,7 +533,7 @@ public static class NativeCallUtils
     {
         (slotArgument, receiverArgument) = VirtualInvokerLayouts.GetValue(appContext.Binary, static _ => new ConcurrentDictionary<ulong, (int, int)>()).GetOrAdd(address, static (target, context) =>
         {
-            var is32Bit = ((ClassReadingBinaryReader)context.Binary).is32Bit;
+            var is32Bit = context.Binary.is32Bit;
 
             if (!IsDispatchInvoker(context, target)
                 || Il2CppClassUsefulOffsets.GetVtableOffset(context.MetadataVersion, is32Bit) is not { } vtable
@@ -619,7 +619,7 @@ public static class NativeCallUtils
             if (context.InstructionSet is not X86InstructionSet || context.MethodsByAddress.ContainsKey(target))
                 return false;
 
-            var is32Bit = ((ClassReadingBinaryReader)context.Binary).is32Bit;
+            var is32Bit = context.Binary.is32Bit;
             var vtable = Il2CppClassUsefulOffsets.GetVtableOffset(context.MetadataVersion, is32Bit);
             var interfaceOffsetsCount = Il2CppClassUsefulOffsets.GetInterfaceOffsetsCountOffset(context.MetadataVersion, is32Bit);
 
@@ -639,7 +639,7 @@ public static class NativeCallUtils
     /// </summary>
     public static bool ReadsSlotArgument(ApplicationAnalysisContext appContext, ulong address)
         => SlotArgumentReaders.GetValue(appContext.Binary, static _ => new ConcurrentDictionary<ulong, bool>()).GetOrAdd(address, static (target, context) =>
-            TryDecodeHelperBody(context, FollowThunks(context, target), out var body) && ReadsSlotArgument(body, ((ClassReadingBinaryReader)context.Binary).is32Bit), appContext);
+            TryDecodeHelperBody(context, FollowThunks(context, target), out var body) && ReadsSlotArgument(body, context.Binary.is32Bit), appContext);
 
     internal static bool ReadsSlotArgument(InstructionList instructions, bool is32Bit)
     {
@@ -801,7 +801,7 @@ public static class NativeCallUtils
     {
         var decoded = Classify(context, InstanceFieldLoads, address, static (context, address) =>
             context.AppContext.InstructionSet is X86InstructionSet
-            && !((ClassReadingBinaryReader)context.AppContext.Binary).is32Bit
+            && !context.AppContext.Binary.is32Bit
             && TryDecodeHelperBody(context, FollowThunks(context, address), out var body)
             && TryGetInstanceFieldLoad(body, out var load)
                 ? load
@@ -902,7 +902,7 @@ public static class NativeCallUtils
     {
         var result = Classify(context, ArgumentEqualityTests, address, static (context, address) =>
             context.AppContext.InstructionSet is X86InstructionSet
-            && !((ClassReadingBinaryReader)context.AppContext.Binary).is32Bit
+            && !context.AppContext.Binary.is32Bit
             && TryDecodeHelperBody(context, FollowThunks(context, address), out var body)
             && TryGetArgumentEqualityTest(body, out var isNegated)
                 ? (bool?)isNegated
@@ -971,7 +971,7 @@ public static class NativeCallUtils
     /// </summary>
     public static bool IsUnobservableNativeHelper(MethodAnalysisContext context, ulong address) => Classify(context, UnobservableHelpers, address, static (context, address) =>
         context.AppContext.InstructionSet is X86InstructionSet
-        && IsUnobservableNativeHelper((ulong virtualAddress, out byte value) => TryGetRawByte(context, virtualAddress, out value), ((ClassReadingBinaryReader)context.AppContext.Binary).is32Bit, address));
+        && IsUnobservableNativeHelper((ulong virtualAddress, out byte value) => TryGetRawByte(context, virtualAddress, out value), context.AppContext.Binary.is32Bit, address));
 
     /// <summary>
     /// Determines whether <paramref name="address"/> only resolves a metadata slot or guards a class initialisation, so
@@ -985,7 +985,7 @@ public static class NativeCallUtils
         var keyFunctions = context.AppContext.GetOrCreateKeyFunctionAddresses();
         var classInitializer = keyFunctions.il2cpp_runtime_class_init_actual != 0 ? keyFunctions.il2cpp_runtime_class_init_actual : keyFunctions.il2cpp_runtime_class_init_export;
 
-        return IsResultOnlyNativeHelper((ulong virtualAddress, out byte value) => TryGetRawByte(context, virtualAddress, out value), ((ClassReadingBinaryReader)context.AppContext.Binary).is32Bit, keyFunctions.il2cpp_codegen_initialize_runtime_metadata, classInitializer, address);
+        return IsResultOnlyNativeHelper((ulong virtualAddress, out byte value) => TryGetRawByte(context, virtualAddress, out value), context.AppContext.Binary.is32Bit, keyFunctions.il2cpp_codegen_initialize_runtime_metadata, classInitializer, address);
     });
 
     private static T Classify<T>(MethodAnalysisContext context, ConditionalWeakTable<Il2CppBinary, ConcurrentDictionary<ulong, T>> cache, ulong address, Func<MethodAnalysisContext, ulong, T> classify)
@@ -1524,7 +1524,7 @@ public static class NativeCallUtils
 
     private static string DescribeDispatchInvoker(MethodAnalysisContext context, ulong address)
     {
-        var interfaceCount = Il2CppClassUsefulOffsets.GetInterfaceOffsetsCountOffset(context.AppContext.MetadataVersion, ((ClassReadingBinaryReader)context.AppContext.Binary).is32Bit);
+        var interfaceCount = Il2CppClassUsefulOffsets.GetInterfaceOffsetsCountOffset(context.AppContext.MetadataVersion, context.AppContext.Binary.is32Bit);
 
         if (interfaceCount is not null && TryDecodeHelperBody(context, address, out var body))
         {
@@ -1576,7 +1576,7 @@ public static class NativeCallUtils
 
         RawByteReader read = (ulong virtualAddress, out byte value) => TryGetRawByte(appContext, virtualAddress, out value);
 
-        return appContext.InstructionSet is X86InstructionSet && TryDecodeHelperBody(read, ((ClassReadingBinaryReader)appContext.Binary).is32Bit, address, out instructions);
+        return appContext.InstructionSet is X86InstructionSet && TryDecodeHelperBody(read, appContext.Binary.is32Bit, address, out instructions);
     }
 
     private static bool TryDecodeHelperBody(RawByteReader read, bool is32Bit, ulong address, out InstructionList? instructions)

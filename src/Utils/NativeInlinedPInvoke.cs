@@ -44,7 +44,7 @@ internal static partial class NativeInlinedPInvoke
     {
         descriptor = null;
         var context = method.AppContext;
-        if (((LibCpp2IL.ClassReadingBinaryReader)context.Binary).is32Bit || !IsPInvoke(method) || method.UnderlyingPointer == 0)
+        if (context.Binary.is32Bit || !IsPInvoke(method) || method.UnderlyingPointer == 0)
             return false;
         var raw = X86Utils.GetRawManagedOrCaCacheGenMethodBody(method.UnderlyingPointer, false, context.Binary);
         if (raw.Length == 0) return false;
@@ -55,7 +55,7 @@ internal static partial class NativeInlinedPInvoke
     internal static Sites? Find(MethodAnalysisContext context, List<Instruction> body,
         IReadOnlyDictionary<ulong, (ulong Start, ulong End)> branchTargets)
     {
-        if (((LibCpp2IL.ClassReadingBinaryReader)context.AppContext.Binary).is32Bit || body.Count == 0) return null;
+        if (context.AppContext.Binary.is32Bit || body.Count == 0) return null;
         var matches = Matches(body, branchTargets).ToList();
         if (matches.Count == 0 || IsPInvoke(context)) return null;
         return Select(context, body, matches, Imports.GetValue(context.AppContext, BuildImports),
