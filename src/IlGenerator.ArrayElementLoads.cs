@@ -185,7 +185,7 @@ public static partial class IlGenerator
             return null;
 
         return ElementFieldPath.FindNameable(elementType, elementOffset, memory.ValueSize, context) is { } path
-            ? ((long, List<FieldAnalysisContext>))(elementIndex, path)
+            ? (elementIndex, path)
             : null;
     }
 

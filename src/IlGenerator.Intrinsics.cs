@@ -78,7 +78,7 @@ namespace Cpp2IL.Core
             if (!CanLoadArrayBaseAndIndex(memory, elementSize, context, method, locals))
                 return false;
 
-            var firstItemOffset = (long)Il2CppArrayUtils.GetFirstItemOffset(context.AppContext.Binary);
+            var firstItemOffset = Il2CppArrayUtils.GetFirstItemOffset(context.AppContext.Binary);
             var directOffset = memory.Addend - firstItemOffset;
             var baseType = GetOperandType(memory.Base)!;
             LoadOperandForType(memory.Base, baseType, context, method, locals);

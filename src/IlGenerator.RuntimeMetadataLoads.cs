@@ -128,7 +128,7 @@ namespace Cpp2IL.Core
 
             var binary = context.AppContext.Binary;
             ulong va = (ulong)memory.Addend;
-            MutableGlobalCensus.Record(va, memory.ValueSize, binary.IsInReadOnlyData(va, (int)memory.ValueSize),
+            MutableGlobalCensus.Record(va, memory.ValueSize, binary.IsInReadOnlyData(va, memory.ValueSize),
                 expectedType == null ? "no-expected-type"
                     : IsFloatingPointStackType(expectedType) ? "float" : "non-float",
                 context.FullName, instructions[before], instructions);
@@ -149,7 +149,7 @@ namespace Cpp2IL.Core
                 RodataConstantCensus.RecordEmission(binary, va, memory.ValueSize,
                     expectedType == null ? "no-expected-type" : IsFloatingPointStackType(expectedType) ? "float" : "non-float");
             // Globals without file backing read as zero, and the read is disclosed.
-            var fileBacked = binary.IsFileBackedData(va, (int)memory.ValueSize);
+            var fileBacked = binary.IsFileBackedData(va, memory.ValueSize);
             var instCountBefore = instructions.Count;
             switch (memory.ValueSize)
             {

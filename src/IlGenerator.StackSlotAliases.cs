@@ -201,7 +201,7 @@ public static partial class IlGenerator
             return dominators.Dominates(store.Block, range.Block);
 
         var storeOffset = store.Index < store.Block.Instructions.Count
-            ? (ulong)store.Block.Instructions[store.Index].Address
+            ? store.Block.Instructions[store.Index].Address
             : 0;
 
         return storeOffset != 0 && storeOffset < range.Start;
