@@ -741,7 +741,7 @@ public static class InlinedAppendRefolding
 
     /// <summary>The declared field a concrete generic field stands for.</summary>
     private static FieldAnalysisContext Underlying(FieldAnalysisContext field) =>
-        field is ConcreteGenericFieldAnalysisContext concrete ? Underlying((FieldAnalysisContext)concrete.BaseFieldContext) : field;
+        field is ConcreteGenericFieldAnalysisContext concrete ? Underlying(concrete.BaseFieldContext) : field;
     private static bool IsPureComputation(Instruction instruction) =>
         instruction.OpCode is OpCode.Move or OpCode.Add or OpCode.Subtract or OpCode.Multiply or OpCode.ShiftLeft or OpCode.ShiftRight
             or OpCode.And or OpCode.Or or OpCode.Xor or OpCode.Not or OpCode.Negate
