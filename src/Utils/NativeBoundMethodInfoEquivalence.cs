@@ -11,7 +11,7 @@ internal static class NativeBoundMethodInfoEquivalence
     private static uint Bit(Register register)
     {
         var full = register.GetFullRegister();
-        return full < Register.RAX || full > Register.R15 ? 0 : 1u << (int)(full - Register.RAX);
+        return full < Register.RAX || full > Register.R15 ? 0 : 1u << (full - Register.RAX);
     }
 
     private static bool Reads(OpAccess access) => access is OpAccess.Read or OpAccess.CondRead or OpAccess.ReadCondWrite or OpAccess.ReadWrite;
