@@ -68,7 +68,7 @@ namespace Cpp2IL.Core.Utils.AsmResolver
                 declaringType?.DeclaringModule?.Name?.ToString() ?? "-",
                 body.Owner.DeclaringModule?.Name?.ToString() ?? "-",
                 $"{declaringType?.FullName ?? "?"}::{fieldName}",
-                (string)(body.Owner.DeclaringType?.FullName ?? "?") + "::" + (string)body.Owner.Name));
+                (body.Owner.DeclaringType?.FullName ?? "?") + "::" + (string)body.Owner.Name));
         }
 
         //How the accessor is named relative to the field it touches.

@@ -70,7 +70,7 @@ namespace Cpp2IL.Core.Utils.AsmResolver
                     if (instruction.Operand is CilInstructionLabel { Instruction: { } target } && ReferenceEquals(target, remove))
                         instruction.Operand = new CilInstructionLabel(keep);
                     else if (instruction.Operand is IList<ICilLabel> switchTargets)
-                        instruction.Operand = switchTargets.Select(t => t is CilInstructionLabel { Instruction: { } target } && ReferenceEquals(target, remove) ? (ICilLabel)new CilInstructionLabel(keep) : t).ToArray();
+                        instruction.Operand = switchTargets.Select(t => t is CilInstructionLabel { Instruction: { } target } && ReferenceEquals(target, remove) ? new CilInstructionLabel(keep) : t).ToArray();
 
                 body.Instructions.RemoveAt(i);
                 count++;

@@ -1,7 +1,6 @@
 using System.Linq;
 using AsmResolver;
 using AsmResolver.DotNet;
-using AsmResolver.DotNet.Code;
 using AsmResolver.DotNet.Code.Cil;
 using AsmResolver.DotNet.Collections;
 using AsmResolver.DotNet.Signatures;
@@ -263,7 +262,7 @@ public static class AutoPropertyAccess
     private static void RecoverNestedGetterReads(CilMethodBody body)
     {
         // Constructors keep their field reads.
-        var method = ((MethodBody)body).Owner.Name?.ToString();
+        var method = body.Owner.Name?.ToString();
         if (method is ".ctor" or ".cctor")
             return;
 
@@ -305,7 +304,7 @@ public static class AutoPropertyAccess
             var declaringType = ResolveDeclaringType(field.DeclaringType as ITypeDefOrRef).Type;
             var inner = ResolveDeclaringType(copyType.Type).Type;
 
-            if (declaringType is null || declaringType.IsValueType || declaringType.GenericParameters.Count != 0 || inner is null || inner.GenericParameters.Count != 0 || !Forbidden(((MethodBody)body).Owner, declaringType, name))
+            if (declaringType is null || declaringType.IsValueType || declaringType.GenericParameters.Count != 0 || inner is null || inner.GenericParameters.Count != 0 || !Forbidden(body.Owner, declaringType, name))
                 continue;
 
             var getter = LookUpAccessors(declaringType, name.ToString()).Getter;
@@ -314,7 +313,7 @@ public static class AutoPropertyAccess
             if (getter is null || copies.Length != 1 || !ExactPublicRead(getter, field) || ResolveDeclaringType(innerCall.DeclaringType as ITypeDefOrRef).Type != inner || !ExactPublicRead(copies[0], null))
                 continue;
 
-            var module = ((MethodBody)body).Owner.DeclaringModule;
+            var module = body.Owner.DeclaringModule;
 
             if (!declaringType.IsPublic && declaringType.DeclaringModule != module || !inner.IsPublic && inner.DeclaringModule != module)
                 continue;

@@ -135,15 +135,15 @@ public static class ContextToMethodDescriptor
         if (method.GetExtraData<MethodDefinition>("AsmResolverMethod") is { } definition)
         {
             if (ContextToTypeSignature.SelfInstantiation(definition.DeclaringType, module) is { } self)
-                return (IMethodDefOrRef)importer.ImportMethod(new MemberReference(self, definition.Name, definition.Signature));
-            return definition.DeclaringModule == module ? definition : (IMethodDefOrRef)importer.ImportMethod(definition);
+                return importer.ImportMethod(new MemberReference(self, definition.Name, definition.Signature));
+            return definition.DeclaringModule == module ? definition : importer.ImportMethod(definition);
         }
 
         var owner = method.DeclaringType!;
         IMemberRefParent parent = owner is GenericInstanceTypeAnalysisContext
             ? new TypeSpecification(owner.ToTypeSignature(module))
             : owner.ToTypeDefOrRef(module);
-        return (IMethodDefOrRef)importer.ImportMethod(new MemberReference(parent, method.Name, OpenSignature(method, module)));
+        return importer.ImportMethod(new MemberReference(parent, method.Name, OpenSignature(method, module)));
     }
 
     /// <summary>The signature of a method definition: in terms of its type's and its own generic parameters.</summary>

@@ -77,7 +77,7 @@ public static class ContextToTypeSignature
         var arguments = declaringType.GenericParameters
             .Select((_, index) => (TypeSignature)new GenericParameterSignature(module, GenericParameterType.Type, index))
             .ToArray();
-        var parent = declaringType.DeclaringModule == module ? (ITypeDefOrRef)declaringType : module.GetImporter().ImportType(declaringType);
+        var parent = declaringType.DeclaringModule == module ? declaringType : module.GetImporter().ImportType(declaringType);
         return new TypeSpecification(parent.MakeGenericInstanceType(declaringType.IsValueType, arguments));
     }
 

@@ -475,7 +475,7 @@ internal static class FrameworkOperatorInliningRecovery
 	private static bool AsyncBody(MethodDefinition method)
 	{
 		var owner = method.DeclaringType;
-		return owner?.Interfaces.Any(i => (i.Interface as ITypeDefOrRef)?.FullName == "System.Runtime.CompilerServices.IAsyncStateMachine") == true ||
+		return owner?.Interfaces.Any(i => i.Interface?.FullName == "System.Runtime.CompilerServices.IAsyncStateMachine") == true ||
 			method.CustomAttributes.Any(a => a.Constructor?.DeclaringType?.FullName == "System.Runtime.CompilerServices.AsyncStateMachineAttribute");
 	}
 

@@ -19,7 +19,7 @@ public static class RuntimeStringLengthRecovery
     {
         foreach (var module in modules)
         {
-            if (((ITypeDescriptor)module.CorLibTypeFactory.String.Type).Resolve(runtimeContext,
+            if (module.CorLibTypeFactory.String.Type.Resolve(runtimeContext,
                     out var text) is not ResolutionStatus.Success || text is null)
             {
                 continue;

@@ -80,7 +80,7 @@ internal static class StateMachineAttributeRecovery
             var importer = module.GetImporter();
             var argument = new CustomAttributeArgument(TypeDefinitionsAsmResolver.Type.ToTypeSignature(), type.ToTypeSignature());
             kickoff.CustomAttributes.Add(new CustomAttribute(
-                (ICustomAttributeType)importer.ImportMethod(attribute),
+                importer.ImportMethod(attribute),
                 new CustomAttributeSignature(argument)));
         }
     }

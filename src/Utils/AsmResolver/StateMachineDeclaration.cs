@@ -54,7 +54,7 @@ public static class StateMachineDeclaration
                     continue;
 
                 // Imported at most once per module and reused for every machine in it.
-                imported ??= (ICustomAttributeType)importer.ImportMethod(constructor);
+                imported ??= importer.ImportMethod(constructor);
                 // A class that is already marked, for example one reached from a second method, is
                 // not counted again.
                 if (Mark(machine, imported))
