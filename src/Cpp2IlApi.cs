@@ -32,8 +32,7 @@ public static class Cpp2IlApi
             throw new ArgumentException($"{ValueModelVariable}={text} is not one of off, observe or a comma list of on, calls, scalar, aggregates", ValueModelVariable);
 
         RuntimeOptions = new RuntimeArgs { PathToAssembly = assemblyPath };
-        var context = LibCpp2IlContext.Load(assemblyPath, metadataPath);
-        return new ApplicationAnalysisContext(context) { ValueModel = stages };
+        return new ApplicationAnalysisContext(LibCpp2IlContext.Load(assemblyPath, metadataPath)) { ValueModel = stages };
     }
 
     public sealed class RuntimeArgs

@@ -56,8 +56,7 @@ public static partial class IlGenerator
         var writable = (field.Attributes & System.Reflection.FieldAttributes.InitOnly) == 0;
         if (!writable)
         {
-            var frame = context.Name;
-            writable = (frame is ".ctor" or ".cctor") && context.DeclaringType == field.DeclaringType;
+            writable = (context.Name is ".ctor" or ".cctor") && context.DeclaringType == field.DeclaringType;
         }
 
         return writable;

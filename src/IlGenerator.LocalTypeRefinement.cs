@@ -487,8 +487,7 @@ public static partial class IlGenerator
         if (!IsIntegerExpressionOperand(value, context))
             return false;
 
-        var inferred = IntegerExpressionWidth(new[] { value }, context);
-        return SetIntegerLocalType(destination, inferred);
+        return SetIntegerLocalType(destination, IntegerExpressionWidth(new[] { value }, context));
     }
 
     /// <summary>

@@ -203,8 +203,7 @@ public static partial class IlGenerator
         }
 
         //Local that hasn't been created & is a normal local - create
-        var newLocal = GetOrCreateCilLocal(local, method, locals);
-        instructions.Add(CilOpCodes.Ldloc, newLocal);
+        instructions.Add(CilOpCodes.Ldloc, GetOrCreateCilLocal(local, method, locals));
     }
 
     internal static void LoadLocalOrParameterAddress(LocalVariable local, MethodDefinition method, Dictionary<LocalVariable, CilLocalVariable> locals)

@@ -197,8 +197,7 @@ internal static class StateMachineAttributeRecovery
         if (candidates.Count != 1)
             return null;
         
-        var selected = candidates[0];
-        return selected;
+        return candidates[0];
     }
     
     /// <summary>
