@@ -681,7 +681,7 @@ namespace Cpp2IL.Core.Il2CppApiFunctions
             var attached = allocations.Count > 0 && allocations.Values.All(source => RuntimeAllocationStoreProof.OnReturnedPointer(body,
                 source.Call, source.Source, headers, contracts.Identity, source.Adapted, 20000, 0, 8));
             var lengths = allocations.Count > 0 && lengthStores.Count > 0 && allocations.Values.All(source => RuntimeAllocationStoreProof.OnReturnedPointer(body,
-                source.Call, source.Source, lengthStores, contracts.Identity, false, 20000, 24, 8));
+                source.Call, source.Source, lengthStores, contracts.Identity, false, 20000, ArrayLengthOffset, 8));
             var result = walked && !bad && returned && refs && overflow && bounds && monitor && attached && lengths;
             if (!result)
                 decline?.Invoke($"array-new@{body.FirstOrDefault().IP:X}: closed={walked} bad={bad} return={returned} refs={refs} overflow={overflow} bounds={bounds} monitor={monitor} headers={attached} length={lengths} inline={inline.Count}");
