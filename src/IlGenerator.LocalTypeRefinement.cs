@@ -271,7 +271,7 @@ public static partial class IlGenerator
             || !IsFieldVisibleFrom(field, context))
             return false;
 
-        var pointerSize = context.AppContext.Binary.is32Bit ? 4 : 8;
+        var pointerSize = context.AppContext.Binary.PointerSizeBytes;
         var slot = MetadataResolver.EstimateInstanceFieldSize(StackWidthType(field.FieldType), pointerSize);
 
         if (slot < 1 || slot > pointerSize || !FitsInBytes(constant, slot))
