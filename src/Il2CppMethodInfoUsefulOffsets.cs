@@ -22,7 +22,7 @@ public static class Il2CppMethodInfoUsefulOffsets
         if (metadataVersion < FirstModelledVersion || metadataVersion >= FirstUnmodelledVersion)
             return null;
 
-        var pointer = is32Bit ? 4 : 8;
+        var pointer = Il2CppRuntimeLayout.PointerSize(is32Bit);
         if (metadataVersion >= FirstVersionWithVirtualMethodPointer)
             index++;
         return (long)index * pointer;
