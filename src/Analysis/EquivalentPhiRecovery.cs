@@ -67,7 +67,7 @@ public static class EquivalentPhiRecovery
     private static object ResolveMoveAlias(object operand, IReadOnlyDictionary<LocalVariable, Instruction> definitions)
     {
         var visited = new HashSet<LocalVariable>();
-        while (operand is LocalVariable local && visited.Add(local) && definitions.TryGetValue(local, out var definition) && definition.OpCode == OpCode.Move && definition.Operands[1] is LocalVariable)
+        while (operand is LocalVariable local && visited.Add(local) && definitions.TryGetValue(local, out var definition) && definition.OpCode == OpCode.Move && definition.Operands[1] is LocalVariable or IConvertible)
             operand = definition.Operands[1];
 
         return operand;
