@@ -85,8 +85,10 @@ public static partial class IlGenerator
                     definedAt[destinationLocal] = (block, index);
                 }
 
-                foreach (var operand in instruction.Operands)
-                    VisitUse(operand);
+                // The destination is a definition, counted above, not a read.
+                for (var operandIndex = 0; operandIndex < instruction.Operands.Count; operandIndex++)
+                    if (operandIndex != instruction.DestinationIndex)
+                        VisitUse(instruction.Operands[operandIndex]);
 
                 void VisitUse(object? operand)
                 {

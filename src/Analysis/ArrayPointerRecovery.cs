@@ -515,8 +515,7 @@ public static class ArrayPointerRecovery
     internal static HashSet<LocalVariable> Run(ISILControlFlowGraph graph, int pointerSize, int firstItemOffset)
     {
         var decaySites = new HashSet<LocalVariable>();
-        var definitions = graph.Instructions.Where(instruction => instruction.Destination is LocalVariable)
-                               .ToDictionary(instruction => (LocalVariable)instruction.Destination!);
+        var definitions = BuildDefinitions(graph);
 
         foreach (var block in graph.Blocks)
         {

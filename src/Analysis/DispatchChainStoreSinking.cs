@@ -46,7 +46,7 @@ public static class DispatchChainStoreSinking {
 
             entries ??= CountEntries(body);
 
-            var selectorSingleEntry = entries.GetValueOrDefault(instructions[i]) != 0;
+            var selectorSingleEntry = entries.GetValueOrDefault(instructions[i]) == 0;
             if(!selectorSingleEntry && !IsComparedFallThrough(body, i, selector, slot, exitLabel))
                 continue;
             if(entries.GetValueOrDefault(instructions[i + 1]) > 0
@@ -67,6 +67,7 @@ public static class DispatchChainStoreSinking {
 
             var constantLoad = instructions[i];
             var slotStore = instructions[i + 1];
+            var exitBranch = instructions[i + 4];
             var selectorLoadOpCode = instructions[i].OpCode;
             var selectorLoadOperand = instructions[i].Operand;
             foreach(var sequence in instructions)
@@ -93,6 +94,8 @@ public static class DispatchChainStoreSinking {
             } else {
                 instructions.Insert(terminalIndex, slotStore);
                 instructions.Insert(terminalIndex, constantLoad);
+                // The exit branch is the terminal's one entry: it now lands on the moved store.
+                exitBranch.Operand = new CilInstructionLabel(constantLoad);
             }
 
             if(!selectorSingleEntry)
