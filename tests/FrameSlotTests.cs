@@ -69,6 +69,18 @@ public class FrameSlotTests
                 a.add(rsp, 0x38);
                 a.ret();
             });
+            // static long Pass(long a) => Length(Make(a));   Make's return buffer at [rsp+20h] is passed on as Length's copy
+            calc.AddMethod("Pass", MethodAttributes.Public | MethodAttributes.Static, corlib.Int64, [("a", corlib.Int64)], a =>
+            {
+                a.sub(rsp, 0x38);
+                a.mov(rdx, rcx);
+                a.lea(rcx, __[rsp + 0x20]);
+                a.call(make.Address);
+                a.lea(rcx, __[rsp + 0x20]);
+                a.call(length.Address);
+                a.add(rsp, 0x38);
+                a.ret();
+            });
         });
 
         Assert.Equal(0, Program.Main([game.BinaryPath, game.MetadataPath, game.OutputFolder]));
@@ -84,5 +96,7 @@ public class FrameSlotTests
         Assert.Equal(["Ldarg_0", "Call Make", "Stloc_0", "Ldloca_S", "Ldfld to", "Ldloca_S", "Ldfld from", "Sub", "Ret"], Body("Spread"));
         // The slot at [rsp+20h] is written twice (the zeroing and the field): the body is recovered, not a throwing one.
         Assert.DoesNotContain("Throw", Body("Again"));
+        // The struct Make returns into the slot is the one Length takes from it, not a local nothing assigns.
+        Assert.Equal(["Ldarg_0", "Call Make", "Call Length", "Ret"], Body("Pass"));
     }
 }
