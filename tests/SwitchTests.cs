@@ -88,15 +88,24 @@ public class SwitchTests
                 a.Label(ref three); read(0x20, 100);
                 a.Label(ref six); read(0x24, 200);
             });
+            // Kept laid out with the first reader inline: the second link is entered by fall-through only.
+            Chain("Inline", (a, read, leave) =>
+            {
+                var rest = a.CreateLabel(); var six = a.CreateLabel();
+                a.mov(__dword_ptr[rsp + 0x20], 10); a.cmp(ebx, 3); a.jne(rest); read(0x20, 100);
+                a.Label(ref rest); a.mov(__dword_ptr[rsp + 0x24], 20); a.cmp(ebx, 6); a.je(six); a.mov(eax, -1); leave();
+                a.Label(ref six); read(0x24, 200);
+            });
         });
 
         Assert.Equal(0, Program.Main([game.BinaryPath, game.MetadataPath, game.OutputFolder]));
         var calc = new AssemblyLoadContext(null, true)
             .LoadFromStream(new MemoryStream(File.ReadAllBytes(Path.Combine(game.OutputFolder, "Assembly-CSharp.dll")))).GetType("Game.Calc")!;
         int Run(string name, int x) => (int)calc.GetMethod(name)!.Invoke(null, [x])!;
-        // Sunk's second store goes down to its exit, which Use(ref b) reads; Kept's fall-through reads b, so it stays.
+        // Sunk's second store goes down to its exit, which Use(ref b) reads; Kept's and Inline's fall-through reads b, so it stays.
         Assert.Equal([110, 55, 220], new[] { 1, 2, 5 }.Select(x => Run("Sunk", x)));
         Assert.Equal([110, 220, -1], new[] { 1, 2, 5 }.Select(x => Run("Kept", x)));
+        Assert.Equal([110, 220, -1], new[] { 1, 2, 5 }.Select(x => Run("Inline", x)));
     }
 
     private static int Returned(CilInstructionCollection rows, int at)

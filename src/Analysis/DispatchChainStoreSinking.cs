@@ -194,8 +194,9 @@ public static class DispatchChainStoreSinking {
 
         for(var sequence = start; sequence < instructions.Count; sequence++){
             var current = instructions[sequence];
-            if(current.IsLdloc() && current.GetLocalVariable(body.LocalVariables) == slot)
-                return false;
+            if((current.IsLdloc() || current.OpCode.Code is CilCode.Ldloca or CilCode.Ldloca_S)
+               && current.GetLocalVariable(body.LocalVariables) == slot)
+                return false; // A read, or an address a call reads the slot through.
 
             if(current.IsStloc() && current.GetLocalVariable(body.LocalVariables) == slot)
                 return true;
